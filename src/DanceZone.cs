@@ -1,0 +1,14 @@
+using UnityEngine;
+
+public class DanceZone : MonoBehaviour
+{
+    void Start()
+    {
+
+    }
+
+    void Update()
+    {
+
+    }
+}

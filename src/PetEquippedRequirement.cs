@@ -1,0 +1,24 @@
+using UnityEngine;
+
+
+public class PetEquippedRequirement : Requirement
+{
+    public PetDefinition pet;
+    /// <summary>
+    /// If pet is left unset, this is met only when no pet is equipped.
+    /// </summary>
+    public override bool IsRequirementMet()
+    {
+        if (Singleton.Instance.petManager.currentPet == pet)
+            return true;
+
+        return false;
+    }
+
+    public override string GetRequirementDescription()
+    {
+        return pet.displayName + " equipped";
+    }
+
+
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Holds totals for a run.
+/// </summary>
+public class RunStats
+{
+    public double totalBonks;
+}
