@@ -1,0 +1,88 @@
+// Stand-in for Unity's UnityEngine.Component, Behaviour and MonoBehaviour: lookups, enabling, coroutines and Invoke.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine.StandIn;
+
+namespace UnityEngine
+{
+    public class Component : Object
+    {
+        internal GameObject owner;
+
+        public GameObject gameObject => owner;
+        public Transform transform => owner?.transform;
+        public string tag { get => owner.tag; set => owner.tag = value; }
+        internal override string GetName() => owner != null ? owner.name : base.GetName();
+        internal override void SetName(string value) { if (owner != null) owner.name = value; else base.SetName(value); }
+
+        public bool CompareTag(string tag) => owner.CompareTag(tag);
+        public T GetComponent<T>() => owner.GetComponent<T>();
+        public Component GetComponent(Type type) => owner.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
+        public T[] GetComponents<T>() => owner.GetComponents<T>();
+        public void GetComponents<T>(List<T> results) => owner.GetComponents(results);
+        public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => owner.GetComponentsInChildren(includeInactive, results);
+        public void GetComponentsInChildren<T>(List<T> results) => owner.GetComponentsInChildren(false, results);
+        public T GetComponentInParent<T>(bool includeInactive = false) => owner.GetComponentInParent<T>(includeInactive);
+        public T[] GetComponentsInParent<T>(bool includeInactive = false) => owner.GetComponentsInParent<T>(includeInactive);
+        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
+            => owner.SendMessage(methodName, value, options);
+    }
+
+    public class Behaviour : Component
+    {
+        internal bool isEnabled = true;
+
+        public bool enabled
+        {
+            get => isEnabled;
+            set
+            {
+                if (isEnabled == value) return;
+                isEnabled = value;
+                if (this is MonoBehaviour mb && owner != null && owner.activeInHierarchy && !owner.IsAsset) Lifecycle.EnabledChanged(mb);
+            }
+        }
+        public bool isActiveAndEnabled => isEnabled && owner != null && owner.activeInHierarchy;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal bool awakeCalled, startCalled, enableCalled;
+        internal readonly List<Coroutine> coroutines = new List<Coroutine>();
+        internal readonly List<Lifecycle.Invocation> invocations = new List<Lifecycle.Invocation>();
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (routine == null) throw new NullReferenceException("routine is null");
+            if (!owner.activeInHierarchy)
+            {
+                Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");
+                return null;
+            }
+            var c = new Coroutine(this, routine);
+            coroutines.Add(c);
+            c.Step();
+            return c;
+        }
+        public Coroutine StartCoroutine(string methodName, object value = null)
+            => StartCoroutine((IEnumerator)Lifecycle.Call(this, methodName, value, false));
+        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
+        public void StopCoroutine(IEnumerator routine) { foreach (var c in coroutines.ToArray()) if (c.Root == routine) c.Stop(); }
+        public void StopCoroutine(string methodName) { foreach (var c in coroutines.ToArray()) if (c.MethodName == methodName) c.Stop(); }
+        public void StopAllCoroutines() { foreach (var c in coroutines.ToArray()) c.Stop(); }
+
+        public void Invoke(string methodName, float time) => invocations.Add(new Lifecycle.Invocation(methodName, Time.time + time, -1f));
+        public void InvokeRepeating(string methodName, float time, float repeatRate)
+            => invocations.Add(new Lifecycle.Invocation(methodName, Time.time + time, repeatRate));
+        public void CancelInvoke() => invocations.Clear();
+        public void CancelInvoke(string methodName) => invocations.RemoveAll(i => i.method == methodName);
+        public bool IsInvoking() => invocations.Count > 0;
+        public bool IsInvoking(string methodName) => invocations.Exists(i => i.method == methodName);
+
+        public static void print(object message) => Debug.Log(message);
+    }
+}
