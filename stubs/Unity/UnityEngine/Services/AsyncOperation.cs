@@ -1,0 +1,34 @@
+// Stand-in for Unity's UnityEngine.AsyncOperation: a scene load/unload or web request that finishes on a later frame.
+using System;
+
+namespace UnityEngine
+{
+    public class AsyncOperation : CustomYieldInstruction
+    {
+        Action<AsyncOperation> onCompleted;
+
+        public bool isDone { get; private set; }
+        public float progress { get; internal set; }
+        public int priority { get; set; }
+        /// <summary>A scene load waits at progress 0.9 while this is false.</summary>
+        public bool allowSceneActivation { get; set; } = true;
+        public override bool keepWaiting => !isDone;
+
+        /// <summary>Raised when the operation finishes; a handler added afterwards runs at once.</summary>
+        public event Action<AsyncOperation> completed
+        {
+            add { if (isDone) value?.Invoke(this); else onCompleted += value; }
+            remove => onCompleted -= value;
+        }
+
+        internal void Finish()
+        {
+            if (isDone) return;
+            isDone = true;
+            progress = 1f;
+            var handlers = onCompleted;
+            onCompleted = null;
+            handlers?.Invoke(this);
+        }
+    }
+}

@@ -1,0 +1,53 @@
+// Stand-in for Unity's Input System package (UnityEngine.InputSystem: Mouse, Touchscreen and their controls): the
+// mouse reads the same state as UnityEngine.Input; no touchscreen is attached.
+using System;
+using System.Collections.Generic;
+using UnityEngine.InputSystem.Controls;
+
+namespace UnityEngine.InputSystem.Controls
+{
+    public class Vector2Control
+    {
+        readonly Func<Vector2> read;
+        internal Vector2Control(Func<Vector2> read) { this.read = read; }
+        public Vector2 ReadValue() => read();
+    }
+
+    public class ButtonControl
+    {
+        readonly KeyCode key;
+        internal ButtonControl(KeyCode key) { this.key = key; }
+        public bool isPressed => Input.GetKey(key);
+        public bool wasPressedThisFrame => Input.GetKeyDown(key);
+        public bool wasReleasedThisFrame => Input.GetKeyUp(key);
+        public float ReadValue() => isPressed ? 1f : 0f;
+    }
+
+    public class TouchControl
+    {
+        internal Vector2 at;
+        public TouchControl() { position = new Vector2Control(() => at); }
+        public Vector2Control position { get; }
+    }
+}
+
+namespace UnityEngine.InputSystem
+{
+    public class Mouse
+    {
+        /// <summary>The one mouse, always attached.</summary>
+        public static Mouse current { get; } = new Mouse();
+
+        public Vector2Control position { get; } = new Vector2Control(() => Input.mousePosition);
+        public ButtonControl leftButton { get; } = new ButtonControl(KeyCode.Mouse0);
+        public ButtonControl rightButton { get; } = new ButtonControl(KeyCode.Mouse1);
+        public ButtonControl middleButton { get; } = new ButtonControl(KeyCode.Mouse2);
+    }
+
+    public class Touchscreen
+    {
+        /// <summary>Null: the stand-in machine has no touchscreen.</summary>
+        public static Touchscreen current { get; internal set; }
+        public IReadOnlyList<TouchControl> touches { get; } = new List<TouchControl>();
+    }
+}
