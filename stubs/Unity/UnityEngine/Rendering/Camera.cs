@@ -1,0 +1,65 @@
+// Stand-in for Unity's UnityEngine.Camera (orthographic view on a fixed 1920x1080 screen; conversions computed from the transform).
+namespace UnityEngine
+{
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+
+    public class Camera : Behaviour
+    {
+        public const int ScreenWidth = 1920, ScreenHeight = 1080;
+        float? _aspect;
+
+        // The first enabled camera tagged "MainCamera".
+        public static Camera main
+        {
+            get
+            {
+                foreach (var c in FindObjectsByType<Camera>(FindObjectsSortMode.None))
+                    if (c != null && c.isActiveAndEnabled && c.CompareTag("MainCamera")) return c;
+                return null;
+            }
+        }
+
+        public bool orthographic { get; set; } = true;
+        public float orthographicSize { get; set; } = 5f;
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.SolidColor;
+        public int cullingMask { get; set; } = -1;
+        public float depth { get; set; }
+        public RenderTexture targetTexture { get; set; }
+        public int pixelWidth => ScreenWidth;
+        public int pixelHeight => ScreenHeight;
+        public float aspect { get => _aspect ?? (float)pixelWidth / pixelHeight; set => _aspect = value; }
+        public void ResetAspect() => _aspect = null;
+
+        // View space: the camera's position and rotation (scale is not part of a camera's view).
+        Vector3 ToView(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);
+        Vector3 FromView(Vector3 view) => transform.position + transform.rotation * view;
+
+        float HalfHeightAt(float z) => orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * z;
+
+        public Vector3 WorldToViewportPoint(Vector3 position)
+        {
+            var v = ToView(position);
+            float hh = HalfHeightAt(v.z), hw = hh * aspect;
+            if (hh == 0f) return new Vector3(0.5f, 0.5f, v.z);
+            return new Vector3(v.x / (2f * hw) + 0.5f, v.y / (2f * hh) + 0.5f, v.z);
+        }
+        public Vector3 ViewportToWorldPoint(Vector3 position)
+        {
+            float hh = HalfHeightAt(position.z), hw = hh * aspect;
+            return FromView(new Vector3((position.x - 0.5f) * 2f * hw, (position.y - 0.5f) * 2f * hh, position.z));
+        }
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            var v = WorldToViewportPoint(position);
+            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
+        }
+        public Vector3 ScreenToWorldPoint(Vector3 position) =>
+            ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
+        public Vector3 ScreenToViewportPoint(Vector3 position) => new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z);
+        public Vector3 ViewportToScreenPoint(Vector3 position) => new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z);
+    }
+}

@@ -1,0 +1,40 @@
+// Stand-in for URP's UnityEngine.Rendering.Universal.Light2D and renderer data (data holders: keep what is set).
+using System.Collections.Generic;
+
+namespace UnityEngine.Rendering.Universal
+{
+    public sealed class Light2D : Behaviour
+    {
+        public enum LightType { Parametric = 0, Freeform = 1, Sprite = 2, Point = 3, Global = 4 }
+
+        public LightType lightType { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float falloffIntensity { get; set; } = 0.5f;
+        public float pointLightInnerRadius { get; set; }
+        public float pointLightOuterRadius { get; set; } = 1f;
+        public float pointLightInnerAngle { get; set; } = 360f;
+        public float pointLightOuterAngle { get; set; } = 360f;
+        public float shadowIntensity { get; set; }
+        public bool shadowsEnabled { get; set; }
+        public float volumeIntensity { get; set; }
+        public int blendStyleIndex { get; set; }
+        public Sprite lightCookieSprite { get; set; }
+    }
+
+    // A renderer's switchable feature (post effects and the like); game features derive from it.
+    public abstract class ScriptableRendererFeature : ScriptableObject
+    {
+        public bool isActive { get; private set; } = true;
+        public void SetActive(bool active) => isActive = active;
+    }
+
+    // Renderer asset holding its features in order.
+    public abstract class ScriptableRendererData : ScriptableObject
+    {
+        public List<ScriptableRendererFeature> rendererFeatures { get; } = new();
+    }
+
+    public class UniversalRendererData : ScriptableRendererData { }
+    public class Renderer2DData : ScriptableRendererData { }
+}

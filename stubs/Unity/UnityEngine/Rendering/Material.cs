@@ -1,0 +1,80 @@
+// Stand-in for Unity's UnityEngine.Material (a data holder: keeps the shader, properties and keywords set on it).
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Material : Object
+    {
+        internal readonly Dictionary<int, object> props = new();
+        readonly HashSet<string> keywords = new();
+        static readonly int ColorId = Shader.PropertyToID("_Color");
+        static readonly int MainTexId = Shader.PropertyToID("_MainTex");
+
+        public Shader shader { get; set; }
+        public int renderQueue { get; set; } = -1;
+
+        public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
+        public Material(Material source)
+        {
+            if (source == null) return;
+            shader = source.shader; name = source.name; renderQueue = source.renderQueue;
+            foreach (var kv in source.props) props[kv.Key] = kv.Value;
+            keywords.UnionWith(source.keywords);
+        }
+
+        public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
+        public Texture mainTexture { get => GetTexture(MainTexId); set => SetTexture(MainTexId, value); }
+        public Vector2 mainTextureOffset { get => GetTextureOffset(MainTexId); set => SetTextureOffset(MainTexId, value); }
+        public Vector2 mainTextureScale { get => GetTextureScale(MainTexId); set => SetTextureScale(MainTexId, value); }
+
+        public bool HasProperty(int nameID) => props.ContainsKey(nameID);
+        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
+
+        T Get<T>(int id, T fallback) => props.TryGetValue(id, out var v) && v is T t ? t : fallback;
+
+        public void SetFloat(int id, float value) => props[id] = value;
+        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
+        public float GetFloat(int id) => props.TryGetValue(id, out var v) ? v switch { float f => f, int i => i, _ => 0f } : 0f;
+        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
+        public void SetInt(int id, int value) => props[id] = (float)value;
+        public void SetInt(string name, int value) => SetInt(Shader.PropertyToID(name), value);
+        public int GetInt(int id) => (int)GetFloat(id);
+        public int GetInt(string name) => GetInt(Shader.PropertyToID(name));
+        public void SetInteger(int id, int value) => SetInt(id, value);
+        public void SetInteger(string name, int value) => SetInt(name, value);
+        public int GetInteger(int id) => GetInt(id);
+        public int GetInteger(string name) => GetInt(name);
+
+        public void SetColor(int id, Color value) => props[id] = value;
+        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
+        public Color GetColor(int id) => props.TryGetValue(id, out var v) ? v switch { Color c => c, Vector4 w => new Color(w.x, w.y, w.z, w.w), _ => default } : default;
+        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+
+        public void SetVector(int id, Vector4 value) => props[id] = value;
+        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
+        public Vector4 GetVector(int id) => props.TryGetValue(id, out var v) ? v switch { Vector4 w => w, Color c => new Vector4(c.r, c.g, c.b, c.a), _ => default } : default;
+        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
+
+        public void SetTexture(int id, Texture value) => props[id] = value;
+        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
+        public Texture GetTexture(int id) => Get<Texture>(id, null);
+        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
+
+        // Offset and scale live in the texture's "_ST" vector (scale xy, offset zw), as shaders read them.
+        int ST(int id) => Shader.PropertyToID(Shader.IDToName(id) + "_ST");
+        Vector4 GetST(int id) => props.TryGetValue(ST(id), out var v) && v is Vector4 w ? w : new Vector4(1f, 1f, 0f, 0f);
+        public void SetTextureOffset(int id, Vector2 offset) { var st = GetST(id); props[ST(id)] = new Vector4(st.x, st.y, offset.x, offset.y); }
+        public void SetTextureOffset(string name, Vector2 offset) => SetTextureOffset(Shader.PropertyToID(name), offset);
+        public void SetTextureScale(int id, Vector2 scale) { var st = GetST(id); props[ST(id)] = new Vector4(scale.x, scale.y, st.z, st.w); }
+        public void SetTextureScale(string name, Vector2 scale) => SetTextureScale(Shader.PropertyToID(name), scale);
+        public Vector2 GetTextureOffset(int id) { var st = GetST(id); return new Vector2(st.z, st.w); }
+        public Vector2 GetTextureOffset(string name) => GetTextureOffset(Shader.PropertyToID(name));
+        public Vector2 GetTextureScale(int id) { var st = GetST(id); return new Vector2(st.x, st.y); }
+        public Vector2 GetTextureScale(string name) => GetTextureScale(Shader.PropertyToID(name));
+
+        public void EnableKeyword(string keyword) => keywords.Add(keyword);
+        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+        public void CopyPropertiesFromMaterial(Material mat) { if (mat != null) foreach (var kv in mat.props) props[kv.Key] = kv.Value; }
+    }
+}

@@ -1,0 +1,70 @@
+// Stand-in for Unity's UnityEngine.Renderer (a data holder: keeps materials, sorting and property blocks set on it).
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public class Renderer : Component
+    {
+        Material[] shared = new Material[0];
+        bool[] instanced = new bool[0];
+        readonly MaterialPropertyBlock block = new();
+
+        public bool enabled { get; set; } = true;
+        public bool isVisible => enabled && gameObject != null && gameObject.activeInHierarchy;
+        public int sortingLayerID { get; set; }
+        public string sortingLayerName { get; set; } = "Default";
+        public int sortingOrder { get; set; }
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+
+        // World-space box of what is drawn; each renderer computes its own.
+        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+
+        public Material sharedMaterial
+        {
+            get => shared.Length > 0 ? shared[0] : null;
+            set { if (shared.Length == 0) { shared = new Material[1]; instanced = new bool[1]; } shared[0] = value; instanced[0] = false; }
+        }
+        public Material[] sharedMaterials
+        {
+            get => (Material[])shared.Clone();
+            set { shared = value != null ? (Material[])value.Clone() : new Material[0]; instanced = new bool[shared.Length]; }
+        }
+
+        // The renderer's own copy of its material, made on first use (as Unity does).
+        public Material material
+        {
+            get { Instance(0); return sharedMaterial; }
+            set { sharedMaterial = value; if (instanced.Length > 0) instanced[0] = true; }
+        }
+        public Material[] materials
+        {
+            get { for (int i = 0; i < shared.Length; i++) Instance(i); return (Material[])shared.Clone(); }
+            set { sharedMaterials = value; for (int i = 0; i < instanced.Length; i++) instanced[i] = true; }
+        }
+
+        void Instance(int i)
+        {
+            if (i >= shared.Length || instanced[i] || shared[i] == null) return;
+            shared[i] = new Material(shared[i]) { name = shared[i].name + " (Instance)" };
+            instanced[i] = true;
+        }
+
+        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties?.CopyFrom(block);
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => block.CopyFrom(properties);
+        public bool HasPropertyBlock() => !block.isEmpty;
+
+        internal static Bounds BoundsOf(Transform t, Vector3 min, Vector3 max)
+        {
+            var b = new Bounds(t.TransformPoint(min), Vector3.zero);
+            for (int i = 1; i < 8; i++)
+                b.Encapsulate(t.TransformPoint(new Vector3((i & 1) != 0 ? max.x : min.x, (i & 2) != 0 ? max.y : min.y, (i & 4) != 0 ? max.z : min.z)));
+            return b;
+        }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+}

@@ -1,0 +1,44 @@
+// Stand-in for Unity's UnityEngine.Canvas and CanvasGroup (data holders: render mode, camera, sorting, group alpha and flags).
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+
+    public sealed class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
+        public Camera worldCamera { get; set; }
+        public int sortingOrder { get; set; }
+        public int sortingLayerID { get; set; }
+        public string sortingLayerName { get; set; } = "Default";
+        public bool overrideSorting { get; set; }
+        public float scaleFactor { get; set; } = 1f;
+        public float referencePixelsPerUnit { get; set; } = 100f;
+        public float planeDistance { get; set; } = 100f;
+        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
+        public Canvas rootCanvas { get { var c = this; while (!c.isRootCanvas) c = c.transform.parent.GetComponentInParent<Canvas>(); return c; } }
+        // The camera raycasts and screen conversions use: none for overlay canvases.
+        internal Camera EventCamera => renderMode == RenderMode.ScreenSpaceOverlay ? null : worldCamera != null ? worldCamera : Camera.main;
+    }
+
+    public sealed class CanvasGroup : Behaviour
+    {
+        public float alpha { get => _alpha; set => _alpha = Mathf.Clamp01(value); }
+        float _alpha = 1f;
+        public bool interactable { get; set; } = true;
+        public bool blocksRaycasts { get; set; } = true;
+        public bool ignoreParentGroups { get; set; }
+
+        // Whether the groups from 't' upward allow the given flag (a group with ignoreParentGroups ends the walk).
+        internal static bool Allows(Transform t, System.Func<CanvasGroup, bool> flag)
+        {
+            for (; t != null; t = t.parent)
+                foreach (var g in t.GetComponents<CanvasGroup>())
+                {
+                    if (!g.enabled) continue;
+                    if (!flag(g)) return false;
+                    if (g.ignoreParentGroups) return true;
+                }
+            return true;
+        }
+    }
+}

@@ -1,0 +1,113 @@
+// Stand-in for Unity's UnityEngine.EventSystems (EventSystem with a raycast over UI graphics, pointer event data).
+using System.Collections.Generic;
+using UnityEngine.UI;
+
+namespace UnityEngine.EventSystems
+{
+    public abstract class UIBehaviour : MonoBehaviour
+    {
+        public virtual bool IsActive() => isActiveAndEnabled;
+    }
+
+    public class BaseEventData
+    {
+        public BaseEventData(EventSystem eventSystem) { currentInputModule = eventSystem; }
+        readonly EventSystem currentInputModule;
+        public bool used { get; private set; }
+        public void Use() => used = true;
+        public void Reset() => used = false;
+        public GameObject selectedObject { get => currentInputModule?.currentSelectedGameObject; set => currentInputModule?.SetSelectedGameObject(value); }
+    }
+
+    public class PointerEventData : BaseEventData
+    {
+        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public Vector2 position { get; set; }
+        public Vector2 delta { get; set; }
+        public Vector2 pressPosition { get; set; }
+        public int pointerId { get; set; }
+        public int clickCount { get; set; }
+        public InputButton button { get; set; }
+        public GameObject pointerEnter { get; set; }
+        public GameObject pointerPress { get; set; }
+        public RaycastResult pointerCurrentRaycast { get; set; }
+    }
+
+    public struct RaycastResult
+    {
+        public GameObject gameObject;
+        public float distance;
+        public int index;
+        public int depth;
+        public int sortingLayer;
+        public int sortingOrder;
+        public Vector3 worldPosition;
+        public Vector2 screenPosition;
+        public bool isValid => gameObject != null;
+        public void Clear() => this = default;
+    }
+
+    public class EventSystem : UIBehaviour
+    {
+        static EventSystem _current;
+        // The one set, else the first live EventSystem.
+        public static EventSystem current
+        {
+            get => _current != null && _current.isActiveAndEnabled ? _current : (_current = FindFirstObjectByType<EventSystem>());
+            set => _current = value;
+        }
+
+        public GameObject currentSelectedGameObject { get; private set; }
+        public GameObject firstSelectedGameObject { get; set; }
+        public bool sendNavigationEvents { get; set; } = true;
+        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+
+        // Every raycast-target graphic under a canvas whose rect holds the pointer, top-most first
+        // (higher canvas sorting order, then deeper in the hierarchy, then later sibling).
+        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
+        {
+            raycastResults.Clear();
+            var hits = new List<(Graphic g, Canvas c, Vector3 w)>();
+            foreach (var g in FindObjectsByType<Graphic>(FindObjectsSortMode.None))
+            {
+                if (g == null || !g.isActiveAndEnabled || !g.raycastTarget || g.rectTransform == null) continue;
+                var canvas = g.canvas;
+                if (canvas == null || !canvas.isActiveAndEnabled) continue;
+                var cam = canvas.EventCamera;
+                if (!RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, eventData.position, cam)) continue;
+                if (!CanvasGroup.Allows(g.transform, cg => cg.blocksRaycasts)) continue;
+                RectTransformUtility.ScreenPointToWorldPointInRectangle(g.rectTransform, eventData.position, cam, out var w);
+                hits.Add((g, canvas, w));
+            }
+            hits.Sort((a, b) =>
+            {
+                int s = b.c.rootCanvas.sortingOrder.CompareTo(a.c.rootCanvas.sortingOrder);
+                if (s != 0) return s;
+                s = b.g.depth.CompareTo(a.g.depth);
+                return s != 0 ? s : b.g.transform.GetSiblingIndex().CompareTo(a.g.transform.GetSiblingIndex());
+            });
+            for (int i = 0; i < hits.Count; i++)
+            {
+                var cam = hits[i].c.EventCamera;
+                raycastResults.Add(new RaycastResult
+                {
+                    gameObject = hits[i].g.gameObject, index = i, depth = hits[i].g.depth,
+                    sortingLayer = hits[i].c.sortingLayerID, sortingOrder = hits[i].c.sortingOrder,
+                    worldPosition = hits[i].w, screenPosition = eventData.position,
+                    distance = cam == null ? 0f : Vector3.Distance(cam.transform.position, hits[i].w),
+                });
+            }
+        }
+    }
+}
+
+namespace UnityEngine.Playables
+{
+    public enum PlayState { Paused = 0, Playing = 1 }
+}
+
+namespace UnityEngine.UIElements
+{
+    public enum PickingMode { Position = 0, Ignore = 1 }
+}

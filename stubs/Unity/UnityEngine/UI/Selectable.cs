@@ -1,0 +1,69 @@
+// Stand-in for Unity's UnityEngine.UI widgets (Selectable, Button, Toggle, Slider): hold state and raise their UnityEvents.
+using System;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public class Selectable : UIBehaviour
+    {
+        public bool interactable { get; set; } = true;
+        public Graphic targetGraphic { get; set; }
+        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
+        // Interactable here and allowed by every CanvasGroup above.
+        public bool IsInteractable() => interactable && CanvasGroup.Allows(transform, g => g.interactable);
+        public virtual void Select() { if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject); }
+    }
+
+    public class Button : Selectable
+    {
+        [Serializable] public class ButtonClickedEvent : UnityEvent { }
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+    }
+
+    public class Toggle : Selectable
+    {
+        [Serializable] public class ToggleEvent : UnityEvent<bool> { }
+        bool _isOn;
+        public ToggleEvent onValueChanged = new ToggleEvent();
+        public bool isOn { get => _isOn; set => Set(value, true); }
+        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
+        void Set(bool value, bool notify)
+        {
+            if (_isOn == value) return;
+            _isOn = value;
+            if (notify) onValueChanged.Invoke(value);
+        }
+    }
+
+    public class Slider : Selectable
+    {
+        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        [Serializable] public class SliderEvent : UnityEvent<float> { }
+
+        float _min, _max = 1f, _value;
+        bool _whole;
+        public SliderEvent onValueChanged = new SliderEvent();
+        public Direction direction { get; set; }
+        public float minValue { get => _min; set { _min = value; Set(_value, true); } }
+        public float maxValue { get => _max; set { _max = value; Set(_value, true); } }
+        public bool wholeNumbers { get => _whole; set { _whole = value; Set(_value, true); } }
+        public float value { get => _value; set => Set(value, true); }
+        public float normalizedValue
+        {
+            get => Mathf.Approximately(_min, _max) ? 0f : Mathf.InverseLerp(_min, _max, _value);
+            set => this.value = Mathf.Lerp(_min, _max, value);
+        }
+        public void SetValueWithoutNotify(float input) => Set(input, false);
+
+        // Clamped to [min, max] (and rounded for whole numbers); listeners hear only real changes.
+        void Set(float input, bool notify)
+        {
+            float v = Mathf.Clamp(input, Mathf.Min(_min, _max), Mathf.Max(_min, _max));
+            if (_whole) v = Mathf.Round(v);
+            if (v == _value) return;
+            _value = v;
+            if (notify) onValueChanged.Invoke(v);
+        }
+    }
+}
