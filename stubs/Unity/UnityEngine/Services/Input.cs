@@ -1,6 +1,4 @@
-// Stand-in for Unity's UnityEngine.Input and KeyCode: keys, mouse buttons and pointer position that the host or a
-// test sets (SetKey/SetMouseButton/Click/SetMousePosition, not Unity API); a press or release counts until the end
-// of the frame it falls in (set between frames: the next frame).
+// Stand-in for Unity's UnityEngine.Input and KeyCode: key, button and pointer state that the host or a test sets.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -16,6 +14,8 @@ namespace UnityEngine
         Mouse0 = 323, Mouse1, Mouse2,
     }
 
+    /// <summary>A press or release counts (GetKeyDown/GetKeyUp) until the end of the frame it falls in; set between
+    /// frames, it counts for the next frame. Mouse buttons are the keys Mouse0..Mouse2.</summary>
     public static class Input
     {
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), pressedNow = new HashSet<KeyCode>(), releasedNow = new HashSet<KeyCode>();

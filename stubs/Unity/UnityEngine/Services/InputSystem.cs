@@ -1,5 +1,4 @@
-// Stand-in for Unity's Input System package (UnityEngine.InputSystem: Mouse, Touchscreen and their controls): the
-// mouse reads the same state as UnityEngine.Input; no touchscreen is attached.
+// Stand-in for the Input System package's Mouse and Touchscreen: the mouse reads UnityEngine.Input's state.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;

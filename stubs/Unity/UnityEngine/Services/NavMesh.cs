@@ -1,5 +1,4 @@
-// Stand-in for Unity's UnityEngine.AI (NavMeshAgent, NavMesh, NavMeshHit, OffMeshLinkData): the whole plane is
-// walkable; an agent walks straight toward its destination at its speed each frame, in the XY plane of this 2D game.
+// Stand-in for Unity's UnityEngine.AI: a walkable plane; a NavMeshAgent walks straight to its destination.
 using UnityEngine.StandIn;
 
 namespace UnityEngine.AI

@@ -1,5 +1,4 @@
-// Stand-in for Unity's UnityEngine.SceneManagement (Scene, SceneManager, LoadSceneMode): named scenes whose objects
-// are built by registered builders; loads and unloads finish on the next frame, as Unity's do.
+// Stand-in for Unity's UnityEngine.SceneManagement: named scenes built by registered builders, loaded on the next frame.
 using System;
 using System.Collections.Generic;
 using System.Linq;

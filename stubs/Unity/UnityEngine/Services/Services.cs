@@ -1,5 +1,4 @@
-// Stand-in driver for the engine services (not Unity API): the end-of-frame step and reset, hooked to the Player, and what the
-// host or a test reads back (quit requests, opened URLs) or runs at start ([RuntimeInitializeOnLoadMethod]).
+// Part of the Unity stand-in (no Unity API): the services' end-of-frame step and reset, and what the host reads back.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,12 +14,14 @@ namespace UnityEngine.StandIn
         static readonly List<(AsyncOperation op, Func<bool> step)> pending = new List<(AsyncOperation, Func<bool>)>();
 
         /// <summary>Hooks the services to the frame loop when the stand-in assembly loads.</summary>
+#pragma warning disable CA2255 // the stand-in assembly wires itself to its own frame loop
         [ModuleInitializer]
         internal static void Attach()
         {
             Player.FrameEnded += Frame;
             Player.Resetting += Reset;
         }
+#pragma warning restore CA2255
 
         /// <summary>Runs at the end of every frame (Player.FrameEnded), so its work is seen by the next frame: moves the
         /// NavMeshAgents by this frame's deltaTime, finishes the scene loads/unloads and web requests begun before

@@ -1,5 +1,4 @@
-// Stand-in for Unity's UnityEngine.Networking (UnityWebRequest, handlers, WWWForm): real HTTP through HttpClient;
-// UNITY_STANDIN_HOSTS ("host=http://127.0.0.1:5055;host2=...") sends named hosts to local base URLs.
+// Stand-in for Unity's UnityEngine.Networking: real HTTP via HttpClient, hosts mapped by UNITY_STANDIN_HOSTS.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -122,7 +121,8 @@ namespace UnityEngine.Networking
         public void Abort() => cancel.Cancel();
         public void Dispose() { cancel.Cancel(); uploadHandler?.Dispose(); downloadHandler?.Dispose(); }
 
-        /// <summary>The address with its host replaced by the base URL UNITY_STANDIN_HOSTS maps it to, if any.</summary>
+        /// <summary>The address with its host replaced by the base URL that UNITY_STANDIN_HOSTS maps it to, if any
+        /// (e.g. "id.twitch.tv=http://127.0.0.1:5055;api.twitch.tv=http://127.0.0.1:5055").</summary>
         internal static Uri Route(string url)
         {
             var uri = new Uri(url);
