@@ -1,0 +1,96 @@
+// Stand-in for More Mountains' Feel package: MoreMountains.Feedbacks.MMF_Player (plays its list of feedbacks:
+// counts plays, IsPlaying for its TotalDuration on the frame loop, raises its events; nothing is animated).
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Events;
+
+namespace MoreMountains.Feedbacks
+{
+    [System.Serializable]
+    public class MMF_Feedback
+    {
+        public bool Active = true;
+        public string Label = "";
+        public float FeedbackDuration;
+    }
+
+    [System.Serializable]
+    public class MMFeedbacksEvents
+    {
+        public UnityEvent OnPlay = new UnityEvent();
+        public UnityEvent OnComplete = new UnityEvent();
+        public UnityEvent OnStop = new UnityEvent();
+    }
+
+    public class MMF_Player : MonoBehaviour
+    {
+        public List<MMF_Feedback> FeedbacksList = new List<MMF_Feedback>();
+        public MMFeedbacksEvents Events = new MMFeedbacksEvents();
+
+        Coroutine routine;
+
+        public bool IsPlaying { get; private set; }
+        public int PlayCount { get; private set; }
+        public Vector3 LastPlayPosition { get; private set; }
+        public float LastPlayIntensity { get; private set; } = 1f;
+
+        // Feedbacks play side by side, so the player lasts as long as its longest active feedback.
+        public float TotalDuration
+        {
+            get
+            {
+                float d = 0f;
+                foreach (var f in FeedbacksList) if (f != null && f.Active) d = Mathf.Max(d, f.FeedbackDuration);
+                return d;
+            }
+        }
+
+        public void PlayFeedbacks() => PlayFeedbacks(transform.position);
+
+        public void PlayFeedbacks(Vector3 position, float feedbacksIntensity = 1f, bool forceChangeDirection = false)
+        {
+            if (!isActiveAndEnabled) return;
+            if (routine != null) StopCoroutine(routine);
+            routine = null;
+            PlayCount++;
+            LastPlayPosition = position;
+            LastPlayIntensity = feedbacksIntensity;
+            IsPlaying = true;
+            Events.OnPlay.Invoke();
+            if (TotalDuration > 0f) routine = StartCoroutine(PlayRoutine(TotalDuration));
+            else Complete();
+        }
+
+        public void StopFeedbacks()
+        {
+            if (!IsPlaying) return;
+            if (routine != null) StopCoroutine(routine);
+            routine = null;
+            IsPlaying = false;
+            Events.OnStop.Invoke();
+        }
+
+        IEnumerator PlayRoutine(float duration)
+        {
+            yield return new WaitForSeconds(duration);
+            routine = null;
+            Complete();
+        }
+
+        void Complete()
+        {
+            IsPlaying = false;
+            Events.OnComplete.Invoke();
+        }
+
+        // Disabling the object stops its coroutines, and with them the feedbacks.
+        void OnDisable() => StopFeedbacks();
+    }
+}
+
+namespace MoreMountains.Tools
+{
+    // The game imports this namespace of Feel but takes no type from it; the namespace needs a type to exist.
+    internal static class NamespaceMarker { }
+}
