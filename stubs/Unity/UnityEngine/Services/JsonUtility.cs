@@ -15,11 +15,11 @@ namespace UnityEngine
         const int MaxDepth = 10;
 
         /// <summary>The serialized fields: instance fields, public or [SerializeField], not [NonSerialized] or readonly,
-        /// base classes' first.</summary>
+        /// base classes' first (the engine's own base classes, MonoBehaviour and the rest, hold none).</summary>
         static IEnumerable<FieldInfo> Fields(Type type)
         {
             var chain = new List<Type>();
-            for (var t = type; t != null && t != typeof(object) && t != typeof(Object); t = t.BaseType) chain.Insert(0, t);
+            for (var t = type; t != null && t != typeof(object) && !(typeof(Object).IsAssignableFrom(t) && t.Assembly == typeof(Object).Assembly); t = t.BaseType) chain.Insert(0, t);
             return chain.SelectMany(t => t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 .Where(f => (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false)
                             && Supported(f.FieldType));

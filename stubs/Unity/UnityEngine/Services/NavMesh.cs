@@ -88,10 +88,11 @@ namespace UnityEngine.AI
         static Vector2 Flat(Vector3 v) => new Vector2(v.x, v.y);
 
         /// <summary>One frame (from Services.Frame): walks up to speed*deltaTime toward the target, stopping at the
-        /// stopping distance; z is kept.</summary>
+        /// stopping distance; z is kept. A disabled agent loses its path.</summary>
         internal void Step(float deltaTime)
         {
             velocity = Vector3.zero;
+            if (!isActiveAndEnabled) { hasPath = false; return; }
             if (!hasPath || isStopped || !updatePosition || deltaTime <= 0f) return;
             Vector2 to = Flat(target - transform.position);
             float left = to.magnitude - stoppingDistance;

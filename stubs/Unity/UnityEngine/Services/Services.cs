@@ -28,7 +28,7 @@ namespace UnityEngine.StandIn
         /// (web requests once their reply arrived), and ends this frame's key presses and releases.</summary>
         static void Frame()
         {
-            foreach (var agent in Player.Live<NavMeshAgent>(false).ToList()) agent.Step(Time.deltaTime);
+            foreach (var agent in Player.Live<NavMeshAgent>(true).ToList()) agent.Step(Time.deltaTime);
             foreach (var p in pending.ToList())
                 if (p.step()) { pending.Remove(p); p.op.Finish(); }
             Input.EndFrame();
