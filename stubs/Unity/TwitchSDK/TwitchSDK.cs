@@ -47,9 +47,16 @@ namespace TwitchSDK
     }
 }
 
+// The game also reaches the session as a global Twitch.API (without importing TwitchSDK); it is the same session.
+public static class Twitch
+{
+    public static TwitchSDK.TwitchSession API => TwitchSDK.Twitch.API;
+}
+
 namespace TwitchSDK.Interop
 {
-    public enum AuthStatus { LoggedOut, LoggedIn, WaitingForCode }
+    // Active names the same state as LoggedIn (a session that is signed in); the game checks both names.
+    public enum AuthStatus { LoggedOut, LoggedIn, WaitingForCode, Active = LoggedIn }
 
     public class AuthState
     {
