@@ -76,7 +76,7 @@ namespace FMOD.Studio
             return RESULT.OK;
         }
 
-        public RESULT getTimelinePosition(out int position) { position = isValid() ? (int)(state.Timeline * 1000.0) : 0; return Result; }
+        public RESULT getTimelinePosition(out int position) { position = isValid() ? (int)System.Math.Round(state.Timeline * 1000.0) : 0; return Result; }
         public RESULT setTimelinePosition(int position) => Do(s => { s.timeline = position / 1000.0; s.since = Time.unscaledTime; });
         public RESULT getPlaybackState(out PLAYBACK_STATE playbackState)
         {

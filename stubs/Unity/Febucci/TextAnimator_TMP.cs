@@ -16,18 +16,21 @@ namespace Febucci.UI
 
         TMP_Text tmp;
         string full = "";
+        bool textSet;
 
         public TMP_Text TMProComponent => tmp != null ? tmp : tmp = GetComponent<TMP_Text>();
-        public string textFull => full;
+        // Until SetText is called, the full text is what the TMP component already holds.
+        public string textFull => textSet ? full : TMProComponent != null ? TMProComponent.text : "";
 
         public void SetText(string text)
         {
             full = text ?? "";
+            textSet = true;
             if (TMProComponent == null) return;
             TMProComponent.text = StripTags(full);
             TMProComponent.maxVisibleCharacters = 99999;
         }
 
-        public static string StripTags(string text) => string.IsNullOrEmpty(text) ? "" : tags.Replace(text, "");
+        internal static string StripTags(string text) => string.IsNullOrEmpty(text) ? "" : tags.Replace(text, "");
     }
 }

@@ -18,7 +18,9 @@ namespace Febucci.UI.Core
         int shown, total;
         string visible = ""; // the text as shown, without rich text tags
 
-        public bool isShowingText { get; private set; }
+        bool showing;
+        // Disabling the object stops the typing coroutine, so the text is only being shown while enabled.
+        public bool isShowingText => showing && isActiveAndEnabled;
 
         TMP_Text Text
         {
@@ -46,14 +48,14 @@ namespace Febucci.UI.Core
             shown = 0;
             if (!isActiveAndEnabled || total == 0) { Finish(); return; }
             Text.maxVisibleCharacters = 0;
-            isShowingText = true;
+            showing = true;
             onTypewriterStart.Invoke();
             routine = StartCoroutine(Reveal());
         }
 
         public void SkipTypewriter()
         {
-            if (!isShowingText) return;
+            if (!showing) return;
             StopShowing();
             Finish();
         }
@@ -76,12 +78,12 @@ namespace Febucci.UI.Core
         {
             if (routine != null) StopCoroutine(routine);
             routine = null;
-            isShowingText = false;
+            showing = false;
         }
 
         void Finish()
         {
-            isShowingText = false;
+            showing = false;
             if (Text != null) Text.maxVisibleCharacters = 99999;
             onTextShowed.Invoke();
         }

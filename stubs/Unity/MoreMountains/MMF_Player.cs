@@ -29,8 +29,12 @@ namespace MoreMountains.Feedbacks
         public MMFeedbacksEvents Events = new MMFeedbacksEvents();
 
         Coroutine routine;
+        bool playing;
+        float endTime;
 
-        public bool IsPlaying { get; private set; }
+        // Playing until its duration has passed (even when the object was disabled meanwhile and no
+        // completion came).
+        public bool IsPlaying => playing && Time.time < endTime;
         public int PlayCount { get; private set; }
         public Vector3 LastPlayPosition { get; private set; }
         public float LastPlayIntensity { get; private set; } = 1f;
@@ -56,7 +60,8 @@ namespace MoreMountains.Feedbacks
             PlayCount++;
             LastPlayPosition = position;
             LastPlayIntensity = feedbacksIntensity;
-            IsPlaying = true;
+            playing = true;
+            endTime = Time.time + TotalDuration;
             Events.OnPlay.Invoke();
             if (TotalDuration > 0f) routine = StartCoroutine(PlayRoutine(TotalDuration));
             else Complete();
@@ -67,7 +72,7 @@ namespace MoreMountains.Feedbacks
             if (!IsPlaying) return;
             if (routine != null) StopCoroutine(routine);
             routine = null;
-            IsPlaying = false;
+            playing = false;
             Events.OnStop.Invoke();
         }
 
@@ -80,12 +85,9 @@ namespace MoreMountains.Feedbacks
 
         void Complete()
         {
-            IsPlaying = false;
+            playing = false;
             Events.OnComplete.Invoke();
         }
-
-        // Disabling the object stops its coroutines, and with them the feedbacks.
-        void OnDisable() => StopFeedbacks();
     }
 }
 
