@@ -1,4 +1,4 @@
-// Stand-in for TextMesh Pro's TMPro.TMP_Text and TextMeshProUGUI (a UI graphic holding its text, font and font material).
+// Stand-in for TextMesh Pro's TMPro.TMP_Text, TextMeshProUGUI and TextMeshPro (a graphic holding its text, font and font material).
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -30,4 +30,5 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text { }
+    public class TextMeshPro : TMP_Text { }
 }
