@@ -38,7 +38,14 @@ namespace UnityEngine
         public void SetColors(Color[] inColors) => colors = inColors;
         public void SetTriangles(List<int> tris, int submesh) { if (submesh == 0) triangles = tris?.ToArray(); }
         public void SetTriangles(int[] tris, int submesh) { if (submesh == 0) triangles = tris; }
-        public void SetTriangles(List<int> tris, int submesh, bool calculateBounds) { if (submesh == 0) triangles = tris?.ToArray(); }
+        public void SetTriangles(List<int> tris, int submesh, bool calculateBounds) => SetTriangles(tris?.ToArray(), submesh, calculateBounds);
+        public void SetTriangles(int[] tris, int submesh, bool calculateBounds)
+        {
+            if (submesh != 0) return;
+            var b = bounds;
+            triangles = tris;
+            if (!calculateBounds) bounds = b;
+        }
         public int[] GetTriangles(int submesh) => submesh == 0 ? triangles : new int[0];
         public void GetVertices(List<Vector3> outVertices) { outVertices.Clear(); outVertices.AddRange(_vertices); }
 
