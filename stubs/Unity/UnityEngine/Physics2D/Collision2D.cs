@@ -6,7 +6,7 @@ namespace UnityEngine
     public struct ContactPoint2D
     {
         public Vector2 point { get; internal set; }
-        /// <summary>Points from the other collider toward the receiving one.</summary>
+        /// <summary>The receiver's surface normal: from the receiving collider toward the other one (as the game's BouncySurface and SpawnRBOnBonk read it).</summary>
         public Vector2 normal { get; internal set; }
         public Vector2 relativeVelocity { get; internal set; }
         public float separation { get; internal set; }

@@ -151,8 +151,8 @@ namespace UnityEngine
                 SendBoth(t.b, "OnTrigger" + phase + "2D", t.a);
                 return;
             }
-            SendBoth(t.a, "OnCollision" + phase + "2D", Seen(t.a, t.b, -t.normal, t.relativeVelocity, t, phase));
-            SendBoth(t.b, "OnCollision" + phase + "2D", Seen(t.b, t.a, t.normal, -t.relativeVelocity, t, phase));
+            SendBoth(t.a, "OnCollision" + phase + "2D", Seen(t.a, t.b, t.normal, t.relativeVelocity, t, phase));
+            SendBoth(t.b, "OnCollision" + phase + "2D", Seen(t.b, t.a, -t.normal, -t.relativeVelocity, t, phase));
         }
 
         static Collision2D Seen(Collider2D self, Collider2D other, Vector2 normal, Vector2 relativeVelocity, Touch t, string phase)

@@ -13,7 +13,7 @@ namespace UnityEngine
     {
         Vector2 force, pendingPosition;
         float torque, pendingRotation;
-        bool movePending, rotatePending, sleeping;
+        bool movePending, rotatePending;
         /// <summary>The velocity the body moved with in the last step (MovePosition moves count), for contacts.</summary>
         internal Vector2 stepVelocity;
 
@@ -22,7 +22,6 @@ namespace UnityEngine
         public float gravityScale { get; set; } = 1f;
         public float mass { get; set; } = 1f;
         public Vector2 linearVelocity { get; set; }
-        public Vector2 velocity { get => linearVelocity; set => linearVelocity = value; }
         /// <summary>Degrees per second, counter-clockwise.</summary>
         public float angularVelocity { get; set; }
         public RigidbodyConstraints2D constraints { get; set; }
@@ -67,7 +66,6 @@ namespace UnityEngine
 
         public void MovePosition(Vector2 target) { pendingPosition = target; movePending = true; }
         public void MoveRotation(float angle) { pendingRotation = angle; rotatePending = true; }
-        public void MoveRotation(Quaternion angle) => MoveRotation(angle.eulerAngles.z);
 
         public void AddForce(Vector2 f, ForceMode2D mode = ForceMode2D.Force)
         {
@@ -83,8 +81,8 @@ namespace UnityEngine
             else torque += t;
         }
 
-        public bool IsSleeping() => sleeping;
-        public void WakeUp() => sleeping = false;
+        /// <summary>Bodies here never fall asleep, so every body is already awake.</summary>
+        public void WakeUp() { }
 
         float Inertia()
         {
