@@ -82,11 +82,16 @@ namespace UnityEngine
         /// <summary>One step: moves the bodies, separates and bounces colliding ones, then sends Enter/Stay/Exit messages.</summary>
         public static bool Simulate(float step)
         {
-            foreach (var body in Player.Live<Rigidbody2D>())
-                if (body.simulated) body.Integrate(step);
-
             var cols = Player.Live<Collider2D>().Where(c => c.InPhysics).ToArray();
             var bodies = cols.Select(c => c.attachedRigidbody).ToArray();
+            foreach (var body in Player.Live<Rigidbody2D>())
+                if (body.simulated)
+                {
+                    Vector2 start = body.position;
+                    body.Integrate(step);
+                    if (body.collisionDetectionMode == CollisionDetectionMode2D.Continuous && body.bodyType == RigidbodyType2D.Dynamic)
+                        Sweep(body, start, cols, bodies);
+                }
             var shapes = cols.Select(c => c.WorldShape()).ToArray();
             var now = new Dictionary<(int, int), Touch>();
             for (int i = 0; i < cols.Length; i++)
@@ -115,6 +120,28 @@ namespace UnityEngine
             foreach (var pair in before)
                 if (!now.ContainsKey(pair.Key)) Dispatch(pair.Value, "Exit");
             return true;
+        }
+
+        /// <summary>Continuous detection for a body's circles: stops the move where one would first touch a solid collider.</summary>
+        static void Sweep(Rigidbody2D body, Vector2 start, Collider2D[] cols, Rigidbody2D[] bodies)
+        {
+            Vector2 move = body.position - start;
+            float length = move.magnitude, best = length;
+            if (length <= 0f) return;
+            for (int i = 0; i < cols.Length; i++)
+            {
+                if (bodies[i] != body || !(cols[i] is CircleCollider2D) || cols[i].isTrigger) continue;
+                var own = cols[i].WorldShape();
+                for (int j = 0; j < cols.Length; j++)
+                {
+                    if (bodies[j] == body || cols[j].isTrigger || !MayTouch(cols[i], body, cols[j], bodies[j])) continue;
+                    var other = cols[j].WorldShape();
+                    other.r += own.r;
+                    float t = other.Ray(own.c - move, move / length, best, out _);
+                    if (t > 0f) best = t;
+                }
+            }
+            if (best < length) body.position = start + move * (best / length);
         }
 
         /// <summary>Pushes dynamic bodies apart along the normal (by inverse mass) and exchanges momentum, bounced by the pair's bounciness.</summary>
