@@ -110,7 +110,7 @@ namespace UnityEngine
                     if (trigger ? sep >= 0f : sep >= ContactOffset) continue;
                     var touch = new Touch { a = cols[i], b = cols[j], trigger = trigger, normal = n, point = point, separation = sep, relativeVelocity = VelocityOf(bb) - VelocityOf(ba) };
                     now[Key(cols[i], cols[j])] = touch;
-                    if (!trigger) Resolve(touch, ba, bb, i, j, bodies, shapes);
+                    if (!trigger) Resolve(touch, ba, bb, bodies, shapes);
                 }
 
             var before = touching;
@@ -145,7 +145,7 @@ namespace UnityEngine
         }
 
         /// <summary>Pushes dynamic bodies apart along the normal (by inverse mass) and exchanges momentum, bounced by the pair's bounciness.</summary>
-        static void Resolve(Touch t, Rigidbody2D ba, Rigidbody2D bb, int i, int j, Rigidbody2D[] bodies, Shape[] shapes)
+        static void Resolve(Touch t, Rigidbody2D ba, Rigidbody2D bb, Rigidbody2D[] bodies, Shape[] shapes)
         {
             float wa = InverseMass(ba), wb = InverseMass(bb), w = wa + wb;
             if (w <= 0f) return;
