@@ -100,13 +100,14 @@ namespace UnityEngine
             if (bodyType == RigidbodyType2D.Dynamic)
             {
                 linearVelocity += (Physics2D.gravity * gravityScale + force / mass) * dt;
-                angularVelocity += torque / Inertia() * Mathf.Rad2Deg * dt;
+                if (torque != 0f) angularVelocity += torque / Inertia() * Mathf.Rad2Deg * dt;
             }
             force = Vector2.zero; torque = 0f;
             if ((constraints & RigidbodyConstraints2D.FreezePositionX) != 0) linearVelocity = new Vector2(0f, linearVelocity.y);
             if ((constraints & RigidbodyConstraints2D.FreezePositionY) != 0) linearVelocity = new Vector2(linearVelocity.x, 0f);
             if (freezeRotation) angularVelocity = 0f;
             bool moves = bodyType != RigidbodyType2D.Static;
+            movePending &= moves; rotatePending &= moves;
             if (movePending) position = pendingPosition;
             else if (moves && linearVelocity != Vector2.zero) position = start + linearVelocity * dt;
             if (rotatePending) rotation = pendingRotation;
