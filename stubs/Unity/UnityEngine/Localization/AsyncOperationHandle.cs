@@ -1,15 +1,11 @@
 // Stand-in for Unity's UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle<T> (here only already-completed operations).
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus { None, Succeeded, Failed }
-
     public struct AsyncOperationHandle<TObject>
     {
         public AsyncOperationHandle(TObject result) { Result = result; }
 
         public TObject Result { get; }
         public bool IsDone => true;
-        public AsyncOperationStatus Status => AsyncOperationStatus.Succeeded;
-        public float PercentComplete => 1f;
     }
 }

@@ -27,7 +27,6 @@ namespace UnityEngine.Localization
         public CultureInfo Formatter => Identifier.CultureInfo ?? CultureInfo.InvariantCulture;
 
         public static Locale CreateLocale(string code) => new Locale(code);
-        public static Locale CreateLocale(LocaleIdentifier identifier) => new Locale(identifier);
 
         public override string ToString() => $"{LocaleName} ({Identifier.Code})";
     }

@@ -11,8 +11,6 @@ namespace UnityEngine.Localization
 
         public LocaleIdentifier(string code) { m_Code = code; }
 
-        public LocaleIdentifier(CultureInfo culture) { m_Code = culture?.Name; }
-
         public LocaleIdentifier(SystemLanguage systemLanguage) { m_Code = CodeOf(systemLanguage); }
 
         public string Code => m_Code;
@@ -29,7 +27,6 @@ namespace UnityEngine.Localization
         }
 
         public static implicit operator LocaleIdentifier(string code) => new LocaleIdentifier(code);
-        public static implicit operator LocaleIdentifier(CultureInfo culture) => new LocaleIdentifier(culture);
         public static implicit operator LocaleIdentifier(SystemLanguage systemLanguage) => new LocaleIdentifier(systemLanguage);
 
         /// <summary>The code of a system language: the neutral culture whose English name is the language's name.</summary>

@@ -15,7 +15,6 @@ namespace UnityEngine.Localization.Tables
 
         public string TableCollectionName { get; }
         public LocaleIdentifier LocaleIdentifier { get; }
-        public int Count => m_Entries.Count;
 
         /// <summary>The entry for key, or null when the table has none.</summary>
         public StringTableEntry GetEntry(string key)
@@ -28,23 +27,19 @@ namespace UnityEngine.Localization.Tables
         public StringTableEntry AddEntry(string key, string localized)
         {
             if (m_Entries.TryGetValue(key, out var entry)) entry.Value = localized;
-            else m_Entries[key] = entry = new StringTableEntry(this, key, localized);
+            else m_Entries[key] = entry = new StringTableEntry(key, localized);
             return entry;
         }
-
-        public bool RemoveEntry(string key) => m_Entries.Remove(key);
     }
 
     public class StringTableEntry
     {
-        internal StringTableEntry(StringTable table, string key, string value)
+        internal StringTableEntry(string key, string value)
         {
-            Table = table;
             Key = key;
             Value = value;
         }
 
-        public StringTable Table { get; }
         public string Key { get; }
         /// <summary>The translated text as stored (Smart String templates unformatted).</summary>
         public string Value { get; set; }

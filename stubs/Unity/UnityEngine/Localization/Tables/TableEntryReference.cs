@@ -4,7 +4,7 @@ using System;
 namespace UnityEngine.Localization.Tables
 {
     [Serializable]
-    public struct TableEntryReference : IEquatable<TableEntryReference>
+    public struct TableEntryReference
     {
         [SerializeField] string m_Key;
 
@@ -17,9 +17,6 @@ namespace UnityEngine.Localization.Tables
         public static implicit operator TableEntryReference(string key) => new TableEntryReference(key);
         public static implicit operator string(TableEntryReference reference) => reference.m_Key;
 
-        public bool Equals(TableEntryReference other) => m_Key == other.m_Key;
-        public override bool Equals(object obj) => obj is TableEntryReference other && Equals(other);
-        public override int GetHashCode() => m_Key?.GetHashCode() ?? 0;
         public override string ToString() => m_Key ?? string.Empty;
     }
 }

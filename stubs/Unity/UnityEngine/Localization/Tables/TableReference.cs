@@ -4,7 +4,7 @@ using System;
 namespace UnityEngine.Localization.Tables
 {
     [Serializable]
-    public struct TableReference : IEquatable<TableReference>
+    public struct TableReference
     {
         [SerializeField] string m_TableCollectionName;
 
@@ -15,11 +15,7 @@ namespace UnityEngine.Localization.Tables
         internal bool IsEmpty => string.IsNullOrEmpty(m_TableCollectionName);
 
         public static implicit operator TableReference(string tableCollectionName) => new TableReference(tableCollectionName);
-        public static implicit operator string(TableReference reference) => reference.m_TableCollectionName;
 
-        public bool Equals(TableReference other) => m_TableCollectionName == other.m_TableCollectionName;
-        public override bool Equals(object obj) => obj is TableReference other && Equals(other);
-        public override int GetHashCode() => m_TableCollectionName?.GetHashCode() ?? 0;
         public override string ToString() => m_TableCollectionName ?? string.Empty;
     }
 }
