@@ -5,14 +5,11 @@ namespace UnityEngine
 {
     public class RuntimeAnimatorController : Object
     {
-        public AnimationClip[] animationClips { get; set; } = new AnimationClip[0];
     }
 
     public class AnimationClip : Object
     {
         public float length { get; set; }
-        public float frameRate { get; set; } = 60f;
-        public bool legacy { get; set; }
     }
 
     public class Animator : Behaviour
@@ -22,14 +19,12 @@ namespace UnityEngine
 
         public float speed { get; set; } = 1f;
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        // Name of the state last played, and Time.time when it started.
+        // Name of the state last played.
         public string currentStateName { get; private set; }
-        public float stateStartTime { get; private set; }
 
         public static int StringToHash(string name) => (name ?? "").GetHashCode();
 
-        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) { currentStateName = stateName; stateStartTime = Time.time; }
-        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) { currentStateName = stateNameHash.ToString(); stateStartTime = Time.time; }
+        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => currentStateName = stateName;
 
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) => parameters[id] = value;
@@ -57,7 +52,6 @@ namespace UnityEngine
         float endTime = float.NegativeInfinity;
 
         public AnimationClip clip { get; set; }
-        public bool playAutomatically { get; set; } = true;
         // Playing lasts the played clip's length.
         public bool isPlaying => Time.time < endTime;
 

@@ -1,8 +1,6 @@
 // Stand-in for Unity's UnityEngine.Camera (orthographic view on a fixed 1920x1080 screen; conversions computed from the transform).
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-
     public class Camera : Behaviour
     {
         public const int ScreenWidth = 1920, ScreenHeight = 1080;
@@ -21,24 +19,18 @@ namespace UnityEngine
 
         public bool orthographic { get; set; } = true;
         public float orthographicSize { get; set; } = 5f;
-        public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.SolidColor;
-        public int cullingMask { get; set; } = -1;
-        public float depth { get; set; }
-        public RenderTexture targetTexture { get; set; }
         public int pixelWidth => ScreenWidth;
         public int pixelHeight => ScreenHeight;
         public float aspect { get => _aspect ?? (float)pixelWidth / pixelHeight; set => _aspect = value; }
-        public void ResetAspect() => _aspect = null;
 
         // View space: the camera's position and rotation (scale is not part of a camera's view).
         Vector3 ToView(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);
         Vector3 FromView(Vector3 view) => transform.position + transform.rotation * view;
 
-        float HalfHeightAt(float z) => orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * z;
+        // Conversions use the orthographic view volume (the game is 2D).
+        float HalfHeightAt(float z) => orthographicSize;
 
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
@@ -59,7 +51,5 @@ namespace UnityEngine
         }
         public Vector3 ScreenToWorldPoint(Vector3 position) =>
             ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
-        public Vector3 ScreenToViewportPoint(Vector3 position) => new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z);
-        public Vector3 ViewportToScreenPoint(Vector3 position) => new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z);
     }
 }

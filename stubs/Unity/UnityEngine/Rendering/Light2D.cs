@@ -13,13 +13,6 @@ namespace UnityEngine.Rendering.Universal
         public float falloffIntensity { get; set; } = 0.5f;
         public float pointLightInnerRadius { get; set; }
         public float pointLightOuterRadius { get; set; } = 1f;
-        public float pointLightInnerAngle { get; set; } = 360f;
-        public float pointLightOuterAngle { get; set; } = 360f;
-        public float shadowIntensity { get; set; }
-        public bool shadowsEnabled { get; set; }
-        public float volumeIntensity { get; set; }
-        public int blendStyleIndex { get; set; }
-        public Sprite lightCookieSprite { get; set; }
     }
 
     // A renderer's switchable feature (post effects and the like); game features derive from it.

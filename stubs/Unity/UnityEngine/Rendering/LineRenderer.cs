@@ -70,9 +70,6 @@ namespace UnityEngine
     public class TrailRenderer : Renderer
     {
         public bool emitting { get; set; } = true;
-        public float time { get; set; } = 5f;
-        public float minVertexDistance { get; set; } = 0.1f;
-        public bool autodestruct { get; set; }
         public float widthMultiplier { get; set; } = 1f;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;

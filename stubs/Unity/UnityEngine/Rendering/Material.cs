@@ -6,26 +6,21 @@ namespace UnityEngine
     public class Material : Object
     {
         internal readonly Dictionary<int, object> props = new();
-        readonly HashSet<string> keywords = new();
         static readonly int ColorId = Shader.PropertyToID("_Color");
         static readonly int MainTexId = Shader.PropertyToID("_MainTex");
 
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = -1;
 
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
         public Material(Material source)
         {
             if (source == null) return;
-            shader = source.shader; name = source.name; renderQueue = source.renderQueue;
+            shader = source.shader; name = source.name;
             foreach (var kv in source.props) props[kv.Key] = kv.Value;
-            keywords.UnionWith(source.keywords);
         }
 
         public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
         public Texture mainTexture { get => GetTexture(MainTexId); set => SetTexture(MainTexId, value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset(MainTexId); set => SetTextureOffset(MainTexId, value); }
-        public Vector2 mainTextureScale { get => GetTextureScale(MainTexId); set => SetTextureScale(MainTexId, value); }
 
         public bool HasProperty(int nameID) => props.ContainsKey(nameID);
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
@@ -40,10 +35,6 @@ namespace UnityEngine
         public void SetInt(string name, int value) => SetInt(Shader.PropertyToID(name), value);
         public int GetInt(int id) => (int)GetFloat(id);
         public int GetInt(string name) => GetInt(Shader.PropertyToID(name));
-        public void SetInteger(int id, int value) => SetInt(id, value);
-        public void SetInteger(string name, int value) => SetInt(name, value);
-        public int GetInteger(int id) => GetInt(id);
-        public int GetInteger(string name) => GetInt(name);
 
         public void SetColor(int id, Color value) => props[id] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
@@ -72,9 +63,5 @@ namespace UnityEngine
         public Vector2 GetTextureScale(int id) { var st = GetST(id); return new Vector2(st.x, st.y); }
         public Vector2 GetTextureScale(string name) => GetTextureScale(Shader.PropertyToID(name));
 
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-        public void CopyPropertiesFromMaterial(Material mat) { if (mat != null) foreach (var kv in mat.props) props[kv.Key] = kv.Value; }
     }
 }

@@ -7,7 +7,6 @@ namespace UnityEngine
     {
         internal readonly Dictionary<int, object> props = new();
 
-        public bool isEmpty => props.Count == 0;
         public void Clear() => props.Clear();
         internal void CopyFrom(MaterialPropertyBlock other) { props.Clear(); if (other != null) foreach (var kv in other.props) props[kv.Key] = kv.Value; }
 

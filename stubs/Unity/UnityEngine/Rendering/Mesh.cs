@@ -7,7 +7,6 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         Vector3[] _vertices = new Vector3[0];
-        Vector3[] _normals = new Vector3[0];
         Vector2[] _uv = new Vector2[0];
         Color[] _colors = new Color[0];
         int[] _triangles = new int[0];
@@ -15,8 +14,6 @@ namespace UnityEngine
         public Mesh() { name = ""; }
 
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
-        public int vertexCount => _vertices.Length;
-        public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
         public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
         public int[] triangles { get => (int[])_triangles.Clone(); set { _triangles = value != null ? (int[])value.Clone() : new int[0]; RecalculateBounds(); } }
         public Color[] colors { get => (Color[])_colors.Clone(); set => _colors = value != null ? (Color[])value.Clone() : new Color[0]; }
@@ -30,12 +27,8 @@ namespace UnityEngine
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs?.ToArray(); }
         public void SetUVs(int channel, Vector2[] uvs) { if (channel == 0) uv = uvs; }
-        public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
-        public void SetColors(List<Color32> inColors) => colors32 = inColors?.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
         public void SetTriangles(List<int> tris, int submesh) { if (submesh == 0) triangles = tris?.ToArray(); }
         public void SetTriangles(int[] tris, int submesh) { if (submesh == 0) triangles = tris; }
         public void SetTriangles(List<int> tris, int submesh, bool calculateBounds) => SetTriangles(tris?.ToArray(), submesh, calculateBounds);
@@ -46,12 +39,10 @@ namespace UnityEngine
             triangles = tris;
             if (!calculateBounds) bounds = b;
         }
-        public int[] GetTriangles(int submesh) => submesh == 0 ? triangles : new int[0];
-        public void GetVertices(List<Vector3> outVertices) { outVertices.Clear(); outVertices.AddRange(_vertices); }
 
         public void Clear(bool keepVertexLayout = true)
         {
-            _vertices = new Vector3[0]; _normals = new Vector3[0]; _uv = new Vector2[0]; _colors = new Color[0]; _triangles = new int[0];
+            _vertices = new Vector3[0]; _uv = new Vector2[0]; _colors = new Color[0]; _triangles = new int[0];
             bounds = default;
         }
 
@@ -63,19 +54,6 @@ namespace UnityEngine
             bounds = b;
         }
 
-        // Normals of each vertex: the normalized sum of the face normals of the triangles using it.
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[_vertices.Length];
-            for (int t = 0; t + 2 < _triangles.Length; t += 3)
-            {
-                int a = _triangles[t], b = _triangles[t + 1], c = _triangles[t + 2];
-                var f = Vector3.Cross(_vertices[b] - _vertices[a], _vertices[c] - _vertices[a]);
-                n[a] += f; n[b] += f; n[c] += f;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            _normals = n;
-        }
 
         public void MarkDynamic() => isDynamic = true;
     }

@@ -24,22 +24,19 @@ namespace UnityEngine
 
         public bool isPlaying { get; private set; }
         public bool isEmitting { get; private set; }
-        public bool isStopped => !isPlaying;
-        public bool isPaused { get; private set; }
 
         IEnumerable<ParticleSystem> Targets(bool withChildren) =>
             withChildren ? GetComponentsInChildren<ParticleSystem>() : new[] { this };
 
         public void Play() => Play(true);
-        public void Play(bool withChildren) { foreach (var ps in Targets(withChildren)) { ps.isPlaying = ps.isEmitting = true; ps.isPaused = false; } }
+        public void Play(bool withChildren) { foreach (var ps in Targets(withChildren)) { ps.isPlaying = ps.isEmitting = true; } }
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         // No particles are simulated, so stopping emission also ends playback.
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
-            foreach (var ps in Targets(withChildren)) { ps.isEmitting = false; ps.isPlaying = false; ps.isPaused = false; }
+            foreach (var ps in Targets(withChildren)) { ps.isEmitting = false; ps.isPlaying = false; }
         }
-        public void Pause(bool withChildren = true) { foreach (var ps in Targets(withChildren)) if (ps.isPlaying) ps.isPaused = true; }
 
         public MainModule main => new MainModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
@@ -71,7 +68,6 @@ namespace UnityEngine
             public void AddSprite(Sprite sprite) => ps.tsaSprites.Add(sprite);
             public void RemoveSprite(int index) { if (index >= 0 && index < ps.tsaSprites.Count) ps.tsaSprites.RemoveAt(index); }
             public Sprite GetSprite(int index) => ps.tsaSprites[index];
-            public void SetSprite(int index, Sprite sprite) => ps.tsaSprites[index] = sprite;
         }
 
         public struct CustomDataModule
@@ -80,7 +76,6 @@ namespace UnityEngine
             internal CustomDataModule(ParticleSystem ps) { this.ps = ps; }
             public bool enabled { get => ps.customEnabled; set => ps.customEnabled = value; }
             public void SetMode(ParticleSystemCustomData stream, ParticleSystemCustomDataMode mode) => ps.customModes[(int)stream] = mode;
-            public ParticleSystemCustomDataMode GetMode(ParticleSystemCustomData stream) => ps.customModes[(int)stream];
             public void SetColor(ParticleSystemCustomData stream, MinMaxGradient gradient) => ps.customColors[(int)stream] = gradient;
             public MinMaxGradient GetColor(ParticleSystemCustomData stream) => ps.customColors[(int)stream];
         }

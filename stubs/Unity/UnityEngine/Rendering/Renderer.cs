@@ -10,9 +10,7 @@ namespace UnityEngine
         readonly MaterialPropertyBlock block = new();
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject != null && gameObject.activeInHierarchy;
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public int sortingOrder { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
@@ -52,7 +50,6 @@ namespace UnityEngine
 
         public void GetPropertyBlock(MaterialPropertyBlock properties) => properties?.CopyFrom(block);
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block.CopyFrom(properties);
-        public bool HasPropertyBlock() => !block.isEmpty;
 
         internal static Bounds BoundsOf(Transform t, Vector3 min, Vector3 max)
         {

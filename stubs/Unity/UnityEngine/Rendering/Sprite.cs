@@ -1,8 +1,6 @@
 // Stand-in for Unity's UnityEngine.Sprite (a rect of a texture with a pivot; bounds and quad mesh computed from them).
 namespace UnityEngine
 {
-    public enum SpriteMeshType { FullRect, Tight }
-
     public sealed class Sprite : Object
     {
         Sprite() { }
@@ -10,20 +8,17 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
-        public Vector2 textureRectOffset => Vector2.zero;
         public Vector2 pivot { get; private set; }          // in pixels from the rect's bottom-left
         public float pixelsPerUnit { get; private set; }
-        public Vector4 border { get; private set; }
-        public bool packed => false;
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default)
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             if (pixelsPerUnit <= 0f) pixelsPerUnit = 100f;
             // pivot comes in normalized to the rect, as Sprite.Create takes it
             return new Sprite
             {
-                texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit, border = border,
+                texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit,
                 pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
                 name = texture != null ? texture.name : "",
             };

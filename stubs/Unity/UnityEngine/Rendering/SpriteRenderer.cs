@@ -2,7 +2,6 @@
 namespace UnityEngine
 {
     public enum SpriteDrawMode { Simple, Sliced, Tiled }
-    public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
 
     public class SpriteRenderer : Renderer
     {
@@ -18,7 +17,6 @@ namespace UnityEngine
         public bool flipX { get; set; }
         public bool flipY { get; set; }
         public SpriteDrawMode drawMode { get; set; }
-        public SpriteMaskInteraction maskInteraction { get; set; }
         // In Simple mode the size follows the sprite; Sliced and Tiled keep the size set.
         public Vector2 size { get => _size; set => _size = value; }
 

@@ -3,34 +3,25 @@ using System.Collections.Generic;
 
 namespace UnityEngine.U2D
 {
-    public enum ShapeTangentMode { Linear = 0, Continuous = 1, Broken = 2 }
-
     public class Spline
     {
-        class Point { public Vector3 position, leftTangent, rightTangent; public ShapeTangentMode mode; public float height = 1f; }
+        class Point { public Vector3 position, leftTangent, rightTangent; }
         readonly List<Point> points = new();
 
-        public bool isOpenEnded { get; set; } = true;
         public int GetPointCount() => points.Count;
         public void Clear() => points.Clear();
         public void InsertPointAt(int index, Vector3 point) => points.Insert(index, new Point { position = point });
-        public void RemovePointAt(int index) => points.RemoveAt(index);
         public Vector3 GetPosition(int index) => points[index].position;
         public void SetPosition(int index, Vector3 point) => points[index].position = point;
         public Vector3 GetLeftTangent(int index) => points[index].leftTangent;
         public void SetLeftTangent(int index, Vector3 tangent) => points[index].leftTangent = tangent;
         public Vector3 GetRightTangent(int index) => points[index].rightTangent;
         public void SetRightTangent(int index, Vector3 tangent) => points[index].rightTangent = tangent;
-        public ShapeTangentMode GetTangentMode(int index) => points[index].mode;
-        public void SetTangentMode(int index, ShapeTangentMode mode) => points[index].mode = mode;
-        public float GetHeight(int index) => points[index].height;
-        public void SetHeight(int index, float value) => points[index].height = value;
     }
 
     public class SpriteShapeController : MonoBehaviour
     {
         public Spline spline { get; } = new Spline();
-        public SpriteShapeRenderer spriteShapeRenderer => GetComponent<SpriteShapeRenderer>();
     }
 
     public class SpriteShapeRenderer : Renderer

@@ -9,13 +9,6 @@ namespace UnityEngine
         public Camera worldCamera { get; set; }
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public bool overrideSorting { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
-        public float planeDistance { get; set; } = 100f;
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
-        public Canvas rootCanvas { get { var c = this; while (!c.isRootCanvas) c = c.transform.parent.GetComponentInParent<Canvas>(); return c; } }
         // The camera raycasts and screen conversions use: none for overlay canvases.
         internal Camera EventCamera => renderMode == RenderMode.ScreenSpaceOverlay ? null : worldCamera != null ? worldCamera : Camera.main;
     }
@@ -26,9 +19,8 @@ namespace UnityEngine
         float _alpha = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
 
-        // Whether the groups from 't' upward allow the given flag (a group with ignoreParentGroups ends the walk).
+        // Whether every enabled group from 't' upward allows the given flag.
         internal static bool Allows(Transform t, System.Func<CanvasGroup, bool> flag)
         {
             for (; t != null; t = t.parent)
@@ -36,7 +28,6 @@ namespace UnityEngine
                 {
                     if (!g.enabled) continue;
                     if (!flag(g)) return false;
-                    if (g.ignoreParentGroups) return true;
                 }
             return true;
         }

@@ -11,27 +11,15 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        public BaseEventData(EventSystem eventSystem) { currentInputModule = eventSystem; }
-        readonly EventSystem currentInputModule;
+        public BaseEventData(EventSystem eventSystem) { } 
         public bool used { get; private set; }
         public void Use() => used = true;
-        public void Reset() => used = false;
-        public GameObject selectedObject { get => currentInputModule?.currentSelectedGameObject; set => currentInputModule?.SetSelectedGameObject(value); }
     }
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public int pointerId { get; set; }
-        public int clickCount { get; set; }
-        public InputButton button { get; set; }
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
-        public RaycastResult pointerCurrentRaycast { get; set; }
     }
 
     public struct RaycastResult
@@ -40,12 +28,9 @@ namespace UnityEngine.EventSystems
         public float distance;
         public int index;
         public int depth;
-        public int sortingLayer;
         public int sortingOrder;
         public Vector3 worldPosition;
         public Vector2 screenPosition;
-        public bool isValid => gameObject != null;
-        public void Clear() => this = default;
     }
 
     public class EventSystem : UIBehaviour
@@ -57,11 +42,6 @@ namespace UnityEngine.EventSystems
             get => _current != null && _current.isActiveAndEnabled ? _current : (_current = FindFirstObjectByType<EventSystem>());
             set => _current = value;
         }
-
-        public GameObject currentSelectedGameObject { get; private set; }
-        public GameObject firstSelectedGameObject { get; set; }
-        public bool sendNavigationEvents { get; set; } = true;
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
 
         // Every raycast-target graphic under a canvas whose rect holds the pointer, top-most first
         // (higher canvas sorting order, then deeper in the hierarchy, then later sibling).
@@ -82,7 +62,7 @@ namespace UnityEngine.EventSystems
             }
             hits.Sort((a, b) =>
             {
-                int s = b.c.rootCanvas.sortingOrder.CompareTo(a.c.rootCanvas.sortingOrder);
+                int s = b.c.sortingOrder.CompareTo(a.c.sortingOrder);
                 if (s != 0) return s;
                 s = b.g.depth.CompareTo(a.g.depth);
                 return s != 0 ? s : b.g.transform.GetSiblingIndex().CompareTo(a.g.transform.GetSiblingIndex());
@@ -93,7 +73,7 @@ namespace UnityEngine.EventSystems
                 raycastResults.Add(new RaycastResult
                 {
                     gameObject = hits[i].g.gameObject, index = i, depth = hits[i].g.depth,
-                    sortingLayer = hits[i].c.sortingLayerID, sortingOrder = hits[i].c.sortingOrder,
+                    sortingOrder = hits[i].c.sortingOrder,
                     worldPosition = hits[i].w, screenPosition = eventData.position,
                     distance = cam == null ? 0f : Vector3.Distance(cam.transform.position, hits[i].w),
                 });

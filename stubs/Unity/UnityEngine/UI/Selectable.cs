@@ -8,11 +8,6 @@ namespace UnityEngine.UI
     public class Selectable : UIBehaviour
     {
         public bool interactable { get; set; } = true;
-        public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
-        // Interactable here and allowed by every CanvasGroup above.
-        public bool IsInteractable() => interactable && CanvasGroup.Allows(transform, g => g.interactable);
-        public virtual void Select() { if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject); }
     }
 
     public class Button : Selectable
@@ -38,29 +33,18 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         [Serializable] public class SliderEvent : UnityEvent<float> { }
 
         float _min, _max = 1f, _value;
-        bool _whole;
         public SliderEvent onValueChanged = new SliderEvent();
-        public Direction direction { get; set; }
         public float minValue { get => _min; set { _min = value; Set(_value, true); } }
         public float maxValue { get => _max; set { _max = value; Set(_value, true); } }
-        public bool wholeNumbers { get => _whole; set { _whole = value; Set(_value, true); } }
         public float value { get => _value; set => Set(value, true); }
-        public float normalizedValue
-        {
-            get => Mathf.Approximately(_min, _max) ? 0f : Mathf.InverseLerp(_min, _max, _value);
-            set => this.value = Mathf.Lerp(_min, _max, value);
-        }
-        public void SetValueWithoutNotify(float input) => Set(input, false);
 
-        // Clamped to [min, max] (and rounded for whole numbers); listeners hear only real changes.
+        // Clamped to [min, max]; listeners hear only real changes.
         void Set(float input, bool notify)
         {
             float v = Mathf.Clamp(input, Mathf.Min(_min, _max), Mathf.Max(_min, _max));
-            if (_whole) v = Mathf.Round(v);
             if (v == _value) return;
             _value = v;
             if (notify) onValueChanged.Invoke(v);

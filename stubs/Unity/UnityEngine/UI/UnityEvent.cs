@@ -13,7 +13,6 @@ namespace UnityEngine.Events
     {
         internal readonly List<System.Delegate> listeners = new();
         public void RemoveAllListeners() => listeners.Clear();
-        public int GetListenerCount() => listeners.Count;
         protected void Add(System.Delegate d) { if (d != null) listeners.Add(d); }
         protected void Remove(System.Delegate d) { int i = listeners.LastIndexOf(d); if (i >= 0) listeners.RemoveAt(i); }
         protected System.Delegate[] Snapshot() => listeners.ToArray();
