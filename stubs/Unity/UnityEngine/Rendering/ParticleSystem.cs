@@ -19,8 +19,8 @@ namespace UnityEngine
         ParticleSystemAnimationMode tsaMode;
         readonly List<Sprite> tsaSprites = new();
         bool customEnabled;
-        readonly ParticleSystemCustomDataMode[] customModes = new ParticleSystemCustomDataMode[2];
-        readonly MinMaxGradient[] customColors = { new MinMaxGradient(Color.white), new MinMaxGradient(Color.white) };
+        ParticleSystemCustomDataMode[] customModes = new ParticleSystemCustomDataMode[2];
+        MinMaxGradient[] customColors = { new MinMaxGradient(Color.white), new MinMaxGradient(Color.white) };
 
         public bool isPlaying { get; private set; }
         public bool isEmitting { get; private set; }

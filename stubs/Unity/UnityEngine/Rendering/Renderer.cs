@@ -1,4 +1,5 @@
 // Stand-in for Unity's UnityEngine.Renderer (a data holder: keeps materials, sorting and property blocks set on it).
+using System.Collections.Generic;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -6,8 +7,10 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] shared = new Material[0];
-        bool[] instanced = new bool[0];
-        readonly MaterialPropertyBlock block = new();
+        // Per-object state that a copy made by Instantiate starts without (as in Unity): the property
+        // block and the materials this renderer made for itself.
+        readonly Own own = new();
+        sealed class Own { public readonly MaterialPropertyBlock block = new(); public readonly HashSet<Material> made = new(); }
 
         public bool enabled { get; set; } = true;
         public int sortingLayerID { get; set; }
@@ -21,35 +24,35 @@ namespace UnityEngine
         public Material sharedMaterial
         {
             get => shared.Length > 0 ? shared[0] : null;
-            set { if (shared.Length == 0) { shared = new Material[1]; instanced = new bool[1]; } shared[0] = value; instanced[0] = false; }
+            set { if (shared.Length == 0) shared = new Material[1]; shared[0] = value; }
         }
         public Material[] sharedMaterials
         {
             get => (Material[])shared.Clone();
-            set { shared = value != null ? (Material[])value.Clone() : new Material[0]; instanced = new bool[shared.Length]; }
+            set => shared = value != null ? (Material[])value.Clone() : new Material[0];
         }
 
         // The renderer's own copy of its material, made on first use (as Unity does).
         public Material material
         {
             get { Instance(0); return sharedMaterial; }
-            set { sharedMaterial = value; if (instanced.Length > 0) instanced[0] = true; }
+            set { sharedMaterial = value; if (value != null) own.made.Add(value); }
         }
         public Material[] materials
         {
             get { for (int i = 0; i < shared.Length; i++) Instance(i); return (Material[])shared.Clone(); }
-            set { sharedMaterials = value; for (int i = 0; i < instanced.Length; i++) instanced[i] = true; }
+            set { sharedMaterials = value; foreach (var m in shared) if (m != null) own.made.Add(m); }
         }
 
         void Instance(int i)
         {
-            if (i >= shared.Length || instanced[i] || shared[i] == null) return;
+            if (i >= shared.Length || shared[i] == null || own.made.Contains(shared[i])) return;
             shared[i] = new Material(shared[i]) { name = shared[i].name + " (Instance)" };
-            instanced[i] = true;
+            own.made.Add(shared[i]);
         }
 
-        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties?.CopyFrom(block);
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => block.CopyFrom(properties);
+        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties?.CopyFrom(own.block);
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => own.block.CopyFrom(properties);
 
         internal static Bounds BoundsOf(Transform t, Vector3 min, Vector3 max)
         {

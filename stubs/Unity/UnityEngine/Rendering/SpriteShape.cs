@@ -21,7 +21,8 @@ namespace UnityEngine.U2D
 
     public class SpriteShapeController : MonoBehaviour
     {
-        public Spline spline { get; } = new Spline();
+        Spline _spline = new Spline();
+        public Spline spline => _spline;
     }
 
     public class SpriteShapeRenderer : Renderer

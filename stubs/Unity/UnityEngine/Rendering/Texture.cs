@@ -11,7 +11,7 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        readonly Color[] pixels;
+        Color[] pixels;
         static Texture2D white;
 
         public Texture2D(int width, int height)
