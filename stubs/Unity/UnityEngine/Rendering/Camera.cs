@@ -30,24 +30,17 @@ namespace UnityEngine
         Vector3 FromView(Vector3 view) => transform.position + transform.rotation * view;
 
         // Conversions use the orthographic view volume (the game is 2D).
-        float HalfHeightAt(float z) => orthographicSize;
-
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             var v = ToView(position);
-            float hh = HalfHeightAt(v.z), hw = hh * aspect;
+            float hh = orthographicSize, hw = hh * aspect;
             if (hh == 0f) return new Vector3(0.5f, 0.5f, v.z);
             return new Vector3(v.x / (2f * hw) + 0.5f, v.y / (2f * hh) + 0.5f, v.z);
         }
         public Vector3 ViewportToWorldPoint(Vector3 position)
         {
-            float hh = HalfHeightAt(position.z), hw = hh * aspect;
+            float hh = orthographicSize, hw = hh * aspect;
             return FromView(new Vector3((position.x - 0.5f) * 2f * hw, (position.y - 0.5f) * 2f * hh, position.z));
-        }
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            var v = WorldToViewportPoint(position);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
         }
         public Vector3 ScreenToWorldPoint(Vector3 position) =>
             ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));

@@ -19,7 +19,8 @@ namespace UnityEngine
             foreach (var kv in source.props) props[kv.Key] = kv.Value;
         }
 
-        public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
+        // The main tint; white until set, as the usual sprite and UI shaders default it.
+        public Color color { get => HasProperty(ColorId) ? GetColor(ColorId) : Color.white; set => SetColor(ColorId, value); }
         public Texture mainTexture { get => GetTexture(MainTexId); set => SetTexture(MainTexId, value); }
 
         public bool HasProperty(int nameID) => props.ContainsKey(nameID);
