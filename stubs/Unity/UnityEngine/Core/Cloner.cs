@@ -75,13 +75,13 @@ namespace UnityEngine.StandIn
         static Object New(Type type)
         {
             var ctor = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            return (Object)(ctor != null ? ctor.Invoke(null) : RuntimeHelpers.GetUninitializedObject(type));
+            return FillDefaults((Object)(ctor != null ? ctor.Invoke(null) : RuntimeHelpers.GetUninitializedObject(type)));
         }
 
         static bool StandIn(Type t) => t.Assembly == typeof(Object).Assembly;
 
         static bool Serialized(FieldInfo f)
-            => !f.IsInitOnly && !f.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(f.FieldType)
+            => !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)) && !typeof(Delegate).IsAssignableFrom(f.FieldType)
                && (f.IsPublic || f.GetCustomAttributes().Any(a => a.GetType().Name == "SerializeField" || a.GetType().Name == "SerializeReference"));
 
         static void CopyFields(object from, object to, Dictionary<object, object> map, int depth = 0)
@@ -132,15 +132,40 @@ namespace UnityEngine.StandIn
                     return list;
             }
             Type type = value.GetType();
-            if (type.IsPrimitive || type.IsEnum || depth > 8 || !type.IsSerializable && !StandIn(type) || typeof(Delegate).IsAssignableFrom(type)) return value;
+            if (type.IsPrimitive || type.IsEnum || depth > 8 || !type.IsDefined(typeof(SerializableAttribute), false) && !StandIn(type) || typeof(Delegate).IsAssignableFrom(type)) return value;
             if (type.IsValueType && !type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Any(f => !f.FieldType.IsValueType)) return value;
             object copy = RuntimeHelpers.GetUninitializedObject(type);
             var ctor = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
             if (ctor != null && !type.IsValueType) copy = ctor.Invoke(null);
             for (Type t = type; t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType)
                 foreach (var f in t.GetFields(Fields))
-                    if (StandIn(t) || Serialized(f) || type.IsValueType) f.SetValue(copy, Copy(f.GetValue(value), map, depth + 1));
+                    if ((StandIn(t) || Serialized(f) || type.IsValueType) && !typeof(Delegate).IsAssignableFrom(f.FieldType))
+                        f.SetValue(copy, Copy(f.GetValue(value), map, depth + 1));
             return copy;
+        }
+
+        /// <summary>
+        /// What Unity's serializer gives a new component or asset: serialized strings, lists, arrays and serializable
+        /// classes are never null.
+        /// </summary>
+        internal static T FillDefaults<T>(T obj, int depth = 0)
+        {
+            if (obj == null || depth > 6) return obj;
+            for (Type t = obj.GetType(); t != null && !StandIn(t) && t != typeof(object); t = t.BaseType)
+                foreach (var f in t.GetFields(Fields))
+                    if (Serialized(f) && f.GetValue(obj) == null && DefaultFor(f.FieldType, depth) is object value) f.SetValue(obj, value);
+            return obj;
+        }
+
+        static object DefaultFor(Type type, int depth)
+        {
+            if (type == typeof(string)) return "";
+            if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
+            if (!type.IsClass || type.IsAbstract || typeof(Object).IsAssignableFrom(type) || type.Assembly == typeof(object).Assembly
+                || !(type.IsDefined(typeof(SerializableAttribute), false) || StandIn(type) && type.IsPublic)) return null;
+            var ctor = type.GetConstructor(Type.EmptyTypes);
+            return ctor == null ? null : FillDefaults(ctor.Invoke(null), depth + 1);
         }
     }
 }

@@ -61,7 +61,7 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
-            var c = (Component)Activator.CreateInstance(type);
+            var c = Cloner.FillDefaults((Component)Activator.CreateInstance(type));
             if (c is Transform t) { AttachTransform(t); return t; }
             c.owner = this;
             components.Add(c);

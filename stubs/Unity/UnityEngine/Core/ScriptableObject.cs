@@ -10,7 +10,7 @@ namespace UnityEngine
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
         public static ScriptableObject CreateInstance(Type type)
         {
-            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            var so = Cloner.FillDefaults((ScriptableObject)Activator.CreateInstance(type, true));
             so.name = "";
             so.Send("Awake");
             so.Send("OnEnable");
