@@ -4,16 +4,12 @@ using UnityEngine.UI;
 
 namespace UnityEngine.EventSystems
 {
-    public abstract class UIBehaviour : MonoBehaviour
-    {
-        public virtual bool IsActive() => isActiveAndEnabled;
-    }
+    public abstract class UIBehaviour : MonoBehaviour { }
 
     public class BaseEventData
     {
-        public BaseEventData(EventSystem eventSystem) { } 
-        public bool used { get; private set; }
-        public void Use() => used = true;
+        public BaseEventData(EventSystem eventSystem) => this.eventSystem = eventSystem;
+        protected readonly EventSystem eventSystem;
     }
 
     public class PointerEventData : BaseEventData
