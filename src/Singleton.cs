@@ -1,0 +1,32 @@
+using UnityEngine;
+
+/// <summary>
+/// The first scene's object that holds the game's managers. The first instance is kept across scene loads; a
+/// later one (a scene loaded again) destroys itself.
+/// </summary>
+public class Singleton : MonoBehaviour
+{
+    public static Singleton Instance { get; private set; }
+
+    [Tooltip("Where pooled and parked objects wait while they are not in play.")]
+    public Vector3 offScreenPosition = new Vector3(-1000f, -1000f, 0f);
+
+    public PauseManager pauseManager;
+    public PlayerStats playerStats;
+    public PlayerInputManager playerInputManager;
+    public UIManager uiManager;
+    public AudioManager audioManager;
+    public BoundsManager boundsManager;
+
+    void Awake()
+    {
+        if (Instance != null && Instance != this)
+        {
+            Destroy(gameObject);
+            return;
+        }
+
+        Instance = this;
+        DontDestroyOnLoad(gameObject);
+    }
+}
