@@ -49,7 +49,6 @@ namespace FMOD.Studio
         public RESULT setVolume(float volume) => Do(s => s.volume = volume);
         public RESULT getVolume(out float volume) { volume = isValid() ? state.volume : 0f; return Result; }
         public RESULT setPitch(float pitch) => Do(s => { s.Fold(); s.pitch = pitch; });
-        public RESULT getPitch(out float pitch) { pitch = isValid() ? state.pitch : 0f; return Result; }
 
         public RESULT setParameterByName(string name, float value, bool ignoreseekspeed = false)
         {
@@ -77,7 +76,6 @@ namespace FMOD.Studio
         }
 
         public RESULT getTimelinePosition(out int position) { position = isValid() ? (int)System.Math.Round(state.Timeline * 1000.0) : 0; return Result; }
-        public RESULT setTimelinePosition(int position) => Do(s => { s.timeline = position / 1000.0; s.since = Time.unscaledTime; });
         public RESULT getPlaybackState(out PLAYBACK_STATE playbackState)
         {
             playbackState = isValid() ? state.playback : PLAYBACK_STATE.STOPPED;

@@ -55,7 +55,7 @@ namespace FMODUnity
 
     public static class RuntimeUtils
     {
-        public static VECTOR ToFMODVector(this Vector3 v) => new VECTOR { x = v.x, y = v.y, z = v.z };
+        internal static VECTOR ToFMODVector(this Vector3 v) => new VECTOR { x = v.x, y = v.y, z = v.z };
 
         public static ATTRIBUTES_3D To3DAttributes(this Vector3 position) => new ATTRIBUTES_3D
         {
@@ -67,13 +67,11 @@ namespace FMODUnity
             position = transform.position.ToFMODVector(), forward = transform.forward.ToFMODVector(), up = transform.up.ToFMODVector()
         };
 
-        public static ATTRIBUTES_3D To3DAttributes(Transform transform, Rigidbody2D rigidbody)
+        internal static ATTRIBUTES_3D To3DAttributes(Transform transform, Rigidbody2D rigidbody)
         {
             var a = To3DAttributes(transform);
             if (rigidbody != null) a.velocity = ((Vector3)rigidbody.linearVelocity).ToFMODVector();
             return a;
         }
-
-        public static ATTRIBUTES_3D To3DAttributes(this GameObject go) => To3DAttributes(go.transform);
     }
 }

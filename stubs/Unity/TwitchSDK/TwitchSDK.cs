@@ -8,7 +8,6 @@ namespace TwitchSDK
     public class GameTask<T> where T : class
     {
         public T MaybeResult { get; }
-        public bool IsCompleted => true;
         public GameTask(T result) { MaybeResult = result; }
     }
 
@@ -16,7 +15,6 @@ namespace TwitchSDK
     {
         public string Scope { get; }
         public TwitchOAuthScope(string scope) { Scope = scope ?? ""; }
-        public override string ToString() => Scope;
 
         public static class Channel
         {
