@@ -56,7 +56,7 @@ public class BonkFX : MonoBehaviour, IBonkable
             {
                 // Example: power 10 with 0.1 per unit gives 2; power 30 gives 4, which is clamped
                 // to 3. Negative power shrinks the VFX toward the lower clamp.
-                var s = 1f + (bp.bonkerPower * scalePerPower);
+                var s = 1f + ((float)bp.bonkerPower * scalePerPower);
                 s = Mathf.Clamp(s, vfxScaleClamp.x, vfxScaleClamp.y);
                 // Z stays at 1 so a 2D effect never gets flattened along depth.
                 fx.transform.localScale = new Vector3(s, s, 1f);
