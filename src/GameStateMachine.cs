@@ -502,9 +502,16 @@ public class GameStateMachine : MonoBehaviour
         if (cabbage != null && !activeCabbages.Contains(cabbage)) activeCabbages.Add(cabbage);
     }
 
+    /// <summary>
+    /// The cabbage also leaves its slot, which then counts as empty (its pooled copy may come back elsewhere).
+    /// </summary>
     public void RemoveActiveCabbage(Cabbage cabbage)
     {
         activeCabbages.Remove(cabbage);
+        foreach (BonkableSlot slot in bonkableSlots)
+        {
+            if (slot != null && ReferenceEquals(slot.bonkable, cabbage)) slot.bonkable = null;
+        }
     }
 
     /// <summary>
