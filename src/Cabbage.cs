@@ -164,7 +164,7 @@ public class Cabbage : MonoBehaviour, IBonkable, ISpawnBehavior
 
     void Update()
     {
-        if (Singleton.Instance != null && Singleton.Instance.pauseManager != null && Singleton.Instance.pauseManager.isPaused) return;
+        if (PauseManager.IsPaused()) return;
 
         foreach (var behavior in behaviors.ToArray())
         {

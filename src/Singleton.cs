@@ -17,6 +17,8 @@ public class Singleton : MonoBehaviour
     public UIManager uiManager;
     public AudioManager audioManager;
     public BoundsManager boundsManager;
+    public FloaterManager floaterManager;
+    public ScreenShaker screenShaker;
 
     void Awake()
     {
