@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>
+/// Remembers the items destroyed this run (sent here by Item.DestroyItem) and tells listeners when one arrives.
+/// </summary>
+public class ItemGraveyard : MonoBehaviour
+{
+    [Serializable]
+    public class GraveyardEntry
+    {
+        public string itemName;
+        public Item.ItemType itemType;
+        public int level;
+        public Sprite icon;
+    }
+
+    public static event Action<Item> ItemAddedToGraveyardEvent;
+
+    public List<GraveyardEntry> entries = new List<GraveyardEntry>();
+
+    public void AddItemToGraveyard(Item item)
+    {
+        if (item == null) return;
+        entries.Add(new GraveyardEntry { itemName = item.itemName, itemType = item.itemType, level = item.level, icon = item.icon });
+        ItemAddedToGraveyardEvent?.Invoke(item);
+    }
+
+    public int GetNonConsumableItemCount()
+    {
+        return entries.FindAll(e => e.itemType != Item.ItemType.Consumable).Count;
+    }
+
+    public void ClearGraveyard()
+    {
+        entries.Clear();
+    }
+}
