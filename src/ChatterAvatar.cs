@@ -244,11 +244,11 @@ public class ChatterAvatar : MonoBehaviour, ISpawnBehavior, IBonkable
         }
     }
 
-    public void SetMoseyLimits(Vector2 xRange, Vector2 yRange, bool enabled)
+    public void SetMoseyLimits(Vector2 xRange, Vector2 yRange, bool markOutOfBounds)
     {
         hardXRange = xRange;
         hardYRange = yRange;
-        useHardMoseyLimits = enabled;
+        useHardMoseyLimits = markOutOfBounds;
     }
 
     // ISpawnBehavior (called by your avatars feature that owns queue/spawn rules)
