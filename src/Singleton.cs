@@ -19,6 +19,9 @@ public class Singleton : MonoBehaviour
     public BoundsManager boundsManager;
     public FloaterManager floaterManager;
     public ScreenShaker screenShaker;
+    public BuildManager buildManager;
+    public RunManager runManager;
+    public SaveManager saveManager;
 
     void Awake()
     {
