@@ -22,6 +22,8 @@ public class Singleton : MonoBehaviour
     public BuildManager buildManager;
     public RunManager runManager;
     public SaveManager saveManager;
+    public LanguageManager languageManager;
+    public MetacurrencyManager metacurrencyManager;
 
     void Awake()
     {
