@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DalbeVio;
 using UnityEngine;
 
 [Serializable]
