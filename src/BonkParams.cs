@@ -12,6 +12,8 @@ public class BonkParams
     public bool treatAsBall;
     public IBonkable bonkable;
     public Cabbage bonkedCabbage;
+    [Tooltip("The chatter avatar that was bonked, if one was.")]
+    public ChatterAvatar bonkedAvatar;
     [Tooltip("Points a bonk is worth before the bonked object's multiplier.")]
     public double bonkerPower = 1;
     [Tooltip("World point of the hit; zero when the bonker gave none.")]
