@@ -2,6 +2,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using MoreMountains.Feedbacks;
+using TMPro;
 using UnityEngine;
 
 /// <summary>
@@ -47,10 +49,7 @@ public class ItemManager : MonoBehaviour
     public Item GenerateItemWithWrapper(Item itemPrefab, Vector2 position, Transform parent = null)
     {
         if (itemPrefab == null) return null;
-        ItemWrapper wrapper = itemWrapperPrefab != null
-            ? Instantiate(itemWrapperPrefab, parent)
-            : new GameObject(itemPrefab.name + " Wrapper").AddComponent<ItemWrapper>();
-        if (itemWrapperPrefab == null && parent != null) wrapper.transform.SetParent(parent, false);
+        ItemWrapper wrapper = itemWrapperPrefab != null ? Instantiate(itemWrapperPrefab, parent) : NewWrapper(itemPrefab.name, parent);
         wrapper.transform.position = position;
         Item item = Instantiate(itemPrefab, wrapper.transform);
         item.transform.localPosition = Vector3.zero;
@@ -63,6 +62,22 @@ public class ItemManager : MonoBehaviour
         wrapper.item = item;
         wrapper.Refresh();
         return item;
+    }
+
+    /// <summary>
+    /// A wrapper built in place when no wrapper prefab is set: icon, trigger feel and extra text.
+    /// </summary>
+    static ItemWrapper NewWrapper(string name, Transform parent)
+    {
+        var go = new GameObject(name + " Wrapper");
+        if (parent != null) go.transform.SetParent(parent, false);
+        var wrapper = go.AddComponent<ItemWrapper>();
+        wrapper.iconRenderer = go.AddComponent<SpriteRenderer>();
+        wrapper.triggerFeel = wrapper.extraTextFeel = go.AddComponent<MMF_Player>();
+        var text = new GameObject("Extra text", typeof(TextMeshPro));
+        text.transform.SetParent(go.transform, false);
+        wrapper.extraText = text.GetComponent<TextMeshPro>();
+        return wrapper;
     }
 
     static void OwnCopies<T>(List<T> source, List<T> copy) where T : class
