@@ -526,17 +526,17 @@ public class RhythmConductor : MonoBehaviour
 
         target.Configure(
             kind: n.kind,
-            start: n.tStart,
-            end: n.tEnd,
-            spawnTime: songNow,
-            perfectWindow: perfect.window,
-            greatWindow: great.window,
-            goodWindow: good.window,
-            onJudged: OnHitJudged,
-            onMissed: OnMissed,
-            attachTo: cab,
-            timeNow: nowFn,
-            paused: IsPaused
+            tStart: n.tStart,
+            tEnd: n.tEnd,
+            currentSongTime: songNow,
+            perfectWin: perfect.window,
+            greatWin: great.window,
+            goodWin: good.window,
+            onHit: OnHitJudged,
+            onMiss: OnMissed,
+            cab: cab,
+            songTimeProvider: nowFn,
+            isPausedProvider: IsPaused
         );
 
         _live.Add(target);
@@ -1144,17 +1144,17 @@ public class RhythmConductor : MonoBehaviour
         // Compare judgments on DSP timeline
         target.Configure(
             kind: n.kind,
-            start: startDSP,
-            end:   endDSP,
-            spawnTime: dspNow,
-            perfectWindow: perfect.window,
-            greatWindow: great.window,
-            goodWindow: good.window,
-            onJudged: OnHitJudged,
-            onMissed: OnMissed,
-            attachTo: cab,
-            timeNow: () => DSP(),
-            paused: IsPaused
+            tStart: startDSP,
+            tEnd:   endDSP,
+            currentSongTime: dspNow,
+            perfectWin: perfect.window,
+            greatWin: great.window,
+            goodWin: good.window,
+            onHit: OnHitJudged,
+            onMiss: OnMissed,
+            cab: cab,
+            songTimeProvider: () => DSP(),
+            isPausedProvider: IsPaused
         );
 
         _live.Add(target);

@@ -317,13 +317,13 @@ public class Twitch_BonkScoreOverUnderPrediction : MonoBehaviour, ITwitchFeature
 
         yield return _helix.CreateAutoClear(
             clientId: _auth.ClientId,
-            token: _auth.AccessToken,
+            accessToken: _auth.AccessToken,
             broadcasterId: _auth.UserId,
             title: title,
-            outcome1: underLabel,
-            outcome2: overLabel,
+            underTitle: underLabel,
+            overTitle: overLabel,
             windowSeconds: predictionWindowSeconds,
-            cb: (success, predictionId, underOutcomeId, overOutcomeId, error) =>
+            done: (success, predictionId, underOutcomeId, overOutcomeId, error) =>
             {
                 ok = success;
                 predId = predictionId;
@@ -453,9 +453,9 @@ public class Twitch_BonkScoreOverUnderPrediction : MonoBehaviour, ITwitchFeature
         // 1st try: RESOLVE with chosen outcome
         yield return _helix.Resolve(
             clientId, token, broadcasterId, predictionId,
-            status: "RESOLVED",
+            newStatus: "RESOLVED",
             winningOutcomeId: winningOutcomeId,
-            cb: (success, error) => { ok = success; err = error; }
+            done: (success, error) => { ok = success; err = error; }
         );
 
         // Temporary server 500? wait a beat and retry ONCE
@@ -464,9 +464,9 @@ public class Twitch_BonkScoreOverUnderPrediction : MonoBehaviour, ITwitchFeature
             yield return new WaitForSecondsRealtime(0.5f);
             yield return _helix.Resolve(
                 clientId, token, broadcasterId, predictionId,
-                status: "RESOLVED",
+                newStatus: "RESOLVED",
                 winningOutcomeId: winningOutcomeId,
-                cb: (success, error) => { ok = success; err = error; }
+                done: (success, error) => { ok = success; err = error; }
             );
 
 
@@ -475,9 +475,9 @@ public class Twitch_BonkScoreOverUnderPrediction : MonoBehaviour, ITwitchFeature
             {
                 yield return _helix.Resolve(
                     clientId, token, broadcasterId, predictionId,
-                    status: "CANCELED",
+                    newStatus: "CANCELED",
                     winningOutcomeId: null,
-                    cb: (success, error) => { /* best-effort */ }
+                    done: (success, error) => { /* best-effort */ }
                 );
             }
         }
@@ -537,9 +537,9 @@ public class Twitch_BonkScoreOverUnderPrediction : MonoBehaviour, ITwitchFeature
         string err = null;
         yield return _helix.Resolve(
             clientId, token, broadcasterId, predictionId,
-            status: "CANCELED",
+            newStatus: "CANCELED",
             winningOutcomeId: null,
-            cb: (success, error) => { ok = success; err = error; }
+            done: (success, error) => { ok = success; err = error; }
         );
         if (!ok && !string.IsNullOrEmpty(err))
             Debug.LogWarning($"[TwitchPrediction] Cancel failed: {err}");
@@ -566,9 +566,9 @@ public class Twitch_BonkScoreOverUnderPrediction : MonoBehaviour, ITwitchFeature
         string err = null;
         yield return _helix.Resolve(
             clientId, token, broadcasterId, predictionId,
-            status: "CANCELED",
+            newStatus: "CANCELED",
             winningOutcomeId: null,
-            cb: (success, error) => { ok = success; err = error; }
+            done: (success, error) => { ok = success; err = error; }
         );
 
         if (!ok && !string.IsNullOrEmpty(err))
