@@ -24,6 +24,8 @@ public class Singleton : MonoBehaviour
     public SaveManager saveManager;
     public LanguageManager languageManager;
     public MetacurrencyManager metacurrencyManager;
+    public BossFightManager bossFightManager;
+    public DialogueManager dialogueManager;
 
     void Awake()
     {
