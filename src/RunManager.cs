@@ -1,24 +1,154 @@
 using System;
+using System.Collections;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 /// <summary>
-/// The run in progress. So far: the biome the player is in, changed with ChangeBiome, which tells the biome-dependent
-/// objects (backgrounds, sprites, names) through BiomeChangedEvent; RunEndedEvent tells listeners a run is over.
+/// The run in progress: the RunData and biome the player is in, the map point being played, and the scene shown.
+/// StartNewRun begins a run (RunStartEvent) and loads its first scene; GoToSceneExclusive replaces the shown scene
+/// (SceneChangedEvent when asked, SceneFinishedLoadingEvent once its objects exist); FinishRun ends the run with its
+/// results (RunFinishedEvent, then RunEndedEvent). ChangeBiome tells the biome-dependent objects through
+/// BiomeChangedEvent.
 /// </summary>
 public class RunManager : MonoBehaviour
 {
+    public delegate void RunStartDelegate(RunStartParams rsp);
+
+    /// <summary>What a new run starts with.</summary>
+    public class RunStartParams
+    {
+        public RunData runData;
+        public Difficulty difficulty;
+        public string firstScene;
+    }
+
+    /// <summary>How a run ended, for the run-complete screen, achievements and the run records.</summary>
+    public class RunCompleteParams
+    {
+        public bool success;
+        public RunData runData;
+        public Difficulty difficulty;
+        public bool demoMode;
+        public double runTime;
+        public double highestRoundScore;
+        public double totalBonkValue;
+    }
+
     /// <summary>
     /// The new biome, and whether the change fades in (false for an instant change).
     /// </summary>
     public static event Action<Biome, bool> BiomeChangedEvent;
 
     public static event Action RunEndedEvent;
+    public static event RunStartDelegate RunStartEvent;
+    public static event Action<RunCompleteParams> RunFinishedEvent;
+    public static event Action<MapPoint> MapPointEnteredEvent;
+    public static event Action<MapPoint> MapPointExitedEvent;
+    /// <summary>The name of the scene about to be shown.</summary>
+    public static event Action<string> SceneChangedEvent;
+    /// <summary>The name of the scene just loaded and its first root object (the scene's parent).</summary>
+    public static event Action<string, GameObject> SceneFinishedLoadingEvent;
 
     public Biome currentBiome;
+    public RunData currentRunData;
+    public MapPoint currentMapPoint;
+    public string mapSceneName = "Map";
+    public string currentSceneName;
+
+    bool inRun;
+    double highestRoundScore, totalBonkValue;
+
+    void OnEnable() => GameStateMachine.FinalRoundScoreDeterminedEvent += OnFinalRoundScore;
+    void OnDisable() => GameStateMachine.FinalRoundScoreDeterminedEvent -= OnFinalRoundScore;
+
+    // Every round's final score counts toward the run's total, the best one is its highest.
+    void OnFinalRoundScore(double score)
+    {
+        if (!inRun) return;
+        totalBonkValue += score;
+        highestRoundScore = Math.Max(highestRoundScore, score);
+    }
 
     public void ChangeBiome(Biome biome, bool instant = false)
     {
         currentBiome = biome;
         BiomeChangedEvent?.Invoke(biome, !instant);
+    }
+
+    public bool IsInRun() => inRun;
+
+    /// <summary>Begins a run of runData (its biome, hearts and coins) and loads firstScene.</summary>
+    public void StartNewRun(RunData runData, string firstScene)
+    {
+        currentRunData = runData;
+        currentMapPoint = null;
+        inRun = true;
+        highestRoundScore = totalBonkValue = 0;
+        PlayerStats stats = Singleton.Instance != null ? Singleton.Instance.playerStats : null;
+        if (stats != null && runData != null)
+        {
+            stats.currentMapLayer = 0;
+            stats.totalRunTime = 0;
+            stats.lives = runData.startingHearts;
+            stats.coins = runData.startingCoins;
+        }
+        if (runData != null && runData.startingBiome != null) ChangeBiome(runData.startingBiome, true);
+        RunStartEvent?.Invoke(new RunStartParams { runData = runData, difficulty = stats?.currentDifficulty, firstScene = firstScene });
+        GoToSceneExclusive(firstScene);
+    }
+
+    public void GoToMap() => GoToSceneExclusive(mapSceneName);
+
+    /// <summary>Loads sceneName in place of every other scene (the kept managers stay).</summary>
+    public void GoToSceneExclusive(string sceneName)
+    {
+        if (string.IsNullOrEmpty(sceneName)) return;
+        currentSceneName = sceneName;
+        SceneChangedEvent?.Invoke(sceneName);
+        StartCoroutine(LoadRoutine(sceneName));
+    }
+
+    IEnumerator LoadRoutine(string sceneName)
+    {
+        AsyncOperation op = SceneManager.LoadSceneAsync(sceneName, LoadSceneMode.Single);
+        yield return op;
+        // A later GoToSceneExclusive has taken over: its own load reports.
+        if (currentSceneName != sceneName) yield break;
+        GameObject[] roots = SceneManager.GetSceneByName(sceneName).GetRootGameObjects();
+        SceneFinishedLoadingEvent?.Invoke(sceneName, roots.Length > 0 ? roots[0] : null);
+    }
+
+    public void EnterMapPoint(MapPoint mapPoint)
+    {
+        currentMapPoint = mapPoint;
+        MapPointEnteredEvent?.Invoke(mapPoint);
+    }
+
+    public void ExitMapPoint()
+    {
+        MapPoint exited = currentMapPoint;
+        currentMapPoint = null;
+        MapPointExitedEvent?.Invoke(exited);
+    }
+
+    /// <summary>Ends the run in progress with its results; does nothing outside a run.</summary>
+    public void FinishRun(bool success)
+    {
+        if (!inRun) return;
+        inRun = false;
+        PlayerStats stats = Singleton.Instance != null ? Singleton.Instance.playerStats : null;
+        BuildManager build = Singleton.Instance != null ? Singleton.Instance.buildManager : null;
+        var rcp = new RunCompleteParams
+        {
+            success = success,
+            runData = currentRunData,
+            difficulty = stats?.currentDifficulty,
+            demoMode = build != null && build.IsDemoMode(),
+            runTime = stats != null ? stats.totalRunTime : 0,
+            highestRoundScore = highestRoundScore,
+            totalBonkValue = totalBonkValue,
+        };
+        RunFinishedEvent?.Invoke(rcp);
+        RunEndedEvent?.Invoke();
     }
 }

@@ -5,7 +5,7 @@ using UnityEngine;
 
 /// <summary>
 /// The player's save: saved ints, metacurrency balances, owned skins and run records, kept in a JSON file under
-/// Application.persistentDataPath. Loads on Awake (then raises DataLoadedEvent); every change is written through.
+/// Application.persistentDataPath, and the overworld clock (hour of day and day number). Loads on Awake (then raises DataLoadedEvent); every change is written through.
 /// </summary>
 public class SaveManager : MonoBehaviour
 {
@@ -36,6 +36,8 @@ public class SaveManager : MonoBehaviour
         public List<CurrencyEntry> metaCurrencies = new List<CurrencyEntry>();
         public List<string> ownedSkinIDs = new List<string>();
         public List<RunRecord> runRecords = new List<RunRecord>();
+        public float timeOfDayHour;
+        public int dayNumber;
     }
 
     public static event Action DataLoadedEvent;
@@ -94,5 +96,21 @@ public class SaveManager : MonoBehaviour
     public List<string> GetOwnedSkinIDs()
     {
         return new List<string>(saveData.ownedSkinIDs);
+    }
+
+    public float GetTimeOfDayHour() => saveData.timeOfDayHour;
+
+    public void SetTimeOfDayHour(float hour)
+    {
+        saveData.timeOfDayHour = hour;
+        SaveToDisk();
+    }
+
+    public int GetDayNumber() => saveData.dayNumber;
+
+    public void SetDayNumber(int day)
+    {
+        saveData.dayNumber = day;
+        SaveToDisk();
     }
 }

@@ -24,8 +24,34 @@ public class Singleton : MonoBehaviour
     public SaveManager saveManager;
     public LanguageManager languageManager;
     public MetacurrencyManager metacurrencyManager;
+    public ObjectPoolManager objectPoolManager;
+    public ItemManager itemManager;
+    public ItemGraveyard itemGraveyard;
+    public AIChatterManager aiChatterManager;
+    public CameraManager cameraManager;
+    public CategoryQuizManager categoriesQuizManager;
+    public ChatterManager chatterManager;
+    public EffectsManager effectsManager;
+    public GameModeAvatarsFeature gameModeAvatarsFeature;
+    public GameModifierManager gameModifierManager;
+    public LoadScreenManager loadScreenManager;
+    public OverworldManager overworldManager;
+    public PostProcessManager postProcessManager;
+    public PrefabReferences prefabReferences;
+    public RhythmConductor rhythmConductor;
+    public RunStatisticsManager runStatisticsManager;
+    public SpeechBubbleManager speechBubbleManager;
+    public SteamManager steamManager;
+    public TemporaryModifierManager temporaryModifierManager;
     public BossFightManager bossFightManager;
     public DialogueManager dialogueManager;
+    public TimeOfDayManager timeOfDayManager;
+    public TwitchAuthorizationManager twitchAuthorizationManager;
+    public TwitchChatMessageListener twitchChatMessageListener;
+    public Twitch_GeneralUI twitchGeneralUI;
+    public TwitchModeManager twitchModeManager;
+    public MusicManager musicManager;
+    public SkinManager skinManager;
 
     void Awake()
     {
