@@ -148,6 +148,14 @@ public class RunManager : MonoBehaviour
             highestRoundScore = highestRoundScore,
             totalBonkValue = totalBonkValue,
         };
+        // A won run of a recorded RunData joins the save's run records.
+        SaveManager save = Singleton.Instance != null ? Singleton.Instance.saveManager : null;
+        if (success && save != null && currentRunData != null && currentRunData.recordRun)
+        {
+            TwitchModeManager twitch = Singleton.Instance.twitchModeManager;
+            save.RecordRun(currentRunData.runDataName, string.Empty, rcp.difficulty != null ? rcp.difficulty.difficultyLevel : 0,
+                null, (float)rcp.runTime, totalBonkValue, rcp.demoMode, twitch != null && twitch.IsEnabled);
+        }
         RunFinishedEvent?.Invoke(rcp);
         RunEndedEvent?.Invoke();
     }

@@ -4,8 +4,9 @@ using System.IO;
 using UnityEngine;
 
 /// <summary>
-/// The player's save: saved ints, metacurrency balances, owned skins and run records, kept in a JSON file under
-/// Application.persistentDataPath, and the overworld clock (hour of day and day number). Loads on Awake (then raises DataLoadedEvent); every change is written through.
+/// The player's save: saved ints, metacurrency balances, owned skins, run records, story flags, the patch notes
+/// seen and the overworld clock (hour of day and day number), kept in a JSON file under
+/// Application.persistentDataPath. Loads on Awake (then raises DataLoadedEvent); every change is written through.
 /// </summary>
 public class SaveManager : MonoBehaviour
 {
@@ -13,6 +14,13 @@ public class SaveManager : MonoBehaviour
     public class RunRecord
     {
         public string runDataName;
+        public string petID;
+        public int difficultyLevel;
+        public List<string> chaosCabbageIDs = new List<string>();
+        public float completedRunTimeSeconds;
+        public double finalTotalPoints;
+        public bool isDemo;
+        public bool isTwitchMode;
     }
 
     [Serializable]
@@ -38,6 +46,8 @@ public class SaveManager : MonoBehaviour
         public List<RunRecord> runRecords = new List<RunRecord>();
         public float timeOfDayHour;
         public int dayNumber;
+        public List<string> storyFlags = new List<string>();
+        public string seenPatchNotesVersion;
     }
 
     public static event Action DataLoadedEvent;
@@ -111,6 +121,51 @@ public class SaveManager : MonoBehaviour
     public void SetDayNumber(int day)
     {
         saveData.dayNumber = day;
+        SaveToDisk();
+    }
+
+    public List<RunRecord> GetAllRunRecords() => new List<RunRecord>(saveData.runRecords);
+
+    /// <summary>Keeps the record of a completed run.</summary>
+    public void RecordRun(string runDataName, string petID, int difficultyLevel, List<string> chaosCabbageIDs,
+        float completedRunTimeSeconds, double finalTotalPoints, bool isDemo, bool isTwitchMode)
+    {
+        saveData.runRecords.Add(new RunRecord
+        {
+            runDataName = runDataName, petID = petID, difficultyLevel = difficultyLevel,
+            chaosCabbageIDs = chaosCabbageIDs != null ? new List<string>(chaosCabbageIDs) : new List<string>(),
+            completedRunTimeSeconds = completedRunTimeSeconds, finalTotalPoints = finalTotalPoints,
+            isDemo = isDemo, isTwitchMode = isTwitchMode,
+        });
+        SaveToDisk();
+    }
+
+    public void ClearAllRunRecords()
+    {
+        saveData.runRecords.Clear();
+        SaveToDisk();
+    }
+
+    /// <summary>A story flag is set once its name is held; unset flags read false.</summary>
+    public bool GetStoryFlag(string flag) => saveData.storyFlags.Contains(flag);
+
+    public void SetStoryFlag(string flag, bool value)
+    {
+        if (saveData.storyFlags.Contains(flag) == value) return;
+        if (value) saveData.storyFlags.Add(flag);
+        else saveData.storyFlags.Remove(flag);
+        SaveToDisk();
+    }
+
+    string CurrentVersion() => Singleton.Instance != null && Singleton.Instance.buildManager != null
+        ? Singleton.Instance.buildManager.version : string.Empty;
+
+    /// <summary>True once the patch notes of this build's version were marked seen.</summary>
+    public bool HasSeenCurrentPatchNotes() => saveData.seenPatchNotesVersion == CurrentVersion();
+
+    public void MarkCurrentPatchNotesSeen()
+    {
+        saveData.seenPatchNotesVersion = CurrentVersion();
         SaveToDisk();
     }
 }
