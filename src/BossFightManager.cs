@@ -7,7 +7,8 @@ using UnityEngine;
 /// Runs a boss fight: the boss's pre-fight tasks, then its phases one after another (each phase is beaten by
 /// meeting a round goal while the fight is on), then the post-beat tasks. Raises BossStartedEvent when a fight
 /// starts, bossPhaseStartedEvent as each phase starts and BossBeatenEvent when the last phase is beaten.
-/// bossStrikeAnimator plays the strike shown when a phase is beaten (BossStrikeTask).
+/// bossStrikeAnimator plays the strike shown when a phase is beaten (BossStrikeTask). A map point that names a
+/// boss makes the next game state machine start a fight against it; leaving the map point ends the fight.
 /// </summary>
 public class BossFightManager : MonoBehaviour
 {
@@ -28,15 +29,41 @@ public class BossFightManager : MonoBehaviour
     }
 
     private bool startingPhase;
+    private Boss pendingBoss;
 
     private void OnEnable()
     {
         GameStateMachine.RoundGoalOverHitEvent += OnRoundGoalHit;
+        GameStateMachine.GameStateMachineStartedAction += OnGameStateMachineStarted;
+        RunManager.MapPointEnteredEvent += OnMapPointEntered;
+        RunManager.MapPointExitedEvent += OnMapPointExited;
     }
 
     private void OnDisable()
     {
         GameStateMachine.RoundGoalOverHitEvent -= OnRoundGoalHit;
+        GameStateMachine.GameStateMachineStartedAction -= OnGameStateMachineStarted;
+        RunManager.MapPointEnteredEvent -= OnMapPointEntered;
+        RunManager.MapPointExitedEvent -= OnMapPointExited;
+    }
+
+    void OnMapPointEntered(MapPoint mapPoint)
+    {
+        pendingBoss = mapPoint != null ? mapPoint.boss : null;
+    }
+
+    void OnMapPointExited(MapPoint mapPoint)
+    {
+        pendingBoss = null;
+        EndBossFight();
+    }
+
+    void OnGameStateMachineStarted()
+    {
+        if (pendingBoss == null || isBossFight) return;
+        Boss b = pendingBoss;
+        pendingBoss = null;
+        StartBossFight(b);
     }
 
     /// <summary>
@@ -48,6 +75,7 @@ public class BossFightManager : MonoBehaviour
         boss = b;
         isBossFight = true;
         currentPhaseIndex = -1;
+        PlayMusic(b.bossMusic);
         BossStartedEvent?.Invoke(b);
         new Task(StartFightRoutine(b), true);
     }
@@ -103,6 +131,8 @@ public class BossFightManager : MonoBehaviour
         if (!isBossFight) return;
         isBossFight = false;
         Boss beaten = boss;
+        if (beaten != null)
+            PlayMusic(beaten.bossAfterMusic);
         BossBeatenEvent?.Invoke(beaten);
         if (Singleton.Instance != null && Singleton.Instance.itemManager != null)
             Singleton.Instance.itemManager.ClearBossSlots();
@@ -117,6 +147,12 @@ public class BossFightManager : MonoBehaviour
     {
         isBossFight = false;
         currentPhaseIndex = -1;
+    }
+
+    void PlayMusic(FMODUnity.EventReference music)
+    {
+        if (music.IsNull || Singleton.Instance == null || Singleton.Instance.musicManager == null) return;
+        Singleton.Instance.musicManager.ChangeMusic(music, true, false);
     }
 
     IEnumerator RunTasks(List<DialogueTask> tasks)

@@ -56,6 +56,9 @@ public class DialogueManager : MonoBehaviour
         if (pause)
             SetDialogueForcingPause(true);
 
+        // The box is wired in the scene; a scene that only holds one inactive box still finds it.
+        if (dialogueBox == null)
+            dialogueBox = FindFirstObjectByType<DialogueBox>(FindObjectsInactive.Include);
         DialogueContext dc = new DialogueContext { dialogueBox = dialogueBox };
         if (dialogueBox != null)
         {
