@@ -1,0 +1,99 @@
+using System;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+/// <summary>
+/// The game board with an inventory, for the item tests: the Singleton with its managers (the item manager gets
+/// eight slots in two rows of four and a slot prefab for boss slots), the game scene's state machine with a launcher
+/// at (0, 4) that fires straight down and a pooled ball. The round starts (aim state) before the constructor returns.
+/// </summary>
+internal sealed class ItemBoard
+{
+    public readonly Singleton singleton;
+    public readonly ItemManager items;
+    public readonly GameStateMachine gsm;
+
+    /// <param name="setup">Runs before the game scene starts: put items in slots, place blockers.</param>
+    public ItemBoard(Action<ItemBoard> setup = null)
+    {
+        singleton = FirstScene.Build();
+        items = singleton.itemManager;
+        items.columns = 4;
+        for (int i = 0; i < 8; i++)
+        {
+            var slot = new GameObject("ItemSlot " + i).AddComponent<ItemSlot>();
+            slot.transform.position = new Vector3(8f + i % 4, 3f - i / 4, 0f);
+            items.itemSlots.Add(slot);
+        }
+        items.itemSlotPrefab = Player.Prefab("ItemSlot", typeof(ItemSlot)).GetComponent<ItemSlot>();
+
+        var ballPrefab = Player.Prefab("Ball", typeof(Rigidbody2D), typeof(CircleCollider2D), typeof(Ball));
+        ballPrefab.GetComponent<CircleCollider2D>().radius = 0.25f;
+        var ballData = ScriptableObject.CreateInstance<PooledObjectData>();
+        ballData.prefab = ballPrefab;
+
+        var game = new GameObject("Game");
+        game.SetActive(false);
+        var gameSingleton = game.AddComponent<GameSingleton>();
+        gsm = gameSingleton.gameStateMachine = game.AddComponent<GameStateMachine>();
+        gameSingleton.objectPoolManager = game.AddComponent<ObjectPoolManager>();
+        gameSingleton.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = ballData, amountToPool = 2 });
+        var launcher = new GameObject("Launcher");
+        launcher.transform.SetParent(game.transform);
+        launcher.transform.position = new Vector3(0f, 4f, 0f);
+        gsm.launcher = launcher.AddComponent<Launcher>();
+        gsm.launcher.ballPrefab = ballData;
+
+        setup?.Invoke(this);
+        game.SetActive(true);
+        Player.Until(() => gsm.currentState is GameStateMachine.AimState);
+    }
+
+    public double Coins => singleton.playerStats.coins;
+
+    /// <summary>
+    /// An item prefab with one trigger that gains `coins` coins each time it fires.
+    /// </summary>
+    public static Item ItemPrefab(string name, Trigger trigger, double coins = 5, SpecialTag tag = null)
+    {
+        var item = Player.Prefab(name, typeof(Item)).GetComponent<Item>();
+        item.itemName = name;
+        item.itemTag = tag;
+        if (trigger != null) item.triggers.Add(trigger);
+        item.effects.Add(new GainOrLoseCoinsItemEffect { coinGainChance = 1f, addOrRemoveRange = new Vector2((float)coins, (float)coins) });
+        return item;
+    }
+
+    /// <summary>
+    /// Makes the item from its prefab and puts it in inventory slot `slot`.
+    /// </summary>
+    public Item Give(Item prefab, int slot)
+    {
+        Item item = items.GenerateItemWithWrapper(prefab, Vector2.zero);
+        items.AddItemToSlot(item, items.itemSlots[slot]);
+        return item;
+    }
+
+    /// <summary>
+    /// The player clicks to fire; returns once the ball is in play.
+    /// </summary>
+    public void Fire()
+    {
+        Input.Click();
+        Player.Until(() => gsm.currentState is GameStateMachine.BouncingState, 10);
+    }
+
+    /// <summary>
+    /// A bonkable object of type T with a box collider at y, in the path of a ball fired straight down.
+    /// </summary>
+    public static T Blocker<T>(float y) where T : Component
+    {
+        var go = new GameObject(typeof(T).Name);
+        go.SetActive(false);
+        go.transform.position = new Vector3(0f, y, 0f);
+        go.AddComponent<BoxCollider2D>().size = new Vector2(2f, 0.5f);
+        T blocker = go.AddComponent<T>();
+        go.SetActive(true);
+        return blocker;
+    }
+}

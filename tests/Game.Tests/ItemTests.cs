@@ -1,0 +1,356 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+/// <summary>Family 2: items in slots fired by the round's events, their conditions, frozen and untouchable slots.</summary>
+public class ItemTests
+{
+    public ItemTests() => Player.Reset();
+
+    static SpecialTag Tag(string name)
+    {
+        var tag = ScriptableObject.CreateInstance<SpecialTag>();
+        tag.tagName = name;
+        return tag;
+    }
+
+    [Fact]
+    public void AimStateEnteredTriggerFiresItsItemEachTimeTheRoundAims()
+    {
+        var board = new ItemBoard(b => b.Give(ItemBoard.ItemPrefab("Clover", new AimStateEnteredTrigger()), 0));
+        Assert.Equal(5, board.Coins);
+
+        board.Fire();
+        Assert.Equal(5, board.Coins);
+        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        Assert.Equal(10, board.Coins);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void BounceStateExitedTriggerFiresWhenTheLastBallIsGone()
+    {
+        var board = new ItemBoard(b => b.Give(ItemBoard.ItemPrefab("Hourglass", new BounceStateExitedTrigger()), 0));
+        board.Fire();
+        Assert.Equal(0, board.Coins);
+
+        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Assert.Equal(5, board.Coins);
+    }
+
+    [Fact]
+    public void RBFellThruFloorTriggerCountsFallsAndFiresOnTheLastOne()
+    {
+        var trigger = new RBFellThruFloorTrigger { everyXTimes = 2, resetOnShot = false, resetOnRoundStart = false, showCountdown = true };
+        var board = new ItemBoard(b => b.Give(ItemBoard.ItemPrefab("Drain", trigger), 0));
+        Item item = board.items.GetItemInSlot(0);
+        Assert.Equal("2", item.itemWrapper.extraText.text);
+
+        board.Fire();
+        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        Assert.Equal(0, board.Coins);
+        Assert.Equal("1", item.itemWrapper.extraText.text);
+
+        board.Fire();
+        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Assert.Equal(5, board.Coins);
+        Assert.Equal("2", item.itemWrapper.extraText.text);
+    }
+
+    [Fact]
+    public void ThisItemSpawnedTriggerFiresWhenTheItemEntersTheInventoryNotInAShopSlot()
+    {
+        var board = new ItemBoard();
+        Item prefab = ItemBoard.ItemPrefab("Gift", new ThisItemSpawnedTrigger());
+        ItemSlot shop = new GameObject("Shop slot").AddComponent<ItemSlot>();
+        shop.isEventSlot = true;
+        Item item = board.items.GenerateItemWithWrapper(prefab, Vector2.zero);
+        board.items.AddItemToSlot(item, shop);
+        Assert.Equal(0, board.Coins);
+
+        Assert.True(board.items.TryMoveItem(item, board.items.itemSlots[2]));
+        Assert.Equal(5, board.Coins);
+        Assert.Same(item, board.items.GetItemInSlot(2));
+    }
+
+    [Fact]
+    public void ItemsWithTagTriggeredFiresAfterTaggedItemsFireDuringTheBounce()
+    {
+        SpecialTag water = Tag("water");
+        var board = new ItemBoard(b =>
+        {
+            b.Give(ItemBoard.ItemPrefab("Puddle", new RBFellThruFloorTrigger(), 1, water), 0);
+            b.Give(ItemBoard.ItemPrefab("Fountain", new ItemsWithTagTriggered { requiredTag = water, quantity = 1 }, 100), 1);
+        });
+        board.Fire();
+        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Assert.Equal(101, board.Coins);
+    }
+
+    [Fact]
+    public void PhysicalTriggersHitTriggerFiresAfterTheBallPassesTheHoop()
+    {
+        var board = new ItemBoard(b =>
+        {
+            b.Give(ItemBoard.ItemPrefab("Hoop charm", new PhysicalTriggersHitTrigger { requiredHits = 1 }), 0);
+            var hoop = new GameObject("Hoop");
+            hoop.SetActive(false);
+            hoop.transform.position = new Vector3(0f, 0f, 0f);
+            hoop.transform.rotation = Quaternion.Euler(0f, 0f, -90f);
+            var box = hoop.AddComponent<BoxCollider2D>();
+            box.isTrigger = true;
+            box.size = new Vector2(0.5f, 3f);
+            hoop.AddComponent<EffectPhysicalTrigger>();
+            hoop.SetActive(true);
+        });
+        board.Fire();
+        Player.Until(() => board.Coins > 0 || !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Assert.Equal(5, board.Coins);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ItemsWithTagsConditionBlocksTheTriggerUntilTheTagIsOwned()
+    {
+        SpecialTag fire = Tag("fire");
+        var trigger = new AimStateEnteredTrigger();
+        trigger.conditions.Add(new ItemsWithTagsCondition { tag = fire, minCount = 1 });
+        var board = new ItemBoard(b => b.Give(ItemBoard.ItemPrefab("Bellows", trigger), 0));
+        Assert.Equal(0, board.Coins);
+
+        board.Give(ItemBoard.ItemPrefab("Ember", null, 0, fire), 1);
+        board.Fire();
+        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        Assert.Equal(5, board.Coins);
+    }
+
+    [Fact]
+    public void ABonkedFreezeBlockerFreezesASlotWhoseItemThenMissesItsTrigger()
+    {
+        FreezeItemSlotOnBonk blocker = null;
+        var board = new ItemBoard(b =>
+        {
+            b.Give(ItemBoard.ItemPrefab("Drain", new RBFellThruFloorTrigger()), 1);
+            blocker = ItemBoard.Blocker<FreezeItemSlotOnBonk>(0f);
+            blocker.GetComponent<BoxCollider2D>().isTrigger = true;
+        });
+        ItemSlot slot = board.items.itemSlots[1];
+        board.Fire();
+        Player.Until(() => slot.isFrozen || !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Assert.True(slot.isFrozen);
+        Assert.True(slot.untouchable);
+
+        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Assert.Equal(0, board.Coins);
+        Assert.False(slot.isFrozen);
+        Assert.False(slot.untouchable);
+    }
+
+    [Fact]
+    public void ABonkedUnfreezeBlockerUnfreezesItsSlotSoTheItemFiresAgain()
+    {
+        var board = new ItemBoard(b =>
+        {
+            b.Give(ItemBoard.ItemPrefab("Drain", new RBFellThruFloorTrigger()), 3);
+            b.items.FreezeItemSlot(3);
+            var go = new GameObject("Ice block");
+            go.SetActive(false);
+            var box = go.AddComponent<BoxCollider2D>();
+            box.isTrigger = true;
+            box.size = new Vector2(2f, 0.5f);
+            var blocker = go.AddComponent<UnfreezeItemSlotOnBonk>();
+            blocker.itemSpriteRenderer = go.AddComponent<SpriteRenderer>();
+            blocker.topLevelParent = go;
+            go.SetActive(true);
+            blocker.AssignSlot(3);
+            blocker.SetBonksToUnfreeze(1);
+        });
+        Assert.True(board.items.itemSlots[3].isFrozen);
+        Assert.Same(board.items.GetItemInSlot(3).icon, Object.FindFirstObjectByType<UnfreezeItemSlotOnBonk>().itemSpriteRenderer.sprite);
+
+        board.Fire();
+        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Assert.False(board.items.itemSlots[3].isFrozen);
+        Assert.Equal(5, board.Coins);
+    }
+
+    [Fact]
+    public void ABossSlotItemFiresOnItsTimerAndABonkedStonePushesTheTimerBack()
+    {
+        Item boss = null;
+        var board = new ItemBoard(b =>
+        {
+            b.items.EnterBossMode(null);
+            ItemSlot slot = b.items.SpawnBossSlot(null, true);
+            boss = b.items.GenerateItemWithWrapper(ItemBoard.ItemPrefab("Boss drum", new TimeElapsedTrigger { secondsBetweenTriggers = 1f }), Vector2.zero);
+            b.items.AddItemToSlot(boss, slot);
+            var stone = ItemBoard.Blocker<AddTimeToBossSlotTimeElapsedOnBonk>(0f);
+            stone.GetComponent<BoxCollider2D>().isTrigger = true;
+            stone.secondsToAddPerBonk = 3f;
+        });
+        Assert.True(board.items.bossSlots[0].untouchable);
+        Player.Seconds(0.5f);
+        board.Fire();
+        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        float left = ((TimeElapsedTrigger)boss.triggers[0]).TimeRemaining;
+        Assert.InRange(left, 1f, 3.6f);
+        Assert.Equal(0, board.Coins);
+
+        Player.Seconds(left + 0.1f);
+        Assert.Equal(5, board.Coins);
+    }
+
+    [Fact]
+    public void ABonkedRuneRerollsTheBossItemsTrigger()
+    {
+        Item boss = null;
+        var board = new ItemBoard(b =>
+        {
+            b.items.randomTriggers.Add(new AimStateEnteredTrigger());
+            ItemSlot slot = b.items.SpawnBossSlot(null, true);
+            boss = b.items.GenerateItemWithWrapper(ItemBoard.ItemPrefab("Boss bell", new TimeElapsedTrigger { secondsBetweenTriggers = 100f }), Vector2.zero);
+            b.items.AddItemToSlot(boss, slot);
+            ItemBoard.Blocker<RandomizeBossSlotTriggerOnBonk>(0f).GetComponent<BoxCollider2D>().isTrigger = true;
+        });
+        board.Fire();
+        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        Assert.IsType<AimStateEnteredTrigger>(boss.triggers[0]);
+        Assert.Equal(5, board.Coins);
+    }
+
+    [Fact]
+    public void UntouchableSlotsRefuseThePlayersMovesAndPurchasesCostCoins()
+    {
+        var board = new ItemBoard();
+        board.singleton.playerStats.coins = 4;
+        ItemSlot shop = new GameObject("Shop slot").AddComponent<ItemSlot>();
+        Item item = board.items.GenerateItemWithWrapper(ItemBoard.ItemPrefab("Lamp", null), Vector2.zero);
+        item.purchasable = true;
+        item.price = 3;
+        board.items.AddItemToSlot(item, shop);
+        Item bought = null;
+        System.Action<Item> purchased = i => bought = i;
+        ItemManager.ItemPurchasedEvent += purchased;
+        try
+        {
+            board.items.SetSlotUntouchable(0, true);
+            Assert.False(board.items.TryMoveItem(item, board.items.itemSlots[0]));
+            Assert.True(board.items.TryMoveItem(item, board.items.itemSlots[1]));
+        }
+        finally { ItemManager.ItemPurchasedEvent -= purchased; }
+        Assert.Same(item, bought);
+        Assert.Equal(1, board.Coins);
+        Assert.False(board.items.TryMoveItem(item, board.items.itemSlots[0]));
+        Assert.Null(shop.currentItem);
+    }
+
+    [Fact]
+    public void TwoEqualItemsMergeIntoTheirUpgrade()
+    {
+        var board = new ItemBoard();
+        Item upgraded = ItemBoard.ItemPrefab("Clover", new ThisItemSpawnedTrigger(), 7);
+        upgraded.level = 2;
+        Item basePrefab = ItemBoard.ItemPrefab("Clover", null);
+        basePrefab.upgradedItem = upgraded;
+        Item a = board.Give(basePrefab, 0);
+        Item b = board.Give(basePrefab, 1);
+
+        Assert.True(board.items.TryMoveItem(a, board.items.itemSlots[1]));
+        Player.Frame();
+        Item merged = board.items.GetItemInSlot(1);
+        Assert.Equal(2, merged.level);
+        Assert.Null(board.items.GetItemInSlot(0));
+        Assert.True(a == null && b == null);
+        Assert.Equal(7, board.Coins);
+        Assert.Same(upgraded, basePrefab.GetHighestUpgradedItem());
+    }
+
+    [Fact]
+    public void ADestroyedItemGoesToTheGraveyardUnlessAListenerStopsIt()
+    {
+        var board = new ItemBoard();
+        Item keep = board.Give(ItemBoard.ItemPrefab("Charm", new AimStateEnteredTrigger()), 0);
+        Item lose = board.Give(ItemBoard.ItemPrefab("Pebble", new AimStateEnteredTrigger()), 1);
+        System.Action<Item.DestroyItemParams> guard = p => p.stopDestroy = p.item == keep;
+        Item.DestroyItemPreEvent += guard;
+        try
+        {
+            Assert.False(board.items.DestroyItem(keep));
+            Assert.True(board.items.DestroyItem(lose));
+        }
+        finally { Item.DestroyItemPreEvent -= guard; }
+        Assert.Equal(1, board.singleton.itemGraveyard.GetNonConsumableItemCount());
+        Assert.Null(board.items.itemSlots[1].currentItem);
+        Assert.Equal(new[] { keep }, board.items.GetItemsInInventory());
+
+        board.Fire();
+        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        Assert.Equal(5, board.Coins);
+    }
+    [Fact]
+    public void AvatarBonkedTriggerTurnsOnAvatarCollidersAndFiresWhenTheBallBonksOne()
+    {
+        ChatterAvatar avatar = null;
+        var board = new ItemBoard(b =>
+        {
+            b.Give(ItemBoard.ItemPrefab("Fan mail", new AvatarBonkedTrigger { onlyByBall = true }), 0);
+            var go = new GameObject("Chatter");
+            go.SetActive(false);
+            avatar = go.AddComponent<ChatterAvatar>();
+            avatar.bonkCollider = go.AddComponent<CircleCollider2D>();
+            avatar.bonkCollider.radius = 0.5f;
+            avatar.bonkFeel = go.AddComponent<MoreMountains.Feedbacks.MMF_Player>();
+            go.SetActive(true);
+            avatar.ReevaluateBonkCollider();
+        });
+        Assert.True(avatar.bonkCollider.enabled);
+
+        board.Fire();
+        Player.Until(() => board.Coins > 0 || !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Assert.Equal(5, board.Coins);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void WithinTimeAfterShotConditionLetsTheItemFireOnlyInsideTheWindow()
+    {
+        var quick = new RBFellThruFloorTrigger();
+        quick.conditions.Add(new WithinTimeAfterShotCondition { windowSeconds = new DifficultyFloat { defaultValue = 0.2f } });
+        var slow = new RBFellThruFloorTrigger();
+        slow.conditions.Add(new WithinTimeAfterShotCondition { windowSeconds = new DifficultyFloat { defaultValue = 30f } });
+        var board = new ItemBoard(b =>
+        {
+            b.Give(ItemBoard.ItemPrefab("Stopwatch", quick, 100), 0);
+            b.Give(ItemBoard.ItemPrefab("Calendar", slow, 5), 1);
+        });
+        Item calendar = board.items.GetItemInSlot(1);
+        Assert.Equal("<color=red>X</color>", calendar.extraText);
+
+        board.Fire();
+        Assert.Equal("30.0", calendar.extraText);
+        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Assert.Equal(5, board.Coins);
+    }
+    [Fact]
+    public void BonkingACabbageThatUnfreezesSlotsLetsTheFrozenItemFire()
+    {
+        var board = new ItemBoard(b =>
+        {
+            b.Give(ItemBoard.ItemPrefab("Drain", new RBFellThruFloorTrigger()), 2);
+            b.items.FreezeItemSlot(2);
+            var go = new GameObject("Cabbage");
+            go.SetActive(false);
+            go.AddComponent<CircleCollider2D>().isTrigger = true;
+            go.AddComponent<Cabbage>();
+            go.AddComponent<UnfreezeSlotOnCabbageBonked>().ballOnly = true;
+            go.SetActive(true);
+        });
+        Assert.True(board.items.itemSlots[2].isFrozen);
+
+        board.Fire();
+        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Assert.False(board.items.itemSlots[2].isFrozen);
+        Assert.Equal(5, board.Coins);
+    }
+}
