@@ -353,4 +353,31 @@ public class ItemTests
         Assert.False(board.items.itemSlots[2].isFrozen);
         Assert.Equal(5, board.Coins);
     }
+
+    [Fact]
+    public void AnEffectThatChangesWithItsSlotListensToTheTriggerOfTheSlotItSitsIn()
+    {
+        var change = new EffectChangeOnSlotChange();
+        change.effectInfos.Add(new EffectChangeOnSlotChange.SlotEffectInfo
+        {
+            trigger = new AimStateEnteredTrigger(),
+            effect = new GainOrLoseCoinsItemEffect { coinGainChance = 1f, addOrRemoveRange = new Vector2(5f, 5f) }
+        });
+        change.effectInfos.Add(new EffectChangeOnSlotChange.SlotEffectInfo
+        {
+            trigger = new BounceStateExitedTrigger(),
+            effect = new GainOrLoseCoinsItemEffect { coinGainChance = 1f, addOrRemoveRange = new Vector2(100f, 100f) }
+        });
+        Item prefab = ItemBoard.ItemPrefab("Compass", new EffectChangeOnSlotTriggerDescription());
+        prefab.effects.Clear();
+        prefab.effects.Add(change);
+        Item item = null;
+        var board = new ItemBoard(b => item = b.Give(prefab, 0));
+        Assert.Equal(5, board.Coins);
+
+        Assert.True(board.items.TryMoveItem(item, board.items.itemSlots[1]));
+        board.Fire();
+        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        Assert.Equal(105, board.Coins);
+    }
 }
