@@ -14,6 +14,7 @@ public class GameSingleton : MonoBehaviour
 
     public GameStateMachine gameStateMachine;
     public ObjectPoolManager objectPoolManager;
+    public BoardGameManager boardGameManager;
 
     /// <summary>
     /// A second game scene root destroys itself and raises nothing.
