@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using TalsariaTools.Pooling; // PooledObjectData is from this namespace
 
 public class ConvertCabbagesTask: DialogueTask
 {

@@ -1,5 +1,4 @@
 using System;
-using BoingKit;
 using MoreMountains.Feedbacks;
 using UnityEngine;
 using UnityEngine.Serialization;

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using Jalrevel;
 
 [RequireComponent(typeof(LineRenderer))]
 public class Waterfall : MonoBehaviour, ISpawnBehavior
@@ -889,11 +888,11 @@ public class Waterfall : MonoBehaviour, ISpawnBehavior
     // ---------- POOL ----------
     private void ReturnToPool()
     {
-        if (Jalrevel.GameStateMachine.GameSingleton.Instance != null &&
-            Jalrevel.GameStateMachine.GameSingleton.Instance.objectPoolManager != null &&
+        if (GameSingleton.Instance != null &&
+            GameSingleton.Instance.objectPoolManager != null &&
             pooledObjectReference != null)
         {
-            Jalrevel.GameStateMachine.GameSingleton.Instance.objectPoolManager.ReturnToPool(pooledObjectReference, gameObject);
+            GameSingleton.Instance.objectPoolManager.ReturnToPool(pooledObjectReference, gameObject);
         }
         else
         {

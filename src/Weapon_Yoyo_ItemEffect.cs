@@ -281,7 +281,7 @@ public class Weapon_Yoyo_ItemEffect : ItemEffect
                 if (ball) ball.gameObject.layer = originalLayer;
 
                 // Destroy only *this* DistanceJoint so other moves/joints are unaffected.
-                Destroy(dj);
+                Object.Destroy(dj);
                 yield break;
             }
 
@@ -310,7 +310,7 @@ public class Weapon_Yoyo_ItemEffect : ItemEffect
         if (lr != null) lr.positionCount = 0;
         Cleanup(yoyoGO);
         if (ball) ball.gameObject.layer = originalLayer;
-        if (dj != null) Destroy(dj);
+        if (dj != null) Object.Destroy(dj);
 
         void UpdateLineRenderers(ref LineRenderer lr)
         {

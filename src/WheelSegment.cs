@@ -1,6 +1,4 @@
 using UnityEngine;
-using Jalrevel;
-using Jalrevel.GameStateMachine;
 using TMPro;
 
 [System.Serializable]
