@@ -13,7 +13,7 @@ public class Flower : MonoBehaviour, ISpawnBehavior
     {
         if (spawnVFX)
         {
-            PooledObject p = spawnVFX.Spawn(transform.position, default(Quaternion));
+            GameObject p = spawnVFX.Spawn(transform.position, default(Quaternion));
             // Only X and Y are scaled; Z stays 1.
             p.transform.localScale = new Vector3(spawnVFXScale, spawnVFXScale, 1);
         } 

@@ -58,7 +58,7 @@ public class PogsInLastXSecondsChatFloat : ChatFloat
             if (ev.time < cutoff) return false;                         // stop scanning
             // A static field, so this switch applies to every instance and is not serialized per
             // asset.
-            if (onlyChatKind && ev.kind != ChatterInfo.ChatEvent.Kind.Chat) return true;
+            if (onlyChatKind && ev.kind != ChatterInfo.MessageKind.Chat) return true;
 
             var txt = ev.shortText;
             if (string.IsNullOrEmpty(txt)) return true;

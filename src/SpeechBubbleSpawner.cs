@@ -250,12 +250,12 @@ public class SpeechBubbleSpawner : MonoBehaviour, ISpawnBehavior
         Transform parent = parentOverride != null ? parentOverride : null; // null -> SpeechBubbleManager default
 
         SpeechBubbleManager.SpawnSpeechBubble(
-            position: (Vector2)transform.position + offset,
-            description: text,
+            pos: (Vector2)transform.position + offset,
+            text: text,
             parent: parent,
             duration: bubbleDuration,
-            background: bubbleColor,
-            text: textColor
+            bubbleColor: bubbleColor,
+            textColor: textColor
         );
 
         // The cooldown starts only once a bubble has actually spawned. With cooldownDuration 2 at
