@@ -12,6 +12,7 @@ internal sealed class ItemBoard
     public readonly Singleton singleton;
     public readonly ItemManager items;
     public readonly GameStateMachine gsm;
+    public readonly ObjectPoolManager pool;
 
     /// <param name="setup">Runs before the game scene starts: put items in slots, place blockers.</param>
     public ItemBoard(Action<ItemBoard> setup = null)
@@ -36,8 +37,8 @@ internal sealed class ItemBoard
         game.SetActive(false);
         var gameSingleton = game.AddComponent<GameSingleton>();
         gsm = gameSingleton.gameStateMachine = game.AddComponent<GameStateMachine>();
-        gameSingleton.objectPoolManager = game.AddComponent<ObjectPoolManager>();
-        gameSingleton.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = ballData, amountToPool = 2 });
+        pool = gameSingleton.objectPoolManager = game.AddComponent<ObjectPoolManager>();
+        Pooled(ballPrefab, ballData);
         var launcher = new GameObject("Launcher");
         launcher.transform.SetParent(game.transform);
         launcher.transform.position = new Vector3(0f, 4f, 0f);
@@ -47,6 +48,17 @@ internal sealed class ItemBoard
         setup?.Invoke(this);
         game.SetActive(true);
         Player.Until(() => gsm.currentState is GameStateMachine.AimState);
+    }
+
+    /// <summary>
+    /// A pool entry on the game's pool manager for the prefab (call from setup).
+    /// </summary>
+    public PooledObjectData Pooled(GameObject prefab, PooledObjectData data = null)
+    {
+        if (data == null) data = ScriptableObject.CreateInstance<PooledObjectData>();
+        data.prefab = prefab;
+        pool.pooledObjectsList.Add(new PooledObject { objectData = data, amountToPool = 2 });
+        return data;
     }
 
     public double Coins => singleton.playerStats.coins;

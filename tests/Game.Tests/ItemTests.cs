@@ -181,13 +181,16 @@ public class ItemTests
         Item boss = null;
         var board = new ItemBoard(b =>
         {
-            b.items.EnterBossMode(null);
+            var bossArea = new GameObject("Boss area").transform;
+            bossArea.position = new Vector3(-6f, 5f, 0f);
+            b.items.EnterBossMode(bossArea);
             ItemSlot slot = b.items.SpawnBossSlot(null, true);
             boss = b.items.GenerateItemWithWrapper(ItemBoard.ItemPrefab("Boss drum", new TimeElapsedTrigger { secondsBetweenTriggers = 1f }), Vector2.zero);
             b.items.AddItemToSlot(boss, slot);
             var stone = ItemBoard.Blocker<AddTimeToBossSlotTimeElapsedOnBonk>(0f);
             stone.GetComponent<BoxCollider2D>().isTrigger = true;
             stone.secondsToAddPerBonk = 3f;
+            stone.stoneToItemTracer = b.Pooled(Player.Prefab("Tracer", typeof(Tracer)));
         });
         Assert.True(board.items.bossSlots[0].untouchable);
         Player.Seconds(0.5f);
@@ -196,6 +199,9 @@ public class ItemTests
         float left = ((TimeElapsedTrigger)boss.triggers[0]).TimeRemaining;
         Assert.InRange(left, 1f, 3.6f);
         Assert.Equal(0, board.Coins);
+        Tracer tracer = Player.Live<Tracer>(true).Single(t => t.transform.position == boss.transform.position);
+        Assert.False(tracer.gameObject.activeSelf);
+        Assert.Equal(new Vector3(-6f, 5f, 0f), boss.transform.position);
 
         Player.Seconds(left + 0.1f);
         Assert.Equal(5, board.Coins);
