@@ -126,4 +126,46 @@ public class DialogueTests
         Assert.True(Player.Until(() => !singleton.dialogueManager.IsPlayingDialogue(), 8));
         Assert.Empty(Player.Exceptions);
     }
+
+    [Fact]
+    public void BossMapPointStartsTheFightWithTheGameAndAMetGoalBeatsItsLastPhase()
+    {
+        var boss = ScriptableObject.CreateInstance<Boss>();
+        boss.phases.Add(new BossPhase { phaseName = "Only" });
+        boss.postBeatTasks = new List<DialogueTask> { new AddLifeDialogueTask() };
+        var point = ScriptableObject.CreateInstance<MapPoint>();
+        point.boss = boss;
+        Boss started = null, beaten = null;
+        var phases = new List<int>();
+        System.Action<Boss> onStart = b => started = b, onBeat = b => beaten = b;
+        System.Action<BossFightManager.BossPhaseParams> onPhase = p => phases.Add(p.phaseIndex);
+        BossFightManager.BossStartedEvent += onStart;
+        BossFightManager.BossBeatenEvent += onBeat;
+        BossFightManager.bossPhaseStartedEvent += onPhase;
+        try
+        {
+            var board = new CabbageBoard(c => c.GetComponent<Cabbage>().startingBonkMultiplier = 4,
+                b => b.singleton.runManager.EnterMapPoint(point));
+            var fight = board.singleton.bossFightManager;
+            Assert.Same(boss, started);
+            Assert.True(fight.isBossFight);
+            Assert.Equal(new[] { 0 }, phases);
+
+            board.gsm.roundGoal = 2;
+            board.gsm.ballsRemaining = 1;
+            board.SpawnCabbage(new Vector2(0f, 0f));
+            board.Fire(new Vector2(0.3f, 0f));
+            Assert.True(Player.Until(() => beaten != null, 1200));
+            Assert.Same(boss, beaten);
+            Assert.False(fight.isBossFight);
+            Assert.True(Player.Until(() => board.singleton.playerStats.lives == 4, 10));
+            Assert.Empty(Player.Exceptions);
+        }
+        finally
+        {
+            BossFightManager.BossStartedEvent -= onStart;
+            BossFightManager.BossBeatenEvent -= onBeat;
+            BossFightManager.bossPhaseStartedEvent -= onPhase;
+        }
+    }
 }
