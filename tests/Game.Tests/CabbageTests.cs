@@ -343,4 +343,86 @@ public class CabbageTests
         Assert.Equal("Again", floater.text.text);
         Assert.Empty(Player.Exceptions);
     }
+
+    /// <summary>
+    /// A biome with a background prefab of one sprite (tests first let the managers start: the overworld
+    /// manager sets its own biome on its first frame).
+    /// </summary>
+    static Biome MakeBiome(string name, int backgroundOrder)
+    {
+        var biome = ScriptableObject.CreateInstance<Biome>();
+        biome.name = name;
+        biome.biomeBG = Player.Prefab(name + "BG", typeof(SpriteRenderer));
+        biome.biomeBG.GetComponent<SpriteRenderer>().sortingOrder = backgroundOrder;
+        return biome;
+    }
+
+    [Fact]
+    public void BiomeChangeCrossfadesFromTheOldBackgroundToTheNewOne()
+    {
+        var singleton = FirstScene.Build();
+        Player.Frame();
+        Biome meadow = MakeBiome("Meadow", 5), cave = MakeBiome("Cave", 5);
+        singleton.runManager.ChangeBiome(meadow, true);
+        var manager = new GameObject("Biomes").AddComponent<BiomeManager>();
+        var oldBackground = manager.CurrentInstance;
+        Assert.StartsWith("MeadowBG", oldBackground.name);
+
+        singleton.runManager.ChangeBiome(cave);
+        Player.Seconds(0.5f);
+        var newBackground = manager.CurrentInstance;
+        Assert.StartsWith("CaveBG", newBackground.name);
+        Assert.Equal(5 - 100, newBackground.GetComponent<SpriteRenderer>().sortingOrder);
+        Assert.InRange(oldBackground.GetComponent<SpriteRenderer>().color.a, 0.4f, 0.6f);
+
+        Player.Seconds(0.6f);
+        Assert.True(oldBackground == null);
+        Assert.Equal(5, newBackground.GetComponent<SpriteRenderer>().sortingOrder);
+        Assert.Same(manager.CurrentGlobalLight.transform.parent, newBackground.transform);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void BiomeObjectIsReplacedByTheOneOfTheNewBiome()
+    {
+        var singleton = FirstScene.Build();
+        Player.Frame();
+        Biome meadow = MakeBiome("Meadow", 0), cave = MakeBiome("Cave", 0);
+        singleton.runManager.ChangeBiome(meadow, true);
+        var spawner = new GameObject("Props").AddComponent<SpawnExclusiveObjectBasedOnBiome>();
+        spawner.gameObject.SetActive(false);
+        spawner.biomePrefabs.Add(new SpawnExclusiveObjectBasedOnBiome.BiomePrefabPair { biome = meadow, prefab = Player.Prefab("Flowers") });
+        spawner.biomePrefabs.Add(new SpawnExclusiveObjectBasedOnBiome.BiomePrefabPair { biome = cave, prefab = Player.Prefab("Crystals") });
+        spawner.gameObject.SetActive(true);
+        Assert.StartsWith("Flowers", spawner.transform.GetChild(0).name);
+
+        singleton.runManager.ChangeBiome(cave);
+        Player.Frame();
+
+        Assert.Equal(1, spawner.transform.childCount);
+        Assert.StartsWith("Crystals", spawner.transform.GetChild(0).name);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void SpriteIsChosenForTheCurrentBiomeWhenShown()
+    {
+        var singleton = FirstScene.Build();
+        Player.Frame();
+        Biome meadow = MakeBiome("Meadow", 0), cave = MakeBiome("Cave", 0);
+        Sprite grass = Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero), rock = Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero);
+        singleton.runManager.ChangeBiome(cave, true);
+        var go = new GameObject("Ground", typeof(SpriteRenderer));
+        go.SetActive(false);
+        var setter = go.AddComponent<SetSpriteBasedOnBiome>();
+        setter.spriteBiomePairs = new System.Collections.Generic.List<SetSpriteBasedOnBiome.SpriteBiomePair>
+        {
+            new SetSpriteBasedOnBiome.SpriteBiomePair { biome = meadow, sprite = grass },
+            new SetSpriteBasedOnBiome.SpriteBiomePair { biome = cave, sprite = rock },
+        };
+
+        go.SetActive(true);
+
+        Assert.Same(rock, go.GetComponent<SpriteRenderer>().sprite);
+    }
 }
