@@ -12,7 +12,7 @@ using UnityEngine;
 /// StopTry). Then the next ball is aimed, or, with no balls or cabbages left, the round is scored: the round score is
 /// banked against the round goal (met, over-hit by a multiple, or missed, which costs a life or, in health mode, the
 /// shortfall from health). The board is cleared and the next round (next map layer) follows, or the try ends when
-/// no life or health is left.
+/// no life or health is left, which also finishes a run in progress as failed.
 /// </summary>
 public class GameStateMachine : MonoBehaviour
 {
@@ -483,6 +483,9 @@ public class GameStateMachine : MonoBehaviour
         if (tryOver)
         {
             ExitGameStateMachine();
+            // The try is over: a run in progress ends as failed.
+            RunManager runManager = Singleton.Instance != null ? Singleton.Instance.runManager : null;
+            if (runManager != null) runManager.FinishRun(false);
             yield break;
         }
         if (Singleton.Instance != null && Singleton.Instance.playerStats != null) Singleton.Instance.playerStats.currentMapLayer++;
