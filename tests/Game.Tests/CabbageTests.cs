@@ -425,4 +425,29 @@ public class CabbageTests
 
         Assert.Same(rock, go.GetComponent<SpriteRenderer>().sprite);
     }
+
+    [Fact]
+    public void ImageFollowsTheBiomeAndFallsBackForAnUnlistedOne()
+    {
+        var singleton = FirstScene.Build();
+        Player.Frame();
+        Biome meadow = MakeBiome("Meadow", 0), cave = MakeBiome("Cave", 0);
+        Sprite grass = Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero), plain = Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero);
+        singleton.runManager.ChangeBiome(meadow, true);
+        var go = new GameObject("Backdrop", typeof(UnityEngine.UI.Image));
+        go.SetActive(false);
+        var setter = go.AddComponent<SetImageTextureBasedOnBiome>();
+        setter.mappings.Add(new SetImageTextureBasedOnBiome.BiomeTextureInfo { sprite = grass, biomes = { meadow }, color = Color.green });
+        setter.fallbackSprite = plain;
+        setter.fallbackColor = new Color(0.5f, 0.5f, 0.5f);
+        go.SetActive(true);
+        var image = go.GetComponent<UnityEngine.UI.Image>();
+        Assert.Same(grass, image.sprite);
+        Assert.Equal(Color.green, image.color);
+
+        singleton.runManager.ChangeBiome(cave);
+
+        Assert.Same(plain, image.sprite);
+        Assert.Equal(new Color(0.5f, 0.5f, 0.5f), image.color);
+    }
 }
