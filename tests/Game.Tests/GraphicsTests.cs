@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using FMODUnity;
 using UnityEngine;
 using UnityEngine.StandIn;
+using UnityEngine.U2D;
 using Xunit;
 using static MotionTests;
 
@@ -395,5 +397,112 @@ public class GraphicsTests
         go.SetActive(false);
         Player.Frame();
         Assert.Empty(Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.None));
+    }
+
+    [Fact]
+    public void Directional2DShadowMeshProjectsTheSpriteAwayFromTheSun()
+    {
+        var sun = new GameObject("sun").AddComponent<TimeOfDayManager>();
+        sun.currentAngleDeg = 0f;
+        var go = Make("tree", typeof(SpriteRenderer), typeof(Directional2DShadowMesh));
+        var sr = go.GetComponent<SpriteRenderer>();
+        sr.sprite = Sprite.Create(new Texture2D(100, 100), new Rect(0, 0, 100, 100), new Vector2(0.5f, 0f));
+        sr.sortingOrder = 4;
+        var shadow = go.GetComponent<Directional2DShadowMesh>();
+        shadow.sunElevationDeg = 45f;
+        shadow.shadowYOffsetWorld = 0f;
+        shadow.pinPoints.Add(new Directional2DShadowMesh.PinPoint { localPosition = new Vector2(0.5f, 1f), radius = 0.1f, falloff = 0f });
+        go.SetActive(true);
+
+        var child = go.transform.Find("ShadowMesh");
+        var v = child.GetComponent<MeshFilter>().sharedMesh.vertices;
+        float drop = 1f - Mathf.Sin(45f * Mathf.Deg2Rad);
+        Assert.Equal(new Vector3(-0.5f, 0f, 0f), v[0]);
+        Assert.Equal(-1.5f, v[1].x, 4);
+        Assert.Equal(drop, v[1].y, 4);
+        Assert.Equal(new Vector3(0.5f, 1f, 0f), v[2]);
+        Assert.Equal(3, child.GetComponent<MeshRenderer>().sortingOrder);
+
+        sun.useTimeOfDay = true;
+        sun.SetTimeOfDayHour(6f);
+        v = child.GetComponent<MeshFilter>().sharedMesh.vertices;
+        Assert.Equal(-0.5f, v[1].x, 4);
+        Assert.Equal(drop - 1f, v[1].y, 4);
+    }
+
+    [Fact]
+    public void Directional2DLedgeShadowMeshHangsAStripUnderTheLedgeEdge()
+    {
+        var go = Make("ledge", typeof(SpriteShapeController), typeof(Directional2DLedgeShadowMesh));
+        var spline = go.GetComponent<SpriteShapeController>().spline;
+        spline.InsertPointAt(0, new Vector3(0f, 0f, 0f));
+        spline.InsertPointAt(1, new Vector3(2f, 0f, 0f));
+        var shadow = go.GetComponent<Directional2DLedgeShadowMesh>();
+        shadow.listenToTimeOfDay = false;
+        shadow.sunElevationDeg = 45f;
+        shadow.samplesPerSegment = 5;
+        shadow.bottomEdgeControlPoints.Add(new Directional2DLedgeShadowMesh.BottomEdgeControlPoint(0, 1f));
+        shadow.bottomEdgeControlPoints.Add(new Directional2DLedgeShadowMesh.BottomEdgeControlPoint(1, 2f));
+        go.SetActive(true);
+
+        Player.Frame();
+
+        var mesh = go.transform.Find("LedgeShadowMesh").GetComponent<MeshFilter>().sharedMesh;
+        var v = mesh.vertices;
+        Assert.Equal(12, v.Length);
+        Assert.Equal(30, mesh.triangles.Length);
+        Assert.Equal(0f, v[1].x, 4);
+        Assert.Equal(-1f, v[1].y, 4);
+        Assert.Equal(0.208f, v[2].x, 4);
+        Assert.Equal(0.208f, v[3].x, 4);
+        Assert.Equal(-1.2f, v[3].y, 4);
+        Assert.Equal(new Vector3(2f, 0f, 0f), v[10]);
+        Assert.Equal(2f, v[11].x, 4);
+        Assert.Equal(-2f, v[11].y, 4);
+    }
+
+    [Fact]
+    public void IntroAnimationControllerRainsCabbagesUntilTheSongsHitThenFadesInTheMenu()
+    {
+        var singleton = FirstScene.Build();
+        var song = new EventReference { Guid = RuntimeManager.PathToGUID("event:/Music/Title"), Path = "event:/Music/Title" };
+        singleton.musicManager.songs.Add(new MusicManager.SongInfo { music = song, bpm = 150f, markers = { new MusicManager.TimelineMarker { name = "IntroHit", seconds = 1f } } });
+        var splode = ScriptableObject.CreateInstance<PooledObjectData>();
+        splode.prefab = Player.Prefab("Splode", typeof(SpriteRenderer));
+        singleton.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = splode, amountToPool = 0 });
+        var fadeIn = new GameObject("menu", typeof(RectTransform)).AddComponent<CanvasGroup>();
+        var button = new GameObject("play", typeof(RectTransform)).AddComponent<UnityEngine.UI.Button>();
+        button.transform.SetParent(fadeIn.transform);
+        var fadeOut = new GameObject("black", typeof(RectTransform)).AddComponent<CanvasGroup>();
+        var go = Make("intro", typeof(IntroAnimationController));
+        var intro = go.GetComponent<IntroAnimationController>();
+        intro.cabbagePrefab = Player.Prefab("Cabbage", typeof(SpriteRenderer));
+        intro.splodeObject = splode;
+        intro.replacementSpritePool = new List<Sprite>();
+        intro.fadeInCanvasGroup = fadeIn;
+        intro.fadeOutCanvasGroup = fadeOut;
+        intro.xRange = new Vector2(-3f, 3f);
+        intro.yRange = new Vector2(0f, 2f);
+        intro.scaleRange = new Vector2(1f, 1f);
+        intro.songBPM = 150f;
+        intro.fadeDuration = 0.5f;
+        go.SetActive(true);
+        singleton.musicManager.ChangeMusic(song);
+
+        Player.Seconds(0.95f);
+        int rained = go.transform.childCount;
+        Assert.InRange(rained, 9, 11);
+        Assert.False(button.interactable);
+        Assert.Equal(0f, fadeIn.alpha);
+
+        Player.Seconds(0.1f);
+        Player.Frame();
+        Assert.Equal(0, go.transform.childCount);
+        Assert.InRange(singleton.objectPoolManager.transform.childCount, rained, rained + 1);
+
+        Player.Seconds(1.1f);
+        Assert.Equal(1f, fadeIn.alpha);
+        Assert.False(fadeOut.gameObject.activeSelf);
+        Assert.True(button.interactable);
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using TMPro;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -489,4 +490,252 @@ public class MotionTests
 
         Assert.Equal(3, Object.FindObjectsByType<Rigidbody2D>(FindObjectsSortMode.None).Length);
     }
+
+    /// <summary>A 1x1 soft body of 2x2 nodes at x, with the extra components, activated.</summary>
+    static SoftBodyMaker Jelly(float x = 0f, float y = 0f, params System.Type[] extra)
+    {
+        var go = Make("jelly", typeof(MeshFilter), typeof(MeshRenderer), typeof(SoftBodyMaker));
+        go.transform.position = new Vector3(x, y, 0f);
+        foreach (var t in extra) go.AddComponent(t);
+        var art = new GameObject("art").AddComponent<SpriteRenderer>();
+        art.sprite = Sprite.Create(new Texture2D(100, 100), new Rect(0, 0, 100, 100), new Vector2(0.5f, 0.5f));
+        art.transform.SetParent(go.transform, false);
+        var sb = go.GetComponent<SoftBodyMaker>();
+        sb.referenceSpriteRenderer = art;
+        sb.resolutionX = sb.resolutionY = 2;
+        sb.deactivateIfOutOfBounds = false;
+        go.SetActive(true);
+        return sb;
+    }
+
+    [Fact]
+    public void SoftBodyMakerBuildsNodesSpringsAndAMeshThatFollowsTheNodes()
+    {
+        var sb = Jelly();
+
+        var nodes = sb.GetComponentsInChildren<Rigidbody2D>();
+        Assert.Equal(4, nodes.Length);
+        Assert.Equal(new Vector3(0.25f, 0.25f, 0f), sb.transform.Find("Node_1_1").position);
+        Assert.Equal(6, sb.GetComponentsInChildren<SpringJoint2D>().Length);
+        var mesh = sb.GetComponent<MeshFilter>().sharedMesh;
+        Assert.Equal(9, mesh.vertices.Length);
+        Assert.Equal(24, mesh.triangles.Length);
+        Assert.Equal(new Vector3(-0.5f, -0.5f, 0f), mesh.vertices[0]);
+
+        Player.Frames(10);
+
+        var corner = sb.transform.Find("Node_0_0").GetComponent<Rigidbody2D>();
+        Assert.True(corner.position.y < -0.3f);
+        Assert.Equal(corner.position.y, mesh.vertices[0].y, 4);
+        Assert.Equal(0f, sb.centerOfMassPosition.x, 4);
+    }
+
+    [Fact]
+    public void SoftBodyNodesRelayTheirContactsAsOneBodyContact()
+    {
+        var floor = new GameObject("floor").AddComponent<BoxCollider2D>();
+        floor.transform.position = new Vector3(0f, -1f, 0f);
+        floor.size = new Vector2(4f, 1f);
+        var sb = Jelly();
+        var tracker = new GameObject("label").AddComponent<TrackSoftBodyCOM>();
+        tracker.softBody = sb;
+        var events = new List<string>();
+        sb.BodyCollisionEnter2D += c => events.Add("enter " + c.name);
+        sb.BodyCollisionStay2D += c => events.Add("stay " + c.name);
+
+        Player.Seconds(1f);
+
+        Assert.Equal("enter floor", events[0]);
+        Assert.Single(events.FindAll(e => e.StartsWith("enter")));
+        Assert.Contains("stay floor", events);
+        Assert.Equal(1, sb.aggregatedCollisionCount);
+        Assert.Equal((Vector3)sb.centerOfMassPosition, tracker.transform.position);
+        Assert.InRange(sb.centerOfMassPosition.y, -0.6f, -0.2f);
+    }
+
+    static GameObject Box(string name, Vector2 pos, Vector2 size)
+    {
+        var go = new GameObject(name);
+        go.transform.position = pos;
+        go.AddComponent<BoxCollider2D>().size = size;
+        return go;
+    }
+
+    [Fact]
+    public void MoveConstantMovesOnlyWhileTheBallsBounce()
+    {
+        var board = new ItemBoard();
+        var go = Make("drifter", typeof(MoveConstant));
+        go.transform.position = new Vector3(-5f, 0f, 0f);
+        var mover = go.GetComponent<MoveConstant>();
+        mover.xSpeedRange = new Vector2(2f, 2f);
+        mover.ySpeedRange = new Vector2(-1f, -1f);
+        mover.moveWhileOutOfBounceState = false;
+        go.SetActive(true);
+
+        Player.Seconds(0.5f);
+        Assert.Equal(new Vector3(-5f, 0f, 0f), go.transform.position);
+
+        board.Fire();
+        var start = go.transform.position;
+        Player.Seconds(0.5f);
+        Assert.InRange(start.x, -5f, -5f + 2f / 60f + 1e-4f);
+        Assert.Equal(start.x + 1f, go.transform.position.x, 3);
+        Assert.Equal(start.y - 0.5f, go.transform.position.y, 3);
+    }
+
+    [Fact]
+    public void FollowBallPIDChasesTheBallThatEntersItsTriggerUntilItIsGone()
+    {
+        var board = new ItemBoard();
+        var go = Make("hound", typeof(Rigidbody2D), typeof(CircleCollider2D), typeof(FollowBallPID));
+        go.transform.position = new Vector3(2f, 1f, 0f);
+        var trigger = go.GetComponent<CircleCollider2D>();
+        trigger.isTrigger = true;
+        trigger.radius = 2.5f;
+        go.GetComponent<FollowBallPID>().triggerCollider = trigger;
+        go.SetActive(true);
+        var rb = go.GetComponent<Rigidbody2D>();
+
+        board.Fire();
+        var ball = board.gsm.activeBalls[0];
+        Player.Seconds(0.4f);
+
+        Assert.Equal(RigidbodyType2D.Kinematic, rb.bodyType);
+        Assert.True(rb.linearVelocity.magnitude > 1f);
+        Assert.True(Vector2.Dot(rb.linearVelocity.normalized, ((Vector2)ball.transform.position - rb.position).normalized) > 0.9f);
+        Assert.True(Vector2.Distance(rb.position, new Vector2(2f, 1f)) > 1f);
+
+        Assert.True(Player.Until(() => !ball.gameObject.activeInHierarchy, 300));
+        Player.Frame();
+        Assert.Equal(Vector2.zero, rb.linearVelocity);
+    }
+
+    [Fact]
+    public void FromSpawnToTargetOnBallBounceStepsTowardItsTargetOnEachBounce()
+    {
+        var board = new ItemBoard();
+        Box("floor", new Vector2(0f, -2f), new Vector2(4f, 1f));
+        var go = Make("climber", typeof(FromSpawnToTargetOnBallBounce));
+        go.transform.position = new Vector3(3f, 0f, 0f);
+        var step = go.GetComponent<FromSpawnToTargetOnBallBounce>();
+        step.targetPosition = new Vector3(3f, 4f, 0f);
+        step.stepFraction = 0.5f;
+        step.stepDuration = 0.1f;
+        go.SetActive(true);
+        step.OnSpawn();
+
+        board.Fire();
+        Player.Seconds(1.2f);
+
+        Assert.Equal(new Vector3(3f, 2f, 0f), go.transform.position);
+        Assert.Equal(90f, go.transform.eulerAngles.z, 2);
+    }
+
+    [Fact]
+    public void RBMoveToTargetSteersToTheCursorAndFreezesWhilePaused()
+    {
+        var singleton = FirstScene.Build();
+        singleton.playerInputManager.mousePosWorldSpace = new Vector2(3f, 1f);
+        var go = Make("seeker", typeof(Rigidbody2D), typeof(RBMoveToTarget));
+        var rb = go.GetComponent<Rigidbody2D>();
+        rb.gravityScale = 0f;
+        go.SetActive(true);
+
+        Assert.True(Player.Until(() => Vector2.Distance(rb.position, new Vector2(3f, 1f)) < 0.15f && rb.linearVelocity.magnitude < 0.5f, 600));
+
+        rb.linearVelocity = new Vector2(4f, 0f);
+        singleton.pauseManager.SetPaused(true);
+        Player.Frame();
+        Assert.Equal(RigidbodyType2D.Kinematic, rb.bodyType);
+        Assert.Equal(Vector2.zero, rb.linearVelocity);
+        singleton.pauseManager.SetPaused(false);
+        Player.Frame();
+        Assert.Equal(RigidbodyType2D.Dynamic, rb.bodyType);
+    }
+
+    [Fact]
+    public void LineGroupSpawnerLaysOutPooledCopiesAlongItsLine()
+    {
+        var singleton = FirstScene.Build();
+        var peg = ScriptableObject.CreateInstance<PooledObjectData>();
+        peg.prefab = Player.Prefab("Peg", typeof(CircleCollider2D));
+        singleton.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = peg, amountToPool = 0 });
+        var holder = new GameObject("pegs").transform;
+        var go = Make("rows", typeof(LineGroupSpawner));
+        var spawner = go.GetComponent<LineGroupSpawner>();
+        spawner.spawnOnEnable = true;
+        spawner.parentForSpawns = holder;
+        var group = spawner.groups[0];
+        group.pool = peg;
+        group.lineCenter = new Vector2(1f, 0f);
+        group.angleDeg = 90f;
+        group.alignRotationToLineAxis = true;
+        group.localAxisToAlign = LineGroupSpawner.GroupSpawnInfo.LocalAxis.Right;
+        group.modifiers.Add(new TransformModifier { modifyScale = true, scaleMod = new Vector2(0.5f, 0.5f) });
+        go.SetActive(true);
+
+        Assert.Equal(4, holder.childCount);
+        for (int i = 0; i < 4; i++)
+        {
+            var p = holder.GetChild(i);
+            Assert.Equal(1f, p.position.x, 4);
+            Assert.Equal(-3f + 2f * i, p.position.y, 4);
+            Assert.Equal(90f, p.eulerAngles.z, 3);
+            Assert.Equal(0.5f, p.localScale.x);
+        }
+    }
+
+    [Fact]
+    public void SoftBodyBonkerBonksWhatTheBodyTouchesWhileBallsBounce()
+    {
+        var board = new ItemBoard();
+        Box("floor", new Vector2(0f, -2f), new Vector2(2f, 1f));
+        var target = Box("target", new Vector2(5f, -0.5f), new Vector2(3f, 1f)).AddComponent<BonkRecorder>();
+        var sb = Jelly(5f, 0.6f, typeof(SoftBodyBonker));
+        sb.GetComponent<SoftBodyBonker>().bonkValue = 3;
+
+        Player.Seconds(0.5f);
+        Assert.Empty(target.bonks);
+
+        board.Fire();
+        Player.Seconds(1f);
+        int count = target.bonks.Count;
+        Assert.InRange(count, 6, 8);
+        Assert.All(target.bonks, b => Assert.Equal(3, b.bonkerPower));
+        Assert.All(target.bonks, b => Assert.False(b.treatAsBall));
+
+        board.gsm.StopTry();
+        Player.Seconds(0.5f);
+        Assert.Equal(count, target.bonks.Count);
+    }
+
+    [Fact]
+    public void SoftBodyGivePointsOnFallThruBottomBanksPointsOnceItDropsOffTheBoard()
+    {
+        var board = new ItemBoard();
+        var floaterPrefab = Player.Prefab("PopFloater", typeof(TextMeshPro), typeof(Floater));
+        floaterPrefab.GetComponent<Floater>().text = floaterPrefab.GetComponent<TextMeshPro>();
+        board.singleton.floaterManager.popFloater = ScriptableObject.CreateInstance<FloaterReference>();
+        board.singleton.floaterManager.popFloater.floaterPrefab = floaterPrefab.GetComponent<Floater>();
+        var sb = Jelly(5f, 0f, typeof(SoftBodyGivePointsOnFallThruBottom));
+        var go = sb.gameObject;
+        go.GetComponent<SoftBodyGivePointsOnFallThruBottom>().softBody = sb;
+
+        Assert.True(Player.Until(() => !go.activeSelf, 200));
+
+        Assert.Equal(10, board.gsm.currentRoundScore);
+        Assert.True(sb.centerOfMassPosition.y < -5f);
+        var floater = board.singleton.floaterManager.GetComponentInChildren<Floater>();
+        Assert.Equal("10", floater.text.text);
+    }
+}
+
+/// <summary>Records the bonks it gets (a bonkable of the test).</summary>
+public class BonkRecorder : MonoBehaviour, IBonkable
+{
+    public readonly List<BonkParams> bonks = new List<BonkParams>();
+    public void Bonk(BonkParams bp) => bonks.Add(bp);
+    public void Remove() => gameObject.SetActive(false);
+    public GameObject GetGameObject() => gameObject;
 }
