@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -126,25 +127,37 @@ public class CoreRoundTests
     }
 
     [Fact]
-    public void LosingTheLastLifeEndsTheTry()
+    public void LosingTheLastLifeEndsTheTryAndFailsTheRun()
     {
-        var board = new CabbageBoard();
-        board.singleton.playerStats.lives = 1;
+        var run = ScriptableObject.CreateInstance<RunData>();
+        run.startingHearts = 1;
+        var board = new CabbageBoard(setupBoard: b => b.singleton.runManager.StartNewRun(run, null));
         board.gsm.roundGoal = 100;
         board.gsm.ballsRemaining = 1;
+        var boardObject = new GameObject("BoardObject", typeof(DeactivateOnBoardClear));
         bool exited = false;
+        RunManager.RunCompleteParams result = null;
         System.Action exit = () => exited = true;
+        System.Action<RunManager.RunCompleteParams> finished = r => result = r;
         GameStateMachine.ExitingGameStateMachineAction += exit;
+        RunManager.RunFinishedEvent += finished;
         try
         {
             board.Fire(new Vector2(3f, 0f));
             Assert.True(Player.Until(() => exited, 1200));
             Assert.Equal(0, board.singleton.playerStats.lives);
             Assert.True(board.gsm.tryOver);
+            Assert.False(result.success);
+            Assert.False(board.singleton.runManager.IsInRun());
+            Assert.False(boardObject.activeSelf);
             Player.Seconds(2f);
             Assert.Null(board.gsm.currentState);
         }
-        finally { GameStateMachine.ExitingGameStateMachineAction -= exit; }
+        finally
+        {
+            GameStateMachine.ExitingGameStateMachineAction -= exit;
+            RunManager.RunFinishedEvent -= finished;
+        }
     }
 
     [Fact]
@@ -447,5 +460,42 @@ public class CoreRoundTests
         Assert.NotNull(spark);
         Assert.Equal(2f, spark.localScale.x, 3);
         Assert.InRange(Vector2.Distance(spark.position, target.transform.position), 0.4f, 0.6f);
+    }
+
+    [Fact]
+    public void StaggeredRowsSpawnMoveAndGoBackToThePoolPastTheDespawnLine()
+    {
+        PooledObjectData pegData = null;
+        var board = new CabbageBoard(setupBoard: b => pegData = b.Pooled(Player.Prefab("Peg", typeof(Peg)), 12));
+        var spawnerObject = new GameObject("Rows");
+        spawnerObject.SetActive(false);
+        var rows = spawnerObject.AddComponent<StaggeredRowSpawner>();
+        rows.pooledPrefab = pegData;
+        rows.poolSource = StaggeredRowSpawner.PoolSource.GameSingleton;
+        rows.direction = StaggeredRowSpawner.Direction.NegativeY;
+        rows.widthX = 2f;
+        rows.xSpacing = 1f;
+        rows.ySpacing = 1f;
+        rows.speed = 2f;
+        rows.despawnDistance = 3f;
+        spawnerObject.SetActive(true);
+        var pegs = new List<Peg>();
+        List<Peg> Active()
+        {
+            pegs.Clear();
+            board.pool.GetComponentsInPoolNonAlloc(pegData, pegs);
+            return pegs.FindAll(p => p.gameObject.activeSelf);
+        }
+
+        Player.Seconds(0.6f);
+        List<Peg> firstRow = Active();
+        Assert.Equal(new[] { -1f, 0f, 1f }, firstRow.ConvertAll(p => Mathf.Round(p.transform.position.x * 10f) / 10f).OrderBy(x => x));
+        Player.Seconds(0.5f);
+        Assert.Equal(5, Active().Count);
+        Assert.Equal(2, Active().FindAll(p => Mathf.Abs(Mathf.Abs(p.transform.position.x) - 0.5f) < 0.01f).Count);
+        Player.Seconds(1.2f);
+        Assert.Equal(7, Active().Count);
+        Assert.All(firstRow, p => Assert.Equal(board.singleton.offScreenPosition, p.transform.position));
+        Assert.All(firstRow, p => Assert.False(p.gameObject.activeSelf));
     }
 }
