@@ -373,6 +373,7 @@ public class SoftBodyMaker : MonoBehaviour, ISpawnBehavior
         
         
         CaptureNodeColliders();
+        BakeHomePositions();
         // Create springs between neighbors (structural + shear)
         float cellW = size.x / resolutionX;
         float cellH = size.y / resolutionY;

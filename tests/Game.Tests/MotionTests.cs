@@ -528,6 +528,10 @@ public class MotionTests
         Assert.True(corner.position.y < -0.3f);
         Assert.Equal(corner.position.y, mesh.vertices[0].y, 4);
         Assert.Equal(0f, sb.centerOfMassPosition.x, 4);
+
+        sb.OnSpawn();
+        Assert.Equal(new Vector2(-0.25f, -0.25f), corner.position);
+        Assert.Equal(Vector2.zero, corner.linearVelocity);
     }
 
     [Fact]
