@@ -498,4 +498,44 @@ public class CoreRoundTests
         Assert.All(firstRow, p => Assert.Equal(board.singleton.offScreenPosition, p.transform.position));
         Assert.All(firstRow, p => Assert.False(p.gameObject.activeSelf));
     }
+
+    [Fact]
+    public void PausingFreezesTheBounceAndItsTimerUntilUnpaused()
+    {
+        var board = new CabbageBoard();
+        board.SpawnCabbage(new Vector2(3f, 3f));
+        board.gsm.SetTimerMode(GameStateMachine.TimerMode.whileBouncing, 5f);
+        int paused = 0, resumed = 0;
+        System.Action onPause = () => paused++, onResume = () => resumed++;
+        PauseManager.GamePausedEvent += onPause;
+        PauseManager.GameUnPausedEvent += onResume;
+        try
+        {
+            board.Fire(new Vector2(0f, 0f));
+            Ball ball = board.gsm.activeBalls[0];
+            Player.Seconds(0.2f);
+            board.singleton.pauseManager.SetPaused(true);
+            board.singleton.pauseManager.SetPaused(true);
+            Vector3 at = ball.transform.position;
+            float timeLeft = board.gsm.timeLeft;
+            Player.Seconds(1f);
+
+            Assert.True(PauseManager.IsPaused());
+            Assert.Equal(at, ball.transform.position);
+            Assert.Equal(timeLeft, board.gsm.timeLeft);
+            Assert.True(GameStateMachine.IsInBounceState());
+
+            board.singleton.pauseManager.SetPaused(false);
+            Player.Seconds(0.2f);
+            Assert.True(ball.transform.position.y < at.y);
+            Assert.True(board.gsm.timeLeft < timeLeft);
+            Assert.Equal(1, paused);
+            Assert.Equal(1, resumed);
+        }
+        finally
+        {
+            PauseManager.GamePausedEvent -= onPause;
+            PauseManager.GameUnPausedEvent -= onResume;
+        }
+    }
 }
