@@ -34,7 +34,7 @@ public class Launcher : MonoBehaviour
     /// <summary>
     /// Unit direction from the launch point toward target, turned back within the allowed cone.
     /// </summary>
-    public Vector2 GetAimDirection(Vector2 target)
+    Vector2 GetAimDirection(Vector2 target)
     {
         Vector2 toTarget = target - LaunchPosition;
         float angle = toTarget.sqrMagnitude > 0f ? Vector2.SignedAngle(Vector2.down, toTarget) : 0f;

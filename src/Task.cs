@@ -4,7 +4,7 @@ using UnityEngine;
 /// <summary>
 /// A coroutine that runs on its own: callers that are not MonoBehaviours (dialogue tasks, scriptable objects) or
 /// that may be disabled before the routine ends start it here. It runs on a hidden runner object kept across scene
-/// loads; Running stays true until the routine has finished or Stop is called.
+/// loads; Running stays true until the routine has finished.
 /// </summary>
 public class Task
 {
@@ -19,9 +19,8 @@ public class Task
         if (autoStart) Start();
     }
 
-    public void Start()
+    private void Start()
     {
-        if (Running) return;
         Running = true;
         // The runner is made on first use and again after it was destroyed (Unity's null check).
         if (runner == null)
@@ -33,25 +32,16 @@ public class Task
         runner.StartCoroutine(Run());
     }
 
-    public void Stop()
-    {
-        Running = false;
-    }
-
     /// <summary>
-    /// Steps the routine itself so that Running drops the moment it ends, and Stop takes effect at its next step.
+    /// Steps the routine itself so that Running drops the moment it ends.
     /// </summary>
     private IEnumerator Run()
     {
-        while (Running)
+        while (routine != null && routine.MoveNext())
         {
-            if (routine == null || !routine.MoveNext())
-            {
-                Running = false;
-                yield break;
-            }
             yield return routine.Current;
         }
+        Running = false;
     }
 
     private class TaskRunner : MonoBehaviour
