@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.Localization;
 
 /// <summary>
 /// Hover information set directly on an object (title, description, type and image), shown by the hover panel like an
@@ -13,10 +14,14 @@ public class HoverableComponent : MonoBehaviour, IHoverable
     public string trigger;
     public string value;
     public Sprite image;
+    [Tooltip("When set, shown as the title in place of title.")]
+    public LocalizedString titleLoc;
+    [Tooltip("When set, shown as the description in place of description.")]
+    public string descriptionLoc;
 
-    public string GetTitleText(HoverableModifier hoverableModifier = null) => title;
+    public string GetTitleText(HoverableModifier hoverableModifier = null) => titleLoc != null && !titleLoc.IsEmpty ? titleLoc.GetLocalizedString() : title;
 
-    public string GetDescriptionText(HoverableModifier hoverableModifier = null) => description;
+    public string GetDescriptionText(HoverableModifier hoverableModifier = null) => !string.IsNullOrEmpty(descriptionLoc) ? descriptionLoc : description;
 
     public string GetTypeText(HoverableModifier hoverableModifier = null) => type;
 

@@ -614,7 +614,7 @@ public class RunCompletedPanel : MenuPanel
         {
             try
             {
-                if (Singleton.Instance.buildManager.buildMode != BuildMode.Release)
+                if (Singleton.Instance.buildManager.buildMode != BuildManager.BuildMode.Release)
                 {
                     useTestBosses = true;
                 }

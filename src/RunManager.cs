@@ -32,6 +32,7 @@ public class RunManager : MonoBehaviour
         public double runTime;
         public double highestRoundScore;
         public double totalBonkValue;
+        public PetDefinition petDefinition;
     }
 
     /// <summary>
@@ -147,14 +148,17 @@ public class RunManager : MonoBehaviour
             runTime = stats != null ? stats.totalRunTime : 0,
             highestRoundScore = highestRoundScore,
             totalBonkValue = totalBonkValue,
+            petDefinition = Singleton.Instance != null && Singleton.Instance.petManager != null ? Singleton.Instance.petManager.currentPet : null,
         };
         // A won run of a recorded RunData joins the save's run records.
         SaveManager save = Singleton.Instance != null ? Singleton.Instance.saveManager : null;
         if (success && save != null && currentRunData != null && currentRunData.recordRun)
         {
             TwitchModeManager twitch = Singleton.Instance.twitchModeManager;
-            save.RecordRun(currentRunData.runDataName, string.Empty, rcp.difficulty != null ? rcp.difficulty.difficultyLevel : 0,
-                null, (float)rcp.runTime, totalBonkValue, rcp.demoMode, twitch != null && twitch.IsEnabled);
+            ChaosManager chaos = Singleton.Instance.chaosManager;
+            save.RecordRun(currentRunData.runDataName, rcp.petDefinition != null ? rcp.petDefinition.dataName : string.Empty,
+                rcp.difficulty != null ? rcp.difficulty.difficultyLevel : 0,
+                chaos != null ? chaos.equippedChaosCabbages.ConvertAll(c => c.dataName) : null, (float)rcp.runTime, totalBonkValue, rcp.demoMode, twitch != null && twitch.IsEnabled);
         }
         RunFinishedEvent?.Invoke(rcp);
         RunEndedEvent?.Invoke();

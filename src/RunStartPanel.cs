@@ -36,7 +36,7 @@ public class RunStartPanel : MenuPanel
         // so it reflects the latest Twitch auth and extension availability.
         if (twitchModeToggle != null)
         {
-            twitchModeToggle.RefreshAuthAndInteractivity(forceVisual: true);
+            twitchModeToggle.RefreshAuthAndInteractivity(revertToOffIfNotEligible: true);
         }
     }
 

@@ -48,6 +48,11 @@ public class SaveManager : MonoBehaviour
         public int dayNumber;
         public List<string> storyFlags = new List<string>();
         public string seenPatchNotesVersion;
+        public List<string> unlockedTitleEffects = new List<string>();
+        public List<string> unlockedTitlePlacards = new List<string>();
+        public List<string> ownedPetIDs = new List<string>();
+        public string currentPetID;
+        public List<string> chaosCabbageIDs = new List<string>();
     }
 
     public static event Action DataLoadedEvent;
@@ -166,6 +171,24 @@ public class SaveManager : MonoBehaviour
     public void MarkCurrentPatchNotesSeen()
     {
         saveData.seenPatchNotesVersion = CurrentVersion();
+        SaveToDisk();
+    }
+
+    public bool IsEffectUnlocked(string titleName) => saveData.unlockedTitleEffects.Contains(titleName);
+
+    public void UnlockEffect(PlayerTitleEffect effect)
+    {
+        if (effect == null || IsEffectUnlocked(effect.titleName)) return;
+        saveData.unlockedTitleEffects.Add(effect.titleName);
+        SaveToDisk();
+    }
+
+    public bool IsPlacardUnlocked(string titleName) => saveData.unlockedTitlePlacards.Contains(titleName);
+
+    public void UnlockPlacard(PlayerTitlePlacard placard)
+    {
+        if (placard == null || IsPlacardUnlocked(placard.titleName)) return;
+        saveData.unlockedTitlePlacards.Add(placard.titleName);
         SaveToDisk();
     }
 }

@@ -52,6 +52,10 @@ public class Singleton : MonoBehaviour
     public TwitchModeManager twitchModeManager;
     public MusicManager musicManager;
     public SkinManager skinManager;
+    public PetManager petManager;
+    public ChaosManager chaosManager;
+    public MenuManager menuManager;
+    public PlayerTitleManager playerTitleManager;
 
     void Awake()
     {
