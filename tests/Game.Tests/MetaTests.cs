@@ -1,0 +1,188 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using TMPro;
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// Meta progression jobs: the pet taken along, chaos cabbages collected, won runs recorded with both, menu panels and
+/// name card title settings, all kept in the save.
+/// </summary>
+public class MetaTests : IDisposable
+{
+    readonly string saveFolder = "meta-tests-" + Guid.NewGuid().ToString("N");
+
+    public MetaTests() => Player.Reset();
+
+    public void Dispose()
+    {
+        string dir = Path.Combine(Application.persistentDataPath, saveFolder);
+        if (Directory.Exists(dir)) Directory.Delete(dir, true);
+    }
+
+    /// <summary>The first scene's managers on a fresh save file of this test's own.</summary>
+    Singleton Scene(params PetDefinition[] pets)
+    {
+        var s = FirstScene.Build();
+        s.petManager.petDatabase = ScriptableObject.CreateInstance<PetDatabase>();
+        s.petManager.petDatabase.allPets = new List<PetDefinition>(pets);
+        s.saveManager.saveFileName = Path.Combine(saveFolder, "save.json");
+        s.saveManager.LoadFromDisk();
+        Player.Frame();
+        return s;
+    }
+
+    static PetDefinition Pet(string id, string name)
+    {
+        var pet = ScriptableObject.CreateInstance<PetDefinition>();
+        pet.dataName = id;
+        pet.displayName = name;
+        return pet;
+    }
+
+    [Fact]
+    public void ThePetChosenShowsItsNameAndComesBackWithTheSave()
+    {
+        var hen = Pet("hen", "Hen");
+        var s = Scene(hen, Pet("cat", "Cat"));
+        var label = new GameObject("PetName");
+        label.SetActive(false);
+        var text = label.AddComponent<TextMeshProUGUI>();
+        label.AddComponent<SetTextToCurrentPet>();
+        label.SetActive(true);
+        Assert.Equal("", text.text);
+
+        s.petManager.SetCurrentPet(hen);
+        Assert.Equal("Hen", text.text);
+        Assert.True(new AnyPetEquippedRequirement().IsRequirementMet());
+
+        s.petManager.currentPet = null; // the next session reads the save
+        s.saveManager.LoadFromDisk();
+        Assert.Same(hen, s.petManager.currentPet);
+        Assert.Equal(new List<PetDefinition> { hen }, s.petManager.ownedPets);
+        Assert.Equal("Hen", text.text);
+    }
+
+    [Fact]
+    public void InTheTownOwnedPetsAppearAndTheCurrentOneFollowsThePlayer()
+    {
+        var hen = Pet("hen", "Hen");
+        hen.overworldPrefab = Player.Prefab("HenPet");
+        var s = Scene(hen);
+        s.petManager.SetCurrentPet(hen);
+        var player = new GameObject("Hero");
+        player.SetActive(false);
+        s.overworldManager.player = player.AddComponent<OverworldCharacter>();
+        player.transform.position = new Vector3(6f, 0f, 0f);
+
+        var town = new GameObject("Town");
+        town.SetActive(false);
+        town.AddComponent<Overworld_Town>();
+        town.SetActive(true);
+        Player.Frames(3);
+        var pet = GameObject.Find("Pet_hen");
+        Assert.NotNull(pet);
+
+        player.transform.position = new Vector3(10f, 0f, 0f);
+        Player.Seconds(2f);
+        Assert.Equal(s.petManager.followDistance, Vector2.Distance(pet.transform.position, player.transform.position), 2);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void AWonRunIsRecordedWithThePetAndTheChaosCabbagesCollected()
+    {
+        var hen = Pet("hen", "Hen");
+        var s = Scene(hen);
+        var cabbage = ScriptableObject.CreateInstance<ChaosCabbageSO>();
+        cabbage.dataName = "cc_hen";
+        cabbage.pet = hen;
+        s.chaosManager.chaosCabbageCollection = ScriptableObject.CreateInstance<ChaosCabbageCollection>();
+        s.chaosManager.chaosCabbageCollection.chaosCabbages = new List<ChaosCabbageSO> { cabbage };
+        var condition = new NumberChaosCabbagesEquippedCondition { minNumber = 1 };
+        Assert.False(condition.IsConditionMet());
+
+        s.petManager.SetCurrentPet(hen);
+        s.chaosManager.AddChaosCabbageToSaveFile(s.chaosManager.GetChaosCabbageFromPetDef(hen));
+        Assert.True(condition.IsConditionMet());
+        RunManager.RunCompleteParams finished = null;
+        Action<RunManager.RunCompleteParams> listener = p => finished = p;
+        RunManager.RunFinishedEvent += listener;
+        try
+        {
+            s.runManager.StartNewRun(ScriptableObject.CreateInstance<RunData>(), null);
+            s.runManager.FinishRun(true);
+        }
+        finally { RunManager.RunFinishedEvent -= listener; }
+
+        Assert.Same(hen, finished.petDefinition);
+        var record = Assert.Single(s.saveManager.GetAllRunRecords());
+        Assert.Equal("hen", record.petID);
+        Assert.Equal(new List<string> { "cc_hen" }, record.chaosCabbageIDs);
+        s.chaosManager.equippedChaosCabbages.Clear(); // the next session reads the save
+        s.saveManager.LoadFromDisk();
+        Assert.True(condition.IsConditionMet());
+    }
+
+    static MenuPanel Panel(MenuManager menus, string name)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        var panel = go.AddComponent<MenuPanel>();
+        panel.panelName = name;
+        menus.allPanels.Add(panel);
+        return panel;
+    }
+
+    [Fact]
+    public void PanelsOpenOverEachOtherAndTheCloseButtonGoesBackToThePreviousOne()
+    {
+        var s = Scene();
+        var settings = Panel(s.menuManager, "Settings");
+        var twitch = Panel(s.menuManager, "Twitch");
+        var close = new GameObject("Close");
+        close.transform.SetParent(twitch.transform);
+        close.AddComponent<Button>();
+        var closeButton = close.AddComponent<ClosePanelButton>();
+
+        s.menuManager.ShowPanel("Settings");
+        s.menuManager.ShowPanel("Twitch");
+        Assert.False(settings.gameObject.activeSelf);
+        Assert.True(twitch.gameObject.activeSelf);
+
+        closeButton.ButtonDown();
+        Assert.False(twitch.gameObject.activeSelf);
+        Assert.True(settings.gameObject.activeSelf);
+
+        s.menuManager.HideAll();
+        Assert.False(settings.gameObject.activeSelf);
+        closeButton.ButtonDown(); // nothing left to go back to
+        Assert.False(settings.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void TheRandomTitleCheckboxIsKeptInTheSave()
+    {
+        var s = Scene();
+        var go = new GameObject("RandomTop");
+        go.SetActive(false);
+        var box = go.AddComponent<RandomTitlesButton>();
+        box.checkMark = new GameObject("Check");
+        go.SetActive(true);
+        Assert.False(box.checkMark.activeSelf);
+
+        box.ButtonDown();
+        Assert.True(box.checkMark.activeSelf);
+        s.saveManager.LoadFromDisk();
+        Assert.True(s.playerTitleManager.IsTopTitleRandom());
+        Assert.False(s.playerTitleManager.IsBottomTitleRandom());
+
+        go.SetActive(false);
+        box.checkMark.SetActive(false);
+        go.SetActive(true); // shown again: reads the saved value
+        Assert.True(box.checkMark.activeSelf);
+    }
+}
