@@ -5,7 +5,8 @@ using UnityEngine;
 
 /// <summary>
 /// The player's save: saved ints, metacurrency balances, owned skins, run records, story flags, the patch notes
-/// seen and the overworld clock (hour of day and day number), kept in a JSON file under
+/// seen, the overworld clock (hour of day and day number), name card titles unlocked, pets owned and taken along and
+/// chaos cabbages collected, kept in a JSON file under
 /// Application.persistentDataPath. Loads on Awake (then raises DataLoadedEvent); every change is written through.
 /// </summary>
 public class SaveManager : MonoBehaviour

@@ -185,4 +185,47 @@ public class MetaTests : IDisposable
         go.SetActive(true); // shown again: reads the saved value
         Assert.True(box.checkMark.activeSelf);
     }
+
+    [Fact]
+    public void TitleAwardsInDialogueUnlockEachTitleOnceInTheSave()
+    {
+        var s = Scene();
+        var boxObject = new GameObject("DialogueBox");
+        boxObject.SetActive(false);
+        var box = boxObject.AddComponent<DialogueBox>();
+        box.canvasGroup = boxObject.AddComponent<CanvasGroup>();
+        box.characterImage = new GameObject("Portrait").AddComponent<Image>();
+        box.characterNameText = new GameObject("Name").AddComponent<TextMeshProUGUI>();
+        var text = new GameObject("Text");
+        box.dialogueText = text.AddComponent<TextMeshProUGUI>();
+        box.dialogueTypewriter = text.AddComponent<Febucci.UI.TypewriterByCharacter>();
+        boxObject.SetActive(true);
+        s.dialogueManager.dialogueBox = box;
+        var sparkle = ScriptableObject.CreateInstance<PlayerTitleEffect>();
+        sparkle.titleName = "sparkle";
+        var gold = ScriptableObject.CreateInstance<PlayerTitlePlacard>();
+        gold.titleName = "gold";
+        var award = new AwardTitleEffectsDialogueTask
+        {
+            effectsToAward = new List<PlayerTitleEffect> { sparkle, ScriptableObject.CreateInstance<PlayerTitleEffect>() },
+            placardsToAward = new List<PlayerTitlePlacard> { gold },
+            awardSound = new SFXInfo(),
+            waitForSkipInput = false,
+        };
+        var dialogue = ScriptableObject.CreateInstance<Dialogue>();
+        dialogue.dialogueTasks = new List<DialogueTask> { award };
+
+        s.dialogueManager.PlayDialogue(dialogue, false);
+        Player.Seconds(0.5f);
+        Assert.False(s.saveManager.IsEffectUnlocked("sparkle")); // after the notification
+        Assert.True(Player.Until(() => !s.dialogueManager.IsPlayingDialogue(), 600));
+        Assert.Empty(Player.Exceptions);
+
+        s.saveManager.LoadFromDisk();
+        Assert.Equal(new List<string> { "sparkle" }, s.saveManager.saveData.unlockedTitleEffects);
+        Assert.Equal(new List<string> { "gold" }, s.saveManager.saveData.unlockedTitlePlacards);
+        s.dialogueManager.PlayDialogue(dialogue, false); // awarded again: nothing new
+        Assert.True(Player.Until(() => !s.dialogueManager.IsPlayingDialogue(), 600));
+        Assert.Single(s.saveManager.saveData.unlockedTitleEffects);
+    }
 }
