@@ -228,4 +228,34 @@ public class MetaTests : IDisposable
         Assert.True(Player.Until(() => !s.dialogueManager.IsPlayingDialogue(), 600));
         Assert.Single(s.saveManager.saveData.unlockedTitleEffects);
     }
+
+    [Fact]
+    public void ARisingResultBarFlashesItsTickLineByTheRiseAndTheFlashFades()
+    {
+        var line = new GameObject("TickLine");
+        line.SetActive(false);
+        var sr = line.AddComponent<SpriteRenderer>();
+        sr.sharedMaterial = new Material((Shader)null);
+        var fade = line.AddComponent<FadeObject>();
+        fade.properties.Add(new FadeObject.FadeProperty { materialFloatName = "_Glow", materialFloatEndValue = 0f });
+        fade.duration = 0.5f;
+        line.SetActive(true);
+        var bar = new GameObject("Bar");
+        bar.SetActive(false);
+        bar.AddComponent<Slider>();
+        var welvezo = bar.AddComponent<WelvezoSlider>();
+        MotionTests.Set(welvezo, "tickLine", fade);
+        bar.SetActive(true);
+
+        welvezo.UpdateValue(0.5f); // a rise of 0.5 of 0..1 maps to 5.5 of 1..10
+        Assert.Equal(5.5f, sr.material.GetFloat("_Glow"), 3);
+        Player.Seconds(0.25f);
+        Assert.InRange(sr.material.GetFloat("_Glow"), 1.5f, 4f);
+        Player.Seconds(0.5f);
+        Assert.Equal(0f, sr.material.GetFloat("_Glow"));
+
+        welvezo.UpdateValue(0.4f); // falling does not tick
+        Player.Frame();
+        Assert.Equal(0f, sr.material.GetFloat("_Glow"));
+    }
 }
