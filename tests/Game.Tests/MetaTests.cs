@@ -258,4 +258,59 @@ public class MetaTests : IDisposable
         Player.Frame();
         Assert.Equal(0f, sr.material.GetFloat("_Glow"));
     }
+
+    [Fact]
+    public void WalkingOntoARunStartOpensThePanelAndADifficultyButtonStartsTheRun()
+    {
+        var s = Scene();
+        var panelObject = new GameObject("RunStartPanel");
+        panelObject.SetActive(false);
+        var panel = panelObject.AddComponent<RunStartPanel>();
+        panel.panelName = "RunStart";
+        panel.runTitleText = new GameObject("Title").AddComponent<TextMeshProUGUI>();
+        panel.difficultyButtonParent = new GameObject("Buttons").transform;
+        panel.chaosCabbageParent = new GameObject("ChaosCabbages").transform;
+        var buttonPrefab = Player.Prefab("DifficultyButton", typeof(Button), typeof(HoverableComponent));
+        var label = new GameObject("Label");
+        label.AddComponent<TextMeshProUGUI>();
+        label.transform.SetParent(buttonPrefab.transform);
+        panel.difficultyButtonPrefab = buttonPrefab.GetComponent<Button>();
+        s.menuManager.allPanels.Add(panel);
+        var run = ScriptableObject.CreateInstance<RunData>();
+        run.allowChaosCabbages = false;
+        run.difficulties = new List<Difficulty>();
+        foreach (int level in new[] { 1, 3 })
+        {
+            var difficulty = ScriptableObject.CreateInstance<Difficulty>();
+            difficulty.difficultyLevel = level;
+            difficulty.hoverDescriptions.Add(new UnityEngine.Localization.LocalizedString());
+            run.difficulties.Add(difficulty);
+        }
+        var start = new GameObject("RunStartTrigger", typeof(BoxCollider2D), typeof(OW_RunStartTrigger));
+        start.GetComponent<BoxCollider2D>().isTrigger = true;
+        start.GetComponent<OW_RunStartTrigger>().runToStart = run;
+        var hero = new GameObject("Hero");
+        hero.SetActive(false);
+        hero.AddComponent<UnityEngine.AI.NavMeshAgent>();
+        hero.AddComponent<OverworldCharacter>();
+        hero.AddComponent<BoxCollider2D>();
+        hero.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+        hero.transform.position = new Vector3(5f, 0f, 0f);
+        hero.SetActive(true);
+        Player.Frames(2);
+        Assert.False(panelObject.activeSelf);
+
+        hero.transform.position = Vector3.zero;
+        Player.Frames(2);
+        Assert.True(panelObject.activeSelf);
+        Assert.Equal(2, panel.difficultyButtonParent.childCount);
+        Assert.False(panel.chaosCabbageParent.gameObject.activeSelf);
+
+        panel.difficultyButtonParent.GetChild(1).GetComponent<Button>().onClick.Invoke();
+        Assert.Same(run.difficulties[1], s.playerStats.currentDifficulty);
+        Assert.True(s.runManager.IsInRun());
+        Assert.Same(run, s.runManager.currentRunData);
+        Assert.False(panelObject.activeSelf);
+        Assert.Empty(Player.Exceptions);
+    }
 }
