@@ -56,6 +56,7 @@ public class Singleton : MonoBehaviour
     public ChaosManager chaosManager;
     public MenuManager menuManager;
     public PlayerTitleManager playerTitleManager;
+    public SurvivalManager survivalManager;
 
     void Awake()
     {
