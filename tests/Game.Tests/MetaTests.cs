@@ -186,10 +186,8 @@ public class MetaTests : IDisposable
         Assert.True(box.checkMark.activeSelf);
     }
 
-    [Fact]
-    public void TitleAwardsInDialogueUnlockEachTitleOnceInTheSave()
+    static DialogueBox DialogueBox()
     {
-        var s = Scene();
         var boxObject = new GameObject("DialogueBox");
         boxObject.SetActive(false);
         var box = boxObject.AddComponent<DialogueBox>();
@@ -199,8 +197,16 @@ public class MetaTests : IDisposable
         var text = new GameObject("Text");
         box.dialogueText = text.AddComponent<TextMeshProUGUI>();
         box.dialogueTypewriter = text.AddComponent<Febucci.UI.TypewriterByCharacter>();
+        box.itemSlotParent = new GameObject("ItemSlotParent").transform;
         boxObject.SetActive(true);
-        s.dialogueManager.dialogueBox = box;
+        return box;
+    }
+
+    [Fact]
+    public void TitleAwardsInDialogueUnlockEachTitleOnceInTheSave()
+    {
+        var s = Scene();
+        s.dialogueManager.dialogueBox = DialogueBox();
         var sparkle = ScriptableObject.CreateInstance<PlayerTitleEffect>();
         sparkle.titleName = "sparkle";
         var gold = ScriptableObject.CreateInstance<PlayerTitlePlacard>();
@@ -312,5 +318,61 @@ public class MetaTests : IDisposable
         Assert.Same(run, s.runManager.currentRunData);
         Assert.False(panelObject.activeSelf);
         Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void AtTheDemoEndThePetOffersItsChaosCabbageWhichIsCollectedOnceTaken()
+    {
+        var hen = Pet("hen", "Hen");
+        hen.itemPrefab = Player.Prefab("HenItem", typeof(Item)).GetComponent<Item>();
+        var s = Scene(hen);
+        s.petManager.SetCurrentPet(hen);
+        var box = DialogueBox();
+        s.dialogueManager.dialogueBox = box;
+        var items = s.itemManager;
+        for (int i = 0; i < 4; i++) items.itemSlots.Add(new GameObject("ItemSlot " + i).AddComponent<ItemSlot>());
+        items.itemSlotPrefab = Player.Prefab("ItemSlot", typeof(ItemSlot)).GetComponent<ItemSlot>();
+        var cabbage = ScriptableObject.CreateInstance<ChaosCabbageSO>();
+        cabbage.dataName = "cc_hen";
+        cabbage.displayName = "Feathers";
+        cabbage.pet = hen;
+        cabbage.item = Player.Prefab("FeatherPerk", typeof(Item)).GetComponent<Item>();
+        s.playerStats.coins = 3; // the perk's price
+        s.chaosManager.chaosCabbageCollection = ScriptableObject.CreateInstance<ChaosCabbageCollection>();
+        s.chaosManager.chaosCabbageCollection.chaosCabbages = new List<ChaosCabbageSO> { cabbage };
+        var task = new DemoEndDialogueTask
+        {
+            noPetLine = new DialogueLine { dialogueLine = "No pet." },
+            petChoosesLine = new DialogueLine { dialogueLine = "Your pet picks..." },
+            petChoseLine = new DialogueLine { dialogueLine = "This one!" },
+            postCCAddLine = new DialogueSequenceTask { dialogueTasks = new List<DialogueTask>() },
+        };
+
+        s.dialogueManager.PlayDialogueTask(task, false);
+        Assert.True(ClickUntil(() => box.itemSlotParent.GetComponentInChildren<Item>() != null));
+        var perk = box.itemSlotParent.GetComponentInChildren<Item>();
+        Player.Seconds(1f);
+        Assert.Empty(s.chaosManager.equippedChaosCabbages); // waits for the player to take it
+
+        Assert.True(items.TryMoveItem(perk, items.itemSlots[0]));
+        Assert.True(ClickUntil(() => box.dialogueText.text.Contains("Feathers")));
+        Assert.Equal("You collected the Chaos Cabbage of Feathers!", box.dialogueText.text);
+        Assert.True(ClickUntil(() => !s.dialogueManager.IsPlayingDialogue()));
+        Assert.Equal(new List<ChaosCabbageSO> { cabbage }, s.chaosManager.equippedChaosCabbages);
+        Assert.Contains("cc_hen", s.saveManager.saveData.chaosCabbageIDs);
+        Assert.Same(perk, items.itemSlots[0].currentItem);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    /// <summary>Clicks every few frames (skipping and advancing dialogue lines) until the condition holds.</summary>
+    static bool ClickUntil(Func<bool> condition)
+    {
+        for (int i = 0; i < 300; i++)
+        {
+            if (condition()) return true;
+            Input.Click();
+            Player.Frames(3);
+        }
+        return condition();
     }
 }
