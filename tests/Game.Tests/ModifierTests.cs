@@ -272,4 +272,41 @@ public class ModifierTests
         feature.StopTwitchFeature();
         Assert.Equal(blueprint.mapLayers, generator.GenerateLayers(blueprint));
     }
+
+    [Fact]
+    public void ASecondHitSendsASwoopRoundTheFirstThatBonksTheCabbageOnItsCircleAndTheRulerFadesBackToItsPool()
+    {
+        Item item = null;
+        var board = new ItemBoard(b =>
+        {
+            var effect = new SwoopAndBonkItemEffect { bonkPower = 2d, swoopDuration = 0.5f, measuringFadeDuration = 0.1f, maxTickCount = 4 };
+            effect.swoopAndBonkPooledObject = b.Pooled(Player.Prefab("Swoop", typeof(SwoopAndBonk)));
+            effect.measuringLineRenderer = b.Pooled(Player.Prefab("Ruler", typeof(LineRenderer), typeof(GenericLineRenderer)));
+            effect.measuringText = b.Pooled(Player.Prefab("Distance", typeof(TMPro.TextMeshPro), typeof(GenericSpawnableText)));
+            var prefab = Player.Prefab("Boomerang", typeof(Item)).GetComponent<Item>();
+            prefab.effects.Add(effect);
+            item = b.Give(prefab, 0);
+        });
+        var go = new GameObject("Cabbage");
+        go.SetActive(false);
+        go.transform.position = new Vector3(2f, 2f, 0f);
+        go.AddComponent<CircleCollider2D>().radius = 0.3f;
+        Cabbage cabbage = go.AddComponent<Cabbage>();
+        go.SetActive(true);
+
+        board.Fire();
+        Ball ball = board.gsm.activeBalls[0];
+        Assert.True(item.TryTriggerItem(new TriggerContext { ball = ball, point = new Vector2(0f, 2f) }));
+        GenericLineRenderer ruler = Object.FindFirstObjectByType<GenericLineRenderer>();
+        Player.Frame();
+        Assert.Equal(new Vector3(0f, 2f, 0f), ruler.line.GetPosition(0));
+
+        Assert.True(item.TryTriggerItem(new TriggerContext { ball = ball, point = new Vector2(0f, 0f) }));
+        Player.Seconds(0.6f);
+
+        Assert.Equal(2d, cabbage.points);
+        Assert.False(ruler.gameObject.activeSelf);
+        Assert.Null(Object.FindFirstObjectByType<SwoopAndBonk>());
+        Assert.Empty(Player.Exceptions);
+    }
 }
