@@ -309,4 +309,71 @@ public class ModifierTests
         Assert.Null(Object.FindFirstObjectByType<SwoopAndBonk>());
         Assert.Empty(Player.Exceptions);
     }
+
+    [Fact]
+    public void AVoodooDollsBonkMultGrowsWithEachItemSentToTheGraveyardAndItsNextDollsAddIt()
+    {
+        Item pebble = null;
+        var board = new ItemBoard(b =>
+        {
+            var spawn = new SpawnPooledObjectItemEffect
+            {
+                pooledObject = b.Pooled(TriggerPrefab("Doll", typeof(AddBonkMultOnCollide))),
+                xRange = new Vector2(3f, 3f), yRange = new Vector2(0f, 0f),
+                objectModifiers = new List<SpawnedObjectModifier> { new VoodooDollModifier { initialBonkMultAdd = 1d, bonkMultAddPerItemDestroyed = 0.5d } }
+            };
+            var prefab = Player.Prefab("Voodoo", typeof(Item)).GetComponent<Item>();
+            prefab.triggers.Add(new AimStateEnteredTrigger());
+            prefab.effects.Add(spawn);
+            b.Give(prefab, 0);
+            pebble = b.Give(ItemBoard.ItemPrefab("Pebble", null), 1);
+        });
+        var go = new GameObject("Cabbage");
+        go.SetActive(false);
+        go.transform.position = new Vector3(3f, 0f, 0f);
+        go.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+        go.AddComponent<CircleCollider2D>().radius = 0.3f;
+        Cabbage cabbage = go.AddComponent<Cabbage>();
+        go.SetActive(true);
+        Player.Frames(2);
+        Assert.Equal(2d, cabbage.bonkMultiplier);
+
+        Assert.True(board.items.DestroyItem(pebble));
+        board.Fire();
+        Assert.True(Player.Until(() => board.gsm.currentState is GameStateMachine.AimState));
+        Player.Frames(2);
+
+        Assert.Equal(3.5d, cabbage.bonkMultiplier, 6);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void AFishChasesTheBallThatSwimsThroughItAndOnlyAddsBonkMultWhileChasing()
+    {
+        PooledObjectData fish = null;
+        var board = new CabbageBoard(setupBoard: b =>
+        {
+            var prefab = TriggerPrefab("Fish", typeof(Rigidbody2D), typeof(AddBonkMultOnCollide), typeof(FlockingFollower));
+            prefab.GetComponent<CircleCollider2D>().radius = 2f;
+            prefab.GetComponent<Rigidbody2D>().gravityScale = 0f;
+            prefab.GetComponent<FlockingFollower>().noiseStrength = 0f;
+            fish = b.Pooled(prefab);
+            prefab.GetComponent<FlockingFollower>().pooledObjectData = fish;
+        });
+        var follower = fish.Spawn(new Vector2(1.5f, 1f)).GetComponent<FlockingFollower>();
+        var addBonkMult = follower.GetComponent<AddBonkMultOnCollide>();
+        var body = follower.GetComponent<Rigidbody2D>();
+        Player.Frames(2);
+        Assert.False(addBonkMult.addBonkMultEnabled);
+
+        board.Fire(new Vector2(0f, 0f));
+        Assert.True(Player.Until(() => addBonkMult.addBonkMultEnabled));
+        Player.Frames(2);
+        Assert.True(body.linearVelocity.x < 0f);
+
+        Assert.True(Player.Until(() => !GameStateMachine.IsInBounceState()));
+        Player.Frames(2);
+        Assert.Equal(Vector2.zero, body.linearVelocity);
+        Assert.Empty(Player.Exceptions);
+    }
 }
