@@ -61,6 +61,9 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
+            foreach (RequireComponent required in type.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (var requiredType in required.Types)
+                    if (requiredType != null && GetComponent(requiredType) == null) AddComponent(requiredType);
             var c = Cloner.FillDefaults((Component)Activator.CreateInstance(type));
             if (c is Transform t) { AttachTransform(t); return t; }
             c.owner = this;
