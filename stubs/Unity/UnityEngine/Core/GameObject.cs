@@ -63,7 +63,7 @@ namespace UnityEngine
         {
             foreach (RequireComponent required in type.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (var requiredType in required.Types)
-                    if (requiredType != null && GetComponent(requiredType) == null) AddComponent(requiredType);
+                    if (requiredType != null && !requiredType.IsAbstract && GetComponent(requiredType) == null) AddComponent(requiredType);
             var c = Cloner.FillDefaults((Component)Activator.CreateInstance(type));
             if (c is Transform t) { AttachTransform(t); return t; }
             c.owner = this;
