@@ -90,21 +90,11 @@ public class Ball : MonoBehaviour, ISpawnBehavior
         ClearApexBoosts();
         BallDisabledEvent?.Invoke(this);
 
-        ObjectPoolManager pool = PoolListing(Singleton.Instance != null ? Singleton.Instance.objectPoolManager : null)
-                                 ?? PoolListing(GameSingleton.Instance != null ? GameSingleton.Instance.objectPoolManager : null);
+        ObjectPoolManager pool = ObjectPoolManager.Listing(pooledObjectReference);
         if (pool != null && pool.IsInitialized)
         {
             pool.ReturnToPoolDeferred(pooledObjectReference, gameObject);
         }
-    }
-
-    /// <summary>
-    /// The pool manager if it lists this ball's pool entry (the one it was spawned from), else null.
-    /// </summary>
-    ObjectPoolManager PoolListing(ObjectPoolManager pool)
-    {
-        if (pool == null || pooledObjectReference == null) return null;
-        return pool.pooledObjectsList.Exists(e => e != null && e.objectData == pooledObjectReference) ? pool : null;
     }
 
     void FixedUpdate()

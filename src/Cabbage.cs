@@ -134,32 +134,11 @@ public class Cabbage : MonoBehaviour, IBonkable, ISpawnBehavior
         {
             GameSingleton.Instance.gameStateMachine.RemoveActiveCabbage(this);
         }
-        ObjectPoolManager mgr = GetPoolManager();
+        ObjectPoolManager mgr = ObjectPoolManager.Listing(pooledObjectReference);
         if (mgr != null && mgr.IsInitialized && pooledObjectReference != null)
         {
             mgr.ReturnToPoolDeferred(pooledObjectReference, gameObject);
         }
-    }
-
-    /// <summary>
-    /// The pool manager that lists this cabbage's pool entry, looked up as PooledObjectData.Spawn does.
-    /// </summary>
-    ObjectPoolManager GetPoolManager()
-    {
-        if (pooledObjectReference == null) return null;
-        if (Singleton.Instance != null && Lists(Singleton.Instance.objectPoolManager)) return Singleton.Instance.objectPoolManager;
-        if (GameSingleton.Instance != null && Lists(GameSingleton.Instance.objectPoolManager)) return GameSingleton.Instance.objectPoolManager;
-        return null;
-    }
-
-    bool Lists(ObjectPoolManager mgr)
-    {
-        if (mgr == null) return false;
-        foreach (var entry in mgr.pooledObjectsList)
-        {
-            if (entry != null && entry.objectData == pooledObjectReference) return true;
-        }
-        return false;
     }
 
     void Update()

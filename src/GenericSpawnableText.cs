@@ -75,23 +75,8 @@ public class GenericSpawnableText : MonoBehaviour
 
     void Despawn()
     {
-        ObjectPoolManager mgr = null;
-        if (pooledObjectData != null)
-        {
-            mgr = FindPoolListing(Singleton.Instance != null ? Singleton.Instance.objectPoolManager : null)
-                  ?? FindPoolListing(GameSingleton.Instance != null ? GameSingleton.Instance.objectPoolManager : null);
-        }
+        ObjectPoolManager mgr = ObjectPoolManager.Listing(pooledObjectData);
         if (mgr != null) mgr.ReturnToPool(pooledObjectData, gameObject);
         else gameObject.SetActive(false);
-    }
-
-    ObjectPoolManager FindPoolListing(ObjectPoolManager mgr)
-    {
-        if (mgr == null) return null;
-        foreach (var entry in mgr.pooledObjectsList)
-        {
-            if (entry != null && entry.objectData == pooledObjectData) return mgr;
-        }
-        return null;
     }
 }

@@ -27,6 +27,21 @@ public class ObjectPoolManager : MonoBehaviour
     readonly Dictionary<PooledObjectData, Pool> pools = new Dictionary<PooledObjectData, Pool>();
     readonly List<(PooledObjectData data, GameObject go)> deferred = new List<(PooledObjectData, GameObject)>();
 
+    /// <summary>
+    /// The pool manager that lists this pooled asset, looked up in the order PooledObjectData.Spawn uses
+    /// (the Singleton's, then the game scene's), or null.
+    /// </summary>
+    public static ObjectPoolManager Listing(PooledObjectData data)
+    {
+        if (data == null) return null;
+        if (Singleton.Instance != null && Lists(Singleton.Instance.objectPoolManager, data)) return Singleton.Instance.objectPoolManager;
+        if (GameSingleton.Instance != null && Lists(GameSingleton.Instance.objectPoolManager, data)) return GameSingleton.Instance.objectPoolManager;
+        return null;
+    }
+
+    static bool Lists(ObjectPoolManager mgr, PooledObjectData data)
+        => mgr != null && mgr.pooledObjectsList.Exists(e => e != null && e.objectData == data);
+
     void Awake()
     {
         foreach (var entry in pooledObjectsList)
