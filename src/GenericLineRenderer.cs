@@ -88,13 +88,6 @@ public class GenericLineRenderer : MonoBehaviour
             yield return null;
         }
         fadeRoutine = null;
-        Despawn();
-    }
-
-    void Despawn()
-    {
-        ObjectPoolManager mgr = ObjectPoolManager.Listing(pooledObjectData);
-        if (mgr != null) mgr.ReturnToPool(pooledObjectData, gameObject);
-        else gameObject.SetActive(false);
+        ObjectPoolManager.ReturnOrDeactivate(pooledObjectData, gameObject);
     }
 }

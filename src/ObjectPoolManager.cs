@@ -39,6 +39,14 @@ public class ObjectPoolManager : MonoBehaviour
         return null;
     }
 
+    /// <summary>Returns the object to the pool manager that lists its asset, or just deactivates it when none does.</summary>
+    public static void ReturnOrDeactivate(PooledObjectData data, GameObject go)
+    {
+        ObjectPoolManager mgr = Listing(data);
+        if (mgr != null) mgr.ReturnToPool(data, go);
+        else go.SetActive(false);
+    }
+
     static bool Lists(ObjectPoolManager mgr, PooledObjectData data)
         => mgr != null && mgr.pooledObjectsList.Exists(e => e != null && e.objectData == data);
 
