@@ -127,11 +127,11 @@ public class MetaTests : IDisposable
         Assert.True(condition.IsConditionMet());
     }
 
-    static MenuPanel Panel(MenuManager menus, string name)
+    internal static T Panel<T>(MenuManager menus, string name) where T : MenuPanel
     {
         var go = new GameObject(name);
         go.SetActive(false);
-        var panel = go.AddComponent<MenuPanel>();
+        var panel = go.AddComponent<T>();
         panel.panelName = name;
         menus.allPanels.Add(panel);
         return panel;
@@ -141,8 +141,8 @@ public class MetaTests : IDisposable
     public void PanelsOpenOverEachOtherAndTheCloseButtonGoesBackToThePreviousOne()
     {
         var s = Scene();
-        var settings = Panel(s.menuManager, "Settings");
-        var twitch = Panel(s.menuManager, "Twitch");
+        var settings = Panel<MenuPanel>(s.menuManager, "Settings");
+        var twitch = Panel<MenuPanel>(s.menuManager, "Twitch");
         var close = new GameObject("Close");
         close.transform.SetParent(twitch.transform);
         close.AddComponent<Button>();
