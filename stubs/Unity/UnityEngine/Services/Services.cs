@@ -34,7 +34,8 @@ namespace UnityEngine.StandIn
             Input.EndFrame();
         }
 
-        /// <summary>Runs from Player.Reset: back to one empty scene, no input held, no quit, prefs re-read from disk.</summary>
+        /// <summary>Runs from Player.Reset: back to one empty scene, no input held, no quit, prefs re-read from disk, no
+        /// locales or string tables.</summary>
         static void Reset()
         {
             pending.Clear();
@@ -43,6 +44,7 @@ namespace UnityEngine.StandIn
             Application.quitRequested = false;
             Application.openedUrls.Clear();
             PlayerPrefs.Forget();
+            Localization.Settings.LocalizationSettings.Clear();
         }
 
         /// <summary>Queues an operation: each frame its step runs until it returns true, then the operation finishes.</summary>

@@ -38,6 +38,14 @@ namespace UnityEngine.Localization.Settings
                 SelectedLocaleChanged?.Invoke(value);
             }
         }
+
+        /// <summary>No locales, tables or selection, as before the host or a test fills them (Player.Reset calls this).</summary>
+        internal static void Clear()
+        {
+            AvailableLocales.Locales.Clear();
+            StringDatabase.Clear();
+            s_SelectedLocale = null;
+        }
     }
 
     /// <summary>Stand-in for Unity Localization's LocalesProvider: the locales the game offers.</summary>

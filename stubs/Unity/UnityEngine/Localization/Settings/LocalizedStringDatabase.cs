@@ -22,6 +22,8 @@ namespace UnityEngine.Localization.Settings
             return table.AddEntry(key, value);
         }
 
+        internal void Clear() => m_Tables.Clear();
+
         /// <summary>The table of the collection for locale (default: the selected locale), or null when there is none.</summary>
         public StringTable GetTable(TableReference tableReference, Locale locale = null)
         {
