@@ -1,0 +1,108 @@
+using System;
+using System.IO;
+using MoreMountains.Feedbacks;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Rendering.Universal;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// Screens, buttons and camera: the pointer's buttons through 2D physics, the buttons' actions, slider labels, the
+/// load screen over a scene swap, the camera's controllers, shakers, the CRT effect and objects locked to the camera.
+/// </summary>
+public class ScreenTests : IDisposable
+{
+    public ScreenTests() => Player.Reset();
+
+    public void Dispose() => Player.Reset();
+
+    /// <summary>The first scene with its main camera (orthographic, size 5) at z -10 under a rig at the origin, and the
+    /// button behaviour manager.</summary>
+    static (Singleton s, Camera cam) Scene()
+    {
+        var rig = new GameObject("CameraRig");
+        var camObject = new GameObject("Main Camera") { tag = "MainCamera" };
+        camObject.transform.SetParent(rig.transform);
+        camObject.transform.localPosition = new Vector3(0f, 0f, -10f);
+        var cam = camObject.AddComponent<Camera>();
+        cam.orthographicSize = 5f;
+        var s = FirstScene.Build();
+        new GameObject("ButtonBehaviorManager").AddComponent<ButtonBehaviorManager>();
+        return (s, cam);
+    }
+
+    /// <summary>A world-space button: a 1x1 box collider at the point, with the behaviours given.</summary>
+    static GameObject Button(string name, Vector2 at, params Type[] behaviours)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        go.transform.position = at;
+        go.AddComponent<BoxCollider2D>();
+        foreach (var t in behaviours) go.AddComponent(t);
+        go.SetActive(true);
+        return go;
+    }
+
+    /// <summary>The player moves the pointer over the world point and lets a few frames pass.</summary>
+    static void PointAt(Camera cam, Vector2 world)
+    {
+        Vector3 viewport = cam.WorldToViewportPoint(world);
+        Input.SetMousePosition(new Vector2(viewport.x * cam.pixelWidth, viewport.y * cam.pixelHeight));
+        Player.Frames(2);
+    }
+
+    static void Click()
+    {
+        Input.Click();
+        Player.Frame();
+    }
+
+    [Fact]
+    public void APointerOverAButtonSendsEnterAndAClickDownAndLeavingItSendsExit()
+    {
+        var (s, cam) = Scene();
+        var play = Button("Play", new Vector2(2f, 1f), typeof(ButtonFX), typeof(CustomButton));
+        int clicks = 0;
+        play.GetComponent<CustomButton>().eventOnClick.AddListener(() => clicks++);
+
+        PointAt(cam, new Vector2(2.3f, 0.8f));
+        Player.Seconds(0.5f);
+        Assert.Equal(1.15f, play.transform.localScale.x, 2);
+        Click();
+        Assert.Equal(1, clicks);
+
+        PointAt(cam, new Vector2(-3f, -3f));
+        Player.Seconds(0.5f);
+        Assert.Equal(1f, play.transform.localScale.x, 2);
+        Click();
+        Assert.Equal(1, clicks);
+    }
+
+    [Fact]
+    public void WhileAPanelIsOpenOnlyItsButtonsTakeThePointerAndItsCloseButtonClosesIt()
+    {
+        var (s, cam) = Scene();
+        int behindClicks = 0;
+        Button("Behind", Vector2.zero, typeof(CustomButton)).GetComponent<CustomButton>().eventOnClick.AddListener(() => behindClicks++);
+        var panelObject = new GameObject("Settings");
+        panelObject.SetActive(false);
+        var panel = panelObject.AddComponent<MenuPanel>();
+        panel.panelName = "Settings";
+        s.menuManager.allPanels.Add(panel);
+        var close = Button("Close", Vector2.zero, typeof(Button), typeof(ClosePanelButton));
+        close.transform.SetParent(panelObject.transform);
+
+        s.menuManager.ShowPanel("Settings");
+        PointAt(cam, Vector2.zero);
+        Click();
+        Assert.False(panelObject.activeSelf);
+        Assert.Equal(0, behindClicks);
+
+        PointAt(cam, new Vector2(0.2f, 0f));
+        Click();
+        Assert.Equal(1, behindClicks);
+    }
+}
