@@ -74,10 +74,23 @@ public class SaveManager : MonoBehaviour
         DataLoadedEvent?.Invoke();
     }
 
-    public void SaveToDisk()
+    System.Threading.Tasks.Task backgroundWrite = System.Threading.Tasks.Task.CompletedTask;
+
+    /// <summary>
+    /// Writes the save file. In the background the game goes on while the file is written; quitting passes false, so
+    /// the file is whole before the game closes. A write waits for the background write before it.
+    /// </summary>
+    public void SaveToDisk(bool inBackground = false)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(SavePath));
-        File.WriteAllText(SavePath, JsonUtility.ToJson(saveData));
+        string path = SavePath, json = JsonUtility.ToJson(saveData);
+        backgroundWrite.Wait();
+        void Write()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, json);
+        }
+        if (inBackground) backgroundWrite = System.Threading.Tasks.Task.Run(Write);
+        else Write();
     }
 
     public int GetSavedInt(string key, int defaultValue = 0)

@@ -105,4 +105,28 @@ public class ScreenTests : IDisposable
         Click();
         Assert.Equal(1, behindClicks);
     }
+
+    [Fact]
+    public void TheQuitButtonWritesTheSaveThenAsksToQuit()
+    {
+        var (s, cam) = Scene();
+        string folder = "screen-tests-" + Guid.NewGuid().ToString("N");
+        s.saveManager.saveFileName = Path.Combine(folder, "save.json");
+        s.saveManager.saveData.dayNumber = 12;
+        Button("Quit", new Vector2(-2f, 2f), typeof(QuitGameButton));
+        try
+        {
+            PointAt(cam, new Vector2(-2f, 2f));
+            Assert.False(Services.QuitRequested);
+            Click();
+            Assert.True(Services.QuitRequested);
+            s.saveManager.saveData.dayNumber = 0;
+            s.saveManager.LoadFromDisk();
+            Assert.Equal(12, s.saveManager.saveData.dayNumber);
+        }
+        finally
+        {
+            Directory.Delete(Path.Combine(Application.persistentDataPath, folder), true);
+        }
+    }
 }
