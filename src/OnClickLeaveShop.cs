@@ -1,10 +1,15 @@
 using UnityEngine;
 
 /// <summary>
-/// Start and Update are empty, so this component currently does nothing at runtime.
+/// The shop's leave button: a click finishes the shop's map point, as any finished point does.
 /// </summary>
-public class OnClickLeaveShop : MonoBehaviour
+public class OnClickLeaveShop : MonoBehaviour, IButtonBehavior
 {
+    public void ButtonDown()
+    {
+        Singleton.Instance.runManager.ExitMapPoint();
+    }
+
     void Start()
     {
         

@@ -129,4 +129,27 @@ public class ScreenTests : IDisposable
             Directory.Delete(Path.Combine(Application.persistentDataPath, folder), true);
         }
     }
+
+    [Fact]
+    public void TheShopsLeaveButtonFinishesTheShopPoint()
+    {
+        var (s, cam) = Scene();
+        var shop = ScriptableObject.CreateInstance<MapPoint>();
+        MapPoint exited = null;
+        Action<MapPoint> onExit = p => exited = p;
+        RunManager.MapPointExitedEvent += onExit;
+        try
+        {
+            s.runManager.EnterMapPoint(shop);
+            Button("Leave", new Vector2(3f, -2f), typeof(OnClickLeaveShop));
+            PointAt(cam, new Vector2(3f, -2f));
+            Click();
+            Assert.Same(shop, exited);
+            Assert.Null(s.runManager.currentMapPoint);
+        }
+        finally
+        {
+            RunManager.MapPointExitedEvent -= onExit;
+        }
+    }
 }
