@@ -152,4 +152,36 @@ public class ScreenTests : IDisposable
             RunManager.MapPointExitedEvent -= onExit;
         }
     }
+
+    [Fact]
+    public void SliderLabelsShowTheirValues()
+    {
+        var go = new GameObject("Volume");
+        go.SetActive(false);
+        var slider = go.AddComponent<Slider>();
+        slider.value = 0.25f;
+        var number = go.AddComponent<SliderNumber>();
+        number.format = "F2";
+        number.tmpText = new GameObject("Value").AddComponent<TextMeshProUGUI>();
+        go.SetActive(true);
+        Player.Frame();
+        Assert.Equal("0.25", number.tmpText.text);
+        slider.value = 0.5f;
+        Assert.Equal("0.50", number.tmpText.text);
+
+        var bar = new GameObject("RunTime");
+        bar.SetActive(false);
+        bar.AddComponent<Slider>();
+        var label = bar.AddComponent<WelvezoSlider>();
+        var text = new GameObject("Label").AddComponent<TextMeshProUGUI>();
+        MotionTests.Set(label, "valueTMP", text);
+        MotionTests.Set(label, "labelMode", WelvezoSlider.LabelMode.Time);
+        bar.SetActive(true);
+        label.SetNormalizedDisplayRange(0, 3600);
+        label.UpdateValue(0.75f);
+        Assert.Equal("45:00", text.text);
+        label.UpdateValue(1.5f); // clamped to the bar's 0..1
+        Assert.Equal("1:00:00", text.text);
+        Assert.Equal(1f, label.CurrentValue);
+    }
 }
