@@ -184,4 +184,46 @@ public class ScreenTests : IDisposable
         Assert.Equal("1:00:00", text.text);
         Assert.Equal(1f, label.CurrentValue);
     }
+
+    [Fact]
+    public void TheLoadScreenFadesInOverTheSwapLoadsTheSceneAndFadesOutWhileTheUIBlocksThePointer()
+    {
+        var (s, cam) = Scene();
+        var canvas = new GameObject("LoadCanvas").AddComponent<Canvas>();
+        var overlay = new GameObject("Overlay", typeof(RectTransform));
+        overlay.transform.SetParent(canvas.transform);
+        overlay.transform.position = new Vector3(960f, 540f, 0f);
+        ((RectTransform)overlay.transform).sizeDelta = new Vector2(1920f, 1080f);
+        overlay.AddComponent<Image>();
+        var group = overlay.AddComponent<CanvasGroup>();
+        overlay.SetActive(false);
+        new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+        s.loadScreenManager.loadScreenCanvasGroup = group;
+        int built = 0;
+        SceneManager.Builders["Minigame"] = () => { built++; new GameObject("MinigameRoot").AddComponent<SetActiveSceneOnAwake>(); };
+        SceneManager.LoadScene("Minigame", LoadSceneMode.Additive);
+        Player.Frames(2);
+        Scene old = SceneManager.GetActiveScene();
+        Assert.Equal("Minigame", old.name);
+        Input.SetMousePosition(new Vector2(400f, 300f));
+        Assert.False(UIBlocker.IsPointerOverUI());
+
+        s.loadScreenManager.UnloadAndLoadSceneWithFade(old);
+        Player.Frame();
+        Assert.True(s.loadScreenManager.IsShowing);
+        Assert.True(UIBlocker.IsPointerOverUI());
+        float alphaAtUnload = -1f;
+        Player.Until(() =>
+        {
+            if (alphaAtUnload < 0f && !old.isLoaded) alphaAtUnload = group.alpha;
+            return !s.loadScreenManager.IsShowing;
+        });
+        Assert.Equal(1f, alphaAtUnload);
+        Assert.Equal(2, built);
+        Scene now = SceneManager.GetActiveScene();
+        Assert.Equal("Minigame", now.name);
+        Assert.NotEqual(old, now);
+        Assert.False(overlay.activeSelf);
+        Assert.False(UIBlocker.IsPointerOverUI());
+    }
 }
