@@ -40,6 +40,10 @@ public class CameraManager : MonoBehaviour
         }
     }
 
+    // Entering the game scene puts the default game camera back (after the overworld or a minigame had their own).
+    private void OnEnable() => GameSingleton.GameSceneEnteredEvent += SetToDefaultGameCam;
+    private void OnDisable() => GameSingleton.GameSceneEnteredEvent -= SetToDefaultGameCam;
+
     private void LateUpdate()
     {
         // Delegate each frame’s camera logic to the current controller

@@ -226,4 +226,46 @@ public class ScreenTests : IDisposable
         Assert.False(overlay.activeSelf);
         Assert.False(UIBlocker.IsPointerOverUI());
     }
+
+    [Fact]
+    public void EnteringTheGameSceneSwitchesToTheStaticCameraThatHoldsItsViewAndLockedObjectsFollowTheRig()
+    {
+        var (s, cam) = Scene();
+        var manager = s.cameraManager;
+        Transform rig = cam.transform.parent;
+        Assert.Same(cam, manager.mainCamera);
+        Assert.Same(rig, manager.cameraRig);
+        var boardCam = new GameObject("BoardCamera").AddComponent<StaticCameraController>();
+        boardCam.useCurrentPositionAsStatic = false;
+        boardCam.staticPosition = new Vector3(0f, 2f, 0f);
+        boardCam.orthographicSize = 8f;
+        manager.defaultStaticCameraController = boardCam;
+        var hud = new GameObject("Hud").AddComponent<LockToCameraPosition>();
+        hud.lockMode = LockToCameraPosition.LockMode.position;
+        hud.positionOffset = new Vector3(0f, -4f, 0f);
+        var frame = new GameObject("Frame");
+        frame.SetActive(false);
+        frame.transform.position = new Vector3(1f, 1f, 3f);
+        frame.AddComponent<LockToCameraPosition>().positionOffset = new Vector3(0f, 1f, 0f);
+
+        new GameObject("Game").AddComponent<GameSingleton>();
+        Assert.Same(boardCam, manager.currentController);
+        rig.position = new Vector3(5f, 5f, 0f);
+        Player.Frame();
+        Assert.Equal(new Vector3(0f, 2f, 0f), rig.position);
+        Assert.Equal(8f, cam.orthographicSize);
+        Assert.Equal(new Vector3(0f, -2f, 0f), hud.transform.position);
+        frame.SetActive(true);
+        Assert.Same(rig, frame.transform.parent);
+        Assert.Equal(new Vector3(0f, 3f, 3f), frame.transform.position);
+
+        var overview = new GameObject("Overview").AddComponent<StaticCameraController>();
+        overview.orthographicSize = 12f;
+        rig.position = new Vector3(-4f, 0f, 0f);
+        manager.ChangeCameraController(overview);
+        Player.Frame();
+        Assert.Equal(new Vector3(-4f, 0f, 0f), rig.position);
+        Assert.Equal(12f, cam.orthographicSize);
+        Assert.Equal(new Vector3(-4f, -4f, 0f), hud.transform.position);
+    }
 }
