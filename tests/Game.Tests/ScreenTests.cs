@@ -268,4 +268,31 @@ public class ScreenTests : IDisposable
         Assert.Equal(12f, cam.orthographicSize);
         Assert.Equal(new Vector3(-4f, -4f, 0f), hud.transform.position);
     }
+
+    [Fact]
+    public void ShakesMoveTheCameraAndSettleBackAndTheScreenShakerPlaysItsFeedback()
+    {
+        var (s, cam) = Scene();
+        UnityEngine.Random.InitState(5);
+        var shaker = cam.gameObject.AddComponent<CameraShakeSimpleScript>();
+        Button("Rumble", new Vector2(1f, 1f), typeof(CustomButton)).GetComponent<CustomButton>().eventOnClick.AddListener(shaker.ShakeCamera);
+        PointAt(cam, new Vector2(1f, 1f));
+        Click();
+        float furthest = 0f;
+        Player.Until(() =>
+        {
+            furthest = Mathf.Max(furthest, Vector3.Distance(cam.transform.localPosition, new Vector3(0f, 0f, -10f)));
+            return Time.time > 2f;
+        });
+        Assert.InRange(furthest, 0.01f, 0.25f);
+        Assert.Equal(new Vector3(0f, 0f, -10f), cam.transform.localPosition);
+
+        var feel = s.screenShaker.gameObject.AddComponent<MMF_Player>();
+        feel.FeedbacksList.Add(new MMF_Feedback { FeedbackDuration = 0.3f });
+        s.screenShaker.shakePlayer = feel;
+        s.screenShaker.ShakeScreen(2f);
+        Assert.Equal((1, 2f, true), (feel.PlayCount, feel.LastPlayIntensity, feel.IsPlaying));
+        Player.Seconds(0.4f);
+        Assert.False(feel.IsPlaying);
+    }
 }
