@@ -295,4 +295,23 @@ public class ScreenTests : IDisposable
         Player.Seconds(0.4f);
         Assert.False(feel.IsPlaying);
     }
+
+    [Fact]
+    public void ThePostProcessManagerStartsWithTheCRTEffectOffAndTogglesIt()
+    {
+        var crt = ScriptableObject.CreateInstance<CRTPostProcessFeature>();
+        var data = ScriptableObject.CreateInstance<Renderer2DData>();
+        data.rendererFeatures.Add(crt);
+        var go = new GameObject("PostProcess");
+        go.SetActive(false);
+        var manager = go.AddComponent<PostProcessManager>();
+        MotionTests.Set(manager, "rendererData", data);
+        go.SetActive(true);
+        Assert.False(crt.isActive);
+
+        manager.EnableCRTEffect();
+        Assert.True(manager.IsCRTEffectEnabled());
+        manager.DisableCRTEffect();
+        Assert.False(crt.isActive);
+    }
 }
