@@ -1,0 +1,241 @@
+using System;
+using System.Collections.Generic;
+using FMODUnity;
+using MoreMountains.Feedbacks;
+using TMPro;
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// An Emberdrift level as its scene holds it: flat ground on the Ground layer from x -2 to 12, the character (a
+/// 0.25 circle) standing at the origin, the state machine with its start, game-over and complete panels, the
+/// arena singleton, and a checkpoint at x 5. Built inactive pieces are switched on together, as a scene loads.
+/// </summary>
+internal sealed class EmberdriftLevel
+{
+    public static int Ground => LayerMask.NameToLayer("Ground");
+
+    public readonly GameObject root;
+    public readonly PlatformerStateMachine machine;
+    public readonly EmberdriftCharacterController hero;
+    public readonly EmberdriftStartPanel start;
+    public readonly EmberdriftGameOverPanel gameOver;
+    public readonly EmberdriftCompletePanel complete;
+    public readonly EmberdriftCheckpoint checkpoint;
+
+    public EmberdriftLevel(Action<EmberdriftLevel> setup = null, float groundEnd = 12f)
+    {
+        root = new GameObject("Emberdrift");
+        root.SetActive(false);
+        Box("Ground", new Vector2((groundEnd - 2f) / 2f, -0.5f), new Vector2(groundEnd + 2f, 1f), Ground);
+
+        var heroObject = Child("Hero", new Vector2(0f, 0.25f));
+        heroObject.AddComponent<Rigidbody2D>();
+        heroObject.AddComponent<CircleCollider2D>().radius = 0.25f;
+        hero = heroObject.AddComponent<EmberdriftCharacterController>();
+        hero.groundLayers = 1 << Ground;
+        hero.maxHealth = 2;
+
+        start = Panel<EmberdriftStartPanel>("StartPanel");
+        start.playButton = start.gameObject.AddComponent<Button>();
+        start.exitButton = new GameObject("Exit").AddComponent<Button>();
+        start.costText = start.gameObject.AddComponent<TextMeshProUGUI>();
+        gameOver = Panel<EmberdriftGameOverPanel>("GameOverPanel");
+        gameOver.backToMenuButton = gameOver.gameObject.AddComponent<Button>();
+        complete = Panel<EmberdriftCompletePanel>("CompletePanel");
+        complete.backToMenuButton = complete.gameObject.AddComponent<Button>();
+
+        checkpoint = Box("Checkpoint", new Vector2(5f, 0.25f), new Vector2(0.2f, 2f), 0, true).gameObject.AddComponent<EmberdriftCheckpoint>();
+        checkpoint.hitSFX = new SFXInfo();
+
+        machine = Child("Machine", Vector2.zero).AddComponent<PlatformerStateMachine>();
+        machine.character = hero;
+        machine.startPanel = start;
+        machine.gameOverPanel = gameOver;
+        machine.gameCompletePanel = complete;
+        machine.playCostDesc = new SmartDescription();
+        var arena = root.AddComponent<EmberdriftSingleton>();
+        arena.characterController = hero;
+        arena.platformerStateMachine = machine;
+        setup?.Invoke(this);
+        root.SetActive(true);
+        Player.Frame();
+    }
+
+    public GameObject Child(string name, Vector2 at)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(root.transform);
+        go.transform.position = at;
+        return go;
+    }
+
+    public BoxCollider2D Box(string name, Vector2 centre, Vector2 size, int layer, bool trigger = false)
+    {
+        var box = Child(name, centre).AddComponent<BoxCollider2D>();
+        box.size = size;
+        box.isTrigger = trigger;
+        box.gameObject.layer = layer;
+        return box;
+    }
+
+    T Panel<T>(string name) where T : Component
+    {
+        var go = Child(name, Vector2.zero);
+        return go.AddComponent<T>();
+    }
+
+    /// <summary>The player presses PLAY (a free run) and waits out the countdown.</summary>
+    public void Play()
+    {
+        start.playButton.onClick.Invoke();
+        Player.Until(() => Running, 400);
+    }
+
+    public string State => hero.GetType().GetField("currentState", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(hero)?.GetType().Name;
+
+    public bool Running => machine.currentState is PlatformerStateMachine.RunningState;
+}
+
+/// <summary>
+/// Family 12 minigames through the frame loop: the Emberdrift platformer, the marble race and the category quiz.
+/// </summary>
+public class MinigameTests : IDisposable
+{
+    public MinigameTests() => Player.Reset();
+
+    public void Dispose() => Player.Reset();
+
+    static Singleton Managers()
+    {
+        var s = FirstScene.Build();
+        s.uiManager.notificationText = new GameObject("Notification").AddComponent<TextMeshProUGUI>();
+        s.screenShaker.shakePlayer = s.screenShaker.gameObject.AddComponent<MMF_Player>();
+        return s;
+    }
+
+    [Fact]
+    public void EmberdriftStartPanelChargesItsCostCountsDownAndRunsToACheckpointWhereAFallRespawnsTheCharacter()
+    {
+        var s = Managers();
+        UnityEngine.Localization.Settings.LocalizationSettings.StringDatabase.AddEntry("Emberdrift", "en", "playCost", "Play: {stringIn}");
+        var embers = ScriptableObject.CreateInstance<Metacurrency>();
+        embers.dataName = "embers";
+        embers.tmpSpriteTag = "<sprite=1>";
+        var shown = new List<string>();
+        var level = new EmberdriftLevel(l =>
+        {
+            l.machine.playCost = new MetacurrencyCost { metacurrency = embers, amount = 3 };
+            l.machine.playCostDesc.templateLoc = new UnityEngine.Localization.LocalizedString("Emberdrift", "playCost");
+            l.machine.yKillPlane = -4f;
+        });
+        Player.Frame();
+        Assert.True(level.machine.currentState is PlatformerStateMachine.GameMenuState);
+        Assert.True(level.start.gameObject.activeSelf);
+        Assert.False(level.gameOver.gameObject.activeSelf);
+        Assert.Equal("Play: <sprite=1>3", level.start.costText.text);
+
+        s.metacurrencyManager.SetAmount(embers, 2);
+        level.start.playButton.onClick.Invoke();
+        Assert.True(level.machine.currentState is PlatformerStateMachine.GameMenuState);
+        Assert.Equal(2, s.metacurrencyManager.GetAmount(embers));
+
+        s.metacurrencyManager.SetAmount(embers, 5);
+        level.start.playButton.onClick.Invoke();
+        Assert.Equal(2, s.metacurrencyManager.GetAmount(embers));
+        Assert.False(level.start.gameObject.activeSelf);
+        Assert.True(level.machine.currentState is PlatformerStateMachine.StartCountdownState);
+        for (int i = 0; i < 200 && !level.Running; i++)
+        {
+            Player.Frame();
+            if (shown.Count == 0 || shown[^1] != s.uiManager.notificationText.text) shown.Add(s.uiManager.notificationText.text);
+        }
+        Assert.Equal(new[] { "3", "2", "1", "GO!" }, shown);
+        Assert.True(level.Running);
+
+        EmberdriftCheckpoint hit = null;
+        Action<EmberdriftCheckpoint> onHit = c => hit = c;
+        EmberdriftCheckpoint.EmberdriftCheckpointHit += onHit;
+        try
+        {
+            Assert.True(Player.Until(() => hit != null, 120));
+        }
+        finally { EmberdriftCheckpoint.EmberdriftCheckpointHit -= onHit; }
+        Assert.InRange(level.hero.transform.position.y, 0.2f, 0.3f);
+
+        bool respawned = false;
+        Action onRespawn = () => respawned = true;
+        PlatformerStateMachine.CheckpointRespawned += onRespawn;
+        try
+        {
+            Assert.True(Player.Until(() => respawned, 300));
+        }
+        finally { PlatformerStateMachine.CheckpointRespawned -= onRespawn; }
+        Assert.Equal(1, level.hero.CurrentHealth);
+        Assert.Equal(5f, level.hero.transform.position.x, 3);
+        Assert.True(level.machine.currentState is PlatformerStateMachine.ResettingToCheckpointState);
+        Assert.True(Player.Until(() => level.Running, 240));
+        Player.Seconds(0.25f);
+        Assert.InRange(level.hero.transform.position.x, 6f, 8f);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void EmberdriftJumpAirSlideAndGroundSlideKillACrateThenAGrindHitsALauncherAndTheCrateIsBackAfterTheRespawn()
+    {
+        Managers();
+        int rail = LayerMask.NameToLayer("Rail");
+        EmberdriftSpawnable crate = null;
+        EmberdriftLauncher launcher = null;
+        var level = new EmberdriftLevel(l =>
+        {
+            l.hero.slideColliderRadius = 0.15f;
+            l.hero.groundLayers = (1 << EmberdriftLevel.Ground) | (1 << rail);
+            l.Box("Rail", new Vector2(10.5f, -0.05f), new Vector2(3f, 0.1f), rail);
+            launcher = l.Box("Launcher", new Vector2(10.5f, 0.25f), new Vector2(0.4f, 0.4f), 0, true).gameObject.AddComponent<EmberdriftLauncher>();
+            var pool = l.root.GetComponent<EmberdriftSingleton>().objectPoolManager = l.root.AddComponent<ObjectPoolManager>();
+            var respawner = l.Child("Respawner", Vector2.zero).AddComponent<EmberdriftObjectRespawner>();
+            var box = l.Box("Crate", new Vector2(6.5f, 0.25f), new Vector2(0.4f, 0.4f), 0, true);
+            box.transform.SetParent(respawner.transform, true);
+            box.gameObject.AddComponent<EmberdriftKillable>();
+            crate = box.gameObject.AddComponent<EmberdriftSpawnable>();
+            crate.respawnOnCheckpoint = true;
+            crate.pooledObjectReference = ScriptableObject.CreateInstance<PooledObjectData>();
+            crate.pooledObjectReference.prefab = box.gameObject;
+            pool.pooledObjectsList.Add(new PooledObject { objectData = crate.pooledObjectReference, amountToPool = 0 });
+        }, 9f);
+        level.Play();
+        Player.Seconds(0.25f);
+        Input.Click();
+        Player.Frame();
+        Assert.Equal("JumpingState", level.State);
+        Assert.Equal(new Vector2(8f, 10f), level.hero.rb.linearVelocity);
+
+        Player.Seconds(0.2f);
+        Input.Click();
+        Player.Frame();
+        Assert.Equal("AirSlidingState", level.State);
+        Assert.True(12f * new Vector2(1f, -1f).normalized == level.hero.rb.linearVelocity);
+        Assert.True(Player.Until(() => level.State == "GroundSlidingState", 30));
+        Assert.True(level.hero.CanKill());
+        Assert.Equal(0.15f, level.hero.circleCollider.radius);
+        Assert.True(Player.Until(() => level.State == "RunningState", 30));
+        Assert.False(crate.gameObject.activeSelf);
+        Assert.Equal(0.25f, level.hero.circleCollider.radius);
+
+        Assert.True(Player.Until(() => level.State == "GrindingState", 30));
+        Player.Frame();
+        Assert.Equal(12f, level.hero.rb.linearVelocity.x, 3);
+        Assert.True(Player.Until(() => !launcher.gameObject.activeSelf, 30));
+        Assert.InRange(level.hero.rb.linearVelocity.y, 14f, 15f);
+        Assert.True(Player.Until(() => level.hero.transform.position.y > 2f, 30));
+        Assert.Equal("FallingState", level.State);
+
+        Assert.True(Player.Until(() => level.machine.currentState is PlatformerStateMachine.ResettingToCheckpointState, 300));
+        Assert.True(crate.gameObject.activeInHierarchy);
+        Assert.Equal(new Vector3(6.5f, 0.25f, 0f), crate.transform.position);
+        Assert.Empty(Player.Exceptions);
+    }
+}
