@@ -11,13 +11,13 @@ public static class GameScene
 {
     public static GameStateMachine Build(Singleton singleton, double firstRoundGoal)
     {
-        var cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
-        cameraObject.transform.position = new Vector3(0f, 0f, -10f);
-        cameraObject.AddComponent<Camera>().orthographicSize = 8f;
+        MainCamera();
 
-        var difficulty = ScriptableObject.CreateInstance<Difficulty>();
-        difficulty.firstRoundGoal = firstRoundGoal;
-        singleton.playerStats.currentDifficulty = difficulty;
+        if (singleton.playerStats.currentDifficulty == null)
+        {
+            singleton.playerStats.currentDifficulty = ScriptableObject.CreateInstance<Difficulty>();
+            singleton.playerStats.currentDifficulty.firstRoundGoal = firstRoundGoal;
+        }
 
         var floaterPrefab = Player.Prefab("PopFloater", typeof(TextMeshPro), typeof(Floater));
         floaterPrefab.GetComponent<Floater>().text = floaterPrefab.GetComponent<TextMeshPro>();
@@ -64,6 +64,14 @@ public static class GameScene
 
         game.SetActive(true);
         return gsm;
+    }
+
+    /// <summary>The scene's main camera, looking at the origin.</summary>
+    public static void MainCamera()
+    {
+        var cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
+        cameraObject.transform.position = new Vector3(0f, 0f, -10f);
+        cameraObject.AddComponent<Camera>().orthographicSize = 8f;
     }
 
     static GameObject Child(GameObject parent, string name, Vector2 position)

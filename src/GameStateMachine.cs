@@ -11,8 +11,9 @@ using UnityEngine;
 /// score; it ends when no ball is left in play (fallen through the floor, killed, timed out or stopped with
 /// StopTry). Then the next ball is aimed, or, with no balls or cabbages left, the round is scored: the round score is
 /// banked against the round goal (met, over-hit by a multiple, or missed, which costs a life or, in health mode, the
-/// shortfall from health). The board is cleared and the next round (next map layer) follows, or the try ends when
-/// no life or health is left, which also finishes a run in progress as failed.
+/// shortfall from health). The board is cleared and the next round (next map layer) follows, or, at a map point,
+/// the point is left for the map; the try ends when no life or health is left, which also finishes a run in
+/// progress as failed.
 /// </summary>
 public class GameStateMachine : MonoBehaviour
 {
@@ -480,15 +481,26 @@ public class GameStateMachine : MonoBehaviour
         yield return new WaitForSeconds(nextRoundDelay);
         SetState(null);
         ClearBoard();
+        RunManager runManager = Singleton.Instance != null ? Singleton.Instance.runManager : null;
         if (tryOver)
         {
             ExitGameStateMachine();
             // The try is over: a run in progress ends as failed.
-            RunManager runManager = Singleton.Instance != null ? Singleton.Instance.runManager : null;
             if (runManager != null) runManager.FinishRun(false);
             yield break;
         }
-        if (Singleton.Instance != null && Singleton.Instance.playerStats != null) Singleton.Instance.playerStats.currentMapLayer++;
+        // A map point's round is over: back to the map (a boss fight goes on until its last phase is beaten).
+        if (runManager != null && runManager.currentMapPoint != null)
+        {
+            BossFightManager boss = Singleton.Instance.bossFightManager;
+            if (boss == null || !boss.isBossFight)
+            {
+                ExitGameStateMachine();
+                runManager.ExitMapPoint();
+                yield break;
+            }
+        }
+        else if (Singleton.Instance != null && Singleton.Instance.playerStats != null) Singleton.Instance.playerStats.currentMapLayer++;
         StartCoroutine(StartRound());
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -7,8 +8,9 @@ using UnityEngine.SceneManagement;
 /// The run in progress: the RunData and biome the player is in, the map point being played, and the scene shown.
 /// StartNewRun begins a run (RunStartEvent) and loads its first scene; GoToSceneExclusive replaces the shown scene
 /// (SceneChangedEvent when asked, SceneFinishedLoadingEvent once its objects exist); FinishRun ends the run with its
-/// results (RunFinishedEvent, then RunEndedEvent). ChangeBiome tells the biome-dependent objects through
-/// BiomeChangedEvent.
+/// results (RunFinishedEvent, then RunEndedEvent). Between, the run goes from its map (GoToMap) to a map point's
+/// game scene and back, one map layer at a time, and the last layer left wins it. ChangeBiome tells the
+/// biome-dependent objects through BiomeChangedEvent.
 /// </summary>
 public class RunManager : MonoBehaviour
 {
@@ -54,6 +56,10 @@ public class RunManager : MonoBehaviour
     public RunData currentRunData;
     public MapPoint currentMapPoint;
     public string mapSceneName = "Map";
+    [Tooltip("The scene that plays a map point's round or boss.")]
+    public string gameSceneName = "Game";
+    /// <summary>The run's map layers, generated when its map is first shown; the run ends when the last is left.</summary>
+    public List<MapBlueprint.MapLayer> currentMapLayers;
     public string currentSceneName;
 
     bool inRun;
@@ -83,6 +89,7 @@ public class RunManager : MonoBehaviour
     {
         currentRunData = runData;
         currentMapPoint = null;
+        currentMapLayers = null;
         inRun = true;
         highestRoundScore = totalBonkValue = 0;
         PlayerStats stats = Singleton.Instance != null ? Singleton.Instance.playerStats : null;
@@ -125,11 +132,22 @@ public class RunManager : MonoBehaviour
         MapPointEnteredEvent?.Invoke(mapPoint);
     }
 
+    /// <summary>
+    /// Leaves the map point played: the run moves on to the next map layer (paying its metacurrency every
+    /// metacurrencyLayerPeriod layers) and goes back to the map, or is won once the last layer is left.
+    /// </summary>
     public void ExitMapPoint()
     {
         MapPoint exited = currentMapPoint;
         currentMapPoint = null;
         MapPointExitedEvent?.Invoke(exited);
+        if (!inRun) return;
+        PlayerStats stats = Singleton.Instance.playerStats;
+        stats.currentMapLayer++;
+        if (currentRunData != null && currentRunData.metacurrencyLayerPeriod > 0 && stats.currentMapLayer % currentRunData.metacurrencyLayerPeriod == 0)
+            Singleton.Instance.metacurrencyManager.Add(currentRunData.metacurrencyType, 1);
+        if (currentMapLayers != null && stats.currentMapLayer >= currentMapLayers.Count) FinishRun(true);
+        else GoToMap();
     }
 
     /// <summary>Ends the run in progress with its results; does nothing outside a run.</summary>

@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// Runs, progress and saves: a run across its map to its end and its record, the screens that show it, and what the
+/// save keeps for the next session, on a data folder of each test's own.
+/// </summary>
+public class RunTests : IDisposable
+{
+    readonly string dataFolder = Path.Combine(Path.GetTempPath(), "run-tests-" + Guid.NewGuid().ToString("N"));
+
+    public RunTests()
+    {
+        Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", dataFolder);
+        Player.Reset();
+    }
+
+    public void Dispose()
+    {
+        Player.Reset();
+        SceneManager.Builders.Remove("Map");
+        SceneManager.Builders.Remove("Game");
+        Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", null);
+        if (Directory.Exists(dataFolder)) Directory.Delete(dataFolder, true);
+    }
+
+    static MapPoint Point(string name)
+    {
+        var point = ScriptableObject.CreateInstance<MapPoint>();
+        point.name = name;
+        return point;
+    }
+
+    static MapBlueprint.MapLayer Layer(params MapPoint[] points) =>
+        new MapBlueprint.MapLayer { possiblePointInfos = new List<MapBlueprint.PointInfo>(Array.ConvertAll(points, p => new MapBlueprint.PointInfo { mapPoint = p })) };
+
+    /// <summary>A recorded run named meadow on a map of the given layers, at one difficulty whose goals are all 1.</summary>
+    static RunData Run(params MapBlueprint.MapLayer[] layers)
+    {
+        var run = ScriptableObject.CreateInstance<RunData>();
+        run.runDataName = "meadow";
+        run.mapBlueprint = ScriptableObject.CreateInstance<MapBlueprint>();
+        run.mapBlueprint.mapLayers.AddRange(layers);
+        var difficulty = ScriptableObject.CreateInstance<Difficulty>();
+        difficulty.difficultyLevel = 2;
+        difficulty.firstRoundGoal = 1;
+        difficulty.roundGoalGrowth = 1;
+        run.difficulties = new List<Difficulty> { difficulty };
+        return run;
+    }
+
+    /// <summary>The first scene, with the map and game scenes built as they load.</summary>
+    static Singleton Scenes()
+    {
+        var s = FirstScene.Build();
+        SceneManager.Builders["Map"] = () => MapScene.Build();
+        SceneManager.Builders["Game"] = () => GameScene.Build(s, 1);
+        return s;
+    }
+
+    /// <summary>The run-start panel filled with run, as its trigger shows it; its first difficulty button starts the run.</summary>
+    static void StartFromPanel(RunData run)
+    {
+        var panel = new GameObject("RunStartPanel").AddComponent<RunStartPanel>();
+        panel.runTitleText = new GameObject("Title").AddComponent<TextMeshProUGUI>();
+        panel.difficultyButtonParent = new GameObject("Buttons").transform;
+        panel.chaosCabbageParent = new GameObject("ChaosCabbages").transform;
+        var buttonPrefab = Player.Prefab("DifficultyButton", typeof(Button));
+        new GameObject("Label", typeof(TextMeshProUGUI)).transform.SetParent(buttonPrefab.transform);
+        panel.difficultyButtonPrefab = buttonPrefab.GetComponent<Button>();
+        panel.PopulateRunStartPanel(run);
+        panel.difficultyButtonParent.GetChild(0).GetComponent<Button>().onClick.Invoke();
+    }
+
+    [Fact]
+    public void ARunStartedFromItsPanelCrossesItsMapLayerByLayerAndItsRecordIsReadBackAfterARestart()
+    {
+        var s = Scenes();
+        MapPoint meadow = Point("Meadow"), bog = Point("Bog"), fair = Point("Fair");
+        var run = Run(Layer(meadow, bog));
+        var coin = ScriptableObject.CreateInstance<Metacurrency>();
+        coin.dataName = "coin";
+        run.metacurrencyType = coin;
+        run.metacurrencyLayerPeriod = 2;
+        int mapsShown = 0;
+        var entered = new List<MapPoint>();
+        var exited = new List<MapPoint>();
+        Action<List<MapInsertedLayers>> insert = l => l.Add(new MapInsertedLayers { everyXLayer = 1, layer = Layer(fair) });
+        Action onMap = () => mapsShown++;
+        Action<MapPoint> onEnter = entered.Add, onExit = exited.Add;
+        MapGenerator.CollectInsertedLayersEvent += insert;
+        MapSingleton.MapSceneEnteredEvent += onMap;
+        RunManager.MapPointEnteredEvent += onEnter;
+        RunManager.MapPointExitedEvent += onExit;
+        try
+        {
+            StartFromPanel(run);
+            Assert.True(Player.Until(() => MapSingleton.Instance != null, 10));
+            Assert.Equal(2, MapSingleton.Instance.GetComponentsInChildren<MapPointButton>().Length);
+            Assert.True(new RunPlayer { pick = 1 }.PlayRun(s.runManager, 6000));
+        }
+        finally
+        {
+            MapGenerator.CollectInsertedLayersEvent -= insert;
+            MapSingleton.MapSceneEnteredEvent -= onMap;
+            RunManager.MapPointEnteredEvent -= onEnter;
+            RunManager.MapPointExitedEvent -= onExit;
+        }
+
+        Assert.Empty(Player.Exceptions);
+        Assert.Equal(2, mapsShown);
+        Assert.Equal(new[] { bog, fair }, entered);
+        Assert.Equal(new[] { bog, fair }, exited);
+        Assert.Equal(new[] { bog, fair }, s.runStatisticsManager.MapLayers.Select(l => l.mapPoint));
+        Assert.All(s.runStatisticsManager.MapLayers, l => Assert.True(l.finalRoundScore > 0));
+        double total = s.runStatisticsManager.MapLayers.Sum(l => l.finalRoundScore.Value);
+
+        Player.Reset(); // the next session, on the same data folder
+        s = FirstScene.Build();
+        var record = Assert.Single(s.saveManager.GetAllRunRecords());
+        Assert.Equal("meadow", record.runDataName);
+        Assert.Equal(2, record.difficultyLevel);
+        Assert.Equal(total, record.finalTotalPoints);
+        Assert.Equal(1d, s.metacurrencyManager.GetAmount("coin"));
+    }
+}
