@@ -58,6 +58,8 @@ public class RunManager : MonoBehaviour
     public string mapSceneName = "Map";
     [Tooltip("The scene that plays a map point's round or boss.")]
     public string gameSceneName = "Game";
+    [Tooltip("The panel shown when a run is won, if its RunData shows the run-complete screen.")]
+    public string runCompletePanelName = "RunComplete";
     /// <summary>The run's map layers, generated when its map is first shown; the run ends when the last is left.</summary>
     public List<MapBlueprint.MapLayer> currentMapLayers;
     public string currentSceneName;
@@ -143,11 +145,15 @@ public class RunManager : MonoBehaviour
         MapPointExitedEvent?.Invoke(exited);
         if (!inRun) return;
         PlayerStats stats = Singleton.Instance.playerStats;
-        stats.currentMapLayer++;
-        if (currentRunData != null && currentRunData.metacurrencyLayerPeriod > 0 && stats.currentMapLayer % currentRunData.metacurrencyLayerPeriod == 0)
+        int layersCleared = stats.currentMapLayer + 1;
+        if (currentRunData != null && currentRunData.metacurrencyLayerPeriod > 0 && layersCleared % currentRunData.metacurrencyLayerPeriod == 0)
             Singleton.Instance.metacurrencyManager.Add(currentRunData.metacurrencyType, 1);
-        if (currentMapLayers != null && stats.currentMapLayer >= currentMapLayers.Count) FinishRun(true);
-        else GoToMap();
+        if (currentMapLayers != null && layersCleared >= currentMapLayers.Count) FinishRun(true);
+        else
+        {
+            stats.currentMapLayer = layersCleared;
+            GoToMap();
+        }
     }
 
     /// <summary>Ends the run in progress with its results; does nothing outside a run.</summary>
@@ -178,6 +184,8 @@ public class RunManager : MonoBehaviour
                 rcp.difficulty != null ? rcp.difficulty.difficultyLevel : 0,
                 chaos != null ? chaos.equippedChaosCabbages.ConvertAll(c => c.dataName) : null, (float)rcp.runTime, totalBonkValue, rcp.demoMode, twitch != null && twitch.IsEnabled);
         }
+        if (success && currentRunData != null && currentRunData.showRunCompleteScreen && Singleton.Instance.menuManager != null)
+            Singleton.Instance.menuManager.ShowPanel(runCompletePanelName);
         RunFinishedEvent?.Invoke(rcp);
         RunEndedEvent?.Invoke();
     }

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Localization;
+using UnityEngine.Localization.Settings;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
@@ -130,5 +132,74 @@ public class RunTests : IDisposable
         Assert.Equal(2, record.difficultyLevel);
         Assert.Equal(total, record.finalTotalPoints);
         Assert.Equal(1d, s.metacurrencyManager.GetAmount("coin"));
+    }
+
+    static T Child<T>(Component parent, string name) where T : Component
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        return go.AddComponent<T>();
+    }
+
+    [Fact]
+    public void AWonRunShowsItsPanelWithItsGradedTotalItsBossAndTheGraphOfItsLayersWhosePointsTellTheirScores()
+    {
+        var s = Scenes();
+        LocalizationSettings.StringDatabase.AddEntry("UI", "en", "run-grade-low", "C");
+        LocalizationSettings.StringDatabase.AddEntry("UI", "en", "run-grade-high", "A");
+        var bossPoint = Point("Den");
+        bossPoint.boss = ScriptableObject.CreateInstance<Boss>();
+        bossPoint.boss.bossCharacter = ScriptableObject.CreateInstance<DialogueCharacter>();
+        bossPoint.boss.bossCharacter.downSprite = Sprite.Create(null, new Rect(0, 0, 4, 4), Vector2.zero);
+        var run = Run(Layer(Point("Meadow")), Layer(bossPoint));
+
+        var panelObject = new GameObject("RunCompletedPanel");
+        panelObject.SetActive(false);
+        panelObject.transform.SetParent(s.menuManager.transform);
+        var panel = panelObject.AddComponent<RunCompletedPanel>();
+        panel.panelName = "RunComplete";
+        panel.bpm = 600f; // a beat is 0.1 s
+        s.menuManager.allPanels.Add(panel);
+        panel.totalBonkSlider = Child<Slider>(panel, "Total").gameObject.AddComponent<WelvezoSlider>();
+        var totalText = Child<TextMeshProUGUI>(panel.totalBonkSlider, "Value");
+        MotionTests.Set(panel.totalBonkSlider, "slider", panel.totalBonkSlider.GetComponent<Slider>());
+        MotionTests.Set(panel.totalBonkSlider, "valueTMP", totalText);
+        panel.totalBonkGradeLabel = Child<TextMeshProUGUI>(panel, "Grade");
+        panel.totalBonkGrades = new RunCompletedPanel.StatGradeInfo { bestValue = 1000 };
+        panel.totalBonkGrades.gradeDescriptions.Add(new LocalizedString("UI", "run-grade-low"));
+        panel.totalBonkGrades.gradeDescriptions.Add(new LocalizedString("UI", "run-grade-high"));
+        panel.bossBeatSpriteParent = Child<ArrangeChildrenInGrid>(panel, "Bosses");
+        panel.bossBeatChibiPrefab = Player.Prefab("Chibi", typeof(Image), typeof(BossBeatChibi)).GetComponent<BossBeatChibi>();
+        var graph = panel.runStatisticsGraph = Child<RunStatisticsGraph>(panel, "Graph");
+        graph.roundScoreLine = Child<LineRenderer>(graph, "Score");
+        graph.roundGoalLine = Child<LineRenderer>(graph, "Goal");
+        graph.graphBounds = Child<RectTransform>(graph, "Bounds");
+        graph.graphBounds.sizeDelta = new Vector2(8f, 4f);
+        graph.graphPointParent = graph.transform;
+        graph.trackingNumberText = Child<RectTransform>(graph, "Tracking").gameObject.AddComponent<TextMeshProUGUI>();
+        graph.goalLineSource = RunStatisticsGraph.GoalLineSource.GenerateFromDifficulty;
+        graph.scorePointPooledObject = ScriptableObject.CreateInstance<PooledObjectData>();
+        graph.scorePointPooledObject.prefab = Player.Prefab("ScorePoint", typeof(BoxCollider2D), typeof(RunStatsGraphScorePoint));
+        s.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = graph.scorePointPooledObject });
+
+        StartFromPanel(run);
+        Assert.True(new RunPlayer().PlayRun(s.runManager, 6000));
+        Assert.True(panelObject.activeSelf);
+        Player.Seconds(3f);
+        Assert.Empty(Player.Exceptions);
+
+        var layers = s.runStatisticsManager.MapLayers;
+        Assert.Same(bossPoint.boss, layers[1].boss);
+        double total = layers.Sum(l => l.finalRoundScore.Value);
+        Assert.Equal(Helpers.FormatWithSuffix(total), totalText.text);
+        Assert.Equal("C", panel.totalBonkGradeLabel.text);
+        Assert.Same(bossPoint.boss.bossCharacter.downSprite, panel.bossBeatSpriteParent.GetComponentInChildren<Image>().sprite);
+        Assert.Equal(2, graph.roundGoalLine.positionCount);
+        Assert.Equal(2, graph.roundScoreLine.positionCount);
+        var points = graph.GetComponentsInChildren<RunStatsGraphScorePoint>();
+        Assert.Equal(2, points.Length);
+        RunPlayer.ClickAt(points[1].transform.position);
+        Player.Frame();
+        Assert.Equal(Helpers.FormatWithSuffix(layers[1].finalRoundScore.Value), graph.trackingNumberText.text);
     }
 }
