@@ -44,6 +44,7 @@ public class SaveManager : MonoBehaviour
         public List<IntEntry> intVariables = new List<IntEntry>();
         public List<CurrencyEntry> metaCurrencies = new List<CurrencyEntry>();
         public List<string> ownedSkinIDs = new List<string>();
+        public string currentSkinID;
         public List<RunRecord> runRecords = new List<RunRecord>();
         public float timeOfDayHour;
         public int dayNumber;

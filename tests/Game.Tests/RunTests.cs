@@ -202,4 +202,60 @@ public class RunTests : IDisposable
         Player.Frame();
         Assert.Equal(Helpers.FormatWithSuffix(layers[1].finalRoundScore.Value), graph.trackingNumberText.text);
     }
+
+    static Skin Skin(string id, Metacurrency currency, double cost)
+    {
+        var skin = ScriptableObject.CreateInstance<Skin>();
+        skin.dataName = skin.displayName = id;
+        skin.cost = new MetacurrencyCost { metacurrency = currency, amount = cost };
+        skin.downSprite = Sprite.Create(null, new Rect(0, 0, 4, 4), Vector2.zero);
+        return skin;
+    }
+
+    [Fact]
+    public void TheAppearanceShopSellsASkinForItsCostOnceItsRequirementsAreMetAndTheSkinWornComesBackNextSession()
+    {
+        var s = FirstScene.Build();
+        var coin = ScriptableObject.CreateInstance<Metacurrency>();
+        coin.dataName = "coin";
+        s.metacurrencyManager.Add(coin, 5);
+        var hen = ScriptableObject.CreateInstance<PetDefinition>();
+        Skin fox = Skin("Fox", coin, 3), owl = Skin("Owl", coin, 9), plain = Skin("Plain", coin, 0);
+        fox.requirements.Add(new PetEquippedRequirement { pet = hen });
+        plain.unlockedByDefault = true;
+        var database = ScriptableObject.CreateInstance<SkinDatabase>();
+        foreach (var skin in new[] { fox, owl, plain }) database.skinInfos.Add(new SkinDatabase.SkinInfo { skin = skin });
+        s.skinManager.skinDatabase = database;
+        var shop = s.menuManager.appearanceShopPanel = new GameObject("AppearanceShop").AddComponent<AppearanceShopPanel>();
+        shop.skinButtonParent = new GameObject("Skins").transform;
+        shop.skinButtonPrefab = Player.Prefab("SkinButton", typeof(Button)).GetComponent<Button>();
+        new GameObject("Label", typeof(TextMeshProUGUI)).transform.SetParent(shop.skinButtonPrefab.transform);
+        var hero = new GameObject("Hero", typeof(SpriteRenderer));
+        MotionTests.Set(hero.AddComponent<CurrentSkinSpriteRenderer>(), "targetRenderer", hero.GetComponent<SpriteRenderer>());
+        Player.Frame();
+
+        shop.PopulateFromDatabase(database);
+        Func<int, Button> button = i => shop.skinButtonParent.GetChild(i).GetComponent<Button>();
+        Assert.Equal(new[] { "Fox 3", "Owl 9", "Plain" }, new[] { 0, 1, 2 }.Select(i => button(i).GetComponentInChildren<TMP_Text>().text));
+        button(0).onClick.Invoke(); // no pet yet
+        Assert.Null(s.skinManager.currentSkin);
+        s.petManager.SetCurrentPet(hen);
+        button(0).onClick.Invoke();
+        Assert.Same(fox, s.skinManager.currentSkin);
+        Assert.Same(fox.downSprite, hero.GetComponent<SpriteRenderer>().sprite);
+        button(1).onClick.Invoke(); // too dear
+        button(2).onClick.Invoke(); // owned from the start
+        Assert.Same(plain, s.skinManager.currentSkin);
+        button(0).onClick.Invoke(); // owned now: worn for nothing
+        Assert.Equal(2d, s.metacurrencyManager.GetAmount(coin));
+        Assert.Empty(Player.Exceptions);
+
+        Player.Reset(); // the next session, on the same data folder
+        s = FirstScene.Build();
+        s.skinManager.skinDatabase = database;
+        Player.Frame();
+        Assert.Same(fox, s.skinManager.currentSkin);
+        Assert.Equal(new List<string> { "Fox" }, s.saveManager.GetOwnedSkinIDs());
+        Assert.Equal(2d, s.metacurrencyManager.GetAmount(coin));
+    }
 }
