@@ -258,4 +258,134 @@ public class RunTests : IDisposable
         Assert.Equal(new List<string> { "Fox" }, s.saveManager.GetOwnedSkinIDs());
         Assert.Equal(2d, s.metacurrencyManager.GetAmount(coin));
     }
+
+    static Difficulty Difficulty(int level)
+    {
+        var difficulty = ScriptableObject.CreateInstance<Difficulty>();
+        difficulty.difficultyLevel = level;
+        return difficulty;
+    }
+
+    [Fact]
+    public void RequirementsFollowThePetTakenTheDifficultyPlayedAndASavedCount()
+    {
+        var s = FirstScene.Build();
+        var hen = ScriptableObject.CreateInstance<PetDefinition>();
+        Difficulty normal = Difficulty(1), hard = Difficulty(3);
+        var visits = ScriptableObject.CreateInstance<SavedIntVariable>();
+        visits.dataName = "visits";
+        var henTaken = new PetEquippedRequirement { pet = hen };
+        var noPet = new PetEquippedRequirement();
+        var onHard = new DifficultyRequirement { difficulties = new List<Difficulty> { hard } };
+        var threeVisits = new SavedIntRequirement { savedInt = visits, targetValue = 3 };
+        s.playerStats.currentDifficulty = normal;
+        visits.Add(2);
+        Assert.Equal(new[] { false, true, false, false }, new Requirement[] { henTaken, noPet, onHard, threeVisits }.Select(r => r.IsRequirementMet()));
+
+        s.petManager.SetCurrentPet(hen);
+        s.playerStats.currentDifficulty = hard;
+        visits.Add(1);
+        Assert.Equal(new[] { true, false, true, true }, new Requirement[] { henTaken, noPet, onHard, threeVisits }.Select(r => r.IsRequirementMet()));
+        threeVisits.comparison = SavedIntRequirement.ComparisonType.LessThan;
+        Assert.False(threeVisits.IsRequirementMet());
+    }
+
+    [Fact]
+    public void DifficultyValuesAreReadAtTheLevelPlayedAndFallBackOutsideTheirEntries()
+    {
+        var s = FirstScene.Build();
+        LocalizationSettings.StringDatabase.AddEntry("UI", "en", "difficulty-tough", "Tough");
+        var tough = Difficulty(2);
+        tough.displayName = new LocalizedString("UI", "difficulty-tough");
+        var ints = new DifficultyInt { entries = new[] { new DifficultyInt.Entry { value = 1 }, new DifficultyInt.Entry { value = 5 } }, defaultValue = -1 };
+        var floats = new DifficultyFloat { entries = new[] { new DifficultyFloat.Entry { value = 0.5f }, new DifficultyFloat.Entry { value = 2.5f } } };
+        var doubles = new DifficultyDouble { entries = new[] { new DifficultyDouble.Entry { value = 10 }, new DifficultyDouble.Entry { value = 40 } } };
+        var atLeastTwo = new DifficultyLevelCondition { minDifficultyLevel = 2 };
+
+        s.playerStats.currentDifficulty = tough;
+        var label = new GameObject("Difficulty", typeof(TextMeshProUGUI), typeof(DifficultyText));
+        Assert.Equal("Tough", label.GetComponent<TextMeshProUGUI>().text);
+        Assert.Equal((5, 2.5f, 40d, true), (ints.GetInt(), floats.GetFloat(), doubles.GetDouble(), atLeastTwo.IsConditionMet()));
+
+        s.playerStats.currentDifficulty = Difficulty(3); // past the entries
+        Assert.Equal((-1, 1f, 0d), (ints.GetInt(), floats.GetFloat(), doubles.GetDouble()));
+        s.playerStats.currentDifficulty = Difficulty(1);
+        Assert.Equal((1, false), (ints.GetInt(), atLeastTwo.IsConditionMet()));
+    }
+
+    [Fact]
+    public void TheSaveKeepsCountsStoryFlagsTheClockAndThePatchNotesSeenForTheNextSession()
+    {
+        var s = FirstScene.Build();
+        var visits = ScriptableObject.CreateInstance<SavedIntVariable>();
+        visits.dataName = "visits";
+        visits.defaultValue = 1;
+        var changes = new List<(int, int)>();
+        Action<SavedIntVariable, int, int> changed = (v, from, to) => changes.Add((from, to));
+        SavedIntVariable.ValueChanged += changed;
+        try
+        {
+            visits.Add(2);
+            visits.SetValue(3); // unchanged: no event
+        }
+        finally { SavedIntVariable.ValueChanged -= changed; }
+        Assert.Equal(new[] { (1, 3) }, changes);
+        s.saveManager.SetStoryFlag("met-the-mayor", true);
+        s.saveManager.SetDayNumber(4);
+        s.saveManager.SetTimeOfDayHour(17.5f);
+        s.buildManager.version = "1.2";
+        var newLabel = new GameObject("New");
+        var notice = new GameObject("PatchNotice").AddComponent<ShowIfFirstTimeOnPatch>();
+        MotionTests.Set(notice, "targets", new List<GameObject> { newLabel });
+        MotionTests.Set(notice, "markSeenOnFirstShow", true);
+        Player.Frame();
+        Assert.True(newLabel.activeSelf); // first time on 1.2, now marked seen
+
+        Player.Reset(); // the next session, on the same data folder
+        s = FirstScene.Build();
+        s.buildManager.version = "1.2";
+        newLabel = new GameObject("New");
+        notice = new GameObject("PatchNotice").AddComponent<ShowIfFirstTimeOnPatch>();
+        MotionTests.Set(notice, "targets", new List<GameObject> { newLabel });
+        Player.Frame();
+        Assert.False(newLabel.activeSelf);
+        Assert.True(new SavedIntCondition { variable = visits, comparison = SavedIntCondition.ComparisonType.GreaterThan, compareTo = 2 }.IsConditionMet());
+        Assert.True(s.saveManager.GetStoryFlag("met-the-mayor"));
+        Assert.False(s.saveManager.GetStoryFlag("met-the-baker"));
+        Assert.Equal((4, 17.5f), (s.saveManager.GetDayNumber(), s.saveManager.GetTimeOfDayHour()));
+        s.buildManager.version = "1.3";
+        notice.Refresh();
+        Assert.True(newLabel.activeSelf);
+    }
+
+    [Fact]
+    public void ObjectsShowOrHideByThePetTheRunInProgressAClearedRunAndTheDemoBuild()
+    {
+        var s = FirstScene.Build();
+        GameObject petBadge = new GameObject("PetBadge"), runHud = new GameObject("RunHud"), trophy = new GameObject("Trophy"),
+            demoBanner = new GameObject("DemoBanner"), fullGameOnly = new GameObject("FullGameOnly");
+        var group = new GameObject("Group");
+        group.SetActive(false);
+        group.AddComponent<DeactivateObjectsIfNoPet>().objectsToDeactivate = new List<GameObject> { petBadge };
+        group.AddComponent<DeactivateObjectsIfNotInRun>().objectsToSet = new List<GameObject> { runHud };
+        var cleared = group.AddComponent<ActivateGameobjectsIfRunCleared>();
+        cleared.customRunDataName = "meadow";
+        cleared.minDifficulty = 2;
+        cleared.targets.Add(trophy);
+        var demo = group.AddComponent<DemoOnlyObjects>();
+        demo.demoObjects = new List<GameObject> { demoBanner };
+        demo.demoOffObjects = new List<GameObject> { fullGameOnly };
+        Func<bool[]> shown = () => new[] { petBadge, runHud, trophy, demoBanner, fullGameOnly }.Select(g => g.activeSelf).ToArray();
+        s.saveManager.RecordRun("meadow", "", 1, null, 60f, 100, false, false); // too easy to count
+        group.SetActive(true);
+        Assert.Equal(new[] { false, false, false, false, true }, shown());
+
+        s.petManager.SetCurrentPet(ScriptableObject.CreateInstance<PetDefinition>());
+        s.runManager.StartNewRun(Run(), null);
+        s.saveManager.RecordRun("meadow", "", 2, null, 60f, 100, false, false);
+        s.buildManager.buildMode = BuildManager.BuildMode.Demo;
+        group.SetActive(false);
+        group.SetActive(true);
+        Assert.Equal(new[] { true, true, true, true, false }, shown());
+    }
 }
