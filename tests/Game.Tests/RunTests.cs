@@ -388,4 +388,177 @@ public class RunTests : IDisposable
         group.SetActive(true);
         Assert.Equal(new[] { true, true, true, true, false }, shown());
     }
+
+    [Fact]
+    public void TheNewRunButtonStartsTheSameRunAgainOnItsMap()
+    {
+        var s = Scenes();
+        var run = Run(Layer(Point("Meadow")));
+        s.runManager.StartNewRun(run, null);
+        s.playerStats.currentMapLayer = 3;
+        s.runManager.FinishRun(false);
+
+        new GameObject("NewRun").AddComponent<NewRunButton>().StartNewRun();
+        Assert.True(s.runManager.IsInRun());
+        Assert.Same(run, s.runManager.currentRunData);
+        Assert.Equal(0, s.playerStats.currentMapLayer);
+        Assert.True(Player.Until(() => MapSingleton.Instance != null, 10));
+        Assert.Single(MapSingleton.Instance.GetComponentsInChildren<MapPointButton>());
+    }
+
+    static Sprite Blank() => Sprite.Create(null, new Rect(0, 0, 4, 4), Vector2.zero);
+
+    [Fact]
+    public void ThePetSpriteShowsThePetTakenInTheDirectionAsked()
+    {
+        var s = FirstScene.Build();
+        var hen = ScriptableObject.CreateInstance<PetDefinition>();
+        hen.downSprite = Blank();
+        hen.leftSprite = Blank();
+        var go = new GameObject("Pet", typeof(SpriteRenderer));
+        go.SetActive(false);
+        var pet = go.AddComponent<CurrentPetSpriteRenderer>();
+        MotionTests.Set(pet, "targetRenderer", go.GetComponent<SpriteRenderer>());
+        go.SetActive(true);
+        Assert.False(pet.HasSprite());
+
+        s.petManager.SetCurrentPet(hen);
+        Assert.Same(hen.downSprite, go.GetComponent<SpriteRenderer>().sprite);
+        pet.SetLeft();
+        Assert.Same(hen.leftSprite, go.GetComponent<SpriteRenderer>().sprite);
+    }
+
+    [Fact]
+    public void TheChaosCabbageGridShowsAnIconPerCabbageEquippedOneAfterAnother()
+    {
+        var s = FirstScene.Build();
+        Player.Frame(); // the chaos cabbages collected are loaded
+        LocalizationSettings.StringDatabase.AddEntry("UI", "en", "cc-feathers", "Feathers");
+        var feathers = ScriptableObject.CreateInstance<ChaosCabbageSO>();
+        feathers.displayNameLoc = new LocalizedString("UI", "cc-feathers");
+        feathers.item = Player.Prefab("FeatherPerk", typeof(Item)).GetComponent<Item>();
+        feathers.item.icon = Blank();
+        var scales = ScriptableObject.CreateInstance<ChaosCabbageSO>();
+        scales.displayName = "Scales";
+        scales.displayNameLoc = new LocalizedString();
+        s.chaosManager.equippedChaosCabbages.AddRange(new[] { feathers, scales });
+        var icon = Player.Prefab("Icon", typeof(Image));
+        new GameObject("Name", typeof(TextMeshProUGUI)).transform.SetParent(icon.transform);
+
+        var go = new GameObject("ChaosCabbages", typeof(RectTransform));
+        go.SetActive(false);
+        var grid = go.AddComponent<ChaosCabbageDisplayGrid>();
+        grid.gridParent = go.GetComponent<RectTransform>();
+        grid.iconPrefab = icon;
+        grid.showNames = true;
+        grid.spawnInterval = 0.5f;
+        go.SetActive(true);
+        Assert.Equal(1, go.transform.childCount);
+        Player.Seconds(0.6f);
+        Assert.Equal(2, go.transform.childCount);
+
+        var images = go.GetComponentsInChildren<Image>();
+        Assert.Same(feathers.item.icon, images[0].sprite);
+        Assert.Equal((Color.white, grid.fallbackTintIfNoIcon), (images[0].color, images[1].color));
+        Assert.Equal(new[] { "Feathers", "Scales" }, go.GetComponentsInChildren<TMP_Text>().Select(t => t.text));
+    }
+
+    [Fact]
+    public void AParticleSystemTakesTheSpritesOfTheRunInProgressOrItsDefaults()
+    {
+        var s = FirstScene.Build();
+        RunData meadow = Run(), bog = Run();
+        Sprite petal = Blank(), leaf = Blank(), drop = Blank();
+        var go = new GameObject("Leaves", typeof(ParticleSystem));
+        go.SetActive(false);
+        var sprites = go.AddComponent<ParticleSpriteFromRunData>();
+        sprites.mappings.Add(new ParticleSpriteFromRunData.RunSpriteSet { runData = meadow, sprites = new List<Sprite> { petal, null, leaf } });
+        sprites.defaultSprites.Add(drop);
+        s.runManager.StartNewRun(meadow, null);
+        go.SetActive(true);
+        var sheet = go.GetComponent<ParticleSystem>().textureSheetAnimation;
+        Assert.True(sheet.enabled);
+        Assert.Equal(new[] { petal, leaf }, new[] { sheet.GetSprite(0), sheet.GetSprite(1) });
+        Assert.Equal(2, sheet.spriteCount);
+
+        s.runManager.StartNewRun(bog, null);
+        sprites.Apply();
+        Assert.Equal(1, sheet.spriteCount);
+        Assert.Same(drop, sheet.GetSprite(0));
+    }
+
+    [Fact]
+    public void ASpawnedFlowerPopsItsScaledEffectWhereItGrows()
+    {
+        var s = FirstScene.Build();
+        var flowerData = ScriptableObject.CreateInstance<PooledObjectData>();
+        flowerData.prefab = Player.Prefab("Flower", typeof(Flower));
+        var flower = flowerData.prefab.GetComponent<Flower>();
+        flower.spawnVFX = ScriptableObject.CreateInstance<PooledObjectData>();
+        flower.spawnVFX.prefab = Player.Prefab("Petals");
+        flower.spawnVFXScale = 2f;
+        s.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = flowerData });
+        s.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = flower.spawnVFX });
+
+        flowerData.Spawn(new Vector2(2f, 1f));
+        var petals = s.objectPoolManager.transform.Cast<Transform>().Single(t => t.name == "Petals");
+        Assert.Equal(new Vector3(2f, 1f, 0f), petals.position);
+        Assert.Equal(new Vector3(2f, 2f, 1f), petals.localScale);
+    }
+
+    [Fact]
+    public void ATentacleWigglesItsBonesMoreTowardTheTipWithinTheirClamps()
+    {
+        var root = new GameObject("Tentacle");
+        root.SetActive(false);
+        var parent = root.transform;
+        for (int i = 0; i < 3; i++)
+        {
+            var bone = new GameObject("Bone" + i).transform;
+            bone.SetParent(parent, false);
+            parent = bone;
+        }
+        var tentacle = root.AddComponent<TentacleSpriteSkinAnimator>();
+        tentacle.tipAmplitudeDeg = 40f;
+        tentacle.rotationSmoothing = 0f;
+        root.SetActive(true);
+        Assert.Equal(3, tentacle.bones.Count);
+
+        var widest = new float[3];
+        for (int frame = 0; frame < 120; frame++)
+        {
+            Player.Frame();
+            for (int i = 0; i < 3; i++)
+                widest[i] = Mathf.Max(widest[i], Mathf.Abs(Mathf.DeltaAngle(0f, tentacle.bones[i].localEulerAngles.z)));
+        }
+        Assert.Equal(0f, widest[0], 3); // the root's share of the amplitude is none
+        Assert.InRange(widest[1], 18f, 20.01f); // half the amplitude
+        Assert.Equal(25f, widest[2], 2); // clamped at maxDeviationDeg
+    }
+
+    [Fact]
+    public void TheSaveDataGeneratorFillsTheSaveWithRunsWithinItsRanges()
+    {
+        var s = FirstScene.Build();
+        s.saveManager.RecordRun("old", "", 1, null, 1f, 1, false, false);
+        var pets = ScriptableObject.CreateInstance<PetDatabase>();
+        pets.allPets = new List<PetDefinition> { ScriptableObject.CreateInstance<PetDefinition>() };
+        pets.allPets[0].dataName = "hen";
+        var generator = new GameObject("Generator").AddComponent<SaveDataGenerator>();
+        generator.petDatabase = pets;
+        generator.numberOfRuns = 5;
+        generator.minDifficulty = 3;
+        generator.maxDifficulty = 2;
+        generator.runDataOptions.Add(Run());
+
+        generator.GenerateFakeRunRecords();
+        var records = s.saveManager.GetAllRunRecords();
+        Assert.Equal(5, records.Count);
+        Assert.All(records, r =>
+        {
+            Assert.Equal(("meadow", "hen"), (r.runDataName, r.petID));
+            Assert.InRange(r.difficultyLevel, 2, 3);
+            Assert.InRange(r.completedRunTimeSeconds, 600f, 1800f);
+        });
+    }
 }
