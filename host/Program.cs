@@ -1,13 +1,15 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 
 /// <summary>
-/// The start: does Unity's part. It builds in code the objects that the game's first scene holds and the game
-/// scene's board, then drives the stand-in's frame loop and feeds the player's clicks: whenever the game waits for
-/// aim, it points at a cabbage and clicks. It prints the bonks and the round's score against its goal. It holds no
-/// game logic of its own.
+/// The start: does Unity's part. It builds in code the objects that the game's first scene holds, and the map and
+/// game scenes as they load, starts a run of two map layers and drives the stand-in's frame loop, feeding the
+/// player's clicks: on the map it picks a point of the next layer, on the board, whenever the game waits for aim, it
+/// points at a cabbage and clicks. It prints the points played, the bonks and each round's score against its goal,
+/// and the run's record in the save. It holds no game logic of its own.
 /// </summary>
 public static class Program
 {
@@ -19,32 +21,36 @@ public static class Program
 
         Singleton singleton = FirstScene.Build();
         Console.WriteLine($"Singleton started: {Singleton.Instance == singleton}, managers: {FirstScene.Managers(singleton)}");
+        SceneManager.Builders["Map"] = () => MapScene.Build();
+        SceneManager.Builders["Game"] = () => GameScene.Build(singleton, firstRoundGoal: 25);
 
-        GameStateMachine gsm = GameScene.Build(singleton, firstRoundGoal: 25);
-        var log = new RoundLog(gsm);
-        Camera camera = Camera.main;
-
-        int shot = 0;
-        for (int frame = 0; frame < maxFrames && !log.roundScored; frame++)
+        var run = ScriptableObject.CreateInstance<RunData>();
+        run.runDataName = "host";
+        run.mapBlueprint = ScriptableObject.CreateInstance<MapBlueprint>();
+        foreach (string[] layer in new[] { new[] { "Meadow", "Bog" }, new[] { "Fair" } })
         {
-            if (gsm.currentState is GameStateMachine.AimState && gsm.ballsRemaining > 0 && gsm.activeCabbages.Count > 0)
+            var points = new MapBlueprint.MapLayer();
+            foreach (string name in layer)
             {
-                // The player points at a cabbage (a different one each shot) and clicks.
-                Cabbage target = gsm.activeCabbages[(shot * 7) % gsm.activeCabbages.Count];
-                Vector3 viewport = camera.WorldToViewportPoint(target.transform.position);
-                Vector3 screen = new Vector3(viewport.x * camera.pixelWidth, viewport.y * camera.pixelHeight, 0f);
-                Console.WriteLine($"[{Time.time,6:0.00}s] click at screen ({screen.x:0}, {screen.y:0}) = world ({target.transform.position.x:0.00}, {target.transform.position.y:0.00})");
-                Input.SetMousePosition(screen);
-                Input.Click(0);
-                shot++;
-                Player.Frames(2);
+                var point = ScriptableObject.CreateInstance<MapPoint>();
+                point.name = name;
+                points.possiblePointInfos.Add(new MapBlueprint.PointInfo { mapPoint = point });
             }
-            Player.Frame();
+            run.mapBlueprint.mapLayers.Add(points);
         }
+        RunManager.MapPointEnteredEvent += p => Console.WriteLine($"[{Time.time,6:0.00}s] map point {p.name} entered (layer {singleton.playerStats.currentMapLayer}), lives {singleton.playerStats.lives}");
+        RunManager.RunFinishedEvent += r => Console.WriteLine($"[{Time.time,6:0.00}s] run {(r.success ? "won" : "lost")}: total {r.totalBonkValue}, best round {r.highestRoundScore}");
+
+        var log = new RoundLog();
+        singleton.runManager.StartNewRun(run, "Map");
+        bool ended = new RunPlayer().PlayRun(singleton.runManager, maxFrames);
         log.Close();
 
+        List<SaveManager.RunRecord> records = singleton.saveManager.GetAllRunRecords();
+        if (ended && records.Count > 0)
+            Console.WriteLine($"Run records in the save: {records.Count}, the last: {records[records.Count - 1].runDataName}, {records[records.Count - 1].finalTotalPoints} points");
         Console.WriteLine($"Ran {Time.frameCount} frames, {Time.time:0.00} s of game time, {Player.Exceptions.Count} exceptions.");
         foreach (var e in Player.Exceptions) Console.WriteLine("  " + e.GetType().Name + ": " + e.Message);
-        return Player.Exceptions.Count == 0 && log.roundScored ? 0 : 1;
+        return Player.Exceptions.Count == 0 && ended ? 0 : 1;
     }
 }

@@ -2,19 +2,17 @@ using System;
 using UnityEngine;
 
 /// <summary>
-/// Prints what the game's events report during a round: states, balls fired, each bonk and the final score against
+/// Prints what the game's events report during each round: states, balls fired, each bonk and the final score against
 /// the goal.
 /// </summary>
 public sealed class RoundLog
 {
-    public bool roundScored;
-    readonly GameStateMachine gsm;
+    static GameStateMachine gsm => GameSingleton.Instance.gameStateMachine;
     int bonks;
     double bonkPoints;
 
-    public RoundLog(GameStateMachine gsm)
+    public RoundLog()
     {
-        this.gsm = gsm;
         GameStateMachine.BoardFinishedPopulatingAction += OnBoardPopulated;
         GameStateMachine.EnteringAimStateAction += OnAim;
         GameStateMachine.BallFiredEvent += OnBallFired;
@@ -60,8 +58,9 @@ public sealed class RoundLog
 
     void OnFinalScore(double score)
     {
-        roundScored = true;
         Console.WriteLine($"{T} round scored: {bonks} bonks worth {bonkPoints}, round score {score} against goal {gsm.roundGoal}");
+        bonks = 0;
+        bonkPoints = 0;
     }
 
     void OnGoalMet(double overMult) => Console.WriteLine($"{T} goal met: x{overMult:0.00} of the goal");
