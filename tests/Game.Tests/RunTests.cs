@@ -390,18 +390,22 @@ public class RunTests : IDisposable
     }
 
     [Fact]
-    public void TheNewRunButtonStartsTheSameRunAgainOnItsMap()
+    public void TheNewRunButtonStartsTheSameRunAgainFromItsFirstLayerBiomeHeartsAndCoinsOnItsMap()
     {
         var s = Scenes();
         var run = Run(Layer(Point("Meadow")));
+        run.startingBiome = ScriptableObject.CreateInstance<Biome>();
+        run.startingCoins = 7;
         s.runManager.StartNewRun(run, null);
         s.playerStats.currentMapLayer = 3;
+        s.playerStats.coins = s.playerStats.lives = 0;
         s.runManager.FinishRun(false);
 
         new GameObject("NewRun").AddComponent<NewRunButton>().StartNewRun();
         Assert.True(s.runManager.IsInRun());
         Assert.Same(run, s.runManager.currentRunData);
-        Assert.Equal(0, s.playerStats.currentMapLayer);
+        Assert.Same(run.startingBiome, s.runManager.currentBiome);
+        Assert.Equal((0, 7, 3), (s.playerStats.currentMapLayer, s.playerStats.coins, s.playerStats.lives));
         Assert.True(Player.Until(() => MapSingleton.Instance != null, 10));
         Assert.Single(MapSingleton.Instance.GetComponentsInChildren<MapPointButton>());
     }
