@@ -134,6 +134,35 @@ public class RunTests : IDisposable
         Assert.Equal(1d, s.metacurrencyManager.GetAmount("coin"));
     }
 
+    [Fact]
+    public void ABossPointKeepsItsBoardRoundAfterRoundUntilItsLastPhaseIsBeatenAndThenEndsTheRun()
+    {
+        var s = Scenes();
+        var den = Point("Den");
+        den.boss = ScriptableObject.CreateInstance<Boss>();
+        den.boss.phases.Add(new BossPhase());
+        den.boss.phases.Add(new BossPhase());
+        int rounds = 0, exits = 0;
+        GameStateMachine.DoubleDelegate onRound = _ => rounds++;
+        Action<MapPoint> onExit = _ => exits++;
+        GameStateMachine.FinalRoundScoreDeterminedEvent += onRound;
+        RunManager.MapPointExitedEvent += onExit;
+        try
+        {
+            StartFromPanel(Run(Layer(den)));
+            Assert.True(new RunPlayer().PlayRun(s.runManager, 6000));
+        }
+        finally
+        {
+            GameStateMachine.FinalRoundScoreDeterminedEvent -= onRound;
+            RunManager.MapPointExitedEvent -= onExit;
+        }
+        Assert.Equal((2, 1), (rounds, exits));
+        Assert.False(s.bossFightManager.isBossFight);
+        Assert.Single(s.saveManager.GetAllRunRecords());
+        Assert.Empty(Player.Exceptions);
+    }
+
     static T Child<T>(Component parent, string name) where T : Component
     {
         var go = new GameObject(name);
