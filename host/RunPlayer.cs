@@ -8,10 +8,10 @@ using UnityEngine.StandIn;
 public sealed class RunPlayer
 {
     public int pick;
-    public int shots;
+    int shots;
 
-    /// <summary>Clicks once if the game waits for the player, then lets two frames pass; true if it clicked.</summary>
-    public bool Click()
+    /// <summary>Clicks once if the game waits for the player, then lets two frames pass.</summary>
+    void Click()
     {
         GameStateMachine gsm = GameSingleton.Instance != null ? GameSingleton.Instance.gameStateMachine : null;
         MapPointButton[] points = MapSingleton.Instance != null ? MapSingleton.Instance.GetComponentsInChildren<MapPointButton>() : new MapPointButton[0];
@@ -19,9 +19,8 @@ public sealed class RunPlayer
             ClickAt(points[pick % points.Length].transform.position);
         else if (gsm != null && gsm.currentState is GameStateMachine.AimState && gsm.ballsRemaining > 0 && gsm.activeCabbages.Count > 0)
             ClickAt(gsm.activeCabbages[(shots++ * 7) % gsm.activeCabbages.Count].transform.position);
-        else return false;
+        else return;
         Player.Frames(2);
-        return true;
     }
 
     /// <summary>Plays frames, clicking where the player would, until the run ends; true if it ended in maxFrames.</summary>
