@@ -288,6 +288,26 @@ public class RunTests : IDisposable
         Assert.Equal(2d, s.metacurrencyManager.GetAmount(coin));
     }
 
+    [Fact]
+    public void ALegacySaveIsGrantedItsMetacurrenciesOnLoadWhileASaveHoldingSomeKeepsItsOwn()
+    {
+        var s = FirstScene.Build();
+        Metacurrency coin = ScriptableObject.CreateInstance<Metacurrency>(), gem = ScriptableObject.CreateInstance<Metacurrency>();
+        coin.dataName = "coin";
+        gem.dataName = "gem";
+        var meta = s.metacurrencyManager;
+        meta.giveLegacyPlayersMetacurrency = true;
+        meta.legacyMetacurrencyGrants.Add(new MetacurrencyManager.LegacyMetacurrencyGrant { currency = coin, amount = 10 });
+        meta.legacyMetacurrencyGrants.Add(new MetacurrencyManager.LegacyMetacurrencyGrant { currency = gem, amount = 2 });
+
+        s.saveManager.LoadFromDisk();
+        Assert.Equal((10d, 2d), (meta.GetAmount(coin), meta.GetAmount(gem)));
+        Assert.True(meta.Spend(coin, 4));
+        Assert.False(meta.Spend(gem, 3));
+        s.saveManager.LoadFromDisk();
+        Assert.Equal((6d, 2d), (meta.GetAmount(coin), meta.GetAmount(gem)));
+    }
+
     static Difficulty Difficulty(int level)
     {
         var difficulty = ScriptableObject.CreateInstance<Difficulty>();
