@@ -1,9 +1,8 @@
-// Stand-in for Unity's UnityEngine.Camera (orthographic view on a fixed 1920x1080 screen; conversions computed from the transform).
+// Stand-in for Unity's UnityEngine.Camera (orthographic view on the Screen stand-in's window; conversions computed from the transform).
 namespace UnityEngine
 {
     public class Camera : Behaviour
     {
-        public const int ScreenWidth = 1920, ScreenHeight = 1080;
         float? _aspect;
 
         // The first enabled camera tagged "MainCamera".
@@ -21,8 +20,8 @@ namespace UnityEngine
         public float orthographicSize { get; set; } = 5f;
         public float nearClipPlane { get; set; } = 0.3f;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
-        public int pixelWidth => ScreenWidth;
-        public int pixelHeight => ScreenHeight;
+        public int pixelWidth => Screen.width;
+        public int pixelHeight => Screen.height;
         public float aspect { get => _aspect ?? (float)pixelWidth / pixelHeight; set => _aspect = value; }
 
         // View space: the camera's position and rotation (scale is not part of a camera's view).
