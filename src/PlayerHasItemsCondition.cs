@@ -28,6 +28,7 @@ public class PlayerHasItemsCondition : DialogueCondition
                 check = Singleton.Instance.itemManager.GetNormalItemsAndConsumables();
                 break;
             case ItemSlot.AllowedTypes.perkOnly:
+                check = Singleton.Instance.itemManager.GetItemsConsumablesAndPerks().FindAll(i => i.itemType == Item.ItemType.Perk);
                 break;
             default:
                 // An AllowedTypes value with no case here throws, so each new member needs its own
@@ -35,7 +36,7 @@ public class PlayerHasItemsCondition : DialogueCondition
                 throw new ArgumentOutOfRangeException();
         }
 
-        // One entry in the chosen list is enough, and an empty list fails the condition.
-        return check.Count > 0;
+        // Met when the chosen list holds at least quantity entries.
+        return check.Count >= quantity;
     }
 }

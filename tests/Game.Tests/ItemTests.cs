@@ -126,6 +126,38 @@ public class ItemTests
     }
 
     [Fact]
+    public void PlayerHasItemsConditionBranchesOnHowManyItemsOfItsKindThePlayerHas()
+    {
+        var board = new ItemBoard();
+        board.Give(ItemBoard.ItemPrefab("Clover", null), 0);
+        board.Give(ItemBoard.ItemPrefab("Horseshoe", null), 1);
+        var perkSlot = new GameObject("PerkSlot").AddComponent<ItemSlot>();
+        perkSlot.allowedTypes = ItemSlot.AllowedTypes.perkOnly;
+        board.items.perkSlots.Add(perkSlot);
+        Item perk = ItemBoard.ItemPrefab("Feather", null);
+        perk.itemType = Item.ItemType.Perk;
+        board.items.AddItemToSlot(board.items.GenerateItemWithWrapper(perk, Vector2.zero), perkSlot);
+
+        bool Branch(ItemSlot.AllowedTypes kind, int quantity)
+        {
+            double before = board.Coins;
+            board.singleton.dialogueManager.PlayDialogueTask(new BranchDialogueTask
+            {
+                conditions = new System.Collections.Generic.List<DialogueCondition> { new PlayerHasItemsCondition { allowedTypes = kind, quantity = quantity } },
+                trueTask = new AddCoinsDialogueTask { coinAmount = 1 },
+                falseTask = new AddCoinsDialogueTask { coinAmount = 0 },
+            }, false);
+            Player.Seconds(1.5f);
+            return board.Coins > before;
+        }
+        Assert.True(Branch(ItemSlot.AllowedTypes.itemOnly, 2));
+        Assert.False(Branch(ItemSlot.AllowedTypes.itemOnly, 3));
+        Assert.True(Branch(ItemSlot.AllowedTypes.perkOnly, 1));
+        Assert.False(Branch(ItemSlot.AllowedTypes.perkOnly, 2));
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
     public void ABonkedFreezeBlockerFreezesASlotWhoseItemThenMissesItsTrigger()
     {
         FreezeItemSlotOnBonk blocker = null;
