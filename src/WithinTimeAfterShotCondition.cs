@@ -141,6 +141,6 @@ public class WithinTimeAfterShotCondition : TriggerCondition
     private void SetExtraText(string text, bool playFeel = false)
     {
         if (owningItem == null) return;
-        owningItem.SetExtraText(text, playFeel);
+        owningItem.SetExtraText(text, !playFeel);
     }
 }

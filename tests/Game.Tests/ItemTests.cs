@@ -364,6 +364,8 @@ public class ItemTests
         });
         Item calendar = board.items.GetItemInSlot(1);
         Assert.Equal("<color=red>X</color>", calendar.extraText);
+        Player.Frames(30);
+        Assert.Equal(0, calendar.itemWrapper.extraTextFeel.PlayCount); // the countdown's refresh plays no feel
 
         board.Fire();
         Assert.Equal("30.0", calendar.extraText);
