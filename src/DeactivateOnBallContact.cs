@@ -31,5 +31,6 @@ public class DeactivateOnBallContact : MonoBehaviour
         {
             killVFX.Spawn(transform.position, default(Quaternion));
         }
+        gameObject.SetActive(false);
     }
 }

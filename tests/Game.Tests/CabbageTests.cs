@@ -301,7 +301,7 @@ public class CabbageTests
     }
 
     [Fact]
-    public void TargetTouchedByABallPlaysItsKillEffect()
+    public void TargetTouchedByABallPlaysItsKillEffectAndDeactivates()
     {
         var board = new CabbageBoard();
         var target = new GameObject("Target", typeof(CircleCollider2D), typeof(DeactivateOnBallContact));
@@ -313,6 +313,7 @@ public class CabbageTests
 
         var vfx = board.pool.GetComponentsInChildren<Transform>().Single(t => t.name == "PopVFX");
         Assert.Equal(target.transform.position, vfx.position);
+        Assert.False(target.activeSelf);
         Assert.Empty(Player.Exceptions);
     }
 
