@@ -352,12 +352,18 @@ public class MotionTests
     [Fact]
     public void SpringJointRandomDistOnSpawnGrowsTheDistanceFromZero()
     {
-        var go = Make("tether", typeof(SpringJoint2D), typeof(SpringJointRandomDistOnSpawn));
+        var go = Make("tether", typeof(Rigidbody2D), typeof(SpringJoint2D), typeof(SpringJointRandomDistOnSpawn));
+        go.transform.position = new Vector3(0.1f, 0f, 0f);
+        go.GetComponent<Rigidbody2D>().gravityScale = 0f;
         var s = go.GetComponent<SpringJointRandomDistOnSpawn>();
         s.randomDistRange = new Vector2(1.5f, 1.5f);
         s.animateFromZero = true;
-        go.SetActive(true);
         var joint = go.GetComponent<SpringJoint2D>();
+        joint.connectedBody = new GameObject("post").AddComponent<Rigidbody2D>();
+        joint.connectedBody.bodyType = RigidbodyType2D.Static;
+        joint.frequency = 4f;
+        joint.dampingRatio = 1f;
+        go.SetActive(true);
 
         s.OnSpawn();
         Assert.Equal(0f, joint.distance);
@@ -365,6 +371,8 @@ public class MotionTests
         Assert.InRange(joint.distance, 0.1f, 1.4f);
         Player.Seconds(0.3f);
         Assert.Equal(1.5f, joint.distance);
+        Player.Seconds(1f);
+        Assert.Equal(1.5f, go.transform.position.x, 1); // the spring pushed the body out to its distance
     }
 
     [Fact]
@@ -554,7 +562,24 @@ public class MotionTests
         Assert.Contains("stay floor", events);
         Assert.Equal(1, sb.aggregatedCollisionCount);
         Assert.Equal((Vector3)sb.centerOfMassPosition, tracker.transform.position);
-        Assert.InRange(sb.centerOfMassPosition.y, -0.6f, -0.2f);
+        Assert.InRange(sb.centerOfMassPosition.y, -0.25f, -0.1f);
+    }
+
+    [Fact]
+    public void SoftBodySpringsHoldItsShapeWhenItLandsAndPullAKickedNodeBack()
+    {
+        Box("floor", new Vector2(0f, -1f), new Vector2(8f, 1f));
+        var sb = Jelly();
+        Rigidbody2D Node(int x, int y) => sb.transform.Find($"Node_{x}_{y}").GetComponent<Rigidbody2D>();
+
+        Player.Seconds(1f);
+        Assert.Equal(-0.4f, Node(0, 0).position.y, 2);
+        Assert.InRange(Node(0, 1).position.y - Node(0, 0).position.y, 0.4f, 0.55f); // a spacing apart, not two radii
+
+        Node(1, 1).linearVelocity = new Vector2(6f, 3f);
+        Player.Seconds(1f);
+        Assert.InRange(Vector2.Distance(Node(1, 1).position, Node(0, 1).position), 0.4f, 0.6f);
+        Assert.InRange(Vector2.Distance(Node(1, 1).position, Node(1, 0).position), 0.4f, 0.6f);
     }
 
     static GameObject Box(string name, Vector2 pos, Vector2 size)

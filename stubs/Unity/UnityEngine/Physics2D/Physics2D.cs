@@ -79,7 +79,7 @@ namespace UnityEngine
             return m != null ? m.bounciness : 0f;
         }
 
-        /// <summary>One step: moves the bodies, separates and bounces colliding ones, then sends Enter/Stay/Exit messages.</summary>
+        /// <summary>One step: moves the bodies, holds them at their joints, separates and bounces colliding ones, then sends Enter/Stay/Exit messages.</summary>
         public static bool Simulate(float step)
         {
             var cols = Player.Live<Collider2D>().Where(c => c.InPhysics).ToArray();
@@ -92,6 +92,8 @@ namespace UnityEngine
                     if (body.collisionDetectionMode == CollisionDetectionMode2D.Continuous && body.bodyType == RigidbodyType2D.Dynamic)
                         Sweep(body, start, cols, bodies);
                 }
+            foreach (var joint in Player.Live<AnchoredJoint2D>())
+                if (joint.enabled) Hold(joint, step);
             var shapes = cols.Select(c => c.WorldShape()).ToArray();
             var now = new Dictionary<(int, int), Touch>();
             for (int i = 0; i < cols.Length; i++)
