@@ -9,7 +9,7 @@ using UnityEngine.Localization;
 /// its effects (the holofoil ones when it is holofoil) run with the trigger's context. Items only listen and act once they
 /// sit in an inventory or boss slot (ItemManager.AddItemToSlot initializes them); a frozen slot keeps its item from firing.
 /// </summary>
-public class Item : MonoBehaviour, IHoverable
+public class Item : MonoBehaviour
 {
     public enum ItemType
     {
@@ -40,7 +40,6 @@ public class Item : MonoBehaviour, IHoverable
     public Sprite icon;
     public ItemType itemType = ItemType.Item;
     public SpecialTag itemTag;
-    public Rarity rarity;
     [Tooltip("1 for a base item; merging two equal items gives upgradedItem at the next level.")]
     public int level = 1;
     [Tooltip("The item two of these merge into (null when it can't be upgraded).")]
@@ -69,7 +68,6 @@ public class Item : MonoBehaviour, IHoverable
     [NonSerialized] public int timesTriggered;
 
     public Color ghostColor = new Color(1f, 1f, 1f, 0.5f);
-    public Sprite mysteriousIcon;
 
     /// <summary>
     /// True while the triggers listen and the effects are set up (between InitializeItem and DestroyItem).
@@ -286,49 +284,8 @@ public class Item : MonoBehaviour, IHoverable
         return highest;
     }
 
-    public string GetDisplayName()
-    {
-        if (itemNameLoc != null && !itemNameLoc.IsEmpty) return itemNameLoc.GetLocalizedString();
-        return itemName;
-    }
-
-    public string GetTitleText(HoverableModifier hoverableModifier = null)
-    {
-        if (isMysterious) return "???";
-        string title = GetDisplayName();
-        if (isGhost) title = "<ghost>" + title + "</ghost>";
-        return level > 1 ? $"{title} +{level - 1}" : title;
-    }
-
-    public string GetDescriptionText(HoverableModifier hoverableModifier = null)
-    {
-        if (isMysterious) return "???";
-        return string.Join("\n", ActiveEffects.Where(e => e != null).Select(e => e.GetDescription()).Where(s => !string.IsNullOrEmpty(s)));
-    }
-
-    public string GetTypeText(HoverableModifier hoverableModifier = null)
-    {
-        return itemType.ToString();
-    }
-
-    public string GetRarityText()
-    {
-        return rarity.ToString();
-    }
-
-    public string GetTriggerText()
-    {
-        if (isMysterious) return "???";
-        return string.Join("\n", triggers.Where(t => t != null).Select(t => t.GetTriggerDescription()));
-    }
-
     public Sprite GetImage()
     {
-        return isMysterious && mysteriousIcon != null ? mysteriousIcon : icon;
-    }
-
-    public string GetValueText()
-    {
-        return purchasable ? Helpers.FormatWithSuffix(price) : string.Empty;
+        return icon;
     }
 }

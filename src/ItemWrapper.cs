@@ -15,7 +15,7 @@ public class ItemWrapper : MonoBehaviour
     public MMF_Player extraTextFeel;
 
     /// <summary>
-    /// Shows the item's current look: its icon (or the mystery one) and a see-through ghost.
+    /// Shows the item's current look: its icon and a see-through ghost.
     /// </summary>
     public void Refresh()
     {

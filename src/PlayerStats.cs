@@ -12,8 +12,6 @@ public class PlayerStats : MonoBehaviour
     [Header("Coins")]
     public double coins;
     public double maxCoins = 999;
-    [Tooltip("Coins gained over the run (only gains made with keepTotal).")]
-    public double totalCoinsGained;
 
     [Header("Lives and balls")]
     public int lives = 3;
@@ -40,12 +38,11 @@ public class PlayerStats : MonoBehaviour
     }
 
     /// <summary>
-    /// Coins stay within 0..maxCoins. keepTotal counts a gain toward totalCoinsGained.
+    /// Coins stay within 0..maxCoins. keepTotal is the callers' mark on gains for a run total that nothing keeps.
     /// </summary>
     public void AddCoins(double amount, bool keepTotal = true)
     {
         coins = System.Math.Min(maxCoins, System.Math.Max(0, coins + amount));
-        if (keepTotal && amount > 0) totalCoinsGained += amount;
     }
 
     public void IncreaseMaxCoins(double increase)

@@ -21,8 +21,6 @@ public class TimeElapsedTrigger : Trigger
 
     [NonSerialized] float timeRemaining;
 
-    public float TimeRemaining => timeRemaining;
-
     public override void InitializeTrigger(Item item)
     {
         base.InitializeTrigger(item);

@@ -228,7 +228,7 @@ public class ItemTests
         Player.Seconds(0.5f);
         board.Fire();
         Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
-        float left = ((TimeElapsedTrigger)boss.triggers[0]).TimeRemaining;
+        float left = float.Parse(boss.extraText); // the countdown shown on the item
         Assert.InRange(left, 1f, 3.6f);
         Assert.Equal(0, board.Coins);
         Tracer tracer = Player.Live<Tracer>(true).Single(t => t.transform.position == boss.transform.position);
