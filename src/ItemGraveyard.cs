@@ -20,6 +20,12 @@ public class ItemGraveyard : MonoBehaviour
 
     public List<GraveyardEntry> entries = new List<GraveyardEntry>();
 
+    void OnEnable() => RunManager.RunStartEvent += OnRunStarted;
+    void OnDisable() => RunManager.RunStartEvent -= OnRunStarted;
+
+    // A new run starts with an empty graveyard.
+    void OnRunStarted(RunManager.RunStartParams rsp) => ClearGraveyard();
+
     public void AddItemToGraveyard(Item item)
     {
         if (item == null) return;

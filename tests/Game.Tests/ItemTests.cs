@@ -325,6 +325,9 @@ public class ItemTests
         board.Fire();
         Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
         Assert.Equal(5, board.Coins);
+
+        board.singleton.runManager.StartNewRun(ScriptableObject.CreateInstance<RunData>(), null);
+        Assert.Equal(0, board.singleton.itemGraveyard.GetNonConsumableItemCount()); // a new run's graveyard is empty
     }
     [Fact]
     public void AvatarBonkedTriggerTurnsOnAvatarCollidersAndFiresWhenTheBallBonksOne()
