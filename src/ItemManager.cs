@@ -124,7 +124,7 @@ public class ItemManager : MonoBehaviour
         {
             PlayerStats stats = Singleton.Instance != null ? Singleton.Instance.playerStats : null;
             if (stats == null || stats.coins < item.price) return false;
-            if (target.currentItem != null && !CanMerge(item, target.currentItem)) return false;
+            if (!target.IsTypeAllowed(item) || target.currentItem != null && !CanMerge(item, target.currentItem)) return false;
             stats.AddCoins(-item.price, false);
             item.purchasable = false;
             ItemPurchasedEvent?.Invoke(item);

@@ -267,11 +267,14 @@ public class ItemTests
         item.purchasable = true;
         item.price = 3;
         board.items.AddItemToSlot(item, shop);
+        board.items.itemSlots[2].allowedTypes = ItemSlot.AllowedTypes.weaponOnly;
         Item bought = null;
         System.Action<Item> purchased = i => bought = i;
         ItemManager.ItemPurchasedEvent += purchased;
         try
         {
+            Assert.False(board.items.TryMoveItem(item, board.items.itemSlots[2])); // a slot that refuses it costs nothing
+            Assert.True(item.purchasable && bought == null && board.Coins == 4);
             board.items.SetSlotUntouchable(0, true);
             Assert.False(board.items.TryMoveItem(item, board.items.itemSlots[0]));
             Assert.True(board.items.TryMoveItem(item, board.items.itemSlots[1]));
