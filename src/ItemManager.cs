@@ -169,12 +169,24 @@ public class ItemManager : MonoBehaviour
         return merged;
     }
 
+    static ItemSlot FirstFreeSlot(IEnumerable<ItemSlot> slots, Item item)
+        => slots.FirstOrDefault(s => s != null && s.currentItem == null && !s.isLocked && s.IsTypeAllowed(item));
+
+    /// <summary>
+    /// The player's press on an item offered outside their slots (shop, prize): it goes to the first free inventory or perk
+    /// slot that takes it and that the player may touch, bought first when purchasable (TryMoveItem).
+    /// </summary>
+    public bool TakeItem(Item item)
+    {
+        return item != null && !IsOwnedSlot(item.currentItemSlot) && TryMoveItem(item, FirstFreeSlot(itemSlots.Concat(perkSlots).Where(s => s != null && !s.untouchable), item));
+    }
+
     /// <summary>
     /// Moves the item into the first free inventory slot, gliding there over duration seconds. False when none is free.
     /// </summary>
     public bool MoveItemToEmptyInventorySlot(Item item, float duration)
     {
-        ItemSlot free = itemSlots.FirstOrDefault(s => s != null && s.currentItem == null && !s.isLocked && s.IsTypeAllowed(item));
+        ItemSlot free = FirstFreeSlot(itemSlots, item);
         if (item == null || free == null) return false;
         Transform t = item.itemWrapper != null ? item.itemWrapper.transform : item.transform;
         Vector3 start = t.position;

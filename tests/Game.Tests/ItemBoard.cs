@@ -87,6 +87,26 @@ internal sealed class ItemBoard
     }
 
     /// <summary>
+    /// The player points at the item and presses it, through the game's input path: the main camera turns the pointer
+    /// into the world and ButtonBehaviorManager hands the press to the button under it (both made on the first press).
+    /// </summary>
+    public static void Press(Item item)
+    {
+        Camera camera = Camera.main;
+        if (camera == null)
+        {
+            camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+            camera.transform.position = new Vector3(0f, 0f, -10f);
+            new GameObject("ButtonBehaviorManager").AddComponent<ButtonBehaviorManager>();
+        }
+        Vector3 viewport = camera.WorldToViewportPoint(item.transform.position);
+        Input.SetMousePosition(new Vector2(viewport.x * camera.pixelWidth, viewport.y * camera.pixelHeight));
+        Player.Frame();
+        Input.Click();
+        Player.Frame();
+    }
+
+    /// <summary>
     /// The player clicks to fire; returns once the ball is in play.
     /// </summary>
     public void Fire()

@@ -63,15 +63,16 @@ public class ItemTests
     {
         var board = new ItemBoard();
         Item prefab = ItemBoard.ItemPrefab("Gift", new ThisItemSpawnedTrigger());
+        prefab.gameObject.AddComponent<BoxCollider2D>();
         ItemSlot shop = new GameObject("Shop slot").AddComponent<ItemSlot>();
         shop.isEventSlot = true;
         Item item = board.items.GenerateItemWithWrapper(prefab, Vector2.zero);
         board.items.AddItemToSlot(item, shop);
         Assert.Equal(0, board.Coins);
 
-        Assert.True(board.items.TryMoveItem(item, board.items.itemSlots[2]));
+        ItemBoard.Press(item);
         Assert.Equal(5, board.Coins);
-        Assert.Same(item, board.items.GetItemInSlot(2));
+        Assert.Same(item, board.items.GetItemInSlot(0));
     }
 
     [Fact]
@@ -263,7 +264,9 @@ public class ItemTests
         var board = new ItemBoard();
         board.singleton.playerStats.coins = 4;
         ItemSlot shop = new GameObject("Shop slot").AddComponent<ItemSlot>();
-        Item item = board.items.GenerateItemWithWrapper(ItemBoard.ItemPrefab("Lamp", null), Vector2.zero);
+        Item prefab = ItemBoard.ItemPrefab("Lamp", null);
+        prefab.gameObject.AddComponent<BoxCollider2D>();
+        Item item = board.items.GenerateItemWithWrapper(prefab, Vector2.zero);
         item.purchasable = true;
         item.price = 3;
         board.items.AddItemToSlot(item, shop);
@@ -276,11 +279,11 @@ public class ItemTests
             Assert.False(board.items.TryMoveItem(item, board.items.itemSlots[2])); // a slot that refuses it costs nothing
             Assert.True(item.purchasable && bought == null && board.Coins == 4);
             board.items.SetSlotUntouchable(0, true);
-            Assert.False(board.items.TryMoveItem(item, board.items.itemSlots[0]));
-            Assert.True(board.items.TryMoveItem(item, board.items.itemSlots[1]));
+            ItemBoard.Press(item);
         }
         finally { ItemManager.ItemPurchasedEvent -= purchased; }
         Assert.Same(item, bought);
+        Assert.Same(item, board.items.GetItemInSlot(1));
         Assert.Equal(1, board.Coins);
         Assert.False(board.items.TryMoveItem(item, board.items.itemSlots[0]));
         Assert.Null(shop.currentItem);

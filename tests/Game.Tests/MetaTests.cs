@@ -336,7 +336,7 @@ public class MetaTests : IDisposable
         cabbage.dataName = "cc_hen";
         cabbage.displayName = "Feathers";
         cabbage.pet = hen;
-        cabbage.item = Player.Prefab("FeatherPerk", typeof(Item)).GetComponent<Item>();
+        cabbage.item = Player.Prefab("FeatherPerk", typeof(Item), typeof(BoxCollider2D)).GetComponent<Item>();
         s.playerStats.coins = 3; // the perk's price
         s.chaosManager.chaosCabbageCollection = ScriptableObject.CreateInstance<ChaosCabbageCollection>();
         s.chaosManager.chaosCabbageCollection.chaosCabbages = new List<ChaosCabbageSO> { cabbage };
@@ -354,7 +354,7 @@ public class MetaTests : IDisposable
         Player.Seconds(1f);
         Assert.Empty(s.chaosManager.equippedChaosCabbages); // waits for the player to take it
 
-        Assert.True(items.TryMoveItem(perk, items.itemSlots[0]));
+        ItemBoard.Press(perk);
         Assert.True(ClickUntil(() => box.dialogueText.text.Contains("Feathers")));
         Assert.Equal("You collected the Chaos Cabbage of Feathers!", box.dialogueText.text);
         Assert.True(ClickUntil(() => !s.dialogueManager.IsPlayingDialogue()));
