@@ -441,13 +441,13 @@ public class OverworldTests : IDisposable
 
         Assert.True(cleared.enabled);
         var henExhibit = GameObject.Find("PetStatue_meadow_hen").GetComponent<HoverableComponent>();
-        Assert.Equal("Hen", henExhibit.GetTitleText());
-        Assert.Equal("Pet", henExhibit.GetTypeText());
-        Assert.Equal("Best clear: Hard", henExhibit.GetDescriptionText());
+        Assert.Equal("Hen", henExhibit.title);
+        Assert.Equal("Pet", henExhibit.type);
+        Assert.Equal("Best clear: Hard", henExhibit.description);
         Assert.Same(hen.downSprite, henExhibit.GetComponent<SpriteRenderer>().sprite);
         Assert.False(cleared.transform.Find("PetStatue_meadow_cat").gameObject.activeSelf); // no clear with the cat
         var feathersExhibit = GameObject.Find("ChaosStatue_meadow_cc_hen").GetComponent<HoverableComponent>();
-        Assert.Equal("Feathers", feathersExhibit.GetTitleText());
+        Assert.Equal("Feathers", feathersExhibit.title);
         Assert.Same(s.overworldManager.currentScene.GetComponentInChildren<MuseumManager>().hardMaterial, feathersExhibit.GetComponent<SpriteRenderer>().sharedMaterial);
         Assert.Empty(Player.Exceptions);
     }

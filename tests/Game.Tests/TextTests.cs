@@ -149,10 +149,10 @@ public class TextTests : IDisposable
         prefab.effects.Add(change);
         Item item = null;
         var board = new ItemBoard(b => item = b.Give(prefab, 0));
-        Assert.Equal("When you aim", item.GetTriggerText());
+        Assert.Equal("When you aim", item.triggers[0].GetTriggerDescription());
 
         Assert.True(board.items.TryMoveItem(item, board.items.itemSlots[1]));
-        Assert.Equal("Every 4 seconds", item.GetTriggerText());
+        Assert.Equal("Every 4 seconds", item.triggers[0].GetTriggerDescription());
     }
 
     [Fact]
