@@ -130,6 +130,7 @@ public class SplittingObject : MonoBehaviour
             copy.maxNumberSplits  = maxNumberSplits;
             copy.splitNumber      = splitNumber + 1;
             copy.numberOfCopies   = numberOfCopies;
+            copy.bonkValue        = bonkValue;
             copy.spreadRange      = spreadRange;
             copy.speedRange       = speedRange;
             copy.scaleMultiplier  = scaleMultiplier;

@@ -8,23 +8,14 @@ using Xunit;
 /// Spawned objects and the modifiers items put on them (applied by SpawnPooledObjectItemEffect as it spawns), the
 /// survival mode and the map layers Twitch features insert.
 /// </summary>
-public class ModifierTests
+public partial class ModifierTests
 {
     public ModifierTests() => Player.Reset();
 
     /// <summary>
     /// Spawns quantity objects of data at `at` through an item's spawn effect carrying the modifier.
     /// </summary>
-    static void SpawnWith(PooledObjectData data, Vector2 at, SpawnedObjectModifier modifier, int quantity = 1)
-    {
-        var effect = new SpawnPooledObjectItemEffect
-        {
-            pooledObject = data, quantity = quantity, xRange = new Vector2(at.x, at.x), yRange = new Vector2(at.y, at.y),
-            objectModifiers = new List<SpawnedObjectModifier> { modifier }
-        };
-        effect.InitializeItemEffect();
-        effect.TriggerItemEffect(new TriggerContext());
-    }
+    static void SpawnWith(PooledObjectData data, Vector2 at, SpawnedObjectModifier modifier, int quantity = 1) => Place(data, at, quantity, modifier);
 
     static GameObject TriggerPrefab(string name, params System.Type[] components)
     {

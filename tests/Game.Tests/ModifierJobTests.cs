@@ -1,0 +1,447 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+/// <summary>
+/// Family 4, one job a test: each spawned-object modifier through the item effect that places the object, the
+/// components they act on, item modifiers, game modifiers and rules through GameModifierManager, and temporary
+/// modifiers through TemporaryModifierManager.
+/// </summary>
+public partial class ModifierTests
+{
+    static int Active<T>() where T : Component => Object.FindObjectsByType<T>(FindObjectsSortMode.None).Count(c => c.gameObject.activeInHierarchy);
+
+    /// <summary>A pooled shard with a body and no gravity, for the objects that burst into pieces.</summary>
+    static PooledObjectData Shards(CabbageBoard b)
+    {
+        var shard = Player.Prefab("Shard", typeof(Rigidbody2D), typeof(SpriteRenderer));
+        shard.GetComponent<Rigidbody2D>().gravityScale = 0f;
+        return b.Pooled(shard);
+    }
+
+    /// <summary>Spawns quantity objects of data at `at` through an item's spawn effect carrying the modifiers, in order.</summary>
+    static void Place(PooledObjectData data, Vector2 at, int quantity, params SpawnedObjectModifier[] modifiers)
+    {
+        var effect = new SpawnPooledObjectItemEffect
+        {
+            pooledObject = data, quantity = quantity, xRange = new Vector2(at.x, at.x), yRange = new Vector2(at.y, at.y), objectModifiers = modifiers.ToList()
+        };
+        effect.InitializeItemEffect();
+        effect.TriggerItemEffect(new TriggerContext());
+    }
+
+    /// <summary>Places one object of data with the modifiers and returns it.</summary>
+    static GameObject Spawn(PooledObjectData data, Vector2 at, params SpawnedObjectModifier[] modifiers)
+    {
+        var before = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.gameObject.activeInHierarchy).ToList();
+        Place(data, at, 1, modifiers);
+        return Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).First(t => t.gameObject.activeInHierarchy && t.name.StartsWith(data.prefab.name) && !before.Contains(t)).gameObject;
+    }
+
+    static Rigidbody2D Body(Vector2 at, float gravityScale = 0f)
+    {
+        var go = new GameObject("Body", typeof(CircleCollider2D));
+        go.transform.position = at;
+        var rb = go.AddComponent<Rigidbody2D>();
+        rb.gravityScale = gravityScale;
+        return rb;
+    }
+
+    [Fact]
+    public void AForceZonePushesABodyInsideItByItsModifiedMultiplier()
+    {
+        PooledObjectData zone = null;
+        new CabbageBoard(setupBoard: b =>
+        {
+            var prefab = Player.Prefab("Wind", typeof(BoxCollider2D), typeof(ForceZone));
+            prefab.GetComponent<BoxCollider2D>().size = new Vector2(4f, 40f);
+            zone = b.Pooled(prefab);
+        });
+        Rigidbody2D leaf = Body(new Vector2(10f, 0f));
+        SpawnWith(zone, new Vector2(10f, 0f), new ForceZoneModifier { forceMultiplier = 3f });
+
+        Player.Seconds(0.5f);
+        float before = leaf.linearVelocity.y;
+        Player.Seconds(0.2f);
+
+        // Ten physics steps, each pushing with strength 10 times 3 for a step's time.
+        Assert.True(before > 0f);
+        Assert.Equal(10 * 30f * 0.02f * 0.02f, leaf.linearVelocity.y - before, 4);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ABombExplodesAfterItsDelayIntoItsModifiedQuantityOfShards()
+    {
+        PooledObjectData bomb = null, shards = null;
+        new CabbageBoard(setupBoard: b =>
+        {
+            shards = Shards(b);
+            var prefab = Player.Prefab("Bomb", typeof(CircleCollider2D), typeof(ExplodeAfterTime));
+            var explode = prefab.GetComponent<ExplodeAfterTime>();
+            explode.objectToSpawn = shards;
+            explode.delay = 0.5f;
+            explode.speedRange = new Vector2(4f, 4f);
+            bomb = b.Pooled(prefab);
+        });
+        SpawnWith(bomb, new Vector2(10f, 0f), new ExplodeAfterTimeModifier { explodeQuantity = 3 });
+
+        Player.Seconds(0.4f);
+        Assert.Equal(0, Active<Rigidbody2D>());
+        Player.Seconds(0.2f);
+
+        Assert.Equal(0, Active<ExplodeAfterTime>());
+        var bodies = Object.FindObjectsByType<Rigidbody2D>(FindObjectsSortMode.None).Where(r => r.gameObject.activeInHierarchy).ToArray();
+        Assert.Equal(3, bodies.Length);
+        Assert.All(bodies, r => Assert.Equal(4f, r.linearVelocity.magnitude, 3));
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void AnExploderHitByTheBallBurstsIntoItsModifiedQuantityOnceItsModifiedHealthIsSpent()
+    {
+        PooledObjectData exploder = null;
+        var board = new CabbageBoard(setupBoard: b =>
+        {
+            var prefab = Player.Prefab("Piñata", typeof(CircleCollider2D), typeof(BonkableExploder));
+            var burst = prefab.GetComponent<BonkableExploder>();
+            burst.objectToSpawn = Shards(b);
+            burst.numberOfBonksToKill = new DifficultyInt { defaultValue = 5 };
+            exploder = b.Pooled(prefab);
+        });
+        SpawnWith(exploder, new Vector2(0f, 0f), new BonkableExploderModifier { quantityOverride = 3, healthOverride = 1 });
+
+        board.Fire(new Vector2(0f, 0f));
+        Assert.True(Player.Until(() => Active<BonkableExploder>() == 0, 200));
+
+        Assert.Equal(3, Object.FindObjectsByType<Rigidbody2D>(FindObjectsSortMode.None).Count(r => r.gameObject.activeInHierarchy && r.GetComponent<Ball>() == null));
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ABalloonPopsAfterItsModifiedHealthIntoItsModifiedCountOfSpawns()
+    {
+        PooledObjectData balloon = null;
+        var board = new CabbageBoard(setupBoard: b =>
+        {
+            var prefab = Player.Prefab("Balloon", typeof(CircleCollider2D), typeof(PoppableObject));
+            var pop = prefab.GetComponent<PoppableObject>();
+            pop.maxHealth = 5;
+            pop.parentObject = prefab;
+            pop.spawnsOnPop.Add(new PoppableObject.SpawnOnPop { objectToSpawn = Shards(b) });
+            balloon = b.Pooled(prefab);
+        });
+        SpawnWith(balloon, new Vector2(0f, 0f), new PoppableObjectModifier { maxHealth = 1, spawnCount = 3 });
+
+        board.Fire(new Vector2(0f, 0f));
+        Assert.True(Player.Until(() => Active<PoppableObject>() == 0, 200));
+
+        Assert.Equal(3, Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.None).Count(r => r.gameObject.activeInHierarchy && r.name.StartsWith("Shard")));
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ABumperHitByTheBallLaunchesItsModifiedQuantityOfBodies()
+    {
+        PooledObjectData bumper = null;
+        var board = new CabbageBoard(setupBoard: b =>
+        {
+            var prefab = Player.Prefab("Bumper", typeof(CircleCollider2D), typeof(SpawnRBOnBonk));
+            var spawner = prefab.GetComponent<SpawnRBOnBonk>();
+            spawner.objectToSpawn = Shards(b);
+            spawner.spawnInSingleBurst = true;
+            spawner.velocityRange = new Vector2(5f, 5f);
+            bumper = b.Pooled(prefab);
+        });
+        SpawnWith(bumper, new Vector2(0f, 0f), new SpawnRBOnBonkModifier { overrideQuantity = 3 });
+
+        board.Fire(new Vector2(0f, 0f));
+        Assert.True(Player.Until(() => Active<SpriteRenderer>() > 0, 200));
+
+        var shards = Object.FindObjectsByType<Rigidbody2D>(FindObjectsSortMode.None).Where(r => r.gameObject.activeInHierarchy && r.name.StartsWith("Shard")).ToArray();
+        Assert.Equal(3, shards.Length);
+        Assert.All(shards, r => Assert.True(r.linearVelocity.y > 4.5f));
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ASplittingBlobBonksForItsModifiedValueAndSplitsIntoItsModifiedCopies()
+    {
+        PooledObjectData blob = null;
+        var board = new CabbageBoard(setupBoard: b =>
+        {
+            var prefab = Player.Prefab("Blob", typeof(Rigidbody2D), typeof(CircleCollider2D), typeof(SplittingObject));
+            prefab.GetComponent<SplittingObject>().bonkLimit = 1;
+            prefab.GetComponent<SplittingObject>().spreadRange = Vector2.zero;
+            blob = b.Pooled(prefab);
+            prefab.GetComponent<SplittingObject>().pooledObjectRef = blob;
+        });
+        Cabbage cabbage = board.SpawnCabbage(new Vector2(10f, 0f));
+        SpawnWith(blob, new Vector2(10f, 1.5f), new SplittingObjectModifier { numberCopies = 3, maxNumberSplits = 1, bonkValue = 2 });
+
+        Assert.True(Player.Until(() => cabbage.points > 0, 200));
+
+        Assert.Equal(2d, cabbage.points);
+        var copies = Object.FindObjectsByType<SplittingObject>(FindObjectsSortMode.None).Where(s => s.gameObject.activeInHierarchy).ToArray();
+        Assert.Equal(3, copies.Length);
+        Assert.All(copies, c => Assert.Equal(1, c.splitNumber));
+        // The copies fly on along the bonk's normal into the cabbage, bonk it for the lineage's value and are spent.
+        Assert.True(Player.Until(() => Active<SplittingObject>() == 0, 100));
+        Assert.Equal(8d, cabbage.points);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ADropletBecomesKinematicOnlyAfterItsModifiedNumberOfBounces()
+    {
+        PooledObjectData droplet = null;
+        new CabbageBoard(setupBoard: b =>
+        {
+            var prefab = Player.Prefab("Droplet", typeof(Rigidbody2D), typeof(CircleCollider2D), typeof(MakeRBKinematicOnLayerCollide));
+            prefab.GetComponent<CircleCollider2D>().sharedMaterial = new PhysicsMaterial2D("Bouncy") { bounciness = 0.8f };
+            prefab.GetComponent<MakeRBKinematicOnLayerCollide>().layers = ~0;
+            droplet = b.Pooled(prefab);
+        });
+        var floor = new GameObject("Floor", typeof(BoxCollider2D));
+        floor.transform.position = new Vector3(10f, -2f, 0f);
+        floor.GetComponent<BoxCollider2D>().size = new Vector2(4f, 1f);
+        SpawnWith(droplet, new Vector2(10f, 0f), new MakeRBKinematicModifier { numberBouncesBeforeKinematic = 1 });
+        var body = Object.FindFirstObjectByType<MakeRBKinematicOnLayerCollide>().GetComponent<Rigidbody2D>();
+
+        Assert.True(Player.Until(() => body.linearVelocity.y > 0f, 200));
+        Assert.Equal(RigidbodyType2D.Dynamic, body.bodyType);
+        Assert.True(Player.Until(() => body.bodyType == RigidbodyType2D.Kinematic, 200));
+
+        Assert.Equal(Vector2.zero, body.linearVelocity);
+        Vector3 at = body.transform.position;
+        Player.Seconds(0.5f);
+        Assert.Equal(at, body.transform.position);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ADrifterMovesAtASpeedFromItsModifiedRanges()
+    {
+        PooledObjectData drifter = null;
+        new CabbageBoard(setupBoard: b => drifter = b.Pooled(Player.Prefab("Drifter", typeof(MoveConstant))));
+        SpawnWith(drifter, new Vector2(10f, 0f), new MoveConstantModifier { xSpeedRange = new Vector2(2f, 2f), ySpeedRange = new Vector2(-1f, -1f) });
+
+        Player.Seconds(1f);
+
+        Vector3 at = Object.FindFirstObjectByType<MoveConstant>().transform.position;
+        Assert.Equal(12f, at.x, 3);
+        Assert.Equal(-1f, at.y, 3);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void AThornBonksTheCabbageItSitsOnForItsModifiedValueRateAndCount()
+    {
+        PooledObjectData thorn = null;
+        var board = new CabbageBoard(setupBoard: b =>
+        {
+            var prefab = TriggerPrefab("Thorn", typeof(Bonker));
+            prefab.GetComponent<Bonker>().bonkOverlappingOnTimer = true;
+            thorn = b.Pooled(prefab);
+        });
+        Cabbage cabbage = board.SpawnCabbage(new Vector2(10f, 0f));
+        SpawnWith(thorn, new Vector2(10f, 0f), new BonkerModifier { bonkValueSet = 2d, bonksPerSecondSet = 4d, bonksBeforeKillSet = 3 });
+
+        Player.Seconds(0.3f);
+        Assert.Equal(4d, cabbage.points);
+        Player.Seconds(0.5f);
+
+        Assert.Equal(6d, cabbage.points);
+        Assert.Equal(0, Active<Bonker>());
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ASpawnedObjectLastsItsModifiedLifetime()
+    {
+        PooledObjectData mushroom = null;
+        new CabbageBoard(setupBoard: b => mushroom = b.Pooled(Player.Prefab("Mushroom", typeof(SpawnedGameObject))));
+        SpawnWith(mushroom, new Vector2(2f, 0f), new SpawnedGameobjectModifier { lifeTimeOverride = 0.5f });
+
+        Player.Seconds(0.4f);
+        Assert.Equal(1, Active<SpawnedGameObject>());
+        Player.Seconds(0.2f);
+
+        Assert.Equal(0, Active<SpawnedGameObject>());
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void AppearanceModifiersRestyleTheSpawnedObjectItsRenderersAndItsLines()
+    {
+        PooledObjectData lamp = null;
+        new CabbageBoard(setupBoard: b => lamp = b.Pooled(Player.Prefab("Lamp", typeof(SpriteRenderer), typeof(LineRenderer))));
+        var sprite = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
+        Material glow = new Material((Shader)null), rope = new Material((Shader)null);
+
+        GameObject go = Spawn(lamp, new Vector2(2f, 1f),
+            new SpriteModifier { spriteOverride = sprite, overrideColor = true, newColor = Color.red },
+            new RendererModifier { materialOverride = glow },
+            new LineRendererModifier { materialOverride = rope },
+            new TransformModifier { modifyRotation = true, zRotation = 90f, modifyScale = true, scaleMod = new Vector2(2f, 3f) });
+
+        var sr = go.GetComponent<SpriteRenderer>();
+        Assert.Equal((sprite, Color.red, glow), (sr.sprite, sr.color, sr.sharedMaterial));
+        Assert.Same(rope, go.GetComponent<LineRenderer>().sharedMaterial);
+        Assert.Equal(90f, go.transform.eulerAngles.z, 3);
+        Assert.Equal(new Vector3(2f, 3f, 0f), go.transform.localScale);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    static PooledObjectData Block(CabbageBoard b) 
+    {
+        var prefab = Player.Prefab("Block", typeof(BoxCollider2D));
+        prefab.GetComponent<BoxCollider2D>().size = new Vector2(3f, 0.5f);
+        return b.Pooled(prefab);
+    }
+
+    [Fact]
+    public void ABallBouncesOffABlockByTheBouncinessOfItsModifiedMaterial()
+    {
+        PooledObjectData block = null;
+        var board = new CabbageBoard(setupBoard: b => block = Block(b));
+        Spawn(block, new Vector2(0f, 0f), new PhysMatModifier { newMat = new PhysicsMaterial2D("Rubber") { bounciness = 0.5f } });
+
+        board.Fire(new Vector2(0f, 0f));
+        Ball ball = FiredBall(board);
+        float incoming = 0f;
+        Assert.True(Player.Until(() => { if (ball.rb.linearVelocity.y < 0f) incoming = ball.rb.linearVelocity.y; return ball.rb.linearVelocity.y > 0f; }, 200));
+
+        Assert.Equal(0.5f, -ball.rb.linearVelocity.y / incoming, 1);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ABallFallsThroughABlockWhoseCollidersAreModifiedOff()
+    {
+        PooledObjectData block = null;
+        var board = new CabbageBoard(setupBoard: b => block = Block(b));
+        Spawn(block, new Vector2(0f, 0f), new EnableColliderModifier { enable = false });
+
+        board.Fire(new Vector2(0f, 0f));
+        Ball ball = FiredBall(board);
+
+        Assert.True(Player.Until(() => ball.transform.position.y < -1f, 200));
+        Assert.True(ball.rb.linearVelocity.y < 0f);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void APaddlePlacedByTheWeaponSmacksTheBallUpWithItsModifiedBonkValue()
+    {
+        var board = new ItemBoard(b =>
+        {
+            b.singleton.screenShaker.shakePlayer = b.singleton.screenShaker.gameObject.AddComponent<MoreMountains.Feedbacks.MMF_Player>();
+            var paddle = Player.Prefab("Paddle", typeof(BoxCollider2D), typeof(Paddle));
+            paddle.GetComponent<BoxCollider2D>().size = new Vector2(4f, 4f);
+            paddle.GetComponent<BoxCollider2D>().isTrigger = true;
+            paddle.GetComponent<Paddle>().smackTrigger = paddle.GetComponent<BoxCollider2D>();
+            var weapon = Player.Prefab("Paddle weapon", typeof(Item)).GetComponent<Item>();
+            weapon.effects.Add(new Weapon_Paddle_Effect
+            {
+                paddlePooledObject = b.Pooled(paddle), spawnPos = new Vector3(0f, 1f, 0f), spawnIfMissingOnPress = true,
+                paddleModifiers = new List<SpawnedObjectModifier> { new PaddleModifier { bonkValueAdd = 3d } }
+            });
+            b.Give(weapon, 0);
+        });
+        board.Fire();
+        Ball ball = board.gsm.activeBalls[0];
+        Assert.True(Player.Until(() => ball.transform.position.y < 2.5f, 200));
+
+        Input.Click(1);
+        Player.Frame();
+
+        Assert.Equal(4d, ball.bonkValue);
+        Assert.True(ball.rb.linearVelocity.y >= 7.5f);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ATornadoCrossesAtItsModifiedSpeedAndLiftsTheCabbagesByItsModifiedLift()
+    {
+        PooledObjectData tornado = null;
+        var board = new CabbageBoard(setupBoard: b => tornado = b.Pooled(Player.Prefab("Tornado", typeof(Tornado))));
+        Cabbage cabbage = board.SpawnCabbage(new Vector2(4f, 0f));
+        Spawn(tornado, new Vector2(0f, 0f), new TornadoModifier { moveSpeed = 18f, upwardLift = 40f, horizontalPull = 1f });
+
+        Player.Seconds(0.9f);
+        Assert.Equal(1, Active<Tornado>());
+        Assert.True(cabbage.transform.position.y > 1f);
+        Player.Seconds(0.2f);
+
+        Assert.Equal(0, Active<Tornado>());
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void AWaterfallBonksTheCabbageUnderItForItsModifiedPowerPerHit()
+    {
+        PooledObjectData waterfall = null;
+        var board = new CabbageBoard(setupBoard: b => waterfall = b.Pooled(Player.Prefab("Waterfall", typeof(LineRenderer), typeof(Waterfall))));
+        Cabbage cabbage = board.SpawnCabbage(new Vector2(2f, -1f));
+        Spawn(waterfall, new Vector2(2f, 3f), new WaterfallModifier { bonkPowerOverride = 2f });
+
+        Assert.True(Player.Until(() => cabbage.points > 0, 300));
+        Player.Seconds(0.5f);
+
+        Assert.True(cabbage.points >= 4d);
+        Assert.Equal(0d, cabbage.points % 2d);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ACommandableObjectsControlsAreSwitchedOnAndOffAsItsModifierSays()
+    {
+        PooledObjectData kite = null;
+        new CabbageBoard(setupBoard: b =>
+        {
+            var prefab = Player.Prefab("Kite", typeof(TwitchCommandableObject));
+            foreach (string name in new[] { "Up", "Down" })
+            {
+                var label = new GameObject(name);
+                label.transform.SetParent(prefab.transform, false);
+                prefab.GetComponent<TwitchCommandableObject>().controls.Add(new TwitchMoveControl { commandText = name.ToLower(), enableDisableObject = label });
+            }
+            kite = b.Pooled(prefab);
+        });
+
+        var controls = Spawn(kite, new Vector2(2f, 0f), new TwitchCommandableObjectModifier { controlEnableDisableSwitches = new List<bool> { false, true } }).GetComponent<TwitchCommandableObject>();
+
+        Assert.False(controls.controls[0].enableDisableObject.activeSelf);
+        Assert.False(controls.controls[0].CheckForCommand("up"));
+        Assert.True(controls.controls[1].enableDisableObject.activeSelf);
+        Assert.True(controls.controls[1].CheckForCommand("down"));
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void AnIceBlockFreezesARandomSlotThatItsModifiedBonksUnfreeze()
+    {
+        PooledObjectData ice = null;
+        var board = new ItemBoard(b =>
+        {
+            var prefab = Player.Prefab("Ice", typeof(BoxCollider2D), typeof(SpriteRenderer), typeof(UnfreezeItemSlotOnBonk));
+            prefab.GetComponent<BoxCollider2D>().size = new Vector2(2f, 0.5f);
+            var unfreeze = prefab.GetComponent<UnfreezeItemSlotOnBonk>();
+            unfreeze.itemSpriteRenderer = prefab.GetComponent<SpriteRenderer>();
+            unfreeze.topLevelParent = prefab;
+            unfreeze.bonksToUnfreeze = 5;
+            ice = b.Pooled(prefab);
+        });
+        Spawn(ice, new Vector2(0f, 0f), new UnfreezeItemSlotOnBonkModifier { bonksToUnfreezeDiff = new DifficultyDouble { defaultValue = 1 } });
+        Assert.Equal(1, board.items.itemSlots.Count(s => s.isFrozen));
+
+        board.Fire();
+        Assert.True(Player.Until(() => Active<UnfreezeItemSlotOnBonk>() == 0, 200));
+
+        Assert.Equal(0, board.items.itemSlots.Count(s => s.isFrozen));
+        Assert.Empty(Player.Exceptions);
+    }
+}
