@@ -444,4 +444,198 @@ public partial class ModifierTests
         Assert.Equal(0, board.items.itemSlots.Count(s => s.isFrozen));
         Assert.Empty(Player.Exceptions);
     }
+
+    [Fact]
+    public void JelliesBonkForTheirModifiedValueWhileBallsBounceAndBankTheirModifiedPointsWhenTheyFallOff()
+    {
+        PooledObjectData bonker = null, faller = null;
+        var board = new ItemBoard(b =>
+        {
+            PooledObjectData Jelly(System.Type part)
+            {
+                var prefab = Player.Prefab("Jelly", typeof(MeshFilter), typeof(MeshRenderer), typeof(SoftBodyMaker), part);
+                var art = new GameObject("art").AddComponent<SpriteRenderer>();
+                art.sprite = Sprite.Create(new Texture2D(100, 100), new Rect(0, 0, 100, 100), new Vector2(0.5f, 0.5f));
+                art.transform.SetParent(prefab.transform, false);
+                var sb = prefab.GetComponent<SoftBodyMaker>();
+                sb.referenceSpriteRenderer = art;
+                sb.resolutionX = sb.resolutionY = 2;
+                sb.deactivateIfOutOfBounds = false;
+                if (prefab.TryGetComponent(out SoftBodyGivePointsOnFallThruBottom points)) points.softBody = sb;
+                return b.Pooled(prefab);
+            }
+            bonker = Jelly(typeof(SoftBodyBonker));
+            faller = Jelly(typeof(SoftBodyGivePointsOnFallThruBottom));
+        });
+        var floor = new GameObject("Floor", typeof(BoxCollider2D));
+        floor.transform.position = new Vector3(5f, -2f, 0f);
+        var target = floor.AddComponent<BonkRecorder>();
+        Place(bonker, new Vector2(5f, -1f), 1, new SoftBodyBonkerModifier { bonkValueSet = 4d });
+        Place(faller, new Vector2(-5f, 0f), 1, new SoftBodyFallThruFloorModifier { points = 6d });
+
+        board.Fire();
+        Assert.True(Player.Until(() => target.bonks.Count > 0, 100));
+        Assert.True(Player.Until(() => board.gsm.currentRoundScore > 0, 300));
+
+        Assert.All(target.bonks, b => Assert.Equal(4d, b.bonkerPower));
+        Assert.Equal(6d, board.gsm.currentRoundScore);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void AYarnBallAddsThePlayersYarnBonusToItsOwnCabbageEachTimeItSpawns()
+    {
+        var board = new CabbageBoard(c =>
+        {
+            var yarn = new GameObject("Yarn", typeof(AddYarnBonkMultOnEnable));
+            yarn.transform.SetParent(c.transform, false);
+            yarn.GetComponent<AddYarnBonkMultOnEnable>().owningCabbage = c.GetComponent<Cabbage>();
+        });
+        board.singleton.playerStats.catYarnBallPointAdd = 2;
+
+        Cabbage first = board.SpawnCabbage(new Vector2(2f, 0f)), second = board.SpawnCabbage(new Vector2(-2f, 0f));
+
+        Assert.Equal((3d, 3d), (first.bonkMultiplier, second.bonkMultiplier));
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ATimedSpawnerFiresASpreadBurstOfBodiesEveryInterval()
+    {
+        var board = new CabbageBoard(setupBoard: b =>
+        {
+            var spawner = new GameObject("Geyser").AddComponent<SpawnPooledRBOnTimer>();
+            spawner.transform.position = new Vector3(2f, 0f, 0f);
+            spawner.pooledObject = Shards(b);
+            spawner.timeBetweenBursts = 0.5f;
+            spawner.quantityPerBurst = 3;
+            spawner.angleSpread = 90f;
+            spawner.worldDirection = Vector2.up;
+        });
+
+        Player.Seconds(0.45f);
+        Assert.Equal(0, Active<SpriteRenderer>());
+        Player.Seconds(0.1f);
+
+        var xs = Object.FindObjectsByType<Rigidbody2D>(FindObjectsSortMode.None).Where(r => r.gameObject.activeInHierarchy).Select(r => r.linearVelocity.x).OrderBy(x => x).ToArray();
+        // Speed 5, spread over 90 degrees round straight up.
+        Assert.Equal(3, xs.Length);
+        Assert.Equal(new[] { -3.536f, 0f, 3.536f }, xs.Select(x => Mathf.Round(x * 1000f) / 1000f + 0f));
+        Player.Seconds(0.5f);
+        Assert.Equal(6, Active<SpriteRenderer>());
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void PaintTouchingACabbageMakesItItsVariant()
+    {
+        var board = new CabbageBoard();
+        Cabbage cabbage = board.SpawnCabbage(new Vector2(2f, 0f));
+        var paint = new GameObject("Paint", typeof(CircleCollider2D));
+        paint.SetActive(false);
+        paint.transform.position = new Vector3(2f, 0.2f, 0f);
+        paint.GetComponent<CircleCollider2D>().isTrigger = true;
+        paint.AddComponent<MakeCabbageVariantOnCollide>().cabbageVariantType = CabbageVariantType.Rainbow;
+        paint.SetActive(true);
+
+        Player.Frames(2);
+
+        Assert.Equal(CabbageVariantType.Rainbow, cabbage.currentVariantType);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void AHazardIsReplacedOnlyWhenAnObjectWithItsTagTouchesIt()
+    {
+        var fire = ScriptableObject.CreateInstance<SpecialTag>();
+        PooledObjectData ash = null;
+        new CabbageBoard(setupBoard: b => ash = Shards(b));
+        var hazard = new GameObject("Hay", typeof(CircleCollider2D));
+        hazard.SetActive(false);
+        hazard.transform.position = new Vector3(2f, 0f, 0f);
+        var replace = hazard.AddComponent<ReplaceOnTagCollide>();
+        replace.triggerTags.Add(fire);
+        replace.objectToSpawn = ash;
+        replace.velocityMode = ReplaceOnTagCollide.VelocityMode.Random;
+        replace.angleRange = new Vector2(90f, 90f);
+        replace.speedRange = new Vector2(3f, 3f);
+        hazard.SetActive(true);
+
+        Rigidbody2D plain = Body(new Vector2(2f, 2f), 1f);
+        Player.Seconds(0.8f);
+        Assert.True(hazard.activeSelf);
+        plain.gameObject.SetActive(false);
+        Rigidbody2D torch = Body(new Vector2(2f, 2f), 1f);
+        torch.gameObject.AddComponent<ObjectTags>().tags = new List<SpecialTag> { fire };
+        Assert.True(Player.Until(() => !hazard.activeSelf, 100));
+
+        Rigidbody2D spawned = Object.FindObjectsByType<Rigidbody2D>(FindObjectsSortMode.None).Single(r => r.gameObject.activeInHierarchy && r.name.StartsWith("Shard"));
+        Assert.Equal(new Vector3(2f, 0f, 0f), spawned.transform.position);
+        Assert.Equal(3f, spawned.linearVelocity.y, 3);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ABellLightsItsLampWhileTheBallBonksItAndForItsDurationAfter()
+    {
+        var board = new CabbageBoard();
+        var bell = new GameObject("Bell", typeof(CircleCollider2D));
+        bell.SetActive(false);
+        var lamp = new GameObject("Lamp");
+        lamp.transform.SetParent(bell.transform, false);
+        lamp.SetActive(false);
+        var activate = bell.AddComponent<ActivateGameobjectOnBonk>();
+        activate.objectToActivate = lamp;
+        activate.temporary = true;
+        activate.temporaryDuration = 0.5f;
+        bell.SetActive(true);
+
+        board.Fire(new Vector2(0f, 0f));
+        Assert.True(Player.Until(() => lamp.activeSelf, 200));
+        Player.Seconds(0.4f);
+        Assert.True(lamp.activeSelf);
+        Player.Seconds(0.2f);
+
+        Assert.False(lamp.activeSelf);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ABonkedCabbageBrightensItsLightAndItsTextByTheLight()
+    {
+        var board = new CabbageBoard(c =>
+        {
+            var glow = c.AddComponent<IncreaseLightOnBonk>();
+            glow.targetLight = c.AddComponent<UnityEngine.Rendering.Universal.Light2D>();
+            glow.controlMaterialBrightness = false;
+        });
+        Cabbage cabbage = board.SpawnCabbage(new Vector2(0f, 0f));
+        var light = cabbage.GetComponent<UnityEngine.Rendering.Universal.Light2D>();
+        Assert.Equal(0f, light.intensity);
+        Assert.Equal(0f, cabbage.pointsText.color.r);
+
+        board.Fire(new Vector2(0f, 0f));
+        Assert.True(Player.Until(() => cabbage.points > 0, 200));
+        Player.Seconds(0.3f);
+
+        Assert.Equal(0.6f, light.intensity, 4);
+        Assert.Equal(0.2f, cabbage.pointsText.color.r, 4);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ABoopPadSendsTheBallBackUpAtASpeedFromItsRange()
+    {
+        var board = new CabbageBoard();
+        var pad = new GameObject("Boop pad", typeof(BoxCollider2D));
+        pad.GetComponent<BoxCollider2D>().size = new Vector2(3f, 0.5f);
+        pad.AddComponent<BoopUpOnCollide2D>();
+
+        board.Fire(new Vector2(0f, 0f));
+        Ball ball = FiredBall(board);
+        Assert.True(Player.Until(() => ball.rb.linearVelocity.y > 0f, 200));
+
+        Assert.InRange(ball.rb.linearVelocity.y, 8f, 12f);
+        Assert.Empty(Player.Exceptions);
+    }
 }
