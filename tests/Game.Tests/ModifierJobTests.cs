@@ -454,13 +454,7 @@ public partial class ModifierTests
             PooledObjectData Jelly(System.Type part)
             {
                 var prefab = Player.Prefab("Jelly", typeof(MeshFilter), typeof(MeshRenderer), typeof(SoftBodyMaker), part);
-                var art = new GameObject("art").AddComponent<SpriteRenderer>();
-                art.sprite = Sprite.Create(new Texture2D(100, 100), new Rect(0, 0, 100, 100), new Vector2(0.5f, 0.5f));
-                art.transform.SetParent(prefab.transform, false);
-                var sb = prefab.GetComponent<SoftBodyMaker>();
-                sb.referenceSpriteRenderer = art;
-                sb.resolutionX = sb.resolutionY = 2;
-                sb.deactivateIfOutOfBounds = false;
+                var sb = MotionTests.JellyShape(prefab);
                 if (prefab.TryGetComponent(out SoftBodyGivePointsOnFallThruBottom points)) points.softBody = sb;
                 return b.Pooled(prefab);
             }

@@ -497,6 +497,14 @@ public class MotionTests
         var go = Make("jelly", typeof(MeshFilter), typeof(MeshRenderer), typeof(SoftBodyMaker));
         go.transform.position = new Vector3(x, y, 0f);
         foreach (var t in extra) go.AddComponent(t);
+        var sb = JellyShape(go);
+        go.SetActive(true);
+        return sb;
+    }
+
+    /// <summary>Gives the object's soft body a 1x1 sprite to shape its 2x2 nodes on, kept in bounds.</summary>
+    internal static SoftBodyMaker JellyShape(GameObject go)
+    {
         var art = new GameObject("art").AddComponent<SpriteRenderer>();
         art.sprite = Sprite.Create(new Texture2D(100, 100), new Rect(0, 0, 100, 100), new Vector2(0.5f, 0.5f));
         art.transform.SetParent(go.transform, false);
@@ -504,7 +512,6 @@ public class MotionTests
         sb.referenceSpriteRenderer = art;
         sb.resolutionX = sb.resolutionY = 2;
         sb.deactivateIfOutOfBounds = false;
-        go.SetActive(true);
         return sb;
     }
 
