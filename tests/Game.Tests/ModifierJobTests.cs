@@ -632,4 +632,94 @@ public partial class ModifierTests
         Assert.InRange(ball.rb.linearVelocity.y, 8f, 12f);
         Assert.Empty(Player.Exceptions);
     }
+
+    /// <summary>The HUD's temporary-modifier icons as the Inspector sets them: an icon prefab with an image and a label.</summary>
+    static TemporaryModifierManager Icons(Singleton singleton)
+    {
+        var manager = singleton.temporaryModifierManager;
+        manager.iconPrefab = Player.Prefab("Icon", typeof(UnityEngine.UI.Image));
+        new GameObject("Label", typeof(TMPro.TextMeshProUGUI)).transform.SetParent(manager.iconPrefab.transform, false);
+        manager.iconGridParent = new GameObject("Icons").transform;
+        return manager;
+    }
+
+    static string[] IconTexts(TemporaryModifierManager manager) =>
+        manager.iconGridParent.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text).ToArray();
+
+    /// <summary>An item whose effect adds stacks of the temporary modifier each time it is triggered.</summary>
+    static Item TemporaryItem(ItemBoard board, TemporaryModifier modifier, int stacks = 1)
+    {
+        var prefab = Player.Prefab("Charm", typeof(Item)).GetComponent<Item>();
+        prefab.effects.Add(new TemporaryModifierEffect { modifierTemplate = modifier, stacksToAdd = stacks });
+        return board.Give(prefab, 7);
+    }
+
+    [Fact]
+    public void TwoStacksOfBallGrowthShowOnTheirIconAndGrowTheNextBallTwiceBeforeTheIconGoes()
+    {
+        var board = new ItemBoard();
+        TemporaryModifierManager manager = Icons(board.singleton);
+        Item charm = TemporaryItem(board, new NextBallScaleModifier { deltaScalePerStack = 0.25f });
+
+        Assert.True(charm.TryTriggerItem(new TriggerContext()));
+        Assert.True(charm.TryTriggerItem(new TriggerContext()));
+        Assert.Equal(new[] { "x2" }, IconTexts(manager));
+
+        board.Fire();
+        Assert.Equal(new Vector3(1.5f, 1.5f, 1f), board.gsm.activeBalls[0].transform.localScale);
+        Player.Frame();
+        Assert.Empty(IconTexts(manager));
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void StacksOfASpawnTakenOffTheBoardSpawnAllTheirObjectsWhenTheNextBoardIsPopulated()
+    {
+        TemporaryModifierManager manager = null;
+        var board = new CabbageBoard(setupBoard: b =>
+        {
+            manager = Icons(b.singleton);
+            var effect = new TemporaryModifierEffect
+            {
+                modifierTemplate = new SpawnPooledObjectTempModifier { objectToSpawn = Shards(b), quantityToSpawn = 3, xRange = new Vector2(-2f, 2f), yRange = new Vector2(0f, 1f) },
+                stacksToAdd = 2
+            };
+            effect.TriggerItemEffect(new TriggerContext());
+            Assert.Equal(new[] { "x2" }, IconTexts(manager));
+        });
+        Player.Frame();
+
+        Assert.Equal(6, Active<SpriteRenderer>());
+        Assert.Empty(IconTexts(manager));
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void TheNextItemBoughtTurnsHolofoilAndUnusedStacksEndWithTheRun()
+    {
+        var board = new ItemBoard();
+        board.singleton.playerStats.coins = 20;
+        TemporaryModifierManager manager = Icons(board.singleton);
+        board.singleton.runManager.StartNewRun(null, null);
+        Item charm = TemporaryItem(board, new NextItemHolofoilModifier(), stacks: 2);
+        Item Buy()
+        {
+            ItemSlot shop = new GameObject("Shop slot").AddComponent<ItemSlot>();
+            Item item = board.items.GenerateItemWithWrapper(ItemBoard.ItemPrefab("Lamp", null), Vector2.zero);
+            item.purchasable = true;
+            board.items.AddItemToSlot(item, shop);
+            Assert.True(board.items.TryMoveItem(item, board.items.itemSlots.First(s => s.currentItem == null)));
+            return item;
+        }
+
+        Assert.True(charm.TryTriggerItem(new TriggerContext()));
+        Assert.True(Buy().isHolofoil);
+        Assert.Equal(new[] { "x1" }, IconTexts(manager));
+        board.singleton.runManager.FinishRun(false);
+        Player.Frame();
+
+        Assert.Empty(IconTexts(manager));
+        Assert.False(Buy().isHolofoil);
+        Assert.Empty(Player.Exceptions);
+    }
 }
