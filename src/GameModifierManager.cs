@@ -17,6 +17,8 @@ public class GameModifierManager : MonoBehaviour
         GameStateMachine.BoardFinishedPopulatingAction += BoardFinishedPopulatingListener;
         
         RunManager.SceneFinishedLoadingEvent += SceneChangedListener;
+        RunManager.RunStartEvent += RunStartListener;
+        RunManager.RunEndedEvent += ClearAllModifiers;
     }
 
     private void OnDisable()
@@ -25,9 +27,18 @@ public class GameModifierManager : MonoBehaviour
         GameStateMachine.BoardFinishedPopulatingAction -= BoardFinishedPopulatingListener;
 
         RunManager.SceneFinishedLoadingEvent -= SceneChangedListener;
+        RunManager.RunStartEvent -= RunStartListener;
+        RunManager.RunEndedEvent -= ClearAllModifiers;
 
         // Disabling the manager drops every modifier, after each one has undone itself.
         ClearAllModifiers();
+    }
+
+    // A run's rules come with its RunData and last until the run ends.
+    void RunStartListener(RunManager.RunStartParams rsp)
+    {
+        if (rsp.runData == null) return;
+        foreach (var m in rsp.runData.gameModifiers) AddGameModifier(m);
     }
 
     void GSMEnabledListener(GameStateMachine gsm){

@@ -94,6 +94,8 @@ public class GameStateMachine : MonoBehaviour
     public bool tryOver;
 
     private Vector2 defaultGravity;
+    // Slot spawners placed from a board populate modifier's spawner roots; they replace the board's own.
+    private readonly List<BonkableSlotSpawner> modifierSlotSpawners = new List<BonkableSlotSpawner>();
 
     public abstract class State
     {
@@ -210,7 +212,25 @@ public class GameStateMachine : MonoBehaviour
     void Start()
     {
         GameStateMachineStartedAction?.Invoke();
+        PlaceModifierBoard();
         StartCoroutine(StartRound());
+    }
+
+    static BoardPopulateInfo ModifierBoard() => Singleton.Instance != null && Singleton.Instance.gameModifierManager != null
+        ? Singleton.Instance.gameModifierManager.boardPopulateInfo : null;
+
+    /// <summary>
+    /// A board populate modifier's spawner roots are placed beside the state machine before the first round, so that
+    /// their own Start has run when the board is populated.
+    /// </summary>
+    void PlaceModifierBoard()
+    {
+        BoardPopulateInfo info = ModifierBoard();
+        if (info == null || info.spawnerRootPrefabs == null) return;
+        foreach (GameObject root in info.spawnerRootPrefabs)
+        {
+            if (root != null) modifierSlotSpawners.AddRange(Instantiate(root, transform.parent).GetComponentsInChildren<BonkableSlotSpawner>());
+        }
     }
 
     void Update()
@@ -263,15 +283,21 @@ public class GameStateMachine : MonoBehaviour
         SetYesRoundGoal();
 
         bonkableSlots.Clear();
-        if (bonkableSlotSpawner != null)
+        foreach (BonkableSlotSpawner spawner in modifierSlotSpawners.Count > 0 ? modifierSlotSpawners : new List<BonkableSlotSpawner> { bonkableSlotSpawner })
         {
-            if (bonkableSlotSpawner.bonkableSlots.Count == 0) bonkableSlotSpawner.SpawnBonkableSlots();
-            bonkableSlots.AddRange(bonkableSlotSpawner.bonkableSlots);
+            if (spawner == null) continue;
+            if (spawner.bonkableSlots.Count == 0) spawner.SpawnBonkableSlots();
+            bonkableSlots.AddRange(spawner.bonkableSlots);
         }
-        foreach (BonkableSlot slot in bonkableSlots)
+        // A board populate modifier's starting-cabbage count, when set, fills only that many empty slots, at random.
+        List<BonkableSlot> empty = bonkableSlots.FindAll(IsSlotEmpty);
+        BoardPopulateInfo info = ModifierBoard();
+        if (info != null && info.overrideStartingCabbages >= 0 && info.overrideStartingCabbages < empty.Count)
         {
-            if (IsSlotEmpty(slot)) SpawnCabbageInSlot(slot);
+            Helpers.Shuffle(empty);
+            empty.RemoveRange(info.overrideStartingCabbages, empty.Count - info.overrideStartingCabbages);
         }
+        foreach (BonkableSlot slot in empty) SpawnCabbageInSlot(slot);
 
         PlayerStats stats = Singleton.Instance != null ? Singleton.Instance.playerStats : null;
         roundGoal = stats != null && stats.currentDifficulty != null
@@ -495,6 +521,8 @@ public class GameStateMachine : MonoBehaviour
     void ExitGameStateMachine()
     {
         SetState(null);
+        // The round's gravity (a gravity modifier's) is given back as the board is left.
+        Physics2D.gravity = defaultGravity;
         ExitingGameStateMachineAction?.Invoke();
     }
 

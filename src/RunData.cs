@@ -27,4 +27,7 @@ public class RunData : ScriptableObject
     /// </summary>
     [FormerlySerializedAs("victoryScreen")] public bool showRunCompleteScreen = true;
     public bool restartable = true;
+
+    [Tooltip("The run's rules: game modifiers added when the run starts and dropped when it ends.")]
+    [SerializeReference] public List<GameModifier> gameModifiers = new List<GameModifier>();
 }

@@ -722,4 +722,207 @@ public partial class ModifierTests
         Assert.False(Buy().isHolofoil);
         Assert.Empty(Player.Exceptions);
     }
+
+    [Fact]
+    public void AnEggCountsDownTheCabbageBonksAndHatchesIntoItsTargetItemInItsSlot()
+    {
+        Item egg = null;
+        var board = new ItemBoard(b =>
+        {
+            var prefab = ItemBoard.ItemPrefab("Egg", null);
+            prefab.isHolofoil = true;
+            prefab.itemModifiers.Add(new TransformIntoItemModifier { requiredCount = 2, targetItemPrefab = ItemBoard.ItemPrefab("Chick", null) });
+            egg = b.Give(prefab, 3);
+        });
+        var go = new GameObject("Cabbage", typeof(CircleCollider2D));
+        go.SetActive(false);
+        go.transform.position = new Vector3(3f, 0f, 0f);
+        Cabbage cabbage = go.AddComponent<Cabbage>();
+        go.SetActive(true);
+        var beak = new GameObject("Beak", typeof(CircleCollider2D), typeof(Rigidbody2D)).AddComponent<Bonker>();
+        beak.GetComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+        beak.GetComponent<CircleCollider2D>().isTrigger = true;
+        beak.transform.position = go.transform.position;
+        beak.bonkOverlappingOnTimer = true;
+        Assert.Equal("2", egg.extraText);
+
+        Player.Seconds(0.1f);
+        Assert.Equal("1", egg.extraText);
+        Player.Seconds(0.5f);
+
+        Item chick = board.items.GetItemInSlot(3);
+        Assert.Equal("Chick", chick.itemName);
+        Assert.True(chick.isHolofoil);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    /// <summary>A RunData whose rules are the game modifiers.</summary>
+    static RunData Rules(params GameModifier[] modifiers)
+    {
+        var run = ScriptableObject.CreateInstance<RunData>();
+        run.gameModifiers.AddRange(modifiers);
+        return run;
+    }
+
+    [Fact]
+    public void ARunsGravityRuleSetsEachRoundsGravityAndGivesItBackWhenTheRunEnds()
+    {
+        Vector2 normal = Physics2D.gravity;
+        RunData run = Rules(new GravityModifier { newGravityVector = new Vector2(2f, -3f) });
+        run.startingHearts = 1;
+        var board = new CabbageBoard(setupBoard: b => b.singleton.runManager.StartNewRun(run, null));
+        Assert.Equal(new Vector2(2f, -3f), Physics2D.gravity);
+
+        board.Fire(new Vector2(0f, 0f));
+        Assert.True(Player.Until(() => board.gsm.tryOver && board.gsm.currentState == null));
+
+        Assert.Equal(normal, Physics2D.gravity);
+        Assert.False(board.singleton.runManager.IsInRun());
+        Assert.Empty(board.singleton.gameModifierManager.gameModifiers);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void AHealthModeRunStartsWithItsDifficultysHealthAndAMissedGoalCostsHealthNotALife()
+    {
+        var difficulty = ScriptableObject.CreateInstance<Difficulty>();
+        difficulty.difficultyLevel = 2;
+        difficulty.firstRoundGoal = 3;
+        var board = new CabbageBoard(setupBoard: b => b.singleton.playerStats.currentDifficulty = difficulty);
+        board.singleton.runManager.StartNewRun(Rules(new HealthModeModifier
+        {
+            startingHealth = new DifficultyDouble { entries = new[] { new DifficultyDouble.Entry { value = 5 }, new DifficultyDouble.Entry { value = 8 } } }
+        }), null);
+        Assert.Equal((true, 8d), (board.gsm.healthMode, board.gsm.health));
+
+        board.Fire(new Vector2(0f, 0f));
+        Assert.True(Player.Until(() => board.gsm.health < 8d));
+        Assert.Equal((5d, 3), (board.gsm.health, board.singleton.playerStats.lives));
+
+        board.singleton.runManager.FinishRun(true);
+        Assert.False(board.gsm.healthMode);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ABoardLayoutRulePlacesItsSpawnerRootAndFillsOnlyItsStartingCabbages()
+    {
+        var ring = Player.Prefab("Ring", typeof(HexagonalBonkableSpawner));
+        ring.GetComponent<HexagonalBonkableSpawner>().innerHexRadius = 0;
+        ring.GetComponent<HexagonalBonkableSpawner>().outerHexRadius = 1;
+        ring.GetComponent<HexagonalBonkableSpawner>().cellSize = 2f;
+        var info = new BoardPopulateInfo { spawnerRootPrefabs = new List<GameObject> { ring }, overrideStartingCabbages = 2 };
+        var board = new CabbageBoard(setupBoard: b => b.singleton.runManager.StartNewRun(Rules(new BoardPopulateModifier { boardPopulateInfo = info }), null));
+
+        Assert.Equal(6, board.gsm.bonkableSlots.Count);
+        Assert.Equal(2, board.gsm.activeCabbages.Count);
+        Assert.All(board.gsm.activeCabbages, c => Assert.Equal(2f * Mathf.Sqrt(3f), c.transform.position.magnitude, 3));
+        board.singleton.runManager.FinishRun(true);
+        Assert.Null(board.singleton.gameModifierManager.boardPopulateInfo);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ANoShootingRuleKeepsTheLauncherQuietUntilTheRunEnds()
+    {
+        var board = new CabbageBoard(setupBoard: b => b.singleton.runManager.StartNewRun(Rules(new DontAllowShootModifier()), null));
+        int balls = board.gsm.ballsRemaining;
+
+        Input.Click(0);
+        Player.Frames(3);
+        Assert.IsType<GameStateMachine.AimState>(board.gsm.currentState);
+        Assert.Equal(balls, board.gsm.ballsRemaining);
+
+        board.singleton.runManager.FinishRun(true);
+        board.Fire(new Vector2(0f, 0f));
+        Assert.Equal(balls - 1, board.gsm.ballsRemaining);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ARunsLaunchSpeedAndBounceTimerRulesSendTheBallSlowerAndCutTheBounceShort()
+    {
+        var board = new CabbageBoard(setupBoard: b => b.singleton.runManager.StartNewRun(Rules(
+            new LaunchVelocityModifier { launchSpeedOverride = 3f },
+            new TimerModifier { timerMode = GameStateMachine.TimerMode.whileBouncing, timerDuration = 0.5f }), null));
+
+        board.Fire(new Vector2(0f, 0f));
+        Ball ball = FiredBall(board);
+        Assert.InRange(ball.rb.linearVelocity.magnitude, 3f, 3.5f);
+        Player.Seconds(0.4f);
+        Assert.True(GameStateMachine.IsInBounceState());
+        Player.Seconds(0.2f);
+
+        Assert.False(GameStateMachine.IsInBounceState());
+        Assert.False(ball.gameObject.activeSelf);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void WithNoRoundGoalAMissedScoreCostsNoLifeAndTheGoalReturnsWhenTheRunEnds()
+    {
+        var board = new CabbageBoard(setupBoard: b => b.singleton.runManager.StartNewRun(Rules(new NoRoundGoalRule()), null));
+        board.gsm.ballsRemaining = 1;
+
+        board.Fire(new Vector2(0f, 0f));
+        Assert.True(Player.Until(() => board.singleton.playerStats.currentMapLayer == 1));
+        Assert.Equal(3, board.singleton.playerStats.lives);
+
+        board.singleton.runManager.FinishRun(true);
+        Assert.True(board.gsm.hasRoundGoal);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ARuleAgainstItemTriggersSilencesTheItemsAndResetsGravityUntilTheRunEnds()
+    {
+        var board = new ItemBoard(b =>
+        {
+            b.Give(ItemBoard.ItemPrefab("Bell", new AimStateEnteredTrigger(), coins: 5), 0);
+            b.singleton.runManager.StartNewRun(Rules(new GravityModifier { newGravityVector = Vector2.down }, new PreventItemTriggersModifier()), null);
+        });
+        Assert.Equal(0d, board.Coins);
+        Assert.Equal(new Vector2(0f, -9.81f), Physics2D.gravity);
+
+        board.singleton.runManager.FinishRun(true);
+        board.Fire();
+        Assert.True(Player.Until(() => board.gsm.currentState is GameStateMachine.AimState));
+
+        Assert.Equal(5d, board.Coins);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ARunsStartObjectIsPlacedWhenTheStateMachineStarts()
+    {
+        var sign = Player.Prefab("Sign", typeof(SpriteRenderer));
+        new CabbageBoard(setupBoard: b => b.singleton.runManager.StartNewRun(Rules(new SpawnGameObjectOnGSMStart { objectToSpawn = sign, spawnPos = new Vector2(1f, 2f) }), null));
+
+        var placed = Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.None).Single(r => r.name.StartsWith("Sign"));
+        Assert.Equal(new Vector3(1f, 2f, 0f), placed.transform.position);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ARunsSceneRulesRedressTheBackgroundAndTheHostInEachSceneItLoads()
+    {
+        var singleton = FirstScene.Build();
+        Sprite bgSprite = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero), host = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero);
+        UnityEngine.SceneManagement.SceneManager.Builders["Shop"] = () =>
+        {
+            var root = new GameObject("Shop");
+            var bg = new GameObject("BG", typeof(SpriteRenderer)) { tag = "SceneBG" };
+            bg.transform.SetParent(root.transform);
+            var npc = new GameObject("Shopkeeper", typeof(SpriteRenderer)).AddComponent<NPCSprite>();
+            npc.spriteRenderer = npc.GetComponent<SpriteRenderer>();
+            npc.transform.SetParent(root.transform);
+        };
+
+        singleton.runManager.StartNewRun(Rules(new BGSpriteModifier { newSprite = bgSprite }, new NPCSpriteModifier { newSprite = host }), "Shop");
+        Player.Frames(3);
+
+        Assert.Same(bgSprite, GameObject.FindGameObjectWithTag("SceneBG").GetComponent<SpriteRenderer>().sprite);
+        Assert.Same(host, Object.FindFirstObjectByType<NPCSprite>().spriteRenderer.sprite);
+        Assert.Empty(Player.Exceptions);
+    }
 }
