@@ -34,7 +34,9 @@ public class BouncySurface : MonoBehaviour
 
     private void OnCollisionEnter2D(Collision2D collision)
     {
-        TryBounce(collision);
+        // The contact is reported after the physics step has resolved it, so the body's velocity as it struck is the
+        // contact's relative velocity.
+        TryBounce(collision, true);
     }
 
     private void OnCollisionStay2D(Collision2D collision)
@@ -43,7 +45,7 @@ public class BouncySurface : MonoBehaviour
         TryBounce(collision);
     }
 
-    void TryBounce(Collision2D collision)
+    void TryBounce(Collision2D collision, bool struck = false)
     {
         if (!enableBouncySurface) return;
         var rb = collision.rigidbody;
@@ -52,8 +54,8 @@ public class BouncySurface : MonoBehaviour
         if ((affectedLayers.value & (1 << rb.gameObject.layer)) == 0) return;
         if (rb.bodyType != RigidbodyType2D.Dynamic) return;
 
-        // Read current velocity
-        Vector2 v = GetVelocity(rb);
+        // The velocity it struck with, or its current one while it stays in contact
+        Vector2 v = struck ? collision.relativeVelocity : GetVelocity(rb);
         if (v.sqrMagnitude < 1e-4f) return; // essentially at rest
 
         // Find the most opposing contact normal as the surface normal

@@ -259,6 +259,27 @@ public partial class ModifierTests
     }
 
     [Fact]
+    public void ABallStrikingASpringPadLeavesByThePadsModifiedFactor()
+    {
+        PooledObjectData pad = null;
+        var board = new CabbageBoard(setupBoard: b =>
+        {
+            var prefab = Player.Prefab("Pad", typeof(BoxCollider2D), typeof(BouncySurface));
+            prefab.GetComponent<BoxCollider2D>().size = new Vector2(3f, 0.5f);
+            pad = b.Pooled(prefab);
+        });
+        SpawnWith(pad, new Vector2(0f, 0f), new BouncySurfaceModifier { bounceFactor = 2f });
+
+        board.Fire(new Vector2(0f, 0f));
+        Ball ball = FiredBall(board);
+        float incoming = 0f;
+        Assert.True(Player.Until(() => { if (ball.rb.linearVelocity.y < 0f) incoming = ball.rb.linearVelocity.y; return ball.rb.linearVelocity.y > 0f; }, 200));
+
+        Assert.Equal(2f, -ball.rb.linearVelocity.y / incoming, 1);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
     public void ASpawnedObjectLastsItsModifiedLifetime()
     {
         PooledObjectData mushroom = null;
