@@ -262,20 +262,10 @@ public partial class ModifierTests
     public void ABallStrikingASpringPadLeavesByThePadsModifiedFactor()
     {
         PooledObjectData pad = null;
-        var board = new CabbageBoard(setupBoard: b =>
-        {
-            var prefab = Player.Prefab("Pad", typeof(BoxCollider2D), typeof(BouncySurface));
-            prefab.GetComponent<BoxCollider2D>().size = new Vector2(3f, 0.5f);
-            pad = b.Pooled(prefab);
-        });
+        var board = new CabbageBoard(setupBoard: b => pad = Block(b, typeof(BouncySurface)));
         SpawnWith(pad, new Vector2(0f, 0f), new BouncySurfaceModifier { bounceFactor = 2f });
 
-        board.Fire(new Vector2(0f, 0f));
-        Ball ball = FiredBall(board);
-        float incoming = 0f;
-        Assert.True(Player.Until(() => { if (ball.rb.linearVelocity.y < 0f) incoming = ball.rb.linearVelocity.y; return ball.rb.linearVelocity.y > 0f; }, 200));
-
-        Assert.Equal(2f, -ball.rb.linearVelocity.y / incoming, 1);
+        Assert.Equal(2f, Rebound(board), 1);
         Assert.Empty(Player.Exceptions);
     }
 
@@ -316,11 +306,21 @@ public partial class ModifierTests
         Assert.Empty(Player.Exceptions);
     }
 
-    static PooledObjectData Block(CabbageBoard b) 
+    static PooledObjectData Block(CabbageBoard b, params System.Type[] extra)
     {
-        var prefab = Player.Prefab("Block", typeof(BoxCollider2D));
+        var prefab = Player.Prefab("Block", new[] { typeof(BoxCollider2D) }.Concat(extra).ToArray());
         prefab.GetComponent<BoxCollider2D>().size = new Vector2(3f, 0.5f);
         return b.Pooled(prefab);
+    }
+
+    /// <summary>Fires the ball straight down onto what lies below the launcher: its speed up after the bounce over its speed down before.</summary>
+    static float Rebound(CabbageBoard board)
+    {
+        board.Fire(new Vector2(0f, 0f));
+        Ball ball = FiredBall(board);
+        float incoming = 0f;
+        Assert.True(Player.Until(() => { if (ball.rb.linearVelocity.y < 0f) incoming = ball.rb.linearVelocity.y; return ball.rb.linearVelocity.y > 0f; }, 200));
+        return -ball.rb.linearVelocity.y / incoming;
     }
 
     [Fact]
@@ -330,12 +330,7 @@ public partial class ModifierTests
         var board = new CabbageBoard(setupBoard: b => block = Block(b));
         Spawn(block, new Vector2(0f, 0f), new PhysMatModifier { newMat = new PhysicsMaterial2D("Rubber") { bounciness = 0.5f } });
 
-        board.Fire(new Vector2(0f, 0f));
-        Ball ball = FiredBall(board);
-        float incoming = 0f;
-        Assert.True(Player.Until(() => { if (ball.rb.linearVelocity.y < 0f) incoming = ball.rb.linearVelocity.y; return ball.rb.linearVelocity.y > 0f; }, 200));
-
-        Assert.Equal(0.5f, -ball.rb.linearVelocity.y / incoming, 1);
+        Assert.Equal(0.5f, Rebound(board), 1);
         Assert.Empty(Player.Exceptions);
     }
 
