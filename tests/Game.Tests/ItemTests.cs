@@ -63,15 +63,16 @@ public class ItemTests
     {
         var board = new ItemBoard();
         Item prefab = ItemBoard.ItemPrefab("Gift", new ThisItemSpawnedTrigger());
+        prefab.gameObject.AddComponent<BoxCollider2D>();
         ItemSlot shop = new GameObject("Shop slot").AddComponent<ItemSlot>();
         shop.isEventSlot = true;
         Item item = board.items.GenerateItemWithWrapper(prefab, Vector2.zero);
         board.items.AddItemToSlot(item, shop);
         Assert.Equal(0, board.Coins);
 
-        Assert.True(board.items.TryMoveItem(item, board.items.itemSlots[2]));
+        ItemBoard.Press(item);
         Assert.Equal(5, board.Coins);
-        Assert.Same(item, board.items.GetItemInSlot(2));
+        Assert.Same(item, board.items.GetItemInSlot(0));
     }
 
     [Fact]
@@ -123,6 +124,38 @@ public class ItemTests
         board.Fire();
         Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
         Assert.Equal(5, board.Coins);
+    }
+
+    [Fact]
+    public void PlayerHasItemsConditionBranchesOnHowManyItemsOfItsKindThePlayerHas()
+    {
+        var board = new ItemBoard();
+        board.Give(ItemBoard.ItemPrefab("Clover", null), 0);
+        board.Give(ItemBoard.ItemPrefab("Horseshoe", null), 1);
+        var perkSlot = new GameObject("PerkSlot").AddComponent<ItemSlot>();
+        perkSlot.allowedTypes = ItemSlot.AllowedTypes.perkOnly;
+        board.items.perkSlots.Add(perkSlot);
+        Item perk = ItemBoard.ItemPrefab("Feather", null);
+        perk.itemType = Item.ItemType.Perk;
+        board.items.AddItemToSlot(board.items.GenerateItemWithWrapper(perk, Vector2.zero), perkSlot);
+
+        bool Branch(ItemSlot.AllowedTypes kind, int quantity)
+        {
+            double before = board.Coins;
+            board.singleton.dialogueManager.PlayDialogueTask(new BranchDialogueTask
+            {
+                conditions = new System.Collections.Generic.List<DialogueCondition> { new PlayerHasItemsCondition { allowedTypes = kind, quantity = quantity } },
+                trueTask = new AddCoinsDialogueTask { coinAmount = 1 },
+                falseTask = new AddCoinsDialogueTask { coinAmount = 0 },
+            }, false);
+            Player.Seconds(1.5f);
+            return board.Coins > before;
+        }
+        Assert.True(Branch(ItemSlot.AllowedTypes.itemOnly, 2));
+        Assert.False(Branch(ItemSlot.AllowedTypes.itemOnly, 3));
+        Assert.True(Branch(ItemSlot.AllowedTypes.perkOnly, 1));
+        Assert.False(Branch(ItemSlot.AllowedTypes.perkOnly, 2));
+        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -196,7 +229,7 @@ public class ItemTests
         Player.Seconds(0.5f);
         board.Fire();
         Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
-        float left = ((TimeElapsedTrigger)boss.triggers[0]).TimeRemaining;
+        float left = float.Parse(boss.extraText); // the countdown shown on the item
         Assert.InRange(left, 1f, 3.6f);
         Assert.Equal(0, board.Coins);
         Tracer tracer = Player.Live<Tracer>(true).Single(t => t.transform.position == boss.transform.position);
@@ -231,21 +264,26 @@ public class ItemTests
         var board = new ItemBoard();
         board.singleton.playerStats.coins = 4;
         ItemSlot shop = new GameObject("Shop slot").AddComponent<ItemSlot>();
-        Item item = board.items.GenerateItemWithWrapper(ItemBoard.ItemPrefab("Lamp", null), Vector2.zero);
+        Item prefab = ItemBoard.ItemPrefab("Lamp", null);
+        prefab.gameObject.AddComponent<BoxCollider2D>();
+        Item item = board.items.GenerateItemWithWrapper(prefab, Vector2.zero);
         item.purchasable = true;
         item.price = 3;
         board.items.AddItemToSlot(item, shop);
+        board.items.itemSlots[2].allowedTypes = ItemSlot.AllowedTypes.weaponOnly;
         Item bought = null;
         System.Action<Item> purchased = i => bought = i;
         ItemManager.ItemPurchasedEvent += purchased;
         try
         {
+            Assert.False(board.items.TryMoveItem(item, board.items.itemSlots[2])); // a slot that refuses it costs nothing
+            Assert.True(item.purchasable && bought == null && board.Coins == 4);
             board.items.SetSlotUntouchable(0, true);
-            Assert.False(board.items.TryMoveItem(item, board.items.itemSlots[0]));
-            Assert.True(board.items.TryMoveItem(item, board.items.itemSlots[1]));
+            ItemBoard.Press(item);
         }
         finally { ItemManager.ItemPurchasedEvent -= purchased; }
         Assert.Same(item, bought);
+        Assert.Same(item, board.items.GetItemInSlot(1));
         Assert.Equal(1, board.Coins);
         Assert.False(board.items.TryMoveItem(item, board.items.itemSlots[0]));
         Assert.Null(shop.currentItem);
@@ -293,6 +331,9 @@ public class ItemTests
         board.Fire();
         Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
         Assert.Equal(5, board.Coins);
+
+        board.singleton.runManager.StartNewRun(ScriptableObject.CreateInstance<RunData>(), null);
+        Assert.Equal(0, board.singleton.itemGraveyard.GetNonConsumableItemCount()); // a new run's graveyard is empty
     }
     [Fact]
     public void AvatarBonkedTriggerTurnsOnAvatarCollidersAndFiresWhenTheBallBonksOne()
@@ -332,6 +373,8 @@ public class ItemTests
         });
         Item calendar = board.items.GetItemInSlot(1);
         Assert.Equal("<color=red>X</color>", calendar.extraText);
+        Player.Frames(30);
+        Assert.Equal(0, calendar.itemWrapper.extraTextFeel.PlayCount); // the countdown's refresh plays no feel
 
         board.Fire();
         Assert.Equal("30.0", calendar.extraText);
