@@ -6,8 +6,7 @@ using UnityEngine;
 /// <summary>The objects of the game's first scene, made in code as the scene file would hold them.</summary>
 public static class FirstScene
 {
-    /// <summary>The Singleton object with a child object per manager that is in the build, wired to its fields, and the
-    /// ButtonBehaviorManager that gives the pointer to the buttons under it.</summary>
+    /// <summary>The Singleton object with a child object per manager that is in the build, wired to its fields.</summary>
     public static Singleton Build()
     {
         var root = new GameObject("Singleton");
@@ -20,7 +19,6 @@ public static class FirstScene
             child.transform.SetParent(root.transform);
             field.SetValue(singleton, child.AddComponent(field.FieldType));
         }
-        new GameObject("ButtonBehaviorManager", typeof(ButtonBehaviorManager)).transform.SetParent(root.transform);
         root.SetActive(true);
         return singleton;
     }

@@ -2,14 +2,16 @@ using UnityEngine;
 using UnityEngine.StandIn;
 
 /// <summary>
-/// The objects of the map scene, made in code as the scene file would hold them: the camera and the MapSingleton
-/// with its map manager and generator, whose point buttons are plain box colliders the pointer can press.
+/// The objects of the map scene, made in code as the scene file would hold them: the camera, the button behaviour
+/// manager and the MapSingleton with its map manager and generator, whose point buttons are plain box colliders the
+/// pointer can press.
 /// </summary>
 public static class MapScene
 {
     public static MapSingleton Build()
     {
         GameScene.MainCamera();
+        new GameObject("ButtonBehaviorManager", typeof(ButtonBehaviorManager));
 
         var map = new GameObject("Map");
         map.SetActive(false);

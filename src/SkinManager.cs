@@ -28,7 +28,7 @@ public class SkinManager : MonoBehaviour
     {
         string id = Singleton.Instance.saveManager.saveData.currentSkinID;
         SkinDatabase.SkinInfo saved = skinDatabase != null && !string.IsNullOrEmpty(id) ? skinDatabase.skinInfos.Find(i => i.skin != null && i.skin.dataName == id) : null;
-        currentSkin = saved != null ? saved.skin : defaultSkin;
+        if (saved != null) currentSkin = saved.skin;
     }
 
     /// <summary>Wears skin (null goes back to the default skin).</summary>

@@ -227,6 +227,7 @@ public class RunTests : IDisposable
         Assert.Equal(2, graph.roundScoreLine.positionCount);
         var points = graph.GetComponentsInChildren<RunStatsGraphScorePoint>();
         Assert.Equal(2, points.Length);
+        new GameObject("ButtonBehaviorManager", typeof(ButtonBehaviorManager));
         RunPlayer.ClickAt(points[1].transform.position);
         Player.Frame();
         Assert.Equal(Helpers.FormatWithSuffix(layers[1].finalRoundScore.Value), graph.trackingNumberText.text);

@@ -19,8 +19,8 @@ public class ScreenTests : IDisposable
 
     public void Dispose() => Player.Reset();
 
-    /// <summary>The first scene (with its button behaviour manager) and its main camera (orthographic, size 5) at z -10
-    /// under a rig at the origin.</summary>
+    /// <summary>The first scene with its main camera (orthographic, size 5) at z -10 under a rig at the origin, and the
+    /// button behaviour manager.</summary>
     static (Singleton s, Camera cam) Scene()
     {
         var rig = new GameObject("CameraRig");
@@ -30,6 +30,7 @@ public class ScreenTests : IDisposable
         var cam = camObject.AddComponent<Camera>();
         cam.orthographicSize = 5f;
         var s = FirstScene.Build();
+        new GameObject("ButtonBehaviorManager").AddComponent<ButtonBehaviorManager>();
         return (s, cam);
     }
 
