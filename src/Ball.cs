@@ -41,6 +41,7 @@ public class Ball : MonoBehaviour, ISpawnBehavior
     private bool apexPierce;
     private readonly List<GameObject> apexTrails = new List<GameObject>();
     private readonly List<Collider2D> piercedColliders = new List<Collider2D>();
+    private Vector2 pausedVelocity;
 
     void Awake()
     {
@@ -80,8 +81,27 @@ public class Ball : MonoBehaviour, ISpawnBehavior
         BallSpawnedEvent?.Invoke(this);
     }
 
+    void OnEnable()
+    {
+        PauseManager.GamePausedEvent += HoldForPause;
+        PauseManager.GameUnPausedEvent += HoldForPause;
+    }
+
+    /// <summary>
+    /// While the game is paused the ball hangs where it is; unpaused, it goes on at the velocity it had.
+    /// </summary>
+    void HoldForPause()
+    {
+        bool paused = PauseManager.IsPaused();
+        if (paused) pausedVelocity = rb.linearVelocity;
+        else if (!rb.simulated) rb.linearVelocity = pausedVelocity;
+        rb.simulated = !paused;
+    }
+
     void OnDisable()
     {
+        PauseManager.GamePausedEvent -= HoldForPause;
+        PauseManager.GameUnPausedEvent -= HoldForPause;
         foreach (var other in piercedColliders)
         {
             if (other != null && col != null) Physics2D.IgnoreCollision(col, other, false);

@@ -2,8 +2,8 @@ using System;
 using UnityEngine;
 
 /// <summary>
-/// Holds whether the game is paused. Pausing stops game time (Time.timeScale 0) and raises GamePausedEvent;
-/// unpausing restores the time scale it had and raises GameUnPausedEvent.
+/// Holds whether the game is paused and raises GamePausedEvent / GameUnPausedEvent. Game time runs on, so a
+/// dialogue's waits and a paused countdown go on: what pauses checks IsPaused or holds its body on the events.
 /// </summary>
 public class PauseManager : MonoBehaviour
 {
@@ -11,7 +11,6 @@ public class PauseManager : MonoBehaviour
     public static Action GameUnPausedEvent;
 
     public bool isPaused;
-    private float timeScaleBeforePause = 1f;
 
     /// <summary>
     /// False when no Singleton or pause manager exists.
@@ -26,16 +25,7 @@ public class PauseManager : MonoBehaviour
         // Setting the current state again raises nothing.
         if (paused == isPaused) return;
         isPaused = paused;
-        if (paused)
-        {
-            timeScaleBeforePause = Time.timeScale;
-            Time.timeScale = 0f;
-            GamePausedEvent?.Invoke();
-        }
-        else
-        {
-            Time.timeScale = timeScaleBeforePause;
-            GameUnPausedEvent?.Invoke();
-        }
+        if (paused) GamePausedEvent?.Invoke();
+        else GameUnPausedEvent?.Invoke();
     }
 }

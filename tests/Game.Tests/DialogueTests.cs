@@ -55,7 +55,6 @@ public class DialogueTests
         Player.Frames(3);
         Assert.True(singleton.dialogueManager.IsPlayingDialogue());
         Assert.True(singleton.pauseManager.isPaused);
-        Assert.Equal(0f, Time.timeScale);
         Assert.Equal("Hen", box.characterNameText.text);
         Assert.Same(hen.sprite, box.characterImage.sprite);
         Assert.True(box.IsTyping());
@@ -77,7 +76,6 @@ public class DialogueTests
         Input.Click();
         Assert.True(Player.Until(() => !singleton.dialogueManager.IsPlayingDialogue(), 5));
         Assert.False(singleton.pauseManager.isPaused);
-        Assert.Equal(1f, Time.timeScale);
         Assert.Equal(0f, box.canvasGroup.alpha);
         Assert.Empty(Player.Exceptions);
     }
