@@ -14,7 +14,7 @@ public class DialogueTests
 {
     public DialogueTests() => Player.Reset();
 
-    static DialogueBox MakeBox()
+    internal static DialogueBox MakeBox()
     {
         var go = new GameObject("DialogueBox");
         go.SetActive(false);

@@ -365,7 +365,7 @@ public class MetaTests : IDisposable
     }
 
     /// <summary>Clicks every few frames (skipping and advancing dialogue lines) until the condition holds.</summary>
-    static bool ClickUntil(Func<bool> condition)
+    internal static bool ClickUntil(Func<bool> condition)
     {
         for (int i = 0; i < 300; i++)
         {

@@ -1,0 +1,211 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using FMODUnity;
+using TMPro;
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// Dialogue task jobs: each task runs inside a dialogue the dialogue manager plays (pausing the game, as an NPC's
+/// does), and its result shows in the player's stats, the save, the box, the board or the town.
+/// </summary>
+public class DialogueTaskTests : IDisposable
+{
+    readonly string saveFolder = "dialogue-task-tests-" + Guid.NewGuid().ToString("N");
+
+    public DialogueTaskTests() => Player.Reset();
+
+    public void Dispose()
+    {
+        string dir = Path.Combine(Application.persistentDataPath, saveFolder);
+        if (Directory.Exists(dir)) Directory.Delete(dir, true);
+    }
+
+    /// <summary>The dialogue box wired to the dialogue manager, and a save file of this test's own.</summary>
+    DialogueBox Ready(Singleton s)
+    {
+        s.saveManager.saveFileName = Path.Combine(saveFolder, "save.json");
+        s.saveManager.LoadFromDisk();
+        var box = DialogueTests.MakeBox();
+        box.itemSlotParent = new GameObject("ItemSlotParent").transform;
+        s.dialogueManager.dialogueBox = box;
+        Player.Frame();
+        return box;
+    }
+
+    static Dialogue Of(params DialogueTask[] tasks)
+    {
+        var dialogue = ScriptableObject.CreateInstance<Dialogue>();
+        dialogue.dialogueTasks = new List<DialogueTask>(tasks);
+        return dialogue;
+    }
+
+    static DialogueLine Line(string text) => new DialogueLine { dialogueLine = text };
+
+    /// <summary>Plays the tasks as a pausing dialogue and clicks through it; returns each line the box showed.</summary>
+    static List<string> Play(Singleton s, params DialogueTask[] tasks)
+    {
+        var shown = new List<string>();
+        s.dialogueManager.PlayDialogue(Of(tasks), true);
+        Assert.True(MetaTests.ClickUntil(() =>
+        {
+            string text = s.dialogueManager.dialogueBox.dialogueText.text;
+            if (text != "" && (shown.Count == 0 || shown[^1] != text)) shown.Add(text);
+            return !s.dialogueManager.IsPlayingDialogue();
+        }));
+        Assert.Empty(Player.Exceptions);
+        return shown;
+    }
+
+    static SavedIntVariable SavedInt(string key)
+    {
+        var variable = ScriptableObject.CreateInstance<SavedIntVariable>();
+        variable.dataName = key;
+        return variable;
+    }
+
+    [Fact]
+    public void CoinAndLifeTasksTopUpPayTakeALifeUnpauseAndBankrupt()
+    {
+        var s = FirstScene.Build();
+        var box = Ready(s);
+        s.uiManager.coinsGainedText = new GameObject("CoinsGained").AddComponent<TextMeshProUGUI>();
+        s.playerStats.coins = 4;
+
+        s.dialogueManager.PlayDialogue(Of(new GiveCoinsIfBelowThreshold { coinThreshold = 10 },
+            new AddCoinsDialogueTask { coinAmount = 5 }, new RemoveLifeDialogueTask(), new UnpauseDialogueTask(),
+            Line("Spent."), new BankruptDialogueTask()), true);
+        Assert.True(Player.Until(() => s.playerStats.coins == 15, 60));
+        Assert.Equal("+5", s.uiManager.coinsGainedText.text);
+        Assert.True(s.pauseManager.isPaused);
+        Assert.True(Player.Until(() => box.dialogueText.text == "Spent.", 200));
+        Assert.Equal(2, s.playerStats.lives);
+        Assert.False(s.pauseManager.isPaused);
+
+        Assert.True(MetaTests.ClickUntil(() => !s.dialogueManager.IsPlayingDialogue()));
+        Assert.Equal(0, s.playerStats.coins);
+        Assert.Equal("-15", s.uiManager.coinsGainedText.text);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void SavedIntTasksSetAddAndSubtractInTheSaveAndPickTheDialogueItCounts()
+    {
+        var s = FirstScene.Build();
+        Ready(s);
+        var visits = SavedInt("visits");
+        var pick = new SelectDialogueFromSavedInt
+        {
+            savedInt = visits, incrementAfterPlay = true,
+            dialogueOptions = new List<Dialogue> { Of(Line("First visit.")), Of(Line("Second visit.")) },
+        };
+
+        var shown = Play(s, new UpdateSavedIntDialogueTask { target = visits, value = 1 }, pick);
+        Assert.Equal(new[] { "Second visit." }, shown);
+        Assert.Equal(0, visits.GetValue()); // counted past the last option: back to the first
+
+        Play(s, new UpdateSavedIntDialogueTask { target = visits, operation = UpdateSavedIntDialogueTask.OperationType.Add, value = 7 },
+            new UpdateSavedIntDialogueTask { target = visits, operation = UpdateSavedIntDialogueTask.OperationType.Subtract, value = 2 });
+        s.saveManager.LoadFromDisk();
+        Assert.Equal(5, s.saveManager.GetSavedInt("visits"));
+    }
+
+    [Fact]
+    public void BranchesFollowSavedIntsDifficultyAndThePet()
+    {
+        var s = FirstScene.Build();
+        Ready(s);
+        var visits = SavedInt("visits");
+        visits.SetValue(3);
+        s.playerStats.currentDifficulty = ScriptableObject.CreateInstance<Difficulty>();
+        s.playerStats.currentDifficulty.difficultyLevel = 3;
+        var hen = ScriptableObject.CreateInstance<PetDefinition>();
+        var cat = ScriptableObject.CreateInstance<PetDefinition>();
+        s.petManager.currentPet = cat;
+
+        var shown = Play(s,
+            new BranchDialogueTask
+            {
+                conditions = new List<DialogueCondition> { new SavedIntCondition { variable = visits, comparison = SavedIntCondition.ComparisonType.GreaterThan, compareTo = 2 } },
+                trueTask = Line("Regular."), falseTask = Line("Stranger."),
+            },
+            new BranchDialogueTask
+            {
+                conditions = new List<DialogueCondition> { new DifficultyLevelCondition { minDifficultyLevel = 4 } },
+                trueTask = Line("Brave."), falseTask = Line("Careful."),
+            },
+            new DifficultyBranchDialogueTask
+            {
+                branches = new List<DifficultyBranchDialogueTask.DifficultyCase>
+                {
+                    new() { min = 1, max = 2, task = Line("Easy.") },
+                    new() { min = 3, max = 5, task = Line("Hard.") },
+                },
+                defaultTask = Line("Unknown."),
+            },
+            new SelectDialogueFromCurrentPet
+            {
+                petDialogues = new List<SelectDialogueFromCurrentPet.PetDialogueEntry>
+                {
+                    new() { pet = hen, dialogue = Of(Line("Cluck.")) },
+                    new() { pet = cat, dialogue = Of(Line("Meow.")) },
+                },
+                nullPetDialogue = Of(Line("Alone?")),
+            });
+        Assert.Equal(new[] { "Regular.", "Careful.", "Hard.", "Meow." }, shown);
+    }
+
+    [Fact]
+    public void FadesTakeThePortraitTheBoxAndTheScreenToTheirEnds()
+    {
+        var s = FirstScene.Build();
+        var box = Ready(s);
+        s.uiManager.blackout = new GameObject("Blackout").AddComponent<CanvasGroup>();
+        s.uiManager.blackout.alpha = 0f;
+
+        s.dialogueManager.PlayDialogue(Of(new FadeCharacterTask { duration = 0.5f },
+            new FadeDialogueBoxTask { duration = 0.5f }, new FadeToBlackDialogueTask { fadeInDuration = 0.5f },
+            new FadeDialogueBoxTask { fadeType = FadeDialogueBoxTask.FadeType.fadeIn, duration = 0.5f }, Line("Morning.")), true);
+        Player.Seconds(0.25f);
+        Assert.InRange(box.characterImage.color.a, 0.3f, 0.7f);
+        Assert.True(Player.Until(() => box.canvasGroup.alpha == 0f, 60));
+        Assert.Equal(0f, box.characterImage.color.a);
+        Assert.True(Player.Until(() => s.uiManager.blackout.alpha == 1f, 60));
+        Assert.True(Player.Until(() => box.dialogueText.text == "Morning.", 60));
+        Assert.Equal(1f, box.canvasGroup.alpha);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void MusicStrikeAndTemporaryEffectTasksChangeTheSongPlayTheBossExpressionAndAddStacks()
+    {
+        var s = FirstScene.Build();
+        Ready(s);
+        var notification = new GameObject("Notification");
+        s.uiManager.notificationText = notification.AddComponent<TextMeshProUGUI>();
+        UnityEngine.Localization.Settings.LocalizationSettings.StringDatabase.AddEntry("UI", "en", "bossPhaseBeatNotification", "Phase beaten!");
+        var strike = new GameObject("BossStrike");
+        s.bossFightManager.bossStrikeAnimator = strike.AddComponent<Animator>();
+        var art = new GameObject("Art").AddComponent<SpriteRenderer>();
+        art.transform.SetParent(strike.transform);
+        var angry = Sprite.Create(null, new Rect(0, 0, 512, 768), Vector2.zero);
+        s.bossFightManager.boss = ScriptableObject.CreateInstance<Boss>();
+        s.bossFightManager.boss.bossCharacter = ScriptableObject.CreateInstance<DialogueCharacter>();
+        s.bossFightManager.boss.bossCharacter.sprites.Add(new DialogueCharacter.ExpressionSprite { label = "BossStrike", sprite = angry });
+        s.temporaryModifierManager.iconGridParent = new GameObject("Icons").transform;
+        s.temporaryModifierManager.iconPrefab = Player.Prefab("Icon", typeof(Image), typeof(TextMeshProUGUI));
+        var song = new EventReference { Guid = RuntimeManager.PathToGUID("event:/Music/Farm"), Path = "event:/Music/Farm" };
+
+        Play(s, new ChangeMusicDialogueTask { music = song }, new BossStrikeTask(),
+            new TemporaryEffectDialogueTask { temporaryModifier = new NextBallScaleModifier(), stacks = 2 });
+        Assert.Equal(song.Guid, s.musicManager.GetCurrentEvent().Guid);
+        Assert.Equal("Phase beaten!", s.uiManager.notificationText.text);
+        Assert.Equal("BossBeat", s.bossFightManager.bossStrikeAnimator.currentStateName);
+        Assert.Same(angry, art.sprite);
+        Assert.Equal(new Vector3(2f, 2f, 1f), strike.transform.localScale);
+        Assert.Equal("x2", s.temporaryModifierManager.iconGridParent.GetComponentInChildren<TMP_Text>().text);
+    }
+}
