@@ -208,4 +208,104 @@ public class DialogueTaskTests : IDisposable
         Assert.Equal(new Vector3(2f, 2f, 1f), strike.transform.localScale);
         Assert.Equal("x2", s.temporaryModifierManager.iconGridParent.GetComponentInChildren<TMP_Text>().text);
     }
+
+    [Fact]
+    public void ItemTasksFollowTheMostOwnedTagFreezeUnfreezeDestroyGhostifyAndArmTheBoss()
+    {
+        var fruit = ScriptableObject.CreateInstance<SpecialTag>();
+        var stone = ScriptableObject.CreateInstance<SpecialTag>();
+        var board = new ItemBoard(b =>
+        {
+            b.Give(ItemBoard.ItemPrefab("Apple", null, 5, fruit), 0);
+            b.Give(ItemBoard.ItemPrefab("Pear", null, 5, fruit), 1);
+            b.Give(ItemBoard.ItemPrefab("Rock", null, 5, stone), 2);
+        });
+        var s = board.singleton;
+        Ready(s);
+        var crown = ItemBoard.ItemPrefab("Crown", null);
+
+        var shown = Play(s,
+            new ChooseDialogueTasksByTag { options =
+            {
+                new() { tag = stone, tasks = { Line("Rocks!") } },
+                new() { tag = fruit, tasks = { Line("Fruit!") } },
+            } },
+            new FreezeItemSlotsTask { numberSlotsToFreeze = 3, alsoMakeUntouchable = true },
+            new UnfreezeItemSlotsTask { numberSlotsToUnfreeze = 1 },
+            new DestroyRandomItemDialogueTask(),
+            new GhostifyRandomItemDialogueTask { ghostifySFX = new SFXInfo() },
+            new AddBossItemsDialogueTask { items = { crown, crown } });
+        Assert.Equal(new[] { "Fruit!" }, shown);
+        Assert.Equal(2, board.items.itemSlots.FindAll(slot => slot.isFrozen).Count);
+        Assert.Equal(3, board.items.itemSlots.FindAll(slot => slot.untouchable).Count);
+        var left = board.items.GetItemsInInventory();
+        Assert.Equal(2, left.Count);
+        Assert.Single(left, item => item.isGhost);
+        Assert.Equal(2, board.items.bossSlots.Count);
+        Assert.All(board.items.bossSlots, slot => Assert.Equal("Crown", slot.currentItem.itemName));
+        Assert.All(board.items.bossSlots, slot => Assert.True(slot.untouchable));
+    }
+
+    [Fact]
+    public void ABoardModifierDialogueAddsBallsAndHangsAnObjectOnTheLauncher()
+    {
+        var lantern = Player.Prefab("Lantern");
+        var board = new CabbageBoard(setupBoard: b => b.singleton.gameModifierManager.gameModifiers.Add(new DialogueTaskModifier
+        {
+            taskTiming = DialogueTaskModifier.TaskTiming.boardFinishedPopulating,
+            task = new DialogueSequenceTask { dialogueTasks = new List<DialogueTask>
+            {
+                new AddBallsDialogueTask { ballsToAdd = 2 },
+                new SpawnObjectDialogueTask { objectToSpawn = lantern, worldPos = new Vector2(5f, 5f),
+                    spawnParent = SpawnObjectDialogueTask.SpawnParent.launcher, localPos = new Vector2(0f, -1f) },
+            } },
+        }));
+        Assert.True(Player.Until(() => !board.singleton.dialogueManager.IsPlayingDialogue(), 10));
+        Assert.Equal(board.singleton.playerStats.maxBalls + 2, board.gsm.ballsRemaining);
+        var hung = board.launcher.transform.Find("Lantern(Clone)");
+        Assert.NotNull(hung);
+        Assert.Equal(new Vector3(0f, 3f, 0f), hung.position);
+        Assert.False(board.singleton.pauseManager.isPaused);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void BoardDialogueConvertsCabbagesInPlaceAndPlaysItsEffectsInRange()
+    {
+        PooledObjectData golden = null, spark = null;
+        var board = new CabbageBoard(setupBoard: b =>
+        {
+            golden = b.Pooled(Player.Prefab("Golden", typeof(CircleCollider2D)));
+            spark = b.Pooled(Player.Prefab("Spark"), 4);
+        });
+        var s = board.singleton;
+        Ready(s);
+        var first = board.SpawnCabbage(new Vector2(-1f, 0f));
+        var second = board.SpawnCabbage(new Vector2(2f, 1f));
+
+        s.dialogueManager.PlayDialogue(Of(new ConvertCabbagesTask { quantity = 5, replacerCabbage = golden, colliderEnableDelay = 0.5f, conversionSFX = new SFXInfo() },
+            new FXDialogueTask { numberTimes = 3, vfx = spark, vfxXRange = new Vector2(-2f, 2f), vfxYRange = new Vector2(1f, 1f),
+                sfx = new SFXInfo(), screenShakeIntensity = 0.5f }), true);
+        Player.Seconds(0.2f);
+        var goldens = new List<GameObject>();
+        foreach (var col in board.pool.GetComponentsInChildren<CircleCollider2D>())
+            if (col.name == "Golden") goldens.Add(col.gameObject);
+        Assert.Equal(2, goldens.Count);
+        Assert.False(goldens[0].GetComponent<Collider2D>().enabled); // until it settles
+        Assert.False(first.gameObject.activeSelf || second.gameObject.activeSelf);
+        Assert.Empty(board.gsm.activeCabbages);
+        Assert.Contains(goldens, g => g.transform.position == new Vector3(-1f, 0f, 0f));
+        Assert.Contains(goldens, g => g.transform.position == new Vector3(2f, 1f, 0f));
+
+        Assert.True(Player.Until(() => !s.dialogueManager.IsPlayingDialogue(), 120));
+        Assert.True(goldens.TrueForAll(g => g.GetComponent<Collider2D>().enabled));
+        var sparks = new List<Transform>();
+        foreach (var t in board.pool.GetComponentsInChildren<Transform>())
+            if (t.name == "Spark") sparks.Add(t);
+        Assert.Equal(3, sparks.Count);
+        Assert.All(sparks, t => Assert.InRange(t.position.x, -2f, 2f));
+        Assert.All(sparks, t => Assert.Equal(1f, t.position.y));
+        Assert.Equal(3, s.screenShaker.shakePlayer.PlayCount);
+        Assert.Empty(Player.Exceptions);
+    }
 }
