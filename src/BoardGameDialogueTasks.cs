@@ -30,8 +30,7 @@ public class MoveBoardTokenDialogueTask : DialogueTask
 
     public override IEnumerator RunTask(DialogueContext dc)
     {
-
-        yield return null;
+        yield return GameSingleton.Instance.boardGameManager.MoveToken(steps, dc);
     }
 }
 

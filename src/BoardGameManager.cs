@@ -121,8 +121,13 @@ public class BoardGameManager : MonoBehaviour
         StartCoroutine(MoveToken(bucket.moveAmount));
     }
 
-    IEnumerator MoveToken(int steps)
+    /// <summary>
+    /// Moves the token steps squares (stopping at either end of the board), then runs the landed square's tasks:
+    /// within the dialogue of dc when a dialogue task moves it, otherwise as a dialogue of their own.
+    /// </summary>
+    public IEnumerator MoveToken(int steps, DialogueContext dc = null)
     {
+        if (board.Count == 0) yield break;
         tokenMoving = true;
         int target = Mathf.Clamp(tokenIndex + steps, 0, board.Count - 1);
         int dir = target >= tokenIndex ? 1 : -1;
@@ -135,10 +140,16 @@ public class BoardGameManager : MonoBehaviour
 
         BoardGameSquareSO landed = board[tokenIndex];
         DialogueManager dm = Singleton.Instance != null ? Singleton.Instance.dialogueManager : null;
-        if (landed != null && landed.onLandedTasks != null && landed.onLandedTasks.Count > 0 && dm != null)
+        if (landed != null && landed.onLandedTasks != null && landed.onLandedTasks.Count > 0)
         {
-            dm.PlayDialogueTask(new DialogueSequenceTask { dialogueTasks = landed.onLandedTasks }, true);
-            while (dm.IsPlayingDialogue()) yield return null;
+            var tasks = new DialogueSequenceTask { dialogueTasks = landed.onLandedTasks };
+            if (dc != null)
+                yield return tasks.RunTask(dc);
+            else if (dm != null)
+            {
+                dm.PlayDialogueTask(tasks, true);
+                while (dm.IsPlayingDialogue()) yield return null;
+            }
         }
         tokenMoving = false;
     }
