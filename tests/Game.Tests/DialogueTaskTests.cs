@@ -308,4 +308,73 @@ public class DialogueTaskTests : IDisposable
         Assert.Equal(3, s.screenShaker.shakePlayer.PlayCount);
         Assert.Empty(Player.Exceptions);
     }
+
+    [Fact]
+    public void TheWheelLandsOnThePickedSliceShowsItsLabelAndRunsItsPrize()
+    {
+        var s = FirstScene.Build();
+        var box = Ready(s);
+        var wheel = Player.Prefab("Wheel", typeof(WheelSpinner)).GetComponent<WheelSpinner>();
+        wheel.spinDuration = 1f;
+        foreach (var (label, coins, weight) in new[] { ("Bit", 1, 1f), ("Pile", 10, 2f), ("Hoard", 100, 1f) })
+            wheel.segments.Add(new WheelSegment { label = label, weight = weight, taskOnWin = new AddCoinsDialogueTask { coinAmount = coins } });
+
+        s.dialogueManager.PlayDialogue(Of(new SpinWheelDialogueTask { wheelSpinnerPrefab = wheel }), true);
+        Assert.True(Player.Until(() => !s.dialogueManager.IsPlayingDialogue(), 300));
+        var spun = UnityEngine.Object.FindFirstObjectByType<WheelSpinner>();
+        int won = spun.segments.IndexOf(spun.lastResult);
+        Assert.Equal(new[] { 1, 10, 100 }[won], s.playerStats.coins);
+        Assert.Equal(spun.lastResult.label, box.dialogueText.text);
+        spun.GetSliceAngles(won, out float start, out float size);
+        Assert.Equal(start + size / 2f, spun.transform.localEulerAngles.z, 3);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void TheBoardGameLaysWeightedSquaresABallInABucketMovesTheTokenAndTheLandedSquarePays()
+    {
+        var coinSquare = ScriptableObject.CreateInstance<BoardGameSquareSO>();
+        coinSquare.onLandedTasks = new List<DialogueTask> { new AddCoinsDialogueTask { coinAmount = 7 } };
+        var trap = ScriptableObject.CreateInstance<BoardGameSquareSO>();
+        trap.onLandedTasks = new List<DialogueTask> { new RemoveLifeDialogueTask() };
+        BoardGameManager game = null;
+        var board = new CabbageBoard(setupBoard: b =>
+        {
+            game = new GameObject("BoardGame").AddComponent<BoardGameManager>();
+            game.transform.SetParent(b.gsm.transform);
+            b.gsm.GetComponent<GameSingleton>().boardGameManager = game;
+            game.squarePrefab = Player.Prefab("Square", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
+            game.token = new GameObject("Token").transform;
+            game.boardOrigin = new GameObject("Track").transform;
+            game.boardOrigin.position = new Vector3(-5f, 6f, 0f);
+            game.bucketOrigin = new GameObject("Buckets").transform;
+            game.bucketOrigin.position = new Vector3(0f, -2f, 0f);
+            var bucket = Player.Prefab("Bucket", typeof(BoxCollider2D), typeof(TextMeshPro), typeof(BoardGameBucket));
+            bucket.GetComponent<BoxCollider2D>().isTrigger = true;
+            bucket.GetComponent<BoardGameBucket>().moveNumberText = bucket.GetComponent<TextMeshPro>();
+            game.bucketPrefab = bucket.GetComponent<BoardGameBucket>();
+        });
+        var s = board.singleton;
+        Ready(s);
+
+        Play(s, new GenerateBoardGameDialogueTask { boardLength = 6, availableSquares = new List<BoardGameManager.SquareInfo>
+            {
+                new() { square = coinSquare, weight = 1f },
+                new() { square = trap, weight = 0f },
+            } },
+            new DialogueTask_PopulateBoardGameBuckets { moveAmounts = new List<int> { 3 } });
+        Assert.Equal(6, game.board.Count);
+        Assert.All(game.board, square => Assert.Same(coinSquare, square));
+        Assert.Equal(new Vector3(-5f, 6f, 0f), game.token.position);
+        Assert.Equal("3", game.GetComponentInChildren<BoardGameBucket>().moveNumberText.text);
+
+        board.Fire(new Vector2(0f, -3f));
+        Assert.True(Player.Until(() => game.tokenIndex == 3 && !game.tokenMoving, 600));
+        Assert.Equal(7, s.playerStats.coins);
+        Assert.Equal(new Vector3(-2f, 6f, 0f), game.token.position);
+
+        Play(s, new MoveBoardTokenDialogueTask { steps = -2 });
+        Assert.Equal(1, game.tokenIndex);
+        Assert.Equal(14, s.playerStats.coins);
+    }
 }
