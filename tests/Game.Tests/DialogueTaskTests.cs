@@ -377,4 +377,87 @@ public class DialogueTaskTests : IDisposable
         Assert.Equal(1, game.tokenIndex);
         Assert.Equal(14, s.playerStats.coins);
     }
+
+    /// <summary>The town's overworld manager with the hero and named waypoints, as the town scene holds them.</summary>
+    static OverworldCharacter Town(Singleton s, params (string name, Vector2 at)[] waypoints)
+    {
+        var hero = new GameObject("Hero");
+        hero.SetActive(false);
+        new GameObject("HeroSprite").AddComponent<SpriteRenderer>().transform.SetParent(hero.transform);
+        hero.AddComponent<CircleCollider2D>().radius = 0.3f;
+        hero.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+        var player = hero.AddComponent<OverworldCharacter>();
+        player.isPlayer = true;
+        hero.SetActive(true);
+        s.overworldManager.player = player;
+        foreach (var (name, at) in waypoints)
+        {
+            var waypoint = new GameObject(name).AddComponent<NPCWaypoint>();
+            waypoint.waypointName = name;
+            waypoint.transform.position = at;
+            s.overworldManager.npcWaypoints.Add(waypoint);
+        }
+        return player;
+    }
+
+    [Fact]
+    public void TownTasksTeleportTheHeroThenSpawnAnNPCAtAWaypointAndWalkTheHeroToIt()
+    {
+        var s = FirstScene.Build();
+        Ready(s);
+        var hero = Town(s, ("Gate", new Vector2(-6f, 0f)), ("Fountain", new Vector2(3f, 2f)));
+        var mayor = ScriptableObject.CreateInstance<DialogueCharacter>();
+        mayor.downSprite = Sprite.Create(null, new Rect(0, 0, 4, 4), Vector2.zero);
+        var npcPrefab = Player.Prefab("NPC", typeof(SpriteRenderer), typeof(OverworldNPC));
+        var npcData = ScriptableObject.CreateInstance<PooledObjectData>();
+        npcData.prefab = npcPrefab;
+        s.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = npcData, amountToPool = 1 });
+
+        Play(s, new TeleportOverworldCharacterToWaypointTask { waypointName = "Gate" },
+            new SpawnOverworldNPCTask { pooledObjectReference = npcData, dialogueCharacter = mayor, waypointName = "Fountain",
+                offset = new Vector2(1f, 0f), takePlayerCharacterWith = true });
+        Assert.Equal(new Vector3(-6f, 0f, 0f), hero.transform.position);
+        var npc = UnityEngine.Object.FindFirstObjectByType<OverworldNPC>();
+        Assert.Equal(new Vector3(4f, 2f, 0f), npc.transform.position);
+        Assert.Same(mayor, npc.character);
+        Assert.Same(mayor.downSprite, npc.GetComponent<SpriteRenderer>().sprite);
+        Assert.True(Player.Until(() => Vector3.Distance(hero.transform.position, npc.transform.position) < 0.2f, 600));
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void WalkingUpToAnNPCShowsItsTalkButtonAndClickingItPlaysItsDialogue()
+    {
+        var s = FirstScene.Build();
+        var box = Ready(s);
+        new GameObject("Buttons").AddComponent<ButtonBehaviorManager>();
+        var hero = Town(s);
+        var buttonPrefab = Player.Prefab("TalkButton", typeof(CanvasGroup), typeof(BoxCollider2D), typeof(NPCDialogueStartButton));
+        buttonPrefab.GetComponent<NPCDialogueStartButton>().canvasGroup = buttonPrefab.GetComponent<CanvasGroup>();
+        s.prefabReferences.npcDialogueStartButton = ScriptableObject.CreateInstance<PooledObjectData>();
+        s.prefabReferences.npcDialogueStartButton.prefab = buttonPrefab;
+        s.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = s.prefabReferences.npcDialogueStartButton, amountToPool = 1 });
+        var baker = new GameObject("Baker");
+        baker.SetActive(false);
+        baker.transform.position = new Vector3(5f, 0f, 0f);
+        baker.AddComponent<CircleCollider2D>().radius = 1f;
+        baker.AddComponent<NPCDialogueTrigger>().dialogueToPlay = Of(Line("Fresh bread!"), new AddCoinsDialogueTask { coinAmount = 3 });
+        baker.SetActive(true);
+        Player.Frame();
+        var button = UnityEngine.Object.FindFirstObjectByType<NPCDialogueStartButton>();
+        Assert.Equal(new Vector3(5f, 1.5f, 0f), button.transform.position);
+        Assert.False(button.canvasGroup.interactable);
+
+        hero.SetTargetPosition(new Vector2(5f, 0f));
+        Assert.True(Player.Until(() => button.canvasGroup.interactable, 600));
+        s.playerInputManager.mousePosWorldSpace = new Vector2(5f, 1.5f);
+        Input.Click();
+        Player.Frames(3);
+        Assert.True(s.dialogueManager.IsPlayingDialogue());
+        Assert.False(button.canvasGroup.interactable);
+        Assert.Equal("Fresh bread!", box.dialogueText.text);
+        Assert.True(MetaTests.ClickUntil(() => !s.dialogueManager.IsPlayingDialogue()));
+        Assert.Equal(3, s.playerStats.coins);
+        Assert.Empty(Player.Exceptions);
+    }
 }
