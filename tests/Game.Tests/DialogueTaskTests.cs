@@ -460,4 +460,57 @@ public class DialogueTaskTests : IDisposable
         Assert.Equal(3, s.playerStats.coins);
         Assert.Empty(Player.Exceptions);
     }
+
+    [Fact]
+    public void StoryTriggersPlayOnSceneRunAndTownEntriesOnceByTheirSavedFlagOrInTurn()
+    {
+        var s = FirstScene.Build();
+        var box = Ready(s);
+        box.transform.SetParent(s.transform); // the box is kept across scene loads with the managers
+        var farm = ScriptableObject.CreateInstance<RunData>();
+        var story = new GameObject("Story");
+        story.SetActive(false);
+        story.transform.SetParent(s.transform);
+        story.AddComponent<StoryManager>().triggers = new List<StoryDialogueTrigger>
+        {
+            new EnteredSceneForFirstTimeTrigger { sceneName = "town", saveDataName = "story.town",
+                dialoguesToPlay = { Of(new AddCoinsDialogueTask { coinAmount = 5 }) } },
+            new RunGameSceneEnteredFirstTime { runData = farm, saveDataName = "story.farm",
+                dialoguesToPlay = { Of(new AddLifeDialogueTask()) } },
+            new OverworldTownEnteredTrigger { playOnlyOnce = false, pauseDialogue = true,
+                dialoguesToPlay = { Of(Line("Hello.")), Of(Line("Again?")) } },
+        };
+        story.SetActive(true);
+        bool Settled() => Player.Until(() => s.dialogueManager.IsPlayingDialogue(), 5)
+            && MetaTests.ClickUntil(() => !s.dialogueManager.IsPlayingDialogue());
+
+        s.runManager.GoToSceneExclusive("Town");
+        Assert.True(Settled());
+        s.runManager.GoToSceneExclusive("Town");
+        Assert.False(Settled());
+        Assert.Equal(5, s.playerStats.coins);
+        s.runManager.StartNewRun(farm, "CabbageShoot");
+        Assert.True(Settled());
+        Assert.Equal(4, s.playerStats.lives);
+        s.runManager.StartNewRun(farm, "CabbageShoot");
+        Assert.False(Settled());
+        s.saveManager.LoadFromDisk();
+        Assert.True(s.saveManager.GetStoryFlag("story.town") && s.saveManager.GetStoryFlag("story.farm"));
+
+        var town = new GameObject("Town");
+        town.SetActive(false);
+        town.AddComponent<Overworld_Town>().spawnOnEnable = false;
+        var said = new List<string>();
+        for (int i = 0; i < 3; i++)
+        {
+            town.SetActive(true);
+            Assert.True(Player.Until(() => s.dialogueManager.IsPlayingDialogue() && box.dialogueText.text != "", 60));
+            said.Add(box.dialogueText.text);
+            Assert.True(MetaTests.ClickUntil(() => !s.dialogueManager.IsPlayingDialogue()));
+            town.SetActive(false);
+            box.dialogueText.text = "";
+        }
+        Assert.Equal(new[] { "Hello.", "Again?", "Hello." }, said);
+        Assert.Empty(Player.Exceptions);
+    }
 }

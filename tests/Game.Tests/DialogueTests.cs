@@ -30,7 +30,10 @@ public class DialogueTests
             var button = new GameObject("Choice" + i).AddComponent<DialogueButton>();
             button.buttonText = button.gameObject.AddComponent<TextMeshProUGUI>();
             box.choiceButtons.Add(button);
+            button.transform.SetParent(go.transform);
         }
+        foreach (Component part in new Component[] { box.characterImage, box.characterNameText, box.dialogueText })
+            part.transform.SetParent(go.transform);
         go.SetActive(true);
         return box;
     }
