@@ -513,4 +513,41 @@ public class DialogueTaskTests : IDisposable
         Assert.Equal(new[] { "Hello.", "Again?", "Hello." }, said);
         Assert.Empty(Player.Exceptions);
     }
+
+    [Fact]
+    public void EmberdriftTaskOpensTheMinigameAndOnItsExitReturnsToTheTownSpawn()
+    {
+        var s = FirstScene.Build();
+        var box = Ready(s);
+        box.transform.SetParent(s.transform);
+        EmberdriftStartPanel panel = null;
+        UnityEngine.SceneManagement.SceneManager.Builders["Emberdrift"] = () =>
+        {
+            var game = new GameObject("Emberdrift");
+            game.SetActive(false);
+            var panelObject = new GameObject("StartPanel");
+            panelObject.transform.SetParent(game.transform);
+            panel = panelObject.AddComponent<EmberdriftStartPanel>();
+            panel.exitButton = panelObject.AddComponent<Button>();
+            game.AddComponent<PlatformerStateMachine>().startPanel = panel;
+            game.SetActive(true);
+        };
+        s.loadScreenManager.loadScreenCanvasGroup = s.loadScreenManager.gameObject.AddComponent<CanvasGroup>();
+        var task = new EmberdriftDialogueTask();
+        MotionTests.Set(task, "sceneName", "Town");
+        MotionTests.Set(task, "spawnId", "Square");
+
+        s.dialogueManager.PlayDialogue(Of(task, new AddCoinsDialogueTask { coinAmount = 2 }), true);
+        Assert.True(Player.Until(() => panel != null && panel.gameObject.activeInHierarchy, 60));
+        Assert.False(s.pauseManager.isPaused);
+        Assert.Equal(0f, box.canvasGroup.alpha);
+        Player.Seconds(1f);
+        Assert.True(s.dialogueManager.IsPlayingDialogue()); // waits for the run to end
+
+        panel.exitButton.onClick.Invoke();
+        Assert.True(Player.Until(() => UnityEngine.SceneManagement.SceneManager.GetSceneByName("Town").isLoaded, 120));
+        Assert.True(Player.Until(() => !s.dialogueManager.IsPlayingDialogue(), 120));
+        Assert.Equal(2, s.playerStats.coins);
+        Assert.Empty(Player.Exceptions);
+    }
 }
