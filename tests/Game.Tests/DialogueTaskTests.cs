@@ -550,4 +550,74 @@ public class DialogueTaskTests : IDisposable
         Assert.Equal(2, s.playerStats.coins);
         Assert.Empty(Player.Exceptions);
     }
+
+    [Fact]
+    public void AChoiceWhoseConditionsFailPlaysItsRefusalAndAMetacurrencyChoiceSpendsGems()
+    {
+        var s = FirstScene.Build();
+        var box = Ready(s);
+        var gems = ScriptableObject.CreateInstance<Metacurrency>();
+        gems.dataName = "gems";
+        s.metacurrencyManager.SetAmount(gems, 5);
+        var enter = new DialogueChoice { choiceButtonLabel = "Enter", conditionsNotMetLine = Line("Members only."),
+            conditions = { new SavedIntCondition { variable = SavedInt("member"), compareTo = 1 } }, choiceTask = Line("Welcome in.") };
+        var tip = new DialogueChoice { choiceButtonLabel = "Tip", costType = DialogueChoice.CostType.Metacurrency,
+            metacurrencyCost = new MetacurrencyCost { metacurrency = gems, amount = 2 }, choiceTask = Line("Thanks!") };
+
+        s.dialogueManager.PlayDialogue(Of(Line("Hello."), new ChoiceDialogueTask { choices = new List<DialogueChoice> { enter, tip } }), true);
+        Assert.True(MetaTests.ClickUntil(() => box.choiceButtons[1].gameObject.activeSelf));
+        box.choiceButtons[0].ButtonDown();
+        Player.Frames(2);
+        Assert.Equal("Members only.", box.dialogueText.text);
+        Assert.True(MetaTests.ClickUntil(() => box.dialogueText.text == "Hello."));
+        Assert.Equal(5, s.metacurrencyManager.GetAmount(gems));
+
+        box.choiceButtons[1].ButtonDown();
+        Player.Frames(2);
+        Assert.Equal("Thanks!", box.dialogueText.text);
+        Assert.Equal(3, s.metacurrencyManager.GetAmount(gems));
+        Assert.True(MetaTests.ClickUntil(() => !s.dialogueManager.IsPlayingDialogue()));
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void TheAppearanceShopTaskOpensTheShopPanelStockedFromItsDatabase()
+    {
+        var s = FirstScene.Build();
+        Ready(s);
+        var panelObject = new GameObject("AppearanceShop");
+        panelObject.SetActive(false);
+        var shop = s.menuManager.appearanceShopPanel = panelObject.AddComponent<AppearanceShopPanel>();
+        shop.panelName = "AppearanceShop";
+        s.menuManager.allPanels.Add(shop);
+        var database = ScriptableObject.CreateInstance<SkinDatabase>();
+        var straw = ScriptableObject.CreateInstance<Skin>();
+        var bonnet = ScriptableObject.CreateInstance<Skin>();
+        database.skinInfos.Add(new SkinDatabase.SkinInfo { skin = straw, InDemo = true });
+        database.skinInfos.Add(new SkinDatabase.SkinInfo { skin = bonnet });
+
+        Play(s, new AppearanceShopDialogueTask { skinDatabase = database });
+        Assert.True(panelObject.activeSelf);
+        Assert.Equal(new[] { straw, bonnet }, shop.skinsOnSale);
+    }
+
+    [Fact]
+    public void ADialogueSceneDrawsTheQueuedDialogueThenGoesToTheMap()
+    {
+        var s = FirstScene.Build();
+        Ready(s);
+        DialogueBox sceneBox = null;
+        UnityEngine.SceneManagement.SceneManager.Builders["Cutscene"] = () =>
+        {
+            sceneBox = DialogueTests.MakeBox();
+            new GameObject("Cutscene").AddComponent<PlaySpecificDialogue>().dialogueBox = sceneBox;
+        };
+        s.dialogueManager.nextSpecificDialogue = Of(Line("The harvest moon rises."), new AddCoinsDialogueTask { coinAmount = 4 });
+
+        s.runManager.GoToSceneExclusive("Cutscene");
+        Assert.True(Player.Until(() => sceneBox != null && sceneBox.dialogueText.text == "The harvest moon rises.", 60));
+        Assert.True(MetaTests.ClickUntil(() => s.runManager.currentSceneName == "Map"));
+        Assert.Equal(4, s.playerStats.coins);
+        Assert.Empty(Player.Exceptions);
+    }
 }
