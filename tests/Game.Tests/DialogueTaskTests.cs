@@ -620,4 +620,113 @@ public class DialogueTaskTests : IDisposable
         Assert.Equal(4, s.playerStats.coins);
         Assert.Empty(Player.Exceptions);
     }
+
+    [Fact]
+    public void TheFarmerOnTheBoardIdlesToTheBeatCheersAMetGoalAndSulksAtAMissedOne()
+    {
+        Sprite Art() => Sprite.Create(null, new Rect(0, 0, 512, 768), Vector2.zero);
+        var skin = ScriptableObject.CreateInstance<Skin>();
+        skin.idleSprites = new[] { Art(), Art() };
+        skin.happySprites = new[] { Art() };
+        skin.sadSprites = new[] { Art() };
+        skin.offsetForGameView = new Vector2(0.2f, -0.1f);
+        SpriteRenderer art = null;
+        BounceToBeat bounce = null;
+        var board = new CabbageBoard(c => c.GetComponent<Cabbage>().startingBonkMultiplier = 4, b =>
+        {
+            b.singleton.skinManager.currentSkin = skin;
+            var farmer = new GameObject("Farmer");
+            farmer.SetActive(false);
+            art = new GameObject("Art").AddComponent<SpriteRenderer>();
+            art.transform.SetParent(farmer.transform);
+            art.transform.localPosition = new Vector3(0f, 1f, 0f);
+            bounce = farmer.AddComponent<BounceToBeat>();
+            farmer.AddComponent<GameCharacterSprite>();
+            farmer.SetActive(true);
+        });
+        Assert.Same(skin.idleSprites[0], art.sprite);
+        Assert.Equal(new Vector3(0.2f, 0.9f, 0f), art.transform.localPosition);
+        Assert.Equal(0.9f, art.transform.localScale.y, 4); // 0.45 for 1024x1536, twice for half that size
+        var song = new EventReference { Guid = RuntimeManager.PathToGUID("event:/Music/Farm"), Path = "event:/Music/Farm" };
+        board.singleton.musicManager.songs.Add(new MusicManager.SongInfo { music = song, bpm = 150f });
+        board.singleton.musicManager.ChangeMusic(song, true, false);
+        Player.Seconds(0.2f);
+        Assert.Same(skin.idleSprites[1], art.sprite);
+
+        board.gsm.roundGoal = 2;
+        board.gsm.ballsRemaining = 1;
+        board.SpawnCabbage(new Vector2(0f, 0f));
+        board.Fire(new Vector2(0.3f, 0f));
+        Assert.True(Player.Until(() => art.sprite == skin.happySprites[0], 1200));
+        Assert.True(bounce.enabled);
+        Assert.Equal(0.15f, bounce.amplitude);
+
+        Assert.True(Player.Until(() => board.gsm.currentState is GameStateMachine.AimState, 600));
+        board.gsm.ballsRemaining = 1;
+        board.Fire(new Vector2(6f, 0f));
+        Assert.True(Player.Until(() => art.sprite == skin.sadSprites[0], 1200));
+        Assert.False(bounce.enabled);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void AWonRunShowsEachBeatenBossAsAChibiWithSpiralsSpinningOnItsEyes()
+    {
+        var s = FirstScene.Build();
+        var boss = ScriptableObject.CreateInstance<Boss>();
+        boss.bossCharacter = ScriptableObject.CreateInstance<DialogueCharacter>();
+        boss.bossCharacter.downSprite = Sprite.Create(null, new Rect(0, 0, 4, 4), Vector2.zero);
+        boss.bossCharacter.chibiSprite = Sprite.Create(null, new Rect(0, 0, 4, 4), Vector2.zero);
+        boss.bossCharacter.eyeSpiralLeft = new Vector2(0.25f, 0.75f);
+        var run = ScriptableObject.CreateInstance<RunData>();
+        run.mapBlueprint = ScriptableObject.CreateInstance<MapBlueprint>();
+        var bossPoint = ScriptableObject.CreateInstance<MapPoint>();
+        bossPoint.boss = boss;
+        run.mapBlueprint.mapLayers.Add(new MapBlueprint.MapLayer { possiblePointInfos = { new MapBlueprint.PointInfo { mapPoint = bossPoint } } });
+        s.runManager.StartNewRun(run, "Map");
+        Player.Frames(2);
+
+        var chibi = Player.Prefab("Chibi", typeof(Image), typeof(BossBeatChibi)).GetComponent<BossBeatChibi>();
+        var eyes = new GameObject("Eyes", typeof(RectTransform));
+        ((RectTransform)eyes.transform).sizeDelta = new Vector2(200f, 100f);
+        eyes.transform.SetParent(chibi.transform);
+        chibi.eyeSpiralParent = eyes.transform;
+        chibi.spiralPrefab = Player.Prefab("Spiral");
+        var panelObject = new GameObject("RunCompleted");
+        panelObject.SetActive(false);
+        var panel = panelObject.AddComponent<RunCompletedPanel>();
+        panel.enableSliders = false;
+        panel.bossBeatChibiPrefab = chibi;
+        panel.bossBeatSpriteParent = new GameObject("Bosses").AddComponent<ArrangeChildrenInGrid>();
+        panelObject.SetActive(true);
+
+        s.runManager.FinishRun(true);
+        Assert.True(Player.Until(() => panel.bossBeatSpriteParent.GetComponentInChildren<BossBeatChibi>() != null, 10));
+        var shown = panel.bossBeatSpriteParent.GetComponentInChildren<BossBeatChibi>();
+        Assert.Same(boss.bossCharacter.chibiSprite, shown.GetComponent<Image>().sprite);
+        var left = shown.eyeSpiralParent.GetChild(0);
+        var right = shown.eyeSpiralParent.GetChild(1);
+        Assert.Equal(new Vector3(-50f, 25f, 0f), left.localPosition);
+        Assert.Equal(30f, right.localPosition.x, 3);
+        Assert.Equal(10f, right.localPosition.y, 3);
+        Player.Frames(5);
+        Assert.True(left.localEulerAngles.z > 0f && left.localEulerAngles.z < 90f);
+        Assert.Equal(360f - left.localEulerAngles.z, right.localEulerAngles.z, 3);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void APortraitExtendsDownwardByItsExtraHeightKeepingItsTop()
+    {
+        var portrait = new GameObject("Portrait");
+        portrait.SetActive(false);
+        portrait.AddComponent<SpriteRenderer>().sprite = Sprite.Create(null, new Rect(0, 0, 100, 200), new Vector2(0.5f, 0.5f));
+        portrait.AddComponent<PortraitSpriteExtender>().extraHeight = 1f;
+        portrait.SetActive(true);
+        Player.Frame();
+        var bounds = portrait.GetComponent<SpriteRenderer>().bounds;
+        Assert.Equal(1f, bounds.max.y, 4);
+        Assert.Equal(3f, bounds.size.y, 4);
+        Assert.Equal(1.5f, portrait.transform.localScale.y, 4);
+    }
 }
