@@ -6,8 +6,9 @@ using UnityEngine;
 /// <summary>The objects of the game's first scene, made in code as the scene file would hold them.</summary>
 public static class FirstScene
 {
-    /// <summary>The Singleton object with a child object per manager that is in the build, wired to its fields.</summary>
-    public static Singleton Build()
+    /// <summary>The Singleton object with a child object per manager that is in the build, wired to its fields;
+    /// <paramref name="scene"/> sets the values the scene file would hold before the managers wake.</summary>
+    public static Singleton Build(Action<Singleton> scene = null)
     {
         var root = new GameObject("Singleton");
         root.SetActive(false);
@@ -19,6 +20,7 @@ public static class FirstScene
             child.transform.SetParent(root.transform);
             field.SetValue(singleton, child.AddComponent(field.FieldType));
         }
+        scene?.Invoke(singleton);
         root.SetActive(true);
         return singleton;
     }

@@ -485,7 +485,8 @@ void OnEnable()
         NotifyListeners();
 
         ValidateAccessToken();
-        FetchMyUserViaHelix();
+        // The saved refresh token is used when the saved access token no longer gets the user.
+        StartCoroutine(VerifyOrRefresh_Co(refresh));
 
     }
 
@@ -493,8 +494,8 @@ void OnEnable()
     {
         // First try a quick Helix call with the token we already have in memory.
         bool gotUser = false;
-        // gotUser reports that the fetch coroutine finished, since WrapBool always passes true.
-        yield return StartCoroutineReturn(FetchMyUserViaHelix_Co, success => gotUser = success);
+        // WrapBool always passes true once the fetch finished, so the fetch counts only if it stored the user.
+        yield return StartCoroutineReturn(FetchMyUserViaHelix_Co, success => gotUser = success && !string.IsNullOrEmpty(UserId));
         if (gotUser) yield break;
 
         // If that failed (likely 401), attempt refresh if we have one.

@@ -97,7 +97,8 @@ public class TwitchChatMessageListener : MonoBehaviour
         {
             // A reconnect URL from session_reconnect is used for exactly one attempt, then cleared
             // so later retries fall back to the default endpoint.
-            string url = string.IsNullOrEmpty(_overrideWsUrl) ? DefaultWsUrl : _overrideWsUrl;
+            // TWITCH_EVENTSUB_WS, when set, names the EventSub server in place of Twitch's (e.g. a stand-in on this machine).
+            string url = string.IsNullOrEmpty(_overrideWsUrl) ? Environment.GetEnvironmentVariable("TWITCH_EVENTSUB_WS") ?? DefaultWsUrl : _overrideWsUrl;
             _overrideWsUrl = null;
 
             yield return ConnectAndRunOnce(url);
