@@ -349,12 +349,12 @@ static class TwitchServer
     {
         var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
         var session = new Session { id = NewId(), socket = socket };
+        lock (Gate) sessions.Add(session); // before the welcome, which lets the client subscribe with its id
         await Send(socket, new
         {
             metadata = Metadata("session_welcome"),
             payload = new { session = new { session.id, status = "connected", connected_at = DateTime.UtcNow.ToString("o"), keepalive_timeout_seconds = 10, reconnect_url = (string)null } }
         });
-        lock (Gate) sessions.Add(session);
         Log("session " + session.id + " connected");
         try
         {

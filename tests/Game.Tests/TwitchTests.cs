@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
 using Febucci.UI;
+using MoreMountains.Feedbacks;
 using TMPro;
 using TwitchSDK.Interop;
 using UnityEngine;
@@ -53,6 +54,106 @@ public class TwitchTests : IDisposable
 
     static Button Get(TwitchSettingsPanel panel, string field)
         => (Button)typeof(TwitchSettingsPanel).GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(panel);
+
+    /// <summary>
+    /// The avatars feature as the scene holds it: a chatter avatar pooled by the Singleton's pool manager (sprite,
+    /// animator, bonk collider, crown, speech bubble with its text), spawned on a narrow strip under the launcher.
+    /// </summary>
+    static GameModeAvatarsFeature Avatars(Singleton s)
+    {
+        var prefab = Player.Prefab("ChatterAvatar", typeof(SpriteRenderer), typeof(Animator), typeof(CircleCollider2D), typeof(MMF_Player), typeof(ChatterAvatar));
+        var avatar = prefab.GetComponent<ChatterAvatar>();
+        var bubble = new GameObject("Bubble", typeof(CanvasGroup));
+        bubble.transform.SetParent(prefab.transform, false);
+        var text = new GameObject("Text", typeof(TextMeshProUGUI));
+        text.transform.SetParent(bubble.transform, false);
+        avatar.crown = new GameObject("Crown");
+        avatar.crown.transform.SetParent(prefab.transform, false);
+        avatar.bonkCollider = prefab.GetComponent<CircleCollider2D>();
+        avatar.bonkCollider.radius = 0.5f;
+        var feel = avatar.bonkFeel = prefab.GetComponent<MMF_Player>();
+        foreach (var (field, value) in new (string, object)[] { ("spriteRenderer", prefab.GetComponent<SpriteRenderer>()), ("animator", prefab.GetComponent<Animator>()),
+                     ("spawnFeel", feel), ("hideFeel", feel), ("bubbleFeel", feel), ("speechBubble", bubble.GetComponent<CanvasGroup>()),
+                     ("chatText", text.GetComponent<TMP_Text>()), ("bubbleAndTextParent", bubble), ("bubble", bubble),
+                     ("leftBubbleTransform", bubble.transform), ("rightBubbleTransform", bubble.transform) })
+            MotionTests.Set(avatar, field, value);
+        var data = ScriptableObject.CreateInstance<PooledObjectData>();
+        data.prefab = prefab;
+        s.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = data });
+        var feature = s.gameModeAvatarsFeature;
+        feature.avatarPooledObject = data;
+        feature.spawnOnChatMessage = true;
+        feature.gameXRange = new Vector2(-0.3f, 0.3f);
+        feature.gameYRange = new Vector2(-1.3f, -0.7f);
+        return feature;
+    }
+
+    [Fact]
+    public void AChatLineTypedAtTheServerReachesOnChatMessageAndTheChattersSpeechBubble()
+    {
+        twitch = new TwitchStandIn();
+        GameModeAvatarsFeature avatars = null;
+        new ItemBoard(b =>
+        {
+            avatars = Avatars(b.singleton);
+            twitch.GoLive(b.singleton);
+        });
+        var heard = new List<string>();
+        Action<string, string> listen = (login, text) => heard.Add(login + ": " + text);
+        TwitchChatMessageListener.OnChatMessage += listen;
+        try
+        {
+            twitch.Chat("Viewer1", "hello there");
+            Assert.True(TwitchStandIn.Until(() => heard.Count > 0));
+        }
+        finally { TwitchChatMessageListener.OnChatMessage -= listen; }
+        Assert.Equal(new[] { "viewer1: hello there" }, heard);
+
+        var avatar = avatars.spawnedAvatars["viewer1"];
+        Assert.Equal("viewer1", avatar._userName);
+        var bubble = avatar.GetComponentInChildren<CanvasGroup>(true);
+        Assert.Equal("hello there", bubble.GetComponentInChildren<TMP_Text>().text);
+        Player.Seconds(1f);
+        Assert.Equal(1f, bubble.alpha);
+        Player.Seconds(4f);
+        Assert.False(bubble.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void TheRosterFollowsTheChattersEndpointAndEachChatterGetsAnAvatarThatMoseysAndCanBeBonked()
+    {
+        twitch = new TwitchStandIn();
+        UnityEngine.Random.InitState(7);
+        twitch.Chat("alice", "hi");
+        twitch.Chat("bob", "yo");
+        GameModeAvatarsFeature avatars = null;
+        var joined = new List<string>();
+        var board = new ItemBoard(b =>
+        {
+            avatars = Avatars(b.singleton);
+            b.singleton.chatterManager.OnChatterJoined += c => joined.Add(c.username);
+            twitch.GoLive(b.singleton);
+            Assert.True(TwitchStandIn.Until(() => joined.Count == 3));
+            b.Give(ItemBoard.ItemPrefab("Fan mail", new AvatarBonkedTrigger { onlyByBall = true }), 0);
+        });
+        Assert.Equal(new[] { "alice", "bob", "streamer" }, board.singleton.chatterManager.chatters.Select(c => c.username));
+        Assert.Equal(3, avatars.LiveAvatars().Count());
+
+        var alice = avatars.spawnedAvatars["alice"];
+        var positions = new HashSet<Vector3>();
+        var walking = new HashSet<bool>();
+        for (int i = 0; i < 30; i++, Player.Seconds(0.1f))
+        {
+            positions.Add(alice.transform.position);
+            walking.Add(alice.GetComponent<Animator>().GetBool("isWalking"));
+        }
+        Assert.True(positions.Count > 1 && walking.Count == 2); // it walks and stops
+        Assert.All(positions, p => Assert.True(Mathf.Abs(p.x) <= 0.3f && Mathf.Abs(p.y + 1f) <= 0.3f));
+
+        board.Fire();
+        Player.Until(() => board.Coins > 0 || !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Assert.Equal(5, board.Coins);
+    }
 
     [Fact]
     public void TheLinkButtonLogsInByDeviceCodeAndLaterLaunchesValidateThenRefreshTheSavedTokenUntilLogOut()
@@ -198,11 +299,13 @@ internal sealed class TwitchStandIn : IDisposable
     public Singleton Scene()
     {
         Player.Reset();
-        return FirstScene.Build(s =>
-        {
-            MotionTests.Set(s.twitchAuthorizationManager, "clientId", ClientId);
-            MotionTests.Set(s.twitchAuthorizationManager, "requiredScopes", new[] { "moderator:read:chatters", "channel:manage:predictions" });
-        });
+        return FirstScene.Build(Configure);
+    }
+
+    static void Configure(Singleton s)
+    {
+        MotionTests.Set(s.twitchAuthorizationManager, "clientId", ClientId);
+        MotionTests.Set(s.twitchAuthorizationManager, "requiredScopes", new[] { "moderator:read:chatters", "channel:manage:predictions" });
     }
 
     /// <summary>The streamer opens the address the game showed and enters the code; the watch runs from the token's issue.</summary>
@@ -218,8 +321,17 @@ internal sealed class TwitchStandIn : IDisposable
     /// <summary>Links the streamer's account as the settings panel's link button does.</summary>
     public void LogIn(Singleton s)
     {
+        Configure(s);
         s.twitchAuthorizationManager.LinkOrReauthorize();
         EnterCode();
         Assert.True(Until(() => s.twitchAuthorizationManager.CurrentDisplayName == DisplayName));
+    }
+
+    /// <summary>Logs in and turns Twitch mode on; returns once the chat listener has subscribed to chat.</summary>
+    public void GoLive(Singleton s)
+    {
+        LogIn(s);
+        s.twitchModeManager.EnableTwitchMode();
+        Assert.True(Until(() => Printed("subscribed channel.chat.message")));
     }
 }
