@@ -46,7 +46,7 @@ public class AIChatterManager : MonoBehaviour
         _cm = Singleton.Instance?.chatterManager;
 
         CategoryQuizManager.QuizStartedEvent += OnQuizStarted;
-        CategoryQuizManager.QuizStartedEvent += OnQuizEnded;
+        CategoryQuizManager.QuizEndedEvent += OnQuizEnded;
         RunManager.RunEndedEvent += HandleRunEnded;
 
     }
@@ -54,7 +54,7 @@ public class AIChatterManager : MonoBehaviour
     void OnDisable()
     {
         CategoryQuizManager.QuizStartedEvent -= OnQuizStarted;
-        CategoryQuizManager.QuizStartedEvent -= OnQuizEnded;
+        CategoryQuizManager.QuizEndedEvent -= OnQuizEnded;
         RunManager.RunEndedEvent -= HandleRunEnded;
         
     }
