@@ -63,7 +63,7 @@ public class TwitchTests : IDisposable
     {
         var prefab = Player.Prefab("ChatterAvatar", typeof(SpriteRenderer), typeof(Animator), typeof(CircleCollider2D), typeof(MMF_Player), typeof(ChatterAvatar));
         var avatar = prefab.GetComponent<ChatterAvatar>();
-        var bubble = new GameObject("Bubble", typeof(CanvasGroup));
+        var bubble = new GameObject("Bubble", typeof(CanvasGroup), typeof(Image));
         bubble.transform.SetParent(prefab.transform, false);
         var text = new GameObject("Text", typeof(TextMeshProUGUI));
         text.transform.SetParent(bubble.transform, false);
@@ -73,7 +73,7 @@ public class TwitchTests : IDisposable
         avatar.bonkCollider.radius = 0.5f;
         var feel = avatar.bonkFeel = prefab.GetComponent<MMF_Player>();
         foreach (var (field, value) in new (string, object)[] { ("spriteRenderer", prefab.GetComponent<SpriteRenderer>()), ("animator", prefab.GetComponent<Animator>()),
-                     ("spawnFeel", feel), ("hideFeel", feel), ("bubbleFeel", feel), ("speechBubble", bubble.GetComponent<CanvasGroup>()),
+                     ("spawnFeel", feel), ("hideFeel", feel), ("bubbleFeel", feel), ("speechBubble", bubble.GetComponent<CanvasGroup>()), ("speechBubbleImage", bubble.GetComponent<Image>()),
                      ("chatText", text.GetComponent<TMP_Text>()), ("bubbleAndTextParent", bubble), ("bubble", bubble),
                      ("leftBubbleTransform", bubble.transform), ("rightBubbleTransform", bubble.transform) })
             MotionTests.Set(avatar, field, value);
@@ -153,6 +153,122 @@ public class TwitchTests : IDisposable
         board.Fire();
         Player.Until(() => board.Coins > 0 || !(board.gsm.currentState is GameStateMachine.BouncingState));
         Assert.Equal(5, board.Coins);
+    }
+
+    /// <summary>The general UI's notification as the scene holds it: its text with a typewriter, fade group and sprite frame.</summary>
+    static TMP_Text Notices(Singleton s)
+    {
+        var ui = s.twitchGeneralUI;
+        var text = new GameObject("Notice", typeof(TextMeshProUGUI), typeof(TypewriterByCharacter));
+        foreach (var (field, value) in new (string, object)[] { ("notificationText", text.GetComponent<TMP_Text>()),
+                     ("notificationTextTypewriter", text.GetComponent<TypewriterByCharacter>()), ("notificationCanvasGroup", ui.gameObject.AddComponent<CanvasGroup>()),
+                     ("notificationSpriteFrame", new GameObject("Frame")), ("notificationSpriteImage", new GameObject("Sprite").AddComponent<Image>()) })
+            MotionTests.Set(ui, field, value);
+        return text.GetComponent<TMP_Text>();
+    }
+
+    /// <summary>
+    /// An item on the board that fires on a right answer to the category quiz, and the one word list its quiz asks
+    /// about (birds, all starting with R) in this test's Resources folder.
+    /// </summary>
+    static void QuizItem(ItemBoard b, TwitchStandIn twitch)
+    {
+        string dir = Directory.CreateDirectory(Path.Combine(twitch.resources, "Categories", "en")).FullName;
+        File.WriteAllText(Path.Combine(dir, "test-birds.json"),
+            "{\"domain\":\"test-birds\",\"displayName\":\"Birds\",\"entries\":[{\"name\":\"Raven\"},{\"name\":\"Robin\"},{\"name\":\"Rook\"}]}");
+        LocalizationSettings.AvailableLocales.AddLocale(Locale.CreateLocale("en"));
+        LocalizationSettings.SelectedLocale = LocalizationSettings.AvailableLocales.GetLocale("en");
+        b.singleton.categoriesQuizManager.allowedDomains.Add("test-birds");
+        b.Give(ItemBoard.ItemPrefab("Quiz show", new ChatCategoriesTrigger()), 0);
+    }
+
+    [Fact]
+    public void AChatCommandMovesItsCommandableObject()
+    {
+        twitch = new TwitchStandIn();
+        twitch.GoLive(twitch.Scene());
+        var go = new GameObject("Bumper");
+        go.SetActive(false);
+        go.transform.position = new Vector3(30f, 0f, 0f); // out of play: the command brings it back first
+        var body = go.AddComponent<Rigidbody2D>();
+        body.gravityScale = 0f;
+        go.AddComponent<TwitchCommandableObject>().controls.Add(new TwitchMoveControl { commandText = "up", moveImpulse = 5f, commandSFX = new SFXInfo() });
+        go.SetActive(true);
+
+        twitch.Chat("viewer2", " UP ");
+        Assert.True(TwitchStandIn.Until(() => body.linearVelocity != Vector2.zero));
+        Assert.Equal(new Vector2(0f, 5f), body.linearVelocity);
+        Assert.Equal(Vector2.zero, body.position);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ChatFloatsCountAChattersPogsAndARightQuizAnswerFiresTheCategoriesTriggerOncePerChatter()
+    {
+        twitch = new TwitchStandIn();
+        twitch.Chat("birder", "hi");
+        ChatterInfo birder = null;
+        var board = new ItemBoard(b =>
+        {
+            Avatars(b.singleton);
+            Notices(b.singleton);
+            MotionTests.Set(b.singleton.chatterManager, "captureShortText", true);
+            QuizItem(b, twitch);
+            twitch.GoLive(b.singleton);
+            Assert.True(TwitchStandIn.Until(() => b.singleton.chatterManager.TryGetChatter("birder", out birder)));
+        });
+        var pogs = new PogsInLastXSecondsChatFloat { windowSeconds = 60f };
+        foreach (var line in new[] { "pogchamp", "what a shot", "POG!", "robin", "Raven", "Rook" })
+            twitch.Chat("birder", line);
+        Assert.True(TwitchStandIn.Until(() => twitch.Printed("chat birder: Rook") && birder.chatLog?.Count == 6));
+        Player.Frames(2);
+
+        Assert.Equal(2f, pogs.GetChatFloat(new ChatFloatParams(birder)));
+        Assert.Equal(5, board.Coins); // "robin" paid; "Raven" and "Rook" came from the same chatter again
+        Player.Seconds(61f);
+        Assert.Equal(0f, pogs.GetChatFloat(new ChatFloatParams(birder)));
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void AnAIChatterJoinsWithANoticeTalksByItsArchetypeAndAnswersTheQuiz()
+    {
+        twitch = new TwitchStandIn();
+        foreach (var (key, text) in new[] { ("name", "Big Bob"), ("line", "cabbage time"), ("joined", "{name} joined the chat") })
+            LocalizationSettings.StringDatabase.AddEntry("AI", "en", key, text);
+        var bob = ScriptableObject.CreateInstance<AIChatterArchetype>();
+        bob.possibleDisplayNames.Add(new LocalizedString("AI", "name"));
+        bob.randomLines.Add(new LocalizedString("AI", "line"));
+        TMP_Text notice = null;
+        GameModeAvatarsFeature avatars = null;
+        var board = new ItemBoard(b =>
+        {
+            avatars = Avatars(b.singleton);
+            notice = Notices(b.singleton);
+            QuizItem(b, twitch);
+            b.singleton.aiChatterManager.chatterJoinedLoc = new LocalizedString("AI", "joined");
+            b.singleton.twitchModeManager.EnableTwitchMode();
+        });
+        var ai = board.singleton.aiChatterManager;
+        var id = ai.AddAIChatter(new AIChatterManager.AIChatterParams { intelligence01 = 1f, quizSecondsPerAnswer = 1f }, bob);
+
+        var chatter = board.singleton.chatterManager.GetMostRecent(1).Single();
+        Assert.StartsWith("big_bob", chatter.username);
+        Assert.False(chatter.realChatter);
+        var bubble = avatars.spawnedAvatars[chatter.username].GetComponentInChildren<TMP_Text>(true);
+        Assert.Equal("cabbage time", bubble.text);
+        Player.Seconds(1f);
+        Assert.Equal(chatter.username + " joined the chat", notice.text);
+
+        Player.Seconds(1.5f); // answers every second, always right
+        Assert.Equal(5, board.Coins);
+        bubble.text = "";
+        Player.Seconds(20f); // and talks again every 15 to 20 seconds
+        Assert.Equal("cabbage time", bubble.text);
+
+        ai.RemoveAIChatter(id);
+        Assert.False(board.singleton.chatterManager.TryGetChatter(chatter.username, out _));
+        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -239,12 +355,13 @@ public class TwitchTests : IDisposable
 internal sealed class TwitchStandIn : IDisposable
 {
     public const string UserId = "4242", Login = "streamer", DisplayName = "StreamerJo", ClientId = "bonk-client";
-    static readonly string[] Settings = { "UNITY_STANDIN_HOSTS", "TWITCH_EVENTSUB_WS", "UNITY_STANDIN_DATA" };
+    static readonly string[] Settings = { "UNITY_STANDIN_HOSTS", "TWITCH_EVENTSUB_WS", "UNITY_STANDIN_DATA", "UNITY_STANDIN_RESOURCES" };
 
     readonly Process server;
     readonly List<string> printed = new List<string>();
     readonly string[] saved = Settings.Select(Environment.GetEnvironmentVariable).ToArray();
     readonly string data = Path.Combine(Path.GetTempPath(), "twitch-tests-" + Guid.NewGuid().ToString("N"));
+    public string resources => Path.Combine(data, "Resources");
 
     public TwitchStandIn(int tokenSeconds = 14400)
     {
@@ -259,7 +376,7 @@ internal sealed class TwitchStandIn : IDisposable
         server.OutputDataReceived += (_, e) => { lock (printed) if (e.Data != null) printed.Add(e.Data); };
         server.BeginOutputReadLine();
         string url = "http://127.0.0.1:" + port;
-        foreach (var (name, value) in Settings.Zip(new[] { $"id.twitch.tv={url};api.twitch.tv={url}", $"ws://127.0.0.1:{port}/ws", data }))
+        foreach (var (name, value) in Settings.Zip(new[] { $"id.twitch.tv={url};api.twitch.tv={url}", $"ws://127.0.0.1:{port}/ws", data, resources }))
             Environment.SetEnvironmentVariable(name, value);
         Assert.True(Until(() => Printed("listening")));
     }
