@@ -43,8 +43,12 @@ public class TwitchTests : IDisposable
         var label = new GameObject("Status", typeof(TextMeshProUGUI));
         status = label.AddComponent<TextAnimator_TMP>();
         MotionTests.Set(panel, "statusLabel", status);
-        MotionTests.Set(panel, "linkButton", NewButton("Link"));
-        MotionTests.Set(panel, "logoutButton", NewButton("Logout"));
+        foreach (var button in new[] { "linkButton", "logoutButton", "intervalLeftButton", "intervalRightButton", "maxAvatarsLeftButton", "maxAvatarsRightButton" })
+            MotionTests.Set(panel, button, NewButton(button));
+        foreach (var toggle in new[] { "avatarFeatureToggle", "showChatMessagesToggle", "specialMapLayersToggle" })
+            MotionTests.Set(panel, toggle, new GameObject(toggle).AddComponent<Toggle>());
+        foreach (var name in new[] { "intervalValueLabel", "maxAvatarsValueLabel" })
+            MotionTests.Set(panel, name, new GameObject(name).AddComponent<TextMeshProUGUI>());
         foreach (var (field, key) in new[] { ("keyCheckingLoc", "checking"), ("keyLoggedOutLoc", "loggedOut"), ("keyWaitingForCodeLoc", "waiting"),
                      ("keyLoggedInLoc", "loggedIn"), ("keyAuthorizingLoc", "authorizing") })
             MotionTests.Set(panel, field, new LocalizedString("Twitch", key));
@@ -52,8 +56,15 @@ public class TwitchTests : IDisposable
         return panel;
     }
 
-    static Button Get(TwitchSettingsPanel panel, string field)
-        => (Button)typeof(TwitchSettingsPanel).GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(panel);
+    static T Get<T>(object target, string field)
+        => (T)target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(target);
+
+    static Button Get(TwitchSettingsPanel panel, string field) => Get<Button>(panel, field);
+
+    /// <summary>A feature the scene binds to the Twitch mode manager under its key.</summary>
+    static void Bind(Singleton s, TwitchFeatureKey key, MonoBehaviour feature, bool enabled = true)
+        => ((List<FeatureBinding>)typeof(TwitchModeManager).GetField("_features", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            .GetValue(s.twitchModeManager)).Add(new FeatureBinding { key = key, featureComponent = feature, feature = (ITwitchFeature)feature, enabled = enabled });
 
     /// <summary>
     /// The avatars feature as the scene holds it: a chatter avatar pooled by the Singleton's pool manager (sprite,
@@ -117,6 +128,7 @@ public class TwitchTests : IDisposable
         Assert.Equal(1f, bubble.alpha);
         Player.Seconds(4f);
         Assert.False(bubble.gameObject.activeSelf);
+        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -153,6 +165,7 @@ public class TwitchTests : IDisposable
         board.Fire();
         Player.Until(() => board.Coins > 0 || !(board.gsm.currentState is GameStateMachine.BouncingState));
         Assert.Equal(5, board.Coins);
+        Assert.Empty(Player.Exceptions);
     }
 
     /// <summary>The general UI's notification as the scene holds it: its text with a typewriter, fade group and sprite frame.</summary>
@@ -269,6 +282,116 @@ public class TwitchTests : IDisposable
         ai.RemoveAIChatter(id);
         Assert.False(board.singleton.chatterManager.TryGetChatter(chatter.username, out _));
         Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void AnOverUnderPredictionOnTheBonkScoreIsCreatedLockedAndResolvedWithItsPanelAndNotices()
+    {
+        twitch = new TwitchStandIn();
+        foreach (var (key, text) in new[] { ("title", "Bonk score over"), ("under", "Under {0}"), ("over", "Over {0}"), ("started", "Predict now!"),
+                     ("underWins", "Under wins!"), ("overWins", "Over wins!"), ("last", "Last"), ("target", "Target") })
+            LocalizationSettings.StringDatabase.AddEntry("Predict", "en", key, text);
+        GameObject panel = null;
+        TMP_Text notice = null;
+        var board = new CabbageBoard(setupBoard: b =>
+        {
+            notice = Notices(b.singleton);
+            var go = new GameObject("Prediction", typeof(TwitchHelixPredictions));
+            go.SetActive(false);
+            var prediction = go.AddComponent<Twitch_BonkScoreOverUnderPrediction>();
+            foreach (var (field, key) in new[] { ("predictionTitle", "title"), ("underLabelLoc", "under"), ("overLabelLoc", "over"), ("predictionStartedLoc", "started"),
+                         ("underWinsLoc", "underWins"), ("overWinsLoc", "overWins"), ("lastRoundScoreLoc", "last"), ("targetScoreLoc", "target") })
+                MotionTests.Set(prediction, field, new LocalizedString("Predict", key));
+            MotionTests.Set(prediction, "predictionWindowSeconds", 5);
+            go.SetActive(true);
+            Bind(b.singleton, TwitchFeatureKey.Predictions, prediction);
+            var ui = new GameObject("PredictionUI");
+            ui.SetActive(false);
+            panel = new GameObject("Content");
+            ui.AddComponent<Twitch_BonkScorePredictionUI>().contentRoot = panel;
+            ui.SetActive(true);
+            twitch.GoLive(b.singleton);
+        });
+        board.gsm.ballsRemaining = 1;
+        board.SpawnCabbage(new Vector2(0f, 0f));
+        Assert.False(panel.activeSelf);
+
+        new GameObject("Map").AddComponent<MapSingleton>(); // entering the map starts a prediction round
+        Assert.True(TwitchStandIn.Until(() => twitch.Printed("ACTIVE: Bonk score over 10 (Under 10 / Over 10), locks in 5 s")));
+        Player.Frames(2);
+        Assert.True(panel.activeSelf);
+        Assert.Equal("<twitch>Predict now!\nLast: 0 / Target: 10", notice.text);
+        Assert.True(TwitchStandIn.Until(() => twitch.Printed("LOCKED")));
+
+        double final = -1;
+        GameStateMachine.DoubleDelegate scored = score => final = score;
+        GameStateMachine.FinalRoundScoreDeterminedEvent += scored;
+        try
+        {
+            board.Fire(new Vector2(0.3f, 0f));
+            Assert.True(TwitchStandIn.Until(() => twitch.Printed("RESOLVED")));
+        }
+        finally { GameStateMachine.FinalRoundScoreDeterminedEvent -= scored; }
+        Assert.InRange(final, 1, 9); // one cabbage's bonks stay under the target
+        Assert.True(twitch.Printed("RESOLVED: Under 10 wins"));
+        Assert.True(TwitchStandIn.Until(() => notice.text == "<twitch>Under wins!"));
+        Assert.False(panel.activeSelf);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void AGeneralUINoticeShowsItsTextAndPictureThenFades()
+    {
+        twitch = new TwitchStandIn();
+        var s = twitch.Scene();
+        var text = Notices(s);
+        var fade = s.twitchGeneralUI.GetComponent<CanvasGroup>();
+        var picture = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero);
+        s.twitchGeneralUI.ShowNotification("Bonk time", 2f, picture);
+        Player.Frame();
+        Assert.Equal("Bonk time", text.text);
+        Assert.Equal(1f, fade.alpha);
+        Assert.Same(picture, Get<Image>(s.twitchGeneralUI, "notificationSpriteImage").sprite);
+        Assert.True(Get<GameObject>(s.twitchGeneralUI, "notificationSpriteFrame").activeSelf);
+        Player.Seconds(2.5f);
+        Assert.InRange(fade.alpha, 0.1f, 0.9f);
+        Player.Seconds(1f);
+        Assert.Equal(0f, fade.alpha);
+    }
+
+    [Fact]
+    public void TheSettingsPanelShowsAndChangesTheTwitchSettingsWhichTheNextLaunchKeeps()
+    {
+        twitch = new TwitchStandIn();
+        TwitchSettingsPanel Open()
+        {
+            twitch.Scene(s => Bind(s, TwitchFeatureKey.Avatars, s.gameModeAvatarsFeature, enabled: false));
+            return SettingsPanel(out _);
+        }
+        var panel = Open();
+        var mode = Singleton.Instance.twitchModeManager;
+        Assert.Equal("1", Get<TMP_Text>(panel, "intervalValueLabel").text);
+        Assert.Equal("100", Get<TMP_Text>(panel, "maxAvatarsValueLabel").text);
+        Assert.False(Get<Toggle>(panel, "avatarFeatureToggle").isOn);
+        Assert.True(Get<Toggle>(panel, "showChatMessagesToggle").isOn);
+
+        Get(panel, "intervalRightButton").onClick.Invoke();
+        Get(panel, "intervalRightButton").onClick.Invoke();
+        Get(panel, "intervalLeftButton").onClick.Invoke();
+        Get(panel, "maxAvatarsLeftButton").onClick.Invoke();
+        Get<Toggle>(panel, "avatarFeatureToggle").isOn = true;
+        Get<Toggle>(panel, "showChatMessagesToggle").isOn = false;
+        Assert.Equal("2", Get<TMP_Text>(panel, "intervalValueLabel").text);
+        Assert.Equal("99", Get<TMP_Text>(panel, "maxAvatarsValueLabel").text);
+        Assert.Equal(2, mode.PredictionRoundInterval);
+        Assert.True(mode.GetFeatureEnabled(TwitchFeatureKey.Avatars));
+        Assert.False(mode.ShowChatMessages);
+
+        panel = Open();
+        Assert.Equal("2", Get<TMP_Text>(panel, "intervalValueLabel").text);
+        Assert.Equal("99", Get<TMP_Text>(panel, "maxAvatarsValueLabel").text);
+        Assert.True(Get<Toggle>(panel, "avatarFeatureToggle").isOn);
+        Assert.False(Get<Toggle>(panel, "showChatMessagesToggle").isOn);
     }
 
     [Fact]
@@ -412,11 +535,12 @@ internal sealed class TwitchStandIn : IDisposable
     /// <summary>A viewer types a chat line in the streamer's chat.</summary>
     public void Chat(string login, string text) => server.StandardInput.WriteLine(login + " " + text);
 
-    /// <summary>A new launch: the first scene's managers with the game's client id and the scopes it asks for.</summary>
-    public Singleton Scene()
+    /// <summary>A new launch: the first scene's managers with the game's client id and the scopes it asks for (and what
+    /// <paramref name="scene"/> sets).</summary>
+    public Singleton Scene(Action<Singleton> scene = null)
     {
         Player.Reset();
-        return FirstScene.Build(Configure);
+        return FirstScene.Build(s => { Configure(s); scene?.Invoke(s); });
     }
 
     static void Configure(Singleton s)
