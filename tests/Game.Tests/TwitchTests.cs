@@ -395,6 +395,43 @@ public class TwitchTests : IDisposable
     }
 
     [Fact]
+    public void ABoardObjectSaysARandomWordInAPooledSpeechBubbleThatGrowsShowsAndShrinksAway()
+    {
+        Player.Reset();
+        LocalizationSettings.StringDatabase.AddEntry("Twitch", "en", "love", "I love {stringIn}!");
+        new ItemBoard(b =>
+        {
+            var prefab = Player.Prefab("SpeechBubble", typeof(SpeechBubble));
+            var text = new GameObject("Text", typeof(RectTransform), typeof(TextMeshProUGUI));
+            text.transform.SetParent(prefab.transform, false);
+            MotionTests.Set(prefab.GetComponent<SpeechBubble>(), "speechText", text.GetComponent<TMP_Text>());
+            var data = prefab.GetComponent<SpeechBubble>().thisPooledObject = ScriptableObject.CreateInstance<PooledObjectData>();
+            data.prefab = prefab;
+            b.singleton.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = data });
+            b.singleton.speechBubbleManager.speechBubblePooledObject = data;
+
+            var talker = new GameObject("Talker");
+            talker.SetActive(false);
+            talker.transform.position = new Vector3(2f, 0f, 0f);
+            var spawner = talker.AddComponent<SpeechBubbleSpawner>();
+            var says = new List<SmartDescription> { new SmartDescription { templateLoc = new LocalizedString("Twitch", "love") } };
+            spawner.onBoardPopulatedDescriptions = spawner.onAimStateEnteredDescriptions = says;
+            spawner.descriptionObjectMode = SpeechBubbleSpawner.DescriptionObjectMode.RandomFromJson;
+            spawner.randomObjectJsonPerLanguage.Add(new SpeechBubbleSpawner.RandomObjectJsonEntry { jsonFile = new TextAsset("[\"cabbages\", \" \"]") });
+            spawner.offset = new Vector2(0f, 1f);
+            talker.SetActive(true);
+        });
+        var bubble = Player.Live<SpeechBubble>().Single(); // the aim state came within the cooldown
+        Assert.Equal(new Vector3(2f, 1f, 0f), bubble.transform.position);
+        Player.Seconds(0.3f);
+        Assert.Equal(Vector3.one, bubble.transform.localScale);
+        Assert.Equal("I love cabbages!", bubble.GetComponentInChildren<TMP_Text>().text);
+        Player.Seconds(3.2f);
+        Assert.False(bubble.gameObject.activeSelf);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
     public void TheLinkButtonLogsInByDeviceCodeAndLaterLaunchesValidateThenRefreshTheSavedTokenUntilLogOut()
     {
         twitch = new TwitchStandIn(tokenSeconds: 6);
