@@ -267,7 +267,11 @@ static class TwitchServer
                         devices.Remove(field("device_code"));
                         return Error(400, "expired_token", "the device code has expired");
                     }
-                    if (!device.approved) return Error(400, "authorization_pending", "the code has not been entered yet");
+                    if (!device.approved)
+                    {
+                        Console.WriteLine($"device code {device.userCode} polled: not entered yet");
+                        return Error(400, "authorization_pending", "the code has not been entered yet");
+                    }
                     devices.Remove(field("device_code"));
                     scopes = device.scopes;
                     break;

@@ -441,6 +441,7 @@ public class TwitchTests : IDisposable
 
         Get(panel, "linkButton").onClick.Invoke();
         Assert.Equal("Authorizing...", status.textFull);
+        Assert.True(TwitchStandIn.Until(() => twitch.Printed("polled: not entered yet"))); // the game polls until the code is entered
         var issued = twitch.EnterCode();
         Assert.True(TwitchStandIn.Until(() => status.textFull == "Linked as " + TwitchStandIn.DisplayName));
         Assert.Equal(TwitchStandIn.UserId, auth.UserId);
