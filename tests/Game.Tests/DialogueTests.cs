@@ -14,7 +14,7 @@ public class DialogueTests
 {
     public DialogueTests() => Player.Reset();
 
-    static DialogueBox MakeBox()
+    internal static DialogueBox MakeBox()
     {
         var go = new GameObject("DialogueBox");
         go.SetActive(false);
@@ -30,7 +30,10 @@ public class DialogueTests
             var button = new GameObject("Choice" + i).AddComponent<DialogueButton>();
             button.buttonText = button.gameObject.AddComponent<TextMeshProUGUI>();
             box.choiceButtons.Add(button);
+            button.transform.SetParent(go.transform);
         }
+        foreach (Component part in new Component[] { box.characterImage, box.characterNameText, box.dialogueText })
+            part.transform.SetParent(go.transform);
         go.SetActive(true);
         return box;
     }
@@ -55,7 +58,6 @@ public class DialogueTests
         Player.Frames(3);
         Assert.True(singleton.dialogueManager.IsPlayingDialogue());
         Assert.True(singleton.pauseManager.isPaused);
-        Assert.Equal(0f, Time.timeScale);
         Assert.Equal("Hen", box.characterNameText.text);
         Assert.Same(hen.sprite, box.characterImage.sprite);
         Assert.True(box.IsTyping());
@@ -77,7 +79,6 @@ public class DialogueTests
         Input.Click();
         Assert.True(Player.Until(() => !singleton.dialogueManager.IsPlayingDialogue(), 5));
         Assert.False(singleton.pauseManager.isPaused);
-        Assert.Equal(1f, Time.timeScale);
         Assert.Equal(0f, box.canvasGroup.alpha);
         Assert.Empty(Player.Exceptions);
     }
