@@ -11,8 +11,9 @@ using UnityEngine;
 /// score; it ends when no ball is left in play (fallen through the floor, killed, timed out or stopped with
 /// StopTry). Then the next ball is aimed, or, with no balls or cabbages left, the round is scored: the round score is
 /// banked against the round goal (met, over-hit by a multiple, or missed, which costs a life or, in health mode, the
-/// shortfall from health). The board is cleared and the next round (next map layer) follows, or the try ends when
-/// no life or health is left, which also finishes a run in progress as failed.
+/// shortfall from health). The board is cleared and the next round (next map layer) follows, or, at a map point,
+/// the point is left for the map; the try ends when no life or health is left, which also finishes a run in
+/// progress as failed.
 /// </summary>
 public class GameStateMachine : MonoBehaviour
 {
@@ -94,6 +95,8 @@ public class GameStateMachine : MonoBehaviour
     public bool tryOver;
 
     private Vector2 defaultGravity;
+    // Slot spawners placed from a board populate modifier's spawner roots; they replace the board's own.
+    private readonly List<BonkableSlotSpawner> modifierSlotSpawners = new List<BonkableSlotSpawner>();
 
     public abstract class State
     {
@@ -210,7 +213,25 @@ public class GameStateMachine : MonoBehaviour
     void Start()
     {
         GameStateMachineStartedAction?.Invoke();
+        PlaceModifierBoard();
         StartCoroutine(StartRound());
+    }
+
+    static BoardPopulateInfo ModifierBoard() => Singleton.Instance != null && Singleton.Instance.gameModifierManager != null
+        ? Singleton.Instance.gameModifierManager.boardPopulateInfo : null;
+
+    /// <summary>
+    /// A board populate modifier's spawner roots are placed beside the state machine before the first round, so that
+    /// their own Start has run when the board is populated.
+    /// </summary>
+    void PlaceModifierBoard()
+    {
+        BoardPopulateInfo info = ModifierBoard();
+        if (info == null || info.spawnerRootPrefabs == null) return;
+        foreach (GameObject root in info.spawnerRootPrefabs)
+        {
+            if (root != null) modifierSlotSpawners.AddRange(Instantiate(root, transform.parent).GetComponentsInChildren<BonkableSlotSpawner>());
+        }
     }
 
     void Update()
@@ -263,15 +284,21 @@ public class GameStateMachine : MonoBehaviour
         SetYesRoundGoal();
 
         bonkableSlots.Clear();
-        if (bonkableSlotSpawner != null)
+        foreach (BonkableSlotSpawner spawner in modifierSlotSpawners.Count > 0 ? modifierSlotSpawners : new List<BonkableSlotSpawner> { bonkableSlotSpawner })
         {
-            if (bonkableSlotSpawner.bonkableSlots.Count == 0) bonkableSlotSpawner.SpawnBonkableSlots();
-            bonkableSlots.AddRange(bonkableSlotSpawner.bonkableSlots);
+            if (spawner == null) continue;
+            if (spawner.bonkableSlots.Count == 0) spawner.SpawnBonkableSlots();
+            bonkableSlots.AddRange(spawner.bonkableSlots);
         }
-        foreach (BonkableSlot slot in bonkableSlots)
+        // A board populate modifier's starting-cabbage count, when set, fills only that many empty slots, at random.
+        List<BonkableSlot> empty = bonkableSlots.FindAll(IsSlotEmpty);
+        BoardPopulateInfo info = ModifierBoard();
+        if (info != null && info.overrideStartingCabbages >= 0 && info.overrideStartingCabbages < empty.Count)
         {
-            if (IsSlotEmpty(slot)) SpawnCabbageInSlot(slot);
+            Helpers.Shuffle(empty);
+            empty.RemoveRange(info.overrideStartingCabbages, empty.Count - info.overrideStartingCabbages);
         }
+        foreach (BonkableSlot slot in empty) SpawnCabbageInSlot(slot);
 
         PlayerStats stats = Singleton.Instance != null ? Singleton.Instance.playerStats : null;
         roundGoal = stats != null && stats.currentDifficulty != null
@@ -480,21 +507,34 @@ public class GameStateMachine : MonoBehaviour
         yield return new WaitForSeconds(nextRoundDelay);
         SetState(null);
         ClearBoard();
+        RunManager runManager = Singleton.Instance != null ? Singleton.Instance.runManager : null;
         if (tryOver)
         {
             ExitGameStateMachine();
             // The try is over: a run in progress ends as failed.
-            RunManager runManager = Singleton.Instance != null ? Singleton.Instance.runManager : null;
             if (runManager != null) runManager.FinishRun(false);
             yield break;
         }
-        if (Singleton.Instance != null && Singleton.Instance.playerStats != null) Singleton.Instance.playerStats.currentMapLayer++;
+        // A map point's round is over: back to the map (a boss fight goes on until its last phase is beaten).
+        if (runManager != null && runManager.currentMapPoint != null)
+        {
+            BossFightManager boss = Singleton.Instance.bossFightManager;
+            if (boss == null || !boss.isBossFight)
+            {
+                ExitGameStateMachine();
+                runManager.ExitMapPoint();
+                yield break;
+            }
+        }
+        else if (Singleton.Instance != null && Singleton.Instance.playerStats != null) Singleton.Instance.playerStats.currentMapLayer++;
         StartCoroutine(StartRound());
     }
 
     void ExitGameStateMachine()
     {
         SetState(null);
+        // The round's gravity (a gravity modifier's) is given back as the board is left.
+        Physics2D.gravity = defaultGravity;
         ExitingGameStateMachineAction?.Invoke();
     }
 
