@@ -66,7 +66,10 @@ public class RunManager : MonoBehaviour
 
     bool inRun;
     double highestRoundScore, totalBonkValue;
+    /// <summary>The scene the game starts in (the global scene): scene changes load beside it and never unload it.</summary>
+    Scene globalScene;
 
+    void Awake() => globalScene = SceneManager.GetActiveScene();
     void OnEnable() => GameStateMachine.FinalRoundScoreDeterminedEvent += OnFinalRoundScore;
     void OnDisable() => GameStateMachine.FinalRoundScoreDeterminedEvent -= OnFinalRoundScore;
 
@@ -109,7 +112,7 @@ public class RunManager : MonoBehaviour
 
     public void GoToMap() => GoToSceneExclusive(mapSceneName);
 
-    /// <summary>Loads sceneName in place of every other scene (the kept managers stay).</summary>
+    /// <summary>Loads sceneName in place of every other scene but the global one (the kept managers stay).</summary>
     public void GoToSceneExclusive(string sceneName)
     {
         if (string.IsNullOrEmpty(sceneName)) return;
@@ -120,8 +123,14 @@ public class RunManager : MonoBehaviour
 
     IEnumerator LoadRoutine(string sceneName)
     {
-        AsyncOperation op = SceneManager.LoadSceneAsync(sceneName, LoadSceneMode.Single);
+        for (int i = 0; i < SceneManager.sceneCount; i++)
+        {
+            Scene scene = SceneManager.GetSceneAt(i);
+            if (scene.isLoaded && scene != globalScene) SceneManager.UnloadSceneAsync(scene);
+        }
+        AsyncOperation op = SceneManager.LoadSceneAsync(sceneName, LoadSceneMode.Additive);
         yield return op;
+        SceneManager.SetActiveScene(SceneManager.GetSceneByName(sceneName));
         // A later GoToSceneExclusive has taken over: its own load reports.
         if (currentSceneName != sceneName) yield break;
         GameObject[] roots = SceneManager.GetSceneByName(sceneName).GetRootGameObjects();

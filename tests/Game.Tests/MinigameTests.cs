@@ -4,6 +4,7 @@ using FMODUnity;
 using MoreMountains.Feedbacks;
 using TMPro;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
@@ -61,7 +62,6 @@ internal sealed class EmberdriftLevel
         arena.platformerStateMachine = machine;
         setup?.Invoke(this);
         root.SetActive(true);
-        Player.Frame();
     }
 
     public GameObject Child(string name, Vector2 at)
@@ -90,6 +90,7 @@ internal sealed class EmberdriftLevel
     /// <summary>The player presses PLAY (a free run) and waits out the countdown.</summary>
     public void Play()
     {
+        Player.Frame();
         start.playButton.onClick.Invoke();
         Player.Until(() => Running, 400);
     }
@@ -236,6 +237,40 @@ public class MinigameTests : IDisposable
         Assert.True(Player.Until(() => level.machine.currentState is PlatformerStateMachine.ResettingToCheckpointState, 300));
         Assert.True(crate.gameObject.activeInHierarchy);
         Assert.Equal(new Vector3(6.5f, 0.25f, 0f), crate.transform.position);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void EmberdriftFromDialogueSpikesCostTheHeartsTheDeathShowsGameOverBackToMenuReloadsAndExitEndsTheTask()
+    {
+        Managers();
+        EmberdriftLevel level = null;
+        SceneManager.Builders[EmberdriftDialogueTask.EmberdriftSceneName] = () => level = new EmberdriftLevel(l =>
+            l.Box("Spikes", new Vector2(3f, 0.2f), new Vector2(0.4f, 0.4f), 0).gameObject.AddComponent<EmberdriftPlayerDamager>());
+        var task = new Task(new EmberdriftDialogueTask().RunTask(null));
+        Assert.True(Player.Until(() => level != null, 10));
+        level.Play();
+        Assert.True(level.Running);
+
+        Assert.True(Player.Until(() => level.hero.CurrentHealth == 1, 120));
+        Assert.Equal("DamagedState", level.State);
+        Assert.True(level.hero.rb.linearVelocity.x < 0f);
+        Assert.True(Player.Until(() => level.machine.currentState is PlatformerStateMachine.PlayerDeadState, 300));
+        Assert.Equal(0, level.hero.CurrentHealth);
+        Assert.Equal("DeadState", level.State);
+        Player.Seconds(1.5f);
+        Assert.False(level.gameOver.gameObject.activeSelf);
+        Assert.True(Player.Until(() => level.gameOver.gameObject.activeSelf, 60));
+
+        var first = level;
+        level.gameOver.backToMenuButton.onClick.Invoke();
+        Assert.True(Player.Until(() => level != first && level.machine.currentState is PlatformerStateMachine.GameMenuState, 30));
+        Assert.True(first.root == null);
+        Assert.Equal(2, level.hero.CurrentHealth);
+        Assert.True(task.Running);
+        level.start.exitButton.onClick.Invoke();
+        Player.Frames(2);
+        Assert.False(task.Running);
         Assert.Empty(Player.Exceptions);
     }
 }
