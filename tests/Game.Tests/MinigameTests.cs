@@ -273,4 +273,46 @@ public class MinigameTests : IDisposable
         Assert.False(task.Running);
         Assert.Empty(Player.Exceptions);
     }
+
+    [Fact]
+    public void EmberdriftCameraFollowsWithTheOffsetOfTriggersACoinCountsAndTheEndStopsTheRunCountsItAndShowsTheCompletePanel()
+    {
+        var s = Managers();
+        var rig = new GameObject("CameraRig").transform;
+        s.cameraManager.cameraRig = rig;
+        var completions = ScriptableObject.CreateInstance<SavedIntVariable>();
+        completions.dataName = "emberdriftCompletions";
+        EmberdriftCoin coin = null;
+        var level = new EmberdriftLevel(l =>
+        {
+            var cam = l.root.AddComponent<EmberdriftCameraController>();
+            l.machine.emberdriftCameraController = l.root.GetComponent<EmberdriftSingleton>().emberdriftCameraController = cam;
+            coin = l.Box("Coin", new Vector2(2f, 0.25f), new Vector2(0.3f, 0.3f), 0, true).gameObject.AddComponent<EmberdriftCoin>();
+            var lookAhead = l.Box("LookAhead", new Vector2(4.5f, 0.5f), new Vector2(3f, 2f), 0, true).gameObject.AddComponent<EmberdriftCameraOffsetTrigger>();
+            lookAhead.offset = new Vector2(3f, 0f);
+            lookAhead.offsetLerpSpeed = 4f;
+            l.Box("End", new Vector2(10f, 0.5f), new Vector2(0.2f, 2f), 0, true).gameObject.AddComponent<EmberdriftCompleteTrigger>();
+            l.machine.gameCompleteCountVariable = completions;
+        });
+        level.Play();
+        var hero = level.hero.transform;
+        Assert.Equal(hero.position.x, rig.position.x, 3);
+
+        Assert.True(Player.Until(() => hero.position.x > 2.5f, 60));
+        Assert.False(coin.gameObject.activeSelf);
+        Assert.Equal(1, level.machine.coinsCollectedThisRun);
+        Assert.True(Player.Until(() => hero.position.x > 5.5f, 60));
+        Assert.Equal(hero.position.x + 3f, rig.position.x, 3);
+        Assert.True(Player.Until(() => hero.position.x > 8.5f, 60));
+        Assert.Equal(hero.position.x, rig.position.x, 3);
+
+        Assert.True(Player.Until(() => level.machine.currentState is PlatformerStateMachine.GameCompleteState, 60));
+        Assert.Equal("StoppedState", level.State);
+        Assert.Equal(1, completions.GetValue());
+        Player.Seconds(1.2f);
+        Assert.Equal(Vector2.zero, level.hero.rb.linearVelocity);
+        Assert.False(level.complete.gameObject.activeSelf);
+        Assert.True(Player.Until(() => level.complete.gameObject.activeSelf, 30));
+        Assert.Empty(Player.Exceptions);
+    }
 }
