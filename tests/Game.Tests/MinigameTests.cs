@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using FMODUnity;
 using MoreMountains.Feedbacks;
 using TMPro;
@@ -313,6 +314,140 @@ public class MinigameTests : IDisposable
         Assert.Equal(Vector2.zero, level.hero.rb.linearVelocity);
         Assert.False(level.complete.gameObject.activeSelf);
         Assert.True(Player.Until(() => level.complete.gameObject.activeSelf, 30));
+        Assert.Empty(Player.Exceptions);
+    }
+
+    /// <summary>
+    /// The marble scene as it holds it: the marble singleton with its pool (marbles with a crown, the winner's burst),
+    /// race globals in two colours and their texts, a selector with a meadow runner and a desert runner, each spawning
+    /// marbles in a 6 by 2 box at y 3 over a finish line at y -3.
+    /// </summary>
+    static (MarbleRaceGlobal global, MarbleRaceRunner meadow, MarbleRaceRunner desert) MarbleScene(Biome meadowBiome, Biome desertBiome)
+    {
+        var root = new GameObject("MarbleScene");
+        root.SetActive(false);
+        var marble = Player.Prefab("Marble", typeof(Rigidbody2D), typeof(CircleCollider2D), typeof(SpriteRenderer), typeof(TextMeshPro), typeof(Marble));
+        marble.GetComponent<CircleCollider2D>().radius = 0.25f;
+        var m = marble.GetComponent<Marble>();
+        m.chatterSpriteRenderer = m.bubbleSpriteRenderer = marble.GetComponent<SpriteRenderer>();
+        m.chatterNameText = marble.GetComponent<TextMeshPro>();
+        m.bounceSFX = m.crownSFX = new SFXInfo();
+        m.crown = new GameObject("Crown");
+        m.crown.transform.SetParent(marble.transform, false);
+        var singleton = root.AddComponent<MarbleSingleton>();
+        var pool = singleton.objectPoolManager = root.AddComponent<ObjectPoolManager>();
+        PooledObjectData Pool(GameObject prefab)
+        {
+            var data = ScriptableObject.CreateInstance<PooledObjectData>();
+            data.prefab = prefab;
+            pool.pooledObjectsList.Add(new PooledObject { objectData = data, amountToPool = 0 });
+            return data;
+        }
+
+        var g = singleton.marbleRaceGlobal = root.AddComponent<MarbleRaceGlobal>();
+        g.marblePooledObject = Pool(marble);
+        g.winnerVFX = Pool(Player.Prefab("WinnerBurst"));
+        g.stopButton = new GameObject("Stop").AddComponent<StopTryButton>();
+        g.stopButton.transform.SetParent(root.transform);
+        g.winnerSFX = g.countdown3 = g.countdown2 = g.countdown1 = g.countdownGO = new SFXInfo();
+        UnityEngine.Localization.LocalizedString Text(string key) => new UnityEngine.Localization.LocalizedString("Marbles", key);
+        g.colorList.Add(new MarbleRaceGlobal.ColorInfo { label = Text("red"), color = Color.red });
+        g.colorList.Add(new MarbleRaceGlobal.ColorInfo { label = Text("blue"), color = Color.blue });
+        g.pickMarbleColorLoc = Text("pick");
+        g.goLoc = Text("go");
+        g.marbleWinnerLoc = Text("winner");
+        g.winnerDialogueOptionsLoc = new List<UnityEngine.Localization.LocalizedString> { Text("cheer") };
+        g.winnerDialogueLine = new DialogueLine();
+        g.notARealChatterLine = new DialogueLine { dialogueLineLoc = Text("fake") };
+        g.predictedCorrectlyTask = new DialogueSequenceTask { dialogueTasks = new List<DialogueTask> { new AddCoinsDialogueTask { coinAmount = 10 } } };
+        g.predictedIncorrectlyTask = new DialogueSequenceTask { dialogueTasks = new List<DialogueTask>() };
+        g.winnerLerpDuration = 0.5f;
+
+        MarbleRaceRunner Runner(string name, Biome biome)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(root.transform);
+            go.transform.position = new Vector3(0f, 3f, 0f);
+            var runner = go.AddComponent<MarbleRaceRunner>();
+            runner.spawner = go.AddComponent<MarbleSpawner>();
+            runner.spawner.boxSize = new Vector2(6f, 2f);
+            runner.winnerToastDuration = 0.5f;
+            var selector = singleton.marbleRaceSelector ??= root.AddComponent<MarbleRaceSelector>();
+            selector.races.Add(new MarbleRaceSelector.RaceInfo
+            {
+                biomes = new List<Biome> { biome },
+                marbleRaceRunners = { new MarbleRaceSelector.RaceInfo.MarbleRaceRunnerInfo { marbleRaceRunner = runner } },
+            });
+            return runner;
+        }
+        var meadow = Runner("MeadowRace", meadowBiome);
+        var desert = Runner("DesertRace", desertBiome);
+        var finish = new GameObject("Finish");
+        finish.transform.SetParent(root.transform);
+        finish.transform.position = new Vector3(0f, -3f, 0f);
+        var line = finish.AddComponent<BoxCollider2D>();
+        line.size = new Vector2(20f, 1f);
+        line.isTrigger = true;
+        finish.AddComponent<MarbleRaceFinishTrigger>();
+        root.SetActive(true);
+        return (g, meadow, desert);
+    }
+
+    [Fact]
+    public void MarbleRaceFromDialogueRunsTheBiomesRaceWithAMarblePerChatterAndPaysTheBetOnTheWinnersColour()
+    {
+        var s = Managers();
+        foreach (var (key, text) in new[] { ("pick", "Pick a colour!"), ("go", "GO!"), ("winner", "{winnerName} wins!"), ("cheer", "Well raced, {name}!"),
+                     ("red", "Red"), ("blue", "Blue"), ("fake", "Not a real chatter, though."), ("joined", "{name} joined") })
+            UnityEngine.Localization.Settings.LocalizationSettings.StringDatabase.AddEntry("Marbles", "en", key, text);
+        var notice = TwitchTests.Notices(s);
+        s.dialogueManager.dialogueBox = DialogueTests.MakeBox();
+        s.twitchModeManager.minNumberMarbles = 2;
+        s.aiChatterManager.chatterJoinedLoc = new UnityEngine.Localization.LocalizedString("Marbles", "joined");
+        UnityEngine.Random.InitState(5);
+        s.aiChatterManager.AddAIChatter(new AIChatterManager.AIChatterParams());
+        s.aiChatterManager.AddAIChatter(new AIChatterManager.AIChatterParams());
+        var meadowBiome = ScriptableObject.CreateInstance<Biome>();
+        var desertBiome = ScriptableObject.CreateInstance<Biome>();
+        s.runManager.ChangeBiome(desertBiome, true);
+        var (global, meadow, desert) = MarbleScene(meadowBiome, desertBiome);
+        ChatterInfo won = null;
+        MarbleRaceRunner.ChatterDelegate onWin = c => won = c;
+        MarbleRaceRunner.RaceWonEvent += onWin;
+        try
+        {
+            s.dialogueManager.PlayDialogueTask(new MarbleRaceDialogueTask(), false);
+            var box = s.dialogueManager.dialogueBox;
+            Assert.True(Player.Until(() => box.dialogueText.text == "Pick a colour!", 60));
+            Assert.False(meadow.gameObject.activeSelf);
+            Assert.True(desert.gameObject.activeSelf);
+            var marbles = desert.spawner.GetSpawnedMarbles();
+            Assert.Equal(s.chatterManager.chatters.Select(c => c.username).OrderBy(n => n), marbles.Select(m => m.chatterInfo.username).OrderBy(n => n));
+            Assert.True(s.pauseManager.isPaused);
+            Assert.Equal(RigidbodyType2D.Kinematic, marbles[0].rb.bodyType);
+            Assert.Equal("Blue", box.choiceButtons[1].buttonText.text);
+            Assert.Equal(Color.blue, marbles[1].bubbleSpriteRenderer.color);
+
+            var leader = marbles.OrderBy(m => m.transform.position.y).First();
+            box.choiceButtons[leader.assignedColorIndex].ButtonDown();
+            Assert.True(Player.Until(() => s.uiManager.notificationText.text == "GO!", 300));
+            Assert.False(s.pauseManager.isPaused);
+            Assert.True(Player.Until(() => won != null, 300));
+            Assert.Same(leader.chatterInfo, won);
+            Assert.True(Player.Until(() => notice.text.Contains(won.username + " wins!"), 60));
+            Assert.True(Player.Until(() => leader.crown.activeSelf, 120));
+            Assert.All(marbles.Where(m => m != leader), m => Assert.False(m.gameObject.activeSelf));
+
+            Assert.True(Player.Until(() => box.dialogueText.text == "Well raced, " + won.username + "!", 300));
+            Player.Seconds(1f);
+            Input.Click();
+            Assert.True(Player.Until(() => box.dialogueText.text == "Not a real chatter, though.", 30));
+            Player.Seconds(1f);
+            Input.Click();
+            Assert.True(Player.Until(() => s.playerStats.coins == 10, 60));
+            Assert.True(Player.Until(() => !s.dialogueManager.IsPlayingDialogue(), 120));
+        }
+        finally { MarbleRaceRunner.RaceWonEvent -= onWin; }
         Assert.Empty(Player.Exceptions);
     }
 }

@@ -169,7 +169,7 @@ public class TwitchTests : IDisposable
     }
 
     /// <summary>The general UI's notification as the scene holds it: its text with a typewriter, fade group and sprite frame.</summary>
-    static TMP_Text Notices(Singleton s)
+    internal static TMP_Text Notices(Singleton s)
     {
         var ui = s.twitchGeneralUI;
         var text = new GameObject("Notice", typeof(TextMeshProUGUI), typeof(TypewriterByCharacter));
