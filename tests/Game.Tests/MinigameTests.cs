@@ -450,4 +450,75 @@ public class MinigameTests : IDisposable
         finally { MarbleRaceRunner.RaceWonEvent -= onWin; }
         Assert.Empty(Player.Exceptions);
     }
+
+    [Fact]
+    public void CategoryQuizOnTheShippedEnglishListAcceptsARightAnswerOnceAndRefusesAWrongLetterAndAnUnknownWord()
+    {
+        using var twitch = new TwitchStandIn();
+        CategoryQuizManager quiz = null;
+        TMP_Text notice = null;
+        var board = new ItemBoard(b =>
+        {
+            TwitchTests.Avatars(b.singleton);
+            notice = TwitchTests.Notices(b.singleton);
+            quiz = b.singleton.categoriesQuizManager;
+            UnityEngine.Localization.Settings.LocalizationSettings.AvailableLocales.AddLocale(UnityEngine.Localization.Locale.CreateLocale("en"));
+            UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale = UnityEngine.Localization.Settings.LocalizationSettings.AvailableLocales.GetLocale("en");
+            b.Give(ItemBoard.ItemPrefab("Quiz show", new ChatCategoriesTrigger { oncePerChatterPerBoard = false }), 0);
+            twitch.GoLive(b.singleton);
+        });
+        Assert.Equal("fruits", quiz.currentDomain);
+        Assert.StartsWith("Fruits that start with ", quiz.currentPrompt);
+        Assert.True(Player.Until(() => notice.text == quiz.currentPrompt, 30));
+        var letters = quiz.currentPrompt.Substring("Fruits that start with ".Length).Split(" or ");
+        var fruits = JsonUtility.FromJson<CategoryQuizManager.DomainDoc>(Resources.Load<TextAsset>("Categories/en/fruits").text).entries.Select(e => e.name).ToList();
+        var right = fruits.Where(f => letters.Contains(f.Substring(0, 1))).Take(2).ToArray();
+        string wrong = fruits.First(f => !letters.Contains(f.Substring(0, 1)));
+
+        var accepted = new List<string>();
+        Action<ChatterAvatar, string> onAccepted = (avatar, answer) => accepted.Add(avatar._userName + ": " + answer);
+        CategoryQuizManager.OnAnswerAccepted += onAccepted;
+        try
+        {
+            foreach (var (login, text) in new[] { ("alice", wrong), ("alice", "kiwi"), ("alice", right[0].ToUpperInvariant() + "!"), ("bob", right[0]), ("bob", " " + right[1].ToLowerInvariant()) })
+                twitch.Chat(login, text);
+            Assert.True(TwitchStandIn.Until(() => accepted.Count == 2 && twitch.Printed("chat bob:")));
+            Player.Frames(2);
+        }
+        finally { CategoryQuizManager.OnAnswerAccepted -= onAccepted; }
+        Assert.Equal(new[] { "alice: " + right[0], "bob: " + right[1] }, accepted);
+        Assert.Equal(10, board.Coins);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void WikidataPresetsBuildTheirQueryTextWithTheRowLimitAndTheirPopularityAndWikipediaGates()
+    {
+        var elements = ScriptableObject.CreateInstance<ChemicalElementsPreset>();
+        MotionTests.Set(elements, "minSitelinks", 25);
+        string q = elements.GetSparql(118);
+        Assert.Contains("wdt:P31 wd:Q11344", q);
+        Assert.Contains("?item wikibase:sitelinks ?s .\n  FILTER(?s >= 25)", q.Replace("\r", ""));
+        Assert.EndsWith("ORDER BY ASC(?atomicNumber)\nLIMIT 118", q.Replace("\r", ""));
+
+        var movies = ScriptableObject.CreateInstance<MoviesPreset>();
+        q = movies.GetSparql(40);
+        Assert.DoesNotContain("FILTER(?s", q);
+        Assert.Contains("?actorSitelinks >= 30", q);
+        Assert.Contains("?actor rdfs:label ?actorLabel .", q);
+        Assert.EndsWith("LIMIT 40", q);
+
+        var custom = ScriptableObject.CreateInstance<EmptyPreset>();
+        MotionTests.Set(custom, "domain", " ");
+        Assert.Equal("custom-category", custom.GetDefaultDomain());
+        q = custom.GetSparql(7);
+        Assert.Contains("LIMIT 7", q);
+        Assert.DoesNotContain("{SITELINKS_GATE}", q);
+        MotionTests.Set(custom, "fullSparql", "SELECT ?item ?itemLabel WHERE {\u00A0?item wdt:P31 wd:Q5 . {WIKIPEDIA_GATE} }");
+        q = custom.GetSparql(12);
+        Assert.Contains("SELECT ?item ?itemLabel WHERE { ?item wdt:P31 wd:Q5 .", q);
+        Assert.Contains("schema:isPartOf <https://en.wikipedia.org/>", q);
+        Assert.Contains("BIND(?commonName AS ?itemLabel)", q);
+        Assert.EndsWith("}\nLIMIT 12", q);
+    }
 }

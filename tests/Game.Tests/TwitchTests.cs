@@ -70,7 +70,7 @@ public class TwitchTests : IDisposable
     /// The avatars feature as the scene holds it: a chatter avatar pooled by the Singleton's pool manager (sprite,
     /// animator, bonk collider, crown, speech bubble with its text), spawned on a narrow strip under the launcher.
     /// </summary>
-    static GameModeAvatarsFeature Avatars(Singleton s)
+    internal static GameModeAvatarsFeature Avatars(Singleton s)
     {
         var prefab = Player.Prefab("ChatterAvatar", typeof(SpriteRenderer), typeof(Animator), typeof(CircleCollider2D), typeof(MMF_Player), typeof(ChatterAvatar));
         var avatar = prefab.GetComponent<ChatterAvatar>();
