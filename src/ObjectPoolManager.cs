@@ -76,9 +76,16 @@ public class ObjectPoolManager : MonoBehaviour
         return pool;
     }
 
+    /// <summary>
+    /// A new copy, made inactive and listed in its pool before it wakes, so its Awake (on first activation) finds
+    /// the whole pool, as flocking members look their flock up there.
+    /// </summary>
     GameObject Create(PooledObjectData data, Vector3 pos, Quaternion rot)
     {
+        bool prefabActive = data.prefab.activeSelf;
+        data.prefab.SetActive(false);
         GameObject go = Instantiate(data.prefab, pos, rot, transform);
+        data.prefab.SetActive(prefabActive);
         go.name = data.prefab.name;
         GetPool(data).all.Add(go);
         return go;

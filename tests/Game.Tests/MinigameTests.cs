@@ -295,6 +295,7 @@ public class MinigameTests : IDisposable
             l.Box("End", new Vector2(10f, 0.5f), new Vector2(0.2f, 2f), 0, true).gameObject.AddComponent<EmberdriftCompleteTrigger>();
             l.machine.gameCompleteCountVariable = completions;
         });
+        int before = completions.GetValue();
         level.Play();
         var hero = level.hero.transform;
         Assert.Equal(hero.position.x, rig.position.x, 3);
@@ -309,7 +310,7 @@ public class MinigameTests : IDisposable
 
         Assert.True(Player.Until(() => level.machine.currentState is PlatformerStateMachine.GameCompleteState, 60));
         Assert.Equal("StoppedState", level.State);
-        Assert.Equal(1, completions.GetValue());
+        Assert.Equal(before + 1, completions.GetValue());
         Player.Seconds(1.2f);
         Assert.Equal(Vector2.zero, level.hero.rb.linearVelocity);
         Assert.False(level.complete.gameObject.activeSelf);
