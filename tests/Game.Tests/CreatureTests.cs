@@ -101,7 +101,7 @@ public class CreatureTests : IDisposable
         Assert.InRange(Vector2.Distance(perch, centre.position), 2f, 3f);
 
         Player.Seconds(0.6f);
-        Assert.Empty(board.pool.GetComponentsInChildren<Rigidbody2D>().Where(r => r.name == "Needle"));
+        Assert.DoesNotContain(board.pool.GetComponentsInChildren<Rigidbody2D>(), r => r.name == "Needle");
         Player.Seconds(0.2f);
         var shot = board.pool.GetComponentsInChildren<Rigidbody2D>().Single(r => r.name == "Needle");
         Assert.True(((Vector2)centre.position - perch).normalized * 6f == shot.linearVelocity);
@@ -175,6 +175,177 @@ public class CreatureTests : IDisposable
         Assert.InRange(Vector3.Distance(cabbage.transform.position, tip.position), 0f, 0.5f); // on its way back
         Player.Seconds(0.3f);
         Assert.Equal(0f, tip.localPosition.x);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void CongaNetHoldsTheCabbagesOnSpringsWithoutScoringUntilTheOrderedTargetIsHit()
+    {
+        PooledObjectData target = null;
+        var board = new CabbageBoard(setupBoard: b => target = b.Pooled(Player.Prefab("Target", typeof(CircleCollider2D), typeof(OrderedBonkable)), 1));
+        var cabbages = new[] { board.SpawnCabbage(new Vector2(-3f, 1f)), board.SpawnCabbage(new Vector2(3f, 1f)) };
+        var net = new GameObject("Net");
+        net.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+        net.transform.position = new Vector3(0f, 3f, 0f);
+        var go = new GameObject("Conga");
+        go.SetActive(false);
+        var conga = go.AddComponent<RumbashelloCongaPhase>();
+        conga.netCenter = net.GetComponent<Rigidbody2D>();
+        conga.netObject = net;
+        conga.springDistance = 2.5f;
+        go.SetActive(true);
+
+        Assert.False(board.gsm.allowPointScoring);
+        foreach (var c in cabbages)
+        {
+            var spring = c.GetComponent<SpringJoint2D>();
+            Assert.Same(conga.netCenter, spring.connectedBody);
+            Assert.Equal(2.5f, spring.distance);
+            Assert.False(c.col.enabled);
+        }
+
+        var sequence = new OrderedBonkSequenceEffect { orderedBonkablePooled = target, legacyFallbackCount = 1, radius = 0f, centerOverride = new GameObject("Centre").transform };
+        sequence.InitializeItemEffect();
+        sequence.TriggerItemEffect(null);
+        try
+        {
+            board.Fire(new Vector2(0f, 0f));
+            Assert.True(Player.Until(() => board.gsm.allowPointScoring, 120));
+        }
+        finally { sequence.DestroyItemEffect(); }
+        Player.Frame();
+        Assert.False(net.activeSelf);
+        Assert.All(cabbages, c => Assert.Null(c.GetComponent<SpringJoint2D>()));
+        Assert.All(cabbages, c => Assert.True(c.col.enabled));
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void AGuitarsFretGoesOnceBothStringSectionsBesideItAreGone()
+    {
+        PooledObjectData section = null, fret = null;
+        var board = new CabbageBoard(setupBoard: b =>
+        {
+            section = b.Pooled(Player.Prefab("Section"));
+            fret = b.Pooled(Player.Prefab("Fret"), 1);
+        });
+        new GuitarItemEffect { stringSectionPooled = section, fretPooled = fret, numberOfStrings = 1, noteSFXAscending = { new SFXInfo(), new SFXInfo() } }.TriggerItemEffect(null);
+        var sections = board.pool.GetComponentsInChildren<Transform>().Where(t => t.name == "Section").Select(t => t.gameObject).ToList();
+        var fretObject = board.pool.GetComponentsInChildren<Transform>().Single(t => t.name == "Fret").gameObject;
+        Assert.Equal(2, sections.Count);
+        Assert.Equal(new Vector3(0f, 3f, 0f), fretObject.transform.position);
+
+        sections[0].SetActive(false);
+        Player.Frame();
+        Assert.True(fretObject.activeSelf);
+        sections[1].SetActive(false);
+        Player.Frame();
+        Assert.False(fretObject.activeSelf);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void AFlockingFollowerChasesTheBallThatEntersItsTriggerAndStopsWhenTheBallIsGone()
+    {
+        PooledObjectData bird = null;
+        var board = new CabbageBoard(setupBoard: b =>
+        {
+            var prefab = Player.Prefab("Bird", typeof(Rigidbody2D), typeof(CircleCollider2D), typeof(FlockingFollower));
+            prefab.GetComponent<Rigidbody2D>().gravityScale = 0f;
+            var trigger = prefab.GetComponent<CircleCollider2D>();
+            trigger.isTrigger = true;
+            trigger.radius = 0.8f;
+            bird = prefab.GetComponent<FlockingFollower>().pooledObjectData = b.Pooled(prefab, 2);
+            prefab.GetComponent<FlockingFollower>().noiseStrength = 0f;
+        });
+        var chaser = bird.Spawn(new Vector2(0f, 1f)).GetComponent<Rigidbody2D>();
+        var idle = bird.Spawn(new Vector2(5f, -2f)).GetComponent<Rigidbody2D>();
+        Assert.Equal(2, chaser.GetComponent<FlockingFollower>().flockers.Count);
+
+        board.Fire(new Vector2(0f, -4f));
+        Ball ball = null;
+        Assert.True(Player.Until(() => (ball = board.gsm.activeBalls.FirstOrDefault()) != null && chaser.linearVelocity != Vector2.zero, 60));
+        Player.Frames(3);
+        Assert.True(Vector2.Dot(chaser.linearVelocity, (Vector2)ball.transform.position - chaser.position) > 0f);
+        Assert.Equal(new Vector2(5f, -2f), idle.position);
+        Assert.True(Player.Until(() => !ball.gameObject.activeSelf, 600));
+        Player.Frame();
+        Assert.Equal(Vector2.zero, chaser.linearVelocity);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ABubbleHoldsTheBallThatFloatsIntoItThenPopsAndLaunchesItUp()
+    {
+        var board = new CabbageBoard();
+        var go = new GameObject("Bubble");
+        go.SetActive(false);
+        go.transform.position = new Vector3(0f, 1f, 0f);
+        go.AddComponent<CircleCollider2D>().radius = 0.6f;
+        var bubble = go.AddComponent<Bubble>();
+        bubble.minPopDelay = bubble.maxPopDelay = 1.5f;
+        bubble.minPopAngle = bubble.maxPopAngle = 90f;
+        bubble.minPopSpeed = bubble.maxPopSpeed = 6f;
+        bubble.popSFX = new SFXInfo();
+        go.SetActive(true);
+
+        board.Fire(new Vector2(0f, -4f));
+        Ball ball = board.gsm.activeBalls.Single();
+        Assert.True(Player.Until(() => ball.transform.parent == go.transform, 60));
+        Player.Seconds(0.5f);
+        Assert.Equal(new Vector3(0f, 1f, 0f), ball.transform.position);
+        Assert.False(ball.rb.simulated);
+        Assert.False(ball.col.enabled);
+
+        Assert.True(Player.Until(() => !go.activeSelf, 60));
+        Assert.True(ball.rb.simulated);
+        Assert.True(ball.col.enabled);
+        Assert.NotEqual(go.transform, ball.transform.parent);
+        Assert.InRange(ball.rb.linearVelocity.y, 5.5f, 6f);
+        Assert.Equal(0f, ball.rb.linearVelocity.x, 3);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void APinwheelSpunByItsForceZoneThrowsSeedsRoundItsRimWhileTheBallBouncesAndStopsAfter()
+    {
+        PooledObjectData seed = null;
+        var board = new CabbageBoard(setupBoard: b =>
+        {
+            seed = b.Pooled(Player.Prefab("Seed", typeof(Rigidbody2D)), 4);
+            seed.prefab.GetComponent<Rigidbody2D>().gravityScale = 0f;
+        });
+        var go = new GameObject("Pinwheel");
+        go.SetActive(false);
+        go.transform.position = new Vector3(4f, 2f, 0f);
+        go.AddComponent<CircleCollider2D>().isTrigger = true;
+        var pinwheel = go.AddComponent<Pinwheel>();
+        pinwheel.rb = go.AddComponent<Rigidbody2D>();
+        pinwheel.rb.gravityScale = 0f;
+        pinwheel.objectToThrow = seed;
+        pinwheel.spinSFX = new SFXInfo();
+        var zone = new GameObject("Wind");
+        zone.transform.position = go.transform.position;
+        zone.AddComponent<BoxCollider2D>().isTrigger = true;
+        var wind = zone.AddComponent<SpinPinwheelOnOverlap>();
+        wind.torque = 2000f;
+        wind.multiplyByForceZone = false;
+        go.SetActive(true);
+
+        Player.Seconds(0.5f);
+        Assert.Equal(0f, pinwheel.rb.angularVelocity);
+        board.Fire(new Vector2(-3f, 0f));
+        Assert.True(Player.Until(() => pinwheel.rb.angularVelocity > 100f, 60));
+        Assert.True(Player.Until(() => board.pool.GetComponentsInChildren<Rigidbody2D>().Count(r => r.name == "Seed") >= 2, 60));
+        var thrown = board.pool.GetComponentsInChildren<Rigidbody2D>().First(r => r.name == "Seed");
+        Assert.Equal(1f, Vector2.Distance(thrown.position, pinwheel.rb.position), 1);
+        Assert.True(thrown.linearVelocity.magnitude > 1f);
+        Assert.Equal(0f, Vector2.Dot(thrown.linearVelocity, thrown.position - pinwheel.rb.position), 1);
+
+        Assert.True(Player.Until(() => !GameStateMachine.IsInBounceState(), 1200));
+        Player.Frame();
+        Assert.Equal(0f, pinwheel.rb.angularVelocity);
+        Assert.Equal(RigidbodyType2D.Kinematic, pinwheel.rb.bodyType);
         Assert.Empty(Player.Exceptions);
     }
 }
