@@ -348,4 +348,88 @@ public class CreatureTests : IDisposable
         Assert.Equal(RigidbodyType2D.Kinematic, pinwheel.rb.bodyType);
         Assert.Empty(Player.Exceptions);
     }
+
+    [Fact]
+    public void APinataDropsOnItsRopeToARandomLengthWhenSpawnedAndTheRopeHoldsItThere()
+    {
+        PooledObjectData pinata = null;
+        new CabbageBoard(setupBoard: b =>
+        {
+            var hook = Player.Prefab("Pinata");
+            var body = new GameObject("Body", typeof(Rigidbody2D), typeof(WelvezoDistanceJoint2D), typeof(PinataRopeRandomizer));
+            body.transform.SetParent(hook.transform, false);
+            var rope = body.GetComponent<PinataRopeRandomizer>();
+            rope.minDistance = 1f;
+            rope.maxDistance = 2f;
+            rope.dropDuration = 0.5f;
+            pinata = b.Pooled(hook, 1);
+        });
+        var top = pinata.Spawn(new Vector2(2f, 4f)).transform;
+        var rb = top.GetComponentInChildren<Rigidbody2D>();
+        var joint = rb.GetComponent<WelvezoDistanceJoint2D>();
+        Player.Frame();
+        Assert.Equal(RigidbodyType2D.Kinematic, rb.bodyType);
+        Assert.InRange(4f - rb.position.y, 0f, 0.2f);
+
+        Player.Seconds(0.6f);
+        float length = joint.distance;
+        Assert.InRange(length, 1f, 2f);
+        Assert.Equal(RigidbodyType2D.Dynamic, rb.bodyType);
+        Assert.Equal(2f, rb.position.x, 3);
+        Assert.InRange(4f - rb.position.y, length - 0.05f, length + 0.05f);
+        Player.Seconds(1f);
+        Assert.InRange(Vector2.Distance(rb.position, top.position), length - 0.05f, length + 0.05f);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void APendulumSwingsItsHeadBetweenItsAnglesOverItsPeriodAndHoldsWhilePaused()
+    {
+        var s = FirstScene.Build();
+        var go = new GameObject("Pendulum");
+        go.SetActive(false);
+        go.transform.position = new Vector3(0f, 3f, 0f);
+        var pendulum = go.AddComponent<Pendulum>();
+        pendulum.length = 2f;
+        pendulum.period = 2f;
+        pendulum.angle = 30f;
+        pendulum.head = new GameObject("Head").transform;
+        pendulum.lineRenderer = go.AddComponent<LineRenderer>();
+        pendulum.lineRenderer.positionCount = 2;
+        go.SetActive(true);
+
+        Player.Frames(1);
+        Vector3 Swung(float degrees) => new Vector3(0f, 3f, 0f) + Quaternion.Euler(0f, 0f, degrees) * Vector3.down * 2f;
+        Assert.True(Vector3.Distance(Swung(30f), pendulum.head.position) < 0.05f);
+        Player.Seconds(0.5f);
+        Assert.True(Vector3.Distance(Swung(0f), pendulum.head.position) < 0.1f);
+        Player.Seconds(0.5f);
+        Assert.True(Vector3.Distance(Swung(-30f), pendulum.head.position) < 0.05f);
+        Assert.Equal(pendulum.head.position, pendulum.lineRenderer.GetPosition(1));
+        Assert.Equal(go.transform.position, pendulum.lineRenderer.GetPosition(0));
+
+        s.pauseManager.SetPaused(true);
+        var held = pendulum.head.position;
+        Player.Seconds(0.5f);
+        Assert.Equal(held, pendulum.head.position);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void FluidsShowWhenTheEffectsSettingHasThemOnAsTheirObjectIsEnabled()
+    {
+        var s = FirstScene.Build();
+        var fluids = new GameObject("Fluids");
+        var go = new GameObject("FluidsSwitch");
+        go.SetActive(false);
+        go.AddComponent<FluidsOnOff>().fluidsParent = fluids;
+        go.SetActive(true);
+        Assert.False(fluids.activeSelf);
+
+        s.effectsManager.fluidsOn = true;
+        go.SetActive(false);
+        go.SetActive(true);
+        Assert.True(fluids.activeSelf);
+        Assert.Empty(Player.Exceptions);
+    }
 }
