@@ -1,0 +1,131 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+/// <summary>Family 3, first half: item effects on coins, stats, the round score, slots and other items.</summary>
+public class EffectTests
+{
+    public EffectTests() => Player.Reset();
+
+    /// <summary>An item prefab with one trigger and the given effects (no coin effect).</summary>
+    internal static Item Prefab(string name, Trigger trigger, params ItemEffect[] effects)
+    {
+        Item item = ItemBoard.ItemPrefab(name, trigger);
+        item.effects.Clear();
+        item.effects.AddRange(effects);
+        return item;
+    }
+
+    static void UntilAim(ItemBoard board) => Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+
+    [Fact]
+    public void CoinItemsGainUpToTheCapAndLoseDownToZeroWithAHeart()
+    {
+        var board = new ItemBoard(b =>
+        {
+            b.singleton.playerStats.coins = 8;
+            b.singleton.playerStats.maxCoins = 10;
+            b.Give(Prefab("Purse", new ThisItemSpawnedTrigger(), new GainOrLoseCoinsItemEffect { coinGainChance = 1f, addOrRemoveRange = new Vector2(5f, 5f) }), 0);
+        });
+        Assert.Equal(10, board.Coins);
+
+        board.Give(Prefab("Leech", new ThisItemSpawnedTrigger(), new GainOrLoseCoinsItemEffect { coinGainChance = -1f, addOrRemoveRange = new Vector2(12f, 12f), loseHeartOnLose = true, loseHeartRange = new Vector2Int(2, 2) }), 1);
+        Assert.Equal(0, board.Coins);
+        Assert.Equal(1, board.singleton.playerStats.lives);
+    }
+
+    [Fact]
+    public void MultiplyRoundScoreScalesTheScoreByItsMultipleAndPower()
+    {
+        var board = new ItemBoard(b => b.Give(Prefab("Doubler", new BounceStateExitedTrigger(), new MultiplyRoundScoreEffect { multiple = 2, powerMult = 1.5 }), 0));
+        board.Fire();
+        board.gsm.BankPoints(4);
+        Player.Until(() => board.gsm.currentState is GameStateMachine.ScoringState);
+        Assert.Equal(12, board.gsm.currentRoundScore);
+    }
+
+    [Fact]
+    public void StatEffectsRaiseMaxBallsMaxCoinsDupesAndHybridMerging()
+    {
+        var board = new ItemBoard(b => b.Give(Prefab("Satchel", new ThisItemSpawnedTrigger(), new IncreaseMaxBallsEffect(),
+            new IncreaseMaxCoinsItemEffect { maxCoinsIncrease = 5 }, new IncreaseGuaranteedDupes { quantity = 2 },
+            new IncreaseGuaranteedDupes { upgraded = true }, new AllowHybridMergeEffect()), 0));
+        PlayerStats stats = board.singleton.playerStats;
+        Assert.Equal(4, board.gsm.ballsRemaining);
+        Assert.Equal(1004, stats.maxCoins);
+        Assert.Equal((2, 1), (stats.guaranteedDupesNonUpgraded, stats.guaranteedDupesUpgraded));
+        Assert.True(stats.hybridMergingAllowed);
+    }
+
+    [Fact]
+    public void SurvivalItemsEnableTheModeFeedThePlayerAndCureSickness()
+    {
+        var board = new ItemBoard(b => b.Give(Prefab("Backpack", new ThisItemSpawnedTrigger(), new SurvivalModeItemEffect()), 0));
+        SurvivalManager survival = board.singleton.survivalManager;
+        Assert.True(survival.survivalModeEnabled);
+        board.Give(Prefab("Apple", new BounceStateExitedTrigger(), new SurvivalModeFoodEffect { foodValue = 3 }, new CureSickItemEffect()), 1);
+        survival.MakeSick();
+        board.Fire();
+        Assert.Equal(9, survival.food);
+        UntilAim(board);
+        Assert.Equal(10, survival.food);
+        Assert.False(survival.isSick);
+    }
+
+    [Fact]
+    public void UpgradedItemsCountTheirLevelForTagsWhileTheEffectItemIsHeld()
+    {
+        SpecialTag fire = ScriptableObject.CreateInstance<SpecialTag>();
+        var board = new ItemBoard();
+        Item torch = ItemBoard.ItemPrefab("Torch", null, 0, fire);
+        torch.level = 3;
+        board.Give(torch, 0);
+        Assert.Equal(1, board.items.GetItemTagCount(fire));
+        Item book = board.Give(Prefab("Tome", new AimStateEnteredTrigger(), new UpgradedItemsCountMultipleForTagsEffect()), 1);
+        Assert.Equal(3, board.items.GetItemTagCount(fire));
+        board.items.DestroyItem(book);
+        Assert.Equal(1, board.items.GetItemTagCount(fire));
+    }
+
+    [Fact]
+    public void DarkRitualSacrificesAnUntaggedItemAndMultipliesAMissedRoundScore()
+    {
+        SpecialTag dark = ScriptableObject.CreateInstance<SpecialTag>();
+        Item pebble = null;
+        var board = new ItemBoard(b =>
+        {
+            Item ritual = Prefab("Ritual", new AimStateEnteredTrigger(), new DarkRitualItemEffect { roundScoreMultiplier = 2, tagToExclude = dark, ritualActivateSFX = new SFXInfo(), sacrificeSFX = new SFXInfo() });
+            ritual.itemTag = dark;
+            b.Give(ritual, 0);
+            pebble = b.Give(ItemBoard.ItemPrefab("Pebble", null), 1);
+        });
+        double final = 0;
+        GameStateMachine.DoubleDelegate scored = s => final = s;
+        GameStateMachine.FinalRoundScoreDeterminedEvent += scored;
+        try
+        {
+            board.Fire();
+            board.gsm.BankPoints(4);
+            Player.Until(() => final > 0);
+        }
+        finally { GameStateMachine.FinalRoundScoreDeterminedEvent -= scored; }
+        Assert.Equal(8, final);
+        Assert.True(pebble.itemWrapper == null || !pebble.itemWrapper.gameObject.activeSelf);
+        Assert.Equal(new[] { "Ritual" }, board.items.GetItemsInInventory().Select(i => i.itemName));
+    }
+
+    [Fact]
+    public void DestroyRandomItemSendsAnInventoryItemToTheGraveyard()
+    {
+        var board = new ItemBoard(b =>
+        {
+            b.Give(ItemBoard.ItemPrefab("Pebble", null), 2);
+            var perk = new GameObject("Perk slot").AddComponent<ItemSlot>();
+            b.items.perkSlots.Add(perk);
+            b.items.AddItemToSlot(b.items.GenerateItemWithWrapper(Prefab("Hammer", new AimStateEnteredTrigger(), new DestroyRandomItemEffect()), Vector2.zero), perk);
+        });
+        Assert.Empty(board.items.GetItemsInInventory());
+        Assert.Equal(1, board.singleton.itemGraveyard.GetNonConsumableItemCount());
+    }
+}
