@@ -128,4 +128,109 @@ public class EffectTests
         Assert.Empty(board.items.GetItemsInInventory());
         Assert.Equal(1, board.singleton.itemGraveyard.GetNonConsumableItemCount());
     }
+
+    /// <summary>Twelve hexagonal board slots (outer radius 2) filled from a pool of plain cabbages (call from setup).</summary>
+    internal static void Cabbages(ItemBoard b)
+    {
+        var spawner = new GameObject("Slots").AddComponent<HexagonalBonkableSpawner>();
+        spawner.outerHexRadius = 2;
+        b.gsm.bonkableSlotSpawner = spawner;
+        var cabbage = Player.Prefab("Cabbage", typeof(CircleCollider2D), typeof(Cabbage));
+        cabbage.GetComponent<CircleCollider2D>().isTrigger = true;
+        b.gsm.cabbagePrefab = b.Pooled(cabbage);
+    }
+
+    [Fact]
+    public void FillSlotsEffectsPutCabbagesBackIntoEmptySlots()
+    {
+        var board = new ItemBoard(b =>
+        {
+            Cabbages(b);
+            b.Give(Prefab("Seed bag", new BounceStateExitedTrigger(), new FillSlotsWithCabbageEffect { slotsToFill = 1, powerMult = 2 }), 0);
+        });
+        for (int i = 0; i < 5; i++) board.gsm.activeCabbages[0].gameObject.SetActive(false);
+        board.Fire();
+        UntilAim(board);
+        Player.Seconds(1.1f);
+        Assert.Equal(9, board.gsm.GetNumberActiveCabbages());
+
+        board.Give(Prefab("Harvest", new BounceStateExitedTrigger(), new FillAllSlotsWithCabbageEffect()), 1);
+        board.Fire();
+        UntilAim(board);
+        Player.Seconds(1.6f);
+        Assert.Equal(12, board.gsm.GetNumberActiveCabbages());
+    }
+
+    [Fact]
+    public void MakeAllCabbagesBonkableClearsUnbonkableCabbages()
+    {
+        var board = new ItemBoard(b => { Cabbages(b); b.Give(Prefab("Tenderizer", new BounceStateExitedTrigger(), new MakeAllCabbagesBonkableItemEffect()), 0); });
+        foreach (Cabbage c in board.gsm.activeCabbages) c.unbonkable = true;
+        board.Fire();
+        UntilAim(board);
+        Assert.All(board.gsm.activeCabbages, c => Assert.False(c.unbonkable));
+    }
+
+    [Fact]
+    public void UntouchableSlotsEffectLocksSlotsUntilTheItemGoes()
+    {
+        Item curse = null;
+        var board = new ItemBoard(b => curse = b.Give(Prefab("Chains", new ThisItemSpawnedTrigger(), new MakeSlotsUntouchableEffect { numSlots = 3 }), 0));
+        Assert.Equal(3, board.items.itemSlots.Count(s => s.untouchable));
+        board.items.DestroyItem(curse);
+        Assert.DoesNotContain(board.items.itemSlots, s => s.untouchable);
+    }
+
+    [Fact]
+    public void UnfreezeSlotsEffectThawsFrozenSlotsAndMakesThemTouchable()
+    {
+        var board = new ItemBoard(b =>
+        {
+            foreach (int i in new[] { 2, 5, 6 }) { b.items.FreezeItemSlot(i); b.items.SetSlotUntouchable(i, true); }
+            b.Give(Prefab("Torch", new AimStateEnteredTrigger(), new UnfreezeItemSlotsEffect { numberSlots = 2 }), 0);
+        });
+        Assert.Equal(1, board.items.itemSlots.Count(s => s.isFrozen));
+        Assert.Equal(1, board.items.itemSlots.Count(s => s.untouchable));
+    }
+
+    [Fact]
+    public void FloorEffectKeepsTheBallFromFallingOutsideExcludedBiomes()
+    {
+        Biome cave = ScriptableObject.CreateInstance<Biome>();
+        var floor = new GameObject("Floor");
+        var board = new ItemBoard(b =>
+        {
+            floor.transform.position = new Vector3(0f, -3f, 0f);
+            floor.AddComponent<BoxCollider2D>().size = new Vector2(10f, 1f);
+            b.gsm.floor = floor;
+            b.gsm.timerMode = GameStateMachine.TimerMode.none;
+            b.Give(Prefab("Trampoline", new AimStateEnteredTrigger(), new TurnOnFloorItemEffect { excludedBiomes = new() { cave } }), 0);
+        });
+        board.Fire();
+        Assert.True(floor.activeSelf);
+        Player.Seconds(1.5f);
+        Assert.True(board.gsm.currentState is GameStateMachine.BouncingState);
+        board.gsm.StopTry();
+        board.singleton.runManager.currentBiome = cave;
+        UntilAim(board);
+        board.Fire();
+        Assert.False(floor.activeSelf);
+    }
+
+    [Fact]
+    public void TimerEffectEndsTheBounceAfterItsSecondsPlusTheTimerBonus()
+    {
+        var board = new ItemBoard(b =>
+        {
+            b.gsm.floorY = -1000f;
+            b.singleton.boundsManager.playBoundsMargin = new Vector2(4f, 10000f);
+            b.singleton.playerStats.timerAdd = 0.5f;
+            b.Give(Prefab("Hourglass", new AimStateEnteredTrigger(), new TurnOnTimerItemEffect { timerDuration = 1f }), 0);
+        });
+        board.Fire();
+        Player.Seconds(1.4f);
+        Assert.True(board.gsm.currentState is GameStateMachine.BouncingState);
+        Player.Seconds(0.2f);
+        Assert.False(board.gsm.currentState is GameStateMachine.BouncingState);
+    }
 }
