@@ -12,8 +12,8 @@ public class ThisItemSpawnedTrigger : Trigger
     {
         base.InitializeTrigger(item);
         owningItem = item;
-        // Fires at once on initialization, so it fires once per spawn.
-        owningItem.TryTriggerItem();
+        // Fires at once on initialization, so it fires once per spawn; the spawned item is the context's item.
+        owningItem.TryTriggerItem(new TriggerContext { itemA = owningItem });
     }
 
     public override void RemoveTrigger(Item item)
