@@ -233,4 +233,101 @@ public class EffectTests
         Player.Seconds(0.2f);
         Assert.False(board.gsm.currentState is GameStateMachine.BouncingState);
     }
+
+    [Fact]
+    public void SpawnedItemsCanBeMadeMysteriousOrGetARandomTrigger()
+    {
+        var board = new ItemBoard(b => b.items.randomTriggers.Add(new AimStateEnteredTrigger()));
+        Item mask = board.Give(Prefab("Mask", new ThisItemSpawnedTrigger(), new MakeItemMysteriousEffect()), 0);
+        Assert.Equal("???", mask.GetTitleText());
+
+        Item dice = Prefab("Dice gun", new ThisItemSpawnedTrigger(), new RandomizeItemTriggerEffect { randomizeSelf = true });
+        dice.itemType = Item.ItemType.Weapon;
+        Assert.IsType<AimStateEnteredTrigger>(board.Give(dice, 1).triggers[0]);
+        Item plain = Prefab("Dice", new ThisItemSpawnedTrigger(), new RandomizeItemTriggerEffect());
+        plain.itemType = Item.ItemType.Weapon;
+        Assert.IsType<ThisItemSpawnedTrigger>(board.Give(plain, 2).triggers[0]);
+    }
+
+    [Fact]
+    public void GhostifyTurnsADestroyedItemIntoAGhostInAFreeSlot()
+    {
+        var board = new ItemBoard();
+        Item pebble = board.Give(ItemBoard.ItemPrefab("Pebble", null), 0);
+        board.Give(Prefab("Lantern", new ItemDestroyedTrigger(), new GhostifyItemEffect()), 3);
+
+        Assert.False(board.items.DestroyItem(pebble));
+        Player.Seconds(0.6f);
+        Assert.True(pebble.isGhost);
+        Assert.Same(pebble, board.items.GetItemInSlot(1));
+        Assert.Equal(0, board.singleton.itemGraveyard.GetNonConsumableItemCount());
+    }
+
+    [Fact]
+    public void RandomizeTriggerEffectsRerollNeighboursAndTheBossItem()
+    {
+        Item boss = null;
+        var board = new ItemBoard(b =>
+        {
+            b.items.randomTriggers.Add(new AimStateEnteredTrigger());
+            foreach (int i in new[] { 0, 5, 6 }) b.Give(ItemBoard.ItemPrefab("Drain " + i, new RBFellThruFloorTrigger()), i);
+            b.Give(Prefab("Lotus", new BounceStateExitedTrigger(), new RandomizeAdjacentTriggersEffect(), new RandomizeBossSlotTriggerItemEffect()), 1);
+            boss = b.items.GenerateItemWithWrapper(ItemBoard.ItemPrefab("Boss", new TimeElapsedTrigger { secondsBetweenTriggers = 100f }), Vector2.zero);
+            b.items.AddItemToSlot(boss, b.items.SpawnBossSlot(null, true));
+        });
+        board.Fire();
+        UntilAim(board);
+        Assert.Equal(new[] { true, true, true, false }, new[] { 0, 1, 5, 6 }.Select(i => board.items.GetItemInSlot(i).triggers[0] is AimStateEnteredTrigger));
+        Assert.IsType<AimStateEnteredTrigger>(boss.triggers[0]);
+    }
+
+    /// <summary>A trigger zone at height y that the ball fired straight down passes (call from setup).</summary>
+    internal static EffectPhysicalTrigger Hoop(float y)
+    {
+        var hoop = new GameObject("Hoop");
+        hoop.SetActive(false);
+        hoop.transform.position = new Vector3(0f, y, 0f);
+        hoop.transform.rotation = Quaternion.Euler(0f, 0f, -90f);
+        var box = hoop.AddComponent<BoxCollider2D>();
+        box.isTrigger = true;
+        box.size = new Vector2(0.5f, 3f);
+        var trigger = hoop.AddComponent<EffectPhysicalTrigger>();
+        hoop.SetActive(true);
+        return trigger;
+    }
+
+    [Fact]
+    public void BallMaterialEffectGivesTheBallThroughTheHoopItsMaterial()
+    {
+        var rubber = new PhysicsMaterial2D { bounciness = 0.9f };
+        var board = new ItemBoard(b => { b.Give(Prefab("Rubber", new PhysicalTriggersHitTrigger { requiredHits = 1 }, new BallPhysicsMaterialItemEffect { newPhyiscsMaterial = rubber }), 0); Hoop(0f); });
+        board.Fire();
+        Ball ball = board.gsm.activeBalls[0];
+        Player.Until(() => ball.col.sharedMaterial != null || !ball.gameObject.activeSelf);
+        Assert.Same(rubber, ball.col.sharedMaterial);
+        Assert.Same(rubber, ball.rb.sharedMaterial);
+    }
+
+    [Fact]
+    public void TemporaryModifierEffectHandsItsModifierToTheManager()
+    {
+        var board = new ItemBoard(b =>
+        {
+            b.singleton.temporaryModifierManager.iconPrefab = Player.Prefab("Icon");
+            b.Give(Prefab("Growth potion", new AimStateEnteredTrigger(), new TemporaryModifierEffect { modifierTemplate = new NextBallScaleModifier { deltaScalePerStack = 0.5f }, stacksToAdd = 2 }), 0);
+        });
+        board.Fire();
+        Assert.Equal(new Vector3(2f, 2f, 1f), board.gsm.activeBalls[0].transform.localScale);
+    }
+
+    [Fact]
+    public void AIChatterEffectAddsAChatterAndTheItemsLossRemovesIt()
+    {
+        var board = new ItemBoard(b => b.singleton.aiChatterManager.chatterJoinedLoc = new UnityEngine.Localization.LocalizedString());
+        Item bot = board.Give(Prefab("Bot", new ThisItemSpawnedTrigger(), new CreateAIChatterItemEffect()), 0);
+        ChatterInfo chatter = Assert.Single(board.singleton.chatterManager.chatters);
+        Assert.False(chatter.realChatter);
+        board.items.DestroyItem(bot);
+        Assert.Empty(board.singleton.chatterManager.chatters);
+    }
 }
