@@ -74,4 +74,51 @@ public class EffectObjectTests
         Player.Frame();
         Assert.Empty(Player.Live<SpawnedGameObject>());
     }
+
+    /// <summary>A board whose ball falls a long way (floor and bounds far below) with a weapon item fired by weapon fire.</summary>
+    static ItemBoard WeaponBoard(ItemEffect effect, System.Action<ItemBoard> setup = null)
+    {
+        return new ItemBoard(b =>
+        {
+            b.gsm.floorY = -1000f;
+            b.singleton.boundsManager.playBoundsMargin = new Vector2(100f, 10000f);
+            setup?.Invoke(b);
+            Item weapon = Prefab("Weapon", new WeaponFireTrigger(), effect);
+            weapon.itemType = Item.ItemType.Weapon;
+            weapon.cooldownTime = 5f;
+            b.Give(weapon, 0);
+        });
+    }
+
+    /// <summary>Fires a ball, then the player points at target and taps weapon fire.</summary>
+    static Ball WeaponFire(ItemBoard board, Vector2 target)
+    {
+        board.Fire();
+        Player.Frames(3);
+        board.singleton.playerInputManager.mousePosWorldSpace = target;
+        Input.Click(1);
+        Player.Frame();
+        return board.gsm.activeBalls[0];
+    }
+
+    [Fact]
+    public void BowTurnsEachBallIntoAnArrowFlyingAtTheCursorUntilItsTimeIsUp()
+    {
+        PooledObjectData arrow = null;
+        var board = WeaponBoard(new Weapon_Bow_ItemEffect { arrowSpeed = 10f, duration = 0.5f, bonkValue = 2, releaseSFX = new SFXInfo() },
+            b => { arrow = b.Pooled(Player.Prefab("Arrow", typeof(Bonker))); b.singleton.playerStats.weaponPowerMult = 1.5; });
+        ((Weapon_Bow_ItemEffect)board.items.GetItemInSlot(0).effects[0]).arrowPrefab = arrow;
+        Ball ball = WeaponFire(board, new Vector2(100f, 4f));
+        Bonker tip = ball.GetComponentInChildren<Bonker>();
+        Assert.Equal(3d, tip.bonkValue);
+        Assert.InRange(ball.rb.linearVelocity.x, 9.5f, 10f);
+        Assert.Equal(LayerMask.NameToLayer("BallWallsOnly"), ball.gameObject.layer);
+
+        Input.Click(1);
+        Player.Frame();
+        Assert.Single(Player.Live<Bonker>()); // the bow is on its cooldown
+        Player.Seconds(0.6f);
+        Assert.False(tip.gameObject.activeSelf);
+        Assert.Equal(LayerMask.NameToLayer("Ball"), ball.gameObject.layer);
+    }
 }
