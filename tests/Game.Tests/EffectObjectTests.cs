@@ -4,9 +4,12 @@ using UnityEngine.StandIn;
 using Xunit;
 
 /// <summary>Family 3, second half: item effects that place objects on the board, and what those objects do.</summary>
-public class EffectObjectTests
+public class EffectObjectTests : System.IDisposable
 {
     public EffectObjectTests() => Player.Reset();
+
+    /// <summary>Game code may throw inside messages and coroutines, which the frame loop only records.</summary>
+    public void Dispose() => Assert.Empty(Player.Exceptions);
 
     static Item Prefab(string name, Trigger trigger, params ItemEffect[] effects) => EffectTests.Prefab(name, trigger, effects);
 
@@ -82,7 +85,9 @@ public class EffectObjectTests
         {
             b.gsm.floorY = -1000f;
             b.singleton.boundsManager.playBoundsMargin = new Vector2(100f, 10000f);
+            b.singleton.screenShaker.shakePlayer = b.singleton.screenShaker.gameObject.AddComponent<MoreMountains.Feedbacks.MMF_Player>();
             setup?.Invoke(b);
+            if (effect == null) return;
             Item weapon = Prefab("Weapon", new WeaponFireTrigger(), effect);
             weapon.itemType = Item.ItemType.Weapon;
             weapon.cooldownTime = 5f;
@@ -90,13 +95,13 @@ public class EffectObjectTests
         });
     }
 
-    /// <summary>Fires a ball, then the player points at target and taps weapon fire.</summary>
+    /// <summary>Fires a ball, then the player points at target and presses weapon fire (and holds it).</summary>
     static Ball WeaponFire(ItemBoard board, Vector2 target)
     {
         board.Fire();
         Player.Frames(3);
         board.singleton.playerInputManager.mousePosWorldSpace = target;
-        Input.Click(1);
+        Input.SetMouseButton(1, true);
         Player.Frame();
         return board.gsm.activeBalls[0];
     }
@@ -114,11 +119,106 @@ public class EffectObjectTests
         Assert.InRange(ball.rb.linearVelocity.x, 9.5f, 10f);
         Assert.Equal(LayerMask.NameToLayer("BallWallsOnly"), ball.gameObject.layer);
 
-        Input.Click(1);
+        Input.SetMouseButton(1, false);
+        Player.Frame();
+        Input.SetMouseButton(1, true);
         Player.Frame();
         Assert.Single(Player.Live<Bonker>()); // the bow is on its cooldown
         Player.Seconds(0.6f);
         Assert.False(tip.gameObject.activeSelf);
         Assert.Equal(LayerMask.NameToLayer("Ball"), ball.gameObject.layer);
+    }
+
+    [Fact]
+    public void PaperAirplaneTowsTheBallTowardTheCursorThenGlidesAndLetsItGo()
+    {
+        PooledObjectData plane = null;
+        var board = WeaponBoard(new Weapon_PaperAirplane_ItemEffect { launchVelocity = 8f, glideDuration = 0.3f, modifiers = new() },
+            b => plane = b.Pooled(Player.Prefab("Plane", typeof(Rigidbody2D), typeof(PaperAirplane))));
+        ((Weapon_PaperAirplane_ItemEffect)board.items.GetItemInSlot(0).effects[0]).airplanePrefab = plane;
+        Ball ball = WeaponFire(board, new Vector2(6f, 4f));
+        PaperAirplane airplane = Player.Live<PaperAirplane>().Single();
+        Assert.True(PaperAirplane.IsBallCarried(ball));
+        Assert.Equal(0f, ball.rb.gravityScale);
+        Player.Seconds(0.3f);
+        Assert.True(ball.transform.position.x > 1f);
+        Assert.InRange(Vector2.Distance(airplane.transform.position, ball.rb.position), 0f, 0.2f);
+
+        Player.Seconds(1.5f);
+        Assert.False(airplane.gameObject.activeSelf);
+        Assert.False(PaperAirplane.IsBallCarried(ball));
+        Assert.Equal(ball.baseGravityScale, ball.rb.gravityScale);
+    }
+
+    [Fact]
+    public void PaddleStandsFromTheRoundStartAndWeaponFireSmacksTheBallOnItUpward()
+    {
+        var board = WeaponBoard(null, b =>
+        {
+            var paddle = Player.Prefab("Paddle", typeof(BoxCollider2D), typeof(Paddle));
+            paddle.GetComponent<BoxCollider2D>().isTrigger = true;
+            paddle.GetComponent<BoxCollider2D>().size = new Vector2(3f, 1f);
+            paddle.GetComponent<Paddle>().smackTrigger = paddle.GetComponent<BoxCollider2D>();
+            paddle.GetComponent<Paddle>().ballBonkValueAdd = 2;
+            Item bat = Prefab("Bat", new AimStateEnteredTrigger(), new Weapon_Paddle_Effect { paddlePooledObject = b.Pooled(paddle), spawnPos = new Vector3(0f, -2f, 0f), paddleModifiers = new() });
+            bat.cooldownTime = 5f;
+            b.Give(bat, 1);
+        });
+        Paddle pad = Player.Live<Paddle>().Single();
+        Assert.Equal(new Vector3(0f, -2f, 0f), pad.transform.position);
+        board.Fire();
+        Ball ball = board.gsm.activeBalls[0];
+        Player.Until(() => ball.transform.position.y < -1.8f);
+        Input.Click(1);
+        Player.Frame();
+        Assert.InRange(ball.rb.linearVelocity.y, 7f, 10f);
+        Assert.Equal(3d, ball.bonkValue);
+        Player.Frames(2);
+        Input.Click(1);
+        Player.Frame();
+        Assert.Equal(3d, ball.bonkValue); // on cooldown
+    }
+
+    [Fact]
+    public void ShadowPuppetMirrorsEachBallAcrossTheMiddleForItsLifetime()
+    {
+        PooledObjectData shadow = null;
+        var board = WeaponBoard(new Weapon_ShadowPuppet_ItemEffect { shadowLifetime = 0.5f, bonkerPower = 4, spawnedObjectModifiers = new() },
+            b => shadow = b.Pooled(Player.Prefab("Shadow", typeof(Bonker))));
+        ((Weapon_ShadowPuppet_ItemEffect)board.items.GetItemInSlot(0).effects[0]).shadowBonkerPooledObject = shadow;
+        board.Fire();
+        Ball ball = board.gsm.activeBalls[0];
+        ball.rb.linearVelocity = new Vector2(2f, 0f);
+        Player.Frame();
+        Input.Click(1);
+        Player.Frames(10);
+        Bonker puppet = Player.Live<Bonker>().Single();
+        Assert.Equal(4d, puppet.bonkValue);
+        Assert.Equal(new Vector2(-ball.transform.position.x, ball.transform.position.y), (Vector2)puppet.transform.position);
+        Player.Seconds(0.5f);
+        Assert.Empty(Player.Live<Bonker>());
+    }
+
+    [Fact]
+    public void YoyoTethersTheBallToTheCursorExtendingThenRetractingAndBonksWhileOut()
+    {
+        PooledObjectData yoyo = null;
+        var board = WeaponBoard(new Weapon_Yoyo_ItemEffect { bonkValue = 2, bonksPerSecond = 4, maxDistance = 6f, minDistance = 1f, extendDuration = 0.2f, delayBeforeRetract = 0.4f, retractDuration = 0.2f },
+            b => yoyo = b.Pooled(Player.Prefab("Yoyo", typeof(LineRenderer), typeof(Bonker))));
+        ((Weapon_Yoyo_ItemEffect)board.items.GetItemInSlot(0).effects[0]).yoyoPooledObject = yoyo;
+        Ball ball = WeaponFire(board, new Vector2(0f, 4f));
+        Bonker bonker = ball.GetComponentInChildren<Bonker>();
+        Assert.True(bonker.bonkOverlappingOnTimer);
+        Assert.Equal((2d, 4d), (bonker.bonkValue, bonker.bonksPerSecond));
+        DistanceJoint2D tether = ball.GetComponent<DistanceJoint2D>();
+        Assert.Equal(new Vector2(0f, 4f), tether.connectedAnchor);
+        Player.Seconds(0.3f);
+        Assert.Equal(6f, tether.distance);
+        Player.Seconds(0.4f);
+        Assert.Equal(1f, tether.distance);
+        Input.SetMouseButton(1, false);
+        Player.Frames(2);
+        Assert.Null(ball.GetComponent<DistanceJoint2D>());
+        Assert.False(bonker.gameObject.activeSelf);
     }
 }

@@ -4,9 +4,12 @@ using UnityEngine.StandIn;
 using Xunit;
 
 /// <summary>Family 3, first half: item effects on coins, stats, the round score, slots and other items.</summary>
-public class EffectTests
+public class EffectTests : System.IDisposable
 {
     public EffectTests() => Player.Reset();
+
+    /// <summary>Game code may throw inside messages and coroutines, which the frame loop only records.</summary>
+    public void Dispose() => Assert.Empty(Player.Exceptions);
 
     /// <summary>An item prefab with one trigger and the given effects (no coin effect).</summary>
     internal static Item Prefab(string name, Trigger trigger, params ItemEffect[] effects)
@@ -323,7 +326,14 @@ public class EffectTests
     [Fact]
     public void AIChatterEffectAddsAChatterAndTheItemsLossRemovesIt()
     {
-        var board = new ItemBoard(b => b.singleton.aiChatterManager.chatterJoinedLoc = new UnityEngine.Localization.LocalizedString());
+        var board = new ItemBoard(b =>
+        {
+            b.singleton.aiChatterManager.chatterJoinedLoc = new UnityEngine.Localization.LocalizedString();
+            // The streaming notification's frame and image, as the Inspector sets them.
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            typeof(Twitch_GeneralUI).GetField("notificationSpriteFrame", flags).SetValue(b.singleton.twitchGeneralUI, new GameObject("Frame"));
+            typeof(Twitch_GeneralUI).GetField("notificationSpriteImage", flags).SetValue(b.singleton.twitchGeneralUI, new GameObject("Image").AddComponent<UnityEngine.UI.Image>());
+        });
         Item bot = board.Give(Prefab("Bot", new ThisItemSpawnedTrigger(), new CreateAIChatterItemEffect()), 0);
         ChatterInfo chatter = Assert.Single(board.singleton.chatterManager.chatters);
         Assert.False(chatter.realChatter);
