@@ -221,4 +221,129 @@ public class EffectObjectTests : System.IDisposable
         Assert.Null(ball.GetComponent<DistanceJoint2D>());
         Assert.False(bonker.gameObject.activeSelf);
     }
+
+    /// <summary>A cabbage (trigger circle of radius 0.3) at pos, on the board's list of active cabbages.</summary>
+    static Cabbage CabbageAt(ItemBoard board, Vector2 pos)
+    {
+        var go = new GameObject("Cabbage");
+        go.SetActive(false);
+        go.transform.position = pos;
+        var circle = go.AddComponent<CircleCollider2D>();
+        circle.radius = 0.3f;
+        circle.isTrigger = true;
+        Cabbage cabbage = go.AddComponent<Cabbage>();
+        go.SetActive(true);
+        board.gsm.AddActiveCabbage(cabbage);
+        return cabbage;
+    }
+
+    static PooledObjectData Strike(ItemBoard b)
+    {
+        var strike = Player.Prefab("Lightning", typeof(LineRenderer), typeof(LightningStrike));
+        strike.GetComponent<LightningStrike>().strikeSFX = new SFXInfo();
+        return b.Pooled(strike);
+    }
+
+    [Fact]
+    public void LightningChargesWithEachBounceAndDischargesFromTheBallToTheCursor()
+    {
+        var effect = new LightningItemEffect { voltagePerBounce = 3, voltageThresholdForDischarge = 2 };
+        var board = WeaponBoard(effect, b =>
+        {
+            effect.lightningStrikePooled = Strike(b);
+            effect.lightningCounterObject = b.Pooled(Player.Prefab("Counter", typeof(TMPro.TextMeshPro)));
+            var shelf = new GameObject("Shelf");
+            shelf.transform.position = new Vector3(0f, 1f, 0f);
+            shelf.AddComponent<BoxCollider2D>().size = new Vector2(2f, 0.5f);
+        });
+        Cabbage cabbage = CabbageAt(board, new Vector2(4f, 1.5f));
+        board.Fire();
+        Ball ball = board.gsm.activeBalls[0];
+        TMPro.TMP_Text counter = ball.GetComponentInChildren<TMPro.TMP_Text>(true);
+        Player.Seconds(1f);
+        Assert.Equal("3", counter.text);
+
+        board.singleton.playerInputManager.mousePosWorldSpace = cabbage.transform.position;
+        Input.Click(1);
+        Player.Frame();
+        Assert.Equal(3d, cabbage.points);
+        Assert.Equal("0", counter.text);
+        Assert.False(counter.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void LightningStrikesFromItsPointsBonkWhatTheyCrossOncePerTaggedItem()
+    {
+        SpecialTag storm = ScriptableObject.CreateInstance<SpecialTag>();
+        var board = new ItemBoard(b =>
+        {
+            b.Give(ItemBoard.ItemPrefab("Cloud", null, 0, storm), 1);
+            b.Give(ItemBoard.ItemPrefab("Cloud", null, 0, storm), 2);
+            b.Give(Prefab("Rod", new AimStateEnteredTrigger(), new LightningGeneralItemEffect
+            {
+                lightningStrikePooledObject = Strike(b), bonkPower = 10, startPointSource = LightningGeneralItemEffect.PointSource.WorldPosition,
+                startXRange = new Vector2(3f, 3f), startYRange = new Vector2(5f, 5f), endXRange = new Vector2(-8f, 8f), endYRange = new Vector2(-5f, -5f),
+                lockEndXToStartX = true, multiplyByItemsWithTag = true, tagsToMultiply = { storm }
+            }), 0);
+        });
+        Cabbage cabbage = CabbageAt(board, new Vector2(3f, 0f));
+        board.Fire();
+        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        Assert.Equal(20d, cabbage.points);
+        LineRenderer bolt = Player.Live<LightningStrike>().First().GetComponent<LineRenderer>();
+        Assert.Equal((new Vector3(3f, 5f, 0f), new Vector3(3f, -5f, 0f)), (bolt.GetPosition(0), bolt.GetPosition(1)));
+    }
+
+    /// <summary>A laser beam (trigger box with a Bonker of the given value) that extends without being blocked.</summary>
+    static GameObject Laser(double bonkValue)
+    {
+        var laser = Player.Prefab("Laser", typeof(Rigidbody2D), typeof(LineRenderer), typeof(BoxCollider2D), typeof(Laser2D), typeof(Bonker));
+        laser.GetComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+        laser.GetComponent<BoxCollider2D>().isTrigger = true;
+        laser.GetComponent<Laser2D>().blockLaser = false;
+        laser.GetComponent<Laser2D>().holdDuration = 0.3f;
+        laser.GetComponent<Bonker>().bonkValue = bonkValue;
+        return laser;
+    }
+
+    [Fact]
+    public void LaserArrayFiresFromTheNextPointOfItsLineAcrossItAndBonksWhatTheBeamCrosses()
+    {
+        var board = new ItemBoard(b => b.Give(Prefab("Laser array", new AimStateEnteredTrigger(), new LaserArrayItemEffect
+        {
+            laserPooledObject = b.Pooled(Laser(4)), linePointCount = 2, lineStart = new Vector2(-2f, -3f), lineEnd = new Vector2(2f, -3f)
+        }), 0));
+        Laser2D first = Player.Live<Laser2D>().Single();
+        Assert.Equal((new Vector3(-2f, -3f, 0f), 90f), (first.transform.position, Mathf.Round(first.transform.eulerAngles.z)));
+        Cabbage left = CabbageAt(board, new Vector2(-2f, 3f)), right = CabbageAt(board, new Vector2(2f, 3f));
+        Player.Seconds(0.4f);
+        Assert.Equal((4d, 0d), (left.points, right.points));
+
+        board.Fire();
+        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        Player.Seconds(0.4f);
+        Assert.Equal(4d, right.points);
+    }
+
+    [Fact]
+    public void LaserSwitcherFiresItsLaserOneWayThenTheOtherOnEachBonk()
+    {
+        var board = new ItemBoard();
+        var go = new GameObject("Switcher");
+        go.SetActive(false);
+        go.AddComponent<CircleCollider2D>().isTrigger = true;
+        LaserSwitcher switcher = go.AddComponent<LaserSwitcher>();
+        switcher.laser = Object.Instantiate(Laser(5), go.transform).GetComponent<Laser2D>();
+        go.SetActive(true);
+        switcher.OnSpawn();
+        Cabbage left = CabbageAt(board, new Vector2(-3f, 0f)), right = CabbageAt(board, new Vector2(3f, 0f));
+
+        board.Fire();
+        Player.Seconds(0.5f);
+        Assert.Equal((5d, 0d), (left.points, right.points));
+        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        board.Fire();
+        Player.Seconds(0.5f);
+        Assert.Equal((5d, 5d), (left.points, right.points));
+    }
 }
