@@ -340,4 +340,47 @@ public class EffectTests : System.IDisposable
         board.items.DestroyItem(bot);
         Assert.Empty(board.singleton.chatterManager.chatters);
     }
+
+    [Fact]
+    public void MoveLauncherSlidesItWithinItsBoundsAwayFromBlockedSpotsWhileFiringWaits()
+    {
+        var board = new ItemBoard(b =>
+        {
+            var rock = new GameObject("Rock");
+            rock.transform.position = new Vector3(-2.5f, 4f, 0f);
+            rock.AddComponent<BoxCollider2D>().size = new Vector2(1f, 1f);
+            b.Give(Prefab("Skates", new BounceStateExitedTrigger(), new MoveLauncherWithinBoundsItemEffect
+            {
+                minWorldPos = new Vector2(-3f, 0f), maxWorldPos = new Vector2(-1f, 0f), preventOverlapWithLayers = true, overlapLayers = ~0, overlapRadius = 0.1f
+            }), 0);
+        });
+        board.Fire();
+        Player.Until(() => !board.gsm.allowFiring);
+        Player.Seconds(0.3f);
+        Vector3 at = board.gsm.launcher.transform.position;
+        Assert.True(board.gsm.allowFiring);
+        Assert.Equal(4f, at.y);
+        Assert.InRange(at.x, -1.9f, -1f);
+    }
+
+    [Fact]
+    public void BoostByHeightLaunchesTheBallUpAndAddsBonkValueByHowFarBelowItsSpawnItHit()
+    {
+        var board = new ItemBoard(b =>
+        {
+            b.Give(Prefab("Spring", new PhysicalTriggersHitTrigger { requiredHits = 1 }, new BoostDependingOnBallDeltaYFromSpawn { lowerIsBetter = true }), 0);
+            Hoop(1f);
+        });
+        board.Fire();
+        Ball ball = board.gsm.activeBalls[0];
+        Player.Until(() => ball.rb.linearVelocity.y > 0f || !ball.gameObject.activeSelf);
+        float spawnY = 4f, hitY = ball.rb.position.y;
+        float t = 1f - Mathf.InverseLerp(-5f, 5f, hitY - spawnY);
+        Assert.Equal(Mathf.Lerp(0f, 2f, t), ball.bonkValue - 1, 3);
+        Assert.InRange(ball.rb.linearVelocity.y, Mathf.Lerp(5f, 15f, t) - 0.5f, Mathf.Lerp(5f, 15f, t));
+        Assert.True(ball.isPiercing);
+        Player.Until(() => ball.rb.linearVelocity.y < 0f);
+        Player.Frames(2);
+        Assert.False(ball.isPiercing);
+    }
 }
