@@ -346,4 +346,80 @@ public class EffectObjectTests : System.IDisposable
         Player.Seconds(0.5f);
         Assert.Equal((5d, 5d), (left.points, right.points));
     }
+
+    [Fact]
+    public void CircleSpawnSurroundsTheBallAtTheHoopAndTurnsUntilTheShotEnds()
+    {
+        var board = new ItemBoard(b =>
+        {
+            b.Give(Prefab("Halo ring", HoopHit(), new CircleSpawnAndRotateItemEffect
+            {
+                pooledObject = b.Pooled(Player.Prefab("Star", typeof(SpawnedGameObject))), quantity = new DifficultyInt { defaultValue = 4 }, radius = 1f, angularVelocityDegPerSecond = 120f
+            }), 0);
+            EffectTests.Hoop(1f);
+        });
+        board.Fire();
+        Player.Until(() => Player.Live<SpawnedGameObject>().Any() || !Bouncing(board));
+        var stars = Player.Live<SpawnedGameObject>().ToList();
+        Assert.Equal(4, stars.Count);
+        Vector2 center = stars.Aggregate(Vector2.zero, (sum, x) => sum + (Vector2)x.transform.position) / 4f;
+        Assert.InRange(center.y, 1f, 2f);
+        Assert.All(stars, x => Assert.Equal(1f, Vector2.Distance(x.transform.position, center), 3));
+        float before = Vector2.SignedAngle(Vector2.right, (Vector2)stars[0].transform.position - center);
+        Player.Seconds(0.25f);
+        Assert.Equal(30f, Mathf.Round(Vector2.SignedAngle(Vector2.right, (Vector2)stars[0].transform.position - center) - before));
+        Player.Until(() => !Bouncing(board));
+        Player.Frame();
+        Assert.Empty(Player.Live<SpawnedGameObject>());
+    }
+
+    [Fact]
+    public void ACircleSpawnerPlacedOnTheBoardTurnsItsRingAndGoesAtTheEndOfTheShot()
+    {
+        var board = new ItemBoard(b =>
+        {
+            var spinner = Player.Prefab("Spinner", typeof(CircleSpawnAndRotate));
+            var ring = spinner.GetComponent<CircleSpawnAndRotate>();
+            ring.pooledObjectToSpawn = b.Pooled(Player.Prefab("Blade", typeof(Bonker)));
+            ring.quantity = 3;
+            ring.radius = 2f;
+            ring.angularVelocityDegPerSecond = 180f;
+            b.Give(Prefab("Fan", new AimStateEnteredTrigger(), new SpawnPooledObjectItemEffect { pooledObject = b.Pooled(spinner), xRange = new Vector2(3f, 3f), yRange = new Vector2(0f, 0f) }), 0);
+        });
+        var blades = Player.Live<Bonker>().ToList();
+        Assert.Equal(3, blades.Count);
+        Assert.All(blades, x => Assert.Equal(2f, Vector2.Distance(x.transform.position, new Vector2(3f, 0f)), 3));
+        Vector3 before = blades[0].transform.localPosition;
+        Player.Seconds(0.5f);
+        Assert.InRange(Vector2.Distance(new Vector2(-before.y, before.x), blades[0].transform.localPosition), 0f, 0.001f);
+
+        board.Fire();
+        Player.Until(() => !Bouncing(board));
+        Assert.False(blades[0].gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void OrbitersCircleTheBallFromTheHoopAndBonkWhatTheyMeet()
+    {
+        var board = new ItemBoard(b =>
+        {
+            var orb = Player.Prefab("Orb", typeof(Rigidbody2D), typeof(CircleCollider2D), typeof(Bonker));
+            orb.GetComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            orb.GetComponent<CircleCollider2D>().isTrigger = true;
+            orb.GetComponent<CircleCollider2D>().radius = 0.2f;
+            b.Give(Prefab("Moon", HoopHit(), new OrbiterItemEffect { orbiterPrefab = b.Pooled(orb), orbitRadius = 1f, orbitSpeed = 0f, bonkerValue = 3f, spawnSFX = new SFXInfo() }), 0);
+            EffectTests.Hoop(2f);
+        });
+        Cabbage cabbage = CabbageAt(board, new Vector2(1f, -1f));
+        board.Fire();
+        Ball ball = board.gsm.activeBalls[0];
+        Player.Until(() => Player.Live<Bonker>().Any() || !Bouncing(board));
+        Bonker orbiter = Player.Live<Bonker>().Single();
+        Player.Frames(2);
+        Assert.Equal(ball.transform.position + new Vector3(1f, 0f, 0f), orbiter.transform.position);
+        Player.Until(() => ball.transform.position.y < -2f);
+        Assert.Equal(3d, cabbage.points);
+        Player.Until(() => !Bouncing(board));
+        Assert.False(orbiter.gameObject.activeSelf);
+    }
 }
