@@ -422,4 +422,92 @@ public class EffectObjectTests : System.IDisposable
         Player.Until(() => !Bouncing(board));
         Assert.False(orbiter.gameObject.activeSelf);
     }
+
+    [Fact]
+    public void OrderedTargetsRingTheirCentreAndCompleteWhenTheBallHitsThemInOrder()
+    {
+        int completed = 0;
+        OrderedBonkSequenceEffect.SequenceEvent done = () => completed++;
+        OrderedBonkSequenceEffect.AllOrderedBonkablesHitEvent += done;
+        try
+        {
+            var board = new ItemBoard(b =>
+            {
+                var target = Player.Prefab("Target", typeof(CircleCollider2D), typeof(OrderedBonkable));
+                target.GetComponent<CircleCollider2D>().isTrigger = true;
+                b.Give(Prefab("Simon", new AimStateEnteredTrigger(), new OrderedBonkSequenceEffect
+                {
+                    orderedBonkablePooled = b.Pooled(target), legacyFallbackCount = 2, radius = 2f, startAngleDeg = 90f,
+                    centerOverride = new GameObject("Centre").transform, deactivateOnComplete = true, completeDeactivateSFX = new SFXInfo()
+                }), 0);
+            });
+            var targets = Player.Live<OrderedBonkable>().OrderBy(t => t.index).ToList();
+            Assert.Equal(new[] { (0f, 2f), (0f, -2f) }, targets.Select(t => (Mathf.Round(t.transform.position.x), Mathf.Round(t.transform.position.y))));
+            board.Fire();
+            Player.Until(() => completed > 0 || !Bouncing(board));
+            Assert.Equal(1, completed);
+            Assert.True(targets.All(t => t.alreadyHit));
+            Player.Seconds(0.2f);
+            Assert.Empty(Player.Live<OrderedBonkable>());
+        }
+        finally { OrderedBonkSequenceEffect.AllOrderedBonkablesHitEvent -= done; }
+    }
+
+    [Fact]
+    public void OuijaLettersFillTheirRowAndAWordPopsIntoBonkingBalls()
+    {
+        // Every three-letter string is a word, so the third letter always completes one.
+        var letters = Enumerable.Range(0, 26 * 26 * 26).Select(i => new string(new[] { (char)('A' + i / 676), (char)('A' + i / 26 % 26), (char)('A' + i % 26) }));
+        var board = new ItemBoard(b =>
+        {
+            var letter = Player.Prefab("Letter", typeof(OuijaLetter));
+            var text = new GameObject("Text", typeof(TMPro.TextMeshPro));
+            text.transform.SetParent(letter.transform, false);
+            letter.GetComponent<OuijaLetter>().letterText = text.GetComponent<TMPro.TextMeshPro>();
+            b.Give(Prefab("Ouija", new TimeElapsedTrigger { secondsBetweenTriggers = 0.1f }, new OuijaBoardItemEffect
+            {
+                ouijaLetterPool = b.Pooled(letter), ballPool = b.Pooled(Player.Prefab("Spirit", typeof(Rigidbody2D), typeof(Bonker))),
+                wordDictionary = new TextAsset(string.Join("\n", letters)), lettersCenter = new Vector2(0f, 3f), lettersTotalWidth = 7f, constantBonkPower = 2
+            }), 0);
+        });
+        Player.Seconds(0.25f);
+        var shown = Player.Live<OuijaLetter>().OrderBy(l => l.transform.position.x).ToList();
+        Assert.Equal(new[] { -3f, -2f }, shown.Select(l => l.transform.position.x));
+        Assert.All(shown, l => Assert.InRange(l.GetChar(), 'A', 'Z'));
+        Player.Seconds(0.1f);
+        Assert.True(Player.Until(() => Player.Live<Bonker>().Count() == 3, 120));
+        Assert.All(Player.Live<Bonker>(), x => Assert.Equal(2d, x.bonkValue));
+        Assert.Empty(Player.Live<OuijaLetter>());
+    }
+
+    [Fact]
+    public void PowerLineJoinsTwoHoopsTheBallPassedAndItsPulsesBonkWhatIsOnIt()
+    {
+        SpecialTag spark = ScriptableObject.CreateInstance<SpecialTag>();
+        var board = new ItemBoard(b =>
+        {
+            var pulse = Player.Prefab("Pulse", typeof(Rigidbody2D), typeof(CircleCollider2D), typeof(Bonker));
+            pulse.GetComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            pulse.GetComponent<CircleCollider2D>().isTrigger = true;
+            Item pylon = Prefab("Pylon", HoopHit(), new PowerLineItemEffect
+            {
+                powerLinePrefab = b.Pooled(Player.Prefab("Wire", typeof(LineRenderer), typeof(PowerLine))), pulsePrefab = b.Pooled(pulse),
+                bonkerPower = 10, multiplyByTag = true, multiplyTag = spark, pulsesPerSecond = 10f
+            });
+            pylon.itemTag = spark;
+            b.Give(pylon, 0);
+            b.Give(ItemBoard.ItemPrefab("Spark", null, 0, spark), 1);
+            EffectTests.Hoop(2f);
+            EffectTests.Hoop(-1f);
+        });
+        Cabbage cabbage = CabbageAt(board, new Vector2(0f, 0.5f));
+        board.Fire();
+        Player.Until(() => Player.Live<PowerLine>().Any() || !Bouncing(board));
+        LineRenderer wire = Player.Live<PowerLine>().Single().GetComponent<LineRenderer>();
+        Assert.InRange(wire.GetPosition(0).y, 1.5f, 2.5f);
+        Assert.InRange(wire.GetPosition(wire.positionCount - 1).y, -1.5f, -0.5f);
+        Player.Until(() => !Bouncing(board));
+        Assert.True(cabbage.points > 20);
+        Assert.Equal(0d, (cabbage.points - 1) % 20); // the ball once, then pulses of 10 x 2 tagged items
+    }
 }
