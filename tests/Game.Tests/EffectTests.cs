@@ -383,4 +383,95 @@ public class EffectTests : System.IDisposable
         Player.Frames(2);
         Assert.False(ball.isPiercing);
     }
+
+    /// <summary>
+    /// A board in rhythm mode: a song with two charts (difficulty 0 taps at 2.0 s, difficulty 1 at 2.5 s; MIDI at 480 ticks a
+    /// quarter, 120 BPM), a metronome item that starts the mode when the round aims, and a cabbage at cabbageAt. Returns
+    /// the board once the first hit target shows.
+    /// </summary>
+    static ItemBoard RhythmBoard(Vector2 cabbageAt, System.Action<ItemBoard> setup, out Cabbage cabbage, out RhythmHitTarget target)
+    {
+        string dir = System.IO.Directory.CreateTempSubdirectory("rhythm").FullName;
+        foreach (var (name, b1, b2) in new[] { ("easy", (byte)0x8F, (byte)0x00), ("hard", (byte)0x92, (byte)0x60) })
+            System.IO.File.WriteAllBytes(System.IO.Path.Combine(dir, name + ".mid"), new byte[] { 0x4D, 0x54, 0x68, 0x64, 0, 0, 0, 6, 0, 0, 0, 1, 0x01, 0xE0,
+                0x4D, 0x54, 0x72, 0x6B, 0, 0, 0, 13, b1, b2, 0x90, 60, 100, 0x78, 0x80, 60, 0, 0, 0xFF, 0x2F, 0 });
+        System.Environment.SetEnvironmentVariable("UNITY_STANDIN_RESOURCES", dir);
+        var song = new FMODUnity.EventReference { Guid = FMODUnity.RuntimeManager.PathToGUID("event:/Music/Rhythm"), Path = "event:/Music/Rhythm" };
+        var database = ScriptableObject.CreateInstance<RhythmDatabase>();
+        database.entries.Add(new RhythmInfo { fmodEvent = song, midiFiles = { Resources.Load<TextAsset>("easy"), Resources.Load<TextAsset>("hard") } });
+        System.Environment.SetEnvironmentVariable("UNITY_STANDIN_RESOURCES", null);
+
+        Cabbage placed = null;
+        var board = new ItemBoard(b =>
+        {
+            b.gsm.floorY = -100f;
+            b.singleton.boundsManager.playBoundsMargin = new Vector2(4f, 100f);
+            b.Give(Prefab("Metronome", new AimStateEnteredTrigger(), new RhythmModeEffect { rhythmDatabase = database, hitTargetPrefab = b.Pooled(Player.Prefab("Hit target", typeof(LineRenderer), typeof(RhythmHitTarget))) }), 0);
+            var go = new GameObject("Cabbage");
+            go.SetActive(false);
+            go.transform.position = cabbageAt;
+            go.AddComponent<CircleCollider2D>().isTrigger = true;
+            placed = go.AddComponent<Cabbage>();
+            go.SetActive(true);
+            RhythmConductor conductor = b.singleton.rhythmConductor;
+            foreach (JudgmentSettings j in new[] { conductor.perfect, conductor.great, conductor.good, conductor.miss })
+                j.judgmentNameSingular = new UnityEngine.Localization.LocalizedString(); // as the Inspector leaves an unset name
+            setup(b);
+            b.singleton.musicManager.ChangeMusic(song);
+        });
+        board.gsm.AddActiveCabbage(placed);
+        board.Fire();
+        RhythmHitTarget shown = null;
+        Player.Until(() => (shown = Object.FindFirstObjectByType<RhythmHitTarget>()) != null, 300);
+        (cabbage, target) = (placed, shown);
+        return board;
+    }
+
+    /// <summary>The player clicks the cabbage 0.1 s after its tap: a great hit.</summary>
+    static void HitGreat(ItemBoard board, RhythmHitTarget target, Cabbage cabbage)
+    {
+        Player.Until(() => board.singleton.musicManager.GetSongDSPSeconds() >= target.HitStart + 0.095f);
+        board.singleton.playerInputManager.mousePosWorldSpace = cabbage.transform.position;
+        Input.Click();
+        Player.Frames(3);
+    }
+
+    [Fact]
+    public void RhythmItemsRaiseTheChartDifficultyAndMultiplyTheHitsPower()
+    {
+        var board = RhythmBoard(new Vector2(3f, -3f), b =>
+        {
+            b.Give(Prefab("Sheet music", new ThisItemSpawnedTrigger(), new RhythmGameDifficultyEffect()), 1);
+            b.Give(Prefab("Amp", new ThisItemSpawnedTrigger(), new RhythmGameMultiplierEffect { multAdd = 0.5 }), 2);
+        }, out Cabbage cabbage, out RhythmHitTarget target);
+        Assert.Equal(1, board.singleton.rhythmConductor.GetDifficulty());
+        Assert.InRange(target.HitStart, 2.5f, 2.7f); // the hard chart: the easy one taps half a second earlier
+        HitGreat(board, target, cabbage);
+        Assert.Equal(3d, cabbage.points);
+    }
+
+    [Fact]
+    public void OvergrowthSproutsOnTheRhythmHitCabbageAndGrowsWithEachBallBonkSweepingItsBonker()
+    {
+        var board = RhythmBoard(new Vector2(0f, -60f), b => // the ball, falling since the round began, gets there after the hit
+        {
+            var vine = Player.Prefab("Vine", typeof(Overgrowth));
+            vine.GetComponent<Overgrowth>().bonkerPrefab = b.Pooled(Player.Prefab("Thorn", typeof(Bonker)));
+            vine.GetComponent<Overgrowth>().bonkSFX = new SFXInfo();
+            b.Give(Prefab("Seed", new RhythmJudgmentTrigger { minimumJudgmentRequired = JudgmentSettings.JudgmentEnum.good }, new OvergrowthEffect
+            {
+                overgrowthPooledObject = b.Pooled(vine), growthPower = 2f, bonkerPower = 4f
+            }), 1);
+        }, out Cabbage cabbage, out RhythmHitTarget target);
+        HitGreat(board, target, cabbage);
+        Overgrowth growth = Player.Live<Overgrowth>().Single();
+        Assert.Same(cabbage.transform, growth.transform.parent);
+
+        Assert.True(Player.Until(() => Player.Live<Bonker>().Any(), 120));
+        Assert.Equal(4d, Player.Live<Bonker>().Single().bonkValue);
+        LineRenderer line = growth.line;
+        float length = 0f;
+        for (int i = 1; i < line.positionCount; i++) length += Vector3.Distance(line.GetPosition(i - 1), line.GetPosition(i));
+        Assert.InRange(length, 1.9f, 2.1f); // one ball bonk of power 1 at 2 a bonk
+    }
 }
