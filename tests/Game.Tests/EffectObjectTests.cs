@@ -510,4 +510,33 @@ public class EffectObjectTests : System.IDisposable
         Assert.True(cabbage.points > 20);
         Assert.Equal(0d, (cabbage.points - 1) % 20); // the ball once, then pulses of 10 x 2 tagged items
     }
+
+    [Fact]
+    public void GuitarLaysItsStringsWithAscendingNotesAndFretsAndPluckedSectionsGoWithTheirFret()
+    {
+        var notes = new[] { "C", "E", "G" }.Select(n => new SFXInfo { sfx = new FMODUnity.EventReference { Guid = FMODUnity.RuntimeManager.PathToGUID("event:/Note/" + n), Path = "event:/Note/" + n } }).ToList();
+        var board = new ItemBoard(b =>
+        {
+            var section = Player.Prefab("String", typeof(BoxCollider2D), typeof(BonkableExploder));
+            section.GetComponent<BoxCollider2D>().isTrigger = true;
+            section.GetComponent<BoxCollider2D>().size = new Vector2(2f, 0.3f);
+            section.GetComponent<BonkableExploder>().numberOfBonksToKill = new DifficultyInt { defaultValue = 1 };
+            b.Give(Prefab("Guitar", new AimStateEnteredTrigger(), new GuitarItemEffect
+            {
+                stringSectionPooled = b.Pooled(section), fretPooled = b.Pooled(Player.Prefab("Fret")), numberOfStrings = 2, noteSFXAscending = notes,
+                stringsTotalWidth = 4f, topStringY = 2f, stringSpacing = 1f
+            }), 0);
+        });
+        var sections = Player.Live<BonkableExploder>().OrderByDescending(x => x.transform.position.y).ThenBy(x => x.transform.position.x).ToList();
+        Assert.Equal(new[] { new Vector3(-1f, 2f, 0f), new Vector3(1f, 2f, 0f), new Vector3(0f, 1f, 0f) }, sections.Select(x => x.transform.position));
+        Assert.Equal(new[] { "event:/Note/E", "event:/Note/C", "event:/Note/G" }, sections.Select(x => x.bonkSFX.sfx.Path));
+        Assert.Equal(0.9f, sections[2].transform.localScale.y, 3);
+        GameObject fret = Player.Live<GameObject>().Single(g => g.name.StartsWith("Fret"));
+        Assert.Equal(new Vector3(0f, 2f, 0f), fret.transform.position);
+
+        board.Fire();
+        Player.Until(() => !sections[2].gameObject.activeSelf || !Bouncing(board));
+        Assert.DoesNotContain(sections, x => x.gameObject.activeSelf); // the ball down the middle touches all three
+        Assert.False(fret.activeSelf);
+    }
 }
