@@ -539,4 +539,33 @@ public class EffectObjectTests : System.IDisposable
         Assert.DoesNotContain(sections, x => x.gameObject.activeSelf); // the ball down the middle touches all three
         Assert.False(fret.activeSelf);
     }
+
+    [Fact]
+    public void ChatterAvatarObjectsFanOutFromTheBonkedAvatarTowardTheCursor()
+    {
+        var board = new ItemBoard(b =>
+        {
+            var dart = Player.Prefab("Dart", typeof(Rigidbody2D), typeof(SpawnedGameObject));
+            dart.GetComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            b.Give(Prefab("Confetti", new AvatarBonkedTrigger { onlyByBall = true }, new SpawnChatterAvatarObjectsEffect
+            {
+                spawnedObject = b.Pooled(dart), spawnType = SpawnChatterAvatarObjectsEffect.SpawnType.TriggerContextAvatar, quantityPerAvatar = 3,
+                velocityMode = SpawnChatterAvatarObjectsEffect.VelocityMode.TowardsCursor, angleRangeDegrees = new Vector2(-30f, 30f), spawnOffset = new Vector2(0f, 1f), spawnSFX = new SFXInfo()
+            }), 0);
+            var go = new GameObject("Chatter");
+            go.SetActive(false);
+            var avatar = go.AddComponent<ChatterAvatar>();
+            avatar.bonkCollider = go.AddComponent<CircleCollider2D>();
+            avatar.bonkFeel = go.AddComponent<MoreMountains.Feedbacks.MMF_Player>();
+            go.SetActive(true);
+            avatar.ReevaluateBonkCollider();
+        });
+        board.Fire();
+        board.singleton.playerInputManager.mousePosWorldSpace = new Vector2(5f, 1f);
+        Player.Until(() => Player.Live<SpawnedGameObject>().Any() || !Bouncing(board));
+        var darts = Player.Live<SpawnedGameObject>().ToList();
+        Assert.All(darts, d => Assert.Equal(new Vector3(0f, 1f, 0f), d.transform.position));
+        Assert.Equal(new[] { -30f, 0f, 30f }, darts.Select(d => Mathf.Round(Vector2.SignedAngle(Vector2.right, d.GetComponent<Rigidbody2D>().linearVelocity))).OrderBy(a => a));
+        Assert.All(darts, d => Assert.Equal(4f, d.GetComponent<Rigidbody2D>().linearVelocity.magnitude, 3));
+    }
 }
