@@ -568,4 +568,83 @@ public class EffectObjectTests : System.IDisposable
         Assert.Equal(new[] { -30f, 0f, 30f }, darts.Select(d => Mathf.Round(Vector2.SignedAngle(Vector2.right, d.GetComponent<Rigidbody2D>().linearVelocity))).OrderBy(a => a));
         Assert.All(darts, d => Assert.Equal(4f, d.GetComponent<Rigidbody2D>().linearVelocity.magnitude, 3));
     }
+
+    [Fact]
+    public void TornadoCrossesTheBoardPullingCabbagesWeightlessTowardItThenLetsThemSettle()
+    {
+        Cabbage cabbage = null;
+        var board = new ItemBoard(b =>
+        {
+            var tornado = Player.Prefab("Tornado", typeof(Tornado));
+            tornado.GetComponent<Tornado>().startPos = new Vector2(-4f, 0f);
+            tornado.GetComponent<Tornado>().endPos = new Vector2(4f, 0f);
+            tornado.GetComponent<Tornado>().moveSpeed = 8f;
+            b.Give(Prefab("Storm", new AimStateEnteredTrigger(), new SpawnPooledObjectItemEffect { pooledObject = b.Pooled(tornado), objectModifiers = { new TornadoModifier { horizontalPull = 30f } } }), 0);
+            cabbage = CabbageAt(b, new Vector2(2f, 0f));
+            cabbage.rb = cabbage.gameObject.AddComponent<Rigidbody2D>();
+            cabbage.rb.bodyType = RigidbodyType2D.Kinematic;
+        });
+        Tornado twister = Player.Live<Tornado>().Single();
+        Assert.Equal(30f, twister.horizontalPull);
+        Assert.True(cabbage.isDynamic);
+        Assert.Equal(0f, cabbage.rb.gravityScale);
+        Player.Seconds(0.3f);
+        Assert.True(cabbage.transform.position.x < 2f && cabbage.transform.position.y > 0f);
+        Player.Seconds(0.8f);
+        Assert.False(twister.gameObject.activeSelf);
+        Assert.False(cabbage.isDynamic);
+        Assert.Equal(1f, cabbage.rb.gravityScale);
+    }
+
+    [Fact]
+    public void WaterfallPoursToTheFloorBonkingWhatItFlowsOverAndDrainsWhenTheShotEnds()
+    {
+        var board = new ItemBoard(b =>
+        {
+            b.gsm.floorY = -30f;
+            b.singleton.boundsManager.playBoundsMargin = new Vector2(4f, 100f);
+            var water = Player.Prefab("Waterfall", typeof(LineRenderer), typeof(Waterfall));
+            water.GetComponent<Waterfall>().startSFX = new SFXInfo();
+            water.GetComponent<Waterfall>().bonkPowerPerHit = 1;
+            b.Give(Prefab("Spring", HoopHit(), new SpawnPooledObjectItemEffect { pooledObject = b.Pooled(water), xRange = new Vector2(3f, 3f), yRange = new Vector2(4f, 4f) }), 0);
+            EffectTests.Hoop(1f);
+        });
+        Cabbage cabbage = CabbageAt(board, new Vector2(3f, 0f));
+        board.Fire();
+        Player.Until(() => Player.Live<Waterfall>().Any() || !Bouncing(board));
+        Player.Seconds(1f);
+        LineRenderer line = Player.Live<Waterfall>().Single().line;
+        Assert.Equal(new Vector3(3f, 4f, 0f), line.GetPosition(0));
+        Assert.Equal(-5f, line.GetPosition(line.positionCount - 1).y, 3);
+        Assert.InRange(cabbage.points, 3d, 5d); // about five bonks a second
+
+        Player.Until(() => !Bouncing(board));
+        double drained = cabbage.points;
+        Player.Seconds(1f);
+        Assert.Equal(drained, cabbage.points);
+        Assert.Empty(Player.Live<Waterfall>());
+    }
+
+    [Fact]
+    public void ProjectileLauncherFiresASpreadAtTheLauncherWhenTheBossItemFires()
+    {
+        Item boss = null;
+        var board = new ItemBoard(b =>
+        {
+            var shot = Player.Prefab("Shot", typeof(Rigidbody2D), typeof(SpawnedGameObject));
+            shot.GetComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            var turret = Player.Prefab("Turret", typeof(ProjectileLauncher)).GetComponent<ProjectileLauncher>();
+            turret.triggerType = ProjectileLauncher.TriggerType.OnBossItemTriggered;
+            (turret.projectileToSpawn, turret.projectilesPerBurst, turret.spreadAngle, turret.projectileSpeed) = (b.Pooled(shot), 3, 90f, 5f);
+            turret.shotSFX = new SFXInfo();
+            boss = b.items.GenerateItemWithWrapper(ItemBoard.ItemPrefab("Boss cannon", new TimeElapsedTrigger { secondsBetweenTriggers = 1f }), Vector2.zero);
+            b.items.AddItemToSlot(boss, b.items.SpawnBossSlot(null, true));
+            b.Give(Prefab("Turret kit", new AimStateEnteredTrigger(), new SpawnPooledObjectItemEffect { pooledObject = b.Pooled(turret.gameObject), xRange = new Vector2(0f, 0f), yRange = new Vector2(-4f, -4f) }), 0);
+        });
+        Assert.Empty(Player.Live<SpawnedGameObject>());
+        Player.Seconds(1.05f);
+        var shots = Player.Live<SpawnedGameObject>().ToList();
+        Assert.Equal(new[] { 45f, 90f, 135f }, shots.Select(x => Mathf.Round(Vector2.SignedAngle(Vector2.right, x.GetComponent<Rigidbody2D>().linearVelocity))).OrderBy(a => a));
+        Assert.All(shots, x => Assert.Equal(5f, x.GetComponent<Rigidbody2D>().linearVelocity.magnitude, 3));
+    }
 }
