@@ -12,6 +12,10 @@ namespace FMODUnity
         // The one-shots played so far (newest last, at most 256 kept) and how many in all.
         public static readonly List<(EventReference ev, Vector3 position, float time)> PlayedOneShots = new();
         public static int OneShotCount { get; private set; }
+        // The instances created since the last Player.Reset, with their events (newest last, at most 256 kept).
+        public static readonly List<(EventReference ev, EventInstance instance)> Instances = new();
+
+        static RuntimeManager() => UnityEngine.StandIn.Player.Resetting += Instances.Clear;
 
         public static EventInstance CreateInstance(EventReference eventReference)
         {
@@ -20,7 +24,10 @@ namespace FMODUnity
                 UnityEngine.Debug.LogWarning("[FMOD] CreateInstance: event reference is null");
                 return new EventInstance();
             }
-            return new EventInstance(new EventInstance.State { ev = eventReference });
+            var instance = new EventInstance(new EventInstance.State { ev = eventReference });
+            Instances.Add((eventReference, instance));
+            if (Instances.Count > 256) Instances.RemoveAt(0);
+            return instance;
         }
 
         public static EventInstance CreateInstance(string path) => CreateInstance(PathToEventReference(path));
