@@ -475,7 +475,6 @@ public class RhythmConductor : MonoBehaviour
             // deadline, taps their start time.
             if (song - deadline > (good.window * 1.5f))
             {
-                OnMissed(t.GetComponent<Cabbage>(), t.transform.position);
                 t.ResolveMiss();
                 _live.RemoveAt(i);
             }
@@ -915,10 +914,10 @@ public class RhythmConductor : MonoBehaviour
                 if (logJudgments)
                     Debug.Log($"[Rhythm] {bestJ}  dt={bestDt*1000f:0.#}ms  t={click.songTime:0.000}");
 
-                // Effects and score go out first. Then the target is resolved, which marks it
-                // IsFinished, so CleanupLiveTargets drops it next frame.
-                OnHitJudged(bestJ, best.GetComponent<Cabbage>(), bestPos);
+                // ResolveHit passes the judgment to OnHitJudged (effects and score), once, and starts the
+                // target's fade; it leaves the live list now, so the timeout can't also count it a miss.
                 best.ResolveHit(bestJ, bestPos);
+                _live.Remove(best);
             }
             else
             {
@@ -1206,7 +1205,6 @@ public class RhythmConductor : MonoBehaviour
             {
                 if (forceMissOnTimeout)
                 {
-                    OnMissed(inst.GetComponent<Cabbage>(), inst.transform.position);
                     inst.ResolveMiss();
                 }
                 _live.RemoveAt(i);

@@ -393,38 +393,12 @@ public class ItemTests
         // A chart with one tap (MIDI note 60) at 2.0 s: 480 ticks a quarter at 120 BPM, so tick 1920.
         byte[] midi = { 0x4D, 0x54, 0x68, 0x64, 0, 0, 0, 6, 0, 0, 0, 1, 0x01, 0xE0,
                         0x4D, 0x54, 0x72, 0x6B, 0, 0, 0, 13, 0x8F, 0x00, 0x90, 60, 100, 0x78, 0x80, 60, 0, 0, 0xFF, 0x2F, 0 };
-        string dir = System.IO.Directory.CreateTempSubdirectory("rhythm").FullName;
-        System.IO.File.WriteAllBytes(System.IO.Path.Combine(dir, "chart.mid"), midi);
-        System.Environment.SetEnvironmentVariable("UNITY_STANDIN_RESOURCES", dir);
-        var song = new FMODUnity.EventReference { Guid = FMODUnity.RuntimeManager.PathToGUID("event:/Music/Rhythm"), Path = "event:/Music/Rhythm" };
-        var database = ScriptableObject.CreateInstance<RhythmDatabase>();
-        database.entries.Add(new RhythmInfo { fmodEvent = song, midiFiles = { Resources.Load<TextAsset>("chart") } });
-        System.Environment.SetEnvironmentVariable("UNITY_STANDIN_RESOURCES", null);
-
-        Cabbage cabbage = null;
         Item drum = null, bell = null;
-        var board = new ItemBoard(b =>
+        var board = MusicTests.RhythmBoard(midi, MusicTests.Event("event:/Music/Rhythm"), out Cabbage cabbage, b =>
         {
-            b.gsm.floorY = -100f;
-            b.singleton.boundsManager.playBoundsMargin = new Vector2(4f, 100f);
-            Item metronome = ItemBoard.ItemPrefab("Metronome", new AimStateEnteredTrigger());
-            metronome.effects.Clear();
-            metronome.effects.Add(new RhythmModeEffect { rhythmDatabase = database, hitTargetPrefab = b.Pooled(Player.Prefab("Hit target", typeof(LineRenderer), typeof(RhythmHitTarget))) });
-            b.Give(metronome, 0);
             drum = b.Give(ItemBoard.ItemPrefab("Drum", new RhythmJudgmentTrigger { minimumJudgmentRequired = JudgmentSettings.JudgmentEnum.perfect }, 100), 1);
             bell = b.Give(ItemBoard.ItemPrefab("Bell", new RhythmJudgmentTrigger { minimumJudgmentRequired = JudgmentSettings.JudgmentEnum.good }), 2);
-            var go = new GameObject("Cabbage");
-            go.SetActive(false);
-            go.transform.position = new Vector3(3f, -3f, 0f);
-            go.AddComponent<CircleCollider2D>().isTrigger = true;
-            cabbage = go.AddComponent<Cabbage>();
-            go.SetActive(true);
-            RhythmConductor conductor = b.singleton.rhythmConductor;
-            foreach (JudgmentSettings j in new[] { conductor.perfect, conductor.great, conductor.good, conductor.miss })
-                j.judgmentNameSingular = new UnityEngine.Localization.LocalizedString(); // as the Inspector leaves an unset name
-            b.singleton.musicManager.ChangeMusic(song);
         });
-        board.gsm.AddActiveCabbage(cabbage);
         board.Fire();
         RhythmHitTarget target = null;
         Assert.True(Player.Until(() => (target = Object.FindFirstObjectByType<RhythmHitTarget>()) != null, 300));
@@ -438,9 +412,8 @@ public class ItemTests
         Assert.True(GameStateMachine.IsInBounceState());
         Assert.Equal(2.0, cabbage.points); // bonked with the great judgment's power
         Assert.Equal(0, drum.timesTriggered); // great is worse than its perfect minimum
-        // Not pinned to 1: ProcessClicks and the target's ResolveHit both pass one hit to OnHitJudged.
-        Assert.True(bell.timesTriggered > 0);
-        Assert.Equal(5.0 * bell.timesTriggered, board.Coins);
+        Assert.Equal(1, bell.timesTriggered); // once for the one hit
+        Assert.Equal(5.0, board.Coins);
         Assert.Empty(Player.Exceptions);
     }
 }

@@ -1,10 +1,13 @@
+using System.Collections.Generic;
+using System.Linq;
 using FMODUnity;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
 /// <summary>
-/// Music jobs: the MusicManager's beats, taken from the song's tempo and its instance's timeline, drive the dancing props.
+/// Music jobs: the MusicManager's beats, taken from the song's tempo and its instance's timeline, drive the dancing props;
+/// the rhythm mode charts a song's MIDI into hit targets and judges clicks; the DJ; the sound players.
 /// </summary>
 public class MusicTests
 {
@@ -36,6 +39,114 @@ public class MusicTests
 
         music.StopDanceMode();
         Assert.Equal(0f, prop.transform.localPosition.y);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    internal static EventReference Event(string path) => new EventReference { Guid = RuntimeManager.PathToGUID(path), Path = path };
+
+    /// <summary>A MIDI file of one header (format 1, 480 ticks a quarter) and the given tracks' event bytes.</summary>
+    static byte[] Midi(params byte[][] tracks)
+    {
+        var bytes = new List<byte> { 0x4D, 0x54, 0x68, 0x64, 0, 0, 0, 6, 0, 1, 0, (byte)tracks.Length, 0x01, 0xE0 };
+        foreach (byte[] events in tracks)
+        {
+            bytes.AddRange(new byte[] { 0x4D, 0x54, 0x72, 0x6B, 0, 0, 0, (byte)(events.Length + 4) });
+            bytes.AddRange(events);
+            bytes.AddRange(new byte[] { 0, 0xFF, 0x2F, 0 }); // end of track
+        }
+        return bytes.ToArray();
+    }
+
+    [Fact]
+    public void AMidiFileGivesItsNotesWithTheirTimesAtTheSongsTempo()
+    {
+        byte[] midi = Midi(
+            new byte[] { 0, 0xFF, 0x51, 3, 0x07, 0xA1, 0x20, // tempo (the song's bpm rules)
+                         0, 0xC0, 5,                         // program change: one data byte
+                         0x83, 0x60, 0x90, 60, 100,          // +480: note 60 on
+                         0x81, 0x70, 60, 0,                  // +240: running status, velocity 0 ends it
+                         0, 62, 90,                          // note 62 on
+                         0x87, 0x40, 0x80, 62, 0 },          // +960: note 62 off
+            new byte[] { 0x87, 0x40, 0x90, 64, 80, 0x83, 0x60, 0x80, 64, 0 }); // second track: note 64 at 960 to 1440
+        var notes = MinimalMidiParser.Parse(midi, 60f).Select(n => (n.noteNumber, n.startSec, n.endSec));
+        Assert.Equal(new[] { (60, 1f, 1.5f), (62, 1.5f, 3.5f), (64, 2f, 3f) }, notes); // 480 ticks a second at 60 BPM
+    }
+
+    /// <summary>
+    /// The item board in rhythm mode: a metronome item starts it as the round aims, its database charts the song from
+    /// the MIDI bytes (after another song's entry); one cabbage at (3, -3) beside the ball's long fall; the song plays.
+    /// </summary>
+    internal static ItemBoard RhythmBoard(byte[] chart, EventReference song, out Cabbage cabbage, System.Action<ItemBoard> setup = null)
+    {
+        string dir = System.IO.Directory.CreateTempSubdirectory("rhythm").FullName;
+        System.IO.File.WriteAllBytes(System.IO.Path.Combine(dir, "chart.mid"), chart);
+        System.Environment.SetEnvironmentVariable("UNITY_STANDIN_RESOURCES", dir);
+        var database = ScriptableObject.CreateInstance<RhythmDatabase>();
+        database.entries.Add(new RhythmInfo { fmodEvent = Event("event:/Music/Other") });
+        database.entries.Add(new RhythmInfo { fmodEvent = song, midiFiles = { Resources.Load<TextAsset>("chart") } });
+        System.Environment.SetEnvironmentVariable("UNITY_STANDIN_RESOURCES", null);
+
+        Cabbage made = null;
+        var board = new ItemBoard(b =>
+        {
+            b.gsm.floorY = -100f;
+            b.singleton.boundsManager.playBoundsMargin = new Vector2(4f, 100f);
+            Item metronome = ItemBoard.ItemPrefab("Metronome", new AimStateEnteredTrigger());
+            metronome.effects.Clear();
+            metronome.effects.Add(new RhythmModeEffect { rhythmDatabase = database, hitTargetPrefab = b.Pooled(Player.Prefab("Hit target", typeof(LineRenderer), typeof(RhythmHitTarget))) });
+            b.Give(metronome, 0);
+            setup?.Invoke(b);
+            var go = new GameObject("Cabbage");
+            go.SetActive(false);
+            go.transform.position = new Vector3(3f, -3f, 0f);
+            go.AddComponent<CircleCollider2D>().isTrigger = true;
+            made = go.AddComponent<Cabbage>();
+            go.SetActive(true);
+            RhythmConductor conductor = b.singleton.rhythmConductor;
+            foreach (JudgmentSettings j in new[] { conductor.perfect, conductor.great, conductor.good, conductor.miss })
+                j.judgmentNameSingular = new UnityEngine.Localization.LocalizedString(); // as the Inspector leaves an unset name
+            b.singleton.musicManager.ChangeMusic(song);
+        });
+        board.gsm.AddActiveCabbage(cabbage = made);
+        return board;
+    }
+
+    [Fact]
+    public void ARhythmClickOnTimeIsPerfectALateOneAMissAndEachHitIsJudgedOnce()
+    {
+        // Taps (MIDI note 60) at 2.0, 2.5 and 3.0 s at 120 BPM; the conductor plays them 0.1 s later (its global offset).
+        byte[] tap = { 0x90, 60, 100, 0x78, 0x80, 60, 0 };
+        byte[] chart = Midi(new byte[] { 0x8F, 0x00 }.Concat(tap).Concat(new byte[] { 0x82, 0x68 }).Concat(tap)
+            .Concat(new byte[] { 0x82, 0x68 }).Concat(tap).ToArray());
+        EventReference missSound = Event("event:/SFX/Miss");
+        var board = RhythmBoard(chart, Event("event:/Music/Rhythm"), out Cabbage cabbage);
+        board.singleton.rhythmConductor.miss.sfx = new SFXInfo { sfx = missSound };
+        var judged = new List<JudgmentSettings.JudgmentEnum>();
+        RhythmConductor.JudgmentDelegate onJudged = (j, pos, c) => judged.Add(j);
+        RhythmConductor.JudgmentHitEvent += onJudged;
+        board.Fire();
+        RhythmHitTarget[] targets = null;
+        Assert.True(Player.Until(() => (targets = Object.FindObjectsByType<RhythmHitTarget>(FindObjectsSortMode.None)).Length == 3, 300));
+        Assert.All(targets, t => Assert.Equal(cabbage.transform.position, t.transform.position));
+        float first = targets.Min(t => t.HitStart);
+        Assert.Equal(new[] { 0f, 0.5f, 1f }, targets.Select(t => t.HitStart - first).OrderBy(d => d).Select(d => (float)System.Math.Round(d, 2)));
+
+        MusicManager music = board.singleton.musicManager;
+        void ClickAt(float songTime) // the click lands one or two frames (17-33 ms) after songTime
+        {
+            Player.Until(() => music.GetSongDSPSeconds() >= songTime);
+            board.singleton.playerInputManager.mousePosWorldSpace = cabbage.transform.position;
+            Input.Click();
+            Player.Frame();
+        }
+        ClickAt(first);                      // on time: perfect
+        Assert.Equal(3.0, cabbage.points);   // bonked with the perfect judgment's power
+        ClickAt(first + 0.5f + 0.13f);       // past great (0.14 s), within good (0.19 s)
+        ClickAt(first + 1f + 0.22f);         // past good: no judgment, the target times out a miss
+        Player.Seconds(0.5f);
+        RhythmConductor.JudgmentHitEvent -= onJudged;
+        Assert.Equal(new[] { JudgmentSettings.JudgmentEnum.perfect, JudgmentSettings.JudgmentEnum.good }, judged);
+        Assert.Equal(1, RuntimeManager.Instances.Count(i => i.ev.Guid == missSound.Guid));
         Assert.Empty(Player.Exceptions);
     }
 }
