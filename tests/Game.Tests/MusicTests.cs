@@ -42,6 +42,42 @@ public class MusicTests
         Assert.Empty(Player.Exceptions);
     }
 
+    [Fact]
+    public void TheMusicChangesSongsAndRaisesEachSongsMarkersAsItsTimelinePassesThem()
+    {
+        var music = FirstScene.Build().musicManager;
+        EventReference intro = Event("event:/Music/Intro"), boss = Event("event:/Music/Boss");
+        music.songs.Add(new MusicManager.SongInfo { music = intro, bpm = 100f, markers = {
+            new MusicManager.TimelineMarker { name = "IntroHit", seconds = 0.5f }, new MusicManager.TimelineMarker { name = "Drop", seconds = 1f } } });
+        var marks = new List<string>();
+        var changes = new List<EventReference>();
+        music.OnTimelineMarker += marks.Add;
+        music.OnMusicChanged += changes.Add;
+
+        music.ChangeMusic(intro);
+        Player.Seconds(1.2f);
+        music.ChangeMusic(intro); // the same song goes on
+        Assert.Equal(new[] { "IntroHit", "Drop" }, marks);
+        Assert.Equal(1.2f, music.GetTimelineSeconds(), 1);
+        Assert.Equal(0.6f, music.GetBeatPeriodSeconds(), 4);
+
+        music.ChangeMusic(intro, true, true); // restarted: its markers come again
+        Player.Seconds(0.6f);
+        Assert.Equal(new[] { "IntroHit", "Drop", "IntroHit" }, marks);
+        music.ChangeMusic(boss);
+        FMOD.Studio.EventInstance old = RuntimeManager.Instances[1].instance;
+        Assert.False(old.isValid()); // stopped and released
+        Assert.Equal(boss.Guid, music.GetCurrentEvent().Guid);
+        Assert.Equal(0.5f, music.GetBeatPeriodSeconds(), 4); // not listed: the default 120 BPM
+        Player.Seconds(0.3f);
+        Assert.Equal(0.3f, music.GetSongDSPSeconds(), 1);
+
+        music.StopMusic(false);
+        Assert.Equal(0f, music.GetBeatPeriodSeconds());
+        Assert.Equal(new[] { intro.Guid, intro.Guid, boss.Guid, default }, changes.Select(c => c.Guid));
+        Assert.Equal(3, marks.Count);
+    }
+
     internal static EventReference Event(string path) => new EventReference { Guid = RuntimeManager.PathToGUID(path), Path = path };
 
     /// <summary>A MIDI file of one header (format 1, 480 ticks a quarter) and the given tracks' event bytes.</summary>
