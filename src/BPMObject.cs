@@ -4,7 +4,7 @@ using UnityEngine;
 /// Base class for anything that reacts to the music's BPM/beat events.
 /// Handles hooking into MusicManager and provides offset helpers.
 /// </summary>
-public abstract class BPMObject : MonoBehaviour
+public abstract class BPMObject : MonoBehaviour, IBPM
 {
     public enum OffsetMode
     {
@@ -32,6 +32,8 @@ public abstract class BPMObject : MonoBehaviour
     // Offsets
     protected bool useHalfBeatOffset;
     protected float randomPhaseOffset;
+    // A share of a beat handed out by a BPMOffsetter; kept across enables, unlike the rolled offsets above.
+    protected float beatOffset;
     
     // Zone occupancy
     protected bool isInDanceZone = false;
@@ -166,6 +168,9 @@ public abstract class BPMObject : MonoBehaviour
             randomPhaseOffset = 0f;
         }
     }
+
+    /// <summary>Shifts this object's phase by offset beats (a BPMOffsetter staggers its children this way).</summary>
+    public void OffsetBeat(float offset) => beatOffset = offset;
 
     /// <summary>
     /// Called once per beat, if conditions are satisfied.

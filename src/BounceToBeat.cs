@@ -88,7 +88,7 @@ public class BounceToBeat : BPMObject
         // With phaseTime 0.1 and period 0.5, t is 0.2. A half-beat offset makes it 0.7, and a
         // randomPhaseOffset of -0.2 makes it 0.5.
         if (useHalfBeatOffset) t += 0.5f;
-        t += randomPhaseOffset;
+        t += randomPhaseOffset + beatOffset;
         t %= 1f;
         // C# % keeps the sign of the dividend. For example, -0.1 % 1 is -0.1, which this turns
         // into 0.9.

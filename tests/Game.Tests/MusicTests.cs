@@ -78,6 +78,42 @@ public class MusicTests
         Assert.Equal(3, marks.Count);
     }
 
+    /// <summary>The first scene's managers with a song of the given tempo playing.</summary>
+    static Singleton Playing(float bpm)
+    {
+        Singleton s = FirstScene.Build();
+        EventReference song = Event("event:/Music/Club");
+        s.musicManager.songs.Add(new MusicManager.SongInfo { music = song, bpm = bpm });
+        s.musicManager.ChangeMusic(song);
+        return s;
+    }
+
+    [Fact]
+    public void AnOffsetterStaggersTheBeatsOfTheBouncersUnderIt()
+    {
+        var music = Playing(120f).musicManager;
+        music.StartDanceMode();
+        var row = new GameObject("Row");
+        row.SetActive(false);
+        var bouncers = new BounceToBeat[2];
+        for (int i = 0; i < 2; i++)
+        {
+            var child = new GameObject("Bouncer " + i);
+            child.transform.SetParent(row.transform);
+            bouncers[i] = child.AddComponent<BounceToBeat>();
+            bouncers[i].amplitude = 1f;
+            bouncers[i].bounceCurve = AnimationCurve.Linear(0f, 0f, 1f, 1f);
+        }
+        row.AddComponent<BPMOffsetter>().offsetPerObject = 0.5f;
+        row.SetActive(true);
+
+        Player.Seconds(0.6f); // 0.1 s, a fifth of a beat, past the beat at 0.5 s
+        float first = bouncers[0].transform.localPosition.y, second = bouncers[1].transform.localPosition.y;
+        Assert.InRange(first, 0.1f, 0.3f);
+        Assert.Equal(first + 0.5f, second, 2); // half a beat ahead
+        Assert.Empty(Player.Exceptions);
+    }
+
     internal static EventReference Event(string path) => new EventReference { Guid = RuntimeManager.PathToGUID(path), Path = path };
 
     /// <summary>A MIDI file of one header (format 1, 480 ticks a quarter) and the given tracks' event bytes.</summary>
