@@ -114,6 +114,44 @@ public class MusicTests
         Assert.Empty(Player.Exceptions);
     }
 
+    [Fact]
+    public void ASpeakerInTheDanceZoneSpawnsANoteOnEachBeatThatPlaysItsSoundWhereItAppears()
+    {
+        Singleton s = Playing(120f);
+        EventReference pop = Event("event:/SFX/NotePop");
+        var note = Player.Prefab("Note", typeof(PlaySFXOnSpawn));
+        note.GetComponent<PlaySFXOnSpawn>().sfx = new SFXInfo { sfx = pop };
+        var noteData = ScriptableObject.CreateInstance<PooledObjectData>();
+        noteData.prefab = note;
+        s.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = noteData, amountToPool = 1 });
+
+        var zone = new GameObject("Dance floor");
+        zone.transform.position = new Vector3(5f, 0f, 0f);
+        zone.AddComponent<BoxCollider2D>().isTrigger = true;
+        zone.AddComponent<DanceZone>();
+        var speaker = MotionTests.Make("Speaker", typeof(Rigidbody2D), typeof(CircleCollider2D), typeof(SpawnObjectToBeat));
+        speaker.GetComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+        speaker.GetComponent<CircleCollider2D>().isTrigger = true;
+        var spawner = speaker.GetComponent<SpawnObjectToBeat>();
+        spawner.pooledObject = noteData;
+        spawner.requireDanceMode = false;
+        spawner.requireDanceZone = true;
+        speaker.SetActive(true);
+        int Pops() => RuntimeManager.Instances.Count(i => i.ev.Guid == pop.Guid);
+
+        Player.Seconds(1.2f); // beats at 0, 0.5 and 1 s, off the floor
+        Assert.Equal(0, Pops());
+        speaker.transform.position = zone.transform.position;
+        Player.Seconds(1f); // beats at 1.5 and 2 s
+        Assert.Equal(2, Pops());
+        RuntimeManager.Instances.Last().instance.get3DAttributes(out FMOD.ATTRIBUTES_3D at);
+        Assert.Equal(5f, at.position.x);
+        speaker.transform.position = Vector3.zero;
+        Player.Seconds(1f);
+        Assert.Equal(2, Pops());
+        Assert.Empty(Player.Exceptions);
+    }
+
     internal static EventReference Event(string path) => new EventReference { Guid = RuntimeManager.PathToGUID(path), Path = path };
 
     /// <summary>A MIDI file of one header (format 1, 480 ticks a quarter) and the given tracks' event bytes.</summary>
