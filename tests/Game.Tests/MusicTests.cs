@@ -152,6 +152,39 @@ public class MusicTests
         Assert.Empty(Player.Exceptions);
     }
 
+    [Fact]
+    public void ACharacterDanceFacesDownLeftUpRightOnItsBeatsAndHoldsWhileTheGameIsPaused()
+    {
+        Singleton s = FirstScene.Build();
+        var skin = ScriptableObject.CreateInstance<Skin>();
+        Sprite[] sprites = Enumerable.Range(0, 4).Select(_ => Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero)).ToArray();
+        (skin.downSprite, skin.leftSprite, skin.upSprite, skin.rightSprite) = (sprites[0], sprites[1], sprites[2], sprites[3]);
+        s.skinManager.currentSkin = skin;
+        var dancer = MotionTests.Make("Dancer", typeof(SpriteRenderer), typeof(CurrentSkinSpriteRenderer), typeof(CharacterOrPetDance));
+        var look = dancer.GetComponent<SpriteRenderer>();
+        var body = dancer.GetComponent<CurrentSkinSpriteRenderer>();
+        MotionTests.Set(body, "targetRenderer", look);
+        dancer.GetComponent<CharacterOrPetDance>().skinRenderer = body; // 120 BPM, turning on beats 0, 2, 4 and 6 of 8
+        dancer.SetActive(true);
+        look.sprite = null;
+
+        var faced = new List<Sprite>();
+        for (int i = 0; i < 4; i++)
+        {
+            Player.Seconds(i == 0 ? 0.75f : 1f); // beats 0, 2, 4 and 6 at 0.5, 1.5, 2.5 and 3.5 s
+            faced.Add(look.sprite);
+        }
+        Assert.Equal(sprites, faced);
+
+        s.pauseManager.SetPaused(true);
+        Player.Seconds(2f);
+        Assert.Same(sprites[3], look.sprite);
+        s.pauseManager.SetPaused(false);
+        Player.Seconds(1f);
+        Assert.Same(sprites[0], look.sprite); // beat 8, the loop's beat 0, 0.75 s on
+        Assert.Empty(Player.Exceptions);
+    }
+
     internal static EventReference Event(string path) => new EventReference { Guid = RuntimeManager.PathToGUID(path), Path = path };
 
     /// <summary>A MIDI file of one header (format 1, 480 ticks a quarter) and the given tracks' event bytes.</summary>
