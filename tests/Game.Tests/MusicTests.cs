@@ -185,6 +185,40 @@ public class MusicTests
         Assert.Empty(Player.Exceptions);
     }
 
+    /// <summary>The latest instance made of the event.</summary>
+    static FMOD.Studio.EventInstance Latest(EventReference ev) => RuntimeManager.Instances.Last(i => i.ev.Guid == ev.Guid).instance;
+
+    [Fact]
+    public void SoundPlayersPlayAButtonsSoundAtTheCameraAndAWallHitLouderTheFasterItIs()
+    {
+        FirstScene.Build();
+        var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+        camera.AddComponent<Camera>().transform.position = new Vector3(1f, 2f, -10f);
+        EventReference click = Event("event:/SFX/Click"), thud = Event("event:/SFX/Thud");
+        var button = new GameObject("Button").AddComponent<UnityEngine.UI.Button>();
+        var sfxPlayer = button.gameObject.AddComponent<SFX_Player>();
+        sfxPlayer.sfx = new SFXInfo { sfx = click, vol = 0.8f };
+        button.onClick.AddListener(sfxPlayer.PlaySFX);
+        button.onClick.Invoke();
+        Latest(click).get3DAttributes(out FMOD.ATTRIBUTES_3D at);
+        Latest(click).getVolume(out float volume);
+        Assert.Equal((1f, 2f, 0.8f), (at.position.x, at.position.y, volume));
+
+        var wall = MotionTests.Make("Wall", typeof(BoxCollider2D), typeof(PlaySFXOnCollide));
+        wall.transform.position = new Vector3(3f, 0f, 0f);
+        wall.GetComponent<PlaySFXOnCollide>().sfx = new SFXInfo { sfx = thud };
+        wall.SetActive(true);
+        var ball = MotionTests.Make("Ball", typeof(CircleCollider2D), typeof(Rigidbody2D));
+        ball.GetComponent<Rigidbody2D>().gravityScale = 0f;
+        ball.GetComponent<Rigidbody2D>().linearVelocity = new Vector2(6f, 0f);
+        ball.SetActive(true);
+        Assert.True(Player.Until(() => RuntimeManager.Instances.Any(i => i.ev.Guid == thud.Guid), 60));
+        Latest(thud).getVolume(out volume);
+        Latest(thud).get3DAttributes(out at);
+        Assert.Equal((3f, 0.375f), (at.position.x, volume)); // 6 of 0..12 units a second: halfway from 0.25 to 0.5
+        Assert.Empty(Player.Exceptions);
+    }
+
     internal static EventReference Event(string path) => new EventReference { Guid = RuntimeManager.PathToGUID(path), Path = path };
 
     /// <summary>A MIDI file of one header (format 1, 480 ticks a quarter) and the given tracks' event bytes.</summary>
