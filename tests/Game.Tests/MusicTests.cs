@@ -219,6 +219,46 @@ public class MusicTests
         Assert.Empty(Player.Exceptions);
     }
 
+    [Fact]
+    public void ALoopPausesWithTheGameAndASpinnerTicksAndPitchesItWithItsSpin()
+    {
+        Singleton s = FirstScene.Build();
+        EventReference hum = Event("event:/SFX/Hum"), tick = Event("event:/SFX/Tick");
+        var spinner = MotionTests.Make("Spinner", typeof(Rigidbody2D), typeof(SFXLooper), typeof(AngularVelocityFX));
+        var body = spinner.GetComponent<Rigidbody2D>();
+        body.gravityScale = 0f;
+        body.angularVelocity = 360f; // half of 720: 4 ticks a second, pitch halfway from 0.9 to 1.2
+        spinner.GetComponent<SFXLooper>().sfxInfo = new SFXInfo { sfx = hum, vol = 0.3f };
+        var fx = spinner.GetComponent<AngularVelocityFX>();
+        fx.sfx = new SFXInfo { sfx = tick };
+        fx.looper = spinner.GetComponent<SFXLooper>();
+        fx.velocitySmoothing = 0f;
+        spinner.SetActive(true);
+        FMOD.Studio.EventInstance loop = Latest(hum);
+        int Ticks() => RuntimeManager.Instances.Count(i => i.ev.Guid == tick.Guid);
+        float Timeline() { loop.getTimelinePosition(out int ms); return ms / 1000f; }
+
+        Player.Seconds(2f);
+        Assert.InRange(Ticks(), 7, 8);
+        Assert.Equal(2.1f, Timeline(), 0.02f); // played at pitch 1.05
+
+        s.pauseManager.SetPaused(true);
+        Player.Seconds(1f);
+        loop.getPaused(out bool paused);
+        Assert.True(paused);
+        Assert.Equal(2.1f, Timeline(), 0.02f);
+        Assert.InRange(Ticks(), 7, 8);
+        s.pauseManager.SetPaused(false);
+        Player.Seconds(1f);
+        loop.getPaused(out paused);
+        Assert.False(paused);
+        Assert.Equal(3.15f, Timeline(), 0.02f);
+
+        spinner.SetActive(false);
+        Assert.False(loop.isValid()); // stopped and released
+        Assert.Empty(Player.Exceptions);
+    }
+
     internal static EventReference Event(string path) => new EventReference { Guid = RuntimeManager.PathToGUID(path), Path = path };
 
     /// <summary>A MIDI file of one header (format 1, 480 ticks a quarter) and the given tracks' event bytes.</summary>
