@@ -259,6 +259,47 @@ public class MusicTests
         Assert.Empty(Player.Exceptions);
     }
 
+    [Fact]
+    public void AtNightTheDJWalksInWithDancersPlaysTheirSongInDanceModeAndLeavesAtItsEnd()
+    {
+        Singleton s = FirstScene.Build();
+        s.overworldManager.SetCurrentScene(new GameObject("Club").AddComponent<OverworldScene>());
+        TimeOfDayManager clock = s.timeOfDayManager;
+        (clock.useTimeOfDay, clock.autoAdvanceTimeOfDay, clock.secondsPerDay, clock.timeOfDayHour) = (true, true, 24f, 19.5f); // an hour a second
+        EventReference club = Event("event:/Music/Club"), set = Event("event:/Music/DJSet");
+        var npc = Player.Prefab("NPC", typeof(UnityEngine.AI.NavMeshAgent), typeof(OverworldNPC));
+        var npcData = ScriptableObject.CreateInstance<PooledObjectData>();
+        npcData.prefab = npc;
+        s.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = npcData, amountToPool = 3 });
+
+        var dj = MotionTests.Make("DJ booth", typeof(DJSpawner));
+        var spawner = dj.GetComponent<DJSpawner>();
+        Transform Spot(float x, float y) { var t = new GameObject("Spot").transform; t.position = new Vector3(x, y, 0f); return t; }
+        (spawner.djSpawnTransform, spawner.djPlayTransform, spawner.dancerSpawnTransform, spawner.dancerTargetCenter) = (Spot(0f, 0f), Spot(4f, 0f), Spot(0f, -2f), Spot(4f, -3f));
+        spawner.npcPooledObject = npcData;
+        spawner.defaultMusic = club;
+        spawner.availableDJs.Add(new DJSpawner.DJInfo { musicEvent = set, djName = "Kale" });
+        spawner.availableDancers.AddRange(new[] { new DJSpawner.DancerInfo(), new DJSpawner.DancerInfo(), new DJSpawner.DancerInfo() });
+        spawner.maxDancers = 2;
+        dj.SetActive(true);
+        OverworldNPC[] People() => Object.FindObjectsByType<OverworldNPC>(FindObjectsSortMode.None);
+
+        Player.Seconds(0.4f);
+        Assert.Empty(People());
+        Assert.True(Player.Until(() => People().Length == 3, 30)); // at 20:00, the DJ and two dancers
+        Assert.True(Player.Until(() => s.musicManager.GetCurrentEvent().Guid == set.Guid, 120)); // the DJ reached the decks
+        Assert.True(s.musicManager.IsInDanceMode);
+        Assert.True(Vector2.Distance(People()[0].transform.position, spawner.djPlayTransform.position) <= spawner.arrivalThreshold);
+        Player.Seconds(1f);
+        Assert.All(People().Skip(1), d => Assert.True(Mathf.Abs(d.transform.position.x - 4f) <= 2.1f && Mathf.Abs(d.transform.position.y + 3f) <= 1.1f)); // on the floor
+
+        Assert.True(Player.Until(() => s.musicManager.GetCurrentEvent().Guid == club.Guid, 7 * 60)); // 2:00
+        Assert.False(s.musicManager.IsInDanceMode);
+        Player.Seconds(2.1f);
+        Assert.Empty(People());
+        Assert.Empty(Player.Exceptions);
+    }
+
     internal static EventReference Event(string path) => new EventReference { Guid = RuntimeManager.PathToGUID(path), Path = path };
 
     /// <summary>A MIDI file of one header (format 1, 480 ticks a quarter) and the given tracks' event bytes.</summary>
