@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -7,8 +8,9 @@ using UnityEngine.SceneManagement;
 /// The run in progress: the RunData and biome the player is in, the map point being played, and the scene shown.
 /// StartNewRun begins a run (RunStartEvent) and loads its first scene; GoToSceneExclusive replaces the shown scene
 /// (SceneChangedEvent when asked, SceneFinishedLoadingEvent once its objects exist); FinishRun ends the run with its
-/// results (RunFinishedEvent, then RunEndedEvent). ChangeBiome tells the biome-dependent objects through
-/// BiomeChangedEvent.
+/// results (RunFinishedEvent, then RunEndedEvent). Between, the run goes from its map (GoToMap) to a map point's
+/// game scene and back, one map layer at a time, and the last layer left wins it. ChangeBiome tells the
+/// biome-dependent objects through BiomeChangedEvent.
 /// </summary>
 public class RunManager : MonoBehaviour
 {
@@ -54,6 +56,12 @@ public class RunManager : MonoBehaviour
     public RunData currentRunData;
     public MapPoint currentMapPoint;
     public string mapSceneName = "Map";
+    [Tooltip("The scene that plays a map point's round or boss.")]
+    public string gameSceneName = "Game";
+    [Tooltip("The panel shown when a run is won, if its RunData shows the run-complete screen.")]
+    public string runCompletePanelName = "RunComplete";
+    /// <summary>The run's map layers, generated when its map is first shown; the run ends when the last is left.</summary>
+    public List<MapBlueprint.MapLayer> currentMapLayers;
     public string currentSceneName;
 
     bool inRun;
@@ -83,6 +91,7 @@ public class RunManager : MonoBehaviour
     {
         currentRunData = runData;
         currentMapPoint = null;
+        currentMapLayers = null;
         inRun = true;
         highestRoundScore = totalBonkValue = 0;
         PlayerStats stats = Singleton.Instance != null ? Singleton.Instance.playerStats : null;
@@ -125,11 +134,26 @@ public class RunManager : MonoBehaviour
         MapPointEnteredEvent?.Invoke(mapPoint);
     }
 
+    /// <summary>
+    /// Leaves the map point played: the run moves on to the next map layer (paying its metacurrency every
+    /// metacurrencyLayerPeriod layers) and goes back to the map, or is won once the last layer is left.
+    /// </summary>
     public void ExitMapPoint()
     {
         MapPoint exited = currentMapPoint;
         currentMapPoint = null;
         MapPointExitedEvent?.Invoke(exited);
+        if (!inRun) return;
+        PlayerStats stats = Singleton.Instance.playerStats;
+        int layersCleared = stats.currentMapLayer + 1;
+        if (currentRunData != null && currentRunData.metacurrencyLayerPeriod > 0 && layersCleared % currentRunData.metacurrencyLayerPeriod == 0)
+            Singleton.Instance.metacurrencyManager.Add(currentRunData.metacurrencyType, 1);
+        if (currentMapLayers != null && layersCleared >= currentMapLayers.Count) FinishRun(true);
+        else
+        {
+            stats.currentMapLayer = layersCleared;
+            GoToMap();
+        }
     }
 
     /// <summary>Ends the run in progress with its results; does nothing outside a run.</summary>
@@ -160,6 +184,8 @@ public class RunManager : MonoBehaviour
                 rcp.difficulty != null ? rcp.difficulty.difficultyLevel : 0,
                 chaos != null ? chaos.equippedChaosCabbages.ConvertAll(c => c.dataName) : null, (float)rcp.runTime, totalBonkValue, rcp.demoMode, twitch != null && twitch.IsEnabled);
         }
+        if (success && currentRunData != null && currentRunData.showRunCompleteScreen && Singleton.Instance.menuManager != null)
+            Singleton.Instance.menuManager.ShowPanel(runCompletePanelName);
         RunFinishedEvent?.Invoke(rcp);
         RunEndedEvent?.Invoke();
     }
