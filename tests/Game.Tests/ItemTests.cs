@@ -63,15 +63,16 @@ public class ItemTests
     {
         var board = new ItemBoard();
         Item prefab = ItemBoard.ItemPrefab("Gift", new ThisItemSpawnedTrigger());
+        prefab.gameObject.AddComponent<BoxCollider2D>();
         ItemSlot shop = new GameObject("Shop slot").AddComponent<ItemSlot>();
         shop.isEventSlot = true;
         Item item = board.items.GenerateItemWithWrapper(prefab, Vector2.zero);
         board.items.AddItemToSlot(item, shop);
         Assert.Equal(0, board.Coins);
 
-        Assert.True(board.items.TryMoveItem(item, board.items.itemSlots[2]));
+        ItemBoard.Press(item);
         Assert.Equal(5, board.Coins);
-        Assert.Same(item, board.items.GetItemInSlot(2));
+        Assert.Same(item, board.items.GetItemInSlot(0));
     }
 
     [Fact]
@@ -123,6 +124,38 @@ public class ItemTests
         board.Fire();
         Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
         Assert.Equal(5, board.Coins);
+    }
+
+    [Fact]
+    public void PlayerHasItemsConditionBranchesOnHowManyItemsOfItsKindThePlayerHas()
+    {
+        var board = new ItemBoard();
+        board.Give(ItemBoard.ItemPrefab("Clover", null), 0);
+        board.Give(ItemBoard.ItemPrefab("Horseshoe", null), 1);
+        var perkSlot = new GameObject("PerkSlot").AddComponent<ItemSlot>();
+        perkSlot.allowedTypes = ItemSlot.AllowedTypes.perkOnly;
+        board.items.perkSlots.Add(perkSlot);
+        Item perk = ItemBoard.ItemPrefab("Feather", null);
+        perk.itemType = Item.ItemType.Perk;
+        board.items.AddItemToSlot(board.items.GenerateItemWithWrapper(perk, Vector2.zero), perkSlot);
+
+        bool Branch(ItemSlot.AllowedTypes kind, int quantity)
+        {
+            double before = board.Coins;
+            board.singleton.dialogueManager.PlayDialogueTask(new BranchDialogueTask
+            {
+                conditions = new System.Collections.Generic.List<DialogueCondition> { new PlayerHasItemsCondition { allowedTypes = kind, quantity = quantity } },
+                trueTask = new AddCoinsDialogueTask { coinAmount = 1 },
+                falseTask = new AddCoinsDialogueTask { coinAmount = 0 },
+            }, false);
+            Player.Seconds(1.5f);
+            return board.Coins > before;
+        }
+        Assert.True(Branch(ItemSlot.AllowedTypes.itemOnly, 2));
+        Assert.False(Branch(ItemSlot.AllowedTypes.itemOnly, 3));
+        Assert.True(Branch(ItemSlot.AllowedTypes.perkOnly, 1));
+        Assert.False(Branch(ItemSlot.AllowedTypes.perkOnly, 2));
+        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -196,7 +229,7 @@ public class ItemTests
         Player.Seconds(0.5f);
         board.Fire();
         Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
-        float left = ((TimeElapsedTrigger)boss.triggers[0]).TimeRemaining;
+        float left = float.Parse(boss.extraText); // the countdown shown on the item
         Assert.InRange(left, 1f, 3.6f);
         Assert.Equal(0, board.Coins);
         Tracer tracer = Player.Live<Tracer>(true).Single(t => t.transform.position == boss.transform.position);
@@ -231,21 +264,26 @@ public class ItemTests
         var board = new ItemBoard();
         board.singleton.playerStats.coins = 4;
         ItemSlot shop = new GameObject("Shop slot").AddComponent<ItemSlot>();
-        Item item = board.items.GenerateItemWithWrapper(ItemBoard.ItemPrefab("Lamp", null), Vector2.zero);
+        Item prefab = ItemBoard.ItemPrefab("Lamp", null);
+        prefab.gameObject.AddComponent<BoxCollider2D>();
+        Item item = board.items.GenerateItemWithWrapper(prefab, Vector2.zero);
         item.purchasable = true;
         item.price = 3;
         board.items.AddItemToSlot(item, shop);
+        board.items.itemSlots[2].allowedTypes = ItemSlot.AllowedTypes.weaponOnly;
         Item bought = null;
         System.Action<Item> purchased = i => bought = i;
         ItemManager.ItemPurchasedEvent += purchased;
         try
         {
+            Assert.False(board.items.TryMoveItem(item, board.items.itemSlots[2])); // a slot that refuses it costs nothing
+            Assert.True(item.purchasable && bought == null && board.Coins == 4);
             board.items.SetSlotUntouchable(0, true);
-            Assert.False(board.items.TryMoveItem(item, board.items.itemSlots[0]));
-            Assert.True(board.items.TryMoveItem(item, board.items.itemSlots[1]));
+            ItemBoard.Press(item);
         }
         finally { ItemManager.ItemPurchasedEvent -= purchased; }
         Assert.Same(item, bought);
+        Assert.Same(item, board.items.GetItemInSlot(1));
         Assert.Equal(1, board.Coins);
         Assert.False(board.items.TryMoveItem(item, board.items.itemSlots[0]));
         Assert.Null(shop.currentItem);
@@ -293,6 +331,9 @@ public class ItemTests
         board.Fire();
         Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
         Assert.Equal(5, board.Coins);
+
+        board.singleton.runManager.StartNewRun(ScriptableObject.CreateInstance<RunData>(), null);
+        Assert.Equal(0, board.singleton.itemGraveyard.GetNonConsumableItemCount()); // a new run's graveyard is empty
     }
     [Fact]
     public void AvatarBonkedTriggerTurnsOnAvatarCollidersAndFiresWhenTheBallBonksOne()
@@ -332,6 +373,8 @@ public class ItemTests
         });
         Item calendar = board.items.GetItemInSlot(1);
         Assert.Equal("<color=red>X</color>", calendar.extraText);
+        Player.Frames(30);
+        Assert.Equal(0, calendar.itemWrapper.extraTextFeel.PlayCount); // the countdown's refresh plays no feel
 
         board.Fire();
         Assert.Equal("30.0", calendar.extraText);
@@ -393,38 +436,12 @@ public class ItemTests
         // A chart with one tap (MIDI note 60) at 2.0 s: 480 ticks a quarter at 120 BPM, so tick 1920.
         byte[] midi = { 0x4D, 0x54, 0x68, 0x64, 0, 0, 0, 6, 0, 0, 0, 1, 0x01, 0xE0,
                         0x4D, 0x54, 0x72, 0x6B, 0, 0, 0, 13, 0x8F, 0x00, 0x90, 60, 100, 0x78, 0x80, 60, 0, 0, 0xFF, 0x2F, 0 };
-        string dir = System.IO.Directory.CreateTempSubdirectory("rhythm").FullName;
-        System.IO.File.WriteAllBytes(System.IO.Path.Combine(dir, "chart.mid"), midi);
-        System.Environment.SetEnvironmentVariable("UNITY_STANDIN_RESOURCES", dir);
-        var song = new FMODUnity.EventReference { Guid = FMODUnity.RuntimeManager.PathToGUID("event:/Music/Rhythm"), Path = "event:/Music/Rhythm" };
-        var database = ScriptableObject.CreateInstance<RhythmDatabase>();
-        database.entries.Add(new RhythmInfo { fmodEvent = song, midiFiles = { Resources.Load<TextAsset>("chart") } });
-        System.Environment.SetEnvironmentVariable("UNITY_STANDIN_RESOURCES", null);
-
-        Cabbage cabbage = null;
         Item drum = null, bell = null;
-        var board = new ItemBoard(b =>
+        var board = MusicTests.RhythmBoard(midi, MusicTests.Event("event:/Music/Rhythm"), out Cabbage cabbage, b =>
         {
-            b.gsm.floorY = -100f;
-            b.singleton.boundsManager.playBoundsMargin = new Vector2(4f, 100f);
-            Item metronome = ItemBoard.ItemPrefab("Metronome", new AimStateEnteredTrigger());
-            metronome.effects.Clear();
-            metronome.effects.Add(new RhythmModeEffect { rhythmDatabase = database, hitTargetPrefab = b.Pooled(Player.Prefab("Hit target", typeof(LineRenderer), typeof(RhythmHitTarget))) });
-            b.Give(metronome, 0);
             drum = b.Give(ItemBoard.ItemPrefab("Drum", new RhythmJudgmentTrigger { minimumJudgmentRequired = JudgmentSettings.JudgmentEnum.perfect }, 100), 1);
             bell = b.Give(ItemBoard.ItemPrefab("Bell", new RhythmJudgmentTrigger { minimumJudgmentRequired = JudgmentSettings.JudgmentEnum.good }), 2);
-            var go = new GameObject("Cabbage");
-            go.SetActive(false);
-            go.transform.position = new Vector3(3f, -3f, 0f);
-            go.AddComponent<CircleCollider2D>().isTrigger = true;
-            cabbage = go.AddComponent<Cabbage>();
-            go.SetActive(true);
-            RhythmConductor conductor = b.singleton.rhythmConductor;
-            foreach (JudgmentSettings j in new[] { conductor.perfect, conductor.great, conductor.good, conductor.miss })
-                j.judgmentNameSingular = new UnityEngine.Localization.LocalizedString(); // as the Inspector leaves an unset name
-            b.singleton.musicManager.ChangeMusic(song);
         });
-        board.gsm.AddActiveCabbage(cabbage);
         board.Fire();
         RhythmHitTarget target = null;
         Assert.True(Player.Until(() => (target = Object.FindFirstObjectByType<RhythmHitTarget>()) != null, 300));
@@ -438,9 +455,8 @@ public class ItemTests
         Assert.True(GameStateMachine.IsInBounceState());
         Assert.Equal(2.0, cabbage.points); // bonked with the great judgment's power
         Assert.Equal(0, drum.timesTriggered); // great is worse than its perfect minimum
-        // Not pinned to 1: ProcessClicks and the target's ResolveHit both pass one hit to OnHitJudged.
-        Assert.True(bell.timesTriggered > 0);
-        Assert.Equal(5.0 * bell.timesTriggered, board.Coins);
+        Assert.Equal(1, bell.timesTriggered); // once for the one hit
+        Assert.Equal(5.0, board.Coins);
         Assert.Empty(Player.Exceptions);
     }
 }
