@@ -242,7 +242,7 @@ public class EffectTests : System.IDisposable
     {
         var board = new ItemBoard(b => b.items.randomTriggers.Add(new AimStateEnteredTrigger()));
         Item mask = board.Give(Prefab("Mask", new ThisItemSpawnedTrigger(), new MakeItemMysteriousEffect()), 0);
-        Assert.Equal("???", mask.GetTitleText());
+        Assert.True(mask.isMysterious);
 
         Item dice = Prefab("Dice gun", new ThisItemSpawnedTrigger(), new RandomizeItemTriggerEffect { randomizeSelf = true });
         dice.itemType = Item.ItemType.Weapon;
