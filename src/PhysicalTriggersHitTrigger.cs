@@ -56,12 +56,7 @@ public class PhysicalTriggersHitTrigger : Trigger
         _count++;
         if (_count >= requiredHits)
         {
-            owningItem?.TryTriggerItem(new TriggerContext
-            {
-                ball = rb != null ? rb.GetComponent<Ball>() : null,
-                point = rb != null ? rb.position : (Vector2)hoop.transform.position,
-                collidedObject = hoop.gameObject
-            });
+            owningItem?.TryTriggerItem(new TriggerContext { ball = rb.GetComponent<Ball>(), point = rb.position, collidedObject = hoop.gameObject });
             // Without the reset the count stays at or above requiredHits, so with 3 required the
             // item fires on the 3rd hit and on every hit after it.
             if (resetAfterTrigger) _count = 0;
