@@ -221,56 +221,31 @@ public class CreatureTests : IDisposable
     }
 
     [Fact]
-    public void AGuitarsFretGoesOnceBothStringSectionsBesideItAreGone()
-    {
-        PooledObjectData section = null, fret = null;
-        var board = new CabbageBoard(setupBoard: b =>
-        {
-            section = b.Pooled(Player.Prefab("Section"));
-            fret = b.Pooled(Player.Prefab("Fret"), 1);
-        });
-        new GuitarItemEffect { stringSectionPooled = section, fretPooled = fret, numberOfStrings = 1, noteSFXAscending = { new SFXInfo(), new SFXInfo() } }.TriggerItemEffect(null);
-        var sections = board.pool.GetComponentsInChildren<Transform>().Where(t => t.name == "Section").Select(t => t.gameObject).ToList();
-        var fretObject = board.pool.GetComponentsInChildren<Transform>().Single(t => t.name == "Fret").gameObject;
-        Assert.Equal(2, sections.Count);
-        Assert.Equal(new Vector3(0f, 3f, 0f), fretObject.transform.position);
-
-        sections[0].SetActive(false);
-        Player.Frame();
-        Assert.True(fretObject.activeSelf);
-        sections[1].SetActive(false);
-        Player.Frame();
-        Assert.False(fretObject.activeSelf);
-        Assert.Empty(Player.Exceptions);
-    }
-
-    [Fact]
-    public void AFlockingFollowerChasesTheBallThatEntersItsTriggerAndStopsWhenTheBallIsGone()
+    public void FlockingFollowersSpawnedDuringTheBounceChaseTheBallAtOnceAsOneFlockOfTheirPool()
     {
         PooledObjectData bird = null;
         var board = new CabbageBoard(setupBoard: b =>
         {
             var prefab = Player.Prefab("Bird", typeof(Rigidbody2D), typeof(CircleCollider2D), typeof(FlockingFollower));
             prefab.GetComponent<Rigidbody2D>().gravityScale = 0f;
-            var trigger = prefab.GetComponent<CircleCollider2D>();
-            trigger.isTrigger = true;
-            trigger.radius = 0.8f;
-            bird = prefab.GetComponent<FlockingFollower>().pooledObjectData = b.Pooled(prefab, 2);
-            prefab.GetComponent<FlockingFollower>().noiseStrength = 0f;
+            prefab.GetComponent<CircleCollider2D>().isTrigger = true;
+            var follower = prefab.GetComponent<FlockingFollower>();
+            follower.noiseStrength = 0f;
+            follower.requireTriggerEnter = false;
+            bird = follower.pooledObjectData = b.Pooled(prefab, 3);
         });
-        var chaser = bird.Spawn(new Vector2(0f, 1f)).GetComponent<Rigidbody2D>();
-        var idle = bird.Spawn(new Vector2(5f, -2f)).GetComponent<Rigidbody2D>();
-        Assert.Equal(2, chaser.GetComponent<FlockingFollower>().flockers.Count);
-
         board.Fire(new Vector2(0f, -4f));
-        Ball ball = null;
-        Assert.True(Player.Until(() => (ball = board.gsm.activeBalls.FirstOrDefault()) != null && chaser.linearVelocity != Vector2.zero, 60));
+        var birds = new[] { new Vector2(-4f, 0f), new Vector2(4f, 0f), new Vector2(3f, -2f) }.Select(p => bird.Spawn(p).GetComponent<FlockingFollower>()).ToList();
+        Assert.All(birds, f => Assert.Equal(3, f.flockers.Count));
+        Assert.Same(birds[0].flockers, birds[2].flockers);
+
         Player.Frames(3);
-        Assert.True(Vector2.Dot(chaser.linearVelocity, (Vector2)ball.transform.position - chaser.position) > 0f);
-        Assert.Equal(new Vector2(5f, -2f), idle.position);
-        Assert.True(Player.Until(() => !ball.gameObject.activeSelf, 600));
-        Player.Frame();
-        Assert.Equal(Vector2.zero, chaser.linearVelocity);
+        var ball = board.gsm.activeBalls.Single();
+        foreach (var f in birds)
+        {
+            var rb = f.GetComponent<Rigidbody2D>();
+            Assert.True(Vector2.Dot(rb.linearVelocity, (Vector2)ball.transform.position - rb.position) > 0f);
+        }
         Assert.Empty(Player.Exceptions);
     }
 

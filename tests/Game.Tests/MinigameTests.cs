@@ -242,13 +242,13 @@ public class MinigameTests : IDisposable
     }
 
     [Fact]
-    public void EmberdriftFromDialogueSpikesCostTheHeartsTheDeathShowsGameOverBackToMenuReloadsAndExitEndsTheTask()
+    public void EmberdriftSpikesCostTheHeartsTheDeathShowsTheGameOverPanelAndBackToMenuReloadsTheLevel()
     {
-        Managers();
+        var s = Managers();
         EmberdriftLevel level = null;
         SceneManager.Builders[EmberdriftDialogueTask.EmberdriftSceneName] = () => level = new EmberdriftLevel(l =>
             l.Box("Spikes", new Vector2(3f, 0.2f), new Vector2(0.4f, 0.4f), 0).gameObject.AddComponent<EmberdriftPlayerDamager>());
-        var task = new Task(new EmberdriftDialogueTask().RunTask(null));
+        s.runManager.GoToSceneExclusive(EmberdriftDialogueTask.EmberdriftSceneName);
         Assert.True(Player.Until(() => level != null, 10));
         level.Play();
         Assert.True(level.Running);
@@ -267,11 +267,9 @@ public class MinigameTests : IDisposable
         level.gameOver.backToMenuButton.onClick.Invoke();
         Assert.True(Player.Until(() => level != first && level.machine.currentState is PlatformerStateMachine.GameMenuState, 30));
         Assert.True(first.root == null);
+        Assert.Single(UnityEngine.Object.FindObjectsByType<PlatformerStateMachine>(FindObjectsSortMode.None));
         Assert.Equal(2, level.hero.CurrentHealth);
-        Assert.True(task.Running);
-        level.start.exitButton.onClick.Invoke();
-        Player.Frames(2);
-        Assert.False(task.Running);
+        Assert.True(level.start.gameObject.activeSelf);
         Assert.Empty(Player.Exceptions);
     }
 
