@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FMODUnity;
 using MoreMountains.Feedbacks;
 using TMPro;
 using UnityEngine;
