@@ -485,8 +485,8 @@ public class ChatterManager : MonoBehaviour
         if (string.IsNullOrWhiteSpace(username)) return false;
         username = username.Trim();
 
-        // Find/insert
-        if (!_byName.TryGetValue(username, out var ci))
+        // Find/insert (chatters injected from outside the roster are in the list only)
+        if (!_byName.TryGetValue(username, out var ci) && !TryGetChatter(username, out ci))
         {
             // An unknown name is added as a new chatter before receiving the crown.
             ci = new ChatterInfo

@@ -434,6 +434,8 @@ public class MinigameTests : IDisposable
             Assert.Same(leader.chatterInfo, won);
             Assert.True(Player.Until(() => notice.text.Contains(won.username + " wins!"), 60));
             Assert.True(Player.Until(() => leader.crown.activeSelf, 120));
+            Assert.Same(won, s.chatterManager.GetCurrentCrowned());
+            Assert.Equal(marbles.Count, s.chatterManager.chatters.Count);
             Assert.All(marbles.Where(m => m != leader), m => Assert.False(m.gameObject.activeSelf));
 
             Assert.True(Player.Until(() => box.dialogueText.text == "Well raced, " + won.username + "!", 300));
