@@ -181,9 +181,12 @@ public class CreatureTests : IDisposable
     [Fact]
     public void CongaNetHoldsTheCabbagesOnSpringsWithoutScoringUntilTheOrderedTargetIsHit()
     {
-        PooledObjectData target = null;
-        var board = new CabbageBoard(setupBoard: b => target = b.Pooled(Player.Prefab("Target", typeof(CircleCollider2D), typeof(OrderedBonkable)), 1));
-        var cabbages = new[] { board.SpawnCabbage(new Vector2(-3f, 1f)), board.SpawnCabbage(new Vector2(3f, 1f)) };
+        var board = new ItemBoard(b => b.Give(EffectTests.Prefab("Maracas", new AimStateEnteredTrigger(), new OrderedBonkSequenceEffect
+        {
+            orderedBonkablePooled = b.Pooled(Player.Prefab("Target", typeof(CircleCollider2D), typeof(OrderedBonkable))), legacyFallbackCount = 1, radius = 0f, centerOverride = new GameObject("Centre").transform
+        }), 0));
+        var cabbages = new[] { EffectObjectTests.CabbageAt(board, new Vector2(-3f, 1f)), EffectObjectTests.CabbageAt(board, new Vector2(3f, 1f)) };
+        foreach (var c in cabbages) c.gameObject.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
         var net = new GameObject("Net");
         net.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
         net.transform.position = new Vector3(0f, 3f, 0f);
@@ -204,15 +207,8 @@ public class CreatureTests : IDisposable
             Assert.False(c.col.enabled);
         }
 
-        var sequence = new OrderedBonkSequenceEffect { orderedBonkablePooled = target, legacyFallbackCount = 1, radius = 0f, centerOverride = new GameObject("Centre").transform };
-        sequence.InitializeItemEffect();
-        sequence.TriggerItemEffect(null);
-        try
-        {
-            board.Fire(new Vector2(0f, 0f));
-            Assert.True(Player.Until(() => board.gsm.allowPointScoring, 120));
-        }
-        finally { sequence.DestroyItemEffect(); }
+        board.Fire();
+        Assert.True(Player.Until(() => board.gsm.allowPointScoring, 120));
         Player.Frame();
         Assert.False(net.activeSelf);
         Assert.All(cabbages, c => Assert.Null(c.GetComponent<SpringJoint2D>()));

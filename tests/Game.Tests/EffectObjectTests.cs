@@ -223,7 +223,7 @@ public class EffectObjectTests : System.IDisposable
     }
 
     /// <summary>A cabbage (trigger circle of radius 0.3) at pos, on the board's list of active cabbages.</summary>
-    static Cabbage CabbageAt(ItemBoard board, Vector2 pos)
+    internal static Cabbage CabbageAt(ItemBoard board, Vector2 pos)
     {
         var go = new GameObject("Cabbage");
         go.SetActive(false);
