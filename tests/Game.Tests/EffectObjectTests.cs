@@ -335,7 +335,6 @@ public class EffectObjectTests : System.IDisposable
         LaserSwitcher switcher = go.AddComponent<LaserSwitcher>();
         switcher.laser = Object.Instantiate(Laser(5), go.transform).GetComponent<Laser2D>();
         go.SetActive(true);
-        switcher.OnSpawn();
         Cabbage left = CabbageAt(board, new Vector2(-3f, 0f)), right = CabbageAt(board, new Vector2(3f, 0f));
 
         board.Fire();
