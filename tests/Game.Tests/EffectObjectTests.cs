@@ -288,7 +288,7 @@ public class EffectObjectTests : System.IDisposable
         });
         Cabbage cabbage = CabbageAt(board, new Vector2(3f, 0f));
         board.Fire();
-        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        EffectTests.UntilAim(board);
         Assert.Equal(20d, cabbage.points);
         LineRenderer bolt = Player.Live<LightningStrike>().First().GetComponent<LineRenderer>();
         Assert.Equal((new Vector3(3f, 5f, 0f), new Vector3(3f, -5f, 0f)), (bolt.GetPosition(0), bolt.GetPosition(1)));
@@ -320,7 +320,7 @@ public class EffectObjectTests : System.IDisposable
         Assert.Equal((4d, 0d), (left.points, right.points));
 
         board.Fire();
-        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        EffectTests.UntilAim(board);
         Player.Seconds(0.4f);
         Assert.Equal(4d, right.points);
     }
@@ -340,7 +340,7 @@ public class EffectObjectTests : System.IDisposable
         board.Fire();
         Player.Seconds(0.5f);
         Assert.Equal((5d, 0d), (left.points, right.points));
-        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        EffectTests.UntilAim(board);
         board.Fire();
         Player.Seconds(0.5f);
         Assert.Equal((5d, 5d), (left.points, right.points));
@@ -513,7 +513,7 @@ public class EffectObjectTests : System.IDisposable
     [Fact]
     public void GuitarLaysItsStringsWithAscendingNotesAndFretsAndPluckedSectionsGoWithTheirFret()
     {
-        var notes = new[] { "C", "E", "G" }.Select(n => new SFXInfo { sfx = new FMODUnity.EventReference { Guid = FMODUnity.RuntimeManager.PathToGUID("event:/Note/" + n), Path = "event:/Note/" + n } }).ToList();
+        var notes = new[] { "C", "E", "G" }.Select(n => new SFXInfo { sfx = MusicTests.Event("event:/Note/" + n) }).ToList();
         var board = new ItemBoard(b =>
         {
             var section = Player.Prefab("String", typeof(BoxCollider2D), typeof(BonkableExploder));

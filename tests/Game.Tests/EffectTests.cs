@@ -20,7 +20,7 @@ public class EffectTests : System.IDisposable
         return item;
     }
 
-    static void UntilAim(ItemBoard board) => Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+    internal static void UntilAim(ItemBoard board) => Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
 
     [Fact]
     public void CoinItemsGainUpToTheCapAndLoseDownToZeroWithAHeart()
@@ -396,7 +396,7 @@ public class EffectTests : System.IDisposable
             System.IO.File.WriteAllBytes(System.IO.Path.Combine(dir, name + ".mid"), new byte[] { 0x4D, 0x54, 0x68, 0x64, 0, 0, 0, 6, 0, 0, 0, 1, 0x01, 0xE0,
                 0x4D, 0x54, 0x72, 0x6B, 0, 0, 0, 13, b1, b2, 0x90, 60, 100, 0x78, 0x80, 60, 0, 0, 0xFF, 0x2F, 0 });
         System.Environment.SetEnvironmentVariable("UNITY_STANDIN_RESOURCES", dir);
-        var song = new FMODUnity.EventReference { Guid = FMODUnity.RuntimeManager.PathToGUID("event:/Music/Rhythm"), Path = "event:/Music/Rhythm" };
+        var song = MusicTests.Event("event:/Music/Rhythm");
         var database = ScriptableObject.CreateInstance<RhythmDatabase>();
         database.entries.Add(new RhythmInfo { fmodEvent = song, midiFiles = { Resources.Load<TextAsset>("easy"), Resources.Load<TextAsset>("hard") } });
         System.Environment.SetEnvironmentVariable("UNITY_STANDIN_RESOURCES", null);
