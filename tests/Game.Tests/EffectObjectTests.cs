@@ -109,10 +109,8 @@ public class EffectObjectTests : System.IDisposable
     [Fact]
     public void BowTurnsEachBallIntoAnArrowFlyingAtTheCursorUntilItsTimeIsUp()
     {
-        PooledObjectData arrow = null;
-        var board = WeaponBoard(new Weapon_Bow_ItemEffect { arrowSpeed = 10f, duration = 0.5f, bonkValue = 2, releaseSFX = new SFXInfo() },
-            b => { arrow = b.Pooled(Player.Prefab("Arrow", typeof(Bonker))); b.singleton.playerStats.weaponPowerMult = 1.5; });
-        ((Weapon_Bow_ItemEffect)board.items.GetItemInSlot(0).effects[0]).arrowPrefab = arrow;
+        var bow = new Weapon_Bow_ItemEffect { arrowSpeed = 10f, duration = 0.5f, bonkValue = 2, releaseSFX = new SFXInfo() };
+        var board = WeaponBoard(bow, b => { bow.arrowPrefab = b.Pooled(Player.Prefab("Arrow", typeof(Bonker))); b.singleton.playerStats.weaponPowerMult = 1.5; });
         Ball ball = WeaponFire(board, new Vector2(100f, 4f));
         Bonker tip = ball.GetComponentInChildren<Bonker>();
         Assert.Equal(3d, tip.bonkValue);
@@ -132,10 +130,8 @@ public class EffectObjectTests : System.IDisposable
     [Fact]
     public void PaperAirplaneTowsTheBallTowardTheCursorThenGlidesAndLetsItGo()
     {
-        PooledObjectData plane = null;
-        var board = WeaponBoard(new Weapon_PaperAirplane_ItemEffect { launchVelocity = 8f, glideDuration = 0.3f, modifiers = new() },
-            b => plane = b.Pooled(Player.Prefab("Plane", typeof(Rigidbody2D), typeof(PaperAirplane))));
-        ((Weapon_PaperAirplane_ItemEffect)board.items.GetItemInSlot(0).effects[0]).airplanePrefab = plane;
+        var plane = new Weapon_PaperAirplane_ItemEffect { launchVelocity = 8f, glideDuration = 0.3f, modifiers = new() };
+        var board = WeaponBoard(plane, b => plane.airplanePrefab = b.Pooled(Player.Prefab("Plane", typeof(Rigidbody2D), typeof(PaperAirplane))));
         Ball ball = WeaponFire(board, new Vector2(6f, 4f));
         PaperAirplane airplane = Player.Live<PaperAirplane>().Single();
         Assert.True(PaperAirplane.IsBallCarried(ball));
@@ -182,10 +178,8 @@ public class EffectObjectTests : System.IDisposable
     [Fact]
     public void ShadowPuppetMirrorsEachBallAcrossTheMiddleForItsLifetime()
     {
-        PooledObjectData shadow = null;
-        var board = WeaponBoard(new Weapon_ShadowPuppet_ItemEffect { shadowLifetime = 0.5f, bonkerPower = 4, spawnedObjectModifiers = new() },
-            b => shadow = b.Pooled(Player.Prefab("Shadow", typeof(Bonker))));
-        ((Weapon_ShadowPuppet_ItemEffect)board.items.GetItemInSlot(0).effects[0]).shadowBonkerPooledObject = shadow;
+        var puppeteer = new Weapon_ShadowPuppet_ItemEffect { shadowLifetime = 0.5f, bonkerPower = 4, spawnedObjectModifiers = new() };
+        var board = WeaponBoard(puppeteer, b => puppeteer.shadowBonkerPooledObject = b.Pooled(Player.Prefab("Shadow", typeof(Bonker))));
         board.Fire();
         Ball ball = board.gsm.activeBalls[0];
         ball.rb.linearVelocity = new Vector2(2f, 0f);
@@ -202,10 +196,8 @@ public class EffectObjectTests : System.IDisposable
     [Fact]
     public void YoyoTethersTheBallToTheCursorExtendingThenRetractingAndBonksWhileOut()
     {
-        PooledObjectData yoyo = null;
-        var board = WeaponBoard(new Weapon_Yoyo_ItemEffect { bonkValue = 2, bonksPerSecond = 4, maxDistance = 6f, minDistance = 1f, extendDuration = 0.2f, delayBeforeRetract = 0.4f, retractDuration = 0.2f },
-            b => yoyo = b.Pooled(Player.Prefab("Yoyo", typeof(LineRenderer), typeof(Bonker))));
-        ((Weapon_Yoyo_ItemEffect)board.items.GetItemInSlot(0).effects[0]).yoyoPooledObject = yoyo;
+        var yoyo = new Weapon_Yoyo_ItemEffect { bonkValue = 2, bonksPerSecond = 4, maxDistance = 6f, minDistance = 1f, extendDuration = 0.2f, delayBeforeRetract = 0.4f, retractDuration = 0.2f };
+        var board = WeaponBoard(yoyo, b => yoyo.yoyoPooledObject = b.Pooled(Player.Prefab("Yoyo", typeof(LineRenderer), typeof(Bonker))));
         Ball ball = WeaponFire(board, new Vector2(0f, 4f));
         Bonker bonker = ball.GetComponentInChildren<Bonker>();
         Assert.True(bonker.bonkOverlappingOnTimer);
