@@ -401,25 +401,18 @@ public class EffectTests : System.IDisposable
         database.entries.Add(new RhythmInfo { fmodEvent = song, midiFiles = { Resources.Load<TextAsset>("easy"), Resources.Load<TextAsset>("hard") } });
         System.Environment.SetEnvironmentVariable("UNITY_STANDIN_RESOURCES", null);
 
-        Cabbage placed = null;
         var board = new ItemBoard(b =>
         {
             b.gsm.floorY = -100f;
             b.singleton.boundsManager.playBoundsMargin = new Vector2(4f, 100f);
             b.Give(Prefab("Metronome", new AimStateEnteredTrigger(), new RhythmModeEffect { rhythmDatabase = database, hitTargetPrefab = b.Pooled(Player.Prefab("Hit target", typeof(LineRenderer), typeof(RhythmHitTarget))) }), 0);
-            var go = new GameObject("Cabbage");
-            go.SetActive(false);
-            go.transform.position = cabbageAt;
-            go.AddComponent<CircleCollider2D>().isTrigger = true;
-            placed = go.AddComponent<Cabbage>();
-            go.SetActive(true);
             RhythmConductor conductor = b.singleton.rhythmConductor;
             foreach (JudgmentSettings j in new[] { conductor.perfect, conductor.great, conductor.good, conductor.miss })
                 j.judgmentNameSingular = new UnityEngine.Localization.LocalizedString(); // as the Inspector leaves an unset name
             setup(b);
             b.singleton.musicManager.ChangeMusic(song);
         });
-        board.gsm.AddActiveCabbage(placed);
+        Cabbage placed = EffectObjectTests.CabbageAt(board, cabbageAt);
         board.Fire();
         RhythmHitTarget shown = null;
         Player.Until(() => (shown = Object.FindFirstObjectByType<RhythmHitTarget>()) != null, 300);
