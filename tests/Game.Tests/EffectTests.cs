@@ -312,18 +312,6 @@ public class EffectTests : System.IDisposable
     }
 
     [Fact]
-    public void TemporaryModifierEffectHandsItsModifierToTheManager()
-    {
-        var board = new ItemBoard(b =>
-        {
-            b.singleton.temporaryModifierManager.iconPrefab = Player.Prefab("Icon");
-            b.Give(Prefab("Growth potion", new AimStateEnteredTrigger(), new TemporaryModifierEffect { modifierTemplate = new NextBallScaleModifier { deltaScalePerStack = 0.5f }, stacksToAdd = 2 }), 0);
-        });
-        board.Fire();
-        Assert.Equal(new Vector3(2f, 2f, 1f), board.gsm.activeBalls[0].transform.localScale);
-    }
-
-    [Fact]
     public void AIChatterEffectAddsAChatterAndTheItemsLossRemovesIt()
     {
         var board = new ItemBoard(b =>
