@@ -317,10 +317,7 @@ public class EffectTests : System.IDisposable
         var board = new ItemBoard(b =>
         {
             b.singleton.aiChatterManager.chatterJoinedLoc = new UnityEngine.Localization.LocalizedString();
-            // The streaming notification's frame and image, as the Inspector sets them.
-            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
-            typeof(Twitch_GeneralUI).GetField("notificationSpriteFrame", flags).SetValue(b.singleton.twitchGeneralUI, new GameObject("Frame"));
-            typeof(Twitch_GeneralUI).GetField("notificationSpriteImage", flags).SetValue(b.singleton.twitchGeneralUI, new GameObject("Image").AddComponent<UnityEngine.UI.Image>());
+            TwitchTests.Notices(b.singleton);
         });
         Item bot = board.Give(Prefab("Bot", new ThisItemSpawnedTrigger(), new CreateAIChatterItemEffect()), 0);
         ChatterInfo chatter = Assert.Single(board.singleton.chatterManager.chatters);
