@@ -23,9 +23,6 @@ public class BossFightManager : MonoBehaviour
 
     public class BossPhaseParams
     {
-        public Boss boss;
-        public BossPhase phase;
-        public int phaseIndex;
     }
 
     private bool startingPhase;
@@ -102,7 +99,7 @@ public class BossFightManager : MonoBehaviour
         }
         currentPhaseIndex = index;
         BossPhase phase = boss.phases[index];
-        bossPhaseStartedEvent?.Invoke(new BossPhaseParams { boss = boss, phase = phase, phaseIndex = index });
+        bossPhaseStartedEvent?.Invoke(new BossPhaseParams());
         if (phase != null)
             new Task(PhaseTasksRoutine(phase), true);
     }

@@ -7,8 +7,6 @@ using UnityEngine;
 [System.Serializable]
 public class BossPhase
 {
-    public string phaseName;
-
     [SerializeReference]
     public List<DialogueTask> phaseStartTasks = new List<DialogueTask>();
 }

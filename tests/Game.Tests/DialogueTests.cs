@@ -132,14 +132,14 @@ public class DialogueTests
     public void BossMapPointStartsTheFightWithTheGameAndAMetGoalBeatsItsLastPhase()
     {
         var boss = ScriptableObject.CreateInstance<Boss>();
-        boss.phases.Add(new BossPhase { phaseName = "Only" });
+        boss.phases.Add(new BossPhase());
         boss.postBeatTasks = new List<DialogueTask> { new AddLifeDialogueTask() };
         var point = ScriptableObject.CreateInstance<MapPoint>();
         point.boss = boss;
         Boss started = null, beaten = null;
         var phases = new List<int>();
         System.Action<Boss> onStart = b => started = b, onBeat = b => beaten = b;
-        System.Action<BossFightManager.BossPhaseParams> onPhase = p => phases.Add(p.phaseIndex);
+        System.Action<BossFightManager.BossPhaseParams> onPhase = p => phases.Add(Singleton.Instance.bossFightManager.currentPhaseIndex);
         BossFightManager.BossStartedEvent += onStart;
         BossFightManager.BossBeatenEvent += onBeat;
         BossFightManager.bossPhaseStartedEvent += onPhase;
