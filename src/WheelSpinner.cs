@@ -16,8 +16,6 @@ public class WheelSpinner : MonoBehaviour
     public int extraTurns = 4;
     public AnimationCurve spinCurve = AnimationCurve.EaseInOut(0f, 0f, 1f, 1f);
 
-    [HideInInspector] public WheelSegment lastResult;
-
     Transform Wheel => wheel != null ? wheel : transform;
 
     float TotalWeight()
@@ -73,7 +71,6 @@ public class WheelSpinner : MonoBehaviour
         Wheel.localEulerAngles = new Vector3(0f, 0f, to % 360f);
 
         WheelSegment won = segments[index];
-        lastResult = won;
         string label = won.labelLoc != null && !won.labelLoc.IsEmpty ? won.labelLoc.GetLocalizedString() : won.label;
         if (dc != null && dc.dialogueBox != null)
             dc.dialogueBox.SetDialogueText(won.textPrefix + label, true);

@@ -322,9 +322,9 @@ public class DialogueTaskTests : IDisposable
         s.dialogueManager.PlayDialogue(Of(new SpinWheelDialogueTask { wheelSpinnerPrefab = wheel }), true);
         Assert.True(Player.Until(() => !s.dialogueManager.IsPlayingDialogue(), 300));
         var spun = UnityEngine.Object.FindFirstObjectByType<WheelSpinner>();
-        int won = spun.segments.IndexOf(spun.lastResult);
-        Assert.Equal(new[] { 1, 10, 100 }[won], s.playerStats.coins);
-        Assert.Equal(spun.lastResult.label, box.dialogueText.text);
+        int won = System.Array.IndexOf(new[] { 1d, 10d, 100d }, s.playerStats.coins);
+        Assert.InRange(won, 0, 2);
+        Assert.Equal(spun.segments[won].label, box.dialogueText.text);
         spun.GetSliceAngles(won, out float start, out float size);
         Assert.Equal(start + size / 2f, spun.transform.localEulerAngles.z, 3);
         Assert.Empty(Player.Exceptions);
