@@ -43,12 +43,11 @@ public class Cabbage : MonoBehaviour, IBonkable, ISpawnBehavior
     }
 
     /// <summary>
-    /// The variant kinds under the cabbage's own name, as Cabbage.CabbageVariantType.None etc.
+    /// The variant kinds under the cabbage's own name, as Cabbage.CabbageVariantType.None.
     /// </summary>
     public static class CabbageVariantType
     {
         public const global::CabbageVariantType None = global::CabbageVariantType.None;
-        public const global::CabbageVariantType Rainbow = global::CabbageVariantType.Rainbow;
     }
 
     [Header("References")]

@@ -10,10 +10,7 @@ public class ItemGraveyard : MonoBehaviour
     [Serializable]
     public class GraveyardEntry
     {
-        public string itemName;
         public Item.ItemType itemType;
-        public int level;
-        public Sprite icon;
     }
 
     public static event Action<Item> ItemAddedToGraveyardEvent;
@@ -29,7 +26,7 @@ public class ItemGraveyard : MonoBehaviour
     public void AddItemToGraveyard(Item item)
     {
         if (item == null) return;
-        entries.Add(new GraveyardEntry { itemName = item.itemName, itemType = item.itemType, level = item.level, icon = item.icon });
+        entries.Add(new GraveyardEntry { itemType = item.itemType });
         ItemAddedToGraveyardEvent?.Invoke(item);
     }
 

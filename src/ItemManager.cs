@@ -27,7 +27,6 @@ public class ItemManager : MonoBehaviour
     public ItemSlot itemSlotPrefab;
     public ItemWrapper itemWrapperPrefab;
     public Transform bossSlotParent;
-    public bool isBossMode;
 
     [Header("Randomization")]
     [Tooltip("Triggers that Item.RandomizeTrigger draws from.")]
@@ -303,7 +302,6 @@ public class ItemManager : MonoBehaviour
     /// </summary>
     public void EnterBossMode(Transform parent)
     {
-        isBossMode = true;
         if (parent != null) bossSlotParent = parent;
     }
 
@@ -319,14 +317,13 @@ public class ItemManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Removes every boss slot with its item and leaves boss mode.
+    /// Removes every boss slot with its item.
     /// </summary>
     public void ClearBossSlots()
     {
         foreach (ItemSlot slot in bossSlots.ToList())
             if (slot != null) slot.DestroySlot();
         bossSlots.Clear();
-        isBossMode = false;
     }
 
     public void ForgetSlot(ItemSlot slot)

@@ -20,8 +20,6 @@ public class RunManager : MonoBehaviour
     public class RunStartParams
     {
         public RunData runData;
-        public Difficulty difficulty;
-        public string firstScene;
     }
 
     /// <summary>How a run ended, for the run-complete screen, achievements and the run records.</summary>
@@ -103,7 +101,7 @@ public class RunManager : MonoBehaviour
             stats.coins = runData.startingCoins;
         }
         if (runData != null && runData.startingBiome != null) ChangeBiome(runData.startingBiome, true);
-        RunStartEvent?.Invoke(new RunStartParams { runData = runData, difficulty = stats?.currentDifficulty, firstScene = firstScene });
+        RunStartEvent?.Invoke(new RunStartParams { runData = runData });
         GoToSceneExclusive(firstScene);
     }
 

@@ -16,13 +16,10 @@ public abstract class TemporaryModifier
 
     /// <summary>The manager holding this instance (set by InitializeModifier).</summary>
     [NonSerialized] public TemporaryModifierManager manager;
-    /// <summary>The icon's label, for modifiers that show their own text.</summary>
-    [NonSerialized] protected TMPro.TMP_Text iconText;
 
     public virtual void InitializeModifier(TemporaryModifierManager manager, TMPro.TMP_Text iconText)
     {
         this.manager = manager;
-        this.iconText = iconText;
     }
 
     /// <summary>Modifiers of the same type stack together.</summary>
@@ -44,10 +41,9 @@ public abstract class TemporaryModifier
     /// <summary>Applies the stacks at once instead of waiting for an event; false when it can't.</summary>
     public virtual bool TryApplyInstant(GameStateMachine gsm, int stacksToApply) => false;
 
-    /// <summary>Called when the manager drops this instance: forgets the manager and icon.</summary>
+    /// <summary>Called when the manager drops this instance: forgets the manager.</summary>
     public virtual void RemoveModifier()
     {
         manager = null;
-        iconText = null;
     }
 }
