@@ -1,5 +1,5 @@
 // Stand-in for the FMOD for Unity plugin's FMODUnity.RuntimeManager and RuntimeUtils: creates event instances
-// that keep their state, and records one-shots (no sound is made).
+// that keep their state (no sound is made).
 using System.Collections.Generic;
 using FMOD;
 using FMOD.Studio;
@@ -9,9 +9,6 @@ namespace FMODUnity
 {
     public static class RuntimeManager
     {
-        // The one-shots played so far (newest last, at most 256 kept) and how many in all.
-        public static readonly List<(EventReference ev, Vector3 position, float time)> PlayedOneShots = new();
-        public static int OneShotCount { get; private set; }
         // The instances created since the last Player.Reset, with their events (newest last, at most 256 kept).
         public static readonly List<(EventReference ev, EventInstance instance)> Instances = new();
 
@@ -30,18 +27,6 @@ namespace FMODUnity
             return instance;
         }
 
-        public static EventInstance CreateInstance(string path) => CreateInstance(PathToEventReference(path));
-
-        public static void PlayOneShot(EventReference eventReference, Vector3 position = default)
-        {
-            if (eventReference.IsNull) { UnityEngine.Debug.LogWarning("[FMOD] PlayOneShot: event reference is null"); return; }
-            OneShotCount++;
-            PlayedOneShots.Add((eventReference, position, Time.unscaledTime));
-            if (PlayedOneShots.Count > 256) PlayedOneShots.RemoveAt(0);
-        }
-
-        public static void PlayOneShot(string path, Vector3 position = default) => PlayOneShot(PathToEventReference(path), position);
-
         public static void AttachInstanceToGameObject(EventInstance instance, Transform transform, Rigidbody2D rigidBody2D = null)
         {
             if (!instance.isValid()) return;
@@ -56,8 +41,6 @@ namespace FMODUnity
             using var md5 = System.Security.Cryptography.MD5.Create();
             return new System.Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(path)));
         }
-
-        static EventReference PathToEventReference(string path) => new EventReference { Guid = PathToGUID(path), Path = path };
     }
 
     public static class RuntimeUtils

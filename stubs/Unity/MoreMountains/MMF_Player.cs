@@ -11,7 +11,6 @@ namespace MoreMountains.Feedbacks
     public class MMF_Feedback
     {
         public bool Active = true;
-        public string Label = "";
         public float FeedbackDuration;
     }
 

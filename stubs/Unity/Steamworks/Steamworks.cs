@@ -9,7 +9,6 @@ namespace Steamworks
     {
         public uint Value;
         public static implicit operator AppId(uint value) => new AppId { Value = value };
-        public static implicit operator uint(AppId id) => id.Value;
         public override string ToString() => Value.ToString();
     }
 

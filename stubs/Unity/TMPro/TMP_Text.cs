@@ -15,12 +15,6 @@ namespace TMPro
         // How many characters are drawn (typewriters reveal text by raising it).
         public int maxVisibleCharacters { get; set; } = 99999;
 
-        public TMP_FontAsset font
-        {
-            get => m_fontAsset;
-            set { m_fontAsset = value; m_sharedMaterial = null; }
-        }
-
         // The material shared by every text of the font, unless one was set for this text.
         public virtual Material fontSharedMaterial
         {

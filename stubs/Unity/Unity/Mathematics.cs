@@ -5,7 +5,6 @@ namespace Unity.Mathematics
     public struct int2 : System.IEquatable<int2>
     {
         public int x, y;
-        public int2(int x, int y) { this.x = x; this.y = y; }
         public bool Equals(int2 o) => x == o.x && y == o.y;
         public override bool Equals(object o) => o is int2 v && Equals(v);
         public override int GetHashCode() => System.HashCode.Combine(x, y);

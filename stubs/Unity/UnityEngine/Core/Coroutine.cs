@@ -29,12 +29,6 @@ namespace UnityEngine
         public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
         public override bool keepWaiting => !predicate();
     }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
     public sealed class WaitForSecondsRealtime : CustomYieldInstruction
     {
         float until = -1f;
@@ -64,7 +58,6 @@ namespace UnityEngine
         float resumeTime;
         internal bool done;
         internal IEnumerator Root { get; }
-        internal string MethodName => Root.GetType().Name.StartsWith("<") ? Root.GetType().Name.Substring(1, Root.GetType().Name.IndexOf('>') - 1) : null;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {

@@ -41,7 +41,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; private set; }
-        public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
         public bool activeSelf => active;
@@ -90,26 +89,14 @@ namespace UnityEngine
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => Own<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(Own<T>()); }
         public T GetComponentInChildren<T>(bool includeInactive = false)
             => SelfAndDescendants(includeInactive).SelectMany(g => g.Own<T>()).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
             => SelfAndDescendants(includeInactive).SelectMany(g => g.Own<T>()).ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(SelfAndDescendants(includeInactive).SelectMany(g => g.Own<T>()));
-        }
         public T GetComponentInParent<T>(bool includeInactive = false)
             => SelfAndAncestors(includeInactive).SelectMany(g => g.Own<T>()).FirstOrDefault();
         public T[] GetComponentsInParent<T>(bool includeInactive = false)
             => SelfAndAncestors(includeInactive).SelectMany(g => g.Own<T>()).ToArray();
-
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            if (!Messages.Send(this, methodName, value) && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
 
         public static GameObject Find(string name)
         {
@@ -119,7 +106,5 @@ namespace UnityEngine
         }
         static string PathOf(GameObject go) => go.transform.parent == null ? go.name : PathOf(go.transform.parent.gameObject) + "/" + go.name;
         public static GameObject FindGameObjectWithTag(string tag) => Player.LiveObjects(false).FirstOrDefault(g => g.tag == tag);
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Player.LiveObjects(false).Where(g => g.tag == tag).ToArray();
     }
 }

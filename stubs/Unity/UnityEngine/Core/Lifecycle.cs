@@ -41,14 +41,6 @@ namespace UnityEngine.StandIn
 
     internal static class Lifecycle
     {
-        internal sealed class Invocation
-        {
-            public readonly string method;
-            public float due;
-            public readonly float repeat;
-            public Invocation(string method, float due, float repeat) { this.method = method; this.due = due; this.repeat = repeat; }
-        }
-
         /// <summary>Calls a message; a coroutine message (IEnumerator) is started. Exceptions are logged, as Unity does.</summary>
         internal static object Call(MonoBehaviour mb, string message, object arg = null, bool startRoutine = true)
         {

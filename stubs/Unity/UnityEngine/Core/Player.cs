@@ -65,7 +65,7 @@ namespace UnityEngine.StandIn
             return condition();
         }
 
-        /// <summary>One frame: Start, FixedUpdate with physics, Update, coroutines, Invoke, LateUpdate, end of frame, Destroy.</summary>
+        /// <summary>One frame: Start, FixedUpdate with physics, Update, coroutines, LateUpdate, end of frame, Destroy.</summary>
         public static void Frame()
         {
             Time.frameCount++;
@@ -91,7 +91,6 @@ namespace UnityEngine.StandIn
             RunStarts();
             Each("Update");
             ResumeCoroutines(Coroutine.Phase.Frame);
-            RunInvokes();
             Each("LateUpdate");
             ResumeCoroutines(Coroutine.Phase.EndOfFrame);
             foreach (var d in pendingDestroy.Where(d => d.due <= Time.time).ToArray())
@@ -132,18 +131,6 @@ namespace UnityEngine.StandIn
                     if (!c.done && !mb.destroyed && c.Ready(phase)) c.Step();
         }
 
-        static void RunInvokes()
-        {
-            foreach (var mb in behaviours.ToArray())
-                foreach (var inv in mb.invocations.ToArray())
-                {
-                    if (mb.destroyed || inv.due > Time.time || !mb.invocations.Contains(inv)) continue;
-                    if (inv.repeat > 0f) inv.due += inv.repeat;
-                    else mb.invocations.Remove(inv);
-                    if (mb.isActiveAndEnabled || inv.repeat <= 0f) Lifecycle.Call(mb, inv.method);
-                }
-        }
-
         internal static void ScheduleDestroy(Object obj, float delay) => pendingDestroy.Add((obj, Time.time + delay));
 
         internal static void DestroyNow(Object obj)
@@ -178,7 +165,6 @@ namespace UnityEngine.StandIn
             {
                 Lifecycle.Deactivate(mb, true);
                 if (mb.awakeCalled) Lifecycle.Call(mb, "OnDestroy");
-                mb.invocations.Clear();
                 behaviours.Remove(mb);
             }
             c.destroyed = true;

@@ -12,7 +12,6 @@ namespace UnityEngine
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-        public static double timeAsDouble => time;
         public static bool inFixedTimeStep { get; internal set; }
 
         internal static void Reset()

@@ -123,15 +123,7 @@ namespace UnityEngine.Localization
             return m_Variables.Remove(name);
         }
 
-        public bool ContainsKey(string name) => m_Variables.ContainsKey(name);
-
         public bool TryGetValue(string name, out IVariable value) => m_Variables.TryGetValue(name, out value);
-
-        public IVariable this[string name]
-        {
-            get => m_Variables.TryGetValue(name, out var value) ? value : null;
-            set => Add(name, value);
-        }
 
         /// <summary>As a variable of another string, this string's own text.</summary>
         public object GetSourceValue(ISelectorInfo selector) => GetLocalizedString();

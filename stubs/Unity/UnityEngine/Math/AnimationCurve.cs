@@ -38,7 +38,6 @@ namespace UnityEngine
             }
         }
         public int length => m_Keys.Count;
-        public Keyframe this[int index] => m_Keys[index];
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {

@@ -40,8 +40,6 @@ namespace UnityEngine
             }
         }
 
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? byIndex[layer] ?? "" : "";
-
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;

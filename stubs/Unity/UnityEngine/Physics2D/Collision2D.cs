@@ -35,18 +35,10 @@ namespace UnityEngine
         public Rigidbody2D rigidbody { get; }
         public Rigidbody2D otherRigidbody { get; }
         public GameObject gameObject => rigidbody != null ? rigidbody.gameObject : collider.gameObject;
-        public Transform transform => gameObject.transform;
         /// <summary>The incoming body's velocity relative to the receiver's, at the moment of contact.</summary>
         public Vector2 relativeVelocity { get; }
         public int contactCount => points.Length;
         public ContactPoint2D[] contacts => (ContactPoint2D[])points.Clone();
         public ContactPoint2D GetContact(int index) => points[index];
-        public int GetContacts(ContactPoint2D[] results)
-        {
-            int n = System.Math.Min(results.Length, points.Length);
-            System.Array.Copy(points, results, n);
-            return n;
-        }
-        public int GetContacts(List<ContactPoint2D> results) { results.Clear(); results.AddRange(points); return points.Length; }
     }
 }

@@ -39,12 +39,6 @@ namespace UnityEngine
                 gravity = new Vector2(0f, -9.81f); queriesHitTriggers = true;
             };
         }
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            if (ignore) { ignoredLayers[layer1] |= 1 << layer2; ignoredLayers[layer2] |= 1 << layer1; }
-            else { ignoredLayers[layer1] &= ~(1 << layer2); ignoredLayers[layer2] &= ~(1 << layer1); }
-        }
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => (ignoredLayers[layer1] & (1 << layer2)) != 0;
 
         static (int, int) Key(Collider2D a, Collider2D b)
@@ -238,8 +232,6 @@ namespace UnityEngine
 
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance = Mathf.Infinity, int layerMask = DefaultRaycastLayers)
             => First(CastAll(origin, 0f, direction, distance, layerMask));
-        public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance = Mathf.Infinity, int layerMask = DefaultRaycastLayers)
-            => CastAll(origin, 0f, direction, distance, layerMask);
         public static RaycastHit2D CircleCast(Vector2 origin, float radius, Vector2 direction, float distance = Mathf.Infinity, int layerMask = DefaultRaycastLayers)
             => First(CastAll(origin, radius, direction, distance, layerMask));
         public static RaycastHit2D[] CircleCastAll(Vector2 origin, float radius, Vector2 direction, float distance = Mathf.Infinity, int layerMask = DefaultRaycastLayers)
@@ -259,7 +251,6 @@ namespace UnityEngine
         static Shape Circle(Vector2 point, float radius) => new Shape { c = point, ux = Vector2.right, uy = Vector2.up, r = radius };
 
         public static Collider2D[] OverlapPointAll(Vector2 point, int layerMask = DefaultRaycastLayers) => OverlapAll(Circle(point, 0f), layerMask);
-        public static Collider2D OverlapPoint(Vector2 point, int layerMask = DefaultRaycastLayers) => OverlapPointAll(point, layerMask).FirstOrDefault();
         public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = DefaultRaycastLayers) => OverlapAll(Circle(point, radius), layerMask);
         public static Collider2D OverlapCircle(Vector2 point, float radius, int layerMask = DefaultRaycastLayers) => OverlapCircleAll(point, radius, layerMask).FirstOrDefault();
         public static int OverlapCircleNonAlloc(Vector2 point, float radius, Collider2D[] results, int layerMask = DefaultRaycastLayers)
@@ -274,7 +265,6 @@ namespace UnityEngine
             var rot = Quaternion.Euler(0f, 0f, angle);
             return OverlapAll(new Shape { c = point, ux = rot * Vector3.right, uy = rot * Vector3.up, h = size * 0.5f }, layerMask);
         }
-        public static Collider2D OverlapBox(Vector2 point, Vector2 size, float angle, int layerMask = DefaultRaycastLayers) => OverlapBoxAll(point, size, angle, layerMask).FirstOrDefault();
 
         internal static int OverlapOf(Collider2D self, ContactFilter2D filter, List<Collider2D> results)
         {

@@ -7,6 +7,5 @@ namespace UnityEngine
         public PhysicsMaterial2D(string name) { this.name = name; }
 
         public float bounciness { get; set; }
-        public float friction { get; set; } = 0.4f;
     }
 }

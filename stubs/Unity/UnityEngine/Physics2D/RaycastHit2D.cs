@@ -10,8 +10,6 @@ namespace UnityEngine
         public Vector2 centroid { get; internal set; }
         public float distance { get; internal set; }
         public float fraction { get; internal set; }
-        public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public Transform transform => rigidbody != null ? rigidbody.transform : collider != null ? collider.transform : null;
 
         public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
     }

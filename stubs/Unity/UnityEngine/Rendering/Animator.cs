@@ -3,9 +3,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class RuntimeAnimatorController : Object
-    {
-    }
 
     public class AnimationClip : Object
     {
@@ -18,7 +15,6 @@ namespace UnityEngine
         readonly HashSet<int> triggers = new();
 
         public float speed { get; set; } = 1f;
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         // Name of the state last played.
         public string currentStateName { get; private set; }
 
@@ -30,20 +26,8 @@ namespace UnityEngine
         public void SetBool(int id, bool value) => parameters[id] = value;
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => parameters.TryGetValue(id, out var v) && v is bool b && b;
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
-        public void SetFloat(int id, float value) => parameters[id] = value;
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
-        public float GetFloat(int id) => parameters.TryGetValue(id, out var v) && v is float f ? f : 0f;
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
-        public void SetInteger(int id, int value) => parameters[id] = value;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => parameters.TryGetValue(id, out var v) && v is int i ? i : 0;
         // A trigger stays set until reset (no state machine consumes it here).
         public void SetTrigger(string name) => triggers.Add(StringToHash(name));
-        public void SetTrigger(int id) => triggers.Add(id);
-        public void ResetTrigger(string name) => triggers.Remove(StringToHash(name));
-        public void ResetTrigger(int id) => triggers.Remove(id);
-        public bool IsTriggerSet(string name) => triggers.Contains(StringToHash(name));
     }
 
     public class Animation : Behaviour
@@ -52,12 +36,7 @@ namespace UnityEngine
         float endTime = float.NegativeInfinity;
 
         public AnimationClip clip { get; set; }
-        // Playing lasts the played clip's length.
-        public bool isPlaying => Time.time < endTime;
-
-        public void AddClip(AnimationClip c, string newName) { if (c == null) return; c.name = newName; clips.Add(c); }
         public AnimationClip GetClip(string name) => clips.Find(c => c != null && c.name == name) ?? (clip != null && clip.name == name ? clip : null);
-        public bool Play() => Play(clip);
         public bool Play(string animation) => Play(GetClip(animation));
         bool Play(AnimationClip c)
         {
@@ -65,6 +44,5 @@ namespace UnityEngine
             endTime = Time.time + c.length;
             return true;
         }
-        public void Stop() => endTime = float.NegativeInfinity;
     }
 }

@@ -10,9 +10,6 @@ namespace UnityEngine.Rendering.Universal
         public LightType lightType { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
-        public float falloffIntensity { get; set; } = 0.5f;
-        public float pointLightInnerRadius { get; set; }
-        public float pointLightOuterRadius { get; set; } = 1f;
     }
 
     // A renderer's switchable feature (post effects and the like); game features derive from it.
@@ -27,7 +24,5 @@ namespace UnityEngine.Rendering.Universal
     {
         public List<ScriptableRendererFeature> rendererFeatures { get; } = new();
     }
-
-    public class UniversalRendererData : ScriptableRendererData { }
     public class Renderer2DData : ScriptableRendererData { }
 }

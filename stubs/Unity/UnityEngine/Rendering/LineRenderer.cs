@@ -21,7 +21,6 @@ namespace UnityEngine
         public Vector3 GetPosition(int index) => index >= 0 && index < points.Length ? points[index] : Vector3.zero;
         // Unity keeps positionCount as it is and copies as many points as fit.
         public void SetPositions(Vector3[] positions) { if (positions == null) return; Array.Copy(positions, points, Math.Min(positions.Length, points.Length)); }
-        public int GetPositions(Vector3[] positions) { if (positions == null) return 0; int n = Math.Min(positions.Length, points.Length); Array.Copy(points, positions, n); return n; }
 
         public bool loop { get; set; }
         public bool useWorldSpace { get; set; } = true;
@@ -53,33 +52,16 @@ namespace UnityEngine
             g.SetKeys(new[] { new GradientColorKey(a, 0f), new GradientColorKey(b, 1f) }, new[] { new GradientAlphaKey(a.a, 0f), new GradientAlphaKey(b.a, 1f) });
             return g;
         }
-
-        public override Bounds bounds
-        {
-            get
-            {
-                if (points.Length == 0) return new Bounds(transform.position, Vector3.zero);
-                Vector3 P(int i) => useWorldSpace ? points[i] : transform.TransformPoint(points[i]);
-                var b = new Bounds(P(0), Vector3.zero);
-                for (int i = 1; i < points.Length; i++) b.Encapsulate(P(i));
-                return b;
-            }
-        }
     }
 
     public class TrailRenderer : Renderer
     {
         public bool emitting { get; set; } = true;
         public float widthMultiplier { get; set; } = 1f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public AnimationCurve widthCurve { get; set; } = AnimationCurve.Linear(0f, 1f, 1f, 1f);
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get; set; } = new Gradient();
         // Points the trail has laid down; Clear removes them.
         public int positionCount { get; private set; }
         public void Clear() => positionCount = 0;
-        public void AddPosition(Vector3 position) => positionCount++;
     }
 }

@@ -32,15 +32,10 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public float GetFloat(int id) => props.TryGetValue(id, out var v) ? v switch { float f => f, int i => i, _ => 0f } : 0f;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public void SetInt(int id, int value) => props[id] = (float)value;
-        public void SetInt(string name, int value) => SetInt(Shader.PropertyToID(name), value);
-        public int GetInt(int id) => (int)GetFloat(id);
-        public int GetInt(string name) => GetInt(Shader.PropertyToID(name));
 
         public void SetColor(int id, Color value) => props[id] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int id) => props.TryGetValue(id, out var v) ? v switch { Color c => c, Vector4 w => new Color(w.x, w.y, w.z, w.w), _ => default } : default;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
 
         public void SetVector(int id, Vector4 value) => props[id] = value;
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
@@ -48,17 +43,13 @@ namespace UnityEngine
         public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
 
         public void SetTexture(int id, Texture value) => props[id] = value;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(int id) => Get<Texture>(id, null);
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
 
         // Offset and scale live in the texture's "_ST" vector (scale xy, offset zw), as shaders read them.
         int ST(int id) => Shader.PropertyToID(Shader.IDToName(id) + "_ST");
         Vector4 GetST(int id) => props.TryGetValue(ST(id), out var v) && v is Vector4 w ? w : new Vector4(1f, 1f, 0f, 0f);
         public void SetTextureOffset(int id, Vector2 offset) { var st = GetST(id); props[ST(id)] = new Vector4(st.x, st.y, offset.x, offset.y); }
-        public void SetTextureOffset(string name, Vector2 offset) => SetTextureOffset(Shader.PropertyToID(name), offset);
         public void SetTextureScale(int id, Vector2 scale) { var st = GetST(id); props[ST(id)] = new Vector4(scale.x, scale.y, st.z, st.w); }
-        public void SetTextureScale(string name, Vector2 scale) => SetTextureScale(Shader.PropertyToID(name), scale);
         public Vector2 GetTextureOffset(int id) { var st = GetST(id); return new Vector2(st.z, st.w); }
         public Vector2 GetTextureOffset(string name) => GetTextureOffset(Shader.PropertyToID(name));
         public Vector2 GetTextureScale(int id) { var st = GetST(id); return new Vector2(st.x, st.y); }

@@ -6,30 +6,17 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<int, object> props = new();
-
-        public void Clear() => props.Clear();
         internal void CopyFrom(MaterialPropertyBlock other) { props.Clear(); if (other != null) foreach (var kv in other.props) props[kv.Key] = kv.Value; }
 
         public void SetFloat(int id, float value) => props[id] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public float GetFloat(int id) => props.TryGetValue(id, out var v) && v is float f ? f : 0f;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public void SetInt(int id, int value) => props[id] = (float)value;
-        public void SetInt(string name, int value) => SetInt(Shader.PropertyToID(name), value);
-        public int GetInt(int id) => (int)GetFloat(id);
         public void SetColor(int id, Color value) => props[id] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public Color GetColor(int id) => props.TryGetValue(id, out var v) && v is Color c ? c : default;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetVector(int id, Vector4 value) => props[id] = value;
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public Vector4 GetVector(int id) => props.TryGetValue(id, out var v) && v is Vector4 w ? w : default;
         public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
         public void SetTexture(int id, Texture value) => props[id] = value;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public Texture GetTexture(int id) => props.TryGetValue(id, out var v) ? v as Texture : null;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public bool HasProperty(int id) => props.ContainsKey(id);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
     }
 }

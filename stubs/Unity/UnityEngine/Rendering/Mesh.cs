@@ -16,7 +16,6 @@ namespace UnityEngine
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
         public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
         public int[] triangles { get => (int[])_triangles.Clone(); set { _triangles = value != null ? (int[])value.Clone() : new int[0]; RecalculateBounds(); } }
-        public Color[] colors { get => (Color[])_colors.Clone(); set => _colors = value != null ? (Color[])value.Clone() : new Color[0]; }
         public Color32[] colors32
         {
             get { var r = new Color32[_colors.Length]; for (int i = 0; i < r.Length; i++) r[i] = _colors[i]; return r; }
@@ -26,12 +25,9 @@ namespace UnityEngine
         public bool isDynamic { get; private set; }
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs?.ToArray(); }
         public void SetUVs(int channel, Vector2[] uvs) { if (channel == 0) uv = uvs; }
         public void SetTriangles(List<int> tris, int submesh) { if (submesh == 0) triangles = tris?.ToArray(); }
-        public void SetTriangles(int[] tris, int submesh) { if (submesh == 0) triangles = tris; }
-        public void SetTriangles(List<int> tris, int submesh, bool calculateBounds) => SetTriangles(tris?.ToArray(), submesh, calculateBounds);
         public void SetTriangles(int[] tris, int submesh, bool calculateBounds)
         {
             if (submesh != 0) return;
@@ -72,14 +68,5 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public override Bounds bounds
-        {
-            get
-            {
-                var mf = GetComponent<MeshFilter>();
-                var m = mf != null ? mf.sharedMesh : null;
-                return m == null ? new Bounds(transform.position, Vector3.zero) : BoundsOf(transform, m.bounds.min, m.bounds.max);
-            }
-        }
     }
 }

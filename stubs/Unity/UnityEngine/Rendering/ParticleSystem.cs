@@ -18,7 +18,6 @@ namespace UnityEngine
         bool tsaEnabled;
         ParticleSystemAnimationMode tsaMode;
         readonly List<Sprite> tsaSprites = new();
-        bool customEnabled;
         ParticleSystemCustomDataMode[] customModes = new ParticleSystemCustomDataMode[2];
         MinMaxGradient[] customColors = { new MinMaxGradient(Color.white), new MinMaxGradient(Color.white) };
 
@@ -31,7 +30,6 @@ namespace UnityEngine
         public void Play() => Play(true);
         public void Play(bool withChildren) { foreach (var ps in Targets(withChildren)) { ps.isPlaying = ps.isEmitting = true; } }
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         // No particles are simulated, so stopping emission also ends playback.
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
@@ -74,7 +72,6 @@ namespace UnityEngine
         {
             readonly ParticleSystem ps;
             internal CustomDataModule(ParticleSystem ps) { this.ps = ps; }
-            public bool enabled { get => ps.customEnabled; set => ps.customEnabled = value; }
             public void SetMode(ParticleSystemCustomData stream, ParticleSystemCustomDataMode mode) => ps.customModes[(int)stream] = mode;
             public void SetColor(ParticleSystemCustomData stream, MinMaxGradient gradient) => ps.customColors[(int)stream] = gradient;
             public MinMaxGradient GetColor(ParticleSystemCustomData stream) => ps.customColors[(int)stream];
@@ -105,9 +102,6 @@ namespace UnityEngine
                 ParticleSystemGradientMode.Gradient or ParticleSystemGradientMode.RandomColor => gradientMax != null ? gradientMax.Evaluate(time) : Color.white,
                 _ => Color.Lerp(gradientMin != null ? gradientMin.Evaluate(time) : Color.white, gradientMax != null ? gradientMax.Evaluate(time) : Color.white, lerpFactor),
             };
-
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
     }
 }

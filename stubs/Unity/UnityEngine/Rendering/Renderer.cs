@@ -26,22 +26,12 @@ namespace UnityEngine
             get => shared.Length > 0 ? shared[0] : null;
             set { if (shared.Length == 0) shared = new Material[1]; shared[0] = value; }
         }
-        public Material[] sharedMaterials
-        {
-            get => (Material[])shared.Clone();
-            set => shared = value != null ? (Material[])value.Clone() : new Material[0];
-        }
 
         // The renderer's own copy of its material, made on first use (as Unity does).
         public Material material
         {
             get { Instance(0); return sharedMaterial; }
             set { sharedMaterial = value; if (value != null) own.made.Add(value); }
-        }
-        public Material[] materials
-        {
-            get { for (int i = 0; i < shared.Length; i++) Instance(i); return (Material[])shared.Clone(); }
-            set { sharedMaterials = value; foreach (var m in shared) if (m != null) own.made.Add(m); }
         }
 
         void Instance(int i)

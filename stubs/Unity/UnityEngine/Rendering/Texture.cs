@@ -32,7 +32,6 @@ namespace UnityEngine
 
         // Coordinates outside the texture are clamped to its edge.
         public Color GetPixel(int x, int y) => width == 0 || height == 0 ? default : pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
 
         // Bilinear sample at normalized coordinates, texel centers at (i + 0.5) / size.
         public Color GetPixelBilinear(float u, float v)

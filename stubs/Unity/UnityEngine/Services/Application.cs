@@ -41,7 +41,6 @@ namespace UnityEngine
         internal static readonly List<string> openedUrls = new List<string>();
 
         public static bool isPlaying => true;
-        public static bool isEditor => false;
 
         /// <summary>The folder from UNITY_STANDIN_DATA if set, else UnityStandIn under the user's local app data
         /// (created on first use).</summary>

@@ -9,17 +9,9 @@ namespace UnityEngine
 
         public bool isDone { get; private set; }
         public float progress { get; internal set; }
-        public int priority { get; set; }
         /// <summary>A scene load waits at progress 0.9 while this is false.</summary>
         public bool allowSceneActivation { get; set; } = true;
         public override bool keepWaiting => !isDone;
-
-        /// <summary>Raised when the operation finishes; a handler added afterwards runs at once.</summary>
-        public event Action<AsyncOperation> completed
-        {
-            add { if (isDone) value?.Invoke(this); else onCompleted += value; }
-            remove => onCompleted -= value;
-        }
 
         internal void Finish()
         {

@@ -21,15 +21,10 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), pressedNow = new HashSet<KeyCode>(), releasedNow = new HashSet<KeyCode>();
 
         public static Vector3 mousePosition { get; private set; }
-
-        public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => pressedNow.Contains(key);
         public static bool GetKeyUp(KeyCode key) => releasedNow.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => held.Count > 0;
-        public static bool anyKeyDown => pressedNow.Count > 0;
 
         /// <summary>Stand-in hook: moves the pointer (screen pixels).</summary>
         public static void SetMousePosition(Vector2 position) => mousePosition = new Vector3(position.x, position.y, 0f);

@@ -12,16 +12,6 @@ namespace UnityEngine.InputSystem.Controls
         public Vector2 ReadValue() => read();
     }
 
-    public class ButtonControl
-    {
-        readonly KeyCode key;
-        internal ButtonControl(KeyCode key) { this.key = key; }
-        public bool isPressed => Input.GetKey(key);
-        public bool wasPressedThisFrame => Input.GetKeyDown(key);
-        public bool wasReleasedThisFrame => Input.GetKeyUp(key);
-        public float ReadValue() => isPressed ? 1f : 0f;
-    }
-
     public class TouchControl
     {
         internal Vector2 at;
@@ -38,9 +28,6 @@ namespace UnityEngine.InputSystem
         public static Mouse current { get; } = new Mouse();
 
         public Vector2Control position { get; } = new Vector2Control(() => Input.mousePosition);
-        public ButtonControl leftButton { get; } = new ButtonControl(KeyCode.Mouse0);
-        public ButtonControl rightButton { get; } = new ButtonControl(KeyCode.Mouse1);
-        public ButtonControl middleButton { get; } = new ButtonControl(KeyCode.Mouse2);
     }
 
     public class Touchscreen

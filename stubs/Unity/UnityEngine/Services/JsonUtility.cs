@@ -102,12 +102,6 @@ namespace UnityEngine
             return Fill(json, target);
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            if (!string.IsNullOrEmpty(json)) Fill(json, objectToOverwrite);
-        }
-
         static object Fill(string json, object target)
         {
             try

@@ -14,8 +14,6 @@ namespace UnityEngine.AI
 
     public struct OffMeshLinkData
     {
-        public bool valid { get; internal set; }
-        public bool activated { get; internal set; }
         public Vector3 startPos { get; internal set; }
         public Vector3 endPos { get; internal set; }
     }
@@ -38,8 +36,6 @@ namespace UnityEngine.AI
 
         public float speed { get; set; } = 3.5f;
         public float stoppingDistance { get; set; }
-        public float acceleration { get; set; } = 8f;
-        public float angularSpeed { get; set; } = 120f;
         public bool updatePosition { get; set; } = true;
         public bool updateRotation { get; set; } = true;
         public bool updateUpAxis { get; set; } = true;
@@ -52,7 +48,6 @@ namespace UnityEngine.AI
         /// <summary>The plane has no off-mesh links.</summary>
         public bool isOnOffMeshLink => false;
         public OffMeshLinkData currentOffMeshLinkData => default;
-        public Vector3 nextPosition => transform.position;
         /// <summary>The movement of the last frame, per second.</summary>
         public Vector3 velocity { get; private set; }
 

@@ -18,7 +18,6 @@ namespace UnityEngine
         public byte[] bytes => (byte[])data.Clone();
         /// <summary>The bytes as UTF-8 text, without a byte order mark.</summary>
         public string text => new UTF8Encoding(false).GetString(data).TrimStart('\uFEFF');
-        public long dataSize => data.Length;
         public override string ToString() => text;
     }
 
@@ -43,7 +42,6 @@ namespace UnityEngine
 
         /// <summary>The file at path (relative to a Resources folder, without its extension), as a TextAsset.</summary>
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type systemTypeInstance)
         {
             if (!Serves(systemTypeInstance)) return null;
@@ -61,7 +59,6 @@ namespace UnityEngine
 
         /// <summary>Every file in the folder at path and its subfolders, from each Resources folder.</summary>
         public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path, typeof(T)).Cast<T>().ToArray();
-        public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
         public static Object[] LoadAll(string path, Type systemTypeInstance)
         {
             if (!Serves(systemTypeInstance)) return Array.Empty<Object>();

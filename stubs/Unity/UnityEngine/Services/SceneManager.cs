@@ -16,9 +16,7 @@ namespace UnityEngine.SceneManagement
 
         public string name => SceneManager.NameOf(handle);
         public bool isLoaded => Data?.loaded ?? false;
-        public int buildIndex => Data?.buildIndex ?? -1;
         public bool IsValid() => Data != null;
-        public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects() => IsValid() ? SceneManager.RootsOf(handle).ToArray() : Array.Empty<GameObject>();
 
         public bool Equals(Scene other) => handle == other.handle;
@@ -74,13 +72,10 @@ namespace UnityEngine.SceneManagement
             => Player.LiveObjects(true).Where(g => g.transform.parent == null && !g.IsAsset && SceneOf(g).handle == handle);
 
         public static int sceneCount => scenes.Count;
-        public static int loadedSceneCount => scenes.Count(s => s.loaded);
         public static Scene GetSceneAt(int index) => new Scene(scenes[index].handle);
         public static Scene GetActiveScene() => new Scene(activeHandle);
         public static Scene GetSceneByName(string name)
             => new Scene(scenes.FirstOrDefault(s => s.name == name)?.handle ?? 0);
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-            => new Scene(scenes.FirstOrDefault(s => s.buildIndex == buildIndex)?.handle ?? 0);
 
         public static bool SetActiveScene(Scene scene)
         {
@@ -91,11 +86,7 @@ namespace UnityEngine.SceneManagement
             activeSceneChanged?.Invoke(old, scene);
             return true;
         }
-
-        public static void LoadScene(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadSceneAsync(sceneName, mode);
-
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
         /// <summary>The scene is listed at once (not loaded yet); on the next frame the others are unloaded unless
         /// additive, the scene's builder runs, it is loaded, made active if single, and sceneLoaded fires.</summary>
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
@@ -120,9 +111,6 @@ namespace UnityEngine.SceneManagement
             });
             return op;
         }
-
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-        public static AsyncOperation UnloadSceneAsync(int buildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(buildIndex));
         /// <summary>Null for a scene that isn't loaded or is the only loaded one; otherwise its root objects are
         /// destroyed on the next frame and it leaves the list.</summary>
         public static AsyncOperation UnloadSceneAsync(Scene scene)

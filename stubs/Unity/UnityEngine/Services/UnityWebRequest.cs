@@ -13,7 +13,6 @@ namespace UnityEngine.Networking
     public class UploadHandler : IDisposable
     {
         internal byte[] payload;
-        public byte[] data => payload;
         public string contentType { get; set; }
         public void Dispose() { }
     }
@@ -26,7 +25,6 @@ namespace UnityEngine.Networking
     public class DownloadHandler : IDisposable
     {
         internal byte[] received;
-        public byte[] data => received;
         public string text => Encoding.UTF8.GetString(received ?? Array.Empty<byte>());
         public bool isDone { get; internal set; }
         public void Dispose() { }
@@ -39,10 +37,8 @@ namespace UnityEngine.Networking
         readonly List<KeyValuePair<string, string>> fields = new List<KeyValuePair<string, string>>();
 
         public void AddField(string fieldName, string value) => fields.Add(new KeyValuePair<string, string>(fieldName, value ?? ""));
-        public void AddField(string fieldName, int i) => AddField(fieldName, i.ToString());
         /// <summary>The fields url-encoded (application/x-www-form-urlencoded).</summary>
         public byte[] data => Encoding.UTF8.GetBytes(string.Join("&", fields.Select(f => UnityWebRequest.EscapeURL(f.Key) + "=" + UnityWebRequest.EscapeURL(f.Value))));
-        public Dictionary<string, string> headers => new Dictionary<string, string> { ["Content-Type"] = "application/x-www-form-urlencoded" };
     }
 
     public sealed class UnityWebRequestAsyncOperation : AsyncOperation
@@ -54,7 +50,7 @@ namespace UnityEngine.Networking
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
-        public const string kHttpVerbGET = "GET", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT", kHttpVerbDELETE = "DELETE";
+        public const string kHttpVerbGET = "GET", kHttpVerbPOST = "POST";
 
         static readonly HttpClient client = new HttpClient();
         readonly Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -62,7 +58,6 @@ namespace UnityEngine.Networking
         UnityWebRequestAsyncOperation operation;
 
         public UnityWebRequest() { }
-        public UnityWebRequest(string url) { this.url = url; }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
         { this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
@@ -75,9 +70,6 @@ namespace UnityEngine.Networking
         public Result result { get; private set; } = Result.InProgress;
         public long responseCode { get; private set; }
         public string error { get; private set; }
-        public bool isDone => operation?.isDone ?? false;
-        public float downloadProgress => isDone ? 1f : 0f;
-        public float uploadProgress => isDone ? 1f : 0f;
         public Dictionary<string, string> responseHeaders { get; private set; } = new Dictionary<string, string>();
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
@@ -87,26 +79,11 @@ namespace UnityEngine.Networking
             r.uploadHandler.contentType = "application/x-www-form-urlencoded";
             return r;
         }
-        public static UnityWebRequest Post(string uri, string postData)
-        {
-            var r = new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? "")));
-            r.uploadHandler.contentType = "application/x-www-form-urlencoded";
-            return r;
-        }
-        public static UnityWebRequest Post(string uri, string postData, string contentType)
-        {
-            var r = Post(uri, postData);
-            r.uploadHandler.contentType = contentType;
-            return r;
-        }
 
         /// <summary>Form encoding: spaces become '+', reserved characters %XX.</summary>
         public static string EscapeURL(string s) => WebUtility.UrlEncode(s);
-        public static string UnEscapeURL(string s) => WebUtility.UrlDecode(s);
 
         public void SetRequestHeader(string name, string value) => headers[name] = value;
-        public string GetRequestHeader(string name) => headers.TryGetValue(name, out var v) ? v : null;
-        public string GetResponseHeader(string name) => responseHeaders.TryGetValue(name, out var v) ? v : null;
 
         /// <summary>Starts the HTTP request; the operation finishes on the first frame after the reply arrived.</summary>
         public UnityWebRequestAsyncOperation SendWebRequest()
@@ -117,8 +94,6 @@ namespace UnityEngine.Networking
             StandIn.Services.Pending(operation, () => task.IsCompleted);
             return operation;
         }
-
-        public void Abort() => cancel.Cancel();
         public void Dispose() { cancel.Cancel(); uploadHandler?.Dispose(); downloadHandler?.Dispose(); }
 
         /// <summary>The address with its host replaced by the base URL that UNITY_STANDIN_HOSTS maps it to, if any

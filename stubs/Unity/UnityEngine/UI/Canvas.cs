@@ -8,7 +8,6 @@ namespace UnityEngine
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
         public Camera worldCamera { get; set; }
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
         // The camera raycasts and screen conversions use: none for overlay canvases.
         internal Camera EventCamera => renderMode == RenderMode.ScreenSpaceOverlay ? null : worldCamera != null ? worldCamera : Camera.main;
     }

@@ -15,7 +15,6 @@ namespace UnityEngine.UI
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public virtual Material material { get => m_Material != null ? m_Material : defaultMaterial; set => m_Material = value; }
         public virtual Material defaultMaterial => defaultGraphicMaterial;
-        public virtual Texture mainTexture => null;
         public virtual bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
@@ -26,19 +25,12 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-
-        float _fill = 1f;
         public Sprite sprite { get; set; }
-        public Type type { get; set; }
-        public float fillAmount { get => _fill; set => _fill = Mathf.Clamp01(value); }
-        public override Texture mainTexture => sprite != null ? sprite.texture : null;
     }
 
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public override Texture mainTexture => texture;
     }
 
     public class Text : MaskableGraphic

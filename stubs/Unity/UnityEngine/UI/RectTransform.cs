@@ -6,10 +6,6 @@ namespace UnityEngine
         public enum Axis { Horizontal = 0, Vertical = 1 }
 
         Vector2 _anchorMin = new Vector2(0.5f, 0.5f), _anchorMax = new Vector2(0.5f, 0.5f), _pivot = new Vector2(0.5f, 0.5f);
-
-        public Vector2 anchorMin { get => _anchorMin; set => _anchorMin = value; }
-        public Vector2 anchorMax { get => _anchorMax; set => _anchorMax = value; }
-        public Vector2 pivot { get => _pivot; set => _pivot = value; }
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
 
         Vector2 ParentSize => parent is RectTransform p ? p.rect.size : Vector2.zero;
@@ -89,8 +85,6 @@ namespace UnityEngine
             worldPoint = default;
             return rect != null && ScreenToPlane(rect, screenPoint, cam, out worldPoint);
         }
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) =>
             ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var p) && rect.rect.Contains(p);
 
