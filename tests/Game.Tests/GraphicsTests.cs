@@ -193,7 +193,7 @@ public class GraphicsTests
     public void LineRendererSpriteSheetSSU_OffsetPushesTheCroppedCellRect()
     {
         var shared = new Material((Shader)null);
-        shared.SetVector("_SpriteSheetRect", Vector4.zero);
+        shared.SetVector("_SpriteSheetRect", new Vector4());
         var go = Make("arc", typeof(LineRenderer), typeof(LineRendererSpriteSheetSSU_Offset));
         Line(go).sharedMaterial = shared;
         var sheet = go.GetComponent<LineRendererSpriteSheetSSU_Offset>();
@@ -206,7 +206,7 @@ public class GraphicsTests
         Player.Seconds(0.15f);
 
         Assert.Equal(new Vector4(80f / 256f, 0.25f, 112f / 256f, 0.75f), Line(go).sharedMaterial.GetVector("_SpriteSheetRect"));
-        Assert.Equal(Vector4.zero, shared.GetVector("_SpriteSheetRect"));
+        Assert.Equal(new Vector4(), shared.GetVector("_SpriteSheetRect"));
     }
 
     [Fact]
@@ -281,7 +281,7 @@ public class GraphicsTests
         var sibling = new GameObject("sibling").AddComponent<ParticleSystem>();
         sibling.transform.SetParent(parent.transform);
         var fade = new Gradient();
-        fade.SetKeys(new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.blue, 1f) }, new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0f, 1f) });
+        fade.SetKeys(new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(new Color(0f, 0f, 1f), 1f) }, new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0f, 1f) });
         var col = child.colorOverLifetime;
         col.enabled = true;
         col.color = new ParticleSystem.MinMaxGradient(fade);

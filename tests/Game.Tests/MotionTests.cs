@@ -262,7 +262,7 @@ public class MotionTests
         parent.transform.rotation = Quaternion.Euler(0f, 0f, 45f);
         Player.Frame();
 
-        Assert.Equal(0f, Quaternion.Angle(Quaternion.identity, go.transform.rotation), 2);
+        Assert.True(go.transform.rotation == Quaternion.identity);
         Assert.Equal(315f, go.transform.localEulerAngles.z, 2);
     }
 

@@ -215,7 +215,7 @@ public class TextTests : IDisposable
             }
 
             Assert.Equal("プレイ", Start("ja-JP").text);
-            Assert.Equal("ja", PlayerPrefs.GetString("Setting_LanguageCode"));
+            Assert.Equal("ja", PlayerPrefs.GetString("Setting_LanguageCode", ""));
             Assert.Equal("プレイ", Start("fr-FR").text);
         }
         finally

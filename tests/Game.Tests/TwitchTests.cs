@@ -446,7 +446,7 @@ public class TwitchTests : IDisposable
         Assert.True(TwitchStandIn.Until(() => status.textFull == "Linked as " + TwitchStandIn.DisplayName));
         Assert.Equal(TwitchStandIn.UserId, auth.UserId);
         Assert.True(auth.IsLinked);
-        string firstToken = PlayerPrefs.GetString("Twitch.Auth.AccessToken");
+        string firstToken = PlayerPrefs.GetString("Twitch.Auth.AccessToken", "");
 
         // The next launch validates the saved token: its scopes come back from the server.
         auth = twitch.Scene().twitchAuthorizationManager;
@@ -460,7 +460,7 @@ public class TwitchTests : IDisposable
         Assert.True(TwitchStandIn.Until(() => auth.CurrentDisplayName == TwitchStandIn.DisplayName));
         Assert.Equal(AuthStatus.LoggedIn, auth.CurrentStatus);
         Assert.NotEqual(firstToken, auth.AccessToken);
-        Assert.Equal(auth.AccessToken, PlayerPrefs.GetString("Twitch.Auth.AccessToken"));
+        Assert.Equal(auth.AccessToken, PlayerPrefs.GetString("Twitch.Auth.AccessToken", ""));
         Assert.True(twitch.Printed("(refresh_token)"));
 
         panel = SettingsPanel(out status);
@@ -468,7 +468,7 @@ public class TwitchTests : IDisposable
         Get(panel, "logoutButton").onClick.Invoke();
         Assert.Equal("Not linked", status.textFull);
         Assert.Null(auth.AccessToken);
-        Assert.Equal("", PlayerPrefs.GetString("Twitch.Auth.AccessToken"));
+        Assert.Equal("", PlayerPrefs.GetString("Twitch.Auth.AccessToken", ""));
         Assert.False(Get(panel, "logoutButton").interactable);
     }
 
@@ -505,7 +505,7 @@ public class TwitchTests : IDisposable
 
         toggle.isOn = false;
         Assert.False(s.twitchModeManager.IsEnabled);
-        Assert.Equal(0, PlayerPrefs.GetInt("TwitchMode.Wanted"));
+        Assert.Equal(0, PlayerPrefs.GetInt("TwitchMode.Wanted", 0));
     }
 }
 
