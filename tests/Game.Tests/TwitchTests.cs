@@ -70,7 +70,7 @@ public class TwitchTests : IDisposable
     /// The avatars feature as the scene holds it: a chatter avatar pooled by the Singleton's pool manager (sprite,
     /// animator, bonk collider, crown, speech bubble with its text), spawned on a narrow strip under the launcher.
     /// </summary>
-    static GameModeAvatarsFeature Avatars(Singleton s)
+    internal static GameModeAvatarsFeature Avatars(Singleton s)
     {
         var prefab = Player.Prefab("ChatterAvatar", typeof(SpriteRenderer), typeof(Animator), typeof(CircleCollider2D), typeof(MMF_Player), typeof(ChatterAvatar));
         var avatar = prefab.GetComponent<ChatterAvatar>();
@@ -169,7 +169,7 @@ public class TwitchTests : IDisposable
     }
 
     /// <summary>The general UI's notification as the scene holds it: its text with a typewriter, fade group and sprite frame.</summary>
-    static TMP_Text Notices(Singleton s)
+    internal static TMP_Text Notices(Singleton s)
     {
         var ui = s.twitchGeneralUI;
         var text = new GameObject("Notice", typeof(TextMeshProUGUI), typeof(TypewriterByCharacter));
