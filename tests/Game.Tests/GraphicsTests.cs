@@ -281,7 +281,7 @@ public class GraphicsTests
         var sibling = new GameObject("sibling").AddComponent<ParticleSystem>();
         sibling.transform.SetParent(parent.transform);
         var fade = new Gradient();
-        fade.SetKeys(new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(new Color(0f, 0f, 1f), 1f) }, new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0f, 1f) });
+        fade.SetKeys(new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.blue, 1f) }, new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0f, 1f) });
         var col = child.colorOverLifetime;
         col.enabled = true;
         col.color = new ParticleSystem.MinMaxGradient(fade);
