@@ -144,9 +144,13 @@ public class ItemManager : MonoBehaviour
         return AddItemToSlot(item, target);
     }
 
+    /// <summary>
+    /// Equal items of one level merge; once hybrid merging is allowed, two different items of one level do too.
+    /// </summary>
     public bool CanMerge(Item a, Item b)
     {
-        return a != null && b != null && a != b && a.itemName == b.itemName && a.level == b.level && b.upgradedItem != null;
+        return a != null && b != null && a != b && (a.itemName == b.itemName || Singleton.Instance.playerStats.hybridMergingAllowed)
+            && a.level == b.level && b.upgradedItem != null;
     }
 
     /// <summary>

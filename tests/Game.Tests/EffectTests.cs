@@ -51,14 +51,23 @@ public class EffectTests : System.IDisposable
     [Fact]
     public void StatEffectsRaiseMaxBallsMaxCoinsDupesAndHybridMerging()
     {
-        var board = new ItemBoard(b => b.Give(Prefab("Satchel", new ThisItemSpawnedTrigger(), new IncreaseMaxBallsEffect(),
+        var board = new ItemBoard();
+        Item clover = ItemBoard.ItemPrefab("Clover", null), acorn = ItemBoard.ItemPrefab("Acorn", null);
+        acorn.upgradedItem = ItemBoard.ItemPrefab("Oak", null);
+        acorn.upgradedItem.level = 2;
+        Item a = board.Give(clover, 1), b = board.Give(acorn, 2);
+        Assert.True(board.items.TryMoveItem(a, board.items.itemSlots[2]));
+        Assert.Equal((a, b), (board.items.GetItemInSlot(2), board.items.GetItemInSlot(1))); // swapped, not merged
+
+        board.Give(Prefab("Satchel", new ThisItemSpawnedTrigger(), new IncreaseMaxBallsEffect(),
             new IncreaseMaxCoinsItemEffect { maxCoinsIncrease = 5 }, new IncreaseGuaranteedDupes { quantity = 2 },
-            new IncreaseGuaranteedDupes { upgraded = true }, new AllowHybridMergeEffect()), 0));
+            new IncreaseGuaranteedDupes { upgraded = true }, new AllowHybridMergeEffect()), 0);
         PlayerStats stats = board.singleton.playerStats;
-        Assert.Equal(4, board.gsm.ballsRemaining);
-        Assert.Equal(1004, stats.maxCoins);
+        Assert.Equal((4, 1004), (stats.maxBalls, stats.maxCoins));
         Assert.Equal((2, 1), (stats.guaranteedDupesNonUpgraded, stats.guaranteedDupesUpgraded));
-        Assert.True(stats.hybridMergingAllowed);
+        Assert.True(board.items.TryMoveItem(a, board.items.itemSlots[1]));
+        Player.Frame();
+        Assert.Equal(("Oak", 2), (board.items.GetItemInSlot(1).itemName, board.items.GetItemInSlot(1).level));
     }
 
     [Fact]
