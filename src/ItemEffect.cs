@@ -15,21 +15,14 @@ public abstract class ItemEffect
 
     public static Vector2 randomPowerRange = new Vector2(0.25f, 3f);
 
-    /// <summary>
-    /// True between InitializeItemEffect and DestroyItemEffect.
-    /// </summary>
-    [NonSerialized] public bool isInitialized;
-
     public virtual void InitializeItemEffect()
     {
-        isInitialized = true;
     }
 
     public abstract void TriggerItemEffect(TriggerContext tc);
 
     public virtual void DestroyItemEffect()
     {
-        isInitialized = false;
     }
 
     public abstract string GetDescription();
