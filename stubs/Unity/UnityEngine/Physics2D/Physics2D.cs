@@ -18,7 +18,6 @@ namespace UnityEngine
         public static Vector2 gravity = new Vector2(0f, -9.81f);
         public static bool queriesHitTriggers = true;
 
-        static readonly int[] ignoredLayers = new int[32];
         static readonly HashSet<(int, int)> ignoredPairs = new HashSet<(int, int)>();
         static Dictionary<(int, int), Touch> touching = new Dictionary<(int, int), Touch>();
 
@@ -35,12 +34,9 @@ namespace UnityEngine
             Player.Resetting += () =>
             {
                 touching.Clear(); ignoredPairs.Clear();
-                System.Array.Clear(ignoredLayers, 0, 32);
                 gravity = new Vector2(0f, -9.81f); queriesHitTriggers = true;
             };
         }
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => (ignoredLayers[layer1] & (1 << layer2)) != 0;
-
         static (int, int) Key(Collider2D a, Collider2D b)
         {
             int x = a.GetInstanceID(), y = b.GetInstanceID();
@@ -52,15 +48,13 @@ namespace UnityEngine
             else ignoredPairs.Remove(Key(collider1, collider2));
         }
 
-        static int Include(Collider2D c, Rigidbody2D body) => c.includeLayers | (body != null ? (int)body.includeLayers : 0);
         static int Exclude(Collider2D c, Rigidbody2D body) => c.excludeLayers | (body != null ? (int)body.excludeLayers : 0);
 
         static bool MayTouch(Collider2D a, Rigidbody2D ba, Collider2D b, Rigidbody2D bb)
         {
             int la = a.gameObject.layer, lb = b.gameObject.layer;
             if (ignoredPairs.Contains(Key(a, b))) return false;
-            if (((Exclude(a, ba) >> lb) & 1) != 0 || ((Exclude(b, bb) >> la) & 1) != 0) return false;
-            return !GetIgnoreLayerCollision(la, lb) || ((Include(a, ba) >> lb) & 1) != 0 || ((Include(b, bb) >> la) & 1) != 0;
+            return ((Exclude(a, ba) >> lb) & 1) == 0 && ((Exclude(b, bb) >> la) & 1) == 0;
         }
 
         static bool Is(Rigidbody2D body, RigidbodyType2D type) => body != null && body.bodyType == type;
