@@ -57,12 +57,10 @@ namespace UnityEngine
         int yieldedFrame;
         float resumeTime;
         internal bool done;
-        internal IEnumerator Root { get; }
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
-            Root = routine;
             stack.Push(routine);
         }
 

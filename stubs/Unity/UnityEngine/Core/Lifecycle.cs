@@ -42,23 +42,20 @@ namespace UnityEngine.StandIn
     internal static class Lifecycle
     {
         /// <summary>Calls a message; a coroutine message (IEnumerator) is started. Exceptions are logged, as Unity does.</summary>
-        internal static object Call(MonoBehaviour mb, string message, object arg = null, bool startRoutine = true)
+        internal static void Call(MonoBehaviour mb, string message, object arg = null)
         {
             MethodInfo[] methods = Messages.Find(mb.GetType(), message);
-            if (methods.Length == 0) return null;
+            if (methods.Length == 0) return;
             MethodInfo m = Array.Find(methods, x => x.GetParameters().Length == 1 && (arg == null || x.GetParameters()[0].ParameterType.IsInstanceOfType(arg)))
                 ?? Array.Find(methods, x => x.GetParameters().Length == 0);
-            if (m == null) return null;
+            if (m == null) return;
             try
             {
-                object result = m.Invoke(mb, m.GetParameters().Length == 1 ? new[] { arg } : null);
-                if (startRoutine && result is IEnumerator routine) return mb.StartCoroutine(routine);
-                return result;
+                if (m.Invoke(mb, m.GetParameters().Length == 1 ? new[] { arg } : null) is IEnumerator routine) mb.StartCoroutine(routine);
             }
             catch (TargetInvocationException e)
             {
                 Player.ReportException(e.InnerException ?? e);
-                return null;
             }
         }
 
