@@ -1,12 +1,8 @@
 // Stand-in for Unity's UnityEngine.AsyncOperation: a scene load/unload or web request that finishes on a later frame.
-using System;
-
 namespace UnityEngine
 {
     public class AsyncOperation : CustomYieldInstruction
     {
-        Action<AsyncOperation> onCompleted;
-
         public bool isDone { get; private set; }
         public float progress { get; internal set; }
         /// <summary>A scene load waits at progress 0.9 while this is false.</summary>
@@ -18,9 +14,6 @@ namespace UnityEngine
             if (isDone) return;
             isDone = true;
             progress = 1f;
-            var handlers = onCompleted;
-            onCompleted = null;
-            handlers?.Invoke(this);
         }
     }
 }

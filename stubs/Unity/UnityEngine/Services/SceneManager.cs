@@ -28,7 +28,7 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        internal sealed class Data { public int handle, buildIndex = -1; public string name; public bool loaded, unloading; }
+        internal sealed class Data { public int handle; public string name; public bool loaded, unloading; }
 
         const int KeptHandle = -1;
         static readonly Data kept = new Data { handle = KeptHandle, name = "DontDestroyOnLoad", loaded = true };
@@ -39,8 +39,6 @@ namespace UnityEngine.SceneManagement
         /// <summary>Stand-in hook (not Unity API): builds the objects of a scene when that name loads; objects made
         /// while a builder runs belong to that scene. Names without a builder load empty.</summary>
         public static readonly Dictionary<string, Action> Builders = new Dictionary<string, Action>();
-        /// <summary>Stand-in hook (not Unity API): build indexes by scene name (Unity's build settings).</summary>
-        public static readonly Dictionary<string, int> BuildIndexes = new Dictionary<string, int>();
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
@@ -91,8 +89,7 @@ namespace UnityEngine.SceneManagement
         /// additive, the scene's builder runs, it is loaded, made active if single, and sceneLoaded fires.</summary>
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
-            var data = new Data { handle = ++nextHandle, name = sceneName,
-                buildIndex = BuildIndexes.TryGetValue(sceneName, out int index) ? index : -1 };
+            var data = new Data { handle = ++nextHandle, name = sceneName };
             scenes.Add(data);
             names[data.handle] = sceneName;
             var op = new AsyncOperation();
