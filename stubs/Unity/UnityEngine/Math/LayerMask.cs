@@ -17,13 +17,12 @@ namespace UnityEngine
         // Unity's built-in layers; a name asked for that isn't known takes the next free user layer (8..31) and keeps it.
         static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
         static readonly Dictionary<string, int> layers = new Dictionary<string, int>();
-        static readonly string[] byIndex = new string[32];
         static int nextUserLayer = 8;
 
         static LayerMask()
         {
             for (int i = 0; i < names.Length; i++)
-                if (names[i] != null) { layers[names[i]] = i; byIndex[i] = names[i]; }
+                if (names[i] != null) layers[names[i]] = i;
         }
 
         public static int NameToLayer(string layerName)
@@ -35,7 +34,6 @@ namespace UnityEngine
                 if (nextUserLayer > 31) return -1;
                 layer = nextUserLayer++;
                 layers[layerName] = layer;
-                byIndex[layer] = layerName;
                 return layer;
             }
         }

@@ -32,17 +32,8 @@ namespace UnityEngine
 
     public class Animation : Behaviour
     {
-        readonly List<AnimationClip> clips = new();
-        float endTime = float.NegativeInfinity;
-
         public AnimationClip clip { get; set; }
-        public AnimationClip GetClip(string name) => clips.Find(c => c != null && c.name == name) ?? (clip != null && clip.name == name ? clip : null);
-        public bool Play(string animation) => Play(GetClip(animation));
-        bool Play(AnimationClip c)
-        {
-            if (c == null) return false;
-            endTime = Time.time + c.length;
-            return true;
-        }
+        public AnimationClip GetClip(string name) => clip != null && clip.name == name ? clip : null;
+        public bool Play(string animation) => GetClip(animation) != null;
     }
 }

@@ -37,17 +37,17 @@ namespace UnityEngine.UI
 
         float _min, _max = 1f, _value;
         public SliderEvent onValueChanged = new SliderEvent();
-        public float minValue { get => _min; set { _min = value; Set(_value, true); } }
-        public float maxValue { get => _max; set { _max = value; Set(_value, true); } }
-        public float value { get => _value; set => Set(value, true); }
+        public float minValue { get => _min; set { _min = value; Set(_value); } }
+        public float maxValue { get => _max; set { _max = value; Set(_value); } }
+        public float value { get => _value; set => Set(value); }
 
         // Clamped to [min, max]; listeners hear only real changes.
-        void Set(float input, bool notify)
+        void Set(float input)
         {
             float v = Mathf.Clamp(input, Mathf.Min(_min, _max), Mathf.Max(_min, _max));
             if (v == _value) return;
             _value = v;
-            if (notify) onValueChanged.Invoke(v);
+            onValueChanged.Invoke(v);
         }
     }
 }
