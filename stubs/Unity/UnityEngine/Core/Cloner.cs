@@ -72,10 +72,13 @@ namespace UnityEngine.StandIn
             return copy;
         }
 
-        static Object New(Type type)
+        static Object New(Type type) => FillDefaults((Object)Construct(type));
+
+        /// <summary>A new object from its parameterless constructor, or an uninitialized one when it has none.</summary>
+        static object Construct(Type type)
         {
             var ctor = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            return FillDefaults((Object)(ctor != null ? ctor.Invoke(null) : RuntimeHelpers.GetUninitializedObject(type)));
+            return ctor != null ? ctor.Invoke(null) : RuntimeHelpers.GetUninitializedObject(type);
         }
 
         static bool StandIn(Type t) => t.Assembly == typeof(Object).Assembly;
@@ -134,9 +137,7 @@ namespace UnityEngine.StandIn
             Type type = value.GetType();
             if (type.IsPrimitive || type.IsEnum || depth > 8 || !type.IsDefined(typeof(SerializableAttribute), false) && !StandIn(type) || typeof(Delegate).IsAssignableFrom(type)) return value;
             if (type.IsValueType && !type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Any(f => !f.FieldType.IsValueType)) return value;
-            object copy = RuntimeHelpers.GetUninitializedObject(type);
-            var ctor = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            if (ctor != null && !type.IsValueType) copy = ctor.Invoke(null);
+            object copy = type.IsValueType ? RuntimeHelpers.GetUninitializedObject(type) : Construct(type);
             for (Type t = type; t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType)
                 foreach (var f in t.GetFields(Fields))
                     if ((StandIn(t) || Serialized(f) || type.IsValueType) && !typeof(Delegate).IsAssignableFrom(f.FieldType))
