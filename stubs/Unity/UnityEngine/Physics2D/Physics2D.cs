@@ -83,6 +83,8 @@ namespace UnityEngine
             foreach (var joint in Player.Live<AnchoredJoint2D>())
                 if (joint.enabled) Hold(joint, step);
             var shapes = cols.Select(c => c.WorldShape()).ToArray();
+            // The shapes' half widths and heights, once: pushing a body apart moves its shapes' centres, never their extents.
+            var half = shapes.Select(s => (Vector2)s.Bounds.extents).ToArray();
             var now = new Dictionary<(int, int), Touch>();
             for (int i = 0; i < cols.Length; i++)
                 for (int j = i + 1; j < cols.Length; j++)
@@ -92,8 +94,7 @@ namespace UnityEngine
                     bool trigger = cols[i].isTrigger || cols[j].isTrigger;
                     // Triggers need a body that isn't static on one side; collisions need a dynamic one.
                     if (trigger ? !Moves(ba) && !Moves(bb) : !Is(ba, RigidbodyType2D.Dynamic) && !Is(bb, RigidbodyType2D.Dynamic)) continue;
-                    float reach = shapes[i].Extent(Vector2.right) + shapes[j].Extent(Vector2.right) + ContactOffset;
-                    float reachY = shapes[i].Extent(Vector2.up) + shapes[j].Extent(Vector2.up) + ContactOffset;
+                    float reach = half[i].x + half[j].x + ContactOffset, reachY = half[i].y + half[j].y + ContactOffset;
                     if (Mathf.Abs(shapes[i].c.x - shapes[j].c.x) > reach || Mathf.Abs(shapes[i].c.y - shapes[j].c.y) > reachY) continue;
                     if (!MayTouch(cols[i], ba, cols[j], bb)) continue;
                     Shape.Contact(shapes[i], shapes[j], out float sep, out Vector2 n, out Vector2 point);
