@@ -44,7 +44,7 @@ namespace UnityEngine.EventSystems
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
-            var hits = new List<(Graphic g, Canvas c, Vector3 w)>();
+            var hits = new List<(Graphic g, Canvas c, Camera cam, Vector3 w)>();
             foreach (var g in FindObjectsByType<Graphic>(FindObjectsSortMode.None))
             {
                 if (g == null || !g.isActiveAndEnabled || !g.raycastTarget || g.rectTransform == null) continue;
@@ -54,7 +54,7 @@ namespace UnityEngine.EventSystems
                 if (!RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, eventData.position, cam)) continue;
                 if (!CanvasGroup.Allows(g.transform, cg => cg.blocksRaycasts)) continue;
                 RectTransformUtility.ScreenPointToWorldPointInRectangle(g.rectTransform, eventData.position, cam, out var w);
-                hits.Add((g, canvas, w));
+                hits.Add((g, canvas, cam, w));
             }
             hits.Sort((a, b) =>
             {
@@ -65,13 +65,12 @@ namespace UnityEngine.EventSystems
             });
             for (int i = 0; i < hits.Count; i++)
             {
-                var cam = hits[i].c.EventCamera;
                 raycastResults.Add(new RaycastResult
                 {
                     gameObject = hits[i].g.gameObject, index = i, depth = hits[i].g.depth,
                     sortingOrder = hits[i].c.sortingOrder,
                     worldPosition = hits[i].w, screenPosition = eventData.position,
-                    distance = cam == null ? 0f : Vector3.Distance(cam.transform.position, hits[i].w),
+                    distance = hits[i].cam == null ? 0f : Vector3.Distance(hits[i].cam.transform.position, hits[i].w),
                 });
             }
         }
