@@ -60,9 +60,10 @@ namespace MoreMountains.Feedbacks
             LastPlayPosition = position;
             LastPlayIntensity = feedbacksIntensity;
             playing = true;
-            endTime = Time.time + TotalDuration;
+            float duration = TotalDuration;
+            endTime = Time.time + duration;
             Events.OnPlay.Invoke();
-            if (TotalDuration > 0f) routine = StartCoroutine(PlayRoutine(TotalDuration));
+            if (duration > 0f) routine = StartCoroutine(PlayRoutine(duration));
             else Complete();
         }
 
