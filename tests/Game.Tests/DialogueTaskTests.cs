@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using FMODUnity;
 using TMPro;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -197,7 +196,7 @@ public class DialogueTaskTests : IDisposable
         s.bossFightManager.boss.bossCharacter.sprites.Add(new DialogueCharacter.ExpressionSprite { label = "BossStrike", sprite = angry });
         s.temporaryModifierManager.iconGridParent = new GameObject("Icons").transform;
         s.temporaryModifierManager.iconPrefab = Player.Prefab("Icon", typeof(Image), typeof(TextMeshProUGUI));
-        var song = new EventReference { Guid = RuntimeManager.PathToGUID("event:/Music/Farm"), Path = "event:/Music/Farm" };
+        var song = MusicTests.Event("event:/Music/Farm");
 
         Play(s, new ChangeMusicDialogueTask { music = song }, new BossStrikeTask(),
             new TemporaryEffectDialogueTask { temporaryModifier = new NextBallScaleModifier(), stacks = 2 });
@@ -647,7 +646,7 @@ public class DialogueTaskTests : IDisposable
         Assert.Same(skin.idleSprites[0], art.sprite);
         Assert.Equal(new Vector3(0.2f, 0.9f, 0f), art.transform.localPosition);
         Assert.Equal(0.9f, art.transform.localScale.y, 4); // 0.45 for 1024x1536, twice for half that size
-        var song = new EventReference { Guid = RuntimeManager.PathToGUID("event:/Music/Farm"), Path = "event:/Music/Farm" };
+        var song = MusicTests.Event("event:/Music/Farm");
         board.singleton.musicManager.songs.Add(new MusicManager.SongInfo { music = song, bpm = 150f });
         board.singleton.musicManager.ChangeMusic(song, true, false);
         Player.Seconds(0.2f);

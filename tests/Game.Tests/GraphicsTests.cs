@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using FMODUnity;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.U2D;
@@ -465,7 +464,7 @@ public class GraphicsTests
     public void IntroAnimationControllerRainsCabbagesUntilTheSongsHitThenFadesInTheMenu()
     {
         var singleton = FirstScene.Build();
-        var song = new EventReference { Guid = RuntimeManager.PathToGUID("event:/Music/Title"), Path = "event:/Music/Title" };
+        var song = MusicTests.Event("event:/Music/Title");
         singleton.musicManager.songs.Add(new MusicManager.SongInfo { music = song, bpm = 150f, markers = { new MusicManager.TimelineMarker { name = "IntroHit", seconds = 1f } } });
         var splode = ScriptableObject.CreateInstance<PooledObjectData>();
         splode.prefab = Player.Prefab("Splode", typeof(SpriteRenderer));
