@@ -95,15 +95,7 @@ public class ItemTests
         var board = new ItemBoard(b =>
         {
             b.Give(ItemBoard.ItemPrefab("Hoop charm", new PhysicalTriggersHitTrigger { requiredHits = 1 }), 0);
-            var hoop = new GameObject("Hoop");
-            hoop.SetActive(false);
-            hoop.transform.position = new Vector3(0f, 0f, 0f);
-            hoop.transform.rotation = Quaternion.Euler(0f, 0f, -90f);
-            var box = hoop.AddComponent<BoxCollider2D>();
-            box.isTrigger = true;
-            box.size = new Vector2(0.5f, 3f);
-            hoop.AddComponent<EffectPhysicalTrigger>();
-            hoop.SetActive(true);
+            EffectTests.Hoop(0f);
         });
         board.Fire();
         Player.Until(() => board.Coins > 0 || !(board.gsm.currentState is GameStateMachine.BouncingState));
@@ -187,15 +179,10 @@ public class ItemTests
         {
             b.Give(ItemBoard.ItemPrefab("Drain", new RBFellThruFloorTrigger()), 3);
             b.items.FreezeItemSlot(3);
-            var go = new GameObject("Ice block");
-            go.SetActive(false);
-            var box = go.AddComponent<BoxCollider2D>();
-            box.isTrigger = true;
-            box.size = new Vector2(2f, 0.5f);
-            var blocker = go.AddComponent<UnfreezeItemSlotOnBonk>();
-            blocker.itemSpriteRenderer = go.AddComponent<SpriteRenderer>();
-            blocker.topLevelParent = go;
-            go.SetActive(true);
+            var blocker = ItemBoard.Blocker<UnfreezeItemSlotOnBonk>(0f);
+            blocker.GetComponent<BoxCollider2D>().isTrigger = true;
+            blocker.itemSpriteRenderer = blocker.gameObject.AddComponent<SpriteRenderer>();
+            blocker.topLevelParent = blocker.gameObject;
             blocker.AssignSlot(3);
             blocker.SetBonksToUnfreeze(1);
         });
