@@ -415,7 +415,7 @@ public class EffectTests : System.IDisposable
     }
 
     /// <summary>The player clicks the cabbage 0.1 s after its tap: a great hit.</summary>
-    static void HitGreat(ItemBoard board, RhythmHitTarget target, Cabbage cabbage)
+    internal static void HitGreat(ItemBoard board, RhythmHitTarget target, Cabbage cabbage)
     {
         Player.Until(() => board.singleton.musicManager.GetSongDSPSeconds() >= target.HitStart + 0.095f);
         board.singleton.playerInputManager.mousePosWorldSpace = cabbage.transform.position;

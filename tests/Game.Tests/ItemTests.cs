@@ -23,7 +23,7 @@ public class ItemTests
 
         board.Fire();
         Assert.Equal(5, board.Coins);
-        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        EffectTests.UntilAim(board);
         Assert.Equal(10, board.Coins);
         Assert.Empty(Player.Exceptions);
     }
@@ -48,7 +48,7 @@ public class ItemTests
         Assert.Equal("2", item.itemWrapper.extraText.text);
 
         board.Fire();
-        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        EffectTests.UntilAim(board);
         Assert.Equal(0, board.Coins);
         Assert.Equal("1", item.itemWrapper.extraText.text);
 
@@ -114,7 +114,7 @@ public class ItemTests
 
         board.Give(ItemBoard.ItemPrefab("Ember", null, 0, fire), 1);
         board.Fire();
-        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        EffectTests.UntilAim(board);
         Assert.Equal(5, board.Coins);
     }
 
@@ -240,7 +240,7 @@ public class ItemTests
             ItemBoard.Blocker<RandomizeBossSlotTriggerOnBonk>(0f).GetComponent<BoxCollider2D>().isTrigger = true;
         });
         board.Fire();
-        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        EffectTests.UntilAim(board);
         Assert.IsType<AimStateEnteredTrigger>(boss.triggers[0]);
         Assert.Equal(5, board.Coins);
     }
@@ -316,7 +316,7 @@ public class ItemTests
         Assert.Equal(new[] { keep }, board.items.GetItemsInInventory());
 
         board.Fire();
-        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        EffectTests.UntilAim(board);
         Assert.Equal(5, board.Coins);
 
         board.singleton.runManager.StartNewRun(ScriptableObject.CreateInstance<RunData>(), null);
@@ -413,7 +413,7 @@ public class ItemTests
 
         Assert.True(board.items.TryMoveItem(item, board.items.itemSlots[1]));
         board.Fire();
-        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        EffectTests.UntilAim(board);
         Assert.Equal(105, board.Coins);
     }
 
@@ -435,10 +435,7 @@ public class ItemTests
         Assert.Equal(cabbage.transform.position, target.transform.position);
 
         // A click 0.1 s after the note: later than the perfect window (0.09 s), within the great one (0.14 s).
-        Player.Until(() => board.singleton.musicManager.GetSongDSPSeconds() >= target.HitStart + 0.095f);
-        board.singleton.playerInputManager.mousePosWorldSpace = cabbage.transform.position;
-        Input.Click();
-        Player.Frames(3);
+        EffectTests.HitGreat(board, target, cabbage);
         Assert.True(GameStateMachine.IsInBounceState());
         Assert.Equal(2.0, cabbage.points); // bonked with the great judgment's power
         Assert.Equal(0, drum.timesTriggered); // great is worse than its perfect minimum
