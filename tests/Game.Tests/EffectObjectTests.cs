@@ -15,8 +15,6 @@ public class EffectObjectTests : System.IDisposable
 
     static Trigger HoopHit() => new PhysicalTriggersHitTrigger { requiredHits = 1 };
 
-    static bool Bouncing(ItemBoard board) => board.gsm.currentState is GameStateMachine.BouncingState;
-
     [Fact]
     public void SpawnPooledObjectPlacesAGridSkippingCellsAndTakesItBackWithTheItem()
     {
@@ -53,7 +51,7 @@ public class EffectObjectTests : System.IDisposable
             EffectTests.Hoop(1f);
         });
         board.Fire();
-        Assert.True(Player.Until(() => Player.Live<BonkablePointGiver>().Any() || !Bouncing(board)));
+        Assert.True(Player.Until(() => Player.Live<BonkablePointGiver>().Any() || !GameStateMachine.IsInBounceState()));
         Assert.InRange(Player.Live<BonkablePointGiver>().Single().transform.position.y, 0.5f, 1.5f);
         Player.Frames(3);
         Assert.Equal(3, board.gsm.currentRoundScore);
@@ -70,10 +68,10 @@ public class EffectObjectTests : System.IDisposable
         });
         board.Fire();
         Ball ball = board.gsm.activeBalls[0];
-        Player.Until(() => Player.Live<SpawnedGameObject>().Any() || !Bouncing(board));
+        Player.Until(() => Player.Live<SpawnedGameObject>().Any() || !GameStateMachine.IsInBounceState());
         Player.Frames(5);
         Assert.Equal(ball.rb.position + new Vector2(0f, 1f), (Vector2)Player.Live<SpawnedGameObject>().Single().transform.position);
-        Player.Until(() => !Bouncing(board));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         Player.Frame();
         Assert.Empty(Player.Live<SpawnedGameObject>());
     }
@@ -350,7 +348,7 @@ public class EffectObjectTests : System.IDisposable
             EffectTests.Hoop(1f);
         });
         board.Fire();
-        Player.Until(() => Player.Live<SpawnedGameObject>().Any() || !Bouncing(board));
+        Player.Until(() => Player.Live<SpawnedGameObject>().Any() || !GameStateMachine.IsInBounceState());
         var stars = Player.Live<SpawnedGameObject>().ToList();
         Assert.Equal(4, stars.Count);
         Vector2 center = stars.Aggregate(Vector2.zero, (sum, x) => sum + (Vector2)x.transform.position) / 4f;
@@ -359,7 +357,7 @@ public class EffectObjectTests : System.IDisposable
         float before = Vector2.SignedAngle(Vector2.right, (Vector2)stars[0].transform.position - center);
         Player.Seconds(0.25f);
         Assert.Equal(30f, Mathf.Round(Vector2.SignedAngle(Vector2.right, (Vector2)stars[0].transform.position - center) - before));
-        Player.Until(() => !Bouncing(board));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         Player.Frame();
         Assert.Empty(Player.Live<SpawnedGameObject>());
     }
@@ -385,7 +383,7 @@ public class EffectObjectTests : System.IDisposable
         Assert.InRange(Vector2.Distance(new Vector2(-before.y, before.x), blades[0].transform.localPosition), 0f, 0.001f);
 
         board.Fire();
-        Player.Until(() => !Bouncing(board));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         Assert.False(blades[0].gameObject.activeSelf);
     }
 
@@ -404,13 +402,13 @@ public class EffectObjectTests : System.IDisposable
         Cabbage cabbage = CabbageAt(board, new Vector2(1f, -1f));
         board.Fire();
         Ball ball = board.gsm.activeBalls[0];
-        Player.Until(() => Player.Live<Bonker>().Any() || !Bouncing(board));
+        Player.Until(() => Player.Live<Bonker>().Any() || !GameStateMachine.IsInBounceState());
         Bonker orbiter = Player.Live<Bonker>().Single();
         Player.Frames(2);
         Assert.Equal(ball.transform.position + new Vector3(1f, 0f, 0f), orbiter.transform.position);
         Player.Until(() => ball.transform.position.y < -2f);
         Assert.Equal(3d, cabbage.points);
-        Player.Until(() => !Bouncing(board));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         Assert.False(orbiter.gameObject.activeSelf);
     }
 
@@ -435,7 +433,7 @@ public class EffectObjectTests : System.IDisposable
             var targets = Player.Live<OrderedBonkable>().OrderBy(t => t.index).ToList();
             Assert.Equal(new[] { (0f, 2f), (0f, -2f) }, targets.Select(t => (Mathf.Round(t.transform.position.x), Mathf.Round(t.transform.position.y))));
             board.Fire();
-            Player.Until(() => completed > 0 || !Bouncing(board));
+            Player.Until(() => completed > 0 || !GameStateMachine.IsInBounceState());
             Assert.Equal(1, completed);
             Assert.True(targets.All(t => t.alreadyHit));
             Player.Seconds(0.2f);
@@ -493,11 +491,11 @@ public class EffectObjectTests : System.IDisposable
         });
         Cabbage cabbage = CabbageAt(board, new Vector2(0f, 0.5f));
         board.Fire();
-        Player.Until(() => Player.Live<PowerLine>().Any() || !Bouncing(board));
+        Player.Until(() => Player.Live<PowerLine>().Any() || !GameStateMachine.IsInBounceState());
         LineRenderer wire = Player.Live<PowerLine>().Single().GetComponent<LineRenderer>();
         Assert.InRange(wire.GetPosition(0).y, 1.5f, 2.5f);
         Assert.InRange(wire.GetPosition(wire.positionCount - 1).y, -1.5f, -0.5f);
-        Player.Until(() => !Bouncing(board));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         Assert.True(cabbage.points > 20);
         Assert.Equal(0d, (cabbage.points - 1) % 20); // the ball once, then pulses of 10 x 2 tagged items
     }
@@ -526,7 +524,7 @@ public class EffectObjectTests : System.IDisposable
         Assert.Equal(new Vector3(0f, 2f, 0f), fret.transform.position);
 
         board.Fire();
-        Player.Until(() => !sections[2].gameObject.activeSelf || !Bouncing(board));
+        Player.Until(() => !sections[2].gameObject.activeSelf || !GameStateMachine.IsInBounceState());
         Assert.DoesNotContain(sections, x => x.gameObject.activeSelf); // the ball down the middle touches all three
         Assert.False(fret.activeSelf);
     }
@@ -553,7 +551,7 @@ public class EffectObjectTests : System.IDisposable
         });
         board.Fire();
         board.singleton.playerInputManager.mousePosWorldSpace = new Vector2(5f, 1f);
-        Player.Until(() => Player.Live<SpawnedGameObject>().Any() || !Bouncing(board));
+        Player.Until(() => Player.Live<SpawnedGameObject>().Any() || !GameStateMachine.IsInBounceState());
         var darts = Player.Live<SpawnedGameObject>().ToList();
         Assert.All(darts, d => Assert.Equal(new Vector3(0f, 1f, 0f), d.transform.position));
         Assert.Equal(new[] { -30f, 0f, 30f }, darts.Select(d => Mathf.Round(Vector2.SignedAngle(Vector2.right, d.GetComponent<Rigidbody2D>().linearVelocity))).OrderBy(a => a));
@@ -602,14 +600,14 @@ public class EffectObjectTests : System.IDisposable
         });
         Cabbage cabbage = CabbageAt(board, new Vector2(3f, 0f));
         board.Fire();
-        Player.Until(() => Player.Live<Waterfall>().Any() || !Bouncing(board));
+        Player.Until(() => Player.Live<Waterfall>().Any() || !GameStateMachine.IsInBounceState());
         Player.Seconds(1f);
         LineRenderer line = Player.Live<Waterfall>().Single().line;
         Assert.Equal(new Vector3(3f, 4f, 0f), line.GetPosition(0));
         Assert.Equal(-5f, line.GetPosition(line.positionCount - 1).y, 3);
         Assert.InRange(cabbage.points, 3d, 5d); // about five bonks a second
 
-        Player.Until(() => !Bouncing(board));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         double drained = cabbage.points;
         Player.Seconds(1f);
         Assert.Equal(drained, cabbage.points);

@@ -221,7 +221,7 @@ public class EffectTests : System.IDisposable
         board.Fire();
         Assert.True(floor.activeSelf);
         Player.Seconds(1.5f);
-        Assert.True(board.gsm.currentState is GameStateMachine.BouncingState);
+        Assert.True(GameStateMachine.IsInBounceState());
         board.gsm.StopTry();
         board.singleton.runManager.currentBiome = cave;
         UntilAim(board);
@@ -241,9 +241,9 @@ public class EffectTests : System.IDisposable
         });
         board.Fire();
         Player.Seconds(1.4f);
-        Assert.True(board.gsm.currentState is GameStateMachine.BouncingState);
+        Assert.True(GameStateMachine.IsInBounceState());
         Player.Seconds(0.2f);
-        Assert.False(board.gsm.currentState is GameStateMachine.BouncingState);
+        Assert.False(GameStateMachine.IsInBounceState());
     }
 
     [Fact]

@@ -112,7 +112,7 @@ internal sealed class ItemBoard
     public void Fire()
     {
         Input.Click();
-        Player.Until(() => gsm.currentState is GameStateMachine.BouncingState, 10);
+        Player.Until(() => GameStateMachine.IsInBounceState(), 10);
     }
 
     /// <summary>

@@ -35,7 +35,7 @@ public class ItemTests
         board.Fire();
         Assert.Equal(0, board.Coins);
 
-        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         Assert.Equal(5, board.Coins);
     }
 
@@ -53,7 +53,7 @@ public class ItemTests
         Assert.Equal("1", item.itemWrapper.extraText.text);
 
         board.Fire();
-        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         Assert.Equal(5, board.Coins);
         Assert.Equal("2", item.itemWrapper.extraText.text);
     }
@@ -85,7 +85,7 @@ public class ItemTests
             b.Give(ItemBoard.ItemPrefab("Fountain", new ItemsWithTagTriggered { requiredTag = water, quantity = 1 }, 100), 1);
         });
         board.Fire();
-        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         Assert.Equal(101, board.Coins);
     }
 
@@ -98,7 +98,7 @@ public class ItemTests
             EffectTests.Hoop(0f);
         });
         board.Fire();
-        Player.Until(() => board.Coins > 0 || !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => board.Coins > 0 || !GameStateMachine.IsInBounceState());
         Assert.Equal(5, board.Coins);
         Assert.Empty(Player.Exceptions);
     }
@@ -162,11 +162,11 @@ public class ItemTests
         });
         ItemSlot slot = board.items.itemSlots[1];
         board.Fire();
-        Player.Until(() => slot.isFrozen || !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => slot.isFrozen || !GameStateMachine.IsInBounceState());
         Assert.True(slot.isFrozen);
         Assert.True(slot.untouchable);
 
-        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         Assert.Equal(0, board.Coins);
         Assert.False(slot.isFrozen);
         Assert.False(slot.untouchable);
@@ -190,7 +190,7 @@ public class ItemTests
         Assert.Same(board.items.GetItemInSlot(3).icon, Object.FindFirstObjectByType<UnfreezeItemSlotOnBonk>().itemSpriteRenderer.sprite);
 
         board.Fire();
-        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         Assert.False(board.items.itemSlots[3].isFrozen);
         Assert.Equal(5, board.Coins);
     }
@@ -215,7 +215,7 @@ public class ItemTests
         Assert.True(board.items.bossSlots[0].untouchable);
         Player.Seconds(0.5f);
         board.Fire();
-        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         float left = float.Parse(boss.extraText); // the countdown shown on the item
         Assert.InRange(left, 1f, 3.6f);
         Assert.Equal(0, board.Coins);
@@ -341,7 +341,7 @@ public class ItemTests
         Assert.True(avatar.bonkCollider.enabled);
 
         board.Fire();
-        Player.Until(() => board.Coins > 0 || !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => board.Coins > 0 || !GameStateMachine.IsInBounceState());
         Assert.Equal(5, board.Coins);
         Assert.Empty(Player.Exceptions);
     }
@@ -365,7 +365,7 @@ public class ItemTests
 
         board.Fire();
         Assert.Equal("30.0", calendar.extraText);
-        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         Assert.Equal(5, board.Coins);
     }
     [Fact]
@@ -385,7 +385,7 @@ public class ItemTests
         Assert.True(board.items.itemSlots[2].isFrozen);
 
         board.Fire();
-        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         Assert.False(board.items.itemSlots[2].isFrozen);
         Assert.Equal(5, board.Coins);
     }
