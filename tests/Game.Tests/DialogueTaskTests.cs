@@ -584,11 +584,7 @@ public class DialogueTaskTests : IDisposable
     {
         var s = FirstScene.Build();
         Ready(s);
-        var panelObject = new GameObject("AppearanceShop");
-        panelObject.SetActive(false);
-        var shop = s.menuManager.appearanceShopPanel = panelObject.AddComponent<AppearanceShopPanel>();
-        shop.panelName = "AppearanceShop";
-        s.menuManager.allPanels.Add(shop);
+        var shop = s.menuManager.appearanceShopPanel = MetaTests.Panel<AppearanceShopPanel>(s.menuManager, "AppearanceShop");
         var database = ScriptableObject.CreateInstance<SkinDatabase>();
         var straw = ScriptableObject.CreateInstance<Skin>();
         var bonnet = ScriptableObject.CreateInstance<Skin>();
@@ -596,7 +592,7 @@ public class DialogueTaskTests : IDisposable
         database.skinInfos.Add(new SkinDatabase.SkinInfo { skin = bonnet });
 
         Play(s, new AppearanceShopDialogueTask { skinDatabase = database });
-        Assert.True(panelObject.activeSelf);
+        Assert.True(shop.gameObject.activeSelf);
         Assert.Equal(new[] { straw, bonnet }, shop.skinsOnSale);
     }
 
