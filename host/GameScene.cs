@@ -19,10 +19,7 @@ public static class GameScene
             singleton.playerStats.currentDifficulty.firstRoundGoal = firstRoundGoal;
         }
 
-        var floaterPrefab = Player.Prefab("PopFloater", typeof(TextMeshPro), typeof(Floater));
-        floaterPrefab.GetComponent<Floater>().text = floaterPrefab.GetComponent<TextMeshPro>();
-        singleton.floaterManager.popFloater = ScriptableObject.CreateInstance<FloaterReference>();
-        singleton.floaterManager.popFloater.floaterPrefab = floaterPrefab.GetComponent<Floater>();
+        singleton.floaterManager.popFloater = NewFloater("PopFloater");
 
         var bouncy = new PhysicsMaterial2D("Bouncy") { bounciness = 0.6f };
 
@@ -72,6 +69,16 @@ public static class GameScene
         var cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
         cameraObject.transform.position = new Vector3(0f, 0f, -10f);
         cameraObject.AddComponent<Camera>().orthographicSize = 8f;
+    }
+
+    /// <summary>A floater reference to a prefab of a floater showing its text.</summary>
+    public static FloaterReference NewFloater(string name)
+    {
+        var prefab = Player.Prefab(name, typeof(TextMeshPro), typeof(Floater));
+        prefab.GetComponent<Floater>().text = prefab.GetComponent<TextMeshPro>();
+        var reference = ScriptableObject.CreateInstance<FloaterReference>();
+        reference.floaterPrefab = prefab.GetComponent<Floater>();
+        return reference;
     }
 
     static GameObject Child(GameObject parent, string name, Vector2 position)

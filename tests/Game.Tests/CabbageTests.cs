@@ -1,5 +1,4 @@
 using System.Linq;
-using TMPro;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -16,10 +15,7 @@ public class CabbageTests
     public void FiredBallBonksACabbageForItsPointsTimesItsMultiplier()
     {
         var board = new CabbageBoard();
-        var floaterPrefab = Player.Prefab("PopFloater", typeof(TextMeshPro), typeof(Floater));
-        floaterPrefab.GetComponent<Floater>().text = floaterPrefab.GetComponent<TextMeshPro>();
-        board.singleton.floaterManager.popFloater = ScriptableObject.CreateInstance<FloaterReference>();
-        board.singleton.floaterManager.popFloater.floaterPrefab = floaterPrefab.GetComponent<Floater>();
+        board.singleton.floaterManager.popFloater = GameScene.NewFloater("PopFloater");
         var cabbage = board.SpawnCabbage(Vector2.zero);
         cabbage.AddBonkMultiplier(2);
 
@@ -321,11 +317,7 @@ public class CabbageTests
     public void FloaterReferenceShowsItsTextRisingThenFadingOut()
     {
         var singleton = FirstScene.Build();
-        var prefab = Player.Prefab("InfoFloater", typeof(TextMeshPro), typeof(Floater));
-        var floaterPrefab = prefab.GetComponent<Floater>();
-        floaterPrefab.text = prefab.GetComponent<TextMeshPro>();
-        var reference = ScriptableObject.CreateInstance<FloaterReference>();
-        reference.floaterPrefab = floaterPrefab;
+        var reference = GameScene.NewFloater("InfoFloater");
 
         reference.Spawn("Combo!", new Vector2(1f, 2f), Color.yellow, 2f);
         var floater = singleton.floaterManager.GetComponentInChildren<Floater>();
