@@ -87,15 +87,18 @@ public class CabbageTests
         Assert.Empty(Player.Exceptions);
     }
 
+    /// <summary>The cabbage prefab falls (turns dynamic, with no random push) on its first bonk.</summary>
+    static void DropsAfterOneBonk(GameObject cabbage)
+    {
+        var drop = cabbage.AddComponent<DynamicAfterBonksBehavior>();
+        drop.baseHitsToDrop = 1;
+        drop.randomForceOnDynamicRange = Vector2.zero;
+    }
+
     [Fact]
     public void CabbageDropsAfterItsBonksAndRespawnsHigherUpWithALargerMultiplier()
     {
-        var board = new CabbageBoard(c =>
-        {
-            var drop = c.AddComponent<DynamicAfterBonksBehavior>();
-            drop.baseHitsToDrop = 1;
-            drop.randomForceOnDynamicRange = Vector2.zero;
-        });
+        var board = new CabbageBoard(DropsAfterOneBonk);
         var cabbage = board.SpawnCabbage(Vector2.zero);
         DynamicAfterBonksBehavior.RespawnAndProgressParams respawn = null;
         cabbage.GetComponent<DynamicAfterBonksBehavior>().RespawnAndProgressEvent += p => respawn = p;
@@ -117,12 +120,7 @@ public class CabbageTests
     public void PoisonedCabbageThatFallsThroughTakesTwiceItsPointsFromTheBank()
     {
         PooledObjectData poisonData = null;
-        var board = new CabbageBoard(c =>
-        {
-            var drop = c.AddComponent<DynamicAfterBonksBehavior>();
-            drop.baseHitsToDrop = 1;
-            drop.randomForceOnDynamicRange = Vector2.zero;
-        }, b => poisonData = b.Pooled(Player.Prefab("Poison", typeof(PoisonBehavior))));
+        var board = new CabbageBoard(DropsAfterOneBonk, b => poisonData = b.Pooled(Player.Prefab("Poison", typeof(PoisonBehavior))));
         board.singleton.prefabReferences.poisonBehavior = poisonData;
         var cabbage = board.SpawnCabbage(Vector2.zero);
         var poison = PoisonBehavior.AddPoisonToCabbage(cabbage);
@@ -253,12 +251,7 @@ public class CabbageTests
     public void BlockerIsKnockedOutByAFallingDynamicCabbage()
     {
         PooledObjectData blockerData = null;
-        var board = new CabbageBoard(c =>
-        {
-            var drop = c.AddComponent<DynamicAfterBonksBehavior>();
-            drop.baseHitsToDrop = 1;
-            drop.randomForceOnDynamicRange = Vector2.zero;
-        }, b =>
+        var board = new CabbageBoard(DropsAfterOneBonk, b =>
         {
             var prefab = Player.Prefab("Blocker", typeof(BoxCollider2D), typeof(KilledByDynamicCabbages));
             prefab.GetComponent<BoxCollider2D>().size = new Vector2(3f, 0.5f);
