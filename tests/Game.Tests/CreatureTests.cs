@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -9,11 +8,9 @@ using Xunit;
 /// Family 12 board creatures and contraptions through the frame loop: the centipede, the black mantis, the jellyfish,
 /// the conga net, frets, flocking followers, bubbles, pinwheels, the pinata rope, the pendulum and the fluids switch.
 /// </summary>
-public class CreatureTests : IDisposable
+public class CreatureTests
 {
     public CreatureTests() => Player.Reset();
-
-    public void Dispose() => Player.Reset();
 
     [Fact]
     public void CentipedeSegmentsFollowTheHeadsTrailAndClearingThemConvertsTheCabbages()
