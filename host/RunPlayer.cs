@@ -37,9 +37,15 @@ public sealed class RunPlayer
     /// <summary>Points at the screen position where the main camera shows world and clicks.</summary>
     public static void ClickAt(Vector3 world)
     {
+        PointAt(world);
+        Input.Click(0);
+    }
+
+    /// <summary>Points at the screen position where the main camera shows world.</summary>
+    public static void PointAt(Vector3 world)
+    {
         Camera camera = Camera.main;
         Vector3 viewport = camera.WorldToViewportPoint(world);
         Input.SetMousePosition(new Vector2(viewport.x * camera.pixelWidth, viewport.y * camera.pixelHeight));
-        Input.Click(0);
     }
 }

@@ -92,15 +92,12 @@ internal sealed class ItemBoard
     /// </summary>
     public static void Press(Item item)
     {
-        Camera camera = Camera.main;
-        if (camera == null)
+        if (Camera.main == null)
         {
-            camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
-            camera.transform.position = new Vector3(0f, 0f, -10f);
+            GameScene.MainCamera();
             new GameObject("ButtonBehaviorManager").AddComponent<ButtonBehaviorManager>();
         }
-        Vector3 viewport = camera.WorldToViewportPoint(item.transform.position);
-        Input.SetMousePosition(new Vector2(viewport.x * camera.pixelWidth, viewport.y * camera.pixelHeight));
+        RunPlayer.PointAt(item.transform.position);
         Player.Frame();
         Input.Click();
         Player.Frame();
