@@ -541,13 +541,7 @@ public class EffectObjectTests : System.IDisposable
                 spawnedObject = b.Pooled(dart), spawnType = SpawnChatterAvatarObjectsEffect.SpawnType.TriggerContextAvatar, quantityPerAvatar = 3,
                 velocityMode = SpawnChatterAvatarObjectsEffect.VelocityMode.TowardsCursor, angleRangeDegrees = new Vector2(-30f, 30f), spawnOffset = new Vector2(0f, 1f), spawnSFX = new SFXInfo()
             }), 0);
-            var go = new GameObject("Chatter");
-            go.SetActive(false);
-            var avatar = go.AddComponent<ChatterAvatar>();
-            avatar.bonkCollider = go.AddComponent<CircleCollider2D>();
-            avatar.bonkFeel = go.AddComponent<MoreMountains.Feedbacks.MMF_Player>();
-            go.SetActive(true);
-            avatar.ReevaluateBonkCollider();
+            ItemBoard.Avatar();
         });
         board.Fire();
         board.singleton.playerInputManager.mousePosWorldSpace = new Vector2(5f, 1f);

@@ -125,4 +125,20 @@ internal sealed class ItemBoard
         go.SetActive(true);
         return blocker;
     }
+
+    /// <summary>
+    /// A chatter avatar (bonk collider of radius 0.5) at the origin, in the path of a ball fired straight down, its bonk
+    /// collider turned on or off as the items held ask (call from setup, after the items are given).
+    /// </summary>
+    public static ChatterAvatar Avatar()
+    {
+        var go = new GameObject("Chatter");
+        go.SetActive(false);
+        var avatar = go.AddComponent<ChatterAvatar>();
+        avatar.bonkCollider = go.AddComponent<CircleCollider2D>();
+        avatar.bonkFeel = go.AddComponent<MoreMountains.Feedbacks.MMF_Player>();
+        go.SetActive(true);
+        avatar.ReevaluateBonkCollider();
+        return avatar;
+    }
 }

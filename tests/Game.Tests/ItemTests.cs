@@ -329,14 +329,7 @@ public class ItemTests
         var board = new ItemBoard(b =>
         {
             b.Give(ItemBoard.ItemPrefab("Fan mail", new AvatarBonkedTrigger { onlyByBall = true }), 0);
-            var go = new GameObject("Chatter");
-            go.SetActive(false);
-            avatar = go.AddComponent<ChatterAvatar>();
-            avatar.bonkCollider = go.AddComponent<CircleCollider2D>();
-            avatar.bonkCollider.radius = 0.5f;
-            avatar.bonkFeel = go.AddComponent<MoreMountains.Feedbacks.MMF_Player>();
-            go.SetActive(true);
-            avatar.ReevaluateBonkCollider();
+            avatar = ItemBoard.Avatar();
         });
         Assert.True(avatar.bonkCollider.enabled);
 
