@@ -434,7 +434,7 @@ public class TwitchTests : IDisposable
     [Fact]
     public void TheLinkButtonLogsInByDeviceCodeAndLaterLaunchesValidateThenRefreshTheSavedTokenUntilLogOut()
     {
-        twitch = new TwitchStandIn(tokenSeconds: 6);
+        twitch = new TwitchStandIn(tokenSeconds: 2);
         var auth = twitch.Scene().twitchAuthorizationManager;
         var panel = SettingsPanel(out var status);
         Assert.Equal("Not linked", status.textFull);
@@ -455,7 +455,7 @@ public class TwitchTests : IDisposable
                                               && auth.CurrentDisplayName == TwitchStandIn.DisplayName));
 
         // Once it has expired, a launch gets a new one with the saved refresh token.
-        Thread.Sleep(Math.Max(0, 6500 - (int)issued.ElapsedMilliseconds));
+        Thread.Sleep(Math.Max(0, 2500 - (int)issued.ElapsedMilliseconds));
         auth = twitch.Scene().twitchAuthorizationManager;
         Assert.True(TwitchStandIn.Until(() => auth.CurrentDisplayName == TwitchStandIn.DisplayName));
         Assert.Equal(AuthStatus.LoggedIn, auth.CurrentStatus);
