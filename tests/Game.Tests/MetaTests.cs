@@ -188,17 +188,8 @@ public class MetaTests : IDisposable
 
     static DialogueBox DialogueBox()
     {
-        var boxObject = new GameObject("DialogueBox");
-        boxObject.SetActive(false);
-        var box = boxObject.AddComponent<DialogueBox>();
-        box.canvasGroup = boxObject.AddComponent<CanvasGroup>();
-        box.characterImage = new GameObject("Portrait").AddComponent<Image>();
-        box.characterNameText = new GameObject("Name").AddComponent<TextMeshProUGUI>();
-        var text = new GameObject("Text");
-        box.dialogueText = text.AddComponent<TextMeshProUGUI>();
-        box.dialogueTypewriter = text.AddComponent<Febucci.UI.TypewriterByCharacter>();
+        var box = DialogueTests.MakeBox();
         box.itemSlotParent = new GameObject("ItemSlotParent").transform;
-        boxObject.SetActive(true);
         return box;
     }
 
