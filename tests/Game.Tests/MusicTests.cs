@@ -17,7 +17,7 @@ public class MusicTests
     public void PropBouncesToTheSongsBeatOnlyInDanceMode()
     {
         var music = FirstScene.Build().musicManager;
-        var song = new EventReference { Guid = RuntimeManager.PathToGUID("event:/Music/Overworld"), Path = "event:/Music/Overworld" };
+        var song = Event("event:/Music/Overworld");
         music.songs.Add(new MusicManager.SongInfo { music = song, bpm = 150f });
         int beats = 0;
         music.MusicBeatEvent += () => beats++;
