@@ -344,28 +344,18 @@ public class MusicTests
         database.entries.Add(new RhythmInfo { fmodEvent = song, midiFiles = { Resources.Load<TextAsset>("chart") } });
         System.Environment.SetEnvironmentVariable("UNITY_STANDIN_RESOURCES", null);
 
-        Cabbage made = null;
         var board = new ItemBoard(b =>
         {
             b.gsm.floorY = -100f;
             b.singleton.boundsManager.playBoundsMargin = new Vector2(4f, 100f);
-            Item metronome = ItemBoard.ItemPrefab("Metronome", new AimStateEnteredTrigger());
-            metronome.effects.Clear();
-            metronome.effects.Add(new RhythmModeEffect { rhythmDatabase = database, hitTargetPrefab = b.Pooled(Player.Prefab("Hit target", typeof(LineRenderer), typeof(RhythmHitTarget))) });
-            b.Give(metronome, 0);
+            b.Give(EffectTests.Prefab("Metronome", new AimStateEnteredTrigger(), new RhythmModeEffect { rhythmDatabase = database, hitTargetPrefab = b.Pooled(Player.Prefab("Hit target", typeof(LineRenderer), typeof(RhythmHitTarget))) }), 0);
             setup?.Invoke(b);
-            var go = new GameObject("Cabbage");
-            go.SetActive(false);
-            go.transform.position = new Vector3(3f, -3f, 0f);
-            go.AddComponent<CircleCollider2D>().isTrigger = true;
-            made = go.AddComponent<Cabbage>();
-            go.SetActive(true);
             RhythmConductor conductor = b.singleton.rhythmConductor;
             foreach (JudgmentSettings j in new[] { conductor.perfect, conductor.great, conductor.good, conductor.miss })
                 j.judgmentNameSingular = new UnityEngine.Localization.LocalizedString(); // as the Inspector leaves an unset name
             b.singleton.musicManager.ChangeMusic(song);
         });
-        board.gsm.AddActiveCabbage(cabbage = made);
+        cabbage = EffectObjectTests.CabbageAt(board, new Vector2(3f, -3f));
         return board;
     }
 
