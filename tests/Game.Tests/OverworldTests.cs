@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using FMOD.Studio;
-using FMODUnity;
 using MoreMountains.Feedbacks;
 using UnityEngine;
 using UnityEngine.AI;
@@ -345,8 +344,6 @@ public class OverworldTests : IDisposable
         Assert.Empty(Player.Exceptions);
     }
 
-    static EventReference Sound(string path) => new EventReference { Guid = RuntimeManager.PathToGUID(path), Path = path };
-
     static EventInstance Instance(object owner, string field)
         => (EventInstance)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
 
@@ -357,12 +354,12 @@ public class OverworldTests : IDisposable
         OverworldSFXZoneFader fountain = null;
         Town(town =>
         {
-            town.GetComponent<OverworldScene>().music = Sound("event:/Music/Town");
+            town.GetComponent<OverworldScene>().music = MusicTests.Event("event:/Music/Town");
             var fountainObject = new GameObject("Fountain");
             fountainObject.SetActive(false);
             fountainObject.transform.SetParent(town);
             fountain = fountainObject.AddComponent<OverworldSFXZoneFader>();
-            fountain.sfxInfo = new SFXInfo { sfx = Sound("event:/SFX/Fountain"), vol = 0.5f };
+            fountain.sfxInfo = new SFXInfo { sfx = MusicTests.Event("event:/SFX/Fountain"), vol = 0.5f };
             fountain.radius = 2f;
             fountain.falloffDistance = 4f;
             fountainObject.SetActive(true);
