@@ -359,13 +359,11 @@ public partial class ModifierTests
             paddle.GetComponent<BoxCollider2D>().size = new Vector2(4f, 4f);
             paddle.GetComponent<BoxCollider2D>().isTrigger = true;
             paddle.GetComponent<Paddle>().smackTrigger = paddle.GetComponent<BoxCollider2D>();
-            var weapon = Player.Prefab("Paddle weapon", typeof(Item)).GetComponent<Item>();
-            weapon.effects.Add(new Weapon_Paddle_Effect
+            b.Give(EffectTests.Prefab("Paddle weapon", null, new Weapon_Paddle_Effect
             {
                 paddlePooledObject = b.Pooled(paddle), spawnPos = new Vector3(0f, 1f, 0f), spawnIfMissingOnPress = true,
                 paddleModifiers = new List<SpawnedObjectModifier> { new PaddleModifier { bonkValueAdd = 3d } }
-            });
-            b.Give(weapon, 0);
+            }), 0);
         });
         board.Fire();
         Ball ball = board.gsm.activeBalls[0];
@@ -664,11 +662,7 @@ public partial class ModifierTests
 
     /// <summary>An item whose effect adds stacks of the temporary modifier each time it is triggered.</summary>
     static Item TemporaryItem(ItemBoard board, TemporaryModifier modifier, int stacks = 1)
-    {
-        var prefab = Player.Prefab("Charm", typeof(Item)).GetComponent<Item>();
-        prefab.effects.Add(new TemporaryModifierEffect { modifierTemplate = modifier, stacksToAdd = stacks });
-        return board.Give(prefab, 7);
-    }
+        => board.Give(EffectTests.Prefab("Charm", null, new TemporaryModifierEffect { modifierTemplate = modifier, stacksToAdd = stacks }), 7);
 
     [Fact]
     public void TwoStacksOfBallGrowthShowOnTheirIconAndGrowTheNextBallTwiceBeforeTheIconGoes()

@@ -274,9 +274,7 @@ public partial class ModifierTests
             effect.swoopAndBonkPooledObject = b.Pooled(Player.Prefab("Swoop", typeof(SwoopAndBonk)));
             effect.measuringLineRenderer = b.Pooled(Player.Prefab("Ruler", typeof(LineRenderer), typeof(GenericLineRenderer)));
             effect.measuringText = b.Pooled(Player.Prefab("Distance", typeof(TMPro.TextMeshPro), typeof(GenericSpawnableText)));
-            var prefab = Player.Prefab("Boomerang", typeof(Item)).GetComponent<Item>();
-            prefab.effects.Add(effect);
-            item = b.Give(prefab, 0);
+            item = b.Give(EffectTests.Prefab("Boomerang", null, effect), 0);
         });
         var go = new GameObject("Cabbage");
         go.SetActive(false);
@@ -313,10 +311,7 @@ public partial class ModifierTests
                 xRange = new Vector2(3f, 3f), yRange = new Vector2(0f, 0f),
                 objectModifiers = new List<SpawnedObjectModifier> { new VoodooDollModifier { initialBonkMultAdd = 1d, bonkMultAddPerItemDestroyed = 0.5d } }
             };
-            var prefab = Player.Prefab("Voodoo", typeof(Item)).GetComponent<Item>();
-            prefab.triggers.Add(new AimStateEnteredTrigger());
-            prefab.effects.Add(spawn);
-            b.Give(prefab, 0);
+            b.Give(EffectTests.Prefab("Voodoo", new AimStateEnteredTrigger(), spawn), 0);
             pebble = b.Give(ItemBoard.ItemPrefab("Pebble", null), 1);
         });
         var go = new GameObject("Cabbage");

@@ -144,9 +144,7 @@ public class TextTests : IDisposable
         var change = new EffectChangeOnSlotChange();
         change.effectInfos.Add(new EffectChangeOnSlotChange.SlotEffectInfo { trigger = new AimStateEnteredTrigger(), effect = new GainOrLoseCoinsItemEffect() });
         change.effectInfos.Add(new EffectChangeOnSlotChange.SlotEffectInfo { trigger = new TimeElapsedTrigger { secondsBetweenTriggers = 4 }, effect = new GainOrLoseCoinsItemEffect() });
-        Item prefab = ItemBoard.ItemPrefab("Compass", new EffectChangeOnSlotTriggerDescription());
-        prefab.effects.Clear();
-        prefab.effects.Add(change);
+        Item prefab = EffectTests.Prefab("Compass", new EffectChangeOnSlotTriggerDescription(), change);
         Item item = null;
         var board = new ItemBoard(b => item = b.Give(prefab, 0));
         Assert.Equal("When you aim", item.triggers[0].GetTriggerDescription());
