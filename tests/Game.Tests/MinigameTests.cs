@@ -395,9 +395,8 @@ public class MinigameTests : IDisposable
     public void MarbleRaceFromDialogueRunsTheBiomesRaceWithAMarblePerChatterAndPaysTheBetOnTheWinnersColour()
     {
         var s = Managers();
-        foreach (var (key, text) in new[] { ("pick", "Pick a colour!"), ("go", "GO!"), ("winner", "{winnerName} wins!"), ("cheer", "Well raced, {name}!"),
-                     ("red", "Red"), ("blue", "Blue"), ("fake", "Not a real chatter, though."), ("joined", "{name} joined") })
-            UnityEngine.Localization.Settings.LocalizationSettings.StringDatabase.AddEntry("Marbles", "en", key, text);
+        TextTests.Text("en", "Marbles", "pick", "Pick a colour!", "go", "GO!", "winner", "{winnerName} wins!", "cheer", "Well raced, {name}!",
+            "red", "Red", "blue", "Blue", "fake", "Not a real chatter, though.", "joined", "{name} joined");
         var notice = TwitchTests.Notices(s);
         s.dialogueManager.dialogueBox = DialogueTests.MakeBox();
         s.twitchModeManager.minNumberMarbles = 2;

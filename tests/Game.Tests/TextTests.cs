@@ -27,7 +27,7 @@ public class TextTests : IDisposable
         Player.Reset();
     }
 
-    static void Text(string locale, string table, params string[] keysAndTexts)
+    internal static void Text(string locale, string table, params string[] keysAndTexts)
     {
         for (int i = 0; i < keysAndTexts.Length; i += 2)
             LocalizationSettings.StringDatabase.AddEntry(table, locale, keysAndTexts[i], keysAndTexts[i + 1]);

@@ -34,9 +34,8 @@ public class TwitchTests : IDisposable
     /// <summary>A settings panel wired as the scene holds it, shown; its texts come from the "Twitch" table.</summary>
     static TwitchSettingsPanel SettingsPanel(out TextAnimator_TMP status)
     {
-        foreach (var (key, text) in new[] { ("checking", "Checking..."), ("loggedOut", "Not linked"), ("waiting", "Enter your code"),
-                     ("loggedIn", "Linked as {0}"), ("authorizing", "Authorizing...") })
-            LocalizationSettings.StringDatabase.AddEntry("Twitch", "en", key, text);
+        TextTests.Text("en", "Twitch", "checking", "Checking...", "loggedOut", "Not linked", "waiting", "Enter your code",
+            "loggedIn", "Linked as {0}", "authorizing", "Authorizing...");
         var go = new GameObject("TwitchSettings");
         go.SetActive(false);
         var panel = go.AddComponent<TwitchSettingsPanel>();
@@ -247,8 +246,7 @@ public class TwitchTests : IDisposable
     public void AnAIChatterJoinsWithANoticeTalksByItsArchetypeAndAnswersTheQuiz()
     {
         twitch = new TwitchStandIn();
-        foreach (var (key, text) in new[] { ("name", "Big Bob"), ("line", "cabbage time"), ("joined", "{name} joined the chat") })
-            LocalizationSettings.StringDatabase.AddEntry("AI", "en", key, text);
+        TextTests.Text("en", "AI", "name", "Big Bob", "line", "cabbage time", "joined", "{name} joined the chat");
         var bob = ScriptableObject.CreateInstance<AIChatterArchetype>();
         bob.possibleDisplayNames.Add(new LocalizedString("AI", "name"));
         bob.randomLines.Add(new LocalizedString("AI", "line"));
@@ -288,9 +286,8 @@ public class TwitchTests : IDisposable
     public void AnOverUnderPredictionOnTheBonkScoreIsCreatedLockedAndResolvedWithItsPanelAndNotices()
     {
         twitch = new TwitchStandIn();
-        foreach (var (key, text) in new[] { ("title", "Bonk score over"), ("under", "Under {0}"), ("over", "Over {0}"), ("started", "Predict now!"),
-                     ("underWins", "Under wins!"), ("overWins", "Over wins!"), ("last", "Last"), ("target", "Target") })
-            LocalizationSettings.StringDatabase.AddEntry("Predict", "en", key, text);
+        TextTests.Text("en", "Predict", "title", "Bonk score over", "under", "Under {0}", "over", "Over {0}", "started", "Predict now!",
+            "underWins", "Under wins!", "overWins", "Over wins!", "last", "Last", "target", "Target");
         GameObject panel = null;
         TMP_Text notice = null;
         var board = new CabbageBoard(setupBoard: b =>
