@@ -30,16 +30,6 @@ public class MotionTests
         return rb;
     }
 
-    static Singleton Managers()
-    {
-        var go = Make("Singleton", typeof(Singleton), typeof(BoundsManager), typeof(PlayerInputManager));
-        var s = go.GetComponent<Singleton>();
-        s.boundsManager = go.GetComponent<BoundsManager>();
-        s.playerInputManager = go.GetComponent<PlayerInputManager>();
-        go.SetActive(true);
-        return s;
-    }
-
     [Fact]
     public void ConstantGravity2DPullsItsBodySidewaysInsteadOfDown()
     {
@@ -77,7 +67,7 @@ public class MotionTests
     [Fact]
     public void FaceMouseControllerTurnsTowardThePointerAndFlipsWhenFacingLeft()
     {
-        var input = Managers().playerInputManager;
+        var input = FirstScene.Build().playerInputManager;
         var go = Make("eye", typeof(SpriteRenderer), typeof(FaceMouseController));
         go.transform.position = new Vector3(1f, 1f, 0f);
         var face = go.GetComponent<FaceMouseController>();
@@ -165,7 +155,7 @@ public class MotionTests
     [Fact]
     public void MoveBackAndForthWithinXBoundsTurnsAtTheGridsEdges()
     {
-        Managers().boundsManager.gridBounds = new Vector2(2f, 10f);
+        FirstScene.Build().boundsManager.gridBounds = new Vector2(2f, 10f);
         var go = Make("patrol", typeof(MoveBackAndForthWithinXBounds));
         var mover = go.GetComponent<MoveBackAndForthWithinXBounds>();
         mover.expand = 0f;
