@@ -27,6 +27,8 @@ public class TwitchTests : IDisposable
 {
     TwitchStandIn twitch;
 
+    public TwitchTests() => Player.Reset();
+
     public void Dispose() => twitch?.Dispose();
 
     static Button NewButton(string name) => new GameObject(name).AddComponent<Button>();
@@ -394,7 +396,6 @@ public class TwitchTests : IDisposable
     [Fact]
     public void ABoardObjectSaysARandomWordInAPooledSpeechBubbleThatGrowsShowsAndShrinksAway()
     {
-        Player.Reset();
         LocalizationSettings.StringDatabase.AddEntry("Twitch", "en", "love", "I love {stringIn}!");
         new ItemBoard(b =>
         {
