@@ -198,14 +198,12 @@ public class GameStateMachine : MonoBehaviour
     void OnEnable()
     {
         Ball.BallDisabledEvent += BallDisabledListener;
-        Cabbage.CabbageRemovedEvent += RemoveActiveCabbage;
         GSM_Enabled_Event?.Invoke(this);
     }
 
     void OnDisable()
     {
         Ball.BallDisabledEvent -= BallDisabledListener;
-        Cabbage.CabbageRemovedEvent -= RemoveActiveCabbage;
         // Leaving the scene mid-try leaves the state machine as well.
         if (currentState != null) ExitGameStateMachine();
     }
