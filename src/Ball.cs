@@ -163,18 +163,7 @@ public class Ball : MonoBehaviour, ISpawnBehavior
         Bonker bonker = GetComponent<Bonker>();
         if (bonker != null && bonker.bonkerEnabled) return true;
 
-        foreach (IBonkable bonkable in bonkables)
-        {
-            bonkable.Bonk(new BonkParams
-            {
-                ball = this,
-                treatAsBall = true,
-                bonkable = bonkable,
-                bonkerPower = bonkValue,
-                collisionPos = point,
-                normal = normal
-            });
-        }
+        BonkParams.BonkEach(bonkables, this, true, bonkValue, point, normal);
         return true;
     }
 

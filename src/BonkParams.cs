@@ -22,4 +22,23 @@ public class BonkParams
     public Vector2 normal;
     [Tooltip("The bonker plays its own sound, so the bonked object plays none.")]
     public bool overrideSFX;
+
+    /// <summary>
+    /// Bonks each of the bonkables once, each with params of its own.
+    /// </summary>
+    public static void BonkEach(IBonkable[] bonkables, Ball ball, bool treatAsBall, double power, Vector2 point, Vector2 normal)
+    {
+        foreach (IBonkable bonkable in bonkables)
+        {
+            bonkable.Bonk(new BonkParams
+            {
+                ball = ball,
+                treatAsBall = treatAsBall,
+                bonkable = bonkable,
+                bonkerPower = power,
+                collisionPos = point,
+                normal = normal
+            });
+        }
+    }
 }

@@ -93,18 +93,7 @@ public class Bonker : MonoBehaviour
 
         if (bonksPerSecond > 0) nextBonkTime[other] = Time.time + (float)(1.0 / bonksPerSecond);
         Ball ball = GetComponent<Ball>();
-        foreach (IBonkable bonkable in bonkables)
-        {
-            bonkable.Bonk(new BonkParams
-            {
-                ball = ball,
-                treatAsBall = treatAsBall || ball != null,
-                bonkable = bonkable,
-                bonkerPower = bonkValue,
-                collisionPos = point,
-                normal = normal
-            });
-        }
+        BonkParams.BonkEach(bonkables, ball, treatAsBall || ball != null, bonkValue, point, normal);
 
         bonkCount++;
         if (bonksBeforeKill > 0 && bonkCount >= bonksBeforeKill)

@@ -47,16 +47,7 @@ public class Fire : MonoBehaviour
     void Burn()
     {
         stacks--;
-        foreach (IBonkable bonkable in GetComponents<IBonkable>())
-        {
-            bonkable.Bonk(new BonkParams
-            {
-                bonkable = bonkable,
-                bonkerPower = bonkPowerPerBurn,
-                collisionPos = transform.position,
-                normal = Vector2.up
-            });
-        }
+        BonkParams.BonkEach(GetComponents<IBonkable>(), null, false, bonkPowerPerBurn, transform.position, Vector2.up);
         if (burnVFX != null) burnVFX.Spawn(transform.position, default(Quaternion));
     }
 }
