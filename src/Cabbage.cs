@@ -169,8 +169,7 @@ public class Cabbage : MonoBehaviour, IBonkable, ISpawnBehavior
             if (isMerging || !gameObject.activeInHierarchy) return;
             if (other == null || other == this || !other.gameObject.activeInHierarchy || other.isMerging) continue;
 
-            float reach = GetRadius() + other.GetRadius();
-            if (((Vector2)(other.transform.position - transform.position)).sqrMagnitude >= reach * reach) continue;
+            if (!OverlapsAt(other, transform.position)) continue;
 
             foreach (var behavior in behaviors.ToArray())
             {
@@ -199,14 +198,21 @@ public class Cabbage : MonoBehaviour, IBonkable, ISpawnBehavior
         if (GameSingleton.Instance == null || GameSingleton.Instance.gameStateMachine == null) return true;
         var actives = GameSingleton.Instance.gameStateMachine.activeCabbages;
         if (actives == null) return true;
-        float radius = GetRadius();
         foreach (var other in actives)
         {
             if (other == null || other == this || !other.gameObject.activeInHierarchy) continue;
-            float reach = radius + other.GetRadius();
-            if (((Vector2)(other.transform.position - worldPos)).sqrMagnitude < reach * reach) return false;
+            if (OverlapsAt(other, worldPos)) return false;
         }
         return true;
+    }
+
+    /// <summary>
+    /// True when this cabbage's circle, centred at pos, overlaps the other's.
+    /// </summary>
+    bool OverlapsAt(Cabbage other, Vector3 pos)
+    {
+        float reach = GetRadius() + other.GetRadius();
+        return ((Vector2)(other.transform.position - pos)).sqrMagnitude < reach * reach;
     }
 
     void OnCollisionEnter2D(Collision2D other)
