@@ -55,7 +55,7 @@ public class SwoopAndBonk : MonoBehaviour
         }
         swoopRoutine = null;
         if (trailRenderer != null) trailRenderer.emitting = false;
-        Despawn();
+        ObjectPoolManager.ReturnOrDeactivate(pooledObjectReference, gameObject);
     }
 
     void BonkAt(Vector2 pos, double power)
@@ -78,12 +78,5 @@ public class SwoopAndBonk : MonoBehaviour
                 if (bonkSFX != null) bonkSFX.Play(point);
             }
         }
-    }
-
-    void Despawn()
-    {
-        ObjectPoolManager mgr = GameSingleton.Instance != null ? GameSingleton.Instance.objectPoolManager : null;
-        if (mgr != null && pooledObjectReference != null) mgr.ReturnToPool(pooledObjectReference, gameObject);
-        else gameObject.SetActive(false);
     }
 }
