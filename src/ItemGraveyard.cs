@@ -1,21 +1,15 @@
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// Remembers the items destroyed this run (sent here by Item.DestroyItem) and tells listeners when one arrives.
+/// Counts the items other than consumables destroyed this run (sent here by Item.DestroyItem) and tells listeners
+/// when any item arrives.
 /// </summary>
 public class ItemGraveyard : MonoBehaviour
 {
-    [Serializable]
-    public class GraveyardEntry
-    {
-        public Item.ItemType itemType;
-    }
-
     public static event Action<Item> ItemAddedToGraveyardEvent;
 
-    public List<GraveyardEntry> entries = new List<GraveyardEntry>();
+    int nonConsumableItemCount;
 
     void OnEnable() => RunManager.RunStartEvent += OnRunStarted;
     void OnDisable() => RunManager.RunStartEvent -= OnRunStarted;
@@ -26,17 +20,17 @@ public class ItemGraveyard : MonoBehaviour
     public void AddItemToGraveyard(Item item)
     {
         if (item == null) return;
-        entries.Add(new GraveyardEntry { itemType = item.itemType });
+        if (item.itemType != Item.ItemType.Consumable) nonConsumableItemCount++;
         ItemAddedToGraveyardEvent?.Invoke(item);
     }
 
     public int GetNonConsumableItemCount()
     {
-        return entries.FindAll(e => e.itemType != Item.ItemType.Consumable).Count;
+        return nonConsumableItemCount;
     }
 
     public void ClearGraveyard()
     {
-        entries.Clear();
+        nonConsumableItemCount = 0;
     }
 }
