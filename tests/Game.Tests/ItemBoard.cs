@@ -92,15 +92,12 @@ internal sealed class ItemBoard
     /// </summary>
     public static void Press(Item item)
     {
-        Camera camera = Camera.main;
-        if (camera == null)
+        if (Camera.main == null)
         {
-            camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
-            camera.transform.position = new Vector3(0f, 0f, -10f);
+            GameScene.MainCamera();
             new GameObject("ButtonBehaviorManager").AddComponent<ButtonBehaviorManager>();
         }
-        Vector3 viewport = camera.WorldToViewportPoint(item.transform.position);
-        Input.SetMousePosition(new Vector2(viewport.x * camera.pixelWidth, viewport.y * camera.pixelHeight));
+        RunPlayer.PointAt(item.transform.position);
         Player.Frame();
         Input.Click();
         Player.Frame();
@@ -112,7 +109,7 @@ internal sealed class ItemBoard
     public void Fire()
     {
         Input.Click();
-        Player.Until(() => gsm.currentState is GameStateMachine.BouncingState, 10);
+        Player.Until(() => GameStateMachine.IsInBounceState(), 10);
     }
 
     /// <summary>
@@ -127,5 +124,21 @@ internal sealed class ItemBoard
         T blocker = go.AddComponent<T>();
         go.SetActive(true);
         return blocker;
+    }
+
+    /// <summary>
+    /// A chatter avatar (bonk collider of radius 0.5) at the origin, in the path of a ball fired straight down, its bonk
+    /// collider turned on or off as the items held ask (call from setup, after the items are given).
+    /// </summary>
+    public static ChatterAvatar Avatar()
+    {
+        var go = new GameObject("Chatter");
+        go.SetActive(false);
+        var avatar = go.AddComponent<ChatterAvatar>();
+        avatar.bonkCollider = go.AddComponent<CircleCollider2D>();
+        avatar.bonkFeel = go.AddComponent<MoreMountains.Feedbacks.MMF_Player>();
+        go.SetActive(true);
+        avatar.ReevaluateBonkCollider();
+        return avatar;
     }
 }

@@ -23,7 +23,7 @@ public class ItemTests
 
         board.Fire();
         Assert.Equal(5, board.Coins);
-        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        EffectTests.UntilAim(board);
         Assert.Equal(10, board.Coins);
         Assert.Empty(Player.Exceptions);
     }
@@ -35,7 +35,7 @@ public class ItemTests
         board.Fire();
         Assert.Equal(0, board.Coins);
 
-        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         Assert.Equal(5, board.Coins);
     }
 
@@ -48,12 +48,12 @@ public class ItemTests
         Assert.Equal("2", item.itemWrapper.extraText.text);
 
         board.Fire();
-        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        EffectTests.UntilAim(board);
         Assert.Equal(0, board.Coins);
         Assert.Equal("1", item.itemWrapper.extraText.text);
 
         board.Fire();
-        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         Assert.Equal(5, board.Coins);
         Assert.Equal("2", item.itemWrapper.extraText.text);
     }
@@ -85,7 +85,7 @@ public class ItemTests
             b.Give(ItemBoard.ItemPrefab("Fountain", new ItemsWithTagTriggered { requiredTag = water, quantity = 1 }, 100), 1);
         });
         board.Fire();
-        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         Assert.Equal(101, board.Coins);
     }
 
@@ -95,18 +95,10 @@ public class ItemTests
         var board = new ItemBoard(b =>
         {
             b.Give(ItemBoard.ItemPrefab("Hoop charm", new PhysicalTriggersHitTrigger { requiredHits = 1 }), 0);
-            var hoop = new GameObject("Hoop");
-            hoop.SetActive(false);
-            hoop.transform.position = new Vector3(0f, 0f, 0f);
-            hoop.transform.rotation = Quaternion.Euler(0f, 0f, -90f);
-            var box = hoop.AddComponent<BoxCollider2D>();
-            box.isTrigger = true;
-            box.size = new Vector2(0.5f, 3f);
-            hoop.AddComponent<EffectPhysicalTrigger>();
-            hoop.SetActive(true);
+            EffectTests.Hoop(0f);
         });
         board.Fire();
-        Player.Until(() => board.Coins > 0 || !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => board.Coins > 0 || !GameStateMachine.IsInBounceState());
         Assert.Equal(5, board.Coins);
         Assert.Empty(Player.Exceptions);
     }
@@ -122,7 +114,7 @@ public class ItemTests
 
         board.Give(ItemBoard.ItemPrefab("Ember", null, 0, fire), 1);
         board.Fire();
-        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        EffectTests.UntilAim(board);
         Assert.Equal(5, board.Coins);
     }
 
@@ -170,11 +162,11 @@ public class ItemTests
         });
         ItemSlot slot = board.items.itemSlots[1];
         board.Fire();
-        Player.Until(() => slot.isFrozen || !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => slot.isFrozen || !GameStateMachine.IsInBounceState());
         Assert.True(slot.isFrozen);
         Assert.True(slot.untouchable);
 
-        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         Assert.Equal(0, board.Coins);
         Assert.False(slot.isFrozen);
         Assert.False(slot.untouchable);
@@ -187,15 +179,10 @@ public class ItemTests
         {
             b.Give(ItemBoard.ItemPrefab("Drain", new RBFellThruFloorTrigger()), 3);
             b.items.FreezeItemSlot(3);
-            var go = new GameObject("Ice block");
-            go.SetActive(false);
-            var box = go.AddComponent<BoxCollider2D>();
-            box.isTrigger = true;
-            box.size = new Vector2(2f, 0.5f);
-            var blocker = go.AddComponent<UnfreezeItemSlotOnBonk>();
-            blocker.itemSpriteRenderer = go.AddComponent<SpriteRenderer>();
-            blocker.topLevelParent = go;
-            go.SetActive(true);
+            var blocker = ItemBoard.Blocker<UnfreezeItemSlotOnBonk>(0f);
+            blocker.GetComponent<BoxCollider2D>().isTrigger = true;
+            blocker.itemSpriteRenderer = blocker.gameObject.AddComponent<SpriteRenderer>();
+            blocker.topLevelParent = blocker.gameObject;
             blocker.AssignSlot(3);
             blocker.SetBonksToUnfreeze(1);
         });
@@ -203,7 +190,7 @@ public class ItemTests
         Assert.Same(board.items.GetItemInSlot(3).icon, Object.FindFirstObjectByType<UnfreezeItemSlotOnBonk>().itemSpriteRenderer.sprite);
 
         board.Fire();
-        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         Assert.False(board.items.itemSlots[3].isFrozen);
         Assert.Equal(5, board.Coins);
     }
@@ -228,7 +215,7 @@ public class ItemTests
         Assert.True(board.items.bossSlots[0].untouchable);
         Player.Seconds(0.5f);
         board.Fire();
-        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         float left = float.Parse(boss.extraText); // the countdown shown on the item
         Assert.InRange(left, 1f, 3.6f);
         Assert.Equal(0, board.Coins);
@@ -253,7 +240,7 @@ public class ItemTests
             ItemBoard.Blocker<RandomizeBossSlotTriggerOnBonk>(0f).GetComponent<BoxCollider2D>().isTrigger = true;
         });
         board.Fire();
-        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        EffectTests.UntilAim(board);
         Assert.IsType<AimStateEnteredTrigger>(boss.triggers[0]);
         Assert.Equal(5, board.Coins);
     }
@@ -329,7 +316,7 @@ public class ItemTests
         Assert.Equal(new[] { keep }, board.items.GetItemsInInventory());
 
         board.Fire();
-        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        EffectTests.UntilAim(board);
         Assert.Equal(5, board.Coins);
 
         board.singleton.runManager.StartNewRun(ScriptableObject.CreateInstance<RunData>(), null);
@@ -342,19 +329,12 @@ public class ItemTests
         var board = new ItemBoard(b =>
         {
             b.Give(ItemBoard.ItemPrefab("Fan mail", new AvatarBonkedTrigger { onlyByBall = true }), 0);
-            var go = new GameObject("Chatter");
-            go.SetActive(false);
-            avatar = go.AddComponent<ChatterAvatar>();
-            avatar.bonkCollider = go.AddComponent<CircleCollider2D>();
-            avatar.bonkCollider.radius = 0.5f;
-            avatar.bonkFeel = go.AddComponent<MoreMountains.Feedbacks.MMF_Player>();
-            go.SetActive(true);
-            avatar.ReevaluateBonkCollider();
+            avatar = ItemBoard.Avatar();
         });
         Assert.True(avatar.bonkCollider.enabled);
 
         board.Fire();
-        Player.Until(() => board.Coins > 0 || !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => board.Coins > 0 || !GameStateMachine.IsInBounceState());
         Assert.Equal(5, board.Coins);
         Assert.Empty(Player.Exceptions);
     }
@@ -378,7 +358,7 @@ public class ItemTests
 
         board.Fire();
         Assert.Equal("30.0", calendar.extraText);
-        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         Assert.Equal(5, board.Coins);
     }
     [Fact]
@@ -398,7 +378,7 @@ public class ItemTests
         Assert.True(board.items.itemSlots[2].isFrozen);
 
         board.Fire();
-        Player.Until(() => !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => !GameStateMachine.IsInBounceState());
         Assert.False(board.items.itemSlots[2].isFrozen);
         Assert.Equal(5, board.Coins);
     }
@@ -426,7 +406,7 @@ public class ItemTests
 
         Assert.True(board.items.TryMoveItem(item, board.items.itemSlots[1]));
         board.Fire();
-        Player.Until(() => board.gsm.currentState is GameStateMachine.AimState);
+        EffectTests.UntilAim(board);
         Assert.Equal(105, board.Coins);
     }
 
@@ -448,10 +428,7 @@ public class ItemTests
         Assert.Equal(cabbage.transform.position, target.transform.position);
 
         // A click 0.1 s after the note: later than the perfect window (0.09 s), within the great one (0.14 s).
-        Player.Until(() => board.singleton.musicManager.GetSongDSPSeconds() >= target.HitStart + 0.095f);
-        board.singleton.playerInputManager.mousePosWorldSpace = cabbage.transform.position;
-        Input.Click();
-        Player.Frames(3);
+        EffectTests.HitGreat(board, target, cabbage);
         Assert.True(GameStateMachine.IsInBounceState());
         Assert.Equal(2.0, cabbage.points); // bonked with the great judgment's power
         Assert.Equal(0, drum.timesTriggered); // great is worse than its perfect minimum

@@ -27,7 +27,7 @@ public class TextTests : IDisposable
         Player.Reset();
     }
 
-    static void Text(string locale, string table, params string[] keysAndTexts)
+    internal static void Text(string locale, string table, params string[] keysAndTexts)
     {
         for (int i = 0; i < keysAndTexts.Length; i += 2)
             LocalizationSettings.StringDatabase.AddEntry(table, locale, keysAndTexts[i], keysAndTexts[i + 1]);
@@ -144,9 +144,7 @@ public class TextTests : IDisposable
         var change = new EffectChangeOnSlotChange();
         change.effectInfos.Add(new EffectChangeOnSlotChange.SlotEffectInfo { trigger = new AimStateEnteredTrigger(), effect = new GainOrLoseCoinsItemEffect() });
         change.effectInfos.Add(new EffectChangeOnSlotChange.SlotEffectInfo { trigger = new TimeElapsedTrigger { secondsBetweenTriggers = 4 }, effect = new GainOrLoseCoinsItemEffect() });
-        Item prefab = ItemBoard.ItemPrefab("Compass", new EffectChangeOnSlotTriggerDescription());
-        prefab.effects.Clear();
-        prefab.effects.Add(change);
+        Item prefab = EffectTests.Prefab("Compass", new EffectChangeOnSlotTriggerDescription(), change);
         Item item = null;
         var board = new ItemBoard(b => item = b.Give(prefab, 0));
         Assert.Equal("When you aim", item.triggers[0].GetTriggerDescription());

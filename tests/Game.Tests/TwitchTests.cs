@@ -27,6 +27,8 @@ public class TwitchTests : IDisposable
 {
     TwitchStandIn twitch;
 
+    public TwitchTests() => Player.Reset();
+
     public void Dispose() => twitch?.Dispose();
 
     static Button NewButton(string name) => new GameObject(name).AddComponent<Button>();
@@ -34,9 +36,8 @@ public class TwitchTests : IDisposable
     /// <summary>A settings panel wired as the scene holds it, shown; its texts come from the "Twitch" table.</summary>
     static TwitchSettingsPanel SettingsPanel(out TextAnimator_TMP status)
     {
-        foreach (var (key, text) in new[] { ("checking", "Checking..."), ("loggedOut", "Not linked"), ("waiting", "Enter your code"),
-                     ("loggedIn", "Linked as {0}"), ("authorizing", "Authorizing...") })
-            LocalizationSettings.StringDatabase.AddEntry("Twitch", "en", key, text);
+        TextTests.Text("en", "Twitch", "checking", "Checking...", "loggedOut", "Not linked", "waiting", "Enter your code",
+            "loggedIn", "Linked as {0}", "authorizing", "Authorizing...");
         var go = new GameObject("TwitchSettings");
         go.SetActive(false);
         var panel = go.AddComponent<TwitchSettingsPanel>();
@@ -247,8 +248,7 @@ public class TwitchTests : IDisposable
     public void AnAIChatterJoinsWithANoticeTalksByItsArchetypeAndAnswersTheQuiz()
     {
         twitch = new TwitchStandIn();
-        foreach (var (key, text) in new[] { ("name", "Big Bob"), ("line", "cabbage time"), ("joined", "{name} joined the chat") })
-            LocalizationSettings.StringDatabase.AddEntry("AI", "en", key, text);
+        TextTests.Text("en", "AI", "name", "Big Bob", "line", "cabbage time", "joined", "{name} joined the chat");
         var bob = ScriptableObject.CreateInstance<AIChatterArchetype>();
         bob.possibleDisplayNames.Add(new LocalizedString("AI", "name"));
         bob.randomLines.Add(new LocalizedString("AI", "line"));
@@ -288,9 +288,8 @@ public class TwitchTests : IDisposable
     public void AnOverUnderPredictionOnTheBonkScoreIsCreatedLockedAndResolvedWithItsPanelAndNotices()
     {
         twitch = new TwitchStandIn();
-        foreach (var (key, text) in new[] { ("title", "Bonk score over"), ("under", "Under {0}"), ("over", "Over {0}"), ("started", "Predict now!"),
-                     ("underWins", "Under wins!"), ("overWins", "Over wins!"), ("last", "Last"), ("target", "Target") })
-            LocalizationSettings.StringDatabase.AddEntry("Predict", "en", key, text);
+        TextTests.Text("en", "Predict", "title", "Bonk score over", "under", "Under {0}", "over", "Over {0}", "started", "Predict now!",
+            "underWins", "Under wins!", "overWins", "Over wins!", "last", "Last", "target", "Target");
         GameObject panel = null;
         TMP_Text notice = null;
         var board = new CabbageBoard(setupBoard: b =>
@@ -397,7 +396,6 @@ public class TwitchTests : IDisposable
     [Fact]
     public void ABoardObjectSaysARandomWordInAPooledSpeechBubbleThatGrowsShowsAndShrinksAway()
     {
-        Player.Reset();
         LocalizationSettings.StringDatabase.AddEntry("Twitch", "en", "love", "I love {stringIn}!");
         new ItemBoard(b =>
         {
@@ -434,7 +432,7 @@ public class TwitchTests : IDisposable
     [Fact]
     public void TheLinkButtonLogsInByDeviceCodeAndLaterLaunchesValidateThenRefreshTheSavedTokenUntilLogOut()
     {
-        twitch = new TwitchStandIn(tokenSeconds: 6);
+        twitch = new TwitchStandIn(tokenSeconds: 2);
         var auth = twitch.Scene().twitchAuthorizationManager;
         var panel = SettingsPanel(out var status);
         Assert.Equal("Not linked", status.textFull);
@@ -455,7 +453,7 @@ public class TwitchTests : IDisposable
                                               && auth.CurrentDisplayName == TwitchStandIn.DisplayName));
 
         // Once it has expired, a launch gets a new one with the saved refresh token.
-        Thread.Sleep(Math.Max(0, 6500 - (int)issued.ElapsedMilliseconds));
+        Thread.Sleep(Math.Max(0, 2500 - (int)issued.ElapsedMilliseconds));
         auth = twitch.Scene().twitchAuthorizationManager;
         Assert.True(TwitchStandIn.Until(() => auth.CurrentDisplayName == TwitchStandIn.DisplayName));
         Assert.Equal(AuthStatus.LoggedIn, auth.CurrentStatus);
