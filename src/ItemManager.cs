@@ -52,11 +52,6 @@ public class ItemManager : MonoBehaviour
         wrapper.transform.position = position;
         Item item = Instantiate(itemPrefab, wrapper.transform);
         item.transform.localPosition = Vector3.zero;
-        // Each item needs its own triggers and effects, never the prefab's shared ones.
-        OwnCopies(itemPrefab.triggers, item.triggers);
-        OwnCopies(itemPrefab.effects, item.effects);
-        OwnCopies(itemPrefab.holofoilEffects, item.holofoilEffects);
-        OwnCopies(itemPrefab.itemModifiers, item.itemModifiers);
         item.itemWrapper = wrapper;
         wrapper.item = item;
         wrapper.Refresh();
@@ -77,14 +72,6 @@ public class ItemManager : MonoBehaviour
         text.transform.SetParent(go.transform, false);
         wrapper.extraText = text.GetComponent<TextMeshPro>();
         return wrapper;
-    }
-
-    static void OwnCopies<T>(List<T> source, List<T> copy) where T : class
-    {
-        if (source == null || copy == null) return;
-        for (int i = 0; i < copy.Count; i++)
-            if (copy[i] != null && source.Exists(s => ReferenceEquals(s, copy[i])))
-                copy[i] = Helpers.DeepClone(copy[i]);
     }
 
     /// <summary>

@@ -102,7 +102,7 @@ namespace UnityEngine.StandIn
                 {
                     if (StandIn(type) ? typeof(Delegate).IsAssignableFrom(f.FieldType) || f.IsInitOnly && !f.FieldType.IsValueType && !IsCollection(f.FieldType) : !Serialized(f)) continue;
                     if (type == typeof(Transform)) continue;
-                    object value = Copy(f.GetValue(from), map, depth);
+                    object value = Copy(f.GetValue(from), map, depth, ByReference(f));
                     if (f.IsInitOnly && !f.FieldType.IsValueType && value is IList list && f.GetValue(to) is IList target)
                     {
                         target.Clear();
@@ -114,7 +114,10 @@ namespace UnityEngine.StandIn
 
         static bool IsCollection(Type t) => t.IsArray || typeof(IList).IsAssignableFrom(t) || typeof(IDictionary).IsAssignableFrom(t);
 
-        static object Copy(object value, Dictionary<object, object> map, int depth)
+        /// <summary>A [SerializeReference] field's objects are the copy's own, whatever their class's attributes.</summary>
+        static bool ByReference(FieldInfo f) => f.GetCustomAttributes().Any(a => a.GetType().Name == "SerializeReference");
+
+        static object Copy(object value, Dictionary<object, object> map, int depth, bool byReference = false)
         {
             switch (value)
             {
@@ -123,25 +126,25 @@ namespace UnityEngine.StandIn
                 case string _: return value;
                 case Array a:
                     var arr = (Array)a.Clone();
-                    for (int i = 0; i < arr.Length; i++) arr.SetValue(Copy(a.GetValue(i), map, depth), i);
+                    for (int i = 0; i < arr.Length; i++) arr.SetValue(Copy(a.GetValue(i), map, depth, byReference), i);
                     return arr;
                 case IDictionary d:
                     var dict = (IDictionary)Activator.CreateInstance(value.GetType());
-                    foreach (DictionaryEntry e in d) dict[e.Key] = Copy(e.Value, map, depth);
+                    foreach (DictionaryEntry e in d) dict[e.Key] = Copy(e.Value, map, depth, byReference);
                     return dict;
                 case IList l when value.GetType().IsGenericType:
                     var list = (IList)Activator.CreateInstance(value.GetType());
-                    foreach (var v in l) list.Add(Copy(v, map, depth));
+                    foreach (var v in l) list.Add(Copy(v, map, depth, byReference));
                     return list;
             }
             Type type = value.GetType();
-            if (type.IsPrimitive || type.IsEnum || depth > 8 || !type.IsDefined(typeof(SerializableAttribute), false) && !StandIn(type) || typeof(Delegate).IsAssignableFrom(type)) return value;
+            if (type.IsPrimitive || type.IsEnum || depth > 8 || !byReference && !type.IsDefined(typeof(SerializableAttribute), false) && !StandIn(type) || typeof(Delegate).IsAssignableFrom(type)) return value;
             if (type.IsValueType && !type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Any(f => !f.FieldType.IsValueType)) return value;
             object copy = type.IsValueType ? RuntimeHelpers.GetUninitializedObject(type) : Construct(type);
             for (Type t = type; t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType)
                 foreach (var f in t.GetFields(Fields))
                     if ((StandIn(t) || Serialized(f) || type.IsValueType) && !typeof(Delegate).IsAssignableFrom(f.FieldType))
-                        f.SetValue(copy, Copy(f.GetValue(value), map, depth + 1));
+                        f.SetValue(copy, Copy(f.GetValue(value), map, depth + 1, ByReference(f)));
             return copy;
         }
 
