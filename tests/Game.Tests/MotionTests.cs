@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TMPro;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -740,10 +739,7 @@ public class MotionTests
     public void SoftBodyGivePointsOnFallThruBottomBanksPointsOnceItDropsOffTheBoard()
     {
         var board = new ItemBoard();
-        var floaterPrefab = Player.Prefab("PopFloater", typeof(TextMeshPro), typeof(Floater));
-        floaterPrefab.GetComponent<Floater>().text = floaterPrefab.GetComponent<TextMeshPro>();
-        board.singleton.floaterManager.popFloater = ScriptableObject.CreateInstance<FloaterReference>();
-        board.singleton.floaterManager.popFloater.floaterPrefab = floaterPrefab.GetComponent<Floater>();
+        board.singleton.floaterManager.popFloater = GameScene.NewFloater("PopFloater");
         var sb = Jelly(5f, 0f, typeof(SoftBodyGivePointsOnFallThruBottom));
         var go = sb.gameObject;
         go.GetComponent<SoftBodyGivePointsOnFallThruBottom>().softBody = sb;

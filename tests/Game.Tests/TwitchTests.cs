@@ -164,7 +164,7 @@ public class TwitchTests : IDisposable
         Assert.All(positions, p => Assert.True(Mathf.Abs(p.x) <= 0.3f && Mathf.Abs(p.y + 1f) <= 0.3f));
 
         board.Fire();
-        Player.Until(() => board.Coins > 0 || !(board.gsm.currentState is GameStateMachine.BouncingState));
+        Player.Until(() => board.Coins > 0 || !GameStateMachine.IsInBounceState());
         Assert.Equal(5, board.Coins);
         Assert.Empty(Player.Exceptions);
     }
