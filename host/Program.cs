@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using TMPro;
 using UnityEngine;
+using UnityEngine.Localization.Settings;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 
@@ -9,7 +11,7 @@ using UnityEngine.StandIn;
 /// game scenes as they load, starts a run of two map layers and drives the stand-in's frame loop, feeding the
 /// player's clicks: on the map it picks a point of the next layer, on the board, whenever the game waits for aim, it
 /// points at a cabbage and clicks. It prints the points played, the bonks and each round's score against its goal,
-/// and the run's record in the save. It holds no game logic of its own.
+/// the run's record in the save and the run-complete panel's total and grade. It holds no game logic of its own.
 /// </summary>
 public static class Program
 {
@@ -21,8 +23,10 @@ public static class Program
 
         Singleton singleton = FirstScene.Build();
         Console.WriteLine($"Singleton started: {Singleton.Instance == singleton}, managers: {FirstScene.Managers(singleton)}");
+        foreach (var (grade, text) in new[] { ("low", "C"), ("mid", "B"), ("high", "A") })
+            LocalizationSettings.StringDatabase.AddEntry("UI", "en", "run-grade-" + grade, text);
         SceneManager.Builders["Map"] = () => MapScene.Build();
-        SceneManager.Builders["Game"] = () => GameScene.Build(singleton, firstRoundGoal: 25);
+        SceneManager.Builders["CabbageShoot"] = () => GameScene.Build(singleton, firstRoundGoal: 25);
 
         var run = ScriptableObject.CreateInstance<RunData>();
         run.runDataName = "host";
@@ -49,6 +53,9 @@ public static class Program
         List<SaveManager.RunRecord> records = singleton.saveManager.GetAllRunRecords();
         if (ended && records.Count > 0)
             Console.WriteLine($"Run records in the save: {records.Count}, the last: {records[records.Count - 1].runDataName}, {records[records.Count - 1].finalTotalPoints} points");
+        var panel = singleton.menuManager.GetPanel<RunCompletedPanel>(singleton.runManager.runCompletePanelName);
+        if (ended && panel.gameObject.activeSelf && Player.Until(() => panel.totalBonkGradeLabel.gameObject.activeSelf))
+            Console.WriteLine($"Run-complete panel: total {panel.totalBonkSlider.GetComponentInChildren<TMP_Text>().text}, grade {panel.totalBonkGradeLabel.text}");
         Console.WriteLine($"Ran {Time.frameCount} frames, {Time.time:0.00} s of game time, {Player.Exceptions.Count} exceptions.");
         foreach (var e in Player.Exceptions) Console.WriteLine("  " + e.GetType().Name + ": " + e.Message);
         return Player.Exceptions.Count == 0 && ended ? 0 : 1;

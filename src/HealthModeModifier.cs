@@ -6,9 +6,11 @@ public class HealthModeModifier : GameModifier
     public DifficultyDouble startingHealth;
 
     /// <summary>
-    /// Health mode is set when the modifier is added, not per board; removal always disables it,
-    /// whatever enableHealthMode was.
+    /// Health mode is set when the modifier is added and on each board that starts while it is active; removal
+    /// always disables it, whatever enableHealthMode was.
     /// </summary>
+    public override void OnStateMachineStart(GameStateMachine gsm) => OnModAdd(gsm);
+
     public override void OnModAdd(GameStateMachine gsm)
     {
         if (gsm == null) return;

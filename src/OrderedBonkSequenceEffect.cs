@@ -349,15 +349,14 @@ public class OrderedBonkSequenceEffect : ItemEffect
                 // Reset back to the start
                 nextIndexToHit = 0;
 
-                // Deactivate all targets except index 0, which should remain active:
+                // Every target is made hittable again (targets already hit included), and only index
+                // 0 shows as active:
                 for (int i = 0; i < orderToOb.Count; i++)
                 {
                     var ob = orderToOb[i];
-                    // Targets whose alreadyHit is set keep their current visual.
-                    if (ob != null && !ob.alreadyHit)
+                    if (ob != null)
                     {
-                        // Reset visuals so that if a partially hit one remains showing activeVisual,
-                        // it flips back off
+                        ob.SetIndex(i);
                         ob.SetActiveVisual(i == 0);
                     }
                 }

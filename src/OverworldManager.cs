@@ -71,9 +71,9 @@ public class OverworldManager : MonoBehaviour
         // If playerRoot wasn’t set, default to the character’s GO
         if (!overworldPlayerRoot && player) overworldPlayerRoot = player.gameObject;
 
-        // The scene holding this manager is treated as global and is never unloaded by scene
-        // changes.
-        _globalSceneName = gameObject.scene.name;
+        // The scene active when this manager wakes (the first scene, which the kept managers came
+        // from) is treated as global and is never unloaded by scene changes.
+        _globalSceneName = SceneManager.GetActiveScene().name;
         RecalculatePlayerPadding();
     }
 

@@ -192,6 +192,14 @@ public class RunCompletedPanel : MenuPanel
         StopAllCoroutines();
     }
 
+    /// <summary>Leaving the panel takes the player back to where the run was started.</summary>
+    public override void OnHide()
+    {
+        base.OnHide();
+        if (Singleton.Instance != null && Singleton.Instance.overworldManager != null)
+            Singleton.Instance.overworldManager.GoToLastRunReturn();
+    }
+
     private void RunFinishedListener(RunManager.RunCompleteParams rep)
     {
         if (!rep.success)

@@ -55,7 +55,7 @@ public class RunManager : MonoBehaviour
     public MapPoint currentMapPoint;
     public string mapSceneName = "Map";
     [Tooltip("The scene that plays a map point's round or boss.")]
-    public string gameSceneName = "Game";
+    public string gameSceneName = "CabbageShoot";
     [Tooltip("The panel shown when a run is won, if its RunData shows the run-complete screen.")]
     public string runCompletePanelName = "RunComplete";
     /// <summary>The run's map layers, generated when its map is first shown; the run ends when the last is left.</summary>
@@ -191,8 +191,11 @@ public class RunManager : MonoBehaviour
                 rcp.difficulty != null ? rcp.difficulty.difficultyLevel : 0,
                 chaos != null ? chaos.equippedChaosCabbages.ConvertAll(c => c.dataName) : null, (float)rcp.runTime, totalBonkValue, rcp.demoMode, twitch != null && twitch.IsEnabled);
         }
+        // The player goes back to where the run was started: after the run-complete panel when it shows, else now.
         if (success && currentRunData != null && currentRunData.showRunCompleteScreen && Singleton.Instance.menuManager != null)
             Singleton.Instance.menuManager.ShowPanel(runCompletePanelName);
+        else if (Singleton.Instance != null && Singleton.Instance.overworldManager != null)
+            Singleton.Instance.overworldManager.GoToLastRunReturn();
         RunFinishedEvent?.Invoke(rcp);
         RunEndedEvent?.Invoke();
     }

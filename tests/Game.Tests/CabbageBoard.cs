@@ -28,7 +28,6 @@ internal sealed class CabbageBoard
     public CabbageBoard(Action<GameObject> setupCabbage = null, Action<CabbageBoard> setupBoard = null)
     {
         singleton = FirstScene.Build();
-        singleton.screenShaker.shakePlayer = singleton.screenShaker.gameObject.AddComponent<MMF_Player>();
 
         popVfxData = Pooled(Player.Prefab("PopVFX"));
 

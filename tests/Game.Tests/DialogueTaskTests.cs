@@ -488,10 +488,10 @@ public class DialogueTaskTests : IDisposable
         s.runManager.GoToSceneExclusive("Town");
         Assert.False(Settled());
         Assert.Equal(5, s.playerStats.coins);
-        s.runManager.StartNewRun(farm, "CabbageShoot");
+        s.runManager.StartNewRun(farm, s.runManager.gameSceneName);
         Assert.True(Settled());
         Assert.Equal(4, s.playerStats.lives);
-        s.runManager.StartNewRun(farm, "CabbageShoot");
+        s.runManager.StartNewRun(farm, s.runManager.gameSceneName);
         Assert.False(Settled());
         s.saveManager.LoadFromDisk();
         Assert.True(s.saveManager.GetStoryFlag("story.town") && s.saveManager.GetStoryFlag("story.farm"));
@@ -531,7 +531,6 @@ public class DialogueTaskTests : IDisposable
             game.AddComponent<PlatformerStateMachine>().startPanel = panel;
             game.SetActive(true);
         };
-        s.loadScreenManager.loadScreenCanvasGroup = s.loadScreenManager.gameObject.AddComponent<CanvasGroup>();
         var task = new EmberdriftDialogueTask();
         MotionTests.Set(task, "sceneName", "Town");
         MotionTests.Set(task, "spawnId", "Square");

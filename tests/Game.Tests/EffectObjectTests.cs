@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -83,7 +84,6 @@ public class EffectObjectTests : System.IDisposable
         {
             b.gsm.floorY = -1000f;
             b.singleton.boundsManager.playBoundsMargin = new Vector2(100f, 10000f);
-            b.singleton.screenShaker.shakePlayer = b.singleton.screenShaker.gameObject.AddComponent<MoreMountains.Feedbacks.MMF_Player>();
             setup?.Invoke(b);
             if (effect == null) return;
             Item weapon = Prefab("Weapon", new WeaponFireTrigger(), effect);
@@ -412,34 +412,59 @@ public class EffectObjectTests : System.IDisposable
         Assert.False(orbiter.gameObject.activeSelf);
     }
 
-    [Fact]
-    public void OrderedTargetsRingTheirCentreAndCompleteWhenTheBallHitsThemInOrder()
+    /// <summary>A board whose item rings its centre with count ordered targets when the game aims; they are listed
+    /// in their order.</summary>
+    static (ItemBoard board, List<OrderedBonkable> targets) OrderedTargets(int count, bool deactivateOnComplete)
+    {
+        var board = new ItemBoard(b =>
+        {
+            var target = Player.Prefab("Target", typeof(CircleCollider2D), typeof(OrderedBonkable));
+            target.GetComponent<CircleCollider2D>().isTrigger = true;
+            b.Give(Prefab("Simon", new AimStateEnteredTrigger(), new OrderedBonkSequenceEffect
+            {
+                orderedBonkablePooled = b.Pooled(target), legacyFallbackCount = count, radius = 2f, startAngleDeg = 90f,
+                centerOverride = new GameObject("Centre").transform, deactivateOnComplete = deactivateOnComplete, completeDeactivateSFX = new SFXInfo()
+            }), 0);
+        });
+        return (board, Player.Live<OrderedBonkable>().OrderBy(t => t.index).ToList());
+    }
+
+    /// <summary>How many times a sequence completes while play runs; done tells play the count so far.</summary>
+    static int Completions(System.Action<System.Func<int>> play)
     {
         int completed = 0;
         OrderedBonkSequenceEffect.SequenceEvent done = () => completed++;
         OrderedBonkSequenceEffect.AllOrderedBonkablesHitEvent += done;
-        try
-        {
-            var board = new ItemBoard(b =>
-            {
-                var target = Player.Prefab("Target", typeof(CircleCollider2D), typeof(OrderedBonkable));
-                target.GetComponent<CircleCollider2D>().isTrigger = true;
-                b.Give(Prefab("Simon", new AimStateEnteredTrigger(), new OrderedBonkSequenceEffect
-                {
-                    orderedBonkablePooled = b.Pooled(target), legacyFallbackCount = 2, radius = 2f, startAngleDeg = 90f,
-                    centerOverride = new GameObject("Centre").transform, deactivateOnComplete = true, completeDeactivateSFX = new SFXInfo()
-                }), 0);
-            });
-            var targets = Player.Live<OrderedBonkable>().OrderBy(t => t.index).ToList();
-            Assert.Equal(new[] { (0f, 2f), (0f, -2f) }, targets.Select(t => (Mathf.Round(t.transform.position.x), Mathf.Round(t.transform.position.y))));
-            board.Fire();
-            Player.Until(() => completed > 0 || !GameStateMachine.IsInBounceState());
-            Assert.Equal(1, completed);
-            Assert.True(targets.All(t => t.alreadyHit));
-            Player.Seconds(0.2f);
-            Assert.Empty(Player.Live<OrderedBonkable>());
-        }
+        try { play(() => completed); }
         finally { OrderedBonkSequenceEffect.AllOrderedBonkablesHitEvent -= done; }
+        return completed;
+    }
+
+    [Fact]
+    public void OrderedTargetsRingTheirCentreAndCompleteWhenTheBallHitsThemInOrder()
+    {
+        var (board, targets) = OrderedTargets(2, deactivateOnComplete: true);
+        Assert.Equal(new[] { (0f, 2f), (0f, -2f) }, targets.Select(t => (Mathf.Round(t.transform.position.x), Mathf.Round(t.transform.position.y))));
+        Assert.Equal(1, Completions(done =>
+        {
+            board.Fire();
+            Player.Until(() => done() > 0 || !GameStateMachine.IsInBounceState());
+        }));
+        Assert.True(targets.All(t => t.alreadyHit));
+        Player.Seconds(0.2f);
+        Assert.Empty(Player.Live<OrderedBonkable>());
+    }
+
+    [Fact]
+    public void AWrongHitPutsTheOrderedTargetsBackToTheirStartEveryOneHittableAgain()
+    {
+        var (_, targets) = OrderedTargets(3, deactivateOnComplete: false);
+        Assert.Equal(1, Completions(_ =>
+        {
+            foreach (int i in new[] { 0, 2 }) targets[i].Bonk(new BonkParams());
+            Assert.False(targets[0].alreadyHit);
+            foreach (int i in new[] { 0, 1, 2 }) targets[i].Bonk(new BonkParams());
+        }));
     }
 
     [Fact]

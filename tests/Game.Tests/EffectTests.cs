@@ -323,11 +323,7 @@ public class EffectTests : System.IDisposable
     [Fact]
     public void AIChatterEffectAddsAChatterAndTheItemsLossRemovesIt()
     {
-        var board = new ItemBoard(b =>
-        {
-            b.singleton.aiChatterManager.chatterJoinedLoc = new UnityEngine.Localization.LocalizedString();
-            TwitchTests.Notices(b.singleton);
-        });
+        var board = new ItemBoard(b => b.singleton.aiChatterManager.chatterJoinedLoc = new UnityEngine.Localization.LocalizedString());
         Item bot = board.Give(Prefab("Bot", new ThisItemSpawnedTrigger(), new CreateAIChatterItemEffect()), 0);
         ChatterInfo chatter = Assert.Single(board.singleton.chatterManager.chatters);
         Assert.False(chatter.realChatter);

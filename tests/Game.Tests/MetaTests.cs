@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using TMPro;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
@@ -257,7 +258,7 @@ public class MetaTests : IDisposable
     }
 
     [Fact]
-    public void WalkingOntoARunStartOpensThePanelAndADifficultyButtonStartsTheRun()
+    public void WalkingOntoARunStartOpensThePanelAndADifficultyButtonStartsTheRunWhoseLossLeadsBackToTheTrigger()
     {
         var s = Scene();
         var panelObject = new GameObject("RunStartPanel");
@@ -286,6 +287,8 @@ public class MetaTests : IDisposable
         var start = new GameObject("RunStartTrigger", typeof(BoxCollider2D), typeof(OW_RunStartTrigger));
         start.GetComponent<BoxCollider2D>().isTrigger = true;
         start.GetComponent<OW_RunStartTrigger>().runToStart = run;
+        start.GetComponent<OW_RunStartTrigger>().returnOverworldSceneName = "Farm";
+        SceneManager.Builders["Farm"] = () => new GameObject("Farm").AddComponent<OverworldScene>();
         var hero = new GameObject("Hero");
         hero.SetActive(false);
         hero.AddComponent<UnityEngine.AI.NavMeshAgent>();
@@ -308,6 +311,10 @@ public class MetaTests : IDisposable
         Assert.True(s.runManager.IsInRun());
         Assert.Same(run, s.runManager.currentRunData);
         Assert.False(panelObject.activeSelf);
+
+        s.runManager.FinishRun(false); // the try is over
+        Assert.True(Player.Until(() => s.overworldManager.currentScene != null, 120));
+        Assert.Equal("Farm", SceneManager.GetActiveScene().name);
         Assert.Empty(Player.Exceptions);
     }
 

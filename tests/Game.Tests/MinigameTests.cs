@@ -113,7 +113,6 @@ public class MinigameTests : IDisposable
     {
         var s = FirstScene.Build();
         s.uiManager.notificationText = new GameObject("Notification").AddComponent<TextMeshProUGUI>();
-        s.screenShaker.shakePlayer = s.screenShaker.gameObject.AddComponent<MMF_Player>();
         return s;
     }
 

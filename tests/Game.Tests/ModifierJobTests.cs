@@ -354,7 +354,6 @@ public partial class ModifierTests
     {
         var board = new ItemBoard(b =>
         {
-            b.singleton.screenShaker.shakePlayer = b.singleton.screenShaker.gameObject.AddComponent<MoreMountains.Feedbacks.MMF_Player>();
             var paddle = Player.Prefab("Paddle", typeof(BoxCollider2D), typeof(Paddle));
             paddle.GetComponent<BoxCollider2D>().size = new Vector2(4f, 4f);
             paddle.GetComponent<BoxCollider2D>().isTrigger = true;
@@ -798,11 +797,14 @@ public partial class ModifierTests
         var difficulty = ScriptableObject.CreateInstance<Difficulty>();
         difficulty.difficultyLevel = 2;
         difficulty.firstRoundGoal = 3;
-        var board = new CabbageBoard(setupBoard: b => b.singleton.playerStats.currentDifficulty = difficulty);
-        board.singleton.runManager.StartNewRun(Rules(new HealthModeModifier
+        var board = new CabbageBoard(setupBoard: b =>
         {
-            startingHealth = new DifficultyDouble { entries = new[] { new DifficultyDouble.Entry { value = 5 }, new DifficultyDouble.Entry { value = 8 } } }
-        }), null);
+            b.singleton.playerStats.currentDifficulty = difficulty;
+            b.singleton.runManager.StartNewRun(Rules(new HealthModeModifier
+            {
+                startingHealth = new DifficultyDouble { entries = new[] { new DifficultyDouble.Entry { value = 5 }, new DifficultyDouble.Entry { value = 8 } } }
+            }), null);
+        });
         Assert.Equal((true, 8d), (board.gsm.healthMode, board.gsm.health));
 
         board.Fire(new Vector2(0f, 0f));

@@ -18,8 +18,7 @@ public class MotionTests
     }
 
     /// <summary>Sets a [SerializeField] private field, as the Inspector does.</summary>
-    internal static void Set(object target, string field, object value)
-        => target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).SetValue(target, value);
+    internal static void Set(object target, string field, object value) => FirstScene.Set(target, field, value);
 
     static Rigidbody2D Body(GameObject go, Vector2 velocity, float gravityScale = 0f)
     {

@@ -43,21 +43,15 @@ public class OverworldTests : IDisposable
     }
 
     /// <summary>
-    /// The global scene, which overworld scene changes keep: the camera (with the overworld camera controller), the
-    /// overworld manager and the persistent hero wearing skin; and the Singleton's managers on a fresh save, with a
-    /// load screen.
+    /// The global scene, which overworld scene changes keep: the camera (with the overworld camera controller) and the
+    /// persistent hero wearing skin; and the Singleton's managers (the overworld manager's hero among them) on a fresh
+    /// save, with a load screen.
     /// </summary>
     void Scene(Skin skin = null)
     {
         var cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
         camera = cameraObject.AddComponent<Camera>();
         cameraObject.transform.position = new Vector3(0f, 0f, -10f);
-        s = FirstScene.Build();
-        s.saveManager.saveFileName = Path.Combine(saveFolder, "save.json");
-        s.saveManager.LoadFromDisk();
-        s.loadScreenManager.loadScreenCanvasGroup = new GameObject("LoadScreen").AddComponent<CanvasGroup>();
-        s.skinManager.currentSkin = skin;
-
         var heroObject = new GameObject("Hero") { tag = "Player" };
         heroObject.SetActive(false);
         heroObject.AddComponent<NavMeshAgent>();
@@ -66,15 +60,13 @@ public class OverworldTests : IDisposable
         heroObject.AddComponent<BoxCollider2D>().size = new Vector2(0.5f, 0.5f);
         heroObject.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
         new GameObject("Sprite", typeof(SpriteRenderer)).transform.SetParent(heroObject.transform);
-        heroObject.SetActive(true);
 
-        UnityEngine.Object.DestroyImmediate(s.overworldManager.gameObject);
-        var managerObject = new GameObject("OverworldManager");
-        managerObject.SetActive(false);
-        s.overworldManager = managerObject.AddComponent<OverworldManager>();
-        s.overworldManager.player = hero;
+        s = FirstScene.Build(scene => scene.overworldManager.player = hero);
         s.overworldManager.overworldCameraController = cameraObject.AddComponent<OverworldCameraController>();
-        managerObject.SetActive(true);
+        s.saveManager.saveFileName = Path.Combine(saveFolder, "save.json");
+        s.saveManager.LoadFromDisk();
+        s.skinManager.currentSkin = skin;
+        heroObject.SetActive(true);
         Player.Frame();
     }
 
@@ -459,7 +451,6 @@ public class OverworldTests : IDisposable
         var dust = ScriptableObject.CreateInstance<PooledObjectData>();
         dust.prefab = Player.Prefab("Dust");
         s.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = dust });
-        s.screenShaker.shakePlayer = s.screenShaker.gameObject.AddComponent<MMF_Player>();
         var stages = new GameObject[3];
         Town(town =>
         {

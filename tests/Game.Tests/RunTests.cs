@@ -29,7 +29,8 @@ public class RunTests : IDisposable
     {
         Player.Reset();
         SceneManager.Builders.Remove("Map");
-        SceneManager.Builders.Remove("Game");
+        SceneManager.Builders.Remove("CabbageShoot");
+        SceneManager.Builders.Remove("Overworld");
         Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", null);
         if (Directory.Exists(dataFolder)) Directory.Delete(dataFolder, true);
     }
@@ -64,7 +65,7 @@ public class RunTests : IDisposable
     {
         var s = FirstScene.Build();
         SceneManager.Builders["Map"] = () => MapScene.Build();
-        SceneManager.Builders["Game"] = () => GameScene.Build(s, 1);
+        SceneManager.Builders["CabbageShoot"] = () => GameScene.Build(s, 1);
         return s;
     }
 
@@ -163,64 +164,42 @@ public class RunTests : IDisposable
         Assert.Empty(Player.Exceptions);
     }
 
-    static T Child<T>(Component parent, string name) where T : Component
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent.transform, false);
-        return go.AddComponent<T>();
-    }
-
     [Fact]
-    public void AWonRunShowsItsPanelWithItsGradedTotalItsBossAndTheGraphOfItsLayersWhosePointsTellTheirScores()
+    public void AWonRunShowsItsPanelWithItsGradedTotalItsBossAndTheGraphOfItsLayersWhosePointsTellTheirScoresThenGoesBackToTown()
     {
         var s = Scenes();
         LocalizationSettings.StringDatabase.AddEntry("UI", "en", "run-grade-low", "C");
-        LocalizationSettings.StringDatabase.AddEntry("UI", "en", "run-grade-high", "A");
         var bossPoint = Point("Den");
         bossPoint.boss = ScriptableObject.CreateInstance<Boss>();
         bossPoint.boss.bossCharacter = ScriptableObject.CreateInstance<DialogueCharacter>();
         bossPoint.boss.bossCharacter.downSprite = Sprite.Create(null, new Rect(0, 0, 4, 4), Vector2.zero);
         var run = Run(Layer(Point("Meadow")), Layer(bossPoint));
 
-        var panelObject = new GameObject("RunCompletedPanel");
-        panelObject.SetActive(false);
-        panelObject.transform.SetParent(s.menuManager.transform);
-        var panel = panelObject.AddComponent<RunCompletedPanel>();
-        panel.panelName = "RunComplete";
+        var panel = s.menuManager.GetPanel<RunCompletedPanel>("RunComplete");
         panel.bpm = 600f; // a beat is 0.1 s
-        s.menuManager.allPanels.Add(panel);
-        panel.totalBonkSlider = Child<Slider>(panel, "Total").gameObject.AddComponent<WelvezoSlider>();
-        var totalText = Child<TextMeshProUGUI>(panel.totalBonkSlider, "Value");
-        MotionTests.Set(panel.totalBonkSlider, "slider", panel.totalBonkSlider.GetComponent<Slider>());
-        MotionTests.Set(panel.totalBonkSlider, "valueTMP", totalText);
-        panel.totalBonkGradeLabel = Child<TextMeshProUGUI>(panel, "Grade");
-        panel.totalBonkGrades = new RunCompletedPanel.StatGradeInfo { bestValue = 1000 };
-        panel.totalBonkGrades.gradeDescriptions.Add(new LocalizedString("UI", "run-grade-low"));
-        panel.totalBonkGrades.gradeDescriptions.Add(new LocalizedString("UI", "run-grade-high"));
-        panel.bossBeatSpriteParent = Child<ArrangeChildrenInGrid>(panel, "Bosses");
-        panel.bossBeatChibiPrefab = Player.Prefab("Chibi", typeof(Image), typeof(BossBeatChibi)).GetComponent<BossBeatChibi>();
-        var graph = panel.runStatisticsGraph = Child<RunStatisticsGraph>(panel, "Graph");
-        graph.roundScoreLine = Child<LineRenderer>(graph, "Score");
-        graph.roundGoalLine = Child<LineRenderer>(graph, "Goal");
-        graph.graphBounds = Child<RectTransform>(graph, "Bounds");
+        var graph = panel.runStatisticsGraph = FirstScene.Child<RunStatisticsGraph>(panel, "Graph");
+        graph.roundScoreLine = FirstScene.Child<LineRenderer>(graph, "Score");
+        graph.roundGoalLine = FirstScene.Child<LineRenderer>(graph, "Goal");
+        graph.graphBounds = FirstScene.Child<RectTransform>(graph, "Bounds");
         graph.graphBounds.sizeDelta = new Vector2(8f, 4f);
         graph.graphPointParent = graph.transform;
-        graph.trackingNumberText = Child<RectTransform>(graph, "Tracking").gameObject.AddComponent<TextMeshProUGUI>();
+        graph.trackingNumberText = FirstScene.Child<RectTransform>(graph, "Tracking").gameObject.AddComponent<TextMeshProUGUI>();
         graph.goalLineSource = RunStatisticsGraph.GoalLineSource.GenerateFromDifficulty;
         graph.scorePointPooledObject = ScriptableObject.CreateInstance<PooledObjectData>();
         graph.scorePointPooledObject.prefab = Player.Prefab("ScorePoint", typeof(BoxCollider2D), typeof(RunStatsGraphScorePoint));
         s.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = graph.scorePointPooledObject });
+        SceneManager.Builders["Overworld"] = () => new GameObject("Town").AddComponent<OverworldScene>();
 
         StartFromPanel(run);
         Assert.True(new RunPlayer().PlayRun(s.runManager, 6000));
-        Assert.True(panelObject.activeSelf);
+        Assert.True(panel.gameObject.activeSelf);
         Player.Seconds(3f);
         Assert.Empty(Player.Exceptions);
 
         var layers = s.runStatisticsManager.MapLayers;
         Assert.Same(bossPoint.boss, layers[1].boss);
         double total = layers.Sum(l => l.finalRoundScore.Value);
-        Assert.Equal(Helpers.FormatWithSuffix(total), totalText.text);
+        Assert.Equal(Helpers.FormatWithSuffix(total), panel.totalBonkSlider.GetComponentInChildren<TMP_Text>().text);
         Assert.Equal("C", panel.totalBonkGradeLabel.text);
         Assert.Same(bossPoint.boss.bossCharacter.downSprite, panel.bossBeatSpriteParent.GetComponentInChildren<Image>().sprite);
         Assert.Equal(2, graph.roundGoalLine.positionCount);
@@ -231,6 +210,11 @@ public class RunTests : IDisposable
         RunPlayer.ClickAt(points[1].transform.position);
         Player.Frame();
         Assert.Equal(Helpers.FormatWithSuffix(layers[1].finalRoundScore.Value), graph.trackingNumberText.text);
+
+        s.menuManager.Back(); // the player leaves the panel: back in the town, the board gone
+        Assert.True(Player.Until(() => s.overworldManager.currentScene != null, 120));
+        Assert.Equal("Overworld", SceneManager.GetActiveScene().name);
+        Assert.Null(GameSingleton.Instance);
     }
 
     static Skin Skin(string id, Metacurrency currency, double cost)

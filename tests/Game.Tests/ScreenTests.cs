@@ -287,9 +287,8 @@ public class ScreenTests : IDisposable
         Assert.InRange(furthest, 0.01f, 0.25f);
         Assert.Equal(new Vector3(0f, 0f, -10f), cam.transform.localPosition);
 
-        var feel = s.screenShaker.gameObject.AddComponent<MMF_Player>();
+        MMF_Player feel = s.screenShaker.shakePlayer;
         feel.FeedbacksList.Add(new MMF_Feedback { FeedbackDuration = 0.3f });
-        s.screenShaker.shakePlayer = feel;
         s.screenShaker.ShakeScreen(2f);
         Assert.Equal((1, 2f, true), (feel.PlayCount, feel.LastPlayIntensity, feel.IsPlaying));
         Player.Seconds(0.4f);

@@ -57,8 +57,7 @@ public class TwitchTests : IDisposable
         return panel;
     }
 
-    static T Get<T>(object target, string field)
-        => (T)target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(target);
+    static T Get<T>(object target, string field) => (T)FirstScene.Get(target, field);
 
     static Button Get(TwitchSettingsPanel panel, string field) => Get<Button>(panel, field);
 
@@ -169,17 +168,8 @@ public class TwitchTests : IDisposable
         Assert.Empty(Player.Exceptions);
     }
 
-    /// <summary>The general UI's notification as the scene holds it: its text with a typewriter, fade group and sprite frame.</summary>
-    internal static TMP_Text Notices(Singleton s)
-    {
-        var ui = s.twitchGeneralUI;
-        var text = new GameObject("Notice", typeof(TextMeshProUGUI), typeof(TypewriterByCharacter));
-        foreach (var (field, value) in new (string, object)[] { ("notificationText", text.GetComponent<TMP_Text>()),
-                     ("notificationTextTypewriter", text.GetComponent<TypewriterByCharacter>()), ("notificationCanvasGroup", ui.gameObject.AddComponent<CanvasGroup>()),
-                     ("notificationSpriteFrame", new GameObject("Frame")), ("notificationSpriteImage", new GameObject("Sprite").AddComponent<Image>()) })
-            MotionTests.Set(ui, field, value);
-        return text.GetComponent<TMP_Text>();
-    }
+    /// <summary>The general UI's notification text, as the first scene holds it.</summary>
+    internal static TMP_Text Notices(Singleton s) => Get<TMP_Text>(s.twitchGeneralUI, "notificationText");
 
     /// <summary>
     /// An item on the board that fires on a right answer to the category quiz, and the one word list its quiz asks
@@ -225,7 +215,6 @@ public class TwitchTests : IDisposable
         var board = new ItemBoard(b =>
         {
             Avatars(b.singleton);
-            Notices(b.singleton);
             MotionTests.Set(b.singleton.chatterManager, "captureShortText", true);
             QuizItem(b, twitch);
             twitch.GoLive(b.singleton);
@@ -364,32 +353,32 @@ public class TwitchTests : IDisposable
         twitch = new TwitchStandIn();
         TwitchSettingsPanel Open()
         {
-            twitch.Scene(s => Bind(s, TwitchFeatureKey.Avatars, s.gameModeAvatarsFeature, enabled: false));
+            twitch.Scene();
             return SettingsPanel(out _);
         }
         var panel = Open();
         var mode = Singleton.Instance.twitchModeManager;
         Assert.Equal("1", Get<TMP_Text>(panel, "intervalValueLabel").text);
         Assert.Equal("100", Get<TMP_Text>(panel, "maxAvatarsValueLabel").text);
-        Assert.False(Get<Toggle>(panel, "avatarFeatureToggle").isOn);
+        Assert.True(Get<Toggle>(panel, "avatarFeatureToggle").isOn);
         Assert.True(Get<Toggle>(panel, "showChatMessagesToggle").isOn);
 
         Get(panel, "intervalRightButton").onClick.Invoke();
         Get(panel, "intervalRightButton").onClick.Invoke();
         Get(panel, "intervalLeftButton").onClick.Invoke();
         Get(panel, "maxAvatarsLeftButton").onClick.Invoke();
-        Get<Toggle>(panel, "avatarFeatureToggle").isOn = true;
+        Get<Toggle>(panel, "avatarFeatureToggle").isOn = false;
         Get<Toggle>(panel, "showChatMessagesToggle").isOn = false;
         Assert.Equal("2", Get<TMP_Text>(panel, "intervalValueLabel").text);
         Assert.Equal("99", Get<TMP_Text>(panel, "maxAvatarsValueLabel").text);
         Assert.Equal(2, mode.PredictionRoundInterval);
-        Assert.True(mode.GetFeatureEnabled(TwitchFeatureKey.Avatars));
+        Assert.False(mode.GetFeatureEnabled(TwitchFeatureKey.Avatars));
         Assert.False(mode.ShowChatMessages);
 
         panel = Open();
         Assert.Equal("2", Get<TMP_Text>(panel, "intervalValueLabel").text);
         Assert.Equal("99", Get<TMP_Text>(panel, "maxAvatarsValueLabel").text);
-        Assert.True(Get<Toggle>(panel, "avatarFeatureToggle").isOn);
+        Assert.False(Get<Toggle>(panel, "avatarFeatureToggle").isOn);
         Assert.False(Get<Toggle>(panel, "showChatMessagesToggle").isOn);
     }
 
