@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -214,7 +213,9 @@ public class CoreRoundTests
         var board = new CabbageBoard();
         board.SpawnCabbage(new Vector2(2f, 0f));
         WallsAndFloor(board);
-        var button = new GameObject("StopTry").AddComponent<StopTryButton>();
+        GameScene.MainCamera();
+        var button = new GameObject("StopTry", typeof(BoxCollider2D), typeof(StopTryButton));
+        button.transform.position = new Vector3(3f, 6f, 0f);
         bool early = false, pressed = false;
         System.Action onEarly = () => early = true, onPressed = () => pressed = true;
         GameStateMachine.ExitingBounceStateEarlyAction += onEarly;
@@ -222,17 +223,19 @@ public class CoreRoundTests
         try
         {
             board.gsm.TurnOnFloor();
+            RunPlayer.PointAt(new Vector2(-2f, 0f));
             board.Fire(new Vector2(-2f, 0f));
             Ball ball = board.gsm.activeBalls[0];
             Player.Seconds(3f);
             Assert.True(GameStateMachine.IsInBounceState(), "the floor keeps the ball in play");
 
-            typeof(StopTryButton).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(button, null);
+            RunPlayer.ClickAt(button.transform.position);
+            Player.Frame();
 
             Assert.True(early && pressed);
             Assert.False(ball.gameObject.activeSelf);
-            Assert.IsType<GameStateMachine.AimState>(board.gsm.currentState);
             Assert.False(board.gsm.floor.activeSelf);
+            Assert.IsType<GameStateMachine.BouncingState>(board.gsm.currentState); // the aim took the same press: the next ball
         }
         finally
         {

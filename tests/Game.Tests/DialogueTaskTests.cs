@@ -524,8 +524,8 @@ public class DialogueTaskTests : IDisposable
         {
             var game = new GameObject("Emberdrift");
             game.SetActive(false);
-            var panelObject = new GameObject("StartPanel");
-            panelObject.transform.SetParent(game.transform);
+            var panelObject = new GameObject("StartPanel", typeof(RectTransform), typeof(Image));
+            panelObject.transform.SetParent(ScreenTests.ScreenCanvas(game.transform));
             panel = panelObject.AddComponent<EmberdriftStartPanel>();
             panel.exitButton = panelObject.AddComponent<Button>();
             game.AddComponent<PlatformerStateMachine>().startPanel = panel;
@@ -543,7 +543,7 @@ public class DialogueTaskTests : IDisposable
         Player.Seconds(1f);
         Assert.True(s.dialogueManager.IsPlayingDialogue()); // waits for the run to end
 
-        panel.exitButton.onClick.Invoke();
+        ScreenTests.Press(panel.exitButton);
         Assert.True(Player.Until(() => UnityEngine.SceneManagement.SceneManager.GetSceneByName("Town").isLoaded, 120));
         Assert.True(Player.Until(() => !s.dialogueManager.IsPlayingDialogue(), 120));
         Assert.Equal(2, s.playerStats.coins);

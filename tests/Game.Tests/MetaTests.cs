@@ -265,9 +265,9 @@ public class MetaTests : IDisposable
         var panel = panelObject.AddComponent<RunStartPanel>();
         panel.panelName = "RunStart";
         panel.runTitleText = new GameObject("Title").AddComponent<TextMeshProUGUI>();
-        panel.difficultyButtonParent = new GameObject("Buttons").transform;
+        panel.difficultyButtonParent = ScreenTests.ScreenCanvas();
         panel.chaosCabbageParent = new GameObject("ChaosCabbages").transform;
-        var buttonPrefab = Player.Prefab("DifficultyButton", typeof(Button), typeof(HoverableComponent));
+        var buttonPrefab = Player.Prefab("DifficultyButton", typeof(RectTransform), typeof(Image), typeof(Button), typeof(HoverableComponent));
         var label = new GameObject("Label");
         label.AddComponent<TextMeshProUGUI>();
         label.transform.SetParent(buttonPrefab.transform);
@@ -303,7 +303,7 @@ public class MetaTests : IDisposable
         Assert.Equal(2, panel.difficultyButtonParent.childCount);
         Assert.False(panel.chaosCabbageParent.gameObject.activeSelf);
 
-        panel.difficultyButtonParent.GetChild(1).GetComponent<Button>().onClick.Invoke();
+        ScreenTests.Press(panel.difficultyButtonParent.GetChild(1).GetComponent<Button>()); // the later one lies on top
         Assert.Same(run.difficulties[1], s.playerStats.currentDifficulty);
         Assert.True(s.runManager.IsInRun());
         Assert.Same(run, s.runManager.currentRunData);

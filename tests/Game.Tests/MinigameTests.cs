@@ -25,6 +25,7 @@ internal sealed class EmberdriftLevel
     public readonly EmberdriftGameOverPanel gameOver;
     public readonly EmberdriftCompletePanel complete;
     public readonly EmberdriftCheckpoint checkpoint;
+    readonly Transform canvas;
 
     public EmberdriftLevel(Action<EmberdriftLevel> setup = null, float groundEnd = 12f)
     {
@@ -39,6 +40,7 @@ internal sealed class EmberdriftLevel
         hero.groundLayers = 1 << Ground;
         hero.maxHealth = 2;
 
+        canvas = ScreenTests.ScreenCanvas(root.transform);
         start = Panel<EmberdriftStartPanel>("StartPanel");
         start.playButton = start.gameObject.AddComponent<Button>();
         start.exitButton = new GameObject("Exit").AddComponent<Button>();
@@ -83,7 +85,8 @@ internal sealed class EmberdriftLevel
 
     T Panel<T>(string name) where T : Component
     {
-        var go = Child(name, Vector2.zero);
+        var go = new GameObject(name, typeof(RectTransform), typeof(Image));
+        go.transform.SetParent(canvas);
         return go.AddComponent<T>();
     }
 
@@ -91,7 +94,7 @@ internal sealed class EmberdriftLevel
     public void Play()
     {
         Player.Frame();
-        start.playButton.onClick.Invoke();
+        ScreenTests.Press(start.playButton);
         Player.Until(() => Running, 400);
     }
 
@@ -139,12 +142,12 @@ public class MinigameTests : IDisposable
         Assert.Equal("Play: <sprite=1>3", level.start.costText.text);
 
         s.metacurrencyManager.SetAmount(embers, 2);
-        level.start.playButton.onClick.Invoke();
+        ScreenTests.Press(level.start.playButton);
         Assert.True(level.machine.currentState is PlatformerStateMachine.GameMenuState);
         Assert.Equal(2, s.metacurrencyManager.GetAmount(embers));
 
         s.metacurrencyManager.SetAmount(embers, 5);
-        level.start.playButton.onClick.Invoke();
+        ScreenTests.Press(level.start.playButton);
         Assert.Equal(2, s.metacurrencyManager.GetAmount(embers));
         Assert.False(level.start.gameObject.activeSelf);
         Assert.True(level.machine.currentState is PlatformerStateMachine.StartCountdownState);
@@ -263,7 +266,7 @@ public class MinigameTests : IDisposable
         Assert.True(Player.Until(() => level.gameOver.gameObject.activeSelf, 60));
 
         var first = level;
-        level.gameOver.backToMenuButton.onClick.Invoke();
+        ScreenTests.Press(level.gameOver.backToMenuButton);
         Assert.True(Player.Until(() => level != first && level.machine.currentState is PlatformerStateMachine.GameMenuState, 30));
         Assert.True(first.root == null);
         Assert.Single(UnityEngine.Object.FindObjectsByType<PlatformerStateMachine>(FindObjectsSortMode.None));

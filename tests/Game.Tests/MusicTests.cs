@@ -195,11 +195,11 @@ public class MusicTests
         var camera = new GameObject("Main Camera") { tag = "MainCamera" };
         camera.AddComponent<Camera>().transform.position = new Vector3(1f, 2f, -10f);
         EventReference click = Event("event:/SFX/Click"), thud = Event("event:/SFX/Thud");
-        var button = new GameObject("Button").AddComponent<UnityEngine.UI.Button>();
+        var button = ScreenTests.UIButton("Button", ScreenTests.ScreenCanvas(), new Vector2(400f, 300f));
         var sfxPlayer = button.gameObject.AddComponent<SFX_Player>();
         sfxPlayer.sfx = new SFXInfo { sfx = click, vol = 0.8f };
         button.onClick.AddListener(sfxPlayer.PlaySFX);
-        button.onClick.Invoke();
+        ScreenTests.Press(button);
         Latest(click).get3DAttributes(out FMOD.ATTRIBUTES_3D at);
         Latest(click).getVolume(out float volume);
         Assert.Equal((1f, 2f, 0.8f), (at.position.x, at.position.y, volume));

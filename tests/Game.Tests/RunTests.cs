@@ -73,13 +73,13 @@ public class RunTests : IDisposable
     {
         var panel = new GameObject("RunStartPanel").AddComponent<RunStartPanel>();
         panel.runTitleText = new GameObject("Title").AddComponent<TextMeshProUGUI>();
-        panel.difficultyButtonParent = new GameObject("Buttons").transform;
+        panel.difficultyButtonParent = ScreenTests.ScreenCanvas();
         panel.chaosCabbageParent = new GameObject("ChaosCabbages").transform;
-        var buttonPrefab = Player.Prefab("DifficultyButton", typeof(Button));
+        var buttonPrefab = Player.Prefab("DifficultyButton", typeof(RectTransform), typeof(Image), typeof(Button));
         new GameObject("Label", typeof(TextMeshProUGUI)).transform.SetParent(buttonPrefab.transform);
         panel.difficultyButtonPrefab = buttonPrefab.GetComponent<Button>();
         panel.PopulateRunStartPanel(run);
-        panel.difficultyButtonParent.GetChild(0).GetComponent<Button>().onClick.Invoke();
+        ScreenTests.Press(panel.difficultyButtonParent.GetChild(0).GetComponent<Button>());
     }
 
     [Fact]
@@ -257,8 +257,8 @@ public class RunTests : IDisposable
         foreach (var skin in new[] { fox, owl, plain }) database.skinInfos.Add(new SkinDatabase.SkinInfo { skin = skin });
         s.skinManager.skinDatabase = database;
         var shop = s.menuManager.appearanceShopPanel = new GameObject("AppearanceShop").AddComponent<AppearanceShopPanel>();
-        shop.skinButtonParent = new GameObject("Skins").transform;
-        shop.skinButtonPrefab = Player.Prefab("SkinButton", typeof(Button)).GetComponent<Button>();
+        shop.skinButtonParent = ScreenTests.ScreenCanvas();
+        shop.skinButtonPrefab = Player.Prefab("SkinButton", typeof(RectTransform), typeof(Image), typeof(Button)).GetComponent<Button>();
         new GameObject("Label", typeof(TextMeshProUGUI)).transform.SetParent(shop.skinButtonPrefab.transform);
         var hero = new GameObject("Hero", typeof(SpriteRenderer));
         MotionTests.Set(hero.AddComponent<CurrentSkinSpriteRenderer>(), "targetRenderer", hero.GetComponent<SpriteRenderer>());
@@ -267,16 +267,17 @@ public class RunTests : IDisposable
         shop.PopulateFromDatabase(database);
         Func<int, Button> button = i => shop.skinButtonParent.GetChild(i).GetComponent<Button>();
         Assert.Equal(new[] { "Fox 3", "Owl 9", "Plain" }, new[] { 0, 1, 2 }.Select(i => button(i).GetComponentInChildren<TMP_Text>().text));
-        button(0).onClick.Invoke(); // no pet yet
+        for (int i = 0; i < 3; i++) button(i).transform.localPosition = new Vector3(120f * i, 0f, 0f); // in a row, as the shop lays them out
+        ScreenTests.Press(button(0)); // no pet yet
         Assert.Null(s.skinManager.currentSkin);
         s.petManager.SetCurrentPet(hen);
-        button(0).onClick.Invoke();
+        ScreenTests.Press(button(0));
         Assert.Same(fox, s.skinManager.currentSkin);
         Assert.Same(fox.downSprite, hero.GetComponent<SpriteRenderer>().sprite);
-        button(1).onClick.Invoke(); // too dear
-        button(2).onClick.Invoke(); // owned from the start
+        ScreenTests.Press(button(1)); // too dear
+        ScreenTests.Press(button(2)); // owned from the start
         Assert.Same(plain, s.skinManager.currentSkin);
-        button(0).onClick.Invoke(); // owned now: worn for nothing
+        ScreenTests.Press(button(0)); // owned now: worn for nothing
         Assert.Equal(2d, s.metacurrencyManager.GetAmount(coin));
         Assert.Empty(Player.Exceptions);
 

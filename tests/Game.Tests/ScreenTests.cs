@@ -60,6 +60,31 @@ public class ScreenTests : IDisposable
         Player.Frame();
     }
 
+    /// <summary>The scene's UI: an overlay canvas (its units are screen pixels) under the parent, and an EventSystem.</summary>
+    internal static Transform ScreenCanvas(Transform parent = null)
+    {
+        new GameObject("EventSystem", typeof(UnityEngine.EventSystems.EventSystem));
+        var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas)).transform;
+        canvas.SetParent(parent);
+        return canvas;
+    }
+
+    /// <summary>A button on the canvas: a 100-pixel square rect with the image the pointer hits, at the screen point.</summary>
+    internal static Button UIButton(string name, Transform canvas, Vector2 at)
+    {
+        var go = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(Button));
+        go.transform.SetParent(canvas);
+        go.transform.position = at;
+        return go.GetComponent<Button>();
+    }
+
+    /// <summary>The player presses and lets go over the button (its centre on an overlay canvas); a frame passes.</summary>
+    internal static void Press(Button button)
+    {
+        Input.SetMousePosition(button.transform.position);
+        Click();
+    }
+
     [Fact]
     public void APointerOverAButtonSendsEnterAndAClickDownAndLeavingItSendsExit()
     {
@@ -107,12 +132,12 @@ public class ScreenTests : IDisposable
     }
 
     [Fact]
-    public void TheQuitButtonWritesTheSaveThenAsksToQuit()
+    public void TheQuitButtonAsksToQuitAndTheSaveOnDiskHasTheClocksDayAndHour()
     {
         var (s, cam) = Scene();
         string folder = "screen-tests-" + Guid.NewGuid().ToString("N");
         s.saveManager.saveFileName = Path.Combine(folder, "save.json");
-        s.saveManager.saveData.dayNumber = 12;
+        (s.timeOfDayManager.dayNumber, s.timeOfDayManager.timeOfDayHour) = (12, 17.5f);
         Button("Quit", new Vector2(-2f, 2f), typeof(QuitGameButton));
         try
         {
@@ -122,7 +147,7 @@ public class ScreenTests : IDisposable
             Assert.True(Services.QuitRequested);
             s.saveManager.saveData.dayNumber = 0;
             s.saveManager.LoadFromDisk();
-            Assert.Equal(12, s.saveManager.saveData.dayNumber);
+            Assert.Equal((12, 17.5f), (s.saveManager.saveData.dayNumber, s.saveManager.saveData.timeOfDayHour));
         }
         finally
         {
@@ -189,15 +214,13 @@ public class ScreenTests : IDisposable
     public void TheLoadScreenFadesInOverTheSwapLoadsTheSceneAndFadesOutWhileTheUIBlocksThePointer()
     {
         var (s, cam) = Scene();
-        var canvas = new GameObject("LoadCanvas").AddComponent<Canvas>();
         var overlay = new GameObject("Overlay", typeof(RectTransform));
-        overlay.transform.SetParent(canvas.transform);
+        overlay.transform.SetParent(ScreenCanvas());
         overlay.transform.position = new Vector3(960f, 540f, 0f);
         ((RectTransform)overlay.transform).sizeDelta = new Vector2(1920f, 1080f);
         overlay.AddComponent<Image>();
         var group = overlay.AddComponent<CanvasGroup>();
         overlay.SetActive(false);
-        new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
         s.loadScreenManager.loadScreenCanvasGroup = group;
         int built = 0;
         SceneManager.Builders["Minigame"] = () => { built++; new GameObject("MinigameRoot").AddComponent<SetActiveSceneOnAwake>(); };

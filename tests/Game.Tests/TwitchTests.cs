@@ -31,8 +31,6 @@ public class TwitchTests : IDisposable
 
     public void Dispose() => twitch?.Dispose();
 
-    static Button NewButton(string name) => new GameObject(name).AddComponent<Button>();
-
     /// <summary>A settings panel wired as the scene holds it, shown; its texts come from the "Twitch" table.</summary>
     static TwitchSettingsPanel SettingsPanel(out TextAnimator_TMP status)
     {
@@ -44,8 +42,10 @@ public class TwitchTests : IDisposable
         var label = new GameObject("Status", typeof(TextMeshProUGUI));
         status = label.AddComponent<TextAnimator_TMP>();
         MotionTests.Set(panel, "statusLabel", status);
-        foreach (var button in new[] { "linkButton", "logoutButton", "intervalLeftButton", "intervalRightButton", "maxAvatarsLeftButton", "maxAvatarsRightButton" })
-            MotionTests.Set(panel, button, NewButton(button));
+        var canvas = ScreenTests.ScreenCanvas();
+        var buttons = new[] { "linkButton", "logoutButton", "intervalLeftButton", "intervalRightButton", "maxAvatarsLeftButton", "maxAvatarsRightButton" };
+        for (int i = 0; i < buttons.Length; i++)
+            MotionTests.Set(panel, buttons[i], ScreenTests.UIButton(buttons[i], canvas, new Vector2(120f * i, 0f)));
         foreach (var toggle in new[] { "avatarFeatureToggle", "showChatMessagesToggle", "specialMapLayersToggle" })
             MotionTests.Set(panel, toggle, new GameObject(toggle).AddComponent<Toggle>());
         foreach (var name in new[] { "intervalValueLabel", "maxAvatarsValueLabel" })
@@ -374,10 +374,10 @@ public class TwitchTests : IDisposable
         Assert.False(Get<Toggle>(panel, "avatarFeatureToggle").isOn);
         Assert.True(Get<Toggle>(panel, "showChatMessagesToggle").isOn);
 
-        Get(panel, "intervalRightButton").onClick.Invoke();
-        Get(panel, "intervalRightButton").onClick.Invoke();
-        Get(panel, "intervalLeftButton").onClick.Invoke();
-        Get(panel, "maxAvatarsLeftButton").onClick.Invoke();
+        ScreenTests.Press(Get(panel, "intervalRightButton"));
+        ScreenTests.Press(Get(panel, "intervalRightButton"));
+        ScreenTests.Press(Get(panel, "intervalLeftButton"));
+        ScreenTests.Press(Get(panel, "maxAvatarsLeftButton"));
         Get<Toggle>(panel, "avatarFeatureToggle").isOn = true;
         Get<Toggle>(panel, "showChatMessagesToggle").isOn = false;
         Assert.Equal("2", Get<TMP_Text>(panel, "intervalValueLabel").text);
@@ -437,7 +437,7 @@ public class TwitchTests : IDisposable
         var panel = SettingsPanel(out var status);
         Assert.Equal("Not linked", status.textFull);
 
-        Get(panel, "linkButton").onClick.Invoke();
+        ScreenTests.Press(Get(panel, "linkButton"));
         Assert.Equal("Authorizing...", status.textFull);
         Assert.True(TwitchStandIn.Until(() => twitch.Printed("polled: not entered yet"))); // the game polls until the code is entered
         var issued = twitch.EnterCode();
@@ -463,7 +463,7 @@ public class TwitchTests : IDisposable
 
         panel = SettingsPanel(out status);
         Assert.True(Get(panel, "logoutButton").interactable);
-        Get(panel, "logoutButton").onClick.Invoke();
+        ScreenTests.Press(Get(panel, "logoutButton"));
         Assert.Equal("Not linked", status.textFull);
         Assert.Null(auth.AccessToken);
         Assert.Equal("", PlayerPrefs.GetString("Twitch.Auth.AccessToken", ""));

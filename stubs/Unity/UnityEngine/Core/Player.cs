@@ -65,7 +65,7 @@ namespace UnityEngine.StandIn
             return condition();
         }
 
-        /// <summary>One frame: Start, FixedUpdate with physics, Update, coroutines, LateUpdate, end of frame, Destroy.</summary>
+        /// <summary>One frame: Start, FixedUpdate with physics, mouse events, Update, coroutines, LateUpdate, end of frame, Destroy.</summary>
         public static void Frame()
         {
             Time.frameCount++;
@@ -89,6 +89,7 @@ namespace UnityEngine.StandIn
             Time.time = newTime;
             Time.deltaTime = DeltaTime * Time.timeScale;
             RunStarts();
+            Input.SendPointerEvents();
             Each("Update");
             ResumeCoroutines(Coroutine.Phase.Frame);
             Each("LateUpdate");
@@ -122,6 +123,13 @@ namespace UnityEngine.StandIn
             foreach (var mb in behaviours.ToArray())
                 if (mb.startCalled && !mb.destroyed && mb.isActiveAndEnabled && Messages.Find(mb.GetType(), message).Length > 0)
                     Lifecycle.Call(mb, message);
+        }
+
+        /// <summary>Sends a message to every awake behaviour on an active object, enabled or not (OnApplicationQuit).</summary>
+        internal static void SendToAll(string message)
+        {
+            foreach (var mb in behaviours.ToArray())
+                if (!mb.destroyed && mb.gameObject.activeInHierarchy) Lifecycle.Call(mb, message);
         }
 
         static void ResumeCoroutines(Coroutine.Phase phase)

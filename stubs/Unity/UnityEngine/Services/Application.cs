@@ -75,12 +75,14 @@ namespace UnityEngine
 
         public static event Action quitting;
 
-        /// <summary>Saves PlayerPrefs and raises quitting once; the host sees the request through Services.QuitRequested.</summary>
+        /// <summary>Once: sends OnApplicationQuit to the live behaviours, saves PlayerPrefs and raises quitting; the host
+        /// sees the request through Services.QuitRequested.</summary>
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)
         {
             if (quitRequested) return;
             quitRequested = true;
+            StandIn.Player.SendToAll("OnApplicationQuit");
             PlayerPrefs.Save();
             quitting?.Invoke();
         }

@@ -1,6 +1,9 @@
-// Stand-in for Unity's UnityEngine.Input and KeyCode: key, button and pointer state that the host or a test sets.
+// Stand-in for Unity's UnityEngine.Input and KeyCode: key, button and pointer state that the host or a test sets, and
+// the mouse events Unity sends from it (OnMouseDown, the EventSystem's pointer).
 using System.Collections.Generic;
 using System.Linq;
+using UnityEngine.EventSystems;
+using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
@@ -45,6 +48,22 @@ namespace UnityEngine
         {
             pressedNow.Add(KeyCode.Mouse0 + button);
             releasedNow.Add(KeyCode.Mouse0 + button);
+        }
+
+        /// <summary>From the frame loop before the Updates, as Unity's player loop: a press of the left button sends
+        /// OnMouseDown to the object whose 2D collider is under the pointer (the one nearest the main camera), then the
+        /// current EventSystem takes the press or release.</summary>
+        internal static void SendPointerEvents()
+        {
+            if (!GetMouseButtonDown(0) && !GetMouseButtonUp(0)) return;
+            Camera cam = Camera.main;
+            if (GetMouseButtonDown(0) && cam != null)
+            {
+                Collider2D hit = Physics2D.OverlapPointAll(cam.ScreenToWorldPoint(mousePosition)).OrderBy(c => c.transform.position.z).FirstOrDefault();
+                if (hit != null) Messages.Send(hit.gameObject, "OnMouseDown", null);
+            }
+            EventSystem events = EventSystem.current;
+            if (events != null) events.ProcessPointer();
         }
 
         /// <summary>End of a frame (from the services' frame step): this frame's presses and releases are over.</summary>

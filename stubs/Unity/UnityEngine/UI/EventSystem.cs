@@ -1,4 +1,5 @@
-// Stand-in for Unity's UnityEngine.EventSystems (EventSystem with a raycast over UI graphics, pointer event data).
+// Stand-in for Unity's UnityEngine.EventSystems (EventSystem with a raycast over UI graphics and its input module's
+// press and click of Buttons, pointer event data).
 using System.Collections.Generic;
 using UnityEngine.UI;
 
@@ -37,6 +38,31 @@ namespace UnityEngine.EventSystems
         {
             get => _current != null && _current.isActiveAndEnabled ? _current : (_current = FindFirstObjectByType<EventSystem>());
             set => _current = value;
+        }
+
+        Button pressed;
+
+        // The input module's work in the EventSystem's Update (from the frame loop): a press of the left button goes to
+        // the first active Button at or above the top-most hit; a release over that same Button clicks it if it is
+        // interactable.
+        internal void ProcessPointer()
+        {
+            var data = new PointerEventData(this) { position = Input.mousePosition };
+            if (Input.GetMouseButtonDown(0)) pressed = ClickHandler(data);
+            if (!Input.GetMouseButtonUp(0)) return;
+            Button released = ClickHandler(data);
+            if (released != null && released == pressed && released.IsInteractable()) released.onClick.Invoke();
+            pressed = null;
+        }
+
+        Button ClickHandler(PointerEventData data)
+        {
+            var hits = new List<RaycastResult>();
+            RaycastAll(data, hits);
+            for (Transform t = hits.Count > 0 ? hits[0].gameObject.transform : null; t != null; t = t.parent)
+                foreach (var button in t.GetComponents<Button>())
+                    if (button.isActiveAndEnabled) return button;
+            return null;
         }
 
         // Every raycast-target graphic under a canvas whose rect holds the pointer, top-most first

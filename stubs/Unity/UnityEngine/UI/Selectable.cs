@@ -8,6 +8,8 @@ namespace UnityEngine.UI
     public class Selectable : UIBehaviour
     {
         public bool interactable { get; set; } = true;
+        // Its own flag and those of the enabled CanvasGroups above it.
+        public bool IsInteractable() => interactable && CanvasGroup.Allows(transform, g => g.interactable);
     }
 
     public class Button : Selectable
