@@ -62,9 +62,8 @@ public class TwitchTests : IDisposable
     static Button Get(TwitchSettingsPanel panel, string field) => Get<Button>(panel, field);
 
     /// <summary>A feature the scene binds to the Twitch mode manager under its key.</summary>
-    static void Bind(Singleton s, TwitchFeatureKey key, MonoBehaviour feature, bool enabled = true)
-        => ((List<FeatureBinding>)typeof(TwitchModeManager).GetField("_features", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-            .GetValue(s.twitchModeManager)).Add(new FeatureBinding { key = key, featureComponent = feature, feature = (ITwitchFeature)feature, enabled = enabled });
+    static void Bind(Singleton s, TwitchFeatureKey key, MonoBehaviour feature)
+        => Get<List<FeatureBinding>>(s.twitchModeManager, "_features").Add(new FeatureBinding { key = key, featureComponent = feature, feature = (ITwitchFeature)feature, enabled = true });
 
     /// <summary>
     /// The avatars feature as the scene holds it: a chatter avatar pooled by the Singleton's pool manager (sprite,
