@@ -112,14 +112,16 @@ public class GameStateMachine : MonoBehaviour
     /// </summary>
     public class AimState : State
     {
+        // A press that ended the bounce in this frame (StopTryButton) is not also taken as fire.
+        private int enteredFrame;
         public AimState(GameStateMachine gsm) : base(gsm) { }
-        public override void Enter() { EnteringAimStateAction?.Invoke(); }
+        public override void Enter() { enteredFrame = Time.frameCount; EnteringAimStateAction?.Invoke(); }
         public override void Tick()
         {
             PlayerInputManager input = Singleton.Instance != null ? Singleton.Instance.playerInputManager : null;
             if (input == null || gsm.launcher == null) return;
             gsm.launcher.AimAt(input.mousePosWorldSpace);
-            if (input.fireDown && gsm.allowFiring && gsm.ballsRemaining > 0)
+            if (input.fireDown && gsm.allowFiring && gsm.ballsRemaining > 0 && Time.frameCount != enteredFrame)
                 gsm.FireBall(input.mousePosWorldSpace);
         }
     }

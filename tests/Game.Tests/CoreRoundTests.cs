@@ -226,6 +226,7 @@ public class CoreRoundTests
             RunPlayer.PointAt(new Vector2(-2f, 0f));
             board.Fire(new Vector2(-2f, 0f));
             Ball ball = board.gsm.activeBalls[0];
+            int balls = board.gsm.ballsRemaining;
             Player.Seconds(3f);
             Assert.True(GameStateMachine.IsInBounceState(), "the floor keeps the ball in play");
 
@@ -235,7 +236,11 @@ public class CoreRoundTests
             Assert.True(early && pressed);
             Assert.False(ball.gameObject.activeSelf);
             Assert.False(board.gsm.floor.activeSelf);
-            Assert.IsType<GameStateMachine.BouncingState>(board.gsm.currentState); // the aim took the same press: the next ball
+            Assert.IsType<GameStateMachine.AimState>(board.gsm.currentState);
+            Assert.Equal(balls, board.gsm.ballsRemaining);
+
+            board.Fire(new Vector2(-2f, 0f));
+            Assert.Equal(balls - 1, board.gsm.ballsRemaining);
         }
         finally
         {
