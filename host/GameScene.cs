@@ -97,7 +97,8 @@ public static class GameScene
         return wall;
     }
 
-    static PooledObjectData Pooled(ObjectPoolManager pool, GameObject prefab, int amount)
+    /// <summary>A pool entry for prefab, amount deep, added to pool.</summary>
+    public static PooledObjectData Pooled(ObjectPoolManager pool, GameObject prefab, int amount)
     {
         var data = ScriptableObject.CreateInstance<PooledObjectData>();
         data.name = prefab.name;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using TMPro;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -11,23 +10,12 @@ using Xunit;
 /// Dialogue task jobs: each task runs inside a dialogue the dialogue manager plays (pausing the game, as an NPC's
 /// does), and its result shows in the player's stats, the save, the box, the board or the town.
 /// </summary>
-public class DialogueTaskTests : IDisposable
+public class DialogueTaskTests : OwnSaveTests
 {
-    readonly string saveFolder = "dialogue-task-tests-" + Guid.NewGuid().ToString("N");
-
-    public DialogueTaskTests() => Player.Reset();
-
-    public void Dispose()
-    {
-        string dir = Path.Combine(Application.persistentDataPath, saveFolder);
-        if (Directory.Exists(dir)) Directory.Delete(dir, true);
-    }
-
     /// <summary>The dialogue box wired to the dialogue manager, and a save file of this test's own.</summary>
     DialogueBox Ready(Singleton s)
     {
-        s.saveManager.saveFileName = Path.Combine(saveFolder, "save.json");
-        s.saveManager.LoadFromDisk();
+        OwnSave(s);
         var box = DialogueTests.MakeBox();
         box.itemSlotParent = new GameObject("ItemSlotParent").transform;
         s.dialogueManager.dialogueBox = box;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -12,26 +11,15 @@ using Xunit;
 /// Meta progression jobs: the pet taken along, chaos cabbages collected, won runs recorded with both, menu panels and
 /// name card title settings, all kept in the save.
 /// </summary>
-public class MetaTests : IDisposable
+public class MetaTests : OwnSaveTests
 {
-    readonly string saveFolder = "meta-tests-" + Guid.NewGuid().ToString("N");
-
-    public MetaTests() => Player.Reset();
-
-    public void Dispose()
-    {
-        string dir = Path.Combine(Application.persistentDataPath, saveFolder);
-        if (Directory.Exists(dir)) Directory.Delete(dir, true);
-    }
-
     /// <summary>The first scene's managers on a fresh save file of this test's own.</summary>
     Singleton Scene(params PetDefinition[] pets)
     {
         var s = FirstScene.Build();
         s.petManager.petDatabase = ScriptableObject.CreateInstance<PetDatabase>();
         s.petManager.petDatabase.allPets = new List<PetDefinition>(pets);
-        s.saveManager.saveFileName = Path.Combine(saveFolder, "save.json");
-        s.saveManager.LoadFromDisk();
+        OwnSave(s);
         Player.Frame();
         return s;
     }
@@ -187,7 +175,7 @@ public class MetaTests : IDisposable
         Assert.True(box.checkMark.activeSelf);
     }
 
-    static DialogueBox DialogueBox()
+    internal static DialogueBox DialogueBox()
     {
         var box = DialogueTests.MakeBox();
         box.itemSlotParent = new GameObject("ItemSlotParent").transform;

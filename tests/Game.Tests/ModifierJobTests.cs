@@ -647,7 +647,7 @@ public partial class ModifierTests
     }
 
     /// <summary>The HUD's temporary-modifier icons as the Inspector sets them: an icon prefab with an image and a label.</summary>
-    static TemporaryModifierManager Icons(Singleton singleton)
+    internal static TemporaryModifierManager Icons(Singleton singleton)
     {
         var manager = singleton.temporaryModifierManager;
         manager.iconPrefab = Player.Prefab("Icon", typeof(UnityEngine.UI.Image));
@@ -656,7 +656,7 @@ public partial class ModifierTests
         return manager;
     }
 
-    static string[] IconTexts(TemporaryModifierManager manager) =>
+    internal static string[] IconTexts(TemporaryModifierManager manager) =>
         manager.iconGridParent.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text).ToArray();
 
     /// <summary>An item whose effect adds stacks of the temporary modifier each time it is triggered.</summary>

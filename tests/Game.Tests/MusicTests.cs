@@ -303,7 +303,7 @@ public class MusicTests
     internal static EventReference Event(string path) => new EventReference { Guid = RuntimeManager.PathToGUID(path), Path = path };
 
     /// <summary>A MIDI file of one header (format 1, 480 ticks a quarter) and the given tracks' event bytes.</summary>
-    static byte[] Midi(params byte[][] tracks)
+    internal static byte[] Midi(params byte[][] tracks)
     {
         var bytes = new List<byte> { 0x4D, 0x54, 0x68, 0x64, 0, 0, 0, 6, 0, 1, 0, (byte)tracks.Length, 0x01, 0xE0 };
         foreach (byte[] events in tracks)

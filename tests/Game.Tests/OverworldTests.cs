@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Reflection;
 using FMOD.Studio;
 using MoreMountains.Feedbacks;
@@ -18,20 +17,11 @@ using Xunit;
 /// the overworld scene, the camera follows, time of day lights the town, sound zones fade, the museum, the buildable,
 /// the shopkeeper and the town's triggers and buttons.
 /// </summary>
-public class OverworldTests : IDisposable
+public class OverworldTests : OwnSaveTests
 {
-    readonly string saveFolder = "overworld-tests-" + Guid.NewGuid().ToString("N");
     Singleton s;
     Camera camera;
     OverworldCharacter hero;
-
-    public OverworldTests() => Player.Reset();
-
-    public void Dispose()
-    {
-        string dir = Path.Combine(Application.persistentDataPath, saveFolder);
-        if (Directory.Exists(dir)) Directory.Delete(dir, true);
-    }
 
     static Sprite Blank() => Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero);
 
@@ -63,8 +53,7 @@ public class OverworldTests : IDisposable
 
         s = FirstScene.Build(scene => scene.overworldManager.player = hero);
         s.overworldManager.overworldCameraController = cameraObject.AddComponent<OverworldCameraController>();
-        s.saveManager.saveFileName = Path.Combine(saveFolder, "save.json");
-        s.saveManager.LoadFromDisk();
+        OwnSave(s);
         s.skinManager.currentSkin = skin;
         heroObject.SetActive(true);
         Player.Frame();

@@ -294,7 +294,7 @@ public class RunTests : IDisposable
         Assert.Equal((6d, 2d), (meta.GetAmount(coin), meta.GetAmount(gem)));
     }
 
-    static Difficulty Difficulty(int level)
+    internal static Difficulty Difficulty(int level)
     {
         var difficulty = ScriptableObject.CreateInstance<Difficulty>();
         difficulty.difficultyLevel = level;

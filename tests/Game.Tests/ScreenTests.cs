@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using MoreMountains.Feedbacks;
 using TMPro;
 using UnityEngine;
@@ -13,12 +12,8 @@ using Xunit;
 /// Screens, buttons and camera: the pointer's buttons through 2D physics, the buttons' actions, slider labels, the
 /// load screen over a scene swap, the camera's controllers, shakers, the CRT effect and objects locked to the camera.
 /// </summary>
-public class ScreenTests : IDisposable
+public class ScreenTests : OwnSaveTests
 {
-    public ScreenTests() => Player.Reset();
-
-    public void Dispose() => Player.Reset();
-
     /// <summary>The first scene with its main camera (orthographic, size 5) at z -10 under a rig at the origin, and the
     /// button behaviour manager.</summary>
     static (Singleton s, Camera cam) Scene()
@@ -135,24 +130,16 @@ public class ScreenTests : IDisposable
     public void TheQuitButtonAsksToQuitAndTheSaveOnDiskHasTheClocksDayAndHour()
     {
         var (s, cam) = Scene();
-        string folder = "screen-tests-" + Guid.NewGuid().ToString("N");
-        s.saveManager.saveFileName = Path.Combine(folder, "save.json");
+        OwnSave(s);
         (s.timeOfDayManager.dayNumber, s.timeOfDayManager.timeOfDayHour) = (12, 17.5f);
         Button("Quit", new Vector2(-2f, 2f), typeof(QuitGameButton));
-        try
-        {
-            PointAt(cam, new Vector2(-2f, 2f));
-            Assert.False(Services.QuitRequested);
-            Click();
-            Assert.True(Services.QuitRequested);
-            s.saveManager.saveData.dayNumber = 0;
-            s.saveManager.LoadFromDisk();
-            Assert.Equal((12, 17.5f), (s.saveManager.saveData.dayNumber, s.saveManager.saveData.timeOfDayHour));
-        }
-        finally
-        {
-            Directory.Delete(Path.Combine(Application.persistentDataPath, folder), true);
-        }
+        PointAt(cam, new Vector2(-2f, 2f));
+        Assert.False(Services.QuitRequested);
+        Click();
+        Assert.True(Services.QuitRequested);
+        s.saveManager.saveData.dayNumber = 0;
+        s.saveManager.LoadFromDisk();
+        Assert.Equal((12, 17.5f), (s.saveManager.saveData.dayNumber, s.saveManager.saveData.timeOfDayHour));
     }
 
     [Fact]

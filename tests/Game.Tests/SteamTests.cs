@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using Febucci.UI;
 using Steamworks;
 using Steamworks.Data;
@@ -13,25 +12,14 @@ using Xunit;
 /// Steam jobs: the client starts with the game and stops with it, achievements unlock from game events once with a
 /// toast, and the wishlist and Discord buttons open their pages.
 /// </summary>
-public class SteamTests : IDisposable
+public class SteamTests : OwnSaveTests
 {
-    readonly string saveFolder = "steam-tests-" + Guid.NewGuid().ToString("N");
-
-    public SteamTests() => Player.Reset();
-
-    public void Dispose()
-    {
-        string dir = Path.Combine(Application.persistentDataPath, saveFolder);
-        if (Directory.Exists(dir)) Directory.Delete(dir, true);
-    }
-
     /// <summary>The first scene with a camera, on a fresh save of this test's own.</summary>
     Singleton Scene()
     {
         new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>().transform.position = new Vector3(0f, 0f, -10f);
         var s = FirstScene.Build();
-        s.saveManager.saveFileName = Path.Combine(saveFolder, "save.json");
-        s.saveManager.LoadFromDisk();
+        OwnSave(s);
         return s;
     }
 
