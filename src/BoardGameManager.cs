@@ -80,16 +80,8 @@ public class BoardGameManager : MonoBehaviour
 
     static BoardGameSquareSO PickSquare(List<SquareInfo> options)
     {
-        float total = 0f;
-        foreach (SquareInfo s in options) total += Mathf.Max(0f, s.weight);
-        if (total <= 0f) return options[UnityEngine.Random.Range(0, options.Count)].square;
-        float roll = UnityEngine.Random.Range(0f, total);
-        foreach (SquareInfo s in options)
-        {
-            roll -= Mathf.Max(0f, s.weight);
-            if (roll < 0f) return s.square;
-        }
-        return options[options.Count - 1].square;
+        int index = Helpers.PickWeightedIndex(options, s => s.weight);
+        return options[index >= 0 ? index : UnityEngine.Random.Range(0, options.Count)].square;
     }
 
     /// <summary>

@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 
 /// <summary>
-/// Small shared helpers: angles and directions, number formatting, remapping, list shuffling,
+/// Small shared helpers: angles and directions, number formatting, remapping, list shuffling, weighted picks,
 /// rich-text colour tags and deep copies of serializable data.
 /// </summary>
 public static class Helpers
@@ -94,6 +94,23 @@ public static class Helpers
             list[i] = list[j];
             list[j] = tmp;
         }
+    }
+
+    /// <summary>
+    /// An index picked with chance weight / total weight (a negative weight counts as 0); -1 when the total is 0.
+    /// </summary>
+    public static int PickWeightedIndex<T>(IList<T> items, Func<T, float> weight)
+    {
+        float total = 0f;
+        foreach (T item in items) total += Mathf.Max(0f, weight(item));
+        if (total <= 0f) return -1;
+        float roll = UnityEngine.Random.Range(0f, total);
+        for (int i = 0; i < items.Count; i++)
+        {
+            roll -= Mathf.Max(0f, weight(items[i]));
+            if (roll < 0f) return i;
+        }
+        return items.Count - 1;
     }
 
     /// <summary>

@@ -14,14 +14,13 @@ public class MapGenerator : MonoBehaviour
     public static event Action<List<MapInsertedLayers>> CollectInsertedLayersEvent;
 
     public List<MapInsertedLayers> insertedLayers = new List<MapInsertedLayers>();
-    public List<MapBlueprint.MapLayer> generatedLayers = new List<MapBlueprint.MapLayer>();
 
     public List<MapBlueprint.MapLayer> GenerateLayers(MapBlueprint blueprint)
     {
         var inserts = new List<MapInsertedLayers>(insertedLayers);
         CollectInsertedLayersEvent?.Invoke(inserts);
 
-        generatedLayers = new List<MapBlueprint.MapLayer>();
+        var generatedLayers = new List<MapBlueprint.MapLayer>();
         if (blueprint == null) return generatedLayers;
         for (int i = 0; i < blueprint.mapLayers.Count; i++)
         {

@@ -75,23 +75,14 @@ public class SaveManager : MonoBehaviour
         DataLoadedEvent?.Invoke();
     }
 
-    System.Threading.Tasks.Task backgroundWrite = System.Threading.Tasks.Task.CompletedTask;
-
     /// <summary>
-    /// Writes the save file. In the background the game goes on while the file is written; quitting passes false, so
-    /// the file is whole before the game closes. A write waits for the background write before it.
+    /// Writes the save file at once. Quitting passes false (not in the background), so the file is whole before the
+    /// game closes; no caller asks for a background write.
     /// </summary>
     public void SaveToDisk(bool inBackground = false)
     {
-        string path = SavePath, json = JsonUtility.ToJson(saveData);
-        backgroundWrite.Wait();
-        void Write()
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, json);
-        }
-        if (inBackground) backgroundWrite = System.Threading.Tasks.Task.Run(Write);
-        else Write();
+        Directory.CreateDirectory(Path.GetDirectoryName(SavePath));
+        File.WriteAllText(SavePath, JsonUtility.ToJson(saveData));
     }
 
     public int GetSavedInt(string key, int defaultValue = 0)

@@ -41,18 +41,7 @@ public class WheelSpinner : MonoBehaviour
     /// <summary>
     /// A segment picked with chance weight / total weight; -1 when there is nothing to pick.
     /// </summary>
-    public int PickSegmentIndex()
-    {
-        float total = TotalWeight();
-        if (total <= 0f) return -1;
-        float roll = Random.Range(0f, total);
-        for (int i = 0; i < segments.Count; i++)
-        {
-            roll -= Mathf.Max(0f, segments[i].weight);
-            if (roll < 0f) return i;
-        }
-        return segments.Count - 1;
-    }
+    public int PickSegmentIndex() => Helpers.PickWeightedIndex(segments, s => s.weight);
 
     public IEnumerator SpinRoutine(DialogueContext dc)
     {

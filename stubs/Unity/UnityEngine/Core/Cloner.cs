@@ -115,7 +115,7 @@ namespace UnityEngine.StandIn
         static bool IsCollection(Type t) => t.IsArray || typeof(IList).IsAssignableFrom(t) || typeof(IDictionary).IsAssignableFrom(t);
 
         /// <summary>A [SerializeReference] field's objects are the copy's own, whatever their class's attributes.</summary>
-        static bool ByReference(FieldInfo f) => f.GetCustomAttributes().Any(a => a.GetType().Name == "SerializeReference");
+        static bool ByReference(FieldInfo f) => f.IsDefined(typeof(SerializeReference), false);
 
         static object Copy(object value, Dictionary<object, object> map, int depth, bool byReference = false)
         {

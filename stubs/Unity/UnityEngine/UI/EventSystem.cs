@@ -1,6 +1,7 @@
 // Stand-in for Unity's UnityEngine.EventSystems (EventSystem with a raycast over UI graphics and its input module's
 // press and click of Buttons, pointer event data).
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.UI;
 
 namespace UnityEngine.EventSystems
@@ -59,10 +60,7 @@ namespace UnityEngine.EventSystems
         {
             var hits = new List<RaycastResult>();
             RaycastAll(data, hits);
-            for (Transform t = hits.Count > 0 ? hits[0].gameObject.transform : null; t != null; t = t.parent)
-                foreach (var button in t.GetComponents<Button>())
-                    if (button.isActiveAndEnabled) return button;
-            return null;
+            return hits.Count > 0 ? hits[0].gameObject.GetComponentsInParent<Button>().FirstOrDefault(b => b.isActiveAndEnabled) : null;
         }
 
         // Every raycast-target graphic under a canvas whose rect holds the pointer, top-most first
