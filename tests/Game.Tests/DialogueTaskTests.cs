@@ -16,8 +16,7 @@ public class DialogueTaskTests : OwnSaveTests
     DialogueBox Ready(Singleton s)
     {
         OwnSave(s);
-        var box = DialogueTests.MakeBox();
-        box.itemSlotParent = new GameObject("ItemSlotParent").transform;
+        var box = MetaTests.DialogueBox();
         s.dialogueManager.dialogueBox = box;
         Player.Frame();
         return box;
@@ -47,7 +46,8 @@ public class DialogueTaskTests : OwnSaveTests
         return shown;
     }
 
-    static SavedIntVariable SavedInt(string key)
+    /// <summary>A saved int kept in the save under key.</summary>
+    internal static SavedIntVariable SavedInt(string key)
     {
         var variable = ScriptableObject.CreateInstance<SavedIntVariable>();
         variable.dataName = key;
@@ -107,8 +107,7 @@ public class DialogueTaskTests : OwnSaveTests
         Ready(s);
         var visits = SavedInt("visits");
         visits.SetValue(3);
-        s.playerStats.currentDifficulty = ScriptableObject.CreateInstance<Difficulty>();
-        s.playerStats.currentDifficulty.difficultyLevel = 3;
+        s.playerStats.currentDifficulty = RunTests.Difficulty(3);
         var hen = ScriptableObject.CreateInstance<PetDefinition>();
         var cat = ScriptableObject.CreateInstance<PetDefinition>();
         s.petManager.currentPet = cat;
@@ -182,8 +181,7 @@ public class DialogueTaskTests : OwnSaveTests
         s.bossFightManager.boss = ScriptableObject.CreateInstance<Boss>();
         s.bossFightManager.boss.bossCharacter = ScriptableObject.CreateInstance<DialogueCharacter>();
         s.bossFightManager.boss.bossCharacter.sprites.Add(new DialogueCharacter.ExpressionSprite { label = "BossStrike", sprite = angry });
-        s.temporaryModifierManager.iconGridParent = new GameObject("Icons").transform;
-        s.temporaryModifierManager.iconPrefab = Player.Prefab("Icon", typeof(Image), typeof(TextMeshProUGUI));
+        TemporaryModifierManager icons = ModifierTests.Icons(s);
         var song = MusicTests.Event("event:/Music/Farm");
 
         Play(s, new ChangeMusicDialogueTask { music = song }, new BossStrikeTask(),
@@ -193,7 +191,7 @@ public class DialogueTaskTests : OwnSaveTests
         Assert.Equal("BossBeat", s.bossFightManager.bossStrikeAnimator.currentStateName);
         Assert.Same(angry, art.sprite);
         Assert.Equal(new Vector3(2f, 2f, 1f), strike.transform.localScale);
-        Assert.Equal("x2", s.temporaryModifierManager.iconGridParent.GetComponentInChildren<TMP_Text>().text);
+        Assert.Equal(new[] { "x2" }, ModifierTests.IconTexts(icons));
     }
 
     [Fact]
@@ -395,10 +393,7 @@ public class DialogueTaskTests : OwnSaveTests
         var hero = Town(s, ("Gate", new Vector2(-6f, 0f)), ("Fountain", new Vector2(3f, 2f)));
         var mayor = ScriptableObject.CreateInstance<DialogueCharacter>();
         mayor.downSprite = Sprite.Create(null, new Rect(0, 0, 4, 4), Vector2.zero);
-        var npcPrefab = Player.Prefab("NPC", typeof(SpriteRenderer), typeof(OverworldNPC));
-        var npcData = ScriptableObject.CreateInstance<PooledObjectData>();
-        npcData.prefab = npcPrefab;
-        s.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = npcData, amountToPool = 1 });
+        var npcData = GameScene.Pooled(s.objectPoolManager, Player.Prefab("NPC", typeof(SpriteRenderer), typeof(OverworldNPC)), 1);
 
         Play(s, new TeleportOverworldCharacterToWaypointTask { waypointName = "Gate" },
             new SpawnOverworldNPCTask { pooledObjectReference = npcData, dialogueCharacter = mayor, waypointName = "Fountain",
@@ -421,9 +416,7 @@ public class DialogueTaskTests : OwnSaveTests
         var hero = Town(s);
         var buttonPrefab = Player.Prefab("TalkButton", typeof(CanvasGroup), typeof(BoxCollider2D), typeof(NPCDialogueStartButton));
         buttonPrefab.GetComponent<NPCDialogueStartButton>().canvasGroup = buttonPrefab.GetComponent<CanvasGroup>();
-        s.prefabReferences.npcDialogueStartButton = ScriptableObject.CreateInstance<PooledObjectData>();
-        s.prefabReferences.npcDialogueStartButton.prefab = buttonPrefab;
-        s.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = s.prefabReferences.npcDialogueStartButton, amountToPool = 1 });
+        s.prefabReferences.npcDialogueStartButton = GameScene.Pooled(s.objectPoolManager, buttonPrefab, 1);
         var baker = new GameObject("Baker");
         baker.SetActive(false);
         baker.transform.position = new Vector3(5f, 0f, 0f);
@@ -614,7 +607,7 @@ public class DialogueTaskTests : OwnSaveTests
         skin.offsetForGameView = new Vector2(0.2f, -0.1f);
         SpriteRenderer art = null;
         BounceToBeat bounce = null;
-        var board = new CabbageBoard(c => c.GetComponent<Cabbage>().startingBonkMultiplier = 4, b =>
+        var board = new CabbageBoard(DialogueTests.Fourfold, b =>
         {
             b.singleton.skinManager.currentSkin = skin;
             var farmer = new GameObject("Farmer");
@@ -635,10 +628,7 @@ public class DialogueTaskTests : OwnSaveTests
         Player.Seconds(0.2f);
         Assert.Same(skin.idleSprites[1], art.sprite);
 
-        board.gsm.roundGoal = 2;
-        board.gsm.ballsRemaining = 1;
-        board.SpawnCabbage(new Vector2(0f, 0f));
-        board.Fire(new Vector2(0.3f, 0f));
+        DialogueTests.LastBallMeetsTheGoal(board);
         Assert.True(Player.Until(() => art.sprite == skin.happySprites[0], 1200));
         Assert.True(bounce.enabled);
         Assert.Equal(0.15f, bounce.amplitude);
@@ -674,13 +664,9 @@ public class DialogueTaskTests : OwnSaveTests
         eyes.transform.SetParent(chibi.transform);
         chibi.eyeSpiralParent = eyes.transform;
         chibi.spiralPrefab = Player.Prefab("Spiral");
-        var panelObject = new GameObject("RunCompleted");
-        panelObject.SetActive(false);
-        var panel = panelObject.AddComponent<RunCompletedPanel>();
+        var panel = s.menuManager.GetPanel<RunCompletedPanel>(s.runManager.runCompletePanelName);
         panel.enableSliders = false;
         panel.bossBeatChibiPrefab = chibi;
-        panel.bossBeatSpriteParent = new GameObject("Bosses").AddComponent<ArrangeChildrenInGrid>();
-        panelObject.SetActive(true);
 
         s.runManager.FinishRun(true);
         Assert.True(Player.Until(() => panel.bossBeatSpriteParent.GetComponentInChildren<BossBeatChibi>() != null, 10));

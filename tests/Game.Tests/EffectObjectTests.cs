@@ -144,17 +144,24 @@ public class EffectObjectTests : System.IDisposable
         Assert.Equal(ball.baseGravityScale, ball.rb.gravityScale);
     }
 
+    /// <summary>A paddle prefab whose trigger box of the given size is where it smacks the balls.</summary>
+    internal static Paddle PaddlePrefab(Vector2 size)
+    {
+        var paddle = Player.Prefab("Paddle", typeof(BoxCollider2D), typeof(Paddle));
+        paddle.GetComponent<BoxCollider2D>().isTrigger = true;
+        paddle.GetComponent<BoxCollider2D>().size = size;
+        paddle.GetComponent<Paddle>().smackTrigger = paddle.GetComponent<BoxCollider2D>();
+        return paddle.GetComponent<Paddle>();
+    }
+
     [Fact]
     public void PaddleStandsFromTheRoundStartAndWeaponFireSmacksTheBallOnItUpward()
     {
         var board = WeaponBoard(null, b =>
         {
-            var paddle = Player.Prefab("Paddle", typeof(BoxCollider2D), typeof(Paddle));
-            paddle.GetComponent<BoxCollider2D>().isTrigger = true;
-            paddle.GetComponent<BoxCollider2D>().size = new Vector2(3f, 1f);
-            paddle.GetComponent<Paddle>().smackTrigger = paddle.GetComponent<BoxCollider2D>();
-            paddle.GetComponent<Paddle>().ballBonkValueAdd = 2;
-            Item bat = Prefab("Bat", new AimStateEnteredTrigger(), new Weapon_Paddle_Effect { paddlePooledObject = b.Pooled(paddle), spawnPos = new Vector3(0f, -2f, 0f), paddleModifiers = new() });
+            Paddle paddle = PaddlePrefab(new Vector2(3f, 1f));
+            paddle.ballBonkValueAdd = 2;
+            Item bat = Prefab("Bat", new AimStateEnteredTrigger(), new Weapon_Paddle_Effect { paddlePooledObject = b.Pooled(paddle.gameObject), spawnPos = new Vector3(0f, -2f, 0f), paddleModifiers = new() });
             bat.cooldownTime = 5f;
             b.Give(bat, 1);
         });
@@ -578,7 +585,7 @@ public class EffectObjectTests : System.IDisposable
     }
 
     [Fact]
-    public void TornadoCrossesTheBoardPullingCabbagesWeightlessTowardItThenLetsThemSettle()
+    public void TornadoCrossesTheBoardAtItsModifiedSpeedPullingCabbagesWeightlessTowardItAndUpByItsModifiedLiftThenLetsThemSettle()
     {
         Cabbage cabbage = null;
         var board = new ItemBoard(b =>
@@ -586,26 +593,32 @@ public class EffectObjectTests : System.IDisposable
             var tornado = Player.Prefab("Tornado", typeof(Tornado));
             tornado.GetComponent<Tornado>().startPos = new Vector2(-4f, 0f);
             tornado.GetComponent<Tornado>().endPos = new Vector2(4f, 0f);
-            tornado.GetComponent<Tornado>().moveSpeed = 8f;
-            b.Give(Prefab("Storm", new AimStateEnteredTrigger(), new SpawnPooledObjectItemEffect { pooledObject = b.Pooled(tornado), objectModifiers = { new TornadoModifier { horizontalPull = 30f } } }), 0);
+            b.Give(Prefab("Storm", new AimStateEnteredTrigger(), new SpawnPooledObjectItemEffect
+            {
+                pooledObject = b.Pooled(tornado), objectModifiers = { new TornadoModifier { moveSpeed = 8f, upwardLift = 40f, horizontalPull = 30f } }
+            }), 0);
             cabbage = CabbageAt(b, new Vector2(2f, 0f));
             cabbage.rb = cabbage.gameObject.AddComponent<Rigidbody2D>();
             cabbage.rb.bodyType = RigidbodyType2D.Kinematic;
         });
         Tornado twister = Player.Live<Tornado>().Single();
-        Assert.Equal(30f, twister.horizontalPull);
+        Assert.Equal((8f, 40f, 30f), (twister.moveSpeed, twister.upwardLift, twister.horizontalPull));
         Assert.True(cabbage.isDynamic);
         Assert.Equal(0f, cabbage.rb.gravityScale);
         Player.Seconds(0.3f);
         Assert.True(cabbage.transform.position.x < 2f && cabbage.transform.position.y > 0f);
-        Player.Seconds(0.8f);
-        Assert.False(twister.gameObject.activeSelf);
+        Player.Seconds(0.6f);
+        Assert.Single(Player.Live<Tornado>());
+        Assert.True(cabbage.transform.position.y > 1f);
+        Player.Seconds(0.2f);
+        Assert.False(twister.gameObject.activeSelf); // the 8 units took a second at the modified speed, the prefab's 6 would take longer
+        Assert.Empty(Player.Live<Tornado>());
         Assert.False(cabbage.isDynamic);
         Assert.Equal(1f, cabbage.rb.gravityScale);
     }
 
     [Fact]
-    public void WaterfallPoursToTheFloorBonkingWhatItFlowsOverAndDrainsWhenTheShotEnds()
+    public void WaterfallPoursToTheFloorBonkingWhatItFlowsOverForItsModifiedPowerAndDrainsWhenTheShotEnds()
     {
         var board = new ItemBoard(b =>
         {
@@ -614,7 +627,10 @@ public class EffectObjectTests : System.IDisposable
             var water = Player.Prefab("Waterfall", typeof(LineRenderer), typeof(Waterfall));
             water.GetComponent<Waterfall>().startSFX = new SFXInfo();
             water.GetComponent<Waterfall>().bonkPowerPerHit = 1;
-            b.Give(Prefab("Spring", HoopHit(), new SpawnPooledObjectItemEffect { pooledObject = b.Pooled(water), xRange = new Vector2(3f, 3f), yRange = new Vector2(4f, 4f) }), 0);
+            b.Give(Prefab("Spring", HoopHit(), new SpawnPooledObjectItemEffect
+            {
+                pooledObject = b.Pooled(water), xRange = new Vector2(3f, 3f), yRange = new Vector2(4f, 4f), objectModifiers = { new WaterfallModifier { bonkPowerOverride = 2f } }
+            }), 0);
             EffectTests.Hoop(1f);
         });
         Cabbage cabbage = CabbageAt(board, new Vector2(3f, 0f));
@@ -624,7 +640,8 @@ public class EffectObjectTests : System.IDisposable
         LineRenderer line = Player.Live<Waterfall>().Single().line;
         Assert.Equal(new Vector3(3f, 4f, 0f), line.GetPosition(0));
         Assert.Equal(-5f, line.GetPosition(line.positionCount - 1).y, 3);
-        Assert.InRange(cabbage.points, 3d, 5d); // about five bonks a second
+        Assert.InRange(cabbage.points, 6d, 10d); // about five bonks a second, each of the modified power 2
+        Assert.Equal(0d, cabbage.points % 2d);
 
         Player.Until(() => !GameStateMachine.IsInBounceState());
         double drained = cabbage.points;

@@ -11,8 +11,6 @@ using Xunit;
 /// </summary>
 public partial class ModifierTests
 {
-    static int Active<T>() where T : Component => Object.FindObjectsByType<T>(FindObjectsSortMode.None).Count(c => c.gameObject.activeInHierarchy);
-
     /// <summary>A pooled shard with a body and no gravity, for the objects that burst into pieces.</summary>
     static PooledObjectData Shards(CabbageBoard b)
     {
@@ -35,9 +33,9 @@ public partial class ModifierTests
     /// <summary>Places one object of data with the modifiers and returns it.</summary>
     static GameObject Spawn(PooledObjectData data, Vector2 at, params SpawnedObjectModifier[] modifiers)
     {
-        var before = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.gameObject.activeInHierarchy).ToList();
+        var before = Player.Live<Transform>().ToList();
         Place(data, at, 1, modifiers);
-        return Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).First(t => t.gameObject.activeInHierarchy && t.name.StartsWith(data.prefab.name) && !before.Contains(t)).gameObject;
+        return Player.Live<Transform>().First(t => t.name.StartsWith(data.prefab.name) && !before.Contains(t)).gameObject;
     }
 
     static Rigidbody2D Body(Vector2 at, float gravityScale = 0f)
@@ -69,7 +67,6 @@ public partial class ModifierTests
         // Ten physics steps, each pushing with strength 10 times 3 for a step's time.
         Assert.True(before > 0f);
         Assert.Equal(10 * 30f * 0.02f * 0.02f, leaf.linearVelocity.y - before, 4);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -89,14 +86,13 @@ public partial class ModifierTests
         SpawnWith(bomb, new Vector2(10f, 0f), new ExplodeAfterTimeModifier { explodeQuantity = 3 });
 
         Player.Seconds(0.4f);
-        Assert.Equal(0, Active<Rigidbody2D>());
+        Assert.Empty(Player.Live<Rigidbody2D>());
         Player.Seconds(0.2f);
 
-        Assert.Equal(0, Active<ExplodeAfterTime>());
-        var bodies = Object.FindObjectsByType<Rigidbody2D>(FindObjectsSortMode.None).Where(r => r.gameObject.activeInHierarchy).ToArray();
+        Assert.Empty(Player.Live<ExplodeAfterTime>());
+        var bodies = Player.Live<Rigidbody2D>().ToArray();
         Assert.Equal(3, bodies.Length);
         Assert.All(bodies, r => Assert.Equal(4f, r.linearVelocity.magnitude, 3));
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -114,10 +110,9 @@ public partial class ModifierTests
         SpawnWith(exploder, new Vector2(0f, 0f), new BonkableExploderModifier { quantityOverride = 3, healthOverride = 1 });
 
         board.Fire(new Vector2(0f, 0f));
-        Assert.True(Player.Until(() => Active<BonkableExploder>() == 0, 200));
+        Assert.True(Player.Until(() => !Player.Live<BonkableExploder>().Any(), 200));
 
-        Assert.Equal(3, Object.FindObjectsByType<Rigidbody2D>(FindObjectsSortMode.None).Count(r => r.gameObject.activeInHierarchy && r.GetComponent<Ball>() == null));
-        Assert.Empty(Player.Exceptions);
+        Assert.Equal(3, Player.Live<Rigidbody2D>().Count(r => r.GetComponent<Ball>() == null));
     }
 
     [Fact]
@@ -136,10 +131,9 @@ public partial class ModifierTests
         SpawnWith(balloon, new Vector2(0f, 0f), new PoppableObjectModifier { maxHealth = 1, spawnCount = 3 });
 
         board.Fire(new Vector2(0f, 0f));
-        Assert.True(Player.Until(() => Active<PoppableObject>() == 0, 200));
+        Assert.True(Player.Until(() => !Player.Live<PoppableObject>().Any(), 200));
 
-        Assert.Equal(3, Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.None).Count(r => r.gameObject.activeInHierarchy && r.name.StartsWith("Shard")));
-        Assert.Empty(Player.Exceptions);
+        Assert.Equal(3, Player.Live<SpriteRenderer>().Count(r => r.name.StartsWith("Shard")));
     }
 
     [Fact]
@@ -158,12 +152,11 @@ public partial class ModifierTests
         SpawnWith(bumper, new Vector2(0f, 0f), new SpawnRBOnBonkModifier { overrideQuantity = 3 });
 
         board.Fire(new Vector2(0f, 0f));
-        Assert.True(Player.Until(() => Active<SpriteRenderer>() > 0, 200));
+        Assert.True(Player.Until(() => Player.Live<SpriteRenderer>().Any(), 200));
 
-        var shards = Object.FindObjectsByType<Rigidbody2D>(FindObjectsSortMode.None).Where(r => r.gameObject.activeInHierarchy && r.name.StartsWith("Shard")).ToArray();
+        var shards = Player.Live<Rigidbody2D>().Where(r => r.name.StartsWith("Shard")).ToArray();
         Assert.Equal(3, shards.Length);
         Assert.All(shards, r => Assert.True(r.linearVelocity.y > 4.5f));
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -184,13 +177,12 @@ public partial class ModifierTests
         Assert.True(Player.Until(() => cabbage.points > 0, 200));
 
         Assert.Equal(2d, cabbage.points);
-        var copies = Object.FindObjectsByType<SplittingObject>(FindObjectsSortMode.None).Where(s => s.gameObject.activeInHierarchy).ToArray();
+        var copies = Player.Live<SplittingObject>().ToArray();
         Assert.Equal(3, copies.Length);
         Assert.All(copies, c => Assert.Equal(1, c.splitNumber));
         // The copies fly on along the bonk's normal into the cabbage, bonk it for the lineage's value and are spent.
-        Assert.True(Player.Until(() => Active<SplittingObject>() == 0, 100));
+        Assert.True(Player.Until(() => !Player.Live<SplittingObject>().Any(), 100));
         Assert.Equal(8d, cabbage.points);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -218,7 +210,6 @@ public partial class ModifierTests
         Vector3 at = body.transform.position;
         Player.Seconds(0.5f);
         Assert.Equal(at, body.transform.position);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -233,7 +224,6 @@ public partial class ModifierTests
         Vector3 at = Object.FindFirstObjectByType<MoveConstant>().transform.position;
         Assert.Equal(12f, at.x, 3);
         Assert.Equal(-1f, at.y, 3);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -254,8 +244,7 @@ public partial class ModifierTests
         Player.Seconds(0.5f);
 
         Assert.Equal(6d, cabbage.points);
-        Assert.Equal(0, Active<Bonker>());
-        Assert.Empty(Player.Exceptions);
+        Assert.Empty(Player.Live<Bonker>());
     }
 
     [Fact]
@@ -266,7 +255,6 @@ public partial class ModifierTests
         SpawnWith(pad, new Vector2(0f, 0f), new BouncySurfaceModifier { bounceFactor = 2f });
 
         Assert.Equal(2f, Rebound(board), 1);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -277,11 +265,10 @@ public partial class ModifierTests
         SpawnWith(mushroom, new Vector2(2f, 0f), new SpawnedGameobjectModifier { lifeTimeOverride = 0.5f });
 
         Player.Seconds(0.4f);
-        Assert.Equal(1, Active<SpawnedGameObject>());
+        Assert.Single(Player.Live<SpawnedGameObject>());
         Player.Seconds(0.2f);
 
-        Assert.Equal(0, Active<SpawnedGameObject>());
-        Assert.Empty(Player.Exceptions);
+        Assert.Empty(Player.Live<SpawnedGameObject>());
     }
 
     [Fact]
@@ -303,7 +290,6 @@ public partial class ModifierTests
         Assert.Same(rope, go.GetComponent<LineRenderer>().sharedMaterial);
         Assert.Equal(90f, go.transform.eulerAngles.z, 3);
         Assert.Equal(new Vector3(2f, 3f, 0f), go.transform.localScale);
-        Assert.Empty(Player.Exceptions);
     }
 
     static PooledObjectData Block(CabbageBoard b, params System.Type[] extra)
@@ -331,7 +317,6 @@ public partial class ModifierTests
         Spawn(block, new Vector2(0f, 0f), new PhysMatModifier { newMat = new PhysicsMaterial2D("Rubber") { bounciness = 0.5f } });
 
         Assert.Equal(0.5f, Rebound(board), 1);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -346,7 +331,6 @@ public partial class ModifierTests
 
         Assert.True(Player.Until(() => ball.transform.position.y < -1f, 200));
         Assert.True(ball.rb.linearVelocity.y < 0f);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -354,13 +338,9 @@ public partial class ModifierTests
     {
         var board = new ItemBoard(b =>
         {
-            var paddle = Player.Prefab("Paddle", typeof(BoxCollider2D), typeof(Paddle));
-            paddle.GetComponent<BoxCollider2D>().size = new Vector2(4f, 4f);
-            paddle.GetComponent<BoxCollider2D>().isTrigger = true;
-            paddle.GetComponent<Paddle>().smackTrigger = paddle.GetComponent<BoxCollider2D>();
             b.Give(EffectTests.Prefab("Paddle weapon", null, new Weapon_Paddle_Effect
             {
-                paddlePooledObject = b.Pooled(paddle), spawnPos = new Vector3(0f, 1f, 0f), spawnIfMissingOnPress = true,
+                paddlePooledObject = b.Pooled(EffectObjectTests.PaddlePrefab(new Vector2(4f, 4f)).gameObject), spawnPos = new Vector3(0f, 1f, 0f), spawnIfMissingOnPress = true,
                 paddleModifiers = new List<SpawnedObjectModifier> { new PaddleModifier { bonkValueAdd = 3d } }
             }), 0);
         });
@@ -373,40 +353,6 @@ public partial class ModifierTests
 
         Assert.Equal(4d, ball.bonkValue);
         Assert.True(ball.rb.linearVelocity.y >= 7.5f);
-        Assert.Empty(Player.Exceptions);
-    }
-
-    [Fact]
-    public void ATornadoCrossesAtItsModifiedSpeedAndLiftsTheCabbagesByItsModifiedLift()
-    {
-        PooledObjectData tornado = null;
-        var board = new CabbageBoard(setupBoard: b => tornado = b.Pooled(Player.Prefab("Tornado", typeof(Tornado))));
-        Cabbage cabbage = board.SpawnCabbage(new Vector2(4f, 0f));
-        Spawn(tornado, new Vector2(0f, 0f), new TornadoModifier { moveSpeed = 18f, upwardLift = 40f, horizontalPull = 1f });
-
-        Player.Seconds(0.9f);
-        Assert.Equal(1, Active<Tornado>());
-        Assert.True(cabbage.transform.position.y > 1f);
-        Player.Seconds(0.2f);
-
-        Assert.Equal(0, Active<Tornado>());
-        Assert.Empty(Player.Exceptions);
-    }
-
-    [Fact]
-    public void AWaterfallBonksTheCabbageUnderItForItsModifiedPowerPerHit()
-    {
-        PooledObjectData waterfall = null;
-        var board = new CabbageBoard(setupBoard: b => waterfall = b.Pooled(Player.Prefab("Waterfall", typeof(LineRenderer), typeof(Waterfall))));
-        Cabbage cabbage = board.SpawnCabbage(new Vector2(2f, -1f));
-        Spawn(waterfall, new Vector2(2f, 3f), new WaterfallModifier { bonkPowerOverride = 2f });
-
-        Assert.True(Player.Until(() => cabbage.points > 0, 300));
-        Player.Seconds(0.5f);
-
-        Assert.True(cabbage.points >= 4d);
-        Assert.Equal(0d, cabbage.points % 2d);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -431,7 +377,6 @@ public partial class ModifierTests
         Assert.False(controls.controls[0].CheckForCommand("up"));
         Assert.True(controls.controls[1].enableDisableObject.activeSelf);
         Assert.True(controls.controls[1].CheckForCommand("down"));
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -452,10 +397,9 @@ public partial class ModifierTests
         Assert.Equal(1, board.items.itemSlots.Count(s => s.isFrozen));
 
         board.Fire();
-        Assert.True(Player.Until(() => Active<UnfreezeItemSlotOnBonk>() == 0, 200));
+        Assert.True(Player.Until(() => !Player.Live<UnfreezeItemSlotOnBonk>().Any(), 200));
 
         Assert.Equal(0, board.items.itemSlots.Count(s => s.isFrozen));
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -486,7 +430,6 @@ public partial class ModifierTests
 
         Assert.All(target.bonks, b => Assert.Equal(4d, b.bonkerPower));
         Assert.Equal(6d, board.gsm.currentRoundScore);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -503,7 +446,6 @@ public partial class ModifierTests
         Cabbage first = board.SpawnCabbage(new Vector2(2f, 0f)), second = board.SpawnCabbage(new Vector2(-2f, 0f));
 
         Assert.Equal((3d, 3d), (first.bonkMultiplier, second.bonkMultiplier));
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -521,16 +463,15 @@ public partial class ModifierTests
         });
 
         Player.Seconds(0.45f);
-        Assert.Equal(0, Active<SpriteRenderer>());
+        Assert.Empty(Player.Live<SpriteRenderer>());
         Player.Seconds(0.1f);
 
-        var xs = Object.FindObjectsByType<Rigidbody2D>(FindObjectsSortMode.None).Where(r => r.gameObject.activeInHierarchy).Select(r => r.linearVelocity.x).OrderBy(x => x).ToArray();
+        var xs = Player.Live<Rigidbody2D>().Select(r => r.linearVelocity.x).OrderBy(x => x).ToArray();
         // Speed 5, spread over 90 degrees round straight up.
         Assert.Equal(3, xs.Length);
         Assert.Equal(new[] { -3.536f, 0f, 3.536f }, xs.Select(x => Mathf.Round(x * 1000f) / 1000f + 0f));
         Player.Seconds(0.5f);
-        Assert.Equal(6, Active<SpriteRenderer>());
-        Assert.Empty(Player.Exceptions);
+        Assert.Equal(6, Player.Live<SpriteRenderer>().Count());
     }
 
     [Fact]
@@ -548,7 +489,6 @@ public partial class ModifierTests
         Player.Frames(2);
 
         Assert.Equal(CabbageVariantType.Rainbow, cabbage.currentVariantType);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -576,10 +516,9 @@ public partial class ModifierTests
         torch.gameObject.AddComponent<ObjectTags>().tags = new List<SpecialTag> { fire };
         Assert.True(Player.Until(() => !hazard.activeSelf, 100));
 
-        Rigidbody2D spawned = Object.FindObjectsByType<Rigidbody2D>(FindObjectsSortMode.None).Single(r => r.gameObject.activeInHierarchy && r.name.StartsWith("Shard"));
+        Rigidbody2D spawned = Player.Live<Rigidbody2D>().Single(r => r.name.StartsWith("Shard"));
         Assert.Equal(new Vector3(2f, 0f, 0f), spawned.transform.position);
         Assert.Equal(3f, spawned.linearVelocity.y, 3);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -604,7 +543,6 @@ public partial class ModifierTests
         Player.Seconds(0.2f);
 
         Assert.False(lamp.activeSelf);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -627,23 +565,19 @@ public partial class ModifierTests
 
         Assert.Equal(0.6f, light.intensity, 4);
         Assert.Equal(0.2f, cabbage.pointsText.color.r, 4);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
     public void ABoopPadSendsTheBallBackUpAtASpeedFromItsRange()
     {
         var board = new CabbageBoard();
-        var pad = new GameObject("Boop pad", typeof(BoxCollider2D));
-        pad.GetComponent<BoxCollider2D>().size = new Vector2(3f, 0.5f);
-        pad.AddComponent<BoopUpOnCollide2D>();
+        ItemBoard.Blocker<BoopUpOnCollide2D>(0f);
 
         board.Fire(new Vector2(0f, 0f));
         Ball ball = FiredBall(board);
         Assert.True(Player.Until(() => ball.rb.linearVelocity.y > 0f, 200));
 
         Assert.InRange(ball.rb.linearVelocity.y, 8f, 12f);
-        Assert.Empty(Player.Exceptions);
     }
 
     /// <summary>The HUD's temporary-modifier icons as the Inspector sets them: an icon prefab with an image and a label.</summary>
@@ -678,7 +612,6 @@ public partial class ModifierTests
         Assert.Equal(new Vector3(1.5f, 1.5f, 1f), board.gsm.activeBalls[0].transform.localScale);
         Player.Frame();
         Assert.Empty(IconTexts(manager));
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -698,9 +631,8 @@ public partial class ModifierTests
         });
         Player.Frame();
 
-        Assert.Equal(6, Active<SpriteRenderer>());
+        Assert.Equal(6, Player.Live<SpriteRenderer>().Count());
         Assert.Empty(IconTexts(manager));
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -729,7 +661,6 @@ public partial class ModifierTests
 
         Assert.Empty(IconTexts(manager));
         Assert.False(Buy().isHolofoil);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -743,15 +674,11 @@ public partial class ModifierTests
             prefab.itemModifiers.Add(new TransformIntoItemModifier { requiredCount = 2, targetItemPrefab = ItemBoard.ItemPrefab("Chick", null) });
             egg = b.Give(prefab, 3);
         });
-        var go = new GameObject("Cabbage", typeof(CircleCollider2D));
-        go.SetActive(false);
-        go.transform.position = new Vector3(3f, 0f, 0f);
-        Cabbage cabbage = go.AddComponent<Cabbage>();
-        go.SetActive(true);
+        Cabbage cabbage = EffectObjectTests.CabbageAt(board, new Vector2(3f, 0f));
         var beak = new GameObject("Beak", typeof(CircleCollider2D), typeof(Rigidbody2D)).AddComponent<Bonker>();
         beak.GetComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
         beak.GetComponent<CircleCollider2D>().isTrigger = true;
-        beak.transform.position = go.transform.position;
+        beak.transform.position = cabbage.transform.position;
         beak.bonkOverlappingOnTimer = true;
         Assert.Equal("2", egg.extraText);
 
@@ -762,7 +689,6 @@ public partial class ModifierTests
         Item chick = board.items.GetItemInSlot(3);
         Assert.Equal("Chick", chick.itemName);
         Assert.True(chick.isHolofoil);
-        Assert.Empty(Player.Exceptions);
     }
 
     /// <summary>A RunData whose rules are the game modifiers.</summary>
@@ -788,14 +714,12 @@ public partial class ModifierTests
         Assert.Equal(normal, Physics2D.gravity);
         Assert.False(board.singleton.runManager.IsInRun());
         Assert.Empty(board.singleton.gameModifierManager.gameModifiers);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
     public void AHealthModeRunStartsWithItsDifficultysHealthAndAMissedGoalCostsHealthNotALife()
     {
-        var difficulty = ScriptableObject.CreateInstance<Difficulty>();
-        difficulty.difficultyLevel = 2;
+        var difficulty = RunTests.Difficulty(2);
         difficulty.firstRoundGoal = 3;
         var board = new CabbageBoard(setupBoard: b =>
         {
@@ -813,7 +737,6 @@ public partial class ModifierTests
 
         board.singleton.runManager.FinishRun(true);
         Assert.False(board.gsm.healthMode);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -831,7 +754,6 @@ public partial class ModifierTests
         Assert.All(board.gsm.activeCabbages, c => Assert.Equal(2f * Mathf.Sqrt(3f), c.transform.position.magnitude, 3));
         board.singleton.runManager.FinishRun(true);
         Assert.Null(board.singleton.gameModifierManager.boardPopulateInfo);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -848,7 +770,6 @@ public partial class ModifierTests
         board.singleton.runManager.FinishRun(true);
         board.Fire(new Vector2(0f, 0f));
         Assert.Equal(balls - 1, board.gsm.ballsRemaining);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -867,7 +788,6 @@ public partial class ModifierTests
 
         Assert.False(GameStateMachine.IsInBounceState());
         Assert.False(ball.gameObject.activeSelf);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -882,7 +802,6 @@ public partial class ModifierTests
 
         board.singleton.runManager.FinishRun(true);
         Assert.True(board.gsm.hasRoundGoal);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -901,7 +820,6 @@ public partial class ModifierTests
         Assert.True(Player.Until(() => board.gsm.currentState is GameStateMachine.AimState));
 
         Assert.Equal(5d, board.Coins);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -912,7 +830,6 @@ public partial class ModifierTests
 
         var placed = Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.None).Single(r => r.name.StartsWith("Sign"));
         Assert.Equal(new Vector3(1f, 2f, 0f), placed.transform.position);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -935,6 +852,5 @@ public partial class ModifierTests
 
         Assert.Same(bgSprite, GameObject.FindGameObjectWithTag("SceneBG").GetComponent<SpriteRenderer>().sprite);
         Assert.Same(host, Object.FindFirstObjectByType<NPCSprite>().spriteRenderer.sprite);
-        Assert.Empty(Player.Exceptions);
     }
 }

@@ -8,9 +8,12 @@ using Xunit;
 /// Spawned objects and the modifiers items put on them (applied by SpawnPooledObjectItemEffect as it spawns), the
 /// survival mode and the map layers Twitch features insert.
 /// </summary>
-public partial class ModifierTests
+public partial class ModifierTests : System.IDisposable
 {
     public ModifierTests() => Player.Reset();
+
+    /// <summary>Game code may throw inside messages and coroutines, which the frame loop only records.</summary>
+    public void Dispose() => Assert.Empty(Player.Exceptions);
 
     /// <summary>
     /// Spawns quantity objects of data at `at` through an item's spawn effect carrying the modifier.
@@ -37,8 +40,7 @@ public partial class ModifierTests
         Player.Frames(3);
 
         Assert.Equal(3d, cabbage.bonkMultiplier);
-        Assert.DoesNotContain(Object.FindObjectsByType<AddBonkMultOnCollide>(FindObjectsSortMode.None), a => a.gameObject.activeInHierarchy);
-        Assert.Empty(Player.Exceptions);
+        Assert.Empty(Player.Live<AddBonkMultOnCollide>());
     }
 
     [Fact]
@@ -54,7 +56,6 @@ public partial class ModifierTests
 
         Assert.Equal(4d, FiredBall(board).bonkValue);
         Assert.Equal(4d, cabbage.points);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -82,7 +83,6 @@ public partial class ModifierTests
         board.Fire(new Vector2(0f, 0f));
         Assert.True(Player.Until(() => plain.points > before));
         Assert.Equal(30f, body.angularVelocity);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -105,7 +105,6 @@ public partial class ModifierTests
         Assert.False(ball.gameObject.activeSelf);
         Assert.Equal(0d, below.points);
         Assert.False(Object.FindFirstObjectByType<MultiplyAllCabbagesOnTrigger>(FindObjectsInactive.Include).gameObject.activeSelf);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -130,7 +129,6 @@ public partial class ModifierTests
         Player.Seconds(1.1f);
         Assert.True(GameStateMachine.IsInBounceState());
         Assert.Equal(4, Pebbles());
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -152,7 +150,6 @@ public partial class ModifierTests
         Assert.Equal(0f, xs[1], 4);
         Assert.Equal(-1f, xs[0], 4);
         Assert.Equal(1f, xs[2], 4);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -179,7 +176,6 @@ public partial class ModifierTests
         board.Fire(new Vector2(0f, 0f));
         Assert.True(Player.Until(() => cabbage.points > 0));
         Assert.Equal(5d, cabbage.points);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -210,7 +206,6 @@ public partial class ModifierTests
         Assert.True(Player.Until(() => fire.stacks == 0));
         Assert.True(GameStateMachine.IsInBounceState());
         Assert.Equal(2d, cabbage.points);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -243,7 +238,6 @@ public partial class ModifierTests
         Assert.True(Player.Until(() => board.gsm.currentState is GameStateMachine.ScoringState));
         Assert.False(survival.isSick);
         Assert.Equal(9d, board.gsm.health);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -296,7 +290,6 @@ public partial class ModifierTests
         Assert.Equal(2d, cabbage.points);
         Assert.False(ruler.gameObject.activeSelf);
         Assert.Null(Object.FindFirstObjectByType<SwoopAndBonk>());
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -330,7 +323,6 @@ public partial class ModifierTests
         Player.Frames(2);
 
         Assert.Equal(3.5d, cabbage.bonkMultiplier, 6);
-        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
@@ -360,6 +352,5 @@ public partial class ModifierTests
         Assert.True(Player.Until(() => !GameStateMachine.IsInBounceState()));
         Player.Frames(2);
         Assert.Equal(Vector2.zero, body.linearVelocity);
-        Assert.Empty(Player.Exceptions);
     }
 }

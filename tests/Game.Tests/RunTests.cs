@@ -172,7 +172,7 @@ public class RunTests : IDisposable
         var bossPoint = Point("Den");
         bossPoint.boss = ScriptableObject.CreateInstance<Boss>();
         bossPoint.boss.bossCharacter = ScriptableObject.CreateInstance<DialogueCharacter>();
-        bossPoint.boss.bossCharacter.downSprite = Sprite.Create(null, new Rect(0, 0, 4, 4), Vector2.zero);
+        bossPoint.boss.bossCharacter.downSprite = Blank();
         var run = Run(Layer(Point("Meadow")), Layer(bossPoint));
 
         var panel = s.menuManager.GetPanel<RunCompletedPanel>("RunComplete");
@@ -185,9 +185,7 @@ public class RunTests : IDisposable
         graph.graphPointParent = graph.transform;
         graph.trackingNumberText = FirstScene.Child<RectTransform>(graph, "Tracking").gameObject.AddComponent<TextMeshProUGUI>();
         graph.goalLineSource = RunStatisticsGraph.GoalLineSource.GenerateFromDifficulty;
-        graph.scorePointPooledObject = ScriptableObject.CreateInstance<PooledObjectData>();
-        graph.scorePointPooledObject.prefab = Player.Prefab("ScorePoint", typeof(BoxCollider2D), typeof(RunStatsGraphScorePoint));
-        s.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = graph.scorePointPooledObject });
+        graph.scorePointPooledObject = GameScene.Pooled(s.objectPoolManager, Player.Prefab("ScorePoint", typeof(BoxCollider2D), typeof(RunStatsGraphScorePoint)), 5);
         SceneManager.Builders["Overworld"] = () => new GameObject("Town").AddComponent<OverworldScene>();
 
         StartFromPanel(run);
@@ -222,7 +220,7 @@ public class RunTests : IDisposable
         var skin = ScriptableObject.CreateInstance<Skin>();
         skin.dataName = skin.displayName = id;
         skin.cost = new MetacurrencyCost { metacurrency = currency, amount = cost };
-        skin.downSprite = Sprite.Create(null, new Rect(0, 0, 4, 4), Vector2.zero);
+        skin.downSprite = Blank();
         return skin;
     }
 
@@ -307,8 +305,7 @@ public class RunTests : IDisposable
         var s = FirstScene.Build();
         var hen = ScriptableObject.CreateInstance<PetDefinition>();
         Difficulty normal = Difficulty(1), hard = Difficulty(3);
-        var visits = ScriptableObject.CreateInstance<SavedIntVariable>();
-        visits.dataName = "visits";
+        var visits = DialogueTaskTests.SavedInt("visits");
         var henTaken = new PetEquippedRequirement { pet = hen };
         var noPet = new PetEquippedRequirement();
         var onHard = new DifficultyRequirement { difficulties = new List<Difficulty> { hard } };
@@ -352,8 +349,7 @@ public class RunTests : IDisposable
     public void TheSaveKeepsCountsStoryFlagsTheClockAndThePatchNotesSeenForTheNextSession()
     {
         var s = FirstScene.Build();
-        var visits = ScriptableObject.CreateInstance<SavedIntVariable>();
-        visits.dataName = "visits";
+        var visits = DialogueTaskTests.SavedInt("visits");
         visits.defaultValue = 1;
         var changes = new List<(int, int)>();
         Action<SavedIntVariable, int, int> changed = (v, from, to) => changes.Add((from, to));
@@ -530,14 +526,10 @@ public class RunTests : IDisposable
     public void ASpawnedFlowerPopsItsScaledEffectWhereItGrows()
     {
         var s = FirstScene.Build();
-        var flowerData = ScriptableObject.CreateInstance<PooledObjectData>();
-        flowerData.prefab = Player.Prefab("Flower", typeof(Flower));
-        var flower = flowerData.prefab.GetComponent<Flower>();
-        flower.spawnVFX = ScriptableObject.CreateInstance<PooledObjectData>();
-        flower.spawnVFX.prefab = Player.Prefab("Petals");
+        var flower = Player.Prefab("Flower", typeof(Flower)).GetComponent<Flower>();
+        var flowerData = GameScene.Pooled(s.objectPoolManager, flower.gameObject, 5);
+        flower.spawnVFX = GameScene.Pooled(s.objectPoolManager, Player.Prefab("Petals"), 5);
         flower.spawnVFXScale = 2f;
-        s.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = flowerData });
-        s.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = flower.spawnVFX });
 
         flowerData.Spawn(new Vector2(2f, 1f));
         var petals = s.objectPoolManager.transform.Cast<Transform>().Single(t => t.name == "Petals");
