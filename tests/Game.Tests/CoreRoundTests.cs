@@ -250,23 +250,6 @@ public class CoreRoundTests
     }
 
     [Fact]
-    public void TimerModeDestroysTheBallsWhenItRunsOut()
-    {
-        var board = new CabbageBoard();
-        board.SpawnCabbage(new Vector2(2f, 0f));
-        WallsAndFloor(board);
-        board.gsm.SetTimerMode(GameStateMachine.TimerMode.whileBouncing, 1.5f);
-        board.gsm.TurnOnFloor();
-        board.Fire(new Vector2(-2f, 0f));
-
-        Player.Seconds(1.3f);
-        Assert.True(GameStateMachine.IsInBounceState());
-        Player.Seconds(0.4f);
-        Assert.IsType<GameStateMachine.AimState>(board.gsm.currentState);
-        Assert.Empty(board.gsm.activeBalls);
-    }
-
-    [Fact]
     public void BallBelowTheFloorFallsThroughAndLeavesPlay()
     {
         var board = new CabbageBoard();
@@ -292,11 +275,8 @@ public class CoreRoundTests
     {
         var board = new CabbageBoard();
         board.SpawnCabbage(new Vector2(3f, 3f));
-        var giver = new GameObject("PointGiver", typeof(BoxCollider2D), typeof(BonkablePointGiver));
-        giver.transform.position = new Vector3(0f, 0f, 0f);
-        giver.GetComponent<BoxCollider2D>().size = new Vector2(2f, 0.5f);
-        giver.GetComponent<BoxCollider2D>().isTrigger = true;
-        var pointGiver = giver.GetComponent<BonkablePointGiver>();
+        var pointGiver = ItemBoard.Blocker<BonkablePointGiver>(0f);
+        pointGiver.GetComponent<BoxCollider2D>().isTrigger = true;
         pointGiver.spawnFloater = false;
         pointGiver.SetBonkValue(5);
 

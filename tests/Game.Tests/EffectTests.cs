@@ -135,7 +135,7 @@ public class EffectTests : System.IDisposable
             b.Give(ItemBoard.ItemPrefab("Pebble", null), 2);
             var perk = new GameObject("Perk slot").AddComponent<ItemSlot>();
             b.items.perkSlots.Add(perk);
-            b.items.AddItemToSlot(b.items.GenerateItemWithWrapper(Prefab("Hammer", new AimStateEnteredTrigger(), new DestroyRandomItemEffect()), Vector2.zero), perk);
+            b.Give(Prefab("Hammer", new AimStateEnteredTrigger(), new DestroyRandomItemEffect()), perk);
         });
         Assert.Empty(board.items.GetItemsInInventory());
         Assert.Equal(1, board.singleton.itemGraveyard.GetNonConsumableItemCount());
@@ -239,11 +239,14 @@ public class EffectTests : System.IDisposable
             b.singleton.playerStats.timerAdd = 0.5f;
             b.Give(Prefab("Hourglass", new AimStateEnteredTrigger(), new TurnOnTimerItemEffect { timerDuration = 1f }), 0);
         });
+        EffectObjectTests.CabbageAt(board, new Vector2(3f, -3f)); // beside the ball's fall: a cabbage left, the next ball is aimed
         board.Fire();
         Player.Seconds(1.4f);
         Assert.True(GameStateMachine.IsInBounceState());
         Player.Seconds(0.2f);
         Assert.False(GameStateMachine.IsInBounceState());
+        Assert.IsType<GameStateMachine.AimState>(board.gsm.currentState);
+        Assert.Empty(board.gsm.activeBalls);
     }
 
     [Fact]
@@ -284,8 +287,7 @@ public class EffectTests : System.IDisposable
             b.items.randomTriggers.Add(new AimStateEnteredTrigger());
             foreach (int i in new[] { 0, 5, 6 }) b.Give(ItemBoard.ItemPrefab("Drain " + i, new RBFellThruFloorTrigger()), i);
             b.Give(Prefab("Lotus", new BounceStateExitedTrigger(), new RandomizeAdjacentTriggersEffect(), new RandomizeBossSlotTriggerItemEffect()), 1);
-            boss = b.items.GenerateItemWithWrapper(ItemBoard.ItemPrefab("Boss", new TimeElapsedTrigger { secondsBetweenTriggers = 100f }), Vector2.zero);
-            b.items.AddItemToSlot(boss, b.items.SpawnBossSlot(null, true));
+            boss = b.Give(ItemBoard.ItemPrefab("Boss", new TimeElapsedTrigger { secondsBetweenTriggers = 100f }), b.items.SpawnBossSlot(null, true));
         });
         board.Fire();
         UntilAim(board);
@@ -375,38 +377,18 @@ public class EffectTests : System.IDisposable
     }
 
     /// <summary>
-    /// A board in rhythm mode: a song with two charts (difficulty 0 taps at 2.0 s, difficulty 1 at 2.5 s; MIDI at 480 ticks a
-    /// quarter, 120 BPM), a metronome item that starts the mode when the round aims, and a cabbage at cabbageAt. Returns
-    /// the board once the first hit target shows.
+    /// A board in rhythm mode (MusicTests.RhythmBoard) whose song has two charts, each one tap (MIDI note 60; 480 ticks
+    /// a quarter, 120 BPM): difficulty 0 at 2.0 s, difficulty 1 at 2.5 s; a cabbage at cabbageAt. The player fires;
+    /// returns the board once the first hit target shows.
     /// </summary>
-    static ItemBoard RhythmBoard(Vector2 cabbageAt, System.Action<ItemBoard> setup, out Cabbage cabbage, out RhythmHitTarget target)
+    internal static ItemBoard RhythmBoard(Vector2 cabbageAt, System.Action<ItemBoard> setup, out Cabbage cabbage, out RhythmHitTarget target)
     {
-        string dir = System.IO.Directory.CreateTempSubdirectory("rhythm").FullName;
-        foreach (var (name, b1, b2) in new[] { ("easy", (byte)0x8F, (byte)0x00), ("hard", (byte)0x92, (byte)0x60) })
-            System.IO.File.WriteAllBytes(System.IO.Path.Combine(dir, name + ".mid"), new byte[] { 0x4D, 0x54, 0x68, 0x64, 0, 0, 0, 6, 0, 0, 0, 1, 0x01, 0xE0,
-                0x4D, 0x54, 0x72, 0x6B, 0, 0, 0, 13, b1, b2, 0x90, 60, 100, 0x78, 0x80, 60, 0, 0, 0xFF, 0x2F, 0 });
-        System.Environment.SetEnvironmentVariable("UNITY_STANDIN_RESOURCES", dir);
-        var song = MusicTests.Event("event:/Music/Rhythm");
-        var database = ScriptableObject.CreateInstance<RhythmDatabase>();
-        database.entries.Add(new RhythmInfo { fmodEvent = song, midiFiles = { Resources.Load<TextAsset>("easy"), Resources.Load<TextAsset>("hard") } });
-        System.Environment.SetEnvironmentVariable("UNITY_STANDIN_RESOURCES", null);
-
-        var board = new ItemBoard(b =>
-        {
-            b.gsm.floorY = -100f;
-            b.singleton.boundsManager.playBoundsMargin = new Vector2(4f, 100f);
-            b.Give(Prefab("Metronome", new AimStateEnteredTrigger(), new RhythmModeEffect { rhythmDatabase = database, hitTargetPrefab = b.Pooled(Player.Prefab("Hit target", typeof(LineRenderer), typeof(RhythmHitTarget))) }), 0);
-            RhythmConductor conductor = b.singleton.rhythmConductor;
-            foreach (JudgmentSettings j in new[] { conductor.perfect, conductor.great, conductor.good, conductor.miss })
-                j.judgmentNameSingular = new UnityEngine.Localization.LocalizedString(); // as the Inspector leaves an unset name
-            setup(b);
-            b.singleton.musicManager.ChangeMusic(song);
-        });
-        Cabbage placed = EffectObjectTests.CabbageAt(board, cabbageAt);
+        static byte[] Tap(byte delta1, byte delta2) => MusicTests.Midi(new byte[] { delta1, delta2, 0x90, 60, 100, 0x78, 0x80, 60, 0 });
+        var board = MusicTests.RhythmBoard(cabbageAt, out cabbage, setup, Tap(0x8F, 0x00), Tap(0x92, 0x60)); // ticks 1920 and 2400
         board.Fire();
         RhythmHitTarget shown = null;
-        Player.Until(() => (shown = Object.FindFirstObjectByType<RhythmHitTarget>()) != null, 300);
-        (cabbage, target) = (placed, shown);
+        Assert.True(Player.Until(() => (shown = Object.FindFirstObjectByType<RhythmHitTarget>()) != null, 300));
+        target = shown;
         return board;
     }
 

@@ -79,10 +79,15 @@ internal sealed class ItemBoard
     /// <summary>
     /// Makes the item from its prefab and puts it in inventory slot `slot`.
     /// </summary>
-    public Item Give(Item prefab, int slot)
+    public Item Give(Item prefab, int slot) => Give(prefab, items.itemSlots[slot]);
+
+    /// <summary>
+    /// Makes the item from its prefab and puts it in the slot: an inventory slot, or a shop, perk or boss slot.
+    /// </summary>
+    public Item Give(Item prefab, ItemSlot slot)
     {
         Item item = items.GenerateItemWithWrapper(prefab, Vector2.zero);
-        items.AddItemToSlot(item, items.itemSlots[slot]);
+        items.AddItemToSlot(item, slot);
         return item;
     }
 

@@ -66,8 +66,7 @@ public class ItemTests
         prefab.gameObject.AddComponent<BoxCollider2D>();
         ItemSlot shop = new GameObject("Shop slot").AddComponent<ItemSlot>();
         shop.isEventSlot = true;
-        Item item = board.items.GenerateItemWithWrapper(prefab, Vector2.zero);
-        board.items.AddItemToSlot(item, shop);
+        Item item = board.Give(prefab, shop);
         Assert.Equal(0, board.Coins);
 
         ItemBoard.Press(item);
@@ -129,7 +128,7 @@ public class ItemTests
         board.items.perkSlots.Add(perkSlot);
         Item perk = ItemBoard.ItemPrefab("Feather", null);
         perk.itemType = Item.ItemType.Perk;
-        board.items.AddItemToSlot(board.items.GenerateItemWithWrapper(perk, Vector2.zero), perkSlot);
+        board.Give(perk, perkSlot);
 
         bool Branch(ItemSlot.AllowedTypes kind, int quantity)
         {
@@ -205,8 +204,7 @@ public class ItemTests
             bossArea.position = new Vector3(-6f, 5f, 0f);
             b.items.EnterBossMode(bossArea);
             ItemSlot slot = b.items.SpawnBossSlot(null, true);
-            boss = b.items.GenerateItemWithWrapper(ItemBoard.ItemPrefab("Boss drum", new TimeElapsedTrigger { secondsBetweenTriggers = 1f }), Vector2.zero);
-            b.items.AddItemToSlot(boss, slot);
+            boss = b.Give(ItemBoard.ItemPrefab("Boss drum", new TimeElapsedTrigger { secondsBetweenTriggers = 1f }), slot);
             var stone = ItemBoard.Blocker<AddTimeToBossSlotTimeElapsedOnBonk>(0f);
             stone.GetComponent<BoxCollider2D>().isTrigger = true;
             stone.secondsToAddPerBonk = 3f;
@@ -235,8 +233,7 @@ public class ItemTests
         {
             b.items.randomTriggers.Add(new AimStateEnteredTrigger());
             ItemSlot slot = b.items.SpawnBossSlot(null, true);
-            boss = b.items.GenerateItemWithWrapper(ItemBoard.ItemPrefab("Boss bell", new TimeElapsedTrigger { secondsBetweenTriggers = 100f }), Vector2.zero);
-            b.items.AddItemToSlot(boss, slot);
+            boss = b.Give(ItemBoard.ItemPrefab("Boss bell", new TimeElapsedTrigger { secondsBetweenTriggers = 100f }), slot);
             ItemBoard.Blocker<RandomizeBossSlotTriggerOnBonk>(0f).GetComponent<BoxCollider2D>().isTrigger = true;
         });
         board.Fire();
@@ -413,18 +410,13 @@ public class ItemTests
     [Fact]
     public void RhythmJudgmentTriggerFiresWhenTheConductorJudgesAClickOnATargetGoodEnough()
     {
-        // A chart with one tap (MIDI note 60) at 2.0 s: 480 ticks a quarter at 120 BPM, so tick 1920.
-        byte[] midi = { 0x4D, 0x54, 0x68, 0x64, 0, 0, 0, 6, 0, 0, 0, 1, 0x01, 0xE0,
-                        0x4D, 0x54, 0x72, 0x6B, 0, 0, 0, 13, 0x8F, 0x00, 0x90, 60, 100, 0x78, 0x80, 60, 0, 0, 0xFF, 0x2F, 0 };
+        // The difficulty 0 chart: one tap (MIDI note 60) at 2.0 s. The board fires and shows its hit target.
         Item drum = null, bell = null;
-        var board = MusicTests.RhythmBoard(midi, MusicTests.Event("event:/Music/Rhythm"), out Cabbage cabbage, b =>
+        var board = EffectTests.RhythmBoard(new Vector2(3f, -3f), b =>
         {
             drum = b.Give(ItemBoard.ItemPrefab("Drum", new RhythmJudgmentTrigger { minimumJudgmentRequired = JudgmentSettings.JudgmentEnum.perfect }, 100), 1);
             bell = b.Give(ItemBoard.ItemPrefab("Bell", new RhythmJudgmentTrigger { minimumJudgmentRequired = JudgmentSettings.JudgmentEnum.good }), 2);
-        });
-        board.Fire();
-        RhythmHitTarget target = null;
-        Assert.True(Player.Until(() => (target = Object.FindFirstObjectByType<RhythmHitTarget>()) != null, 300));
+        }, out Cabbage cabbage, out RhythmHitTarget target);
         Assert.Equal(cabbage.transform.position, target.transform.position);
 
         // A click 0.1 s after the note: later than the perfect window (0.09 s), within the great one (0.14 s).

@@ -97,7 +97,7 @@ internal sealed class EmberdriftLevel
         Player.Until(() => Running, 400);
     }
 
-    public string State => hero.GetType().GetField("currentState", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(hero)?.GetType().Name;
+    public string State => FirstScene.Get(hero, "currentState")?.GetType().Name;
 
     public bool Running => machine.currentState is PlatformerStateMachine.RunningState;
 }
@@ -105,11 +105,9 @@ internal sealed class EmberdriftLevel
 /// <summary>
 /// Family 12 minigames through the frame loop: the Emberdrift platformer, the marble race and the category quiz.
 /// </summary>
-public class MinigameTests : IDisposable
+public class MinigameTests
 {
     public MinigameTests() => Player.Reset();
-
-    public void Dispose() => Player.Reset();
 
     static Singleton Managers()
     {
@@ -204,9 +202,7 @@ public class MinigameTests : IDisposable
             box.gameObject.AddComponent<EmberdriftKillable>();
             crate = box.gameObject.AddComponent<EmberdriftSpawnable>();
             crate.respawnOnCheckpoint = true;
-            crate.pooledObjectReference = ScriptableObject.CreateInstance<PooledObjectData>();
-            crate.pooledObjectReference.prefab = box.gameObject;
-            pool.pooledObjectsList.Add(new PooledObject { objectData = crate.pooledObjectReference, amountToPool = 0 });
+            crate.pooledObjectReference = GameScene.Pooled(pool, box.gameObject, 0);
         }, 9f);
         level.Play();
         Player.Seconds(0.25f);
@@ -335,17 +331,9 @@ public class MinigameTests : IDisposable
         m.crown.transform.SetParent(marble.transform, false);
         var singleton = root.AddComponent<MarbleSingleton>();
         var pool = singleton.objectPoolManager = root.AddComponent<ObjectPoolManager>();
-        PooledObjectData Pool(GameObject prefab)
-        {
-            var data = ScriptableObject.CreateInstance<PooledObjectData>();
-            data.prefab = prefab;
-            pool.pooledObjectsList.Add(new PooledObject { objectData = data, amountToPool = 0 });
-            return data;
-        }
-
         var g = singleton.marbleRaceGlobal = root.AddComponent<MarbleRaceGlobal>();
-        g.marblePooledObject = Pool(marble);
-        g.winnerVFX = Pool(Player.Prefab("WinnerBurst"));
+        g.marblePooledObject = GameScene.Pooled(pool, marble, 0);
+        g.winnerVFX = GameScene.Pooled(pool, Player.Prefab("WinnerBurst"), 0);
         g.stopButton = new GameObject("Stop").AddComponent<StopTryButton>();
         g.stopButton.transform.SetParent(root.transform);
         g.winnerSFX = g.countdown3 = g.countdown2 = g.countdown1 = g.countdownGO = new SFXInfo();

@@ -121,9 +121,7 @@ public class MusicTests
         EventReference pop = Event("event:/SFX/NotePop");
         var note = Player.Prefab("Note", typeof(PlaySFXOnSpawn));
         note.GetComponent<PlaySFXOnSpawn>().sfx = new SFXInfo { sfx = pop };
-        var noteData = ScriptableObject.CreateInstance<PooledObjectData>();
-        noteData.prefab = note;
-        s.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = noteData, amountToPool = 1 });
+        var noteData = GameScene.Pooled(s.objectPoolManager, note, 1);
 
         var zone = new GameObject("Dance floor");
         zone.transform.position = new Vector3(5f, 0f, 0f);
@@ -268,9 +266,7 @@ public class MusicTests
         (clock.useTimeOfDay, clock.autoAdvanceTimeOfDay, clock.secondsPerDay, clock.timeOfDayHour) = (true, true, 24f, 19.5f); // an hour a second
         EventReference club = Event("event:/Music/Club"), set = Event("event:/Music/DJSet");
         var npc = Player.Prefab("NPC", typeof(UnityEngine.AI.NavMeshAgent), typeof(OverworldNPC));
-        var npcData = ScriptableObject.CreateInstance<PooledObjectData>();
-        npcData.prefab = npc;
-        s.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = npcData, amountToPool = 3 });
+        var npcData = GameScene.Pooled(s.objectPoolManager, npc, 3);
 
         var dj = MotionTests.Make("DJ booth", typeof(DJSpawner));
         var spawner = dj.GetComponent<DJSpawner>();
@@ -331,17 +327,20 @@ public class MusicTests
     }
 
     /// <summary>
-    /// The item board in rhythm mode: a metronome item starts it as the round aims, its database charts the song from
-    /// the MIDI bytes (after another song's entry); one cabbage at (3, -3) beside the ball's long fall; the song plays.
+    /// The item board in rhythm mode: a metronome item starts it as the round aims, its database charts the song
+    /// (event:/Music/Rhythm, after another song's entry) from the MIDI files, one a difficulty from 0 on; the floor far
+    /// below for the ball's long fall; one cabbage at cabbageAt; the song plays.
     /// </summary>
-    internal static ItemBoard RhythmBoard(byte[] chart, EventReference song, out Cabbage cabbage, System.Action<ItemBoard> setup = null)
+    internal static ItemBoard RhythmBoard(Vector2 cabbageAt, out Cabbage cabbage, System.Action<ItemBoard> setup, params byte[][] charts)
     {
         string dir = System.IO.Directory.CreateTempSubdirectory("rhythm").FullName;
-        System.IO.File.WriteAllBytes(System.IO.Path.Combine(dir, "chart.mid"), chart);
+        for (int i = 0; i < charts.Length; i++)
+            System.IO.File.WriteAllBytes(System.IO.Path.Combine(dir, "chart" + i + ".mid"), charts[i]);
         System.Environment.SetEnvironmentVariable("UNITY_STANDIN_RESOURCES", dir);
+        EventReference song = Event("event:/Music/Rhythm");
         var database = ScriptableObject.CreateInstance<RhythmDatabase>();
         database.entries.Add(new RhythmInfo { fmodEvent = Event("event:/Music/Other") });
-        database.entries.Add(new RhythmInfo { fmodEvent = song, midiFiles = { Resources.Load<TextAsset>("chart") } });
+        database.entries.Add(new RhythmInfo { fmodEvent = song, midiFiles = Enumerable.Range(0, charts.Length).Select(i => Resources.Load<TextAsset>("chart" + i)).ToList() });
         System.Environment.SetEnvironmentVariable("UNITY_STANDIN_RESOURCES", null);
 
         var board = new ItemBoard(b =>
@@ -355,7 +354,7 @@ public class MusicTests
                 j.judgmentNameSingular = new UnityEngine.Localization.LocalizedString(); // as the Inspector leaves an unset name
             b.singleton.musicManager.ChangeMusic(song);
         });
-        cabbage = EffectObjectTests.CabbageAt(board, new Vector2(3f, -3f));
+        cabbage = EffectObjectTests.CabbageAt(board, cabbageAt);
         return board;
     }
 
@@ -367,7 +366,7 @@ public class MusicTests
         byte[] chart = Midi(new byte[] { 0x8F, 0x00 }.Concat(tap).Concat(new byte[] { 0x82, 0x68 }).Concat(tap)
             .Concat(new byte[] { 0x82, 0x68 }).Concat(tap).ToArray());
         EventReference missSound = Event("event:/SFX/Miss");
-        var board = RhythmBoard(chart, Event("event:/Music/Rhythm"), out Cabbage cabbage);
+        var board = RhythmBoard(new Vector2(3f, -3f), out Cabbage cabbage, null, chart);
         board.singleton.rhythmConductor.miss.sfx = new SFXInfo { sfx = missSound };
         var judged = new List<JudgmentSettings.JudgmentEnum>();
         RhythmConductor.JudgmentDelegate onJudged = (j, pos, c) => judged.Add(j);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using FMOD.Studio;
 using MoreMountains.Feedbacks;
 using UnityEngine;
@@ -59,18 +58,10 @@ public class OverworldTests : OwnSaveTests
         Player.Frame();
     }
 
-    /// <summary>The player points at a world point.</summary>
-    void PointAt(Vector2 world)
+    /// <summary>The player clicks at a world point, and a frame passes.</summary>
+    static void ClickAt(Vector2 world)
     {
-        Vector3 viewport = camera.WorldToViewportPoint(world);
-        Input.SetMousePosition(new Vector2(viewport.x * camera.pixelWidth, viewport.y * camera.pixelHeight));
-    }
-
-    /// <summary>The player clicks at a world point.</summary>
-    void ClickAt(Vector2 world)
-    {
-        PointAt(world);
-        Input.Click();
+        RunPlayer.ClickAt(world);
         Player.Frame();
     }
 
@@ -325,9 +316,6 @@ public class OverworldTests : OwnSaveTests
         Assert.Empty(Player.Exceptions);
     }
 
-    static EventInstance Instance(object owner, string field)
-        => (EventInstance)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-
     [Fact]
     public void TheFountainsSoundAndTheMusicsMuffleFadeWithTheHerosDistance()
     {
@@ -350,8 +338,8 @@ public class OverworldTests : OwnSaveTests
             muffle.endPoint = Place<Transform>("Sea", new Vector2(10f, 0f), town);
             muffle.smoothSpeed = 0f;
         });
-        var splash = Instance(fountain, "_eventInstance");
-        var music = Instance(s.musicManager, "musicInstance");
+        var splash = (EventInstance)FirstScene.Get(fountain, "_eventInstance");
+        var music = (EventInstance)FirstScene.Get(s.musicManager, "musicInstance");
         Player.Seconds(1f);
         splash.getVolume(out float volume);
         Assert.Equal(0.5f, volume); // full inside the radius
@@ -437,9 +425,7 @@ public class OverworldTests : OwnSaveTests
         var step = ScriptableObject.CreateInstance<SavedIntVariable>();
         step.dataName = "bridge";
         step.SetValue(1);
-        var dust = ScriptableObject.CreateInstance<PooledObjectData>();
-        dust.prefab = Player.Prefab("Dust");
-        s.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = dust });
+        var dust = GameScene.Pooled(s.objectPoolManager, Player.Prefab("Dust"), 5);
         var stages = new GameObject[3];
         Town(town =>
         {
@@ -557,10 +543,10 @@ public class OverworldTests : OwnSaveTests
         guardSprite.spriteDir = CharacterTopDownSprite.SpriteDir.faceWorldPosition;
         guard.SetActive(true);
 
-        PointAt(new Vector2(-3f, 1f));
+        RunPlayer.PointAt(new Vector2(-3f, 1f));
         Player.Frames(2);
         Assert.Same(skin.leftSprite, mirror.GetComponent<SpriteRenderer>().sprite);
-        PointAt(new Vector2(1f, 3f));
+        RunPlayer.PointAt(new Vector2(1f, 3f));
         Player.Frames(2);
         Assert.Same(skin.upSprite, mirror.GetComponent<SpriteRenderer>().sprite);
 

@@ -87,9 +87,7 @@ public class TwitchTests : IDisposable
                      ("chatText", text.GetComponent<TMP_Text>()), ("bubbleAndTextParent", bubble), ("bubble", bubble),
                      ("leftBubbleTransform", bubble.transform), ("rightBubbleTransform", bubble.transform) })
             MotionTests.Set(avatar, field, value);
-        var data = ScriptableObject.CreateInstance<PooledObjectData>();
-        data.prefab = prefab;
-        s.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = data });
+        var data = GameScene.Pooled(s.objectPoolManager, prefab, 5);
         var feature = s.gameModeAvatarsFeature;
         feature.avatarPooledObject = data;
         feature.spawnOnChatMessage = true;
@@ -391,9 +389,7 @@ public class TwitchTests : IDisposable
             var text = new GameObject("Text", typeof(RectTransform), typeof(TextMeshProUGUI));
             text.transform.SetParent(prefab.transform, false);
             MotionTests.Set(prefab.GetComponent<SpeechBubble>(), "speechText", text.GetComponent<TMP_Text>());
-            var data = prefab.GetComponent<SpeechBubble>().thisPooledObject = ScriptableObject.CreateInstance<PooledObjectData>();
-            data.prefab = prefab;
-            b.singleton.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = data });
+            var data = prefab.GetComponent<SpeechBubble>().thisPooledObject = GameScene.Pooled(b.singleton.objectPoolManager, prefab, 5);
             b.singleton.speechBubbleManager.speechBubblePooledObject = data;
 
             var talker = new GameObject("Talker");
