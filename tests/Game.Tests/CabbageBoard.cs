@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using MoreMountains.Feedbacks;
 using TMPro;
 using UnityEngine;
@@ -21,13 +20,19 @@ internal sealed class CabbageBoard
     public readonly PooledObjectData ballData;
     public readonly PooledObjectData popVfxData;
 
-    readonly List<PooledObject> pools = new List<PooledObject>();
-
     /// <param name="setupCabbage">Adds behaviors or sets fields on the cabbage prefab.</param>
     /// <param name="setupBoard">Adds pool entries (Pooled) or scene objects before the game scene starts.</param>
     public CabbageBoard(Action<GameObject> setupCabbage = null, Action<CabbageBoard> setupBoard = null)
     {
         singleton = FirstScene.Build();
+
+        var game = new GameObject("Game");
+        game.SetActive(false);
+        var gameSingleton = game.AddComponent<GameSingleton>();
+        gsm = gameSingleton.gameStateMachine = game.AddComponent<GameStateMachine>();
+        var poolObject = new GameObject("Pool");
+        poolObject.transform.SetParent(game.transform);
+        pool = gameSingleton.objectPoolManager = poolObject.AddComponent<ObjectPoolManager>();
 
         popVfxData = Pooled(Player.Prefab("PopVFX"));
 
@@ -51,14 +56,7 @@ internal sealed class CabbageBoard
         ballPrefab.GetComponent<CircleCollider2D>().radius = 0.25f;
         ballData = Pooled(ballPrefab);
 
-        var game = new GameObject("Game");
-        game.SetActive(false);
-        var gameSingleton = game.AddComponent<GameSingleton>();
-        gsm = gameSingleton.gameStateMachine = game.AddComponent<GameStateMachine>();
         gsm.cabbagePrefab = cabbageData;
-        var poolObject = new GameObject("Pool");
-        poolObject.transform.SetParent(game.transform);
-        pool = gameSingleton.objectPoolManager = poolObject.AddComponent<ObjectPoolManager>();
         var launcherObject = new GameObject("Launcher");
         launcherObject.transform.SetParent(game.transform);
         launcherObject.transform.position = new Vector3(0f, 4f, 0f);
@@ -66,7 +64,6 @@ internal sealed class CabbageBoard
         launcher.ballPrefab = ballData;
 
         setupBoard?.Invoke(this);
-        pool.pooledObjectsList.AddRange(pools);
         game.SetActive(true);
         Player.Until(() => gsm.currentState is GameStateMachine.AimState);
     }
@@ -74,13 +71,7 @@ internal sealed class CabbageBoard
     /// <summary>
     /// A pool entry on the board's pool manager for the prefab (call from setupBoard).
     /// </summary>
-    public PooledObjectData Pooled(GameObject prefab, int amount = 2)
-    {
-        var data = ScriptableObject.CreateInstance<PooledObjectData>();
-        data.prefab = prefab;
-        pools.Add(new PooledObject { objectData = data, amountToPool = amount });
-        return data;
-    }
+    public PooledObjectData Pooled(GameObject prefab, int amount = 2) => GameScene.Pooled(pool, prefab, amount);
 
     /// <summary>
     /// A cabbage from the pool at pos, made an active cabbage as the board's slot filling does.

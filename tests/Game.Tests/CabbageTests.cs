@@ -330,10 +330,7 @@ public class CabbageTests
         Assert.Empty(Player.Exceptions);
     }
 
-    /// <summary>
-    /// A biome with a background prefab of one sprite (tests first let the managers start: the overworld
-    /// manager sets its own biome on its first frame).
-    /// </summary>
+    /// <summary>A biome with a background prefab of one sprite.</summary>
     static Biome MakeBiome(string name, int backgroundOrder)
     {
         var biome = ScriptableObject.CreateInstance<Biome>();
@@ -343,12 +340,24 @@ public class CabbageTests
         return biome;
     }
 
-    [Fact]
-    public void BiomeChangeCrossfadesFromTheOldBackgroundToTheNewOne()
+    /// <summary>
+    /// The first scene with its managers started (the overworld manager sets its own biome on its first frame, so
+    /// the tests' biome changes come after it), and a meadow and a cave biome with backgrounds at the sorting order.
+    /// </summary>
+    static (Singleton singleton, Biome meadow, Biome cave) BiomeScene(int backgroundOrder)
     {
         var singleton = FirstScene.Build();
         Player.Frame();
-        Biome meadow = MakeBiome("Meadow", 5), cave = MakeBiome("Cave", 5);
+        return (singleton, MakeBiome("Meadow", backgroundOrder), MakeBiome("Cave", backgroundOrder));
+    }
+
+    /// <summary>A blank 1x1 sprite.</summary>
+    static Sprite Blank() => Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero);
+
+    [Fact]
+    public void BiomeChangeCrossfadesFromTheOldBackgroundToTheNewOne()
+    {
+        var (singleton, meadow, cave) = BiomeScene(5);
         singleton.runManager.ChangeBiome(meadow, true);
         var manager = new GameObject("Biomes").AddComponent<BiomeManager>();
         var oldBackground = manager.CurrentInstance;
@@ -371,9 +380,7 @@ public class CabbageTests
     [Fact]
     public void BiomeObjectIsReplacedByTheOneOfTheNewBiome()
     {
-        var singleton = FirstScene.Build();
-        Player.Frame();
-        Biome meadow = MakeBiome("Meadow", 0), cave = MakeBiome("Cave", 0);
+        var (singleton, meadow, cave) = BiomeScene(0);
         singleton.runManager.ChangeBiome(meadow, true);
         var spawner = new GameObject("Props").AddComponent<SpawnExclusiveObjectBasedOnBiome>();
         spawner.gameObject.SetActive(false);
@@ -393,10 +400,8 @@ public class CabbageTests
     [Fact]
     public void SpriteIsChosenForTheCurrentBiomeWhenShown()
     {
-        var singleton = FirstScene.Build();
-        Player.Frame();
-        Biome meadow = MakeBiome("Meadow", 0), cave = MakeBiome("Cave", 0);
-        Sprite grass = Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero), rock = Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero);
+        var (singleton, meadow, cave) = BiomeScene(0);
+        Sprite grass = Blank(), rock = Blank();
         singleton.runManager.ChangeBiome(cave, true);
         var go = new GameObject("Ground", typeof(SpriteRenderer));
         go.SetActive(false);
@@ -415,10 +420,8 @@ public class CabbageTests
     [Fact]
     public void ImageFollowsTheBiomeAndFallsBackForAnUnlistedOne()
     {
-        var singleton = FirstScene.Build();
-        Player.Frame();
-        Biome meadow = MakeBiome("Meadow", 0), cave = MakeBiome("Cave", 0);
-        Sprite grass = Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero), plain = Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero);
+        var (singleton, meadow, cave) = BiomeScene(0);
+        Sprite grass = Blank(), plain = Blank();
         singleton.runManager.ChangeBiome(meadow, true);
         var go = new GameObject("Backdrop", typeof(UnityEngine.UI.Image));
         go.SetActive(false);

@@ -59,20 +59,13 @@ public class CreatureTests
 
     static DifficultyFloat PerDifficulty(float easy, float hard) => new DifficultyFloat { entries = new[] { new DifficultyFloat.Entry { value = easy }, new DifficultyFloat.Entry { value = hard } } };
 
-    static Difficulty Hard()
-    {
-        var hard = ScriptableObject.CreateInstance<Difficulty>();
-        hard.difficultyLevel = 2;
-        return hard;
-    }
-
     [Fact]
     public void BlackMantisAttackerFiresAtTheCentreFromItsRingAtItsDifficultysSpeedThenMovesOnUnlessPaused()
     {
         PooledObjectData needle = null;
         var board = new CabbageBoard(setupBoard: b =>
         {
-            b.singleton.playerStats.currentDifficulty = Hard();
+            b.singleton.playerStats.currentDifficulty = RunTests.Difficulty(2); // level 2 reads the hard value of PerDifficulty
             needle = b.Pooled(Player.Prefab("Needle", typeof(Rigidbody2D)));
             needle.prefab.GetComponent<Rigidbody2D>().gravityScale = 0f;
         });
@@ -116,7 +109,7 @@ public class CreatureTests
     [Fact]
     public void BlackMantisDodgerGlidesBetweenPointsOnItsRingFadingByItsCurve()
     {
-        FirstScene.Build().playerStats.currentDifficulty = Hard();
+        FirstScene.Build().playerStats.currentDifficulty = RunTests.Difficulty(2); // level 2 reads the hard value of PerDifficulty
         var go = new GameObject("Dodger");
         go.SetActive(false);
         go.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;

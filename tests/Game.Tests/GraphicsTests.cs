@@ -466,9 +466,7 @@ public class GraphicsTests
         var singleton = FirstScene.Build();
         var song = MusicTests.Event("event:/Music/Title");
         singleton.musicManager.songs.Add(new MusicManager.SongInfo { music = song, bpm = 150f, markers = { new MusicManager.TimelineMarker { name = "IntroHit", seconds = 1f } } });
-        var splode = ScriptableObject.CreateInstance<PooledObjectData>();
-        splode.prefab = Player.Prefab("Splode", typeof(SpriteRenderer));
-        singleton.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = splode, amountToPool = 0 });
+        var splode = GameScene.Pooled(singleton.objectPoolManager, Player.Prefab("Splode", typeof(SpriteRenderer)), 0);
         var fadeIn = new GameObject("menu", typeof(RectTransform)).AddComponent<CanvasGroup>();
         var button = new GameObject("play", typeof(RectTransform)).AddComponent<UnityEngine.UI.Button>();
         button.transform.SetParent(fadeIn.transform);

@@ -230,7 +230,7 @@ public class MetaTests : OwnSaveTests
         bar.SetActive(false);
         bar.AddComponent<Slider>();
         var welvezo = bar.AddComponent<WelvezoSlider>();
-        MotionTests.Set(welvezo, "tickLine", fade);
+        FirstScene.Set(welvezo, "tickLine", fade);
         bar.SetActive(true);
 
         welvezo.UpdateValue(0.5f); // a rise of 0.5 of 0..1 maps to 5.5 of 1..10
@@ -249,10 +249,7 @@ public class MetaTests : OwnSaveTests
     public void WalkingOntoARunStartOpensThePanelAndADifficultyButtonStartsTheRunWhoseLossLeadsBackToTheTrigger()
     {
         var s = Scene();
-        var panelObject = new GameObject("RunStartPanel");
-        panelObject.SetActive(false);
-        var panel = panelObject.AddComponent<RunStartPanel>();
-        panel.panelName = "RunStart";
+        var panel = Panel<RunStartPanel>(s.menuManager, "RunStart");
         panel.runTitleText = new GameObject("Title").AddComponent<TextMeshProUGUI>();
         panel.difficultyButtonParent = ScreenTests.ScreenCanvas();
         panel.chaosCabbageParent = new GameObject("ChaosCabbages").transform;
@@ -261,14 +258,12 @@ public class MetaTests : OwnSaveTests
         label.AddComponent<TextMeshProUGUI>();
         label.transform.SetParent(buttonPrefab.transform);
         panel.difficultyButtonPrefab = buttonPrefab.GetComponent<Button>();
-        s.menuManager.allPanels.Add(panel);
         var run = ScriptableObject.CreateInstance<RunData>();
         run.allowChaosCabbages = false;
         run.difficulties = new List<Difficulty>();
         foreach (int level in new[] { 1, 3 })
         {
-            var difficulty = ScriptableObject.CreateInstance<Difficulty>();
-            difficulty.difficultyLevel = level;
+            var difficulty = RunTests.Difficulty(level);
             difficulty.hoverDescriptions.Add(new UnityEngine.Localization.LocalizedString());
             run.difficulties.Add(difficulty);
         }
@@ -286,11 +281,11 @@ public class MetaTests : OwnSaveTests
         hero.transform.position = new Vector3(5f, 0f, 0f);
         hero.SetActive(true);
         Player.Frames(2);
-        Assert.False(panelObject.activeSelf);
+        Assert.False(panel.gameObject.activeSelf);
 
         hero.transform.position = Vector3.zero;
         Player.Frames(2);
-        Assert.True(panelObject.activeSelf);
+        Assert.True(panel.gameObject.activeSelf);
         Assert.Equal(2, panel.difficultyButtonParent.childCount);
         Assert.False(panel.chaosCabbageParent.gameObject.activeSelf);
 
@@ -298,7 +293,7 @@ public class MetaTests : OwnSaveTests
         Assert.Same(run.difficulties[1], s.playerStats.currentDifficulty);
         Assert.True(s.runManager.IsInRun());
         Assert.Same(run, s.runManager.currentRunData);
-        Assert.False(panelObject.activeSelf);
+        Assert.False(panel.gameObject.activeSelf);
 
         s.runManager.FinishRun(false); // the try is over
         Assert.True(Player.Until(() => s.overworldManager.currentScene != null, 120));

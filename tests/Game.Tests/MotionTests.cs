@@ -224,10 +224,10 @@ public class MotionTests
         var go = Make("shard", typeof(Rigidbody2D), typeof(RandomAngularVelocityOnSpawn), typeof(RandomVelocityOnSpawn));
         go.GetComponent<RandomAngularVelocityOnSpawn>().angularVelRange = new Vector2(50f, 50f);
         var rv = go.GetComponent<RandomVelocityOnSpawn>();
-        Set(rv, "speedRange", new Vector2(3f, 3f));
-        Set(rv, "useCone", true);
-        Set(rv, "coneMinDeg", 90f);
-        Set(rv, "coneMaxDeg", 90f);
+        FirstScene.Set(rv, "speedRange", new Vector2(3f, 3f));
+        FirstScene.Set(rv, "useCone", true);
+        FirstScene.Set(rv, "coneMinDeg", 90f);
+        FirstScene.Set(rv, "coneMaxDeg", 90f);
         var rb = Body(go, Vector2.zero);
         go.SetActive(true);
 
@@ -540,9 +540,7 @@ public class MotionTests
     [Fact]
     public void SoftBodyNodesRelayTheirContactsAsOneBodyContact()
     {
-        var floor = new GameObject("floor").AddComponent<BoxCollider2D>();
-        floor.transform.position = new Vector3(0f, -1f, 0f);
-        floor.size = new Vector2(4f, 1f);
+        Box("floor", new Vector2(0f, -1f), new Vector2(4f, 1f));
         var sb = Jelly();
         var tracker = new GameObject("label").AddComponent<TrackSoftBodyCOM>();
         tracker.softBody = sb;
@@ -682,9 +680,7 @@ public class MotionTests
     public void LineGroupSpawnerLaysOutPooledCopiesAlongItsLine()
     {
         var singleton = FirstScene.Build();
-        var peg = ScriptableObject.CreateInstance<PooledObjectData>();
-        peg.prefab = Player.Prefab("Peg", typeof(CircleCollider2D));
-        singleton.objectPoolManager.pooledObjectsList.Add(new PooledObject { objectData = peg, amountToPool = 0 });
+        var peg = GameScene.Pooled(singleton.objectPoolManager, Player.Prefab("Peg", typeof(CircleCollider2D)), 0);
         var holder = new GameObject("pegs").transform;
         var go = Make("rows", typeof(LineGroupSpawner));
         var spawner = go.GetComponent<LineGroupSpawner>();

@@ -41,11 +41,10 @@ public class ScreenTests : OwnSaveTests
         return go;
     }
 
-    /// <summary>The player moves the pointer over the world point and lets a few frames pass.</summary>
-    static void PointAt(Camera cam, Vector2 world)
+    /// <summary>The player moves the pointer over the world point (as the main camera shows it) and lets a few frames pass.</summary>
+    static void PointAt(Vector2 world)
     {
-        Vector3 viewport = cam.WorldToViewportPoint(world);
-        Input.SetMousePosition(new Vector2(viewport.x * cam.pixelWidth, viewport.y * cam.pixelHeight));
+        RunPlayer.PointAt(world);
         Player.Frames(2);
     }
 
@@ -88,13 +87,13 @@ public class ScreenTests : OwnSaveTests
         int clicks = 0;
         play.GetComponent<CustomButton>().eventOnClick.AddListener(() => clicks++);
 
-        PointAt(cam, new Vector2(2.3f, 0.8f));
+        PointAt(new Vector2(2.3f, 0.8f));
         Player.Seconds(0.5f);
         Assert.Equal(1.15f, play.transform.localScale.x, 2);
         Click();
         Assert.Equal(1, clicks);
 
-        PointAt(cam, new Vector2(-3f, -3f));
+        PointAt(new Vector2(-3f, -3f));
         Player.Seconds(0.5f);
         Assert.Equal(1f, play.transform.localScale.x, 2);
         Click();
@@ -107,21 +106,17 @@ public class ScreenTests : OwnSaveTests
         var (s, cam) = Scene();
         int behindClicks = 0;
         Button("Behind", Vector2.zero, typeof(CustomButton)).GetComponent<CustomButton>().eventOnClick.AddListener(() => behindClicks++);
-        var panelObject = new GameObject("Settings");
-        panelObject.SetActive(false);
-        var panel = panelObject.AddComponent<MenuPanel>();
-        panel.panelName = "Settings";
-        s.menuManager.allPanels.Add(panel);
+        var panel = MetaTests.Panel<MenuPanel>(s.menuManager, "Settings");
         var close = Button("Close", Vector2.zero, typeof(Button), typeof(ClosePanelButton));
-        close.transform.SetParent(panelObject.transform);
+        close.transform.SetParent(panel.transform);
 
         s.menuManager.ShowPanel("Settings");
-        PointAt(cam, Vector2.zero);
+        PointAt(Vector2.zero);
         Click();
-        Assert.False(panelObject.activeSelf);
+        Assert.False(panel.gameObject.activeSelf);
         Assert.Equal(0, behindClicks);
 
-        PointAt(cam, new Vector2(0.2f, 0f));
+        PointAt(new Vector2(0.2f, 0f));
         Click();
         Assert.Equal(1, behindClicks);
     }
@@ -133,7 +128,7 @@ public class ScreenTests : OwnSaveTests
         OwnSave(s);
         (s.timeOfDayManager.dayNumber, s.timeOfDayManager.timeOfDayHour) = (12, 17.5f);
         Button("Quit", new Vector2(-2f, 2f), typeof(QuitGameButton));
-        PointAt(cam, new Vector2(-2f, 2f));
+        PointAt(new Vector2(-2f, 2f));
         Assert.False(Services.QuitRequested);
         Click();
         Assert.True(Services.QuitRequested);
@@ -154,7 +149,7 @@ public class ScreenTests : OwnSaveTests
         {
             s.runManager.EnterMapPoint(shop);
             Button("Leave", new Vector2(3f, -2f), typeof(OnClickLeaveShop));
-            PointAt(cam, new Vector2(3f, -2f));
+            PointAt(new Vector2(3f, -2f));
             Click();
             Assert.Same(shop, exited);
             Assert.Null(s.runManager.currentMapPoint);
@@ -186,8 +181,8 @@ public class ScreenTests : OwnSaveTests
         bar.AddComponent<Slider>();
         var label = bar.AddComponent<WelvezoSlider>();
         var text = new GameObject("Label").AddComponent<TextMeshProUGUI>();
-        MotionTests.Set(label, "valueTMP", text);
-        MotionTests.Set(label, "labelMode", WelvezoSlider.LabelMode.Time);
+        FirstScene.Set(label, "valueTMP", text);
+        FirstScene.Set(label, "labelMode", WelvezoSlider.LabelMode.Time);
         bar.SetActive(true);
         label.SetNormalizedDisplayRange(0, 3600);
         label.UpdateValue(0.75f);
@@ -286,7 +281,7 @@ public class ScreenTests : OwnSaveTests
         UnityEngine.Random.InitState(5);
         var shaker = cam.gameObject.AddComponent<CameraShakeSimpleScript>();
         Button("Rumble", new Vector2(1f, 1f), typeof(CustomButton)).GetComponent<CustomButton>().eventOnClick.AddListener(shaker.ShakeCamera);
-        PointAt(cam, new Vector2(1f, 1f));
+        PointAt(new Vector2(1f, 1f));
         Click();
         float furthest = 0f;
         Player.Until(() =>
@@ -314,7 +309,7 @@ public class ScreenTests : OwnSaveTests
         var go = new GameObject("PostProcess");
         go.SetActive(false);
         var manager = go.AddComponent<PostProcessManager>();
-        MotionTests.Set(manager, "rendererData", data);
+        FirstScene.Set(manager, "rendererData", data);
         go.SetActive(true);
         Assert.False(crt.isActive);
 

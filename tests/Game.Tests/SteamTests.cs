@@ -17,7 +17,7 @@ public class SteamTests : OwnSaveTests
     /// <summary>The first scene with a camera, on a fresh save of this test's own.</summary>
     Singleton Scene()
     {
-        new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>().transform.position = new Vector3(0f, 0f, -10f);
+        GameScene.MainCamera();
         var s = FirstScene.Build();
         OwnSave(s);
         return s;
@@ -32,8 +32,7 @@ public class SteamTests : OwnSaveTests
 
     static void Win(Singleton s, RunData run, int difficultyLevel)
     {
-        s.playerStats.currentDifficulty = ScriptableObject.CreateInstance<Difficulty>();
-        s.playerStats.currentDifficulty.difficultyLevel = difficultyLevel;
+        s.playerStats.currentDifficulty = RunTests.Difficulty(difficultyLevel);
         s.runManager.StartNewRun(run, null);
         s.runManager.FinishRun(true);
         Player.Frame();
@@ -129,8 +128,7 @@ public class SteamTests : OwnSaveTests
     /// <summary>The player clicks at a world point (the camera is at the origin).</summary>
     static void Click(Vector2 world)
     {
-        Vector3 viewport = Camera.main.WorldToViewportPoint(world);
-        Input.SetMousePosition(new Vector2(viewport.x * Camera.main.pixelWidth, viewport.y * Camera.main.pixelHeight));
+        RunPlayer.PointAt(world);
         Player.Frame();
         Input.Click();
         Player.Frames(2);

@@ -235,9 +235,9 @@ public class TextTests : IDisposable
         var tmp = go.AddComponent<TextMeshProUGUI>();
         var typewriter = go.AddComponent<TypewriterByCharacter>();
         var cycler = go.AddComponent<TrailerLanguageCycler>();
-        MotionTests.Set(cycler, "textAnimator", typewriter);
-        MotionTests.Set(cycler, "description", new SmartDescription { templateLoc = new LocalizedString("UI", "tagline") });
-        MotionTests.Set(cycler, "languageCodes", new List<string> { "ja", "xx", "en" });
+        FirstScene.Set(cycler, "textAnimator", typewriter);
+        FirstScene.Set(cycler, "description", new SmartDescription { templateLoc = new LocalizedString("UI", "tagline") });
+        FirstScene.Set(cycler, "languageCodes", new List<string> { "ja", "xx", "en" });
         go.SetActive(true);
 
         var shown = new List<string>();
