@@ -31,17 +31,8 @@ public static class Program
         var run = ScriptableObject.CreateInstance<RunData>();
         run.runDataName = "host";
         run.mapBlueprint = ScriptableObject.CreateInstance<MapBlueprint>();
-        foreach (string[] layer in new[] { new[] { "Meadow", "Bog" }, new[] { "Fair" } })
-        {
-            var points = new MapBlueprint.MapLayer();
-            foreach (string name in layer)
-            {
-                var point = ScriptableObject.CreateInstance<MapPoint>();
-                point.name = name;
-                points.possiblePointInfos.Add(new MapBlueprint.PointInfo { mapPoint = point });
-            }
-            run.mapBlueprint.mapLayers.Add(points);
-        }
+        run.mapBlueprint.mapLayers.Add(MapScene.Layer(MapScene.Point("Meadow"), MapScene.Point("Bog")));
+        run.mapBlueprint.mapLayers.Add(MapScene.Layer(MapScene.Point("Fair")));
         RunManager.MapPointEnteredEvent += p => Console.WriteLine($"[{Time.time,6:0.00}s] map point {p.name} entered (layer {singleton.playerStats.currentMapLayer}), lives {singleton.playerStats.lives}");
         RunManager.RunFinishedEvent += r => Console.WriteLine($"[{Time.time,6:0.00}s] run {(r.success ? "won" : "lost")}: total {r.totalBonkValue}, best round {r.highestRoundScore}");
 

@@ -92,4 +92,17 @@ internal sealed class CabbageBoard
         Input.Click(0);
         Player.Until(() => GameStateMachine.IsInBounceState(), 10);
     }
+
+    /// <summary>Cabbage prefab setup for LastBallMeetsTheGoal: cabbages start at bonk multiplier 4.</summary>
+    public static void Fourfold(GameObject cabbage) => cabbage.GetComponent<Cabbage>().startingBonkMultiplier = 4;
+
+    /// <summary>On a board whose cabbages are Fourfold: a round goal of 2 with one ball left, fired at a cabbage at the
+    /// origin, so the last ball meets the goal.</summary>
+    public void LastBallMeetsTheGoal()
+    {
+        gsm.roundGoal = 2;
+        gsm.ballsRemaining = 1;
+        SpawnCabbage(new Vector2(0f, 0f));
+        Fire(new Vector2(0.3f, 0f));
+    }
 }

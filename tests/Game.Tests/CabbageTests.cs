@@ -351,9 +351,6 @@ public class CabbageTests
         return (singleton, MakeBiome("Meadow", backgroundOrder), MakeBiome("Cave", backgroundOrder));
     }
 
-    /// <summary>A blank 1x1 sprite.</summary>
-    static Sprite Blank() => Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero);
-
     [Fact]
     public void BiomeChangeCrossfadesFromTheOldBackgroundToTheNewOne()
     {
@@ -401,7 +398,7 @@ public class CabbageTests
     public void SpriteIsChosenForTheCurrentBiomeWhenShown()
     {
         var (singleton, meadow, cave) = BiomeScene(0);
-        Sprite grass = Blank(), rock = Blank();
+        Sprite grass = OverworldTests.Blank(), rock = OverworldTests.Blank();
         singleton.runManager.ChangeBiome(cave, true);
         var go = new GameObject("Ground", typeof(SpriteRenderer));
         go.SetActive(false);
@@ -421,7 +418,7 @@ public class CabbageTests
     public void ImageFollowsTheBiomeAndFallsBackForAnUnlistedOne()
     {
         var (singleton, meadow, cave) = BiomeScene(0);
-        Sprite grass = Blank(), plain = Blank();
+        Sprite grass = OverworldTests.Blank(), plain = OverworldTests.Blank();
         singleton.runManager.ChangeBiome(meadow, true);
         var go = new GameObject("Backdrop", typeof(UnityEngine.UI.Image));
         go.SetActive(false);

@@ -108,16 +108,13 @@ public class CoreRoundTests
     [Fact]
     public void MetGoalIsReportedAsTheMultipleOfTheGoalReached()
     {
-        var board = new CabbageBoard(c => c.GetComponent<Cabbage>().startingBonkMultiplier = 4);
-        board.gsm.roundGoal = 2;
-        board.gsm.ballsRemaining = 1;
-        board.SpawnCabbage(new Vector2(0f, 0f));
+        var board = new CabbageBoard(CabbageBoard.Fourfold);
         double overMult = 0;
         GameStateMachine.DoubleDelegate over = m => overMult = m;
         GameStateMachine.RoundGoalOverHitEvent += over;
         try
         {
-            board.Fire(new Vector2(0.3f, 0f));
+            board.LastBallMeetsTheGoal();
             Assert.True(Player.Until(() => overMult > 0, 1200));
             Assert.Equal(2d, overMult);
             Assert.Equal(3, board.singleton.playerStats.lives);

@@ -513,8 +513,8 @@ public class DialogueTaskTests : OwnSaveTests
             game.SetActive(true);
         };
         var task = new EmberdriftDialogueTask();
-        MotionTests.Set(task, "sceneName", "Town");
-        MotionTests.Set(task, "spawnId", "Square");
+        FirstScene.Set(task, "sceneName", "Town");
+        FirstScene.Set(task, "spawnId", "Square");
 
         s.dialogueManager.PlayDialogue(Of(task, new AddCoinsDialogueTask { coinAmount = 2 }), true);
         Assert.True(Player.Until(() => panel != null && panel.gameObject.activeInHierarchy, 60));
@@ -607,7 +607,7 @@ public class DialogueTaskTests : OwnSaveTests
         skin.offsetForGameView = new Vector2(0.2f, -0.1f);
         SpriteRenderer art = null;
         BounceToBeat bounce = null;
-        var board = new CabbageBoard(DialogueTests.Fourfold, b =>
+        var board = new CabbageBoard(CabbageBoard.Fourfold, b =>
         {
             b.singleton.skinManager.currentSkin = skin;
             var farmer = new GameObject("Farmer");
@@ -628,7 +628,7 @@ public class DialogueTaskTests : OwnSaveTests
         Player.Seconds(0.2f);
         Assert.Same(skin.idleSprites[1], art.sprite);
 
-        DialogueTests.LastBallMeetsTheGoal(board);
+        board.LastBallMeetsTheGoal();
         Assert.True(Player.Until(() => art.sprite == skin.happySprites[0], 1200));
         Assert.True(bounce.enabled);
         Assert.Equal(0.15f, bounce.amplitude);

@@ -14,19 +14,6 @@ public class DialogueTests
 {
     public DialogueTests() => Player.Reset();
 
-    /// <summary>Cabbage prefab setup for LastBallMeetsTheGoal: cabbages start at bonk multiplier 4.</summary>
-    internal static void Fourfold(GameObject cabbage) => cabbage.GetComponent<Cabbage>().startingBonkMultiplier = 4;
-
-    /// <summary>On a board whose cabbages are Fourfold: a round goal of 2 with one ball left, fired at a cabbage at the
-    /// origin, so the last ball meets the goal.</summary>
-    internal static void LastBallMeetsTheGoal(CabbageBoard board)
-    {
-        board.gsm.roundGoal = 2;
-        board.gsm.ballsRemaining = 1;
-        board.SpawnCabbage(new Vector2(0f, 0f));
-        board.Fire(new Vector2(0.3f, 0f));
-    }
-
     internal static DialogueBox MakeBox()
     {
         var go = new GameObject("DialogueBox");
@@ -158,13 +145,13 @@ public class DialogueTests
         BossFightManager.bossPhaseStartedEvent += onPhase;
         try
         {
-            var board = new CabbageBoard(Fourfold, b => b.singleton.runManager.EnterMapPoint(point));
+            var board = new CabbageBoard(CabbageBoard.Fourfold, b => b.singleton.runManager.EnterMapPoint(point));
             var fight = board.singleton.bossFightManager;
             Assert.Same(boss, started);
             Assert.True(fight.isBossFight);
             Assert.Equal(new[] { 0 }, phases);
 
-            LastBallMeetsTheGoal(board);
+            board.LastBallMeetsTheGoal();
             Assert.True(Player.Until(() => beaten != null, 1200));
             Assert.Same(boss, beaten);
             Assert.False(fight.isBossFight);

@@ -483,7 +483,7 @@ public class MinigameTests
     public void WikidataPresetsBuildTheirQueryTextWithTheRowLimitAndTheirPopularityAndWikipediaGates()
     {
         var elements = ScriptableObject.CreateInstance<ChemicalElementsPreset>();
-        MotionTests.Set(elements, "minSitelinks", 25);
+        FirstScene.Set(elements, "minSitelinks", 25);
         string q = elements.GetSparql(118);
         Assert.Contains("wdt:P31 wd:Q11344", q);
         Assert.Contains("?item wikibase:sitelinks ?s .\n  FILTER(?s >= 25)", q.Replace("\r", ""));
@@ -497,12 +497,12 @@ public class MinigameTests
         Assert.EndsWith("LIMIT 40", q);
 
         var custom = ScriptableObject.CreateInstance<EmptyPreset>();
-        MotionTests.Set(custom, "domain", " ");
+        FirstScene.Set(custom, "domain", " ");
         Assert.Equal("custom-category", custom.GetDefaultDomain());
         q = custom.GetSparql(7);
         Assert.Contains("LIMIT 7", q);
         Assert.DoesNotContain("{SITELINKS_GATE}", q);
-        MotionTests.Set(custom, "fullSparql", "SELECT ?item ?itemLabel WHERE {\u00A0?item wdt:P31 wd:Q5 . {WIKIPEDIA_GATE} }");
+        FirstScene.Set(custom, "fullSparql", "SELECT ?item ?itemLabel WHERE {\u00A0?item wdt:P31 wd:Q5 . {WIKIPEDIA_GATE} }");
         q = custom.GetSparql(12);
         Assert.Contains("SELECT ?item ?itemLabel WHERE { ?item wdt:P31 wd:Q5 .", q);
         Assert.Contains("schema:isPartOf <https://en.wikipedia.org/>", q);

@@ -17,9 +17,6 @@ public class MotionTests
         return go;
     }
 
-    /// <summary>Sets a [SerializeField] private field, as the Inspector does.</summary>
-    internal static void Set(object target, string field, object value) => FirstScene.Set(target, field, value);
-
     static Rigidbody2D Body(GameObject go, Vector2 velocity, float gravityScale = 0f)
     {
         var rb = go.GetComponent<Rigidbody2D>() ?? go.AddComponent<Rigidbody2D>();

@@ -155,13 +155,13 @@ public class MusicTests
     {
         Singleton s = FirstScene.Build();
         var skin = ScriptableObject.CreateInstance<Skin>();
-        Sprite[] sprites = Enumerable.Range(0, 4).Select(_ => Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero)).ToArray();
+        Sprite[] sprites = OverworldTests.Frames(4);
         (skin.downSprite, skin.leftSprite, skin.upSprite, skin.rightSprite) = (sprites[0], sprites[1], sprites[2], sprites[3]);
         s.skinManager.currentSkin = skin;
         var dancer = MotionTests.Make("Dancer", typeof(SpriteRenderer), typeof(CurrentSkinSpriteRenderer), typeof(CharacterOrPetDance));
         var look = dancer.GetComponent<SpriteRenderer>();
         var body = dancer.GetComponent<CurrentSkinSpriteRenderer>();
-        MotionTests.Set(body, "targetRenderer", look);
+        FirstScene.Set(body, "targetRenderer", look);
         dancer.GetComponent<CharacterOrPetDance>().skinRenderer = body; // 120 BPM, turning on beats 0, 2, 4 and 6 of 8
         dancer.SetActive(true);
         look.sprite = null;

@@ -22,9 +22,11 @@ public class OverworldTests : OwnSaveTests
     Camera camera;
     OverworldCharacter hero;
 
-    static Sprite Blank() => Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero);
+    /// <summary>A blank 1x1 sprite.</summary>
+    internal static Sprite Blank() => Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero);
 
-    static Sprite[] Frames(int n)
+    /// <summary>n blank sprites, as an animation's frames.</summary>
+    internal static Sprite[] Frames(int n)
     {
         var frames = new Sprite[n];
         for (int i = 0; i < n; i++) frames[i] = Blank();

@@ -35,16 +35,6 @@ public class RunTests : IDisposable
         if (Directory.Exists(dataFolder)) Directory.Delete(dataFolder, true);
     }
 
-    static MapPoint Point(string name)
-    {
-        var point = ScriptableObject.CreateInstance<MapPoint>();
-        point.name = name;
-        return point;
-    }
-
-    static MapBlueprint.MapLayer Layer(params MapPoint[] points) =>
-        new MapBlueprint.MapLayer { possiblePointInfos = new List<MapBlueprint.PointInfo>(Array.ConvertAll(points, p => new MapBlueprint.PointInfo { mapPoint = p })) };
-
     /// <summary>A recorded run named meadow on a map of the given layers, at one difficulty whose goals are all 1.</summary>
     static RunData Run(params MapBlueprint.MapLayer[] layers)
     {
@@ -87,8 +77,8 @@ public class RunTests : IDisposable
     public void ARunStartedFromItsPanelCrossesItsMapLayerByLayerAndItsRecordIsReadBackAfterARestart()
     {
         var s = Scenes();
-        MapPoint meadow = Point("Meadow"), bog = Point("Bog"), fair = Point("Fair");
-        var run = Run(Layer(meadow, bog));
+        MapPoint meadow = MapScene.Point("Meadow"), bog = MapScene.Point("Bog"), fair = MapScene.Point("Fair");
+        var run = Run(MapScene.Layer(meadow, bog));
         var coin = ScriptableObject.CreateInstance<Metacurrency>();
         coin.dataName = "coin";
         run.metacurrencyType = coin;
@@ -96,7 +86,7 @@ public class RunTests : IDisposable
         int mapsShown = 0;
         var entered = new List<MapPoint>();
         var exited = new List<MapPoint>();
-        Action<List<MapInsertedLayers>> insert = l => l.Add(new MapInsertedLayers { everyXLayer = 1, layer = Layer(fair) });
+        Action<List<MapInsertedLayers>> insert = l => l.Add(new MapInsertedLayers { everyXLayer = 1, layer = MapScene.Layer(fair) });
         Action onMap = () => mapsShown++;
         Action<MapPoint> onEnter = entered.Add, onExit = exited.Add;
         MapGenerator.CollectInsertedLayersEvent += insert;
@@ -139,7 +129,7 @@ public class RunTests : IDisposable
     public void ABossPointKeepsItsBoardRoundAfterRoundUntilItsLastPhaseIsBeatenAndThenEndsTheRun()
     {
         var s = Scenes();
-        var den = Point("Den");
+        var den = MapScene.Point("Den");
         den.boss = ScriptableObject.CreateInstance<Boss>();
         den.boss.phases.Add(new BossPhase());
         den.boss.phases.Add(new BossPhase());
@@ -150,7 +140,7 @@ public class RunTests : IDisposable
         RunManager.MapPointExitedEvent += onExit;
         try
         {
-            StartFromPanel(Run(Layer(den)));
+            StartFromPanel(Run(MapScene.Layer(den)));
             Assert.True(new RunPlayer().PlayRun(s.runManager, 6000));
         }
         finally
@@ -169,11 +159,11 @@ public class RunTests : IDisposable
     {
         var s = Scenes();
         LocalizationSettings.StringDatabase.AddEntry("UI", "en", "run-grade-low", "C");
-        var bossPoint = Point("Den");
+        var bossPoint = MapScene.Point("Den");
         bossPoint.boss = ScriptableObject.CreateInstance<Boss>();
         bossPoint.boss.bossCharacter = ScriptableObject.CreateInstance<DialogueCharacter>();
         bossPoint.boss.bossCharacter.downSprite = Blank();
-        var run = Run(Layer(Point("Meadow")), Layer(bossPoint));
+        var run = Run(MapScene.Layer(MapScene.Point("Meadow")), MapScene.Layer(bossPoint));
 
         var panel = s.menuManager.GetPanel<RunCompletedPanel>("RunComplete");
         panel.bpm = 600f; // a beat is 0.1 s
@@ -243,7 +233,7 @@ public class RunTests : IDisposable
         shop.skinButtonPrefab = Player.Prefab("SkinButton", typeof(RectTransform), typeof(Image), typeof(Button)).GetComponent<Button>();
         new GameObject("Label", typeof(TextMeshProUGUI)).transform.SetParent(shop.skinButtonPrefab.transform);
         var hero = new GameObject("Hero", typeof(SpriteRenderer));
-        MotionTests.Set(hero.AddComponent<CurrentSkinSpriteRenderer>(), "targetRenderer", hero.GetComponent<SpriteRenderer>());
+        FirstScene.Set(hero.AddComponent<CurrentSkinSpriteRenderer>(), "targetRenderer", hero.GetComponent<SpriteRenderer>());
         Player.Frame();
 
         shop.PopulateFromDatabase(database);
@@ -367,8 +357,8 @@ public class RunTests : IDisposable
         s.buildManager.version = "1.2";
         var newLabel = new GameObject("New");
         var notice = new GameObject("PatchNotice").AddComponent<ShowIfFirstTimeOnPatch>();
-        MotionTests.Set(notice, "targets", new List<GameObject> { newLabel });
-        MotionTests.Set(notice, "markSeenOnFirstShow", true);
+        FirstScene.Set(notice, "targets", new List<GameObject> { newLabel });
+        FirstScene.Set(notice, "markSeenOnFirstShow", true);
         Player.Frame();
         Assert.True(newLabel.activeSelf); // first time on 1.2, now marked seen
 
@@ -377,7 +367,7 @@ public class RunTests : IDisposable
         s.buildManager.version = "1.2";
         newLabel = new GameObject("New");
         notice = new GameObject("PatchNotice").AddComponent<ShowIfFirstTimeOnPatch>();
-        MotionTests.Set(notice, "targets", new List<GameObject> { newLabel });
+        FirstScene.Set(notice, "targets", new List<GameObject> { newLabel });
         Player.Frame();
         Assert.False(newLabel.activeSelf);
         Assert.True(new SavedIntCondition { variable = visits, comparison = SavedIntCondition.ComparisonType.GreaterThan, compareTo = 2 }.IsConditionMet());
@@ -424,7 +414,7 @@ public class RunTests : IDisposable
     public void TheNewRunButtonStartsTheSameRunAgainFromItsFirstLayerBiomeHeartsAndCoinsOnItsMap()
     {
         var s = Scenes();
-        var run = Run(Layer(Point("Meadow")));
+        var run = Run(MapScene.Layer(MapScene.Point("Meadow")));
         run.startingBiome = ScriptableObject.CreateInstance<Biome>();
         run.startingCoins = 7;
         s.runManager.StartNewRun(run, null);
@@ -453,7 +443,7 @@ public class RunTests : IDisposable
         var go = new GameObject("Pet", typeof(SpriteRenderer));
         go.SetActive(false);
         var pet = go.AddComponent<CurrentPetSpriteRenderer>();
-        MotionTests.Set(pet, "targetRenderer", go.GetComponent<SpriteRenderer>());
+        FirstScene.Set(pet, "targetRenderer", go.GetComponent<SpriteRenderer>());
         go.SetActive(true);
         Assert.False(pet.HasSprite());
 

@@ -41,18 +41,18 @@ public class TwitchTests : IDisposable
         var panel = go.AddComponent<TwitchSettingsPanel>();
         var label = new GameObject("Status", typeof(TextMeshProUGUI));
         status = label.AddComponent<TextAnimator_TMP>();
-        MotionTests.Set(panel, "statusLabel", status);
+        FirstScene.Set(panel, "statusLabel", status);
         var canvas = ScreenTests.ScreenCanvas();
         var buttons = new[] { "linkButton", "logoutButton", "intervalLeftButton", "intervalRightButton", "maxAvatarsLeftButton", "maxAvatarsRightButton" };
         for (int i = 0; i < buttons.Length; i++)
-            MotionTests.Set(panel, buttons[i], ScreenTests.UIButton(buttons[i], canvas, new Vector2(120f * i, 0f)));
+            FirstScene.Set(panel, buttons[i], ScreenTests.UIButton(buttons[i], canvas, new Vector2(120f * i, 0f)));
         foreach (var toggle in new[] { "avatarFeatureToggle", "showChatMessagesToggle", "specialMapLayersToggle" })
-            MotionTests.Set(panel, toggle, new GameObject(toggle).AddComponent<Toggle>());
+            FirstScene.Set(panel, toggle, new GameObject(toggle).AddComponent<Toggle>());
         foreach (var name in new[] { "intervalValueLabel", "maxAvatarsValueLabel" })
-            MotionTests.Set(panel, name, new GameObject(name).AddComponent<TextMeshProUGUI>());
+            FirstScene.Set(panel, name, new GameObject(name).AddComponent<TextMeshProUGUI>());
         foreach (var (field, key) in new[] { ("keyCheckingLoc", "checking"), ("keyLoggedOutLoc", "loggedOut"), ("keyWaitingForCodeLoc", "waiting"),
                      ("keyLoggedInLoc", "loggedIn"), ("keyAuthorizingLoc", "authorizing") })
-            MotionTests.Set(panel, field, new LocalizedString("Twitch", key));
+            FirstScene.Set(panel, field, new LocalizedString("Twitch", key));
         go.SetActive(true);
         return panel;
     }
@@ -86,7 +86,7 @@ public class TwitchTests : IDisposable
                      ("spawnFeel", feel), ("hideFeel", feel), ("bubbleFeel", feel), ("speechBubble", bubble.GetComponent<CanvasGroup>()), ("speechBubbleImage", bubble.GetComponent<Image>()),
                      ("chatText", text.GetComponent<TMP_Text>()), ("bubbleAndTextParent", bubble), ("bubble", bubble),
                      ("leftBubbleTransform", bubble.transform), ("rightBubbleTransform", bubble.transform) })
-            MotionTests.Set(avatar, field, value);
+            FirstScene.Set(avatar, field, value);
         var data = GameScene.Pooled(s.objectPoolManager, prefab, 5);
         var feature = s.gameModeAvatarsFeature;
         feature.avatarPooledObject = data;
@@ -212,7 +212,7 @@ public class TwitchTests : IDisposable
         var board = new ItemBoard(b =>
         {
             Avatars(b.singleton);
-            MotionTests.Set(b.singleton.chatterManager, "captureShortText", true);
+            FirstScene.Set(b.singleton.chatterManager, "captureShortText", true);
             QuizItem(b, twitch);
             twitch.GoLive(b.singleton);
             Assert.True(TwitchStandIn.Until(() => b.singleton.chatterManager.TryGetChatter("birder", out birder)));
@@ -286,8 +286,8 @@ public class TwitchTests : IDisposable
             var prediction = go.AddComponent<Twitch_BonkScoreOverUnderPrediction>();
             foreach (var (field, key) in new[] { ("predictionTitle", "title"), ("underLabelLoc", "under"), ("overLabelLoc", "over"), ("predictionStartedLoc", "started"),
                          ("underWinsLoc", "underWins"), ("overWinsLoc", "overWins"), ("lastRoundScoreLoc", "last"), ("targetScoreLoc", "target") })
-                MotionTests.Set(prediction, field, new LocalizedString("Predict", key));
-            MotionTests.Set(prediction, "predictionWindowSeconds", 5);
+                FirstScene.Set(prediction, field, new LocalizedString("Predict", key));
+            FirstScene.Set(prediction, "predictionWindowSeconds", 5);
             go.SetActive(true);
             Bind(b.singleton, TwitchFeatureKey.Predictions, prediction);
             var ui = new GameObject("PredictionUI");
@@ -388,7 +388,7 @@ public class TwitchTests : IDisposable
             var prefab = Player.Prefab("SpeechBubble", typeof(SpeechBubble));
             var text = new GameObject("Text", typeof(RectTransform), typeof(TextMeshProUGUI));
             text.transform.SetParent(prefab.transform, false);
-            MotionTests.Set(prefab.GetComponent<SpeechBubble>(), "speechText", text.GetComponent<TMP_Text>());
+            FirstScene.Set(prefab.GetComponent<SpeechBubble>(), "speechText", text.GetComponent<TMP_Text>());
             var data = prefab.GetComponent<SpeechBubble>().thisPooledObject = GameScene.Pooled(b.singleton.objectPoolManager, prefab, 5);
             b.singleton.speechBubbleManager.speechBubblePooledObject = data;
 
@@ -565,8 +565,8 @@ internal sealed class TwitchStandIn : IDisposable
 
     static void Configure(Singleton s)
     {
-        MotionTests.Set(s.twitchAuthorizationManager, "clientId", ClientId);
-        MotionTests.Set(s.twitchAuthorizationManager, "requiredScopes", new[] { "moderator:read:chatters", "channel:manage:predictions" });
+        FirstScene.Set(s.twitchAuthorizationManager, "clientId", ClientId);
+        FirstScene.Set(s.twitchAuthorizationManager, "requiredScopes", new[] { "moderator:read:chatters", "channel:manage:predictions" });
     }
 
     /// <summary>The streamer opens the address the game showed and enters the code; the watch runs from the token's issue.</summary>
