@@ -114,11 +114,22 @@ public class AchievementUnlockedUI : MonoBehaviour
         {
             _panelRect = achievementPanelParent.GetComponent<RectTransform>();
         }
+
+        // Entries left queued when the component was disabled are drained again.
+        if (!_isShowing && _queue.Count > 0)
+        {
+            StartCoroutine(ProcessQueueRoutine());
+        }
     }
 
     private void OnDisable()
     {
         SteamAchievementManager.AchievementUnlockedEvent -= OnAchievementUnlocked;
+
+        // Deactivating the object stops the drain coroutine, so the flag is cleared to let a later
+        // Enqueue start one. A disabled component's coroutine runs on and clears it itself.
+        if (!gameObject.activeInHierarchy)
+            _isShowing = false;
     }
 
     private void Start()
