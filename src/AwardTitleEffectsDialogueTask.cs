@@ -94,7 +94,12 @@ public class AwardTitleEffectsDialogueTask : DialogueTask
             string formatted = string.Join(", ", placardNames);
             string line = placardsUnlockedLine.GetLocalizedString(formatted);
             dc.dialogueBox.dialogueTypewriter.ShowText(line);
-            if (waitForSkipInput) yield return WaitForAdvance(dc);
+            if (waitForSkipInput)
+            {
+                yield return WaitForAdvance(dc);
+                // Let the advancing key press end before the next line starts waiting.
+                yield return null;
+            }
         }
 
         // Final: equip hint
