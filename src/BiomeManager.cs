@@ -54,6 +54,7 @@ public class BiomeManager : MonoBehaviour
     private Light2D _globalLight2D;
     private Coroutine _transitionRoutine;
     private bool _isTransitioning;
+    private GameObject _fadingOutInstance;
 
     //--------------------------------------------------------------------------
     // Unity lifecycle
@@ -104,6 +105,7 @@ public class BiomeManager : MonoBehaviour
         if (_transitionRoutine != null)
         {
             StopCoroutine(_transitionRoutine);
+            DestroyFadingOutInstance();
             _transitionRoutine = null;
             _isTransitioning = false;
         }
@@ -130,6 +132,7 @@ public class BiomeManager : MonoBehaviour
             if (_transitionRoutine != null)
             {
                 StopCoroutine(_transitionRoutine);
+                DestroyFadingOutInstance();
                 _transitionRoutine = null;
                 _isTransitioning = false;
             }
@@ -143,6 +146,7 @@ public class BiomeManager : MonoBehaviour
         {
             // The new fade starts from whatever instance is current at this moment.
             StopCoroutine(_transitionRoutine);
+            DestroyFadingOutInstance();
         }
         _transitionRoutine = StartCoroutine(CrossfadeBiomeRoutine(biome));
 
@@ -186,6 +190,7 @@ public class BiomeManager : MonoBehaviour
         // Turn off the old light so only the new one is active
         if (oldLight != null)
             oldLight.enabled = false;
+        _fadingOutInstance = oldInstance;
 
         // 1) Spawn new BG under parent (but keep old one visible)
         Transform parent = spawnParent != null ? spawnParent : transform;
@@ -285,6 +290,7 @@ public class BiomeManager : MonoBehaviour
             else
                 Object.Destroy(oldInstance);
         }
+        _fadingOutInstance = null;
 
         // 5) Restore new renderer's original sorting orders
         for (int i = 0; i < newRendererInfos.Count; i++)
@@ -373,6 +379,19 @@ public class BiomeManager : MonoBehaviour
         // References are dropped so later checks treat this as having no instance.
         _currentInstance = null;
         _globalLight2D = null;
+    }
+
+    private void DestroyFadingOutInstance()
+    {
+        if (_fadingOutInstance == null)
+            return;
+
+        if (destroyImmediate || !Application.isPlaying)
+            Object.DestroyImmediate(_fadingOutInstance);
+        else
+            Object.Destroy(_fadingOutInstance);
+
+        _fadingOutInstance = null;
     }
 
     private void ClearAllChildren(Transform keepThis = null)
