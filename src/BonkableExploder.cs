@@ -48,6 +48,12 @@ public class BonkableExploder : MonoBehaviour, IBonkable
         UpdateHealthText();
     }
 
+    private void OnEnable()
+    {
+        currentBonks = 0;
+        UpdateHealthText();
+    }
+
     public void Bonk(BonkParams bp)
     {
         // ball-only filter
