@@ -32,6 +32,11 @@ public class BonkablePointGiver : MonoBehaviour
     public int maxTriggersPerFrame = 5;
     private int triggersThisFrame = 0;
 
+    private void Awake()
+    {
+        bonkValue = baseBonkValue;
+    }
+
     private void OnEnable()
     {
         UpdateBonkMultText();
@@ -148,8 +153,8 @@ public class BonkablePointGiver : MonoBehaviour
 
     public void PlaceOnRandomCabbagePoint(Cabbage c)
     {
-        // World-space radius; uses only the x scale.
-        float colliderRadius = c.GetComponent<CircleCollider2D>().radius * c.transform.localScale.x;
+        // Radius in the cabbage's local space; the parent's scale applies it to the world.
+        float colliderRadius = c.GetComponent<CircleCollider2D>().radius;
         float randAngle = Random.Range(0.0f, 360.0f);
         Vector2 randPos = Helpers.AngleDegToVector2(randAngle) * colliderRadius;
 
