@@ -33,6 +33,10 @@ public class BranchDialogueTask : DialogueTask
         }
 
         // Run the selected branch (could be a DialogueBranch or single DialogueTask)
+        if (taskToRun == null)
+        {
+            yield break;
+        }
         var branch = new Task(taskToRun.RunTask(dc), true);
         while (branch.Running)
         {
