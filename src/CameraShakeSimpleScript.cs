@@ -12,6 +12,13 @@ public class CameraShakeSimpleScript : MonoBehaviour {
         anim = GetComponent<Animation>();
      
     }
+
+    void OnDisable()
+    {
+        // Deactivating the object stops the shake coroutine before it clears the flag.
+        if (!gameObject.activeInHierarchy)
+            isRunning = false;
+    }
     
     public void ShakeCamera()
     {
@@ -29,7 +36,10 @@ public class CameraShakeSimpleScript : MonoBehaviour {
     }
     public void ShakeCaller(float amount, float duration)
     {
-        StartCoroutine(Shake(amount, duration));
+        if (!isRunning)
+        {
+            StartCoroutine(Shake(amount, duration));
+        }
     }
     IEnumerator Shake (float amount, float duration)
     {
