@@ -138,14 +138,14 @@ public class ChatterManager : MonoBehaviour
     void Awake()
     {
         _auth = Singleton.Instance?.twitchAuthorizationManager;
-        if (_auth != null)
-            _auth.OnAuthChanged += OnAuthChanged;
-
-        TwitchChatMessageListener.OnChatMessage += OnChatMessage;
     }
 
     void OnEnable()
     {
+        if (_auth != null)
+            _auth.OnAuthChanged += OnAuthChanged;
+
+        TwitchChatMessageListener.OnChatMessage += OnChatMessage;
         _twitchModeOn = Singleton.Instance?.twitchModeManager?.IsEnabled == true;
         GameSingleton.GameSceneEnteredEvent += HandleGameSceneEntered;
         GameSingleton.GameSceneExitedEvent += HandleGameSceneExited;
@@ -172,8 +172,7 @@ public class ChatterManager : MonoBehaviour
     void HandleGameSceneExited()
     {
         _inGameScene = false;
-        if (!pollDuringGameMode)
-            TryStartPolling();
+        TryStartPolling();
     }
 
     public void SetTwitchModeActive(bool on)
@@ -275,14 +274,14 @@ public class ChatterManager : MonoBehaviour
                 if (req.result != UnityWebRequest.Result.Success)
                 {
                     if (logErrors) Debug.LogWarning($"[ChatterManager] Helix request failed: {req.responseCode} {req.error}");
-                    break;
+                    yield break;
                 }
 
                 string json = req.downloadHandler.text;
                 if (!TryParseChatters(json, out var batch, out cursor))
                 {
                     if (logErrors) Debug.LogWarning("[ChatterManager] Parse failed.");
-                    break;
+                    yield break;
                 }
 
                 foreach (var login in batch)
@@ -337,6 +336,13 @@ public class ChatterManager : MonoBehaviour
             // Only newcomers get a skin, so a viewer keeps the same skin across refreshes.
             if (!_byName.ContainsKey(name))
             {
+                // An injected chatter who joins the roster is taken over, not added a second time.
+                if (TryGetChatter(name, out var injected))
+                {
+                    _byName[name] = injected;
+                    continue;
+                }
+
                 var ci = new ChatterInfo
                 {
                     username = name,
@@ -637,6 +643,7 @@ public class ChatterManager : MonoBehaviour
         {
             var ci = chatters[i];
             chatters.RemoveAt(i);
+            _byName.Remove(ci.username);
             _rosterVersion++;
             OnChatterLeft?.Invoke(ci);
             OnChatterListUpdated?.Invoke(chatters);
