@@ -36,7 +36,10 @@ public class CreateSpiral : MonoBehaviour
         // Remove existing spiral children
         for (int i = transform.childCount - 1; i >= 0; i--)
         {
-            Destroy(transform.GetChild(i).gameObject);
+            if (Application.isPlaying)
+                Destroy(transform.GetChild(i).gameObject);
+            else
+                DestroyImmediate(transform.GetChild(i).gameObject);
         }
 
         float angle = 0f;
