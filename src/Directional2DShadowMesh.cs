@@ -180,7 +180,7 @@ public class Directional2DShadowMesh : MonoBehaviour
         }
         // Sun changes applied through ApplyTODParams only set the dirty flag; the rebuild waits
         // for this point.
-        if (_forceRebuildNext || needsTransformRebuild)
+        if (_forceRebuildNext || needsTransformRebuild || (_sr != null && _sr.sprite != _lastSprite))
         {
             RebuildNow();
             _forceRebuildNext = false;
