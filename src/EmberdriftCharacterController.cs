@@ -466,6 +466,11 @@ public class EmberdriftCharacterController : MonoBehaviour
 
     public void BeginRunning()
     {
+        if (_currentHealth <= 0)
+        {
+            _currentHealth = Mathf.Max(1, maxHealth);
+            RebuildHeartsUI();
+        }
         ChangeState(runningState);
     }
 
@@ -824,8 +829,9 @@ public class EmberdriftCharacterController : MonoBehaviour
         tangent = tangent.normalized;
 
         // Start near the player's feet, then move forward along the tangent
+        float scaledRadius = circleCollider.radius * Mathf.Abs(transform.localScale.y);
         Vector2 probeOrigin =
-            rb.position + tangent * edgeProbeForwardDistance;
+            rb.position - n * (scaledRadius - 0.01f) + tangent * edgeProbeForwardDistance;
 
         // Probe downward along surface normal (i.e. "into" the ground / world-down on flat)
         Vector2 probeDir = -n;
@@ -1223,7 +1229,7 @@ public class EmberdriftCharacterController : MonoBehaviour
 
             // Start the cast from roughly the same contact height we were at,
             // then project along castDir a bit to "catch" the surface we just left.
-            Vector2 castOrigin = rb.position + castDir * (scaledRadius - 0.01f);
+            Vector2 castOrigin = rb.position - castDir * (scaledRadius - 0.01f);
 
             RaycastHit2D snapHit = Physics2D.CircleCast(
                 castOrigin,
@@ -1241,7 +1247,7 @@ public class EmberdriftCharacterController : MonoBehaviour
                 return;
 
             // Snap the body down/along so the circle just touches the new surface
-            Vector2 snapPos = castOrigin + (-castDir) * snapHit.distance;
+            Vector2 snapPos = rb.position + (-castDir) * snapHit.distance;
             rb.position = snapPos;
 
             // We're now de-facto grounded this frame
