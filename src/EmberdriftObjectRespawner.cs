@@ -70,6 +70,7 @@ public class EmberdriftObjectRespawner : MonoBehaviour
 
     public void RespawnMissingObjects()
     {
+        var missing = new List<TrackedSpawn>();
         foreach (var tracked in _trackedSpawns)
         {
             if (tracked == null) continue;
@@ -94,9 +95,12 @@ public class EmberdriftObjectRespawner : MonoBehaviour
                 }
             }
 
-            if (!needsRespawn)
-                continue;
+            if (needsRespawn)
+                missing.Add(tracked);
+        }
 
+        foreach (var tracked in missing)
+        {
             // Compute world position from stored local offset each time we respawn
             Vector3 worldPos = tracked.parent.TransformPoint(tracked.localPosition);
             var obj = tracked.pooledObject.Spawn(worldPos);
