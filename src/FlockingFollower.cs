@@ -302,6 +302,7 @@ public class FlockingFollower : MonoBehaviour, ISpawnBehavior
             currentBall = null;
             // Stops dead so it does not coast, and the trigger can then pick up another ball.
             rb.linearVelocity = Vector2.zero;
+            if (disableBonkerWhileNotChasing) SetComponents(false);
         }
     }
 
