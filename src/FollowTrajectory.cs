@@ -183,7 +183,7 @@ public class FollowTrajectory : MonoBehaviour, ISpawnBehavior
                         if (i + 1 >= _absoluteTargets.Count)
                         {
                             // We’ve arrived at the final target; after final hold, deactivate
-                            StartCoroutine(HoldThenDeactivate(_holds[Mathf.Clamp(i, 0, _holds.Count - 1)]));
+                            StartCoroutine(HoldThenDeactivate(0f));
                             return false;
                         }
                         index = i + 1;
