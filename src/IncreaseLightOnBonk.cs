@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Rendering.Universal; // for Light2D
@@ -349,29 +350,42 @@ public class IncreaseLightOnBonk : CabbageBehavior
         }
     }
 
+    readonly Dictionary<TMP_Text, Color[]> _extrasBase = new Dictionary<TMP_Text, Color[]>();
+
     /// <summary>
-    /// This writes to the shared font material, so every text using that material is affected. Each
-    /// call also multiplies the stored colour again, which compounds the dimming toward black over
-    /// frames.
+    /// This writes to the text's own instance of the font material, so other texts are unaffected.
+    /// The outline and underlay colours are captured on first use and scaled from that base each call.
     /// </summary>
-    static void TintTMPExtras(TMP_Text tmp, float t01)
+    void TintTMPExtras(TMP_Text tmp, float t01)
     {
         if (tmp == null) return;
 
         int idOutline = ShaderUtilities.ID_OutlineColor;
-        if (tmp.fontSharedMaterial != null && tmp.fontSharedMaterial.HasProperty(idOutline))
+        int idUnderlay = ShaderUtilities.ID_UnderlayColor;
+
+        if (!_extrasBase.TryGetValue(tmp, out var baseCols))
         {
-            var c = tmp.fontSharedMaterial.GetColor(idOutline);
-            c.r *= t01; c.g *= t01; c.b *= t01;
-            tmp.fontSharedMaterial.SetColor(idOutline, c);
+            var src = tmp.fontSharedMaterial;
+            if (src == null) return;
+            baseCols = new Color[2];
+            if (src.HasProperty(idOutline)) baseCols[0] = src.GetColor(idOutline);
+            if (src.HasProperty(idUnderlay)) baseCols[1] = src.GetColor(idUnderlay);
+            _extrasBase[tmp] = baseCols;
         }
 
-        int idUnderlay = ShaderUtilities.ID_UnderlayColor;
-        if (tmp.fontSharedMaterial != null && tmp.fontSharedMaterial.HasProperty(idUnderlay))
+        var mat = tmp.fontMaterial;
+        if (mat != null && mat.HasProperty(idOutline))
         {
-            var c = tmp.fontSharedMaterial.GetColor(idUnderlay);
+            var c = baseCols[0];
             c.r *= t01; c.g *= t01; c.b *= t01;
-            tmp.fontSharedMaterial.SetColor(idUnderlay, c);
+            mat.SetColor(idOutline, c);
+        }
+
+        if (mat != null && mat.HasProperty(idUnderlay))
+        {
+            var c = baseCols[1];
+            c.r *= t01; c.g *= t01; c.b *= t01;
+            mat.SetColor(idUnderlay, c);
         }
     }
 

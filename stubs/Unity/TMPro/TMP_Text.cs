@@ -21,6 +21,19 @@ namespace TMPro
             get => m_sharedMaterial != null ? m_sharedMaterial : m_fontAsset != null ? m_fontAsset.material : null;
             set => m_sharedMaterial = value;
         }
+
+        // This text's own copy of its font material, made on first use; writing to it leaves other texts alone.
+        Material m_instanceMaterial;
+        public virtual Material fontMaterial
+        {
+            get
+            {
+                if (m_instanceMaterial == null && fontSharedMaterial != null)
+                    m_sharedMaterial = m_instanceMaterial = new Material(fontSharedMaterial);
+                return m_instanceMaterial;
+            }
+            set => m_sharedMaterial = m_instanceMaterial = value;
+        }
     }
 
     public class TextMeshProUGUI : TMP_Text { }
