@@ -597,7 +597,8 @@ public class Laser2D : MonoBehaviour, ISpawnBehavior
         if (_currentLength > _targetLength)
             _currentLength = _targetLength;
 
-        SetVisual(_startOffset, _currentLength);
+        if (_beamVisible)
+            SetVisual(_startOffset, _currentLength);
         PositionEndVfx(_startWorld + _dirWorld * _currentLength);
         PositionLights();
     }
