@@ -219,7 +219,7 @@ public class LoadScreenManager : MonoBehaviour
 
         // The fade-in always finishes before this check. A load that completes during the fade-in
         // skips the slider entirely.
-        while (!_loadCompleteRequested)
+        while (!_loadCompleteRequested && (_trackedOperation == null || !_trackedOperation.isDone))
         {
             elapsedAfterFadeIn += Time.unscaledDeltaTime;
 
