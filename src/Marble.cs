@@ -31,6 +31,7 @@ public class Marble : MonoBehaviour
     private bool _paused;
     private Vector2 _cachedVel;
     private float _cachedAngVel;
+    private RigidbodyType2D _cachedBodyType = RigidbodyType2D.Dynamic;
 
     [HideInInspector]
     public int assignedColorIndex;
@@ -67,8 +68,9 @@ public class Marble : MonoBehaviour
     void OnEnable()
     {
         // The crown is hidden on every enable so a reused marble doesn't carry over an earlier
-        // winner's crown.
+        // winner's crown, and its body is dynamic again after the next resume.
         crown.SetActive(false);
+        _cachedBodyType = RigidbodyType2D.Dynamic;
         
         if (Singleton.Instance == null)
         {
@@ -207,7 +209,7 @@ public class Marble : MonoBehaviour
 
         if (rb != null)
         {
-            rb.bodyType = RigidbodyType2D.Dynamic;
+            rb.bodyType = _cachedBodyType;
             rb.linearVelocity = _cachedVel;
             rb.angularVelocity = _cachedAngVel;
         }
@@ -215,6 +217,9 @@ public class Marble : MonoBehaviour
 
     public void SetRBKinematic()
     {
+        _cachedBodyType = RigidbodyType2D.Kinematic;
+        _cachedVel = Vector2.zero;
+        _cachedAngVel = 0f;
         rb.bodyType = RigidbodyType2D.Kinematic;
         rb.linearVelocity = Vector2.zero;
         rb.angularVelocity = 0f;
@@ -230,6 +235,7 @@ public class Marble : MonoBehaviour
         // Disabling the collider stops the winner from hitting marbles or re-entering the finish
         // trigger.
         GetComponent<Collider2D>().enabled = false;
+        _cachedBodyType = RigidbodyType2D.Kinematic;
         rb.bodyType = RigidbodyType2D.Kinematic;
     }
 
