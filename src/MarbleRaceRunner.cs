@@ -170,7 +170,7 @@ public class MarbleRaceRunner : MonoBehaviour
         Singleton.Instance.pauseManager.SetPaused(false);
 
        // Started without being awaited; it only shows the stop button after a configured delay and
-       // is not stopped if a winner arrives first.
+       // skips showing it if a winner arrives first.
        StartCoroutine(StopButtonRoutine());
 
 
@@ -190,6 +190,7 @@ public class MarbleRaceRunner : MonoBehaviour
 
         // 6) Winner path: pause again, winner animation
         _raceRunning = false;
+        marbleRaceGlobal.DeActivateStopButton();
 
         // Freezes every marble's physics so nothing keeps moving during the celebration.
         foreach (Marble m in spawnedMarbles)
@@ -260,8 +261,8 @@ public class MarbleRaceRunner : MonoBehaviour
         LocalizedString lsMarbleWinnerDialogue = marbleRaceGlobal.GetRandomWinnerOption();
 
         // Supplies the winner's username to the localized line as the "name" variable.
-        lsMarbleWinnerDialogue.Add("name", new UnityEngine.Localization.SmartFormat.PersistentVariables.StringVariable
-        { Value = _winner.chatterInfo.username }); //needed for username insertion. cause when you give a name, locker is all "oohhh yeah", doesn't say name like other chatters
+        lsMarbleWinnerDialogue["name"] = new UnityEngine.Localization.SmartFormat.PersistentVariables.StringVariable
+        { Value = _winner.chatterInfo.username }; //needed for username insertion. cause when you give a name, locker is all "oohhh yeah", doesn't say name like other chatters
 
         DialogueLine winnerDLine = marbleRaceGlobal.winnerDialogueLine;
         // This writes into the shared winnerDialogueLine, so the text it holds changes for every
@@ -393,7 +394,7 @@ public class MarbleRaceRunner : MonoBehaviour
         if (MarbleSingleton.Instance == null) yield break;
 
         yield return new WaitForSeconds(MarbleSingleton.Instance.marbleRaceGlobal.timeBeforeStopButtonShows);
-        if (MarbleSingleton.Instance == null) yield break;
+        if (MarbleSingleton.Instance == null || !_raceRunning) yield break;
         MarbleSingleton.Instance.marbleRaceGlobal.ActivateStopButton();
 
     }

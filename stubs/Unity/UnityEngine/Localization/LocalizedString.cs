@@ -116,6 +116,8 @@ namespace UnityEngine.Localization
             if (m_StringChanged != null) Watch(variable, true);
         }
 
+        public IVariable this[string name] { get => m_Variables[name]; set => Add(name, value); }
+
         public bool Remove(string name)
         {
             if (!m_Variables.TryGetValue(name, out var variable)) return false;
