@@ -112,8 +112,7 @@ public class MarbleRaceRunner : MonoBehaviour
         // 1) Spawn marbles
         yield return StartCoroutine(spawner.SpawnMarbles(chatterInfos));
 
-        // This is the spawner's own list, so it holds every marble the spawner has added, not only
-        // this race's.
+        // This is the spawner's own list, refilled with this race's marbles.
         List<Marble> spawnedMarbles = spawner.GetSpawnedMarbles();
 
         yield return StartCoroutine(dc.dialogueBox.FadeInDialogueBox());

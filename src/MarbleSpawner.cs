@@ -32,6 +32,8 @@ public class MarbleSpawner : MonoBehaviour
     {
         MarbleRaceGlobal marbleRaceGlobal = MarbleSingleton.Instance.marbleRaceGlobal;
 
+        spawnedMarbles.Clear();
+
         int minMarbles = Singleton.Instance.twitchModeManager.minNumberMarbles;
 
         // Fillers are added to the caller's list itself, so the caller's list grows too.
@@ -88,9 +90,9 @@ public class MarbleSpawner : MonoBehaviour
                 marble.AssignColor(i);
             }
 
-            // Added even when the pooled object has no Marble, which leaves a null entry, and the
-            // list is never cleared between calls.
-            spawnedMarbles.Add(marble);
+            // Only pooled objects that carry a Marble are tracked; the list is reset on each call.
+            if (marble != null)
+                spawnedMarbles.Add(marble);
 
             if (delay > 0f)
                 yield return new WaitForSeconds(delay);
