@@ -115,11 +115,11 @@ public class MergeBehavior : CabbageBehavior
         {
             return;
         }
-        if (cabbage.isDynamic)
+        if (cabbage.isDynamic || otherCabbage.isDynamic)
         {
             return;
         }
-        if (cabbage.unPoppable)
+        if (cabbage.unPoppable || otherCabbage.unPoppable)
         {
             return;
         }
