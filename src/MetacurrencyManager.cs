@@ -66,8 +66,7 @@ public class MetacurrencyManager : MonoBehaviour
         }
 
         // Runs after the saved values are copied, so detection sees the stored sentinel balance.
-        // The grant is saved, so it repeats on later loads only if the first entry's amount is
-        // below 1.
+        // The grant is saved, so it does not repeat on later loads.
         MaybeGrantLegacyMetacurrency();
 
         // Notify anyone listening that values changed (initial load)
@@ -100,14 +99,10 @@ public class MetacurrencyManager : MonoBehaviour
             return;
 
         var sentinelId = sentinel.currency.dataName;
-        // A save with no entry for the sentinel counts as 0 and receives the grant.
-        double sentinelCurrent = 0;
 
-        if (_amounts.TryGetValue(sentinelId, out var val))
-            sentinelCurrent = val;
-
-        // If they already have at least 1, treat as existing/modern save – skip.
-        if (sentinelCurrent >= 1.0)
+        // A save holding an entry for the sentinel has had it, from play or from an earlier grant,
+        // so treat it as existing/modern save – skip. Only a save with no entry receives the grant.
+        if (_amounts.ContainsKey(sentinelId))
             return;
 
         Debug.Log("[MetacurrencyManager] Applying legacy metacurrency grant.");
