@@ -43,6 +43,7 @@ public class MoveLauncherWithinBoundsItemEffect : ItemEffect
     public int maxRandomSamples = 20;
 
     private Coroutine _moveRoutine;
+    private bool? _previousAllowFiring;
 
     public override void TriggerItemEffect(TriggerContext tc)
     {
@@ -80,6 +81,7 @@ public class MoveLauncherWithinBoundsItemEffect : ItemEffect
             // Only one slide runs at a time. A new trigger cancels the old slide and starts from
             // wherever the launcher currently is.
             gsm.StopCoroutine(_moveRoutine);
+            gsm.allowFiring = _previousAllowFiring ?? gsm.allowFiring;
             _moveRoutine = null;
         }
 
@@ -145,6 +147,7 @@ public class MoveLauncherWithinBoundsItemEffect : ItemEffect
     {
         // Temporarily disallow firing while moving (if that was already on, restore it)
         bool previousAllowFiring = gsm.allowFiring;
+        _previousAllowFiring = previousAllowFiring;
         gsm.allowFiring = false;
 
         // With a zero duration, the launcher jumps to the target in one step and no frames are
@@ -190,6 +193,7 @@ public class MoveLauncherWithinBoundsItemEffect : ItemEffect
         // Clearing the handle keeps a later trigger from stopping a routine that has already
         // finished.
         _moveRoutine = null;
+        _previousAllowFiring = null;
     }
 
     public override string GetDescription()
