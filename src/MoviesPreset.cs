@@ -21,6 +21,7 @@ SELECT ?item ?itemLabel ?itemAltLabel ?year ?genreLabel ?countryLabel (GROUP_CON
   OPTIONAL {{ ?item wdt:P577 ?pubDate. BIND(YEAR(?pubDate) AS ?year) }}
   OPTIONAL {{ ?item wdt:P495 ?country. }}
   OPTIONAL {{ ?item wdt:P136 ?genre. }}
+  OPTIONAL {{ ?item wikibase:sitelinks ?sitelinks. }}
 {SitelinksGate("item")}
 
   OPTIONAL {{
@@ -37,7 +38,7 @@ SELECT ?item ?itemLabel ?itemAltLabel ?year ?genreLabel ?countryLabel (GROUP_CON
     ?country rdfs:label ?countryLabel.
 ")}
 }}
-GROUP BY ?item ?itemLabel ?itemAltLabel ?year ?genreLabel ?countryLabel
+GROUP BY ?item ?itemLabel ?itemAltLabel ?year ?genreLabel ?countryLabel ?sitelinks
 ORDER BY DESC(?sitelinks)
 LIMIT {limit}";
   }
