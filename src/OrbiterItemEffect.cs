@@ -290,12 +290,15 @@ public class OrbiterItemEffect : ItemEffect
     // Compute the maximum open gap around ball center, split in half.
     private float ComputeSpawnAngle(Transform center)
     {
-        // Uses each orbiter's spawn angle, not its current animated angle; all orbiters on a ball
-        // move at the same speed, so the spacing between them holds.
+        // Uses each orbiter's current angle around the ball, read from its position, since
+        // orbiters spawned at different times have drifted from their spawn angles.
         var occupied = new List<float>();
         foreach (var info in _orbiters)
             if (info.center == center)
-                occupied.Add(info.angleDeg % 360f);
+                occupied.Add(info.orb != null
+                    ? (Mathf.Atan2(info.orb.transform.position.y - center.position.y,
+                                   info.orb.transform.position.x - center.position.x) * Mathf.Rad2Deg + 360f) % 360f
+                    : info.angleDeg % 360f);
 
         // The first orbiter on a ball always starts at 0°.
         if (occupied.Count == 0)
