@@ -114,6 +114,7 @@ public partial class OuijaBoardItemEffect : ItemEffect
     private int spawnsSinceLastWord = 0;                   // for GuaranteeEveryNSpawns mode
     private bool _spawningEnabled = true;                  // turn off spawns while we resolve a word
     private bool _injectForcedU = false;                   // force a 'U' after a 'Q'
+    private int _candidateSlotIndex = 0;                   // slot the letter being chosen will occupy
 
     private static SmartDescription oujiaBoardDesc = new SmartDescription
     {
@@ -144,6 +145,10 @@ public partial class OuijaBoardItemEffect : ItemEffect
     public override void DestroyItemEffect()
     {
         base.DestroyItemEffect();
+        foreach (var l in _slots)
+        {
+            if (l != null && l.gameObject.activeInHierarchy) l.gameObject.SetActive(false);
+        }
         _slots.Clear();
         ItemGraveyard.ItemAddedToGraveyardEvent -= UpdateItemText;
     }
@@ -589,6 +594,7 @@ public partial class OuijaBoardItemEffect : ItemEffect
 
     char GetNextLetter(int targetSlotIndex)
     {
+        _candidateSlotIndex = targetSlotIndex;
         // 1) Forced 'U' after Q
         if (_injectForcedU)
         {
@@ -682,7 +688,7 @@ public partial class OuijaBoardItemEffect : ItemEffect
         var chars = CurrentBoardChars();
 
         // Insert/replace at the target spawn index.
-        int spawnIndex = GetSpawnIndex();
+        int spawnIndex = _candidateSlotIndex;
         // Placing the candidate at the spawn index only lines up with the real board while filled
         // slots are contiguous from 0.
         if (spawnIndex < chars.Count) chars[spawnIndex] = c;
@@ -697,7 +703,7 @@ public partial class OuijaBoardItemEffect : ItemEffect
     bool WouldCreateWordWith(char c)
     {
         var chars = CurrentBoardChars();
-        int spawnIndex = GetSpawnIndex();
+        int spawnIndex = _candidateSlotIndex;
         if (spawnIndex < chars.Count) chars[spawnIndex] = c;
         else chars.Add(c);
 
