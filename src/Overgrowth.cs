@@ -48,6 +48,7 @@ public class Overgrowth : MonoBehaviour
     private float _noiseT;
     private float _angleOffset;
     private List<Vector3> _points = new List<Vector3>();
+    private List<Vector3> _growTarget;
     public SFXInfo bonkSFX;
     public MoreMountains.Feedbacks.MMF_Player bonkPlayer;
 
@@ -82,6 +83,7 @@ public class Overgrowth : MonoBehaviour
         // exactly on the owner.
         transform.SetParent(_owner.transform, false);
         _points.Clear();
+        _growTarget = null;
         _points.Add(_owner.transform.position);
         transform.localPosition = Vector2.zero;
         transform.localRotation = Quaternion.identity;
@@ -126,8 +128,18 @@ public class Overgrowth : MonoBehaviour
         // local, so it keeps its local offset under the new parent.
         if (cmp.oldCabbageA != _owner && cmp.oldCabbageB != _owner) return;
 
+        Vector3 before = transform.position;
         _owner = cmp.newCabbage;
         transform.SetParent(_owner.transform, false);
+        Vector3 delta = transform.position - before;
+        for (int i = 0; i < _points.Count; i++)
+            _points[i] += delta;
+        if (_growTarget != null)
+        {
+            for (int i = 0; i < _growTarget.Count; i++)
+                _growTarget[i] += delta;
+        }
+        SyncLine();
     }
 
     // Single bonk grows proportionally to power
@@ -157,12 +169,13 @@ public class Overgrowth : MonoBehaviour
     // Build noise points by distance (not count)
     private List<Vector3> ComputeNoiseSegments(int count, float segmentLen)
     {
-        Vector3 prev = _points.Count > 0
-            ? _points[_points.Count - 1]
+        List<Vector3> basePts = _growTarget ?? _points;
+        Vector3 prev = basePts.Count > 0
+            ? basePts[basePts.Count - 1]
             : _owner.transform.position;
         // Returns the whole path including existing points, so the animation can reveal it from
         // the current length.
-        List<Vector3> pts = new List<Vector3>(_points);
+        List<Vector3> pts = new List<Vector3>(basePts);
 
         for (int i = 0; i < count; i++)
         {
@@ -193,6 +206,7 @@ public class Overgrowth : MonoBehaviour
     private IEnumerator AnimateGrowAndBonk(List<Vector3> target)
     {
         List<Vector3> start = new List<Vector3>(_points);
+        _growTarget = target;
         float t = 0f;
 
         // ----------------------- grow phase ---------------------------------
@@ -212,6 +226,7 @@ public class Overgrowth : MonoBehaviour
         // Assigned after the loop because the last frame may not reach st 1 if the curve ends
         // below 1.
         _points = target;
+        _growTarget = null;
         SyncLine();
 
         // ----------------------- bonker phase -------------------------------
