@@ -327,14 +327,14 @@ public class OverworldCameraController : CameraController
         }
 
         // If only one axis is smaller than the view, min goes above max on that axis and
-        // Mathf.Clamp returns max.
+        // that axis is centred instead of clamped.
         float minX = worldRect.xMin + camHalfWidth;
         float maxX = worldRect.xMax - camHalfWidth;
         float minY = worldRect.yMin + camHalfHeight;
         float maxY = worldRect.yMax - camHalfHeight;
 
-        float x = Mathf.Clamp(pos.x, minX, maxX);
-        float y = Mathf.Clamp(pos.y, minY, maxY);
+        float x = minX > maxX ? worldRect.center.x : Mathf.Clamp(pos.x, minX, maxX);
+        float y = minY > maxY ? worldRect.center.y : Mathf.Clamp(pos.y, minY, maxY);
 
         return new Vector3(x, y, pos.z);
     }
