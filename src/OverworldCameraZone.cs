@@ -101,13 +101,14 @@ public class OverworldCameraZone : MonoBehaviour
     }
 
     /// <summary>
-    /// Any collider carrying an OverworldCharacter counts, whatever its isPlayer flag. The tag is
-    /// only checked when that component is absent.
+    /// A collider counts when its OverworldCharacter has the isPlayer flag set. The tag is
+    /// checked otherwise.
     /// </summary>
     private bool IsPlayer(Collider2D col)
     {
         // Prefer component check; fall back to Tag.
-        if (col.GetComponent<OverworldCharacter>() != null)
+        OverworldCharacter character = col.GetComponent<OverworldCharacter>();
+        if (character != null && character.isPlayer)
             return true;
 
         return col.CompareTag("Player");
