@@ -100,6 +100,8 @@ public class OverworldCharacter : MonoBehaviour
 
     private bool _traversingLink = false;
 
+    private bool _stoppedByPause = false;
+
     private void OnEnable()
     {
         SkinManager.SkinEquippedEvent += SkinEquippedListener;
@@ -107,6 +109,14 @@ public class OverworldCharacter : MonoBehaviour
     private void OnDisable()
     {
         SkinManager.SkinEquippedEvent -= SkinEquippedListener;
+
+        // Disabling stops the link coroutine, so its state is released here.
+        if (_traversingLink)
+        {
+            _traversingLink = false;
+            if (agent != null && agent.enabled && agent.isOnNavMesh)
+                agent.isStopped = false;
+        }
     }
 
     private void Awake()
@@ -234,7 +244,10 @@ public class OverworldCharacter : MonoBehaviour
         if (isPaused && !isFollowingNPC)
         {
             if (agent != null && agent.isOnNavMesh)
+            {
                 agent.isStopped = true;
+                _stoppedByPause = true;
+            }
 
             HandleWalkAnimation(false);
             return;
@@ -244,6 +257,14 @@ public class OverworldCharacter : MonoBehaviour
         {
             HandleWalkAnimation(false);
             return;
+        }
+
+        // Resume movement that was halted by the pause.
+        if (_stoppedByPause && !isPaused)
+        {
+            _stoppedByPause = false;
+            if (agent.isOnNavMesh && !_traversingLink)
+                agent.isStopped = false;
         }
         // The link coroutine is started once per link, guarded by _traversingLink. During pause it
         // is not started, but the walk frames still run.
