@@ -397,6 +397,9 @@ public class OverworldNPC : MonoBehaviour, ISpawnBehavior
                 return;
         }
 
+        if (isMoving && navAgent.isStopped)
+            navAgent.isStopped = false;
+
         if (!navAgent.pathPending)
         {
             // The 0.05 margin absorbs the agent settling just short of stoppingDistance; with the
