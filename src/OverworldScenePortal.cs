@@ -17,6 +17,7 @@ public class OverworldScenePortal : MonoBehaviour
 
     void OnEnable()
     {
+        timedIn = false;
         StartCoroutine(TimeInRoutine());
     }
 
