@@ -152,11 +152,20 @@ public class PaperAirplane : MonoBehaviour, IBallAssign, ISpawnBehavior
     }
 
     /// <summary>
-    /// This clears only local pointers. The static context and its owner slot remain, so
-    /// IsBallCarried still reports this ball.
+    /// If this airplane still owns the ball, its stored control state is restored and the
+    /// context removed, so IsBallCarried no longer reports it. Then local pointers are cleared.
     /// </summary>
     public void UnAssignBall()
     {
+        if (_assignedBall != null && s_CarryCtx.TryGetValue(BallId(_assignedBall), out var ctx) && ctx.owner == this)
+        {
+            var rb = _assignedBall.rb;
+            rb.bodyType = ctx.bodyType;
+            rb.gravityScale = ctx.gravityScale;
+            rb.constraints = ctx.constraints;
+            ctx.owner = null;
+            s_CarryCtx.Remove(BallId(_assignedBall));
+        }
         _assignedBall = null;
         _hasBall = false;
     }
