@@ -17,6 +17,9 @@ public class PetEquippedRequirement : Requirement
 
     public override string GetRequirementDescription()
     {
+        if (pet == null)
+            return "No pet equipped";
+
         return pet.displayName + " equipped";
     }
 
