@@ -48,9 +48,9 @@ public class PointAtTarget : MonoBehaviour
             Quaternion fix = Quaternion.identity;
 
             if (forwardAxis == ForwardAxis.Y)
-                fix = Quaternion.Euler(0f, 0f, -90f);
+                fix = Quaternion.Euler(90f, 0f, 0f);
             else if (forwardAxis == ForwardAxis.X)
-                fix = Quaternion.Euler(0f, 90f, 0f);
+                fix = Quaternion.Euler(0f, -90f, 0f);
 
             // In 3D the offset spins the object around the aim direction itself, not around Z.
             Quaternion extraOffset = Quaternion.AngleAxis(offsetDegrees, dir.normalized);
