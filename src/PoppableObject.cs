@@ -167,7 +167,7 @@ public class PoppableObject : MonoBehaviour, IBonkable
         if (popVFX != null) popVFX.Spawn(this.transform.position, Quaternion.identity);
         if (popFeel != null) popFeel.PlayFeedbacks(this.transform.position);
         // Values up to 0.01 count as no shake. Shaking requires Singleton.Instance.
-        if (screenShakeIntensity > 0.01f)
+        if (screenShakeIntensity > 0.01f && Singleton.Instance != null)
             Singleton.Instance.screenShaker.ShakeScreen(screenShakeIntensity);
 
         // Spawn logic (configurable)
