@@ -18,6 +18,10 @@ public class PortraitSpriteExtender : MonoBehaviour
 
     private SpriteRenderer _sr;
 
+    // Extension currently baked into the transform scale (world units).
+    [SerializeField, HideInInspector]
+    private float _appliedExtra = 0f;
+
     void OnEnable()
     {
         _sr = GetComponent<SpriteRenderer>();
@@ -65,8 +69,8 @@ public class PortraitSpriteExtender : MonoBehaviour
         // Anchor: TOP of sprite in world space
         float topY = b.max.y;
 
-        // Current height in world units
-        float oldHeight = b.size.y;
+        // Height in world units without the extension already applied
+        float oldHeight = b.size.y - _appliedExtra;
         if (oldHeight <= 0f)
         {
             return;
@@ -92,12 +96,13 @@ public class PortraitSpriteExtender : MonoBehaviour
         }
 
         // Scale factor for Y
-        float scaleFactor = newHeight / oldHeight;
+        float scaleFactor = newHeight / b.size.y;
 
         // Apply scale, preserving X and Z
         Vector3 ls = transform.localScale;
         ls.y *= scaleFactor;
         transform.localScale = ls;
+        _appliedExtra = extraHeight;
 
         // After scaling, re-evaluate bounds, then move so that the top stays fixed
         b = _sr.bounds;
