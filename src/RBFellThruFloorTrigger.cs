@@ -88,13 +88,21 @@ public class RBFellThruFloorTrigger : Trigger
     void ExitingBounceStateListener()
     {
         if (resetOnShot)
+        {
             currentCountdown = everyXTimes;
+            if (showCountdown)
+                owningItem.SetExtraText($"{currentCountdown:F0}", true);
+        }
     }
 
     void PreBoardPopulateListener()
     {
         if (resetOnRoundStart)
+        {
             currentCountdown = everyXTimes;
+            if (showCountdown)
+                owningItem.SetExtraText($"{currentCountdown:F0}", true);
+        }
     }
 
     public override void RandomizeTrigger()
