@@ -88,9 +88,9 @@ public class SetParticleSystemColor : MonoBehaviour
         {
             foreach (var ps in GetComponentsInChildren<ParticleSystem>(includeInactive))
             {
-                // With includeSelf on, systems on this object are already in the list, so they are
-                // skipped here to avoid adding them twice.
-                if (!includeSelf || ps.gameObject != gameObject)
+                // Systems on this object are governed by includeSelf, so they are always skipped
+                // here; this also avoids adding them twice.
+                if (ps.gameObject != gameObject)
                     list.Add(ps);
             }
         }
