@@ -99,7 +99,7 @@ public class SpawnChatterAvatarObjectsEffect : ItemEffect
 	};
 	private static SmartDescription singleAvatarMultiObjectLoc = new()
 	{
-		templateLoc = new("Effects", "singleAvatarSingleObject")
+		templateLoc = new("Effects", "singleAvatarMultiObject")
 	};
 	private static SmartDescription allAvatarSingleObjectLoc = new()
 	{
