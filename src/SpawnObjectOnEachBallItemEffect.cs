@@ -52,7 +52,7 @@ public class SpawnObjectOnEachBallItemEffect : ItemEffect
         {
             foreach (var modifier in objectModifiers)
             {
-                modifier.InitializeModifier(owningItem, this);
+                modifier?.InitializeModifier(owningItem, this);
             }
         }
     }
@@ -64,7 +64,7 @@ public class SpawnObjectOnEachBallItemEffect : ItemEffect
         {
             foreach (var modifier in objectModifiers)
             {
-                modifier.RemoveModifier();
+                modifier?.RemoveModifier();
             }
         }
     }
@@ -126,11 +126,12 @@ public class SpawnObjectOnEachBallItemEffect : ItemEffect
                 go.transform.rotation = Helpers.AngleDegToRotation(ang);
             }
 
-            // Unlike the chatter-avatar effect, null modifier entries are not skipped here.
+            // Null modifier entries are skipped here.
             if (objectModifiers != null)
             {
                 foreach (var modifier in objectModifiers)
                 {
+                    if (modifier == null) continue;
                     modifier.ApplyModifier(go);
                 }
             }
@@ -144,9 +145,10 @@ public class SpawnObjectOnEachBallItemEffect : ItemEffect
             // Tracking
             if (trackWithBall)
             {
-                // A follower is added on every spawn, so a pooled object that is reused can pick
-                // up several followers.
-                var follower = go.AddComponent<FollowBallUntilInactive>();
+                // A pooled object that is reused keeps its follower, which is re-initialised here.
+                var follower = go.GetComponent<FollowBallUntilInactive>();
+                if (follower == null)
+                    follower = go.AddComponent<FollowBallUntilInactive>();
                 follower.Init(ball, pooledObject, followOffset, updatePhase);
             }
         }
