@@ -198,7 +198,7 @@ public class SpawnPooledObjectItemEffect : ItemEffect
         // transform.
         if (objectModifiers != null)
         {
-            foreach (var mod in objectModifiers) mod.ApplyModifier(go);
+            foreach (var mod in objectModifiers) mod?.ApplyModifier(go);
         }
 
         var spawned = go.GetComponent<SpawnedGameObject>();
@@ -521,7 +521,7 @@ public class SpawnPooledObjectItemEffect : ItemEffect
                 specialTag = specialTag,
                 amount = spawnCount,
                 objectLoc = objectNamePluralLoc,
-                description = localizedObjectDescription.GetLocalizedString(null)
+                description = localizedObjectDescription?.GetLocalizedString(null)
             };
             builder.Append(sd.GetDescription(null));
             return builder.ToString();
@@ -547,7 +547,7 @@ public class SpawnPooledObjectItemEffect : ItemEffect
 		base.InitializeItemEffect();
 		foreach (SpawnedObjectModifier mod in objectModifiers)
         {
-            mod.InitializeModifier(owningItem, this);
+            mod?.InitializeModifier(owningItem, this);
         }
 	}
 	
@@ -579,7 +579,7 @@ public class SpawnPooledObjectItemEffect : ItemEffect
         // Default: cleanup any registered modifier effects attached to this item's spawned prefabs.
         foreach (var mod in objectModifiers)
         {
-            mod.RemoveModifier();
+            mod?.RemoveModifier();
         }
     }
 
