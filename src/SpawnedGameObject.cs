@@ -60,6 +60,8 @@ public class SpawnedGameObject : MonoBehaviour, ISpawnBehavior
     [Tooltip("Seconds to wait before restoring colliders.")]
     public float reactivateCollidersDelay = 0.1f;
 
+    List<Collider2D> _collidersToggledOff;
+
     private Coroutine deactivateRoutine = null;
 
     public bool pauseRigidbodyOnShotEnd;
@@ -206,6 +208,14 @@ public class SpawnedGameObject : MonoBehaviour, ISpawnBehavior
         GameStateMachine.ClearBoardAction -= BoardClearedListener;
         GameStateMachine.EnteringBounceStateAction -= EnteringBounceStateListener;
 
+        if (_collidersToggledOff != null)
+        {
+            for (int i = 0; i < _collidersToggledOff.Count; i++)
+                if (_collidersToggledOff[i]) _collidersToggledOff[i].enabled = true;
+            _collidersToggledOff = null;
+        }
+        _ignoreRefCounts.Clear();
+
         // Returning to the pool here covers every deactivation path: Kill, dropping below -15, or
         // an outside SetActive(false). It is skipped when the chosen manager is missing or not
         // initialized.
@@ -285,7 +295,7 @@ public class SpawnedGameObject : MonoBehaviour, ISpawnBehavior
         if (rb != null)
         {
             rb.linearVelocity = prePauseVelocity;
-            rb.simulated = true;
+            rb.simulated = !_pausedByShotEnd;
         }
     }
 
@@ -404,6 +414,7 @@ public class SpawnedGameObject : MonoBehaviour, ISpawnBehavior
 
             // Only colliders that were enabled here get re-enabled afterwards.
             var toggledOff = new List<Collider2D>(cols.Length);
+            _collidersToggledOff = toggledOff;
             for (int i = 0; i < cols.Length; i++)
             {
                 var c = cols[i];
@@ -431,6 +442,7 @@ public class SpawnedGameObject : MonoBehaviour, ISpawnBehavior
             {
                 if (toggledOff[i]) toggledOff[i].enabled = true;
             }
+            _collidersToggledOff = null;
         }
         
         /// <summary>
