@@ -129,6 +129,7 @@ public class SplittingObject : MonoBehaviour
             copy.bonkLimit        = bonkLimit;
             copy.maxNumberSplits  = maxNumberSplits;
             copy.splitNumber      = splitNumber + 1;
+            copy.bonkCount        = 0;
             copy.numberOfCopies   = numberOfCopies;
             copy.bonkValue        = bonkValue;
             copy.spreadRange      = spreadRange;
