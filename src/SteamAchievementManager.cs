@@ -646,8 +646,8 @@ public class SteamAchievementManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Backfill here checks only that the cabbage was recorded; minDifficultyLevel is not compared,
-    /// unlike the live handler.
+    /// Backfill here checks that the cabbage was recorded and that minDifficultyLevel was met,
+    /// like the live handler.
     /// </summary>
     private static bool DoesAnyRunSatisfy(RunBeatenWithChaosCabbageAchievement ach,
                                           List<SaveManager.RunRecord> runRecords)
@@ -668,7 +668,7 @@ public class SteamAchievementManager : MonoBehaviour
 
         foreach (SaveManager.RunRecord r in runRecords)
         {
-            if (r == null || r.isDemo || r.chaosCabbageIDs == null || r.chaosCabbageIDs.Count == 0)
+            if (r == null || r.isDemo || r.difficultyLevel < ach.minDifficultyLevel || r.chaosCabbageIDs == null || r.chaosCabbageIDs.Count == 0)
             {
                 continue;
             }
