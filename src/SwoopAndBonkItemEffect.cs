@@ -531,6 +531,15 @@ public class SwoopAndBonkItemEffect : ItemEffect
                 }
             }
         }
+        else if (vis.tickLines.Count == 0)
+        {
+            // Reuse ticks left on a pooled line from an earlier measurement.
+            foreach (LineRenderer r in vis.line.GetComponentsInChildren<LineRenderer>(true))
+            {
+                if (r != vis.mainLine)
+                    vis.tickLines.Add(r);
+            }
+        }
 
         // If ticks or measuring are disabled, bail
         if (!enableRulerTicks || !enableMeasuring)
