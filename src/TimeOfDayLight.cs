@@ -113,6 +113,9 @@ public class TimeOfDayLight : MonoBehaviour
         {
             // Adjust current hour so turn-on time becomes 0
             adjustedCurrentHour = (currentHour - turnOnHour + 24f) % 24f;
+            // Hours just before turn-on stay negative so the fade-in starts below 0.
+            if (adjustedCurrentHour >= 24f - transitionDuration / 2f)
+                adjustedCurrentHour -= 24f;
             // A window that wraps midnight is shifted so it starts at 0. With on at 18 and off at
             // 6, offTime becomes 12, so 5:00 maps to 11 and gives a factor of 1.
             onTime = 0f;
