@@ -136,9 +136,9 @@ public class TrailerLanguageCycler : MonoBehaviour
         // Build the list of locales we want to show
         var locales = BuildLocaleList();
 
-        // Prefer starting with "en" first if present
+        // Prefer starting with "en" first if present, unless codes were configured
         var en = LocalizationSettings.AvailableLocales.GetLocale("en");
-        if (en != null)
+        if (en != null && (languageCodes == null || languageCodes.Count == 0))
         {
             locales.Remove(en);
             locales.Insert(0, en);
