@@ -91,6 +91,8 @@ void OnEnable()
 
     // Start polling if already linked & allowed
     TryStartBackgroundPolling();
+    if (_uiWatchers > 0 && _uiPollRoutine == null)
+        _uiPollRoutine = StartCoroutine(UiPollLoop());
     NotifyListeners();
 }
 
@@ -101,6 +103,9 @@ void OnEnable()
         StopAllCoroutines();
         _pollRoutine = null;
         _linkRoutine = null;
+        _fetchUserRoutine = null;
+        _validateRoutine = null;
+        _uiPollRoutine = null;
         // The shutdown flag is cleared so the loops can run again after re-enable.
         _shuttingDown = false;
     }
@@ -167,6 +172,10 @@ void OnEnable()
                 SetStatus(AuthStatus.LoggedOut);
                 IsLinked = false;
                 PersistIsLinked();
+            }
+            else
+            {
+                SetStatus(AuthStatus.LoggedIn);
             }
             NotifyListeners();
         };
