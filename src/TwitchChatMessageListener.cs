@@ -39,6 +39,10 @@ public class TwitchChatMessageListener : MonoBehaviour
     void Awake()
     {
         _auth = Singleton.Instance?.twitchAuthorizationManager;
+    }
+
+    void OnEnable()
+    {
         if (_auth != null)
         {
             _auth.OnAuthChanged += OnAuthChanged;
@@ -144,6 +148,11 @@ public class TwitchChatMessageListener : MonoBehaviour
             {
                 var readTask = _ws.ReceiveAsync(buffer, _cts.Token);
                 while (!readTask.IsCompleted) yield return null;
+                if (readTask.IsFaulted || readTask.IsCanceled)
+                {
+                    if (logErrors) Debug.LogWarning("[ChatMsg] WebSocket receive failed.");
+                    break;
+                }
 
                 var res = readTask.Result;
                 if (res.MessageType == WebSocketMessageType.Close)
