@@ -392,7 +392,7 @@ public class TwitchSpawnRBControl : TwitchControl
                 // Even spread fans items edge to edge: 45 degrees over 3 items gives -22.5, 0,
                 // +22.5 around the normal. A single item goes straight along it.
                 float step = (qty <= 1) ? 0f : (spreadAngle / (qty - 1));
-                angle = centerAngle - (spreadAngle * 0.5f) + (step * i);
+                angle = (qty <= 1) ? centerAngle : centerAngle - (spreadAngle * 0.5f) + (step * i);
             }
             else // random
             {
