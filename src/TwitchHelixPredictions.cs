@@ -154,25 +154,27 @@ public class TwitchHelixPredictions : MonoBehaviour
         if (string.IsNullOrEmpty(broadcasterId) || string.IsNullOrEmpty(predictionId) || string.IsNullOrEmpty(newStatus))
         { done?.Invoke(false, "Missing broadcasterId/predictionId/status"); yield break; }
 
-        var form = new WWWForm();
-        form.AddField("broadcaster_id", broadcasterId);
-        form.AddField("id", predictionId);
-        form.AddField("status", newStatus);
+        string json;
         // The match ignores case, but the status is sent exactly as the caller passed it.
         if (string.Equals(newStatus, "RESOLVED", StringComparison.OrdinalIgnoreCase))
         {
             if (string.IsNullOrEmpty(winningOutcomeId))
             { done?.Invoke(false, "Missing winning_outcome_id for RESOLVED"); yield break; }
-            form.AddField("winning_outcome_id", winningOutcomeId);
+            json = JsonUtility.ToJson(new PatchResolveRequest { broadcaster_id = broadcasterId, id = predictionId, status = newStatus, winning_outcome_id = winningOutcomeId });
         }
-
-        using (var req = UnityWebRequest.Post(PatchUrl, form))
+        else
         {
-            // UnityWebRequest.Post builds the form body; the method is then changed to PATCH while
-            // that body is kept.
-            req.method = "PATCH"; // Twitch 这里是 PATCH
+            json = JsonUtility.ToJson(new PatchRequest { broadcaster_id = broadcasterId, id = predictionId, status = newStatus });
+        }
+        var rawData = System.Text.Encoding.UTF8.GetBytes(json);
+
+        using (var req = new UnityWebRequest(PatchUrl, "PATCH")) // Twitch 这里是 PATCH
+        {
+            req.uploadHandler   = new UploadHandlerRaw(rawData);
+            req.downloadHandler = new DownloadHandlerBuffer();
             req.SetRequestHeader("Client-Id", clientId);
             req.SetRequestHeader("Authorization", "Bearer " + accessToken);
+            req.SetRequestHeader("Content-Type", "application/json");
 
             yield return req.SendWebRequest();
             long http = req.responseCode;
@@ -317,6 +319,19 @@ public class TwitchHelixPredictions : MonoBehaviour
         public Outcome[] outcomes;
         public int prediction_window;
         [Serializable] public class Outcome { public string title; }
+    }
+    [Serializable] private class PatchRequest
+    {
+        public string broadcaster_id;
+        public string id;
+        public string status;
+    }
+    [Serializable] private class PatchResolveRequest
+    {
+        public string broadcaster_id;
+        public string id;
+        public string status;
+        public string winning_outcome_id;
     }
     [Serializable] public class PredictionRoot { public Prediction[] data; }
     [Serializable] public class Prediction
