@@ -66,7 +66,7 @@ public class TwitchModeToggle : MonoBehaviour
         RefreshAuthAndInteractivity(revertToOffIfNotEligible: true);
 
         // If user wanted it on previously, give login a few seconds then auto-enable
-        if (lastWanted && login && !modeOn)
+        if (lastWanted && !modeOn)
             _startupRoutine = StartCoroutine(TryAutoEnable());
 
         // always reflect without user input (covers cases where mode gets toggled elsewhere)
