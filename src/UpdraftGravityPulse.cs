@@ -102,6 +102,6 @@ public class UpdraftGravityPulse : MonoBehaviour, ISpawnBehavior
     {
 	    // A pooled respawn restarts the pulse from its start delay and drops any earlier run.
 	    StopAllCoroutines();
-	    StartCoroutine(Run());
+	    _runCo = StartCoroutine(Run());
     }
 }
