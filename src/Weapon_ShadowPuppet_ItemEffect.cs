@@ -53,7 +53,11 @@ public class Weapon_ShadowPuppet_ItemEffect : ItemEffect
 
         float axisX = 0f;
 
-        _activeShadows.Clear();
+        // Shadows of a wave that is still running stay listed so they are despawned with this one.
+        if (_waveRoutine == null)
+        {
+            _activeShadows.Clear();
+        }
         List<(Transform source, Transform shadow)> pairs = new List<(Transform source, Transform shadow)>(gsm.activeBalls.Count);
 
         foreach (Ball ball in gsm.activeBalls)
@@ -72,7 +76,7 @@ public class Weapon_ShadowPuppet_ItemEffect : ItemEffect
 
             foreach (SpawnedObjectModifier spawnedObjectModifier in spawnedObjectModifiers)
             {
-                spawnedObjectModifier.ApplyModifier(shadow);
+                spawnedObjectModifier?.ApplyModifier(shadow);
             }
 
             _activeShadows.Add(shadow);
@@ -101,7 +105,7 @@ public class Weapon_ShadowPuppet_ItemEffect : ItemEffect
 
         foreach(SpawnedObjectModifier spawnedObjectModifier in spawnedObjectModifiers)
         {
-            spawnedObjectModifier.InitializeModifier(owningItem, this);
+            spawnedObjectModifier?.InitializeModifier(owningItem, this);
         }
     }
 
