@@ -245,13 +245,13 @@ public class Weapon_Yoyo_ItemEffect : ItemEffect
         }
 
         // 3) Retract while holding; if released early, preserve velocity and destroy
-        if (retractVFX != null)
+        if (retractVFX != null && ball)
             retractVFX.Spawn((Vector2)ball.transform.position, default(Quaternion));
 
         float rt = 0f;
         // If the button was released during extend, this is below initialMax, and retract starts
         // from there.
-        float startDist = dj.distance; // may equal initialMax
+        float startDist = dj ? dj.distance : minDistance; // may equal initialMax
         while (ball && ball.gameObject.activeInHierarchy && rt < retractDuration)
         {
             // released early -> preserve velocity for a short window, then destroy
@@ -306,7 +306,7 @@ public class Weapon_Yoyo_ItemEffect : ItemEffect
 
         // Stop loop, play stop SFX, hide line, despawn the visual
         if (loopInst.isValid()) loopInst.stop(FMOD.Studio.STOP_MODE.IMMEDIATE);
-        stopSFX?.Play(ball.transform.position);
+        if (ball) stopSFX?.Play(ball.transform.position);
         if (lr != null) lr.positionCount = 0;
         Cleanup(yoyoGO);
         if (ball) ball.gameObject.layer = originalLayer;
