@@ -118,10 +118,10 @@ public class CatenaryLineRenderer : MonoBehaviour
     static float SolveX0_Bisect(float delta, float L, float a)
     {
         // Search range for x0: use a modest bracket and expand as needed
-        float lo = -10f * L - Mathf.Abs(a);
+        float lo = 0f;
         // F falls steadily as x0 grows, because its slope is -(sinh((L-x0)/a)+sinh(x0/a)) < 0. Any
         // sign change therefore brackets the one root.
-        float hi = 10f * L + Mathf.Abs(a);
+        float hi = L;
 
         float fLo = F(lo, L, a) - delta;
         float fHi = F(hi, L, a) - delta;
