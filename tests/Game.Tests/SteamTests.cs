@@ -81,6 +81,11 @@ public class SteamTests : OwnSaveTests
             Assert.Equal("Meadow Master", toast.titleTypewriter.GetComponent<TMP_Text>().text);
             Assert.Equal("Win the meadow on hard.", toast.descriptionTypewriter.GetComponent<TMP_Text>().text);
             Assert.Equal("1 / 2 (50%)", toast.achievementProgressText.text);
+            toastObject.SetActive(false); // hidden mid-toast: later toasts still show
+            toastObject.SetActive(true);
+            toast.ShowAchievement(null, "Next", "");
+            Player.Seconds(2f);
+            Assert.Equal("Next", toast.titleTypewriter.GetComponent<TMP_Text>().text);
             Player.Seconds(2f);
             Assert.False(toast.achievementPanelParent.activeSelf);
 
