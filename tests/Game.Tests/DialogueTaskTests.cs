@@ -118,6 +118,11 @@ public class DialogueTaskTests : OwnSaveTests
                 conditions = new List<DialogueCondition> { new SavedIntCondition { variable = visits, comparison = SavedIntCondition.ComparisonType.GreaterThan, compareTo = 2 } },
                 trueTask = Line("Regular."), falseTask = Line("Stranger."),
             },
+            new BranchDialogueTask // one outcome only, and the other one chosen: nothing is said
+            {
+                conditions = new List<DialogueCondition> { new SavedIntCondition { variable = visits, comparison = SavedIntCondition.ComparisonType.GreaterThan, compareTo = 5 } },
+                trueTask = Line("Old friend."),
+            },
             new BranchDialogueTask
             {
                 conditions = new List<DialogueCondition> { new DifficultyLevelCondition { minDifficultyLevel = 4 } },
