@@ -371,6 +371,12 @@ public class CabbageTests
         Assert.True(oldBackground == null);
         Assert.Equal(5, newBackground.GetComponent<SpriteRenderer>().sortingOrder);
         Assert.Same(manager.CurrentGlobalLight.transform.parent, newBackground.transform);
+
+        singleton.runManager.ChangeBiome(meadow);
+        Player.Seconds(0.5f);
+        singleton.runManager.ChangeBiome(cave); // again mid-fade: the half-faded background goes too
+        Player.Seconds(1.1f);
+        Assert.Equal(1, manager.transform.childCount);
         Assert.Empty(Player.Exceptions);
     }
 
