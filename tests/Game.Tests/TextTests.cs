@@ -247,7 +247,7 @@ public class TextTests : IDisposable
             if (tmp.text != "" && (shown.Count == 0 || shown[^1] != line)) shown.Add(line);
             return LocalizationSettings.SelectedLocale.Identifier.Code == "de" && shown.Count > 0;
         });
-        Assert.Equal(new[] { "en: Bonk!", "ja: ボンク!" }, shown);
+        Assert.Equal(new[] { "ja: ボンク!", "en: Bonk!" }, shown);
         Assert.Equal("", tmp.text);
     }
 }
