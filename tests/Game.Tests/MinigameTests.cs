@@ -434,6 +434,28 @@ public class MinigameTests
             Input.Click();
             Assert.True(Player.Until(() => s.playerStats.coins == 10, 60));
             Assert.True(Player.Until(() => !s.dialogueManager.IsPlayingDialogue(), 120));
+
+            var crowned = leader.transform.position;
+            s.pauseManager.SetPaused(true);
+            Player.Frame();
+            s.pauseManager.SetPaused(false);
+            Player.Seconds(20f);
+            Assert.Equal(crowned, leader.transform.position);
+            Assert.False(global.stopButton.gameObject.activeSelf);
+
+            var first = marbles.ToList(); // the losers go back to the pool for the next race to reuse
+            foreach (var m in first.Where(m => m != leader)) MarbleSingleton.Instance.objectPoolManager.ReturnToPool(global.marblePooledObject, m.gameObject);
+            won = null;
+            s.dialogueManager.PlayDialogueTask(new MarbleRaceDialogueTask(), false);
+            Assert.True(Player.Until(() => box.dialogueText.text == "Pick a colour!", 60));
+            var again = desert.spawner.GetSpawnedMarbles();
+            Assert.Equal(2, again.Count);
+            Assert.Contains(again, m => first.Contains(m));
+            box.choiceButtons[0].ButtonDown();
+            Assert.True(Player.Until(() => !s.pauseManager.isPaused, 300));
+            Player.Frame();
+            Assert.All(again, m => Assert.Equal(RigidbodyType2D.Dynamic, m.rb.bodyType));
+            Assert.True(Player.Until(() => won != null, 600));
         }
         finally { MarbleRaceRunner.RaceWonEvent -= onWin; }
         Assert.Empty(Player.Exceptions);
