@@ -91,6 +91,9 @@ public class OverworldTests : OwnSaveTests
         door.GetComponent<OverworldClickTargetOverride>().target = new GameObject("Step").transform;
         door.GetComponent<OverworldClickTargetOverride>().target.position = new Vector3(2f, 2f, 0f);
         ClickAt(new Vector2(4.2f, 3.2f));
+        s.pauseManager.SetPaused(true); // a pause on the way holds the hero, who walks on after it
+        Player.Seconds(0.5f);
+        s.pauseManager.SetPaused(false);
         Assert.True(Player.Until(() => Vector2.Distance(hero.transform.position, new Vector2(2f, 2f)) < 0.11f, 300));
 
         var cape = ScriptableObject.CreateInstance<Skin>();
