@@ -214,6 +214,7 @@ public class OverworldTests : OwnSaveTests
             var pier = Zone<OverworldCameraZone>("Pier", new Vector2(-6f, 0f), new Vector2(2f, 2f), town);
             pier.cameraOrthographicSize = 3f;
             pier.cameraOffset = new Vector2(0f, 1f);
+            Zone<OverworldCameraZone>("Field", new Vector2(-2f, -6f), new Vector2(2f, 2f), town).cameraOrthographicSize = 11f;
         });
         Transform rig = camera.transform;
 
@@ -232,6 +233,10 @@ public class OverworldTests : OwnSaveTests
         hero.SetTargetPosition(new Vector2(-2f, 0f));
         Player.Seconds(3f);
         Assert.Equal(5f, camera.orthographicSize, 2);
+        Assert.Equal(0f, rig.position.y, 2);
+        hero.SetTargetPosition(new Vector2(-2f, -6f)); // a view taller than the town is centred on it
+        Player.Seconds(6f);
+        Assert.Equal(11f, camera.orthographicSize, 2);
         Assert.Equal(0f, rig.position.y, 2);
         Assert.Empty(Player.Exceptions);
     }
