@@ -316,7 +316,7 @@ public class SpawnRBOnBonk : MonoBehaviour
             {
                 foreach (var modifier in spawnedObjectModifiers)
                 {
-                    modifier.ApplyModifier(obj);
+                    modifier?.ApplyModifier(obj);
                 }
             }
         }
