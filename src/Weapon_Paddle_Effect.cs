@@ -150,7 +150,7 @@ public class Weapon_Paddle_Effect : ItemEffect {
         }
 
         foreach(var m in paddleModifiers) {
-            m.ApplyModifier(go);
+            m?.ApplyModifier(go);
         }
     }
 }
