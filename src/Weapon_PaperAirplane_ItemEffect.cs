@@ -71,7 +71,7 @@ public class Weapon_PaperAirplane_ItemEffect : ItemEffect
             // before this loop.
             foreach(SpawnedObjectModifier so in modifiers)
             {
-                so.ApplyModifier(go);
+                so?.ApplyModifier(go);
             }
         }
     }
