@@ -336,15 +336,16 @@ public class EffectTests : System.IDisposable
     [Fact]
     public void MoveLauncherSlidesItWithinItsBoundsAwayFromBlockedSpotsWhileFiringWaits()
     {
+        var skates = new MoveLauncherWithinBoundsItemEffect
+        {
+            minWorldPos = new Vector2(-3f, 0f), maxWorldPos = new Vector2(-1f, 0f), preventOverlapWithLayers = true, overlapLayers = ~0, overlapRadius = 0.1f
+        };
         var board = new ItemBoard(b =>
         {
             var rock = new GameObject("Rock");
             rock.transform.position = new Vector3(-2.5f, 4f, 0f);
             rock.AddComponent<BoxCollider2D>().size = new Vector2(1f, 1f);
-            b.Give(Prefab("Skates", new BounceStateExitedTrigger(), new MoveLauncherWithinBoundsItemEffect
-            {
-                minWorldPos = new Vector2(-3f, 0f), maxWorldPos = new Vector2(-1f, 0f), preventOverlapWithLayers = true, overlapLayers = ~0, overlapRadius = 0.1f
-            }), 0);
+            b.Give(Prefab("Skates", new BounceStateExitedTrigger(), skates), 0);
         });
         board.Fire();
         Player.Until(() => !board.gsm.allowFiring);
@@ -353,6 +354,12 @@ public class EffectTests : System.IDisposable
         Assert.True(board.gsm.allowFiring);
         Assert.Equal(4f, at.y);
         Assert.InRange(at.x, -1.9f, -1f);
+
+        // A second slide started while one is still running leaves firing allowed once it ends.
+        skates.TriggerItemEffect(new TriggerContext());
+        skates.TriggerItemEffect(new TriggerContext());
+        Player.Seconds(0.3f);
+        Assert.True(board.gsm.allowFiring);
     }
 
     [Fact]
