@@ -280,6 +280,10 @@ public class RunTests : IDisposable
         Assert.False(meta.Spend(gem, 3));
         s.saveManager.LoadFromDisk();
         Assert.Equal((6d, 2d), (meta.GetAmount(coin), meta.GetAmount(gem)));
+        Assert.True(meta.Spend(coin, 6));
+        Assert.True(meta.Spend(gem, 1));
+        s.saveManager.LoadFromDisk();
+        Assert.Equal((0d, 1d), (meta.GetAmount(coin), meta.GetAmount(gem)));
     }
 
     internal static Difficulty Difficulty(int level)
