@@ -196,6 +196,14 @@ public class EffectObjectTests : System.IDisposable
         Assert.Equal(new Vector2(-ball.transform.position.x, ball.transform.position.y), (Vector2)puppet.transform.position);
         Player.Seconds(0.5f);
         Assert.Empty(Player.Live<Bonker>());
+
+        // Without cancelling, a wave started while another runs takes the earlier shadows away when it ends.
+        puppeteer.cancelPreviousWaveOnRetrigger = false;
+        puppeteer.TriggerItemEffect(new TriggerContext());
+        puppeteer.TriggerItemEffect(new TriggerContext());
+        Assert.Equal(2, Player.Live<Bonker>().Count());
+        Player.Seconds(0.6f);
+        Assert.Empty(Player.Live<Bonker>());
     }
 
     [Fact]
