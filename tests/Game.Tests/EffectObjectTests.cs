@@ -487,13 +487,14 @@ public class EffectObjectTests : System.IDisposable
     {
         // Every three-letter string is a word, so the third letter always completes one.
         var letters = Enumerable.Range(0, 26 * 26 * 26).Select(i => new string(new[] { (char)('A' + i / 676), (char)('A' + i / 26 % 26), (char)('A' + i % 26) }));
+        Item ouija = null;
         var board = new ItemBoard(b =>
         {
             var letter = Player.Prefab("Letter", typeof(OuijaLetter));
             var text = new GameObject("Text", typeof(TMPro.TextMeshPro));
             text.transform.SetParent(letter.transform, false);
             letter.GetComponent<OuijaLetter>().letterText = text.GetComponent<TMPro.TextMeshPro>();
-            b.Give(Prefab("Ouija", new TimeElapsedTrigger { secondsBetweenTriggers = 0.1f }, new OuijaBoardItemEffect
+            ouija = b.Give(Prefab("Ouija", new TimeElapsedTrigger { secondsBetweenTriggers = 0.1f }, new OuijaBoardItemEffect
             {
                 ouijaLetterPool = b.Pooled(letter), ballPool = b.Pooled(Player.Prefab("Spirit", typeof(Rigidbody2D), typeof(Bonker))),
                 wordDictionary = new TextAsset(string.Join("\n", letters)), lettersCenter = new Vector2(0f, 3f), lettersTotalWidth = 7f, constantBonkPower = 2
@@ -506,6 +507,11 @@ public class EffectObjectTests : System.IDisposable
         Player.Seconds(0.1f);
         Assert.True(Player.Until(() => Player.Live<Bonker>().Count() == 3, 120));
         Assert.All(Player.Live<Bonker>(), x => Assert.Equal(2d, x.bonkValue));
+        Assert.Empty(Player.Live<OuijaLetter>());
+
+        // Letters still on the board leave with the item.
+        Assert.True(Player.Until(() => Player.Live<OuijaLetter>().Any(), 120));
+        board.items.DestroyItem(ouija);
         Assert.Empty(Player.Live<OuijaLetter>());
     }
 
