@@ -548,11 +548,14 @@ public partial class ModifierTests
     [Fact]
     public void ABonkedCabbageBrightensItsLightAndItsTextByTheLight()
     {
+        var font = new Material((Shader)null);
+        font.SetColor(TMPro.ShaderUtilities.ID_OutlineColor, Color.white);
         var board = new CabbageBoard(c =>
         {
             var glow = c.AddComponent<IncreaseLightOnBonk>();
             glow.targetLight = c.AddComponent<UnityEngine.Rendering.Universal.Light2D>();
             glow.controlMaterialBrightness = false;
+            c.GetComponent<Cabbage>().pointsText.fontSharedMaterial = font;
         });
         Cabbage cabbage = board.SpawnCabbage(new Vector2(0f, 0f));
         var light = cabbage.GetComponent<UnityEngine.Rendering.Universal.Light2D>();
@@ -565,6 +568,8 @@ public partial class ModifierTests
 
         Assert.Equal(0.6f, light.intensity, 4);
         Assert.Equal(0.2f, cabbage.pointsText.color.r, 4);
+        Assert.Equal(0.2f, cabbage.pointsText.fontMaterial.GetColor(TMPro.ShaderUtilities.ID_OutlineColor).r, 4);
+        Assert.Equal(Color.white, font.GetColor(TMPro.ShaderUtilities.ID_OutlineColor)); // other texts of the font keep theirs
     }
 
     [Fact]
