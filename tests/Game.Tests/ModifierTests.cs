@@ -352,5 +352,6 @@ public partial class ModifierTests : System.IDisposable
         Assert.True(Player.Until(() => !GameStateMachine.IsInBounceState()));
         Player.Frames(2);
         Assert.Equal(Vector2.zero, body.linearVelocity);
+        Assert.False(addBonkMult.addBonkMultEnabled);
     }
 }
