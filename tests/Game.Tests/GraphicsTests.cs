@@ -161,6 +161,11 @@ public class GraphicsTests
         Assert.Equal(2f, lr.GetPosition(2).x, 3);
         Assert.Equal(0f, lr.GetPosition(2).y, 3);
         Assert.Equal(0.065f, lr.startWidth, 4);
+
+        cat.endPoint.position = new Vector3(10f, 0f, 0f); // far enough apart that cosh overflows a wide bracket
+        Player.Frame();
+        Assert.Equal(10f, lr.GetPosition(2).x, 3);
+        Assert.Equal(0f, lr.GetPosition(2).y, 3);
     }
 
     [Fact]
