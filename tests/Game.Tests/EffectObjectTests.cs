@@ -352,6 +352,21 @@ public class EffectObjectTests : System.IDisposable
     }
 
     [Fact]
+    public void AnIntermittentLaserThatFlipsWhileOffStaysOffUntilItsOnPhase()
+    {
+        var laser = Object.Instantiate(Laser(1)).GetComponent<Laser2D>();
+        laser.timingMode = Laser2D.TimingMode.Indefinite;
+        laser.intermittent = laser.flipDirection = true;
+        laser.onDuration = 0.5f;
+        laser.offDuration = laser.flipInterval = 1f;
+        laser.ActivateLaser(Vector2.zero, 0f);
+
+        Player.Seconds(1.4f); // 0.3 s to extend, on for 0.5 s, then off for 1 s; the flip comes 1 s after extending
+        Assert.False(laser.GetComponent<BoxCollider2D>().enabled);
+        Assert.Equal(180f, Mathf.Round(laser.transform.eulerAngles.z));
+    }
+
+    [Fact]
     public void CircleSpawnSurroundsTheBallAtTheHoopAndTurnsUntilTheShotEnds()
     {
         var board = new ItemBoard(b =>
