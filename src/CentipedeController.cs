@@ -127,7 +127,7 @@ public class CentipedeController : MonoBehaviour
 
         // Velocity is taken from the clamped move, not the heading. Pressed against an edge it
         // points along the wall, or is near zero, so the last rotation is kept.
-        Vector2 velocity = (next - (Vector2)pos) / Mathf.Max(Time.deltaTime, 0.0001f);
+        Vector2 velocity = (next - pos) / Mathf.Max(Time.deltaTime, 0.0001f);
         if (velocity.sqrMagnitude > 1e-6f)
         {
             float angle = Mathf.Atan2(velocity.y, velocity.x) * Mathf.Rad2Deg + headRotationOffset;

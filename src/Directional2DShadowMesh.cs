@@ -220,7 +220,7 @@ public class Directional2DShadowMesh : MonoBehaviour
 
             for (int i = 0; i < vertices.Length; i++)
             {
-                float dist = Vector2.Distance(pin.localPosition, (Vector2)vertices[i]);
+                float dist = Vector2.Distance(pin.localPosition, vertices[i]);
 
                 // Include this vertex if it's within influence range
                 if (dist <= maxInfluenceRadius)
