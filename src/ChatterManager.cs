@@ -657,8 +657,7 @@ public class ChatterManager : MonoBehaviour
         if (count <= 0) return new List<ChatterInfo>(0);
         // Chatters who never spoke have lastSpokeAt 0 and sort last; ties keep roster order
         // because OrderByDescending is stable.
-        var last = chatters.OrderByDescending(c => c.lastSpokeAt).Take(count).ToList();
-        return last;
+        return chatters.OrderByDescending(c => c.lastSpokeAt).Take(count).ToList();
     }
 
     public bool TryGetChatter(string username, out ChatterInfo ci)

@@ -17,7 +17,7 @@ public class ChemicalElementsPreset : WikidataPreset {
     // Braces are doubled because this is an interpolated string; the sitelinks gate expands to
     // nothing when MinSitelinks is 0, and the group and period lookups are OPTIONAL so elements
     // lacking them still appear.
-    var q = $@"
+    return $@"
 SELECT ?item ?itemLabel ?itemAltLabel ?symbol ?atomicNumber ?groupLabel ?groupNumber ?periodLabel ?periodNumber WHERE {{
   ?item wdt:P31 wd:Q11344 ;          # chemical element
         wdt:P246 ?symbol ;           # element symbol
@@ -44,6 +44,5 @@ SELECT ?item ?itemLabel ?itemAltLabel ?symbol ?atomicNumber ?groupLabel ?groupNu
 }}
 ORDER BY ASC(?atomicNumber)
 LIMIT {limit}";
-    return q;
   }
 }
