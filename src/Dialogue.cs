@@ -17,8 +17,8 @@ public class Dialogue : ScriptableObject
         for(int i = 0; i < dialogueTasks.Count; i++)
         {
             // Each task runs to its end before the next starts, so tasks never overlap.
-            Task dType = new Task(dialogueTasks[i].RunTask(dc), true);
-            while (dType.Running)
+            Task t = new Task(dialogueTasks[i].RunTask(dc), true);
+            while (t.Running)
             {
                 yield return null;
             }
