@@ -150,7 +150,7 @@ public class LaserArrayItemEffect : ItemEffect
                     // units, so owner rotation and scale do not affect the ring.
                     if (baseT != null)
                     {
-                        center = (Vector2)baseT.TransformPoint(circleCenter);
+                        center = baseT.TransformPoint(circleCenter);
                     }
 
                     float angleDeg = startAngleDeg + pointIndex * signedStep;

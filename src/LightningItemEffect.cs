@@ -226,7 +226,7 @@ public class LightningItemEffect : ItemEffect
             return;
         }
 
-        GameObject go = lightningCounterObject.Spawn((Vector2)b.transform.position, Quaternion.identity);
+        GameObject go = lightningCounterObject.Spawn(b.transform.position, Quaternion.identity);
         if (go == null) return;
 
         go.transform.SetParent(b.transform, false);

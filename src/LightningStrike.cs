@@ -306,7 +306,7 @@ public class LightningStrike : MonoBehaviour
         Vector3 a = _lr.GetPosition(0);
         Vector3 b = _lr.GetPosition(1);
 
-        Vector2 dir2D = (Vector2)(b - a);
+        Vector2 dir2D = (b - a);
         float len = dir2D.magnitude;
         if (len <= Mathf.Epsilon) return;
 
@@ -318,7 +318,7 @@ public class LightningStrike : MonoBehaviour
         var m = Gizmos.matrix;
         // Draws the cube in a rotated matrix and restores the previous matrix so later gizmos are
         // unaffected.
-        Gizmos.matrix = Matrix4x4.TRS((Vector3)center, Quaternion.Euler(0, 0, angleDeg), Vector3.one);
+        Gizmos.matrix = Matrix4x4.TRS(center, Quaternion.Euler(0, 0, angleDeg), Vector3.one);
         Gizmos.DrawCube(Vector3.zero, new Vector3(size.x, size.y, 0.01f));
         Gizmos.matrix = m;
 
