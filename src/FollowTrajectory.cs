@@ -209,11 +209,10 @@ public class FollowTrajectory : MonoBehaviour, ISpawnBehavior
                 transform.position = target;
                 yield return HoldAt(index);
 
-                Vector3 tempStart = target;
                 if (!advanceIndex(index))
                     yield break;
 
-                currentStart = tempStart;
+                currentStart = target;
                 continue;
             }
 
@@ -281,12 +280,11 @@ public class FollowTrajectory : MonoBehaviour, ISpawnBehavior
             yield return HoldAt(index);
 
             // Prepare next segment
-            Vector3 tempCurrentStart = target;
             // Choose next index per end condition (this also handles deactivate)
             if (!advanceIndex(index))
                 yield break;
 
-            currentStart = tempCurrentStart;
+            currentStart = target;
         }
     }
 

@@ -200,16 +200,15 @@ public class LightningGeneralItemEffect : ItemEffect
 
         // These templates are static and shared by every instance, so amount and amount2 are set
         // right before each render.
-        SmartDescription temp = descriptionTemplateToUse;
-        temp.amount = strikesToSpawn;
-        temp.amount2 = (float)bonkPower;
+        descriptionTemplateToUse.amount = strikesToSpawn;
+        descriptionTemplateToUse.amount2 = (float)bonkPower;
         string retStr = "";
         // Wraps the whole rendered text in a rainb tag pair for the holofoil look.
         if (makeDescriptionHolofoil)
         {
             retStr += "<rainb>";
         }
-        retStr += temp.GetDescription();
+        retStr += descriptionTemplateToUse.GetDescription();
         if (makeDescriptionHolofoil)
         {
             retStr += "</rainb>";

@@ -211,7 +211,6 @@ public class LightningStrike : MonoBehaviour
         // A GameObject with several colliders or several IBonkable components is bonked once, by
         // whichever component is reached first.
         var uniqueGOs = new HashSet<GameObject>();
-        Vector2 localOrigin = center;
 
         foreach (var c in hits)
         {
@@ -232,7 +231,7 @@ public class LightningStrike : MonoBehaviour
                 var bonk = new BonkParams
                 {
                     bonkerPower = bonkPower,
-                    collisionPos = ClosestPointOnSegment(c.bounds.ClosestPoint(localOrigin), pointA, pointB),
+                    collisionPos = ClosestPointOnSegment(c.bounds.ClosestPoint(center), pointA, pointB),
                     normal = new Vector2(-dir2D.y, dir2D.x).normalized,
                     ball = null
                 };

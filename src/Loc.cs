@@ -11,9 +11,8 @@ public static class Loc
     public static string Get(string table, string key)
     {
         var ls = new UnityEngine.Localization.LocalizedString(table, key);
-        var result = ls.GetLocalizedString();
 
-        return result;
+        return ls.GetLocalizedString();
     }
 
 

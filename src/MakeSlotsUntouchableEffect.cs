@@ -72,7 +72,6 @@ public class MakeSlotsUntouchableEffect : ItemEffect
 
     public override string GetDescription()
     {
-        var _ = smartDesc;
         smartDesc.amount = numSlots;
         return smartDesc.GetDescription(null);
     }
