@@ -26,7 +26,7 @@ public class FillAllSlotsWithCabbageEffect : ItemEffect
 
         // new fill method
         // in half a second (0.5f) have slots begin filling
-        gsm.FillAllSlots(halfSecondDelay: 0.5f);
+        gsm.FillAllSlots(delay: 0.5f);
         
     }
     

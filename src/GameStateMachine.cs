@@ -331,11 +331,11 @@ public class GameStateMachine : MonoBehaviour
     }
 
     /// <summary>
-    /// After halfSecondDelay seconds, a cabbage goes into every empty slot.
+    /// After delay seconds, a cabbage goes into every empty slot.
     /// </summary>
-    public void FillAllSlots(float halfSecondDelay = 0.5f)
+    public void FillAllSlots(float delay = 0.5f)
     {
-        StartCoroutine(FillSlotsRoutine(int.MaxValue, halfSecondDelay, false));
+        StartCoroutine(FillSlotsRoutine(int.MaxValue, delay, false));
     }
 
     /// <summary>
