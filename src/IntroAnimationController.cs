@@ -133,11 +133,11 @@ public class IntroAnimationController : MonoBehaviour
 
             if (replacementSpritePool.Count > 0)
             {
-                var newSprite = go.GetComponentInChildren<SpriteRenderer>();
-                if (newSprite != null)
+                var spriteRenderer = go.GetComponentInChildren<SpriteRenderer>();
+                if (spriteRenderer != null)
                 {
                     Sprite s = replacementSpritePool[spriteIndex];
-                    newSprite.sprite = s;
+                    spriteRenderer.sprite = s;
 
                     spriteIndex++;
                     // Wraps the shuffled pool so sprites cycle in shuffled order once every entry
