@@ -76,8 +76,7 @@ public class PowerLineItemEffect : ItemEffect
         if (im == null) return 1;
         
         // Count BOTH normal items and perks
-        var count = im.GetItemTagCount(multiplyTag, includeNormalItems: true, includePerks: true);
-        return count; 
+        return im.GetItemTagCount(multiplyTag, includeNormalItems: true, includePerks: true);
     }
 
     private void SpawnPowerLine(Vector2 a, Vector2 b)

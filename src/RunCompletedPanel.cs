@@ -389,8 +389,7 @@ public class RunCompletedPanel : MenuPanel
             slider.SetNormalizedDisplayCustom(u =>
             {
                 u = Mathf.Clamp01(u);
-                double disp = (1.0 - u) * displayCap;
-                return disp; // ignores min/max args intentionally for inverted display
+                return (1.0 - u) * displayCap; // ignores min/max args intentionally for inverted display
             });
             slider.customDoubleFormatter = (d) => FormatValue(d, format);
 

@@ -1159,8 +1159,7 @@ public class RunStatisticsGraph : MonoBehaviour
 
         Vector3 graphLocal = GetGraphLocalFromRaw(xRaw, yRaw, xMinRaw, xMaxRaw, yMinRaw, yMaxRaw);
         Vector3 world = graphBounds.TransformPoint(graphLocal);
-        Vector3 lrLocal = lr.transform.InverseTransformPoint(world);
-        return lrLocal;
+        return lr.transform.InverseTransformPoint(world);
     }
 
     private void UpdateAxesAndLabels(float xMaxRawLabel, float yMaxRawLabel)
