@@ -174,7 +174,7 @@ public class PaperAirplane : MonoBehaviour, IBallAssign, ISpawnBehavior
     public void Launch(Vector2 targetPos, float speed)
     {
         _launchTarget = targetPos;
-        Vector2 dir = (Vector2)targetPos - (Vector2)transform.position;
+        Vector2 dir = targetPos - (Vector2)transform.position;
         // Targeting our own position falls back to right, because a zero vector can't be
         // normalized.
         if (dir.sqrMagnitude < 0.0001f) dir = Vector2.right;

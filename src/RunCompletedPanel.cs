@@ -394,7 +394,7 @@ public class RunCompletedPanel : MenuPanel
             slider.customDoubleFormatter = (d) => FormatValue(d, format);
 
             // In inverted space, the value is reached at visual u = 1 - (mappedVisible / displayCap)
-            float inverseEnd = 1f - (float)Mathf.Clamp01((float)(mappedVisible / displayCap));
+            float inverseEnd = 1f - Mathf.Clamp01((float)(mappedVisible / displayCap));
 
             // Start from 1 visually (display 0) and move toward inverseEnd
             slider.SetValueSilently(1f);
@@ -478,7 +478,7 @@ public class RunCompletedPanel : MenuPanel
 
                 // finalMax is at least 1 or a positive best value, so this division never divides
                 // by zero.
-                float vEndLinear = (float)Mathf.Clamp01((float)(mappedVisible / finalMax));
+                float vEndLinear = Mathf.Clamp01((float)(mappedVisible / finalMax));
 
                 float tLinear = 0f;
                 while (tLinear < sweepDuration)
