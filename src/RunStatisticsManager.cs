@@ -119,9 +119,9 @@ public class RunStatisticsManager : MonoBehaviour
         {
             return;
         }
-        MapLayerStatistics orCreateCurrentLayerStats = GetOrCreateCurrentLayerStats();
-        orCreateCurrentLayerStats.boss = b;
-        _currentMapLayerStatistics = orCreateCurrentLayerStats;
+        MapLayerStatistics layerStats = GetOrCreateCurrentLayerStats();
+        layerStats.boss = b;
+        _currentMapLayerStatistics = layerStats;
     }
 
     /// <summary>
@@ -132,13 +132,13 @@ public class RunStatisticsManager : MonoBehaviour
     {
         _finalRoundScoreForCurrentLayer = score;
         _hasFinalRoundScoreForCurrentLayer = true;
-        MapLayerStatistics orCreateCurrentLayerStats = GetOrCreateCurrentLayerStats();
-        orCreateCurrentLayerStats.finalRoundScore = score;
+        MapLayerStatistics layerStats = GetOrCreateCurrentLayerStats();
+        layerStats.finalRoundScore = score;
         // Falls back to the boss fight manager's boss when no boss-start event filled it in for
         // this layer.
-        if (orCreateCurrentLayerStats.boss == null && Singleton.Instance != null && Singleton.Instance.bossFightManager != null)
+        if (layerStats.boss == null && Singleton.Instance != null && Singleton.Instance.bossFightManager != null)
         {
-            orCreateCurrentLayerStats.boss = Singleton.Instance.bossFightManager.boss;
+            layerStats.boss = Singleton.Instance.bossFightManager.boss;
         }
     }
 
@@ -200,34 +200,34 @@ public class RunStatisticsManager : MonoBehaviour
         }
         PlayerStats playerStats = Singleton.Instance.playerStats;
         ItemManager itemManager = Singleton.Instance.itemManager;
-        MapLayerStatistics orCreateCurrentLayerStats = GetOrCreateCurrentLayerStats();
-        orCreateCurrentLayerStats.mapLayerIndex = _currentLayerIndex;
-        orCreateCurrentLayerStats.mapPoint = _currentMapPoint;
+        MapLayerStatistics layerStats = GetOrCreateCurrentLayerStats();
+        layerStats.mapLayerIndex = _currentLayerIndex;
+        layerStats.mapPoint = _currentMapPoint;
         // A pending score wins; without one, any score already in the entry is left alone.
         if (_hasFinalRoundScoreForCurrentLayer)
         {
-            orCreateCurrentLayerStats.finalRoundScore = _finalRoundScoreForCurrentLayer;
+            layerStats.finalRoundScore = _finalRoundScoreForCurrentLayer;
         }
-        else if (!orCreateCurrentLayerStats.finalRoundScore.HasValue)
+        else if (!layerStats.finalRoundScore.HasValue)
         {
-            orCreateCurrentLayerStats.finalRoundScore = null;
+            layerStats.finalRoundScore = null;
         }
         if (_hasRoundGoalForCurrentLayer)
         {
-            orCreateCurrentLayerStats.roundGoal = _roundGoalForCurrentLayer;
+            layerStats.roundGoal = _roundGoalForCurrentLayer;
         }
-        else if (!orCreateCurrentLayerStats.roundGoal.HasValue)
+        else if (!layerStats.roundGoal.HasValue)
         {
-            orCreateCurrentLayerStats.roundGoal = null;
+            layerStats.roundGoal = null;
         }
         if (playerStats != null)
         {
-            orCreateCurrentLayerStats.heartsRemaining = playerStats.lives;
-            orCreateCurrentLayerStats.runTimeAtExit = (float)playerStats.totalRunTime;
+            layerStats.heartsRemaining = playerStats.lives;
+            layerStats.runTimeAtExit = (float)playerStats.totalRunTime;
         }
         // Items are cleared and captured again on every exit, so the entry holds the inventory as
         // it stood when the player left, without repeats.
-        orCreateCurrentLayerStats.items.Clear();
+        layerStats.items.Clear();
         if (itemManager != null)
         {
             List<Item> itemsInInventory = itemManager.GetItemsInInventory();
@@ -238,14 +238,14 @@ public class RunStatisticsManager : MonoBehaviour
                     // Null inventory slots are skipped.
                     if (!(item == null))
                     {
-                        ItemSnapshot item2 = new ItemSnapshot
+                        ItemSnapshot snapshot = new ItemSnapshot
                         {
                             itemName = item.itemName,
                             level = item.level,
                             isHolofoil = item.isHolofoil,
                             isGhost = item.isGhost
                         };
-                        orCreateCurrentLayerStats.items.Add(item2);
+                        layerStats.items.Add(snapshot);
                     }
                 }
             }

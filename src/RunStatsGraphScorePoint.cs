@@ -43,10 +43,10 @@ public class RunStatsGraphScorePoint : MonoBehaviour, IButtonBehavior
         }
         // Maps the sine from -1..1 to 0..1, so alpha moves between minAlpha and maxAlpha; with
         // pulseSpeed 4 one cycle takes about 1.57 seconds.
-        float num = (Mathf.Sin(Time.time * pulseSpeed) + 1f) * 0.5f;
-        float num2 = Mathf.Lerp(minAlpha, maxAlpha, num);
+        float pulse = (Mathf.Sin(Time.time * pulseSpeed) + 1f) * 0.5f;
+        float alpha = Mathf.Lerp(minAlpha, maxAlpha, pulse);
         Color color = image.color;
-        color.a = num2;
+        color.a = alpha;
         image.color = color;
     }
 

@@ -65,27 +65,27 @@ public class SaveDataGenerator : MonoBehaviour
             saveManager.ClearAllRunRecords();
         }
         // Null pets are dropped so a random pick never lands on a null entry.
-        List<PetDefinition> list = ((petDatabase != null && petDatabase.allPets != null) ? Enumerable.ToList(Enumerable.Where(petDatabase.allPets, (PetDefinition p) => p != null)) : new List<PetDefinition>());
-        if (list.Count == 0)
+        List<PetDefinition> pets = ((petDatabase != null && petDatabase.allPets != null) ? Enumerable.ToList(Enumerable.Where(petDatabase.allPets, (PetDefinition p) => p != null)) : new List<PetDefinition>());
+        if (pets.Count == 0)
         {
             Debug.LogWarning("[SaveDataGenerator] No pets found in PetDatabase; cannot generate runs.");
             return;
         }
         // Cabbages are optional; an empty list just gives runs with no cabbages.
-        List<ChaosCabbageSO> list2 = ((chaosCabbageCollection != null && chaosCabbageCollection.chaosCabbages != null) ? Enumerable.ToList(Enumerable.Where(chaosCabbageCollection.chaosCabbages, (ChaosCabbageSO c) => c != null)) : new List<ChaosCabbageSO>());
+        List<ChaosCabbageSO> cabbages = ((chaosCabbageCollection != null && chaosCabbageCollection.chaosCabbages != null) ? Enumerable.ToList(Enumerable.Where(chaosCabbageCollection.chaosCabbages, (ChaosCabbageSO c) => c != null)) : new List<ChaosCabbageSO>());
         // Swaps inverted bounds so the random range below stays valid; the swap is written back to
         // the fields.
         if (maxDifficulty < minDifficulty)
         {
-            int num = maxDifficulty;
+            int swap = maxDifficulty;
             maxDifficulty = minDifficulty;
-            minDifficulty = num;
+            minDifficulty = swap;
         }
         // A negative count generates nothing instead of failing.
-        int num2 = Mathf.Max(0, numberOfRuns);
-        for (int i = 0; i < num2; i++)
+        int runCount = Mathf.Max(0, numberOfRuns);
+        for (int i = 0; i < runCount; i++)
         {
-            string text = "default";
+            string runDataName = "default";
             if (runDataOptions != null && runDataOptions.Count > 0)
             {
                 // Any chosen entry that is null or has no name leaves the run data name as
@@ -93,25 +93,25 @@ public class SaveDataGenerator : MonoBehaviour
                 RunData runData = runDataOptions[UnityEngine.Random.Range(0, runDataOptions.Count)];
                 if (runData != null && !string.IsNullOrEmpty(runData.runDataName))
                 {
-                    text = runData.runDataName;
+                    runDataName = runData.runDataName;
                 }
             }
-            PetDefinition pet = list[UnityEngine.Random.Range(0, list.Count)];
+            PetDefinition pet = pets[UnityEngine.Random.Range(0, pets.Count)];
             string petDataName = ((pet != null) ? pet.dataName : string.Empty);
-            List<string> list3 = new List<string>();
-            if (list2.Count > 0)
+            List<string> cabbageIDs = new List<string>();
+            if (cabbages.Count > 0)
             {
                 // Each run gets 0, 1 or 2 distinct cabbages, never more than exist; the int Range
                 // upper bound is exclusive, hence the +1.
-                int num3 = Mathf.Min(2, list2.Count);
-                int num4 = UnityEngine.Random.Range(0, num3 + 1);
-                if (num4 > 0)
+                int maxCabbages = Mathf.Min(2, cabbages.Count);
+                int cabbageCount = UnityEngine.Random.Range(0, maxCabbages + 1);
+                if (cabbageCount > 0)
                 {
                     // Sorting by a random key shuffles the list, so the first picks do not repeat.
-                    List<ChaosCabbageSO> list4 = Enumerable.ToList(Enumerable.OrderBy(list2, (ChaosCabbageSO _) => UnityEngine.Random.value));
-                    for (int j = 0; j < num4; j++)
+                    List<ChaosCabbageSO> shuffled = Enumerable.ToList(Enumerable.OrderBy(cabbages, (ChaosCabbageSO _) => UnityEngine.Random.value));
+                    for (int j = 0; j < cabbageCount; j++)
                     {
-                        list3.Add(list4[j].dataName);
+                        cabbageIDs.Add(shuffled[j].dataName);
                     }
                 }
             }
@@ -121,8 +121,8 @@ public class SaveDataGenerator : MonoBehaviour
             // Minutes become seconds, e.g. 10 to 30 minutes gives 600 to 1800 seconds.
             float completedRunTimeSeconds = UnityEngine.Random.Range(minRunMinutes, maxRunMinutes) * 60f;
             double finalTotalPoints = UnityEngine.Random.Range(1000f, 1000000f);
-            saveManager.RecordRun(text, petDataName, difficultyLevel, list3, completedRunTimeSeconds, finalTotalPoints, markAsDemo, markAsTwitchMode);
+            saveManager.RecordRun(runDataName, petDataName, difficultyLevel, cabbageIDs, completedRunTimeSeconds, finalTotalPoints, markAsDemo, markAsTwitchMode);
         }
-        Debug.Log($"[SaveDataGenerator] Generated {num2} fake run records.");
+        Debug.Log($"[SaveDataGenerator] Generated {runCount} fake run records.");
     }
 }
