@@ -8,16 +8,15 @@ public class MultiplyAllCabbagesOnTriggerModifier : SpawnedObjectModifier
 
     public override void ApplyModifier(GameObject go)
     {
-        // The local shadows the field; this.mult is the configured multiplier, negative meaning
-        // skip.
-        MultiplyAllCabbagesOnTrigger mult = go.GetComponentInChildren<MultiplyAllCabbagesOnTrigger>();
-        if (mult == null) return;
-        if (this.mult >= 0d)
-            mult.scoreMultiplier = this.mult;
+        // mult is the configured multiplier, negative meaning skip.
+        MultiplyAllCabbagesOnTrigger multiplyAll = go.GetComponentInChildren<MultiplyAllCabbagesOnTrigger>();
+        if (multiplyAll == null) return;
+        if (mult >= 0d)
+            multiplyAll.scoreMultiplier = mult;
         if (forceNoKillOnCollide)
         {
-            mult.killOtherOnCollide = false;
-            mult.killThisOnCollide = false;
+            multiplyAll.killOtherOnCollide = false;
+            multiplyAll.killThisOnCollide = false;
         }
     }
 }

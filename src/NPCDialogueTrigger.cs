@@ -56,10 +56,10 @@ public class NPCDialogueTrigger : MonoBehaviour
 
             // Position comes from buttonParent when set, otherwise from this transform, plus
             // buttonOffset; at (2, 3) with the default offset the button sits at (2, 4.5).
-            Vector2 playerPos = basePos.position;
-            playerPos += buttonOffset;
+            Vector2 buttonPos = basePos.position;
+            buttonPos += buttonOffset;
 
-            spawnedButton.InitializeButton(playerPos, dialogueToPlay, pause);
+            spawnedButton.InitializeButton(buttonPos, dialogueToPlay, pause);
             // A null buttonParent unparents the button rather than parenting it here, despite the
             // tooltip.
             spawnedButton.transform.SetParent(buttonParent);
@@ -72,8 +72,8 @@ public class NPCDialogueTrigger : MonoBehaviour
         // If it already exists, just make sure it’s reset to a valid hidden state.
         {
             Transform basePos = buttonParent != null ? buttonParent : transform;
-            Vector2 playerPos = (Vector2)basePos.position + buttonOffset;
-            spawnedButton.InitializeButton(playerPos, dialogueToPlay, pause);
+            Vector2 buttonPos = (Vector2)basePos.position + buttonOffset;
+            spawnedButton.InitializeButton(buttonPos, dialogueToPlay, pause);
             spawnedButton.HideInstant();
             spawnedButton.transform.SetParent(buttonParent);
         }
@@ -137,8 +137,8 @@ public class NPCDialogueTrigger : MonoBehaviour
         dialogueToPlay = newDialogue;
         if (spawnedButton == null) return;
         Transform basePos = buttonParent != null ? buttonParent : transform;
-        Vector2 playerPos = (Vector2)basePos.position + buttonOffset;
-        spawnedButton.InitializeButton(playerPos, dialogueToPlay, pause);
+        Vector2 buttonPos = (Vector2)basePos.position + buttonOffset;
+        spawnedButton.InitializeButton(buttonPos, dialogueToPlay, pause);
         spawnedButton.HideInstant();
     }
 }

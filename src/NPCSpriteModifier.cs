@@ -16,8 +16,8 @@ public class NPCSpriteModifier : GameModifier
 
     private void ChangeSprite(GameObject sceneParent)
     {
-        NPCSprite spritePos = sceneParent.GetComponentInChildren<NPCSprite>();
-        if (spritePos != null)
-            spritePos.spriteRenderer.sprite = newSprite;
+        NPCSprite npcSprite = sceneParent.GetComponentInChildren<NPCSprite>();
+        if (npcSprite != null)
+            npcSprite.spriteRenderer.sprite = newSprite;
     }
 }

@@ -33,10 +33,10 @@ public class Pendulum : MonoBehaviour {
         time += Time.deltaTime;
 
         // Simple harmonic motion
-        float angleRad = angle * Mathf.Cos(angularFrequency * time + phaseOffset) + angleOffset; // Calculate angle in degrees
+        float angleDeg = angle * Mathf.Cos(angularFrequency * time + phaseOffset) + angleOffset; // Calculate angle in degrees
 
         // Calculate the new position of the pendulum head
-        Vector3 direction = Quaternion.Euler(0, 0, angleRad) * Vector3.down; // Rotate the down vector by the angle
+        Vector3 direction = Quaternion.Euler(0, 0, angleDeg) * Vector3.down; // Rotate the down vector by the angle
         // The rotation is about Z, so the head moves in the XY plane, length units from this
         // pivot.
         Vector3 newPosition = transform.position + direction * length; // Calculate new position based on length and angle
