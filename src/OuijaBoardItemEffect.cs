@@ -116,12 +116,12 @@ public partial class OuijaBoardItemEffect : ItemEffect
     private bool _injectForcedU = false;                   // force a 'U' after a 'Q'
     private int _candidateSlotIndex = 0;                   // slot the letter being chosen will occupy
 
-    private static SmartDescription oujiaBoardDesc = new SmartDescription
+    private static SmartDescription ouijaBoardDesc = new SmartDescription
     {
         templateLoc = new LocalizedString("Effects", "ouijaBoard.desc")
     };
 
-    private static SmartDescription oujiaBoardHoloDesc = new SmartDescription
+    private static SmartDescription ouijaBoardHoloDesc = new SmartDescription
     {
         templateLoc = new LocalizedString("Effects", "ouijaBoardHolo.desc")
     };
@@ -175,8 +175,8 @@ public partial class OuijaBoardItemEffect : ItemEffect
     }
 
     public override string GetDescription() {
-        var loc = oujiaBoardDesc;
-        if (multiplyByInventoryTagCount) loc = oujiaBoardHoloDesc;
+        var loc = ouijaBoardDesc;
+        if (multiplyByInventoryTagCount) loc = ouijaBoardHoloDesc;
         loc.amount = minWordLength;
         loc.amount2 = Singleton.Instance.itemGraveyard.GetNonConsumableItemCount();
         loc.amount3 = (float)graveyardBonkPerItem;
