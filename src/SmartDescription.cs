@@ -188,7 +188,7 @@ public class SmartDescription : LocalizedDescription
                     ls.Add(sv.smartString, new FloatVariable { Value = f2 });
                     SyncAliasesIfAmount(ls, sv.smartString, f2);
 
-                    lastValue = (double)f2;
+                    lastValue = f2;
                     lastCounts = (sv is DoubleConstant) || (sv is DoubleLinked);
                     continue;
                 }
@@ -199,7 +199,7 @@ public class SmartDescription : LocalizedDescription
                     ls.Add(sv.smartString, new FloatVariable { Value = f });
                     SyncAliasesIfAmount(ls, sv.smartString, f);
 
-                    lastValue = (double)i1;
+                    lastValue = i1;
                     lastCounts = (sv is DoubleConstant) || (sv is DoubleLinked);
                     continue;
                 }
@@ -210,7 +210,7 @@ public class SmartDescription : LocalizedDescription
                     ls.Add(sv.smartString, new FloatVariable { Value = f });
                     SyncAliasesIfAmount(ls, sv.smartString, f);
 
-                    lastValue = (double)l1;
+                    lastValue = l1;
                     lastCounts = (sv is DoubleConstant) || (sv is DoubleLinked);
                     continue;
                 }
@@ -237,7 +237,7 @@ public class SmartDescription : LocalizedDescription
             // Templates read numTags as a number; 7 is used when no singleton exists.
             ls.Add("numTags", new FloatVariable
             {
-                Value = (float)Singleton.Instance.itemManager.GetItemTagCount(specialTag)
+                Value = Singleton.Instance.itemManager.GetItemTagCount(specialTag)
             });
         }
         else

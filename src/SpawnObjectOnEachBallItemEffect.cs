@@ -225,7 +225,7 @@ public class SpawnObjectOnEachBallItemEffect : ItemEffect
                 Despawn();
                 return;
             }
-            transform.position = (Vector2)ball.rb.position + offset;
+            transform.position = ball.rb.position + offset;
         }
 
         void TickFixed()
@@ -236,7 +236,7 @@ public class SpawnObjectOnEachBallItemEffect : ItemEffect
                 return;
             }
 
-            var target = (Vector2)ball.rb.position + offset;
+            var target = ball.rb.position + offset;
 
             // MovePosition moves the object during the physics step, so it interpolates and
             // collides there instead of teleporting.
