@@ -463,8 +463,7 @@ public class TwitchSpawnRBControl : TwitchControl
 
             case SpawnLocation.WorldArea:
                 // Random inside a rectangle around spawnCenter
-                var randomOffest = spawnCenter - (spawnAreaSize * 0.5f) + (new Vector2(UnityEngine.Random.Range(0, spawnAreaSize.x), UnityEngine.Random.Range(0, spawnAreaSize.y)));
-                return randomOffest;
+                return spawnCenter - (spawnAreaSize * 0.5f) + (new Vector2(UnityEngine.Random.Range(0, spawnAreaSize.x), UnityEngine.Random.Range(0, spawnAreaSize.y)));
 
             case SpawnLocation.RandomActiveBall:
                 {

@@ -136,8 +136,7 @@ public class Weapon_Paddle_Effect : ItemEffect {
             return;
         }
 
-        var spawnPosition = spawnPos;
-        var go = paddlePooledObject.Spawn(spawnPosition, Quaternion.identity);
+        var go = paddlePooledObject.Spawn(spawnPos, Quaternion.identity);
 
         if(go == null) {
             Debug.LogWarning("[Weapon_Paddle_Effect] Pool returned null paddle.");

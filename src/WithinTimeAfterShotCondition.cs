@@ -59,9 +59,8 @@ public class WithinTimeAfterShotCondition : TriggerCondition
 
     public override string GetDescription()
     {
-        SmartDescription tempDesc = smartDesc;
-        tempDesc.amount = windowSeconds.GetFloat();
-        return tempDesc.GetDescription();
+        smartDesc.amount = windowSeconds.GetFloat();
+        return smartDesc.GetDescription();
     }
 
     public override void Update()
