@@ -770,7 +770,7 @@ public class Waterfall : MonoBehaviour, ISpawnBehavior
 
         // Track who we touched this frame so we only increase meters for them
         var touched = new HashSet<IBonkable>();
-        var bestHitAway = new Dictionary<IBonkable, (float delta, Vector2 allackPos, Vector2 away)>(32);
+        var bestHitAway = new Dictionary<IBonkable, (float delta, Vector2 hitPos, Vector2 away)>(32);
         
 
         float run = 0f;
@@ -831,7 +831,7 @@ public class Waterfall : MonoBehaviour, ISpawnBehavior
         foreach (var kv in bestHitAway)
         {
             var b = kv.Key;
-            var (delta, allackPos, away) = kv.Value;
+            var (delta, hitPos, away) = kv.Value;
 
             if (!_bonkMeters.TryGetValue(b, out float meter)) meter = 0f;
 
@@ -850,7 +850,7 @@ public class Waterfall : MonoBehaviour, ISpawnBehavior
                     var p = new BonkParams
                     {
                         bonkerPower = bonkPowerPerHit,
-                        collisionPos = allackPos,
+                        collisionPos = hitPos,
                         normal = normal,
                         ball = null,
                         treatAsBall = false
