@@ -4,7 +4,7 @@ using UnityEngine.StandIn;
 using Xunit;
 
 /// <summary>
-/// Family 1 jobs that rest on cabbages, pools and bounds: a fired ball bonks cabbages for points, cabbages grow,
+/// What rests on cabbages, pools and bounds: a fired ball bonks cabbages for points, cabbages grow,
 /// merge, drop and respawn, poison costs points, pooled objects come and go, objects leave on round and bounds events.
 /// </summary>
 public class CabbageTests

@@ -5,7 +5,7 @@ using UnityEngine.StandIn;
 using Xunit;
 
 /// <summary>
-/// Family 12 board creatures and contraptions through the frame loop: the centipede, the black mantis, the jellyfish,
+/// Board creatures and contraptions through the frame loop: the centipede, the black mantis, the jellyfish,
 /// the conga net, frets, flocking followers, bubbles, pinwheels, the pinata rope, the pendulum and the fluids switch.
 /// </summary>
 public class CreatureTests

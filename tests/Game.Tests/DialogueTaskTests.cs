@@ -7,7 +7,7 @@ using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
-/// Dialogue task jobs: each task runs inside a dialogue the dialogue manager plays (pausing the game, as an NPC's
+/// Dialogue tasks: each task runs inside a dialogue the dialogue manager plays (pausing the game, as an NPC's
 /// does), and its result shows in the player's stats, the save, the box, the board or the town.
 /// </summary>
 public class DialogueTaskTests : OwnSaveTests

@@ -7,7 +7,7 @@ using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
-/// Dialogue jobs: the dialogue manager plays a dialogue's lines in the dialogue box, each typed out and advanced by the
+/// Dialogue: the dialogue manager plays a dialogue's lines in the dialogue box, each typed out and advanced by the
 /// player's clicks, pausing the game while it plays.
 /// </summary>
 public class DialogueTests

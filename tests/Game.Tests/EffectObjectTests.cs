@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-/// <summary>Family 3, second half: item effects that place objects on the board, and what those objects do.</summary>
+/// <summary>Item effects that place objects on the board, and what those objects do.</summary>
 public class EffectObjectTests : System.IDisposable
 {
     public EffectObjectTests() => Player.Reset();

@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-/// <summary>Family 3, first half: item effects on coins, stats, the round score, slots and other items.</summary>
+/// <summary>Item effects on coins, stats, the round score, slots and other items.</summary>
 public class EffectTests : System.IDisposable
 {
     public EffectTests() => Player.Reset();

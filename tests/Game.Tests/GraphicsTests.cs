@@ -5,7 +5,7 @@ using UnityEngine.U2D;
 using Xunit;
 using static MotionTests;
 
-/// <summary>Family 13 lines, sprites, sprite sheets, particles and trails, driven by the stand-in's frame loop.</summary>
+/// <summary>Lines, sprites, sprite sheets, particles and trails, driven by the stand-in's frame loop.</summary>
 public class GraphicsTests
 {
     public GraphicsTests() => Player.Reset();

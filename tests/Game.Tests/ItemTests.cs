@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-/// <summary>Family 2: items in slots fired by the round's events, their conditions, frozen and untouchable slots.</summary>
+/// <summary>Items in slots fired by the round's events, their conditions, frozen and untouchable slots.</summary>
 public class ItemTests
 {
     public ItemTests() => Player.Reset();

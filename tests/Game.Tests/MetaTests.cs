@@ -8,7 +8,7 @@ using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
-/// Meta progression jobs: the pet taken along, chaos cabbages collected, won runs recorded with both, menu panels and
+/// Meta progression: the pet taken along, chaos cabbages collected, won runs recorded with both, menu panels and
 /// name card title settings, all kept in the save.
 /// </summary>
 public class MetaTests : OwnSaveTests

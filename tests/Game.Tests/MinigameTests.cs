@@ -103,7 +103,7 @@ internal sealed class EmberdriftLevel
 }
 
 /// <summary>
-/// Family 12 minigames through the frame loop: the Emberdrift platformer, the marble race and the category quiz.
+/// Minigames through the frame loop: the Emberdrift platformer, the marble race and the category quiz.
 /// </summary>
 public class MinigameTests
 {

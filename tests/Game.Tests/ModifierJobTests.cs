@@ -5,7 +5,7 @@ using UnityEngine.StandIn;
 using Xunit;
 
 /// <summary>
-/// Family 4, one job a test: each spawned-object modifier through the item effect that places the object, the
+/// Each spawned-object modifier through the item effect that places the object, the
 /// components they act on, item modifiers, game modifiers and rules through GameModifierManager, and temporary
 /// modifiers through TemporaryModifierManager.
 /// </summary>

@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-/// <summary>Family 13 movers, rotators, oscillators, followers and spawners, driven by the stand-in's frame loop.</summary>
+/// <summary>Movers, rotators, oscillators, followers and spawners, driven by the stand-in's frame loop.</summary>
 public class MotionTests
 {
     public MotionTests() => Player.Reset();

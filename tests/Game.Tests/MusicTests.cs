@@ -6,7 +6,7 @@ using UnityEngine.StandIn;
 using Xunit;
 
 /// <summary>
-/// Music jobs: the MusicManager's beats, taken from the song's tempo and its instance's timeline, drive the dancing props;
+/// Music: the MusicManager's beats, taken from the song's tempo and its instance's timeline, drive the dancing props;
 /// the rhythm mode charts a song's MIDI into hit targets and judges clicks; the DJ; the sound players.
 /// </summary>
 public class MusicTests

@@ -12,7 +12,7 @@ using UnityEngine.StandIn;
 using Xunit;
 
 /// <summary>
-/// Overworld jobs: the hero walks where the player clicks, NPCs walk their waypoints, portals and entrances change
+/// The overworld: the hero walks where the player clicks, NPCs walk their waypoints, portals and entrances change
 /// the overworld scene, the camera follows, time of day lights the town, sound zones fade, the museum, the buildable,
 /// the shopkeeper and the town's triggers and buttons.
 /// </summary>

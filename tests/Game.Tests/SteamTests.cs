@@ -9,7 +9,7 @@ using UnityEngine.StandIn;
 using Xunit;
 
 /// <summary>
-/// Steam jobs: the client starts with the game and stops with it, achievements unlock from game events once with a
+/// Steam: the client starts with the game and stops with it, achievements unlock from game events once with a
 /// toast, and the wishlist and Discord buttons open their pages.
 /// </summary>
 public class SteamTests : OwnSaveTests
