@@ -46,7 +46,7 @@ namespace UnityEngine
             int n = m_ColorKeys.Length;
             if (n > 0)
             {
-                Vector4 v = Sample(n, i => m_ColorKeys[i].time, i => (Vector4)m_ColorKeys[i].color, time);
+                Vector4 v = Sample(n, i => m_ColorKeys[i].time, i => m_ColorKeys[i].color, time);
                 c.r = v.x; c.g = v.y; c.b = v.z;
             }
             if (m_AlphaKeys.Length > 0)
