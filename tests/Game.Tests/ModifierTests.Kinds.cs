@@ -66,7 +66,7 @@ public partial class ModifierTests
 
         // Ten physics steps, each pushing with strength 10 times 3 for a step's time.
         Assert.True(before > 0f);
-        Assert.Equal(10 * 30f * 0.02f * 0.02f, leaf.linearVelocity.y - before, 4);
+        Assert.Equal(10 * 30f * Time.fixedDeltaTime * Time.fixedDeltaTime, leaf.linearVelocity.y - before, 4);
     }
 
     [Fact]

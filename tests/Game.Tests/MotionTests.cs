@@ -598,7 +598,7 @@ public class MotionTests
         board.Fire();
         var start = go.transform.position;
         Player.Seconds(0.5f);
-        Assert.InRange(start.x, -5f, -5f + 2f / 60f + 1e-4f);
+        Assert.InRange(start.x, -5f, -5f + 2f * Player.DeltaTime + 1e-4f);
         Assert.Equal(start.x + 1f, go.transform.position.x, 3);
         Assert.Equal(start.y - 0.5f, go.transform.position.y, 3);
     }

@@ -198,8 +198,8 @@ public class ScreenTests : OwnSaveTests
         var (s, cam) = Scene();
         var overlay = new GameObject("Overlay", typeof(RectTransform));
         overlay.transform.SetParent(ScreenCanvas());
-        overlay.transform.position = new Vector3(960f, 540f, 0f);
-        ((RectTransform)overlay.transform).sizeDelta = new Vector2(1920f, 1080f);
+        overlay.transform.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+        ((RectTransform)overlay.transform).sizeDelta = new Vector2(Screen.width, Screen.height);
         overlay.AddComponent<Image>();
         var group = overlay.AddComponent<CanvasGroup>();
         overlay.SetActive(false);
