@@ -118,14 +118,10 @@ public class SmartDescription : LocalizedDescription
         {
             // The difficulty value is exposed under the same four names as amount.
             float dif = difficultyAmount.GetFloat();
-            ls.Remove("amount");
-            ls.Remove("quantity");
-            ls.Remove("multiplier");
-            ls.Remove("count");
-            ls.Add("amount", new FloatVariable { Value = dif });
-            ls.Add("quantity", new FloatVariable { Value = dif });
-            ls.Add("multiplier", new FloatVariable { Value = dif });
-            ls.Add("count", new FloatVariable { Value = dif });
+            ls["amount"] = new FloatVariable { Value = dif };
+            ls["quantity"] = new FloatVariable { Value = dif };
+            ls["multiplier"] = new FloatVariable { Value = dif };
+            ls["count"] = new FloatVariable { Value = dif };
         }
 
         // ---------------- Smart Values ----------------
@@ -173,8 +169,7 @@ public class SmartDescription : LocalizedDescription
                 if (obj is double d1)
                 {
                     float f1 = (float)d1;
-                    if (sv.smartString == "amount") ls.Remove("amount");
-                    ls.Add(sv.smartString, new FloatVariable { Value = f1 });
+                    ls[sv.smartString] = new FloatVariable { Value = f1 };
                     SyncAliasesIfAmount(ls, sv.smartString, f1);
 
                     lastValue = d1;
@@ -184,8 +179,7 @@ public class SmartDescription : LocalizedDescription
                 }
                 if (obj is float f2)
                 {
-                    if (sv.smartString == "amount") ls.Remove("amount");
-                    ls.Add(sv.smartString, new FloatVariable { Value = f2 });
+                    ls[sv.smartString] = new FloatVariable { Value = f2 };
                     SyncAliasesIfAmount(ls, sv.smartString, f2);
 
                     lastValue = f2;
@@ -195,8 +189,7 @@ public class SmartDescription : LocalizedDescription
                 if (obj is int i1)
                 {
                     float f = i1;
-                    if (sv.smartString == "amount") ls.Remove("amount");
-                    ls.Add(sv.smartString, new FloatVariable { Value = f });
+                    ls[sv.smartString] = new FloatVariable { Value = f };
                     SyncAliasesIfAmount(ls, sv.smartString, f);
 
                     lastValue = i1;
@@ -206,8 +199,7 @@ public class SmartDescription : LocalizedDescription
                 if (obj is long l1)
                 {
                     float f = l1;
-                    if (sv.smartString == "amount") ls.Remove("amount");
-                    ls.Add(sv.smartString, new FloatVariable { Value = f });
+                    ls[sv.smartString] = new FloatVariable { Value = f };
                     SyncAliasesIfAmount(ls, sv.smartString, f);
 
                     lastValue = l1;
@@ -284,12 +276,9 @@ public class SmartDescription : LocalizedDescription
     {
         // Exact, case-sensitive match on the name "amount".
         if (smartString != "amount") return;
-        ls.Remove("quantity");
-        ls.Remove("multiplier");
-        ls.Remove("count");
-        ls.Add("quantity", new FloatVariable { Value = amountValue });
-        ls.Add("multiplier", new FloatVariable { Value = amountValue });
-        ls.Add("count", new FloatVariable { Value = amountValue });
+        ls["quantity"] = new FloatVariable { Value = amountValue };
+        ls["multiplier"] = new FloatVariable { Value = amountValue };
+        ls["count"] = new FloatVariable { Value = amountValue };
     }
     public static string GetIndefiniteArticle(string word)
     {
