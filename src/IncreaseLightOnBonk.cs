@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Rendering.Universal; // for Light2D
@@ -90,6 +89,9 @@ public class IncreaseLightOnBonk : CabbageBehavior
 
     Color _pointsBase;
     Color _multBase;
+    // Each text's outline and underlay colours, from its font material.
+    Color[] _pointsExtrasBase;
+    Color[] _multExtrasBase;
     /// <summary>
     /// Base colours are captured only once. Later resets do not re-read them, so the already dimmed
     /// label colours never become the new base.
@@ -313,6 +315,8 @@ public class IncreaseLightOnBonk : CabbageBehavior
 
         if (_pointsTMP != null) _pointsBase = _pointsTMP.color;
         if (_multTMP   != null) _multBase   = _multTMP.color;
+        _pointsExtrasBase = OutlineAndUnderlayOf(_pointsTMP);
+        _multExtrasBase   = OutlineAndUnderlayOf(_multTMP);
 
         _cachedBase = true;
     }
@@ -336,7 +340,7 @@ public class IncreaseLightOnBonk : CabbageBehavior
             _pointsTMP.color = c;
 
             if (affectOutlineAndUnderlay)
-                TintTMPExtras(_pointsTMP, t01);
+                TintTMPExtras(_pointsTMP, _pointsExtrasBase, t01);
         }
 
         if (_multTMP != null)
@@ -346,32 +350,31 @@ public class IncreaseLightOnBonk : CabbageBehavior
             _multTMP.color = c;
 
             if (affectOutlineAndUnderlay)
-                TintTMPExtras(_multTMP, t01);
+                TintTMPExtras(_multTMP, _multExtrasBase, t01);
         }
     }
 
-    readonly Dictionary<TMP_Text, Color[]> _extrasBase = new Dictionary<TMP_Text, Color[]>();
+    static Color[] OutlineAndUnderlayOf(TMP_Text tmp)
+    {
+        var src = tmp != null ? tmp.fontSharedMaterial : null;
+        if (src == null) return null;
+
+        var cols = new Color[2];
+        if (src.HasProperty(ShaderUtilities.ID_OutlineColor)) cols[0] = src.GetColor(ShaderUtilities.ID_OutlineColor);
+        if (src.HasProperty(ShaderUtilities.ID_UnderlayColor)) cols[1] = src.GetColor(ShaderUtilities.ID_UnderlayColor);
+        return cols;
+    }
 
     /// <summary>
     /// This writes to the text's own instance of the font material, so other texts are unaffected.
-    /// The outline and underlay colours are captured on first use and scaled from that base each call.
+    /// The outline and underlay colours are scaled from the base captured with the text colours.
     /// </summary>
-    void TintTMPExtras(TMP_Text tmp, float t01)
+    static void TintTMPExtras(TMP_Text tmp, Color[] baseCols, float t01)
     {
-        if (tmp == null) return;
+        if (tmp == null || baseCols == null) return;
 
         int idOutline = ShaderUtilities.ID_OutlineColor;
         int idUnderlay = ShaderUtilities.ID_UnderlayColor;
-
-        if (!_extrasBase.TryGetValue(tmp, out var baseCols))
-        {
-            var src = tmp.fontSharedMaterial;
-            if (src == null) return;
-            baseCols = new Color[2];
-            if (src.HasProperty(idOutline)) baseCols[0] = src.GetColor(idOutline);
-            if (src.HasProperty(idUnderlay)) baseCols[1] = src.GetColor(idUnderlay);
-            _extrasBase[tmp] = baseCols;
-        }
 
         var mat = tmp.fontMaterial;
         if (mat != null && mat.HasProperty(idOutline))
