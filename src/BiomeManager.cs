@@ -281,16 +281,7 @@ public class BiomeManager : MonoBehaviour
         }
 
         // 4) Destroy the old instance
-        if (oldInstance != null)
-        {
-            // Destroy cannot be used outside play mode, so the editor always uses
-            // DestroyImmediate.
-            if (destroyImmediate || !Application.isPlaying)
-                Object.DestroyImmediate(oldInstance);
-            else
-                Object.Destroy(oldInstance);
-        }
-        _fadingOutInstance = null;
+        DestroyFadingOutInstance();
 
         // 5) Restore new renderer's original sorting orders
         for (int i = 0; i < newRendererInfos.Count; i++)
@@ -386,6 +377,7 @@ public class BiomeManager : MonoBehaviour
         if (_fadingOutInstance == null)
             return;
 
+        // Destroy cannot be used outside play mode, so the editor always uses DestroyImmediate.
         if (destroyImmediate || !Application.isPlaying)
             Object.DestroyImmediate(_fadingOutInstance);
         else
