@@ -157,15 +157,8 @@ public class PaperAirplane : MonoBehaviour, IBallAssign, ISpawnBehavior
     /// </summary>
     public void UnAssignBall()
     {
-        if (_assignedBall != null && s_CarryCtx.TryGetValue(BallId(_assignedBall), out var ctx) && ctx.owner == this)
-        {
-            var rb = _assignedBall.rb;
-            rb.bodyType = ctx.bodyType;
-            rb.gravityScale = ctx.gravityScale;
-            rb.constraints = ctx.constraints;
-            ctx.owner = null;
-            s_CarryCtx.Remove(BallId(_assignedBall));
-        }
+        if (_assignedBall != null)
+            RestoreBallIfOwner();
         _assignedBall = null;
         _hasBall = false;
     }
@@ -371,23 +364,8 @@ public class PaperAirplane : MonoBehaviour, IBallAssign, ISpawnBehavior
         if (_assignedBall == null) return;
 
         var rb = _assignedBall.rb;
-        int key = BallId(_assignedBall);
 
-        if (s_CarryCtx.TryGetValue(key, out var ctx))
-        {
-            // Only the current owner is allowed to restore tow-state and remove the context.
-            if (ctx.owner == this)
-            {
-                rb.bodyType = ctx.bodyType;
-                rb.gravityScale = ctx.gravityScale;
-                rb.constraints = ctx.constraints;
-
-                ctx.owner = null;
-                // Removing the entry lets the next capture record fresh state.
-                s_CarryCtx.Remove(key);
-            }
-        }
-        else
+        if (!RestoreBallIfOwner())
         {
             // Best-effort fallback if context wasn't captured.
             rb.gravityScale = 2.5f;
@@ -398,6 +376,30 @@ public class PaperAirplane : MonoBehaviour, IBallAssign, ISpawnBehavior
 
         _assignedBall = null;
         _hasBall = false;
+    }
+
+    /// <summary>
+    /// Restores the ball's tow-state from its stored context; false when none was captured.
+    /// </summary>
+    bool RestoreBallIfOwner()
+    {
+        int key = BallId(_assignedBall);
+        if (!s_CarryCtx.TryGetValue(key, out var ctx))
+            return false;
+
+        // Only the current owner is allowed to restore tow-state and remove the context.
+        if (ctx.owner == this)
+        {
+            var rb = _assignedBall.rb;
+            rb.bodyType = ctx.bodyType;
+            rb.gravityScale = ctx.gravityScale;
+            rb.constraints = ctx.constraints;
+
+            ctx.owner = null;
+            // Removing the entry lets the next capture record fresh state.
+            s_CarryCtx.Remove(key);
+        }
+        return true;
     }
 
     /// Detach from this ball WITHOUT restoring its body/gravity.
