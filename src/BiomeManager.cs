@@ -362,10 +362,7 @@ public class BiomeManager : MonoBehaviour
         if (_currentInstance == null)
             return;
         
-        if (destroyImmediate || !Application.isPlaying)
-            Object.DestroyImmediate(_currentInstance);
-        else
-            Object.Destroy(_currentInstance);
+        DestroyInstance(_currentInstance);
 
         // References are dropped so later checks treat this as having no instance.
         _currentInstance = null;
@@ -377,13 +374,17 @@ public class BiomeManager : MonoBehaviour
         if (_fadingOutInstance == null)
             return;
 
+        DestroyInstance(_fadingOutInstance);
+        _fadingOutInstance = null;
+    }
+
+    private void DestroyInstance(GameObject go)
+    {
         // Destroy cannot be used outside play mode, so the editor always uses DestroyImmediate.
         if (destroyImmediate || !Application.isPlaying)
-            Object.DestroyImmediate(_fadingOutInstance);
+            Object.DestroyImmediate(go);
         else
-            Object.Destroy(_fadingOutInstance);
-
-        _fadingOutInstance = null;
+            Object.Destroy(go);
     }
 
     private void ClearAllChildren(Transform keepThis = null)
@@ -403,10 +404,7 @@ public class BiomeManager : MonoBehaviour
         for (int i = 0; i < children.Count; i++)
         {
             Transform ch = children[i];
-            if (destroyImmediate || !Application.isPlaying)
-                Object.DestroyImmediate(ch.gameObject);
-            else
-                Object.Destroy(ch.gameObject);
+            DestroyInstance(ch.gameObject);
         }
     }
 
