@@ -68,7 +68,6 @@ public class Twitch_BonkScoreOverUnderPrediction : MonoBehaviour, ITwitchFeature
     private Coroutine _createWaitRoutine;
 
     // Cadence control
-    [Header("Round Cadence")]
     private int roundInterval
     {
         get
