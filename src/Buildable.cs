@@ -248,17 +248,6 @@ public class Buildable : MonoBehaviour
         onAnyStepBuilt?.Invoke();
         if (IsComplete) onAllStepsCompleted?.Invoke();
 
-        // Sound and shake also run in ApplyExclusiveStage with effects on, so a bought step plays
-        // them twice.
-        if (sfxOnStepComplete != null)
-        {
-            sfxOnStepComplete.Play(transform.position);
-        }
-        if (screenShakeOnStepComplete > 0.01f)
-        {
-            Singleton.Instance.screenShaker.ShakeScreen(screenShakeOnStepComplete);
-        }
-
         return true;
     }
 

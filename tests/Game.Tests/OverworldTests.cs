@@ -437,12 +437,13 @@ public class OverworldTests : OwnSaveTests
         step.SetValue(1);
         var dust = GameScene.Pooled(s.objectPoolManager, Player.Prefab("Dust"), 5);
         var stages = new GameObject[3];
+        Buildable bridge = null;
         Town(town =>
         {
             var bridgeObject = new GameObject("Bridge", typeof(BoxCollider2D));
             bridgeObject.SetActive(false);
             bridgeObject.transform.SetParent(town);
-            var bridge = bridgeObject.AddComponent<Buildable>();
+            bridge = bridgeObject.AddComponent<Buildable>();
             bridge.stepSavedInt = step;
             for (int i = 0; i < stages.Length; i++)
             {
@@ -459,6 +460,11 @@ public class OverworldTests : OwnSaveTests
         Assert.Equal(new[] { false, false, true }, Array.ConvertAll(stages, g => g.activeSelf));
         Assert.NotNull(GameObject.Find("Dust"));
         Assert.Equal(1, s.screenShaker.shakePlayer.PlayCount);
+
+        step.SetValue(0);
+        Assert.True(bridge.TryBuildOneStep()); // a free step: one shake for it, not two
+        Assert.Equal(1, step.GetValue());
+        Assert.Equal(3, s.screenShaker.shakePlayer.PlayCount);
         Assert.Empty(Player.Exceptions);
     }
 
