@@ -6,11 +6,10 @@ public class OverworldBuildingEntranceTrigger : MonoBehaviour
     public Vector2 spawnPos;
     public Vector2 targetPosDelta;
 
-    /// <summary>
-    /// Any 2D collider entering triggers the change, not only the player.
-    /// </summary>
     void OnTriggerEnter2D(Collider2D other)
     {
+        var oc = other.GetComponent<OverworldCharacter>();
+        if (oc == null || !oc.isPlayer) return;
         Singleton.Instance.overworldManager.ChangeScene(sceneToLoad, spawnPos, targetPosDelta);
     }
 }

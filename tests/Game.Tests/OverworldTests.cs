@@ -196,6 +196,12 @@ public class OverworldTests : OwnSaveTests
         Assert.Same(hero.insideMaterial, hero.GetComponentInChildren<SpriteRenderer>().sharedMaterial);
         Player.Seconds(1f);
         Assert.Null(GameObject.Find("ToHouse")); // the town is unloaded
+        var cat = new GameObject("Cat", typeof(CircleCollider2D), typeof(Rigidbody2D));
+        cat.GetComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+        cat.transform.position = new Vector3(0f, -4.5f, 0f); // only the hero goes out through the door
+        Player.Seconds(0.5f);
+        Assert.Equal("House", s.overworldManager.currentScene.name);
+        UnityEngine.Object.Destroy(cat);
 
         ClickAt(new Vector2(0f, -4.5f)); // out through the door: back in town at the entrance, a step further down
         Assert.True(Player.Until(() => s.overworldManager.currentScene.name == "Town", 600));
