@@ -111,6 +111,9 @@ public class OrderedBonkSequenceEffect : ItemEffect
     // Sets how many bonkables were actually spawned this trigger (needed when ResolveCount > _orderToOb.Count)
     private int activeCount = 0;
 
+    // The staggered teardown, stopped when its targets are despawned or the effect is destroyed.
+    private Coroutine deactivateRoutine;
+
     // Raised globally when a sequence has been completed
     public static event SequenceEvent AllOrderedBonkablesHitEvent;
     /// <summary>
@@ -132,6 +135,8 @@ public class OrderedBonkSequenceEffect : ItemEffect
         // Unsubscribed first so no hit callback arrives while the targets are being returned to
         // the pool.
         Unsubscribe();
+        if (deactivateRoutine != null && GameSingleton.Instance != null)
+            GameSingleton.Instance.gameStateMachine.StopCoroutine(deactivateRoutine);
 
         // Clean up any leftovers just in case
         if (orderedBonkablePooled != null && spawned.Count > 0)
@@ -258,6 +263,9 @@ public class OrderedBonkSequenceEffect : ItemEffect
     // ─── Despawn helper ────────────────────────────────────────────────
     private void DespawnAll()
     {
+        if (deactivateRoutine != null && GameSingleton.Instance != null)
+            GameSingleton.Instance.gameStateMachine.StopCoroutine(deactivateRoutine);
+
         // If no pooled object is set, just clear lists so we don't keep dead refs
         if (orderedBonkablePooled == null)
         {
@@ -296,6 +304,9 @@ public class OrderedBonkSequenceEffect : ItemEffect
     // Handles incoming index callbacks; validates order and advances sequence.
     private void OnOrderedBonkableHit(int hitIndex)
     {
+        // No sequence is running (before the first trigger or after teardown), so no hit counts.
+        if (activeCount <= 0) return;
+
         // CASE 1: Correct hit
         if (hitIndex == nextIndexToHit)
         {
@@ -321,7 +332,7 @@ public class OrderedBonkSequenceEffect : ItemEffect
                 // If configured, start the deactivate-in-reverse coroutine
                 if (deactivateOnComplete && GameSingleton.Instance != null)
                 {
-                    GameSingleton.Instance.gameStateMachine.StartCoroutine(CoDeactivateReverse());
+                    deactivateRoutine = GameSingleton.Instance.gameStateMachine.StartCoroutine(CoDeactivateReverse());
                 }
                 else
                 {

@@ -483,6 +483,16 @@ public class EffectObjectTests : System.IDisposable
         Assert.True(targets.All(t => t.alreadyHit));
         Player.Seconds(0.2f);
         Assert.Empty(Player.Live<OrderedBonkable>());
+
+        var stray = new GameObject("Stray").AddComponent<OrderedBonkable>();
+        Assert.Equal(0, Completions(_ => stray.Bonk(new BonkParams()))); // no sequence is running
+        UnityEngine.Object.Destroy(stray.gameObject);
+        Assert.True(Player.Until(() => Player.Live<OrderedBonkable>().Count() == 2, 600)); // the next aim
+        foreach (var t in Player.Live<OrderedBonkable>().OrderBy(t => t.index).ToList()) t.Bonk(new BonkParams());
+        board.items.DestroyItem(board.items.itemSlots[0].currentItem); // sold while its targets go
+        Player.Seconds(0.2f);
+        Assert.Empty(Player.Live<OrderedBonkable>());
+        Assert.Empty(Player.Exceptions);
     }
 
     [Fact]
